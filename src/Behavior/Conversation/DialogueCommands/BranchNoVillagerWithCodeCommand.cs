@@ -1,0 +1,36 @@
+using System;
+using System.Collections.Generic;
+using Plukit.Base;
+using Yarn;
+
+namespace Dornenor.Behavior.Conversation.DialogueCommands {
+    /// <summary>
+    /// Jumps to targetNode when the speaker's village has no villager with the given code.
+    /// </summary>
+    public class BranchNoVillagerWithCodeCommand : IDialogueCommandBuilder {
+        public string Kind {
+            get { return "branchNoVillagerWithCode"; }
+        }
+
+        public IEnumerable<Timestep> Execute(string[] bits, IDialogueCommandsApi api) {
+            var target = bits[2];
+            var code = bits[1];
+            if(!api.Speaker.GetVillage().TryGetVillagerByCode(code, out _)) {
+                api.RestartDialog(target);
+            }
+
+            yield break;
+        }
+
+        public void Verify(string[] bits, Dialogue dialogue) {
+            if(bits.Length < 3) {
+                throw new Exception("Incorrect number of arguments for branchNoVillagerWithCode. Needs: villagerCode, targetNode.");
+            }
+
+            var targetNode = bits[2];
+            if (!dialogue.NodeExists(targetNode)) {
+                throw new Exception("Unable to find the dialogue node: " + targetNode);
+            }
+        }
+    }
+}

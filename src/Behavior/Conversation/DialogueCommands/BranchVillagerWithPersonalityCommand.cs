@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using Plukit.Base;
+using Yarn;
+
+namespace Dornenor.Behavior.Conversation.DialogueCommands {
+    /// <summary>
+    /// Jumps to targetNode when the speaker's village has at least one villager with the given
+    /// personality code.
+    /// </summary>
+    public class BranchVillagerWithPersonalityCommand : IDialogueCommandBuilder {
+        public string Kind {
+            get { return "branchVillagerWithPersonality"; }
+        }
+
+        public IEnumerable<Timestep> Execute(string[] bits, IDialogueCommandsApi api) {
+            var target = bits[2];
+            var personality = bits[1];
+            if(api.Speaker.GetVillage().TryGetVillagerWithPersonality(personality, out _)) {
+                api.RestartDialog(target);
+            }
+
+            yield break;
+        }
+
+        public void Verify(string[] bits, Dialogue dialogue) {
+            if(bits.Length < 3) {
+                throw new Exception("Incorrect number of arguments for branchVillagerWithPersonality. Needs: villagerPersonalityCode, targetNode.");
+            }
+
+            var targetNode = bits[2];
+            if (!dialogue.NodeExists(targetNode)) {
+                throw new Exception("Unable to find the dialogue node: " + targetNode);
+            }
+        }
+    }
+}

@@ -1,0 +1,59 @@
+using Plukit.Base;
+using Dornenor.Logic;
+using Dornenor.Player;
+using Dornenor.Server;
+
+namespace Dornenor.Commands
+{
+	/// <summary>
+	/// Toggles tripod mode for the caller's player.
+	/// </summary>
+	internal sealed class TripodCommand : ICommandBuilder
+	{
+		public string Kind
+		{
+			get
+			{
+				return "tripod";
+			}
+		}
+
+		public string Usage
+		{
+			get
+			{
+				return "commands.tripod.description";
+			}
+		}
+
+		public bool Public
+		{
+			get
+			{
+				return false;
+			}
+		}
+
+		public string Execute(string[] bits, Blob blob, ClientServerConnection connection, ICommandsApi api, out object[] responseParams)
+		{
+			Dornenor.Logic.EntityId entityForPlayer = connection.ConnectionEntityId;
+			if (entityForPlayer.IsNull())
+			{
+				// This branch reads bits[1], which throws when no argument was given.
+				responseParams = new object[]{ bits[1] };
+				return "commands.noSuchPlayer";
+			}
+			Entity entityEntity;
+			if (!api.TryGetEntity(entityForPlayer, out entityEntity))
+			{
+				 responseParams = new object[0];
+				 return "commands.playerEntityNotFound";
+			}
+			// The cast yields null if the entity is not a player.
+			PlayerEntityLogic playerEntity = entityEntity.Logic as PlayerEntityLogic;
+			playerEntity.ToggleTripodMode();
+			responseParams = new object[0];
+			return "commands.tripod.success";
+		}
+	}
+}

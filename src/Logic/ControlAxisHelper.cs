@@ -1,0 +1,34 @@
+using System;
+using System.Linq;
+using Plukit.Base;
+
+namespace Dornenor.Logic {
+	/// <summary>
+	/// Cached enum values and names, indexed by the enum's integer value, so the enum values must
+	/// run 0..n-1 in order.
+	/// </summary>
+	public static class ControlAxisHelper {
+		public static readonly ControlAxis[] Values = Enum.GetValues(typeof(ControlAxis)).OfType<ControlAxis>().ToArray();
+		private static readonly string[] String = Enum.GetValues(typeof(ControlAxis)).OfType<ControlAxis>().Select(InnerAsString).ToArray();
+
+		public static bool[] ServerImportantClickAxis;
+
+		static ControlAxisHelper() {
+			ServerImportantClickAxis = new bool[Values.Length];
+			for (var i = 0; i < ServerImportantClickAxis.Length; i++) {
+				// Every axis at or after Jump in declaration order is marked server-important, so
+				// new axes placed after Jump inherit this.
+				ServerImportantClickAxis[i] = (i >= (int)ControlAxis.Jump);
+			}
+		}
+
+		public static string AsString(ControlAxis controlAxis) {
+			return String[(int)controlAxis];
+		}
+
+		[AllowBoxing]
+		private static string InnerAsString(ControlAxis controlAxis) {
+			return controlAxis.ToString();
+		}
+	}
+}

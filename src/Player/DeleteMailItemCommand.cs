@@ -1,0 +1,23 @@
+using Plukit.Base;
+using Dornenor.Logic;
+
+namespace Dornenor.Player
+{
+    public sealed class DeleteMailItemCommand : IPlayerExtendedCommand
+    {
+        public static string KindCode = "deleteMailItem";
+
+        public string Kind()
+        {
+            return KindCode;
+        }
+
+        public void Invoke(PlayerEntityLogic logic, Entity entity, Blob config, Timestep timestep, EntityUniverseFacade facade)
+        {
+            var offset = (int)config.GetLong("offset");
+            var mail = (int)config.GetLong("mail");
+            facade.DeleteMailItem(logic.Uid(), mail, offset);
+            logic.IncrementMailRevision();
+        }
+    }
+}

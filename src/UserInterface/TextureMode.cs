@@ -1,0 +1,9 @@
+namespace Dornenor.UserInterface {
+	public enum TextureMode {
+		/// <summary>
+		/// Stretch is the default.
+		/// </summary>
+		Stretch,
+		CenteredFit
+	}
+}
