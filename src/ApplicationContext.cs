@@ -8,7 +8,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Core;
 
 #endregion

@@ -3,7 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Behavior.Unlocks;
 using Dornenor.Browser;
 using Dornenor.Client;

@@ -3,7 +3,7 @@
 using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework.Audio;
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Core;
 using Dornenor.Sound;
 

@@ -1,4 +1,4 @@
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Behavior;
 using Dornenor.Behavior.Conversation;
 using Dornenor.Items;

@@ -1,4 +1,4 @@
-using Lansatia.Base;
+using Plukit.Base;
 namespace Dornenor.Behavior
 {
     /// <summary>

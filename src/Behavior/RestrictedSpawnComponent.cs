@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Logic;
 using Dornenor.Reputation;
 using Dornenor.Tiles;

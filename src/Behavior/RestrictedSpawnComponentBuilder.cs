@@ -1,4 +1,4 @@
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Core;
 namespace Dornenor.Behavior
 {

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Core;
 namespace Dornenor.Behavior
 {

@@ -1,4 +1,4 @@
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Base;
 using Dornenor.Items;
 using Dornenor.Logic;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Microsoft.Xna.Framework.Input;
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Core;
 using Dornenor.Farming;
 using Dornenor.Gatherables;

@@ -1,4 +1,4 @@
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Core;
 using Dornenor.Input;
 using Dornenor.Rendering;

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Core;
 using Dornenor.Particles;
 using Dornenor.Rendering;

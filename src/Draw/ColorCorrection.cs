@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using Microsoft.Xna.Framework;
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Core;
 
 namespace Dornenor.Draw

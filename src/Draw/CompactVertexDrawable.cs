@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using LZ4Net;
 using Microsoft.Xna.Framework.Graphics;
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Draw.Allocator;
 using Dornenor.Rendering.VertexStorage;
 using Color = Microsoft.Xna.Framework.Color;

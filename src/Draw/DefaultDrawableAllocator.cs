@@ -1,5 +1,5 @@
 using System.IO;
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Draw.Allocator;
 
 namespace Dornenor.Draw

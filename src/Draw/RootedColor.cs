@@ -1,6 +1,6 @@
 using System.Runtime;
 using System.Runtime.CompilerServices;
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Core;
 
 namespace Dornenor.Draw

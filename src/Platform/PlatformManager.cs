@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Platform.Galaxy;
 using Dornenor.Platform.Steam;
 

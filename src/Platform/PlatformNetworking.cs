@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Galaxy.Api;
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Data;
 using Steamworks;
 

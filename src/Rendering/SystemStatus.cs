@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Runtime;
-using Lansatia.Base;
+using Plukit.Base;
 
 namespace Dornenor.Rendering
 {

@@ -1,7 +1,7 @@
 using System;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Lansatia.Base;
+using Plukit.Base;
 using Lansatia.Jumpspace.Shells;
 using Simplex;
 using Dornenor.Client;

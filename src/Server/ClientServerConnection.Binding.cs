@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Data;
 using Dornenor.Logic;
 using Dornenor.Tiles;
@@ -87,14 +87,14 @@ namespace Dornenor.Server {
                 blob.SetString("error", e.Message);
                 blob.SetBool("translate", e is Translation.TranslateException || e is HandshakeException);
                 SendPacket(Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.HandshakeResult, blob));
-                Lansatia.Base.Blob.Deallocate(ref blob);
+                Plukit.Base.Blob.Deallocate(ref blob);
                 _mode = ClientMode.Invalid;
                 return;
             }
             blob = BlobAllocator.Blob(true);
             blob.SetBool("success", true);
             SendPacket(Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.HandshakeResult, blob));
-            Lansatia.Base.Blob.Deallocate(ref blob);
+            Plukit.Base.Blob.Deallocate(ref blob);
             _mode = ClientMode.Authenticated;
         }
 

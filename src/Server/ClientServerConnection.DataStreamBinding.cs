@@ -1,6 +1,6 @@
 using System;
 using System.IO;
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Data;
 
 namespace Dornenor.Server {
@@ -9,7 +9,7 @@ namespace Dornenor.Server {
 			_server.HandleConsoleMessage(packet.Blob, this);
 		}
 
-		public void ReceiveRequestResource(DataPacket packet, Lansatia.Base.Timestep clockNow) {
+		public void ReceiveRequestResource(DataPacket packet, Plukit.Base.Timestep clockNow) {
             var resourceHash = packet.Blob.GetString("hash");
             var bundle = packet.Blob.GetString("bundle");
             _resourceRequests.Enqueue(new Collections.Pair<string, string>(resourceHash, bundle));

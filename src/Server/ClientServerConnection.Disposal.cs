@@ -1,4 +1,4 @@
-using Lansatia.Base;
+using Plukit.Base;
 namespace Dornenor.Server {
 	public sealed partial class ClientServerConnection {
 		private void Dispose(bool disposing) {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Auth;
 using Dornenor.Collections;
 using Dornenor.Data;
@@ -211,7 +211,7 @@ namespace Dornenor.Server
 			bufferStream.Seek(0, SeekOrigin.Begin);
 			var outputStream = Allocator.MemoryStreamAllocator.Allocate(LZ4Net.LZ4Codec.MaximumOutputLength((int) bufferStream.Length));
 
-			var sizeBlob = Lansatia.Base.BlobAllocator.Blob(true);
+			var sizeBlob = Plukit.Base.BlobAllocator.Blob(true);
 			sizeBlob.SetLong("size", bufferStream.Length);
             var encodingContext = Allocator.LZ4EncodeContextAllocator.Allocate();
             Compression.Compress(encodingContext, bufferStream, outputStream);

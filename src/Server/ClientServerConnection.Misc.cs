@@ -1,20 +1,20 @@
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Data;
 using Dornenor.Player;
 
 namespace Dornenor.Server {
 	public sealed partial class ClientServerConnection {
 	
-		public void HandleConsoleMessage(string message, Lansatia.Base.Timestep step) {
+		public void HandleConsoleMessage(string message, Plukit.Base.Timestep step) {
 			if (!ConnectionEntityId.IsNull()) {
 				Logic.Entity entity;
 				if (_server.TryGetEntity(ConnectionEntityId, out entity)) {
-					var blob = Lansatia.Base.BlobAllocator.Blob(true);
+					var blob = Plukit.Base.BlobAllocator.Blob(true);
 					blob.SetLong("id", ConnectionEntityId.Id);
 					blob.SetString("nick", entity.PlayerEntityLogic.DisplayName());
 					blob.SetString("message", message);
 					_server.AddHistoryPacket(Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.EntitySay, blob), ConnectionEntityId);
-					Lansatia.Base.Blob.Deallocate(ref blob);
+					Plukit.Base.Blob.Deallocate(ref blob);
 				}
 			}
 		}

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Achievements;
 using Dornenor.Platform.Galaxy;
 using Galaxy.Api;

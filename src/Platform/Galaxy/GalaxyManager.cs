@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Achievements;
 using Galaxy.Api;
 

@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Data;
 using Dornenor.Platform;
 using Dornenor.DornenorNet;
 using Steamworks;
-using Logger = Lansatia.Base.Logger;
+using Logger = Plukit.Base.Logger;
 
 namespace Dornenor.Platform.Steam {
 

@@ -1,4 +1,4 @@
-using Lansatia.Base;
+using Plukit.Base;
 
 namespace Dornenor.Items.Farming.Hoe {
 	internal sealed class HoeToolBuilder : IItemBuilder {

@@ -1,4 +1,4 @@
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Client;
 using Dornenor.Collections;
 using Dornenor.EntityActions;

@@ -1,5 +1,5 @@
 using System;
-using Lansatia.Base;
+using Plukit.Base;
 
 namespace Dornenor.Items.Farming.WateringCan {
 	internal sealed class WateringCanBuilder : IItemBuilder {

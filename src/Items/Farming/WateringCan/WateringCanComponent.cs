@@ -1,5 +1,5 @@
 using System.Reflection;
-using Lansatia.Base;
+using Plukit.Base;
 using Dornenor.Core;
 
 namespace Dornenor.Items.Farming.WateringCan {
