@@ -1213,7 +1213,7 @@ namespace Dornenor.Behavior
 			this._objectFrontPositions = tempObjectFrontPositions;
 		}
 
-		public int GetTier(bool updateRequirements)
+		public int GetTier(bool updateRequirements = false)
 		{
 			int num = -1;
 			bool flag = true;

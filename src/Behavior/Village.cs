@@ -892,8 +892,8 @@ namespace Dornenor.Behavior {
             var npcId = AllocNewNpcId();
             var personalityDefinition = ServerContext.VillagerPersonalityDatabase.GenerateRandomPersonality();
             var jobDefinition = ServerContext.VillagerJobDatabase.GenerateRandomJob();
-            var heading = GameContext.CharacterDesignDatabase.RandomDesign();
-            var outfit = GameContext.CharacterDesignDatabase.RandomOutfit();
+            var heading = GameContext.CharacterDesignDatabase.RandomDesign(false);
+            var outfit = GameContext.CharacterDesignDatabase.RandomOutfit(false);
             var name = npcId.Id.ToString();
 
             var definition = new RandomVillagerDefintion(name, personalityDefinition, jobDefinition, "");

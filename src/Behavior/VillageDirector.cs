@@ -214,7 +214,7 @@ namespace Dornenor.Behavior
         public EntityId SpawnNpcEntity(Entity parent, Villager villager, Vector3D position, Heading heading)
         {
             var id = this.UniverseFacade.AllocateNewEntityId(parent, "villager", this._step);
-            var entity = new Entity(id, isClient: false, classCode: "villager", isFromSave: true);
+            var entity = new Entity(id, master: false, kind: "villager", server: true);
             var blob = BlobAllocator.Blob(true);
             blob.SetString("kind", "npc");
             // Small random offsets keep villagers spawned at one spot from overlapping exactly.
@@ -315,7 +315,7 @@ namespace Dornenor.Behavior
                     notificationBlob.SetString("code", "dornenor.notifications.itemUnlocked");
                     item.A.Store(notificationBlob.FetchBlob("item"));
                     // Notification is timed by the player's own entity step.
-                    var notification = GameContext.NotificationDatabase.CreateNotification(notificationBlob, pEntity.Step, NotificationParams.EmptyParams);
+                    var notification = GameContext.NotificationDatabase.CreateNotification(notificationBlob, pEntity.Step, NotificationParams.EmptyParams, false);
                     Blob.Deallocate(ref notificationBlob);
 
                     pe.ShowNotification(notification); 

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Plukit.Base;
-using Dornenor.Allocator;
 using Dornenor.Collections;
 using Dornenor.Core;
 using Dornenor.Tiles;
@@ -10,6 +9,7 @@ using Dornenor.WorldGen;
 
 namespace Dornenor.ChunkDb
 {
+    using static Dornenor.Allocator;
     /// <summary>
     /// Chunk storage split into region files, each opened on first use and kept open until Dispose.
     /// </summary>

@@ -757,7 +757,7 @@ namespace Dornenor.Client
 			{
 				// Stores a clone so that DisplayingInfoOn compares against an item this class
 				// owns.
-				this._displayedItem = item.Clone();
+				this._displayedItem = item.Clone(null);
 			}
 			else
 			{

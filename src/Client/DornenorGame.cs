@@ -182,7 +182,7 @@ namespace Dornenor.Client {
                     this._currentGameMode.Dispose();
                 }
 
-                this._currentGameMode = new ClientMainLoop(this._context, dataConnection);
+                this._currentGameMode = new ClientMainLoop(this._context, dataConnection, false);
                 this._currentGameMode.Initialize();
             } catch (Exception e) {
                 if (e is AuthException) {
@@ -209,7 +209,7 @@ namespace Dornenor.Client {
                 throw new ObjectDisposedException("DornenorGame");
             }
 
-            ClientContext.LocalServerManager.StartPrivateServer(worldName, worldName, false);
+            ClientContext.LocalServerManager.StartPrivateServer(worldName, worldName, false, false, false, null, null, null);
 
             {
                 // A fixed 3 s wait gives the server process time to start before its state is
@@ -402,7 +402,7 @@ namespace Dornenor.Client {
                                 try {
                                     DataConnection connection = ClientContext.PlatformManager.Networking.JoinPendingInvite();
                                     if (connection != null) {
-                                        newMode = new ClientMainLoop(this._context, connection);
+                                        newMode = new ClientMainLoop(this._context, connection, false);
                                     }
                                 } catch (Exception e) {
                                     Logger.LogException(e);

@@ -248,13 +248,13 @@ namespace Dornenor.Client
 			_searchResults.Clear();
 
 			TranslationMapper mapper = ClientContext.LanguageDatabase.GetCategoryTranslationMapper();
-			GameContext.ItemDatabase.SearchByFilter(_searchResults, _categoryFilter, _colorFilter, _textFilter, mapper);
-			GameContext.PlantDatabase.GetSeedsByFilter(_searchResults, PlantDatabase.CreateFilters(_categoryFilter, _colorFilter, _textFilter), PlantDatabase.CreateFilters(null, null, null), mapper);
-			GameContext.TileDatabase.SearchByFilter(_searchResults, _categoryFilter, _colorFilter, _textFilter, mapper);
-			GameContext.EmoteDatabase.GetEmotesByFilter(_searchResults, _categoryFilter, _colorFilter, _textFilter, mapper);
-			GameContext.RecipeDatabase.GetRecipesByFilter(_searchResults, _categoryFilter, _colorFilter, _textFilter, mapper);
-			GameContext.CharacterDesignDatabase.GetClothingByFilter(_searchResults, _categoryFilter, _colorFilter, _textFilter, mapper);
-			GameContext.PetDatabase.SearchByFilter(_searchResults, _categoryFilter, _colorFilter, _textFilter, mapper);
+			GameContext.ItemDatabase.SearchByFilter(_searchResults, _categoryFilter, _colorFilter, _textFilter, mapper, false, true, true, false);
+			GameContext.PlantDatabase.GetSeedsByFilter(_searchResults, PlantDatabase.CreateFilters(_categoryFilter, _colorFilter, _textFilter), PlantDatabase.CreateFilters(null, null, null), mapper, false, true, true, false);
+			GameContext.TileDatabase.SearchByFilter(_searchResults, _categoryFilter, _colorFilter, _textFilter, mapper, false, true, true, false);
+			GameContext.EmoteDatabase.GetEmotesByFilter(_searchResults, _categoryFilter, _colorFilter, _textFilter, mapper, false, true, false);
+			GameContext.RecipeDatabase.GetRecipesByFilter(_searchResults, _categoryFilter, _colorFilter, _textFilter, mapper, false, true, true, false);
+			GameContext.CharacterDesignDatabase.GetClothingByFilter(_searchResults, _categoryFilter, _colorFilter, _textFilter, mapper, false, true, true, false);
+			GameContext.PetDatabase.SearchByFilter(_searchResults, _categoryFilter, _colorFilter, _textFilter, mapper, false, true, true, false);
 
 			_searchResultCount = _searchResults.Count;
 

@@ -189,7 +189,7 @@ namespace Dornenor.Client {
                     placer.SetString("tile", kvp.Key);
                     // The tile name is found by spawning a placer item for that tile and asking
                     // for its translated name.
-                    tile.SetString("name", kvp.Value.B.HideName ? ClientContext.LanguageDatabase.GetTranslationString("dornenor.collections.unknown") : GameContext.ItemDatabase.SpawnItem(placer).GetItemTranslation(lang));
+                    tile.SetString("name", kvp.Value.B.HideName ? ClientContext.LanguageDatabase.GetTranslationString("dornenor.collections.unknown") : GameContext.ItemDatabase.SpawnItem(placer, null).GetItemTranslation(lang));
                     Blob.Deallocate(ref placer);
                     
                     if (kvp.Value.A < kvp.Value.B.Count)

@@ -469,7 +469,7 @@ namespace Dornenor.Client {
             if (item != Item.NullItem) {
                 // A clone is stored, so DisplayingInfoOn compares against the item as it was when
                 // shown.
-                _displayedItem = item.Clone();
+                _displayedItem = item.Clone(null);
             } else {
                 _displayedItem = Item.NullItem;
             }

@@ -1,4 +1,3 @@
-using Allocator;
 using LZ4Net;
 using Plukit.Base;
 using Single = System.Single;
@@ -10,6 +9,7 @@ using Bool=System.Boolean;
 
 namespace Dornenor.Core
 {
+    using static Dornenor.Allocator;
     /// <summary>
     /// Holds typed entries loaded from, or to be written to, the compressed ".cache" file next to a
     /// resource. Entries are keyed by string; the reserved keys "__version" and "__dependencies"

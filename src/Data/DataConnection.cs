@@ -1,6 +1,6 @@
 using System;
 using Plukit.Base;
-using Dornenor.Allocator;
+using static Dornenor.Allocator;
 using Dornenor.Translation;
 
 namespace Dornenor.Data {

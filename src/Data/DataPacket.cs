@@ -1,10 +1,10 @@
 using System;
 using System.IO;
 using Plukit.Base;
-using Dornenor.Allocator;
 using Dornenor.Core;
 
 namespace Dornenor.Data {
+	using static Dornenor.Allocator;
 
 	/// <summary>
 	/// Pooled packet. Recycled is true while the packet sits in the pool. Every Initialize overload

@@ -5,7 +5,7 @@ using System.Text;
 using LZ4Net;
 using Microsoft.Xna.Framework.Graphics;
 using Plukit.Base;
-using Dornenor.Draw.Allocator;
+using static Dornenor.Allocator;
 using Dornenor.Rendering.VertexStorage;
 using Color = Microsoft.Xna.Framework.Color;
 using Matrix = Microsoft.Xna.Framework.Matrix;

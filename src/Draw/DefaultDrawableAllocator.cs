@@ -1,6 +1,6 @@
 using System.IO;
 using Plukit.Base;
-using Dornenor.Draw.Allocator;
+using static Dornenor.Allocator;
 
 namespace Dornenor.Draw
 {

@@ -20,8 +20,8 @@ namespace Dornenor.EntityActions
 		{
 			// Both states require an action cancel to exit, so End calls OnCancel itself before
 			// clearing the next action.
-			RegisterState("Hit", Hit, requireActionCancelForExit: true);
-			RegisterState("End", End, requireActionCancelForExit: true);
+			RegisterState("Hit", Hit, cancellable: true);
+			RegisterState("End", End, cancellable: true);
 			this._animationGroup = "dornenor.emote.DockItem";
 		}
 

@@ -129,7 +129,7 @@ namespace Dornenor.EntityActions
         /// this from their constructors.
         /// </summary>
         public void RegisterState(string state, Action<Entity, EntityUniverseFacade> action,
-            bool cancellable, Action<Entity, EntityUniverseFacade> update = null, bool allowInventory = false)
+            bool cancellable = false, Action<Entity, EntityUniverseFacade> update = null, bool allowInventory = false)
         {
             var kind = Kind();
             if (String.IsNullOrEmpty(kind))

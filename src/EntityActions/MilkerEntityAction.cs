@@ -51,7 +51,7 @@ namespace Dornenor.EntityActions
             // starts.
             if (!entity.Logic.ItemFacade.LookingAtEntity(out lookingAt))
             {
-                BaseEffects.ItemUseFail(entity, "dornenor.notifications.milker.NotLookingAtMilkableAnimal");
+                BaseEffects.ItemUseFail(entity, "dornenor.notifications.milker.NotLookingAtMilkableAnimal", NotificationParams.EmptyParams);
                 entity.Logic.ActionFacade.NoNextAction();
                 return;
             }
@@ -59,7 +59,7 @@ namespace Dornenor.EntityActions
             Entity target;
             if (!facade.TryGetEntity(lookingAt, out target))
             {
-                BaseEffects.ItemUseFail(entity, "dornenor.notifications.milker.NotLookingAtMilkableAnimal");
+                BaseEffects.ItemUseFail(entity, "dornenor.notifications.milker.NotLookingAtMilkableAnimal", NotificationParams.EmptyParams);
                 entity.Logic.ActionFacade.NoNextAction();
                 return;
             }
@@ -67,7 +67,7 @@ namespace Dornenor.EntityActions
             var targetLogic = target.FarmAnimalEntityLogic;
             if (targetLogic == null)
             {
-                BaseEffects.ItemUseFail(entity, "dornenor.notifications.milker.NotLookingAtMilkableAnimal");
+                BaseEffects.ItemUseFail(entity, "dornenor.notifications.milker.NotLookingAtMilkableAnimal", NotificationParams.EmptyParams);
                 entity.Logic.ActionFacade.NoNextAction();
                 return;
             }
@@ -109,7 +109,7 @@ namespace Dornenor.EntityActions
             // looked up again.
             if (!facade.TryGetEntity((EntityId)targetLogicCookie, out target))
             {
-                BaseEffects.ItemUseFail(entity, "dornenor.notifications.milker.NotLookingAtMilkableAnimal");
+                BaseEffects.ItemUseFail(entity, "dornenor.notifications.milker.NotLookingAtMilkableAnimal", NotificationParams.EmptyParams);
                 entity.Logic.ActionFacade.NoNextAction();
                 return;
             }
@@ -117,7 +117,7 @@ namespace Dornenor.EntityActions
             var targetLogic = target.FarmAnimalEntityLogic;
             if (targetLogic == null)
             {
-                BaseEffects.ItemUseFail(entity, "dornenor.notifications.milker.NotLookingAtMilkableAnimal");
+                BaseEffects.ItemUseFail(entity, "dornenor.notifications.milker.NotLookingAtMilkableAnimal", NotificationParams.EmptyParams);
                 entity.Logic.ActionFacade.NoNextAction();
                 return;
             }

@@ -13,7 +13,7 @@ namespace Dornenor.EntityActions
 	public sealed class ShakeTreeEntityAction : EntityActionDriver
 	{
 		public ShakeTreeEntityAction() {
-			this.RegisterState("End", this.End, true, null);
+			this.RegisterState("End", End, true, null);
 			this.RegisterState("Shake", this.Shake, true, null);
 		}
 

@@ -46,7 +46,7 @@ namespace Dornenor.EntityStorage {
 		private readonly EntityIdMap<EntityDetails> _storedEntities = new EntityIdMap<EntityDetails>();
 		private readonly ChunkKeyMap<EntityIdMap<EntityDetails>> _storedEntitiesByChunkMap = new ChunkKeyMap<EntityIdMap<EntityDetails>>();
 
-		private Entities _entities;
+		private Logic.Entities _entities;
 		private ChunkKeySet _newlyActiveChunks = new ChunkKeySet();
 		private ChunkKeySet _activeChunks = new ChunkKeySet();
 		private ChunkEntityDatabase _entitiesDatabase;
@@ -195,7 +195,7 @@ namespace Dornenor.EntityStorage {
 			}
 		}
 
-		public void BindEntities(Entities entities) {
+		public void BindEntities(Logic.Entities entities) {
 			// Can be bound only once, and never to null.
 			if(_entities != null) {
 				throw new Exception();

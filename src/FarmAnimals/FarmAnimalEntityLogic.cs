@@ -93,7 +93,7 @@ namespace Dornenor.FarmAnimals {
             this.Entity = entity;
 
 
-            this.Entity.Physics.PriorityChunkRadius(1, ChunkFetchKind.NonPlayerEntityChunkRadiusHint);
+            this.Entity.Physics.PriorityChunkRadius(1, ChunkFetchKind.NonPlayerEntityChunkRadiusHint, EntityId.NullEntityId);
             this._callbackCollider = CallbackCollider;
             this.Status = new AnimalStatus();
         }

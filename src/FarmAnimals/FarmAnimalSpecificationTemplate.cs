@@ -7,8 +7,8 @@ using Dornenor.Items;
 using Dornenor.Logic;
 using Dornenor.Player;
 using Dornenor.Rendering;
-using Dornenor.TileStates.FeederComponentBuilder;
-using Dornenor.TileStates.FeederHelperComponentBuilder;
+using static Dornenor.TileStates.FeederComponentBuilder;
+using static Dornenor.TileStates.FeederHelperComponentBuilder;
 using Dornenor.Tiles;
 using Dornenor.Voxel;
 

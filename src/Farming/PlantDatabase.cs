@@ -238,7 +238,7 @@ namespace Dornenor.Farming
         /// Category inclusion needs any one match, while every colour filter must match. Colour
         /// comparison ignores case; category comparison does not.
         /// </summary>
-        public List<KeyValuePair<string, PlantConfiguration>> GetConfigsByFilter(Filters filters, Filters exclusionFilters, bool unlocksOnly, TranslationMapper catMap = null, bool ignoreSearchable = false)
+        public List<KeyValuePair<string, PlantConfiguration>> GetConfigsByFilter(Filters filters, Filters exclusionFilters, bool unlocksOnly = false, TranslationMapper catMap = null, bool ignoreSearchable = false)
         {
             // The language database is read once here and reused for every text match.
             var lang = ClientContext.LanguageDatabase;

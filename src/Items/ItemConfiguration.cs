@@ -5,9 +5,9 @@ using Dornenor.Collections;
 using Dornenor.Core;
 using Dornenor.Draw;
 using Dornenor.FileFormat;
-using Dornenor.Gfx.AnimationDatabase;
+using static Dornenor.Gfx.AnimationDatabase;
 using Dornenor.Voxel;
-using GameContext = Dornenor.Core.GameContext;
+using GameContext = Dornenor.GameContext;
 
 using Constants = Dornenor.Core.Constants;
 using Dornenor.Tiles;

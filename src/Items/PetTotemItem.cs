@@ -17,7 +17,7 @@ namespace Dornenor.Items {
 		/// Null means no specific pet yet; a fresh one is made from the pet type's template when
 		/// placed.
 		/// </summary>
-		FarmAnimals.Pets.PetSpecification _pet = null;
+		Dornenor.FarmAnimals.Pets.PetSpecification _pet = null;
 		AnimalStatus _stats = new AnimalStatus();
 
 		internal PetTotemItem(PetTotemItemBuilder builder, Blob blob) : base(builder, blob) {
@@ -97,7 +97,7 @@ namespace Dornenor.Items {
 			if (blob.Contains("stats"))
 				_stats.Restore(blob.GetBlob("stats"));
 			if (blob.Contains("specification")) {
-				if (_pet == null) _pet = new FarmAnimals.Pets.PetSpecification();
+				if (_pet == null) _pet = new Dornenor.FarmAnimals.Pets.PetSpecification();
 				_pet.Restore(blob.GetBlob("specification"));
 				// A stored specification overrides the stored type code, keeping the two
 				// consistent.
@@ -114,7 +114,7 @@ namespace Dornenor.Items {
 			// each placement of such a totem may give a different pet.
 			if (_pet == null) {
 				var template = GameContext.PetDatabase.GetTemplate(_petType);
-				var specification = (FarmAnimals.Pets.PetSpecification)template.Instance(GameContext.RandomSource);
+				var specification = (Dornenor.FarmAnimals.Pets.PetSpecification)template.Instance(GameContext.RandomSource);
 				specification.Store(blob.FetchBlob("specification"));
 			} else {
 				_pet.Store(blob.FetchBlob("specification"));

@@ -32,7 +32,7 @@ namespace Dornenor.Items {
 		/// Makes a totem holding the given pet and status, keeping the type code in step with the
 		/// specification's code.
 		/// </summary>
-		public static Item FromPetSpecification(string tile, FarmAnimals.Pets.PetSpecification specification, AnimalStatus stats) {
+		public static Item FromPetSpecification(string tile, Dornenor.FarmAnimals.Pets.PetSpecification specification, AnimalStatus stats) {
 			var blob = BlobAllocator.Blob(true);
 			blob.SetString("kind", "dornenor.item.PetTotem");
 			blob.SetString("tile", tile);

@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Threading;
 using Plukit.Base;
-using Dornenor.Allocator;
+using static Dornenor.Allocator;
 using Dornenor.Collections;
 using Dornenor.Core;
 using Dornenor.Tiles;

@@ -18,7 +18,7 @@ namespace Dornenor.Lod
 
 		private readonly LodChunkKeyMap<LodChunk> _storage = new LodChunkKeyMap<LodChunk>();
 
-		private readonly Int64CacheMap<BinBlobDb> _lodDbs = new Int64CacheMap<BinBlobDb>(60000, 60000, 16, 16);
+		private readonly Int64CacheMap<BinBlobDb> _lodDbs = new Int64CacheMap<BinBlobDb>(60000, 60000, 16, 16, false);
 
 		private BinBlobDb GetRegionDb(LodChunkKey chunk)
 		{

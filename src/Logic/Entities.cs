@@ -469,7 +469,7 @@ namespace Dornenor.Logic
         /// only on the server, for persistent entities, and not while the world is being
         /// serialised.
         /// </summary>
-        public void Remove(EntityId entityId, EntityUniverseFacade facade, bool isBeingSerialised)
+        public void Remove(EntityId entityId, EntityUniverseFacade facade, bool isBeingSerialised = false)
         {
             Entity entity;
             if (_entities.TryGetValue(entityId, out entity))

@@ -1,5 +1,5 @@
 using Plukit.Base;
-using Dornenor.Allocator;
+using static Dornenor.Allocator;
 using Dornenor.Behavior;
 using Dornenor.Client;
 using Dornenor.Core;

@@ -22,7 +22,7 @@ namespace Dornenor.Player
             {
                 if (!logic.CreativeModeEnabled())
                 {
-                    entity.Inventory.RemoveItemWithCode("dornenor.item.tool.PlayerRenamer", 1);
+                    entity.Inventory.RemoveItemWithCode("dornenor.item.tool.PlayerRenamer", 1, "");
                 }
             }
         }

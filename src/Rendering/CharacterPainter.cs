@@ -415,7 +415,7 @@ namespace Dornenor.Rendering {
         }
 
         protected virtual void SetupNameTag(Logic.Entity entity, Vector3D renderPosition, Vector3D screenOffset) {
-            _nameTag.Setup(renderPosition, screenOffset, DisplayName(entity), entity.Logic.IsLocallyControlled);
+            _nameTag.Setup(renderPosition, screenOffset, DisplayName(entity), entity.Logic.IsLocallyControlled, false, false, false);
         }
         
         /// <summary>

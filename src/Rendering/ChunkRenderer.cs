@@ -401,7 +401,7 @@ namespace Dornenor.Rendering {
                             }
                             try {
                                 if (chunk.NeedsBuilding()) {
-                                    chunk.BuildVertices(inline: false, state: state);
+                                    chunk.BuildVertices(buildTopLevel: false, state: state);
                                 }
                             } finally {
                                 // Unlocks on every path so a failing build does not leave the

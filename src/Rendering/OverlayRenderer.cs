@@ -29,7 +29,7 @@ namespace Dornenor.Rendering {
 	/// releases them in Dispose.
 	/// </summary>
 	public sealed class OverlayRenderer : IDisposable {
-		public TextRenderer TextRenderer = new TextRenderer(overlay: true);
+		public TextRenderer TextRenderer = new TextRenderer(useScale: true);
 		public BillboardNumberRenderer BillboardRenderer = new BillboardNumberRenderer();
 		public InventoryRenderer InventoryRenderer {
 			get { return this._inventoryRenderer; }

@@ -429,7 +429,7 @@ namespace Dornenor.TileStates
                         {
                             var blob = BlobAllocator.Blob(true);
                             blob.SetString("code", helper.CollectedItem);
-                            var itemInstance = GameContext.ItemDatabase.SpawnItem(blob);
+                            var itemInstance = GameContext.ItemDatabase.SpawnItem(blob, null);
                             // The blob is returned to the allocator once the item has been spawned
                             // from it.
                             Blob.Deallocate(ref blob);

@@ -4,7 +4,7 @@ using Dornenor.TileStates.Docks;
 using Plukit.Base;
 
 namespace Dornenor.TileStates {
-	internal sealed class MerchantDockTileStateEntityBuilder : DockTileStateEntityBuilder, IEntityPainterBuilder {
+	internal sealed class MerchantDockTileStateEntityBuilder : DockTileStateEntityBuilder, IEntityPainterBuilder, IEntityLogicBuilder {
 		/// <summary>
 		/// Server flag is ignored; the same logic type is built on client and server.
 		/// </summary>
@@ -39,7 +39,7 @@ namespace Dornenor.TileStates {
         public static Entity Spawn(EntityUniverseFacade facade, Tile tile, Vector3I location) {
             var entityId = facade.AllocateNewEntityId();
 
-            var entity = new Entity(entityId, false, KindCode);
+            var entity = new Entity(entityId, false, KindCode, true);
             // Only tile, variant, location and velocity are given; no owner data is written for
             // merchant stalls.
             var blob = BlobAllocator.Blob(true);

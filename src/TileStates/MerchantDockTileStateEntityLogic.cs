@@ -56,7 +56,7 @@ namespace Dornenor.TileStates {
 			}
 
 			var merchant = GameContext.MerchantDatabase.Get(merchantCode);
-			entityUniverseFacade.RegisterMerchant(merchant, null, this, Location);
+			entityUniverseFacade.RegisterMerchant(merchant, null, this, Location, null, false);
 
 			ServerContext.TileBlobDatabase.Remove("merchantData", Location);
         }

@@ -36,7 +36,7 @@ namespace Dornenor.TileStates {
         }
 
         public Vector3F TileOffset() {
-            return _configuration.PositionAdjustment(Location);
+            return _configuration.PositionAdjustment(Location, 0U);
         }
 
         public override void Interact(Entity user, EntityUniverseFacade facade, ControlState main, ControlState alt) {

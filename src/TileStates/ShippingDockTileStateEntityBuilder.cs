@@ -7,7 +7,7 @@ using Dornenor.Tiles;
 using Dornenor.TileStates.Docks;
 
 namespace Dornenor.TileStates {
-	internal sealed class ShippingDockTileStateEntityBuilder : DockTileStateEntityBuilder, IEntityPainterBuilder {
+	internal sealed class ShippingDockTileStateEntityBuilder : DockTileStateEntityBuilder, IEntityPainterBuilder, IEntityLogicBuilder {
 		public AnimationDatabase.ParamAnimation ParamAnimator;
 
 		EntityLogic IEntityLogicBuilder.Instance(Entity entity, bool server) {
@@ -46,7 +46,7 @@ namespace Dornenor.TileStates {
         public static Entity Spawn(EntityUniverseFacade facade, Tile tile, Vector3I location) {
             var entityId = facade.AllocateNewEntityId();
 
-            var entity = new Entity(entityId, false, KindCode);
+            var entity = new Entity(entityId, false, KindCode, true);
             var blob = BlobAllocator.Blob(true);
 			// Version 2 here differs from the version 3 written by StorePersistenceData, so a
 			// crate is only recognised as owned once it has been persisted.

@@ -560,7 +560,7 @@ namespace Dornenor.Tiles {
         /// <summary>
         /// Create a new revision of the chunk.
         /// </summary>
-        public Chunk MakeNewRevision(CT ct) {
+        public Chunk MakeNewRevision(CT ct = CT.Unknown) {
             // The new revision starts unlocked and gets cloned arrays, so writes to it never reach
             // this chunk's arrays.
             var chunk = Allocator.AllocateChunk(this.Key, ct);
@@ -1245,7 +1245,7 @@ namespace Dornenor.Tiles {
         /// Decrements the count atomically, without a lock. The caller's reference is always
         /// cleared. The last release returns the arrays and the chunk to their pools.
         /// </summary>
-        public static void Release(ref Chunk chunk, CT ct) {
+        public static void Release(ref Chunk chunk, CT ct = CT.Unknown) {
             /* Lock Free Release : Order does not matter */
             var nrefcount = Interlocked.Decrement(ref chunk._refcount);
             if (nrefcount > 0) {

@@ -1,6 +1,7 @@
 using System.Runtime;
 using System.Runtime.CompilerServices;
 using Plukit.Base;
+using JetBrains.Annotations;
 using static System.Math;
 
 namespace Dornenor.Tiles

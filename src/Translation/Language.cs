@@ -6,7 +6,7 @@ using System.Linq;
 using Plukit.Base;
 using Dornenor.Collections;
 using Dornenor.Core;
-using Allocator = Dornenor.Core.Allocator;
+using Allocator = Dornenor.Allocator;
 
 namespace Dornenor.Translation {
 	public class LangFileParser {

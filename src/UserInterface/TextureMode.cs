@@ -4,6 +4,7 @@ namespace Dornenor.UserInterface {
 		/// Stretch is the default.
 		/// </summary>
 		Stretch,
-		CenteredFit
+		CenteredFit,
+		Normal = Stretch
 	}
 }

@@ -6,11 +6,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 
 namespace Dornenor.UserInterface {
-	public enum TextureMode {
-		Normal,
-		CenteredFit
-	};
-	
 	/// <summary>
 	/// A layout node that is placed relative to its parent. Parts are its own internal pieces, and
 	/// Children are the content it holds.

@@ -6,7 +6,7 @@ using System.IO.Compression;
 using Microsoft.Xna.Framework;
 using Plukit.Base;
 
-using Dornenor.Allocator;
+using static Dornenor.Allocator;
 using Dornenor.Core;
 
 namespace Dornenor.Voxel {

@@ -467,7 +467,7 @@ namespace Dornenor.WorldGen {
                 }
 
                 var structureGen = CreateStructureGen(template, loc, rotation,
-                    featureSpec.Pool.AllowSurfaceAlts, featureSpec.Pool.AllowGatherables, tryPlace: featureSpec.Pool.TryPlace, offmapLocation: offmapLocation);
+                    featureSpec.Pool.AllowSurfaceAlts, featureSpec.Pool.AllowGatherables, tryPlace: featureSpec.Pool.TryPlace, isOffmapBuilding: offmapLocation);
                 AddFeatureGen(structureGen, structures, impassable);
                 FlattenArea(structureGen);
                 AddOccupiedArea(structureGen, occupiedLocations);

@@ -170,7 +170,7 @@ public partial class WorldGenConfiguration
             }
         }
 
-        private static StructureGen CreateStructureGen(StructureTemplate template, Vector2I spawnIndex, uint rotation, bool allowSurfaceAlts, bool allowGatherables, bool isVillageBuilding, Vector3I? isOffmapBuilding, bool tryPlace)
+        private static StructureGen CreateStructureGen(StructureTemplate template, Vector2I spawnIndex, uint rotation, bool allowSurfaceAlts, bool allowGatherables, bool isVillageBuilding = false, Vector3I? isOffmapBuilding = null, bool tryPlace = false)
         {
             Vector3I rotationOffset, planarDimensions, planarOffset;
             return new StructureGen(template, spawnIndex, rotation, CreateStructureTransform(template, spawnIndex, rotation, out rotationOffset , out planarDimensions, out planarOffset), allowSurfaceAlts, allowGatherables, isVillageBuilding, isOffmapBuilding, tryPlace);

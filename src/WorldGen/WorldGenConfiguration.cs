@@ -78,8 +78,6 @@ namespace Dornenor.WorldGen {
 
         public const string DateTimeFormat = "yyyyMMddHHmmss";
 
-        private Plukit.Base.Vector3D _defaultSpawn;
-
         /// <summary>
         /// Writes the metadata blob to &lt;filename&gt;.bsdb and the raw map array to
         /// &lt;filename&gt;.bsdr, both under the local content directory.

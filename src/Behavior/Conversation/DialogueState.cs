@@ -1020,7 +1020,7 @@ namespace Dornenor.Behavior.Conversation
             return this._dialogue.NodeExists(stage);
         }
 
-        public void SetDialogueVariable(string variable, Yarn.Value value, bool flush)
+        public void SetDialogueVariable(string variable, Yarn.Value value, bool flush = false)
         {
             this._dialogContinuity.SetValue(variable, value, flush);
         }
@@ -1289,7 +1289,7 @@ namespace Dornenor.Behavior.Conversation
             return false;
         }
 
-        public void SetItemVariable(string variable, Item item, bool flush)
+        public void SetItemVariable(string variable, Item item, bool flush = false)
         {
             this._dialogContinuity.SetItemValue(variable, item, flush);
         }
@@ -1322,7 +1322,7 @@ namespace Dornenor.Behavior.Conversation
         {
             // A clone is stored so later changes to the caller's stack do not alter the mailed
             // items.
-            var clone = stack.Clone();
+            var clone = stack.Clone(ItemStack.Null);
             this._itemsToGiveViaMail.Add(clone);
         }
 

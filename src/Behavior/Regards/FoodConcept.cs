@@ -14,7 +14,7 @@ namespace Dornenor.Behavior.Regards
         public static string KindCode = "dornenor.concepts.Food";
         public FoodConcept(Blob blob)
         {
-            Food = GameContext.ItemDatabase.SpawnItem(blob.FetchBlob("food"));
+            Food = GameContext.ItemDatabase.SpawnItem(blob.FetchBlob("food"), null);
             if (Food == Item.NullItem) throw new Exception("Food Concept is not an Item");
             if (!Food.GetCategories().Contains("food")) throw new Exception("Food Concept item must have the food category!");
         }

@@ -14,7 +14,7 @@ namespace Dornenor.Behavior.Regards
         public static string KindCode = "dornenor.concepts.Item";
         public ItemConcept(Blob blob)
         {
-            Item = GameContext.ItemDatabase.SpawnItem(blob.FetchBlob("item"));
+            Item = GameContext.ItemDatabase.SpawnItem(blob.FetchBlob("item"), null);
             if (Item == Item.NullItem) throw new Exception("Item Concept is not an Item");
         }
 

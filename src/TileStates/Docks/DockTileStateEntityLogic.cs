@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Plukit.Base;
-using Dornenor.Allocator;
+using static Dornenor.Allocator;
 using Dornenor.Audio;
 using Dornenor.Collections;
 using Dornenor.Core;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Plukit.Base;
+using Simplex;
 using Dornenor.Collections;
 using Dornenor.Core;
 using Dornenor.Farming;

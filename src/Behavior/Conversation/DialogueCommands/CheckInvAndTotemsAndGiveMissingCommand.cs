@@ -67,7 +67,7 @@ namespace Dornenor.Behavior.Conversation.DialogueCommands
             // Only the shortfall is given, e.g. count 5, placed 1 and 2 held gives a stack of 2.
             itemBlob.SetLong("quantity", count - (placed + inInventory));
 
-            var itemStack = GameContext.ItemDatabase.SpawnItemStack(itemBlob);
+            var itemStack = GameContext.ItemDatabase.SpawnItemStack(itemBlob, null);
             Blob.Deallocate(ref itemBlob);
             var dontGiveStack = false;
 
