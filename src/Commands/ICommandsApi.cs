@@ -26,6 +26,6 @@ namespace Dornenor.Commands
 
         bool KickPlayer(string uid);
 
-        bool MessagePlayer(string uid, string message, object[] parameters);
+        bool MessagePlayer(string uid, string message, params object[] parameters);
     }
 }

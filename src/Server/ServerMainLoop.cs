@@ -1140,7 +1140,7 @@ namespace Dornenor.Server
         /// entity get the packet, except EntitySay, which goes to everyone. The skip connection,
         /// usually the sender, is left out.
         /// </summary>
-        internal void AddHistoryPacket(DataPacket packet, EntityId packetEntityId, ClientServerConnection skip, bool queueLocally)
+        internal void AddHistoryPacket(DataPacket packet, EntityId packetEntityId, ClientServerConnection skip = null, bool queueLocally = true)
         {
             if (queueLocally) _universeManager.AddHistory(packet.Clone());
             foreach (var connection in _connections)

@@ -265,14 +265,20 @@ namespace Plukit.Base {
 			return result;
 		}
 
-		public void SetStringList(string key, IEnumerable<string> values) {
-			var list = new List<BlobEntry>();
-			foreach (var value in values) {
+		/// <summary>Makes the list under key hold count empty strings, to be filled with SetStringList.</summary>
+		public void PrepareStringList(string key, int count) {
+			var list = new List<BlobEntry>(count);
+			for (int i = 0; i < count; i++) {
 				var e = new BlobEntry();
-				e.SetString(value);
+				e.SetString("");
 				list.Add(e);
 			}
 			FetchEntry(key).SetList(list);
+		}
+
+		/// <summary>Sets item index of the string list under key (made by PrepareStringList).</summary>
+		public void SetStringList(string key, int index, string value) {
+			GetList(key)[index].SetString(value);
 		}
 
 		/// <summary>Adds each string to the end of the list under key (created when missing).</summary>

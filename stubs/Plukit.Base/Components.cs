@@ -55,6 +55,16 @@ namespace Plukit.Base
 			return component;
 		}
 
+		/// <summary>The component of type T, made with new T() and stored first when there is none.</summary>
+		public T Fetch<T>() where T : new()
+		{
+			T component;
+			if (TryFind(out component)) return component;
+			component = new T();
+			SetTypeless(component);
+			return component;
+		}
+
 		public bool Contains<T>()
 		{
 			T component;

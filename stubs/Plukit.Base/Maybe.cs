@@ -22,6 +22,11 @@ namespace Plukit.Base
 			return new Maybe<T>(value);
 		}
 
+		public static implicit operator Maybe<T>(T value)
+		{
+			return new Maybe<T>(value);
+		}
+
 		public bool HasValue
 		{
 			get { return _hasValue; }

@@ -43,6 +43,15 @@ namespace Plukit.Base
 			return EndPoint(NearestPointDistanceOnLine(at, min, max));
 		}
 
+		/// <summary>The box around the ray's segment from its start to the given distance.</summary>
+		public Shape BoundingShape(double length)
+		{
+			var end = EndPoint(length);
+			return Shape.MakeBox(Math.Min(Position.X, end.X), Math.Max(Position.X, end.X),
+				Math.Min(Position.Y, end.Y), Math.Max(Position.Y, end.Y),
+				Math.Min(Position.Z, end.Z), Math.Max(Position.Z, end.Z));
+		}
+
 		public bool Equals(RayD other)
 		{
 			return Position.Equals(other.Position) && Direction.Equals(other.Direction);

@@ -155,6 +155,12 @@ namespace Plukit.Base
 			return Math.Max(Math.Abs(X), Math.Max(Math.Abs(Y), Math.Abs(Z)));
 		}
 
+		/// <summary>The smallest absolute component.</summary>
+		public double MinAxisLength()
+		{
+			return Math.Min(Math.Abs(X), Math.Min(Math.Abs(Y), Math.Abs(Z)));
+		}
+
 		public static Vector3D Transform(Vector3D v, ref Matrix4F m)
 		{
 			return Transform(v, m);

@@ -55,6 +55,7 @@ namespace Microsoft.Xna.Framework {
         private bool runApplication;
 
         public Game() {
+            runApplication = true;
             IsFixedTimeStep = true;
             IsActive = true;
         }
@@ -112,23 +113,36 @@ namespace Microsoft.Xna.Framework {
         public event EventHandler<EventArgs> Disposed;
         public event EventHandler<EventArgs> Exiting;
 
+        /// <summary>
+        /// Runs the game until Exit. A missing graphics or audio device goes to
+        /// ShowMissingRequirementMessage, and is thrown on only when that returns false.
+        /// </summary>
         public void Run() {
             AssertNotDisposed();
-            if (!hasInitialized) {
-                DoInitialize();
-                hasInitialized = true;
-            }
+            try {
+                if (!hasInitialized) {
+                    DoInitialize();
+                    hasInitialized = true;
+                }
 
-            BeginRun();
-            gameTimer.Restart();
-            previousTicks = 0;
-            accumulatedElapsedTime = TimeSpan.Zero;
-            runApplication = true;
-            while (runApplication) {
-                Tick();
+                BeginRun();
+                gameTimer.Restart();
+                previousTicks = 0;
+                accumulatedElapsedTime = TimeSpan.Zero;
+                while (runApplication) {
+                    Tick();
+                }
+                OnExiting(this, EventArgs.Empty);
+                EndRun();
+            } catch (NoSuitableGraphicsDeviceException e) {
+                if (!ShowMissingRequirementMessage(e)) {
+                    throw;
+                }
+            } catch (Audio.NoAudioHardwareException e) {
+                if (!ShowMissingRequirementMessage(e)) {
+                    throw;
+                }
             }
-            OnExiting(this, EventArgs.Empty);
-            EndRun();
         }
 
         /// <summary>Runs initialisation if needed and then exactly one update and draw.</summary>
@@ -142,7 +156,7 @@ namespace Microsoft.Xna.Framework {
             Tick();
         }
 
-        /// <summary>Asks the loop to stop once the current frame's update has finished.</summary>
+        /// <summary>Asks the loop to stop once the current frame's update has finished; that frame is not drawn.</summary>
         public void Exit() {
             runApplication = false;
             suppressDraw = true;
@@ -246,7 +260,8 @@ namespace Microsoft.Xna.Framework {
         }
 
         protected virtual bool BeginDraw() {
-            return true;
+            IGraphicsDeviceManager manager = (IGraphicsDeviceManager)services.GetService(typeof(IGraphicsDeviceManager));
+            return manager == null || manager.BeginDraw();
         }
 
         protected virtual void Draw(GameTime gameTime) {
@@ -260,9 +275,9 @@ namespace Microsoft.Xna.Framework {
 
         /// <summary>Presents the frame: with no window there is nothing to show.</summary>
         protected virtual void EndDraw() {
-            IGraphicsDeviceService service = (IGraphicsDeviceService)services.GetService(typeof(IGraphicsDeviceService));
-            if (service != null && service.GraphicsDevice != null) {
-                service.GraphicsDevice.Present();
+            IGraphicsDeviceManager manager = (IGraphicsDeviceManager)services.GetService(typeof(IGraphicsDeviceManager));
+            if (manager != null) {
+                manager.EndDraw();
             }
         }
 
