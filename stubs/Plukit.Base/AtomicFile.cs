@@ -47,15 +47,6 @@ namespace Plukit.Base {
 			return File.ReadAllText(path, new UTF8Encoding(false));
 		}
 
-		public static byte[] ReadBytes(string path, bool required = true) {
-			path = Native(path);
-			if (!File.Exists(path)) {
-				if (required) throw new FileNotFoundException("File not found: " + path, path);
-				return new byte[0];
-			}
-			return File.ReadAllBytes(path);
-		}
-
 		/// <summary>Writes text in encoding (UTF-8 without a byte order mark when null).</summary>
 		public static void WriteText(string path, string text, Encoding encoding = null) {
 			var bytes = (encoding ?? new UTF8Encoding(false)).GetBytes(text ?? "");
@@ -68,10 +59,6 @@ namespace Plukit.Base {
 
 		public static void WriteBytes(string path, byte[] bytes) {
 			Write(path, file => file.Write(bytes, 0, bytes.Length));
-		}
-
-		public static void WriteBytes(string path, byte[] bytes, int offset, int count) {
-			Write(path, file => file.Write(bytes, offset, count));
 		}
 
 		/// <summary>Writes the whole content of stream (from its start when it can seek); its position is kept.</summary>
@@ -135,7 +122,7 @@ namespace Plukit.Base {
 			if (File.Exists(path + TempSuffix)) File.Delete(path + TempSuffix);
 		}
 
-		public static bool Exists(string path) {
+		internal static bool Exists(string path) {
 			return File.Exists(Native(path));
 		}
 

@@ -38,14 +38,6 @@ namespace Plukit.Base {
 			return _order.Count == 0;
 		}
 
-		public int Count {
-			get { return _order.Count; }
-		}
-
-		public IEnumerable<string> Keys {
-			get { return _order.ToArray(); }
-		}
-
 		/// <summary>
 		/// The entries in order, as a read-only dictionary. Enumerating works on a snapshot, so
 		/// entries may be deleted from the blob while it runs.
@@ -240,11 +232,6 @@ namespace Plukit.Base {
 			return entry.Blob();
 		}
 
-		/// <summary>Stores a deep copy of value under key.</summary>
-		public void SetBlob(string key, Blob value) {
-			FetchEntry(key).SetBlob(value.Clone());
-		}
-
 		// ---- lists ---------------------------------------------------------------------------
 
 		public List<BlobEntry> GetList(string key) {
@@ -414,10 +401,6 @@ namespace Plukit.Base {
 			ResetUpdated();
 		}
 
-		public void ReadConstructionStream(Stream stream) {
-			ReadConstructionStream(stream, null);
-		}
-
 		// ---- JSON ----------------------------------------------------------------------------
 
 		/// <summary>Replaces the contents with the JSON object in text.</summary>
@@ -440,16 +423,16 @@ namespace Plukit.Base {
 			stream.Write(bytes, 0, bytes.Length);
 		}
 
-		public string ToJson(bool indented) {
-			return BlobJson.Write(this, indented);
-		}
-
 		/// <summary>The blob as compact JSON.</summary>
 		public override string ToString() {
 			return BlobJson.Write(this, false);
 		}
 
 		// ---- internals for the readers and writers -------------------------------------------
+
+		internal int Count {
+			get { return _order.Count; }
+		}
 
 		internal IEnumerable<KeyValuePair<string, BlobEntry>> OrderedEntries() {
 			foreach (var key in _order) yield return new KeyValuePair<string, BlobEntry>(key, _map[key]);

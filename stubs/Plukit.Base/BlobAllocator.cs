@@ -32,10 +32,6 @@ namespace Plukit.Base {
 			return new BlobEntry();
 		}
 
-		public static long LiveBlobs {
-			get { return Interlocked.Read(ref _allocated) - Interlocked.Read(ref _released); }
-		}
-
 		internal static void Release(Blob blob) {
 			if (blob.Deallocated) return;
 			blob.Deallocated = true;

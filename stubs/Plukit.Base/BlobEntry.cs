@@ -182,10 +182,6 @@ namespace Plukit.Base {
 			Updated = true;
 		}
 
-		public void SetTimestep(Timestep value) {
-			SetLong(value.Step);
-		}
-
 		/// <summary>Makes this entry hold the given blob itself (not a copy).</summary>
 		internal void SetBlob(Blob value) {
 			Become(BlobEntryKind.Blob);
@@ -200,7 +196,7 @@ namespace Plukit.Base {
 		}
 
 		/// <summary>Deep copy.</summary>
-		public BlobEntry Clone() {
+		internal BlobEntry Clone() {
 			var copy = new BlobEntry();
 			copy.CopyFrom(this);
 			return copy;

@@ -53,10 +53,6 @@ namespace Plukit.Base {
 			return arg.TrimStart('-').Length > 0;
 		}
 
-		public bool Contains(string name) {
-			return Parameters.ContainsKey(name);
-		}
-
 		/// <summary>Absent gives defaultValue; a bare flag is true; otherwise true/false, yes/no, on/off or a number.</summary>
 		public bool BoolParameter(string name, bool defaultValue) {
 			string value;
@@ -68,18 +64,6 @@ namespace Plukit.Base {
 			}
 			long number;
 			if (long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out number)) return number != 0;
-			return defaultValue;
-		}
-
-		public string StringParameter(string name, string defaultValue) {
-			string value;
-			return Parameters.TryGetValue(name, out value) ? value : defaultValue;
-		}
-
-		public long LongParameter(string name, long defaultValue) {
-			string value;
-			long number;
-			if (Parameters.TryGetValue(name, out value) && long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out number)) return number;
 			return defaultValue;
 		}
 

@@ -32,6 +32,12 @@ namespace Plukit.Base
 			return _event.Wait(milliseconds);
 		}
 
+		/// <summary>The event's wait handle, for waiting on several signals at once.</summary>
+		public WaitHandle WaitHandle()
+		{
+			return _event.WaitHandle;
+		}
+
 		public void Dispose()
 		{
 			_event.Dispose();

@@ -241,8 +241,8 @@ namespace Plukit.Base {
 
 	/// <summary>Checks on names the player types.</summary>
 	public static class Checks {
-		public const int MinStorageNameLength = 1;
-		public const int MaxStorageNameLength = 64;
+		private const int MinStorageNameLength = 1;
+		private const int MaxStorageNameLength = 64;
 
 		/// <summary>3 to 32 letters, digits, '_', '-' or '.'.</summary>
 		public static bool IsValidUsername(string name) {

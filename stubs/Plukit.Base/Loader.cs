@@ -25,7 +25,7 @@ namespace Plukit.Base {
 			}
 		}
 
-		public static Assembly[] RegisteredAssemblies() {
+		private static Assembly[] RegisteredAssemblies() {
 			lock (Assemblies) {
 				return Assemblies.ToArray();
 			}

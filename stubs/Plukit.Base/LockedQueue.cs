@@ -59,14 +59,6 @@ namespace Plukit.Base
 			}
 		}
 
-		public void Clear()
-		{
-			lock (_queue) {
-				_queue.Clear();
-				Monitor.PulseAll(_queue);
-			}
-		}
-
 		/// <summary>Empties the queue and wakes any waiting thread; later Enqueue calls throw.</summary>
 		public void Dispose()
 		{

@@ -35,7 +35,7 @@ namespace Plukit.Base {
 		public static OutOfMemoryExceptionHandlerDelegate OutOfMemoryExceptionHandler;
 
 		/// <summary>The file the lines are written to.</summary>
-		public static string LogFilePath {
+		private static string LogFilePath {
 			get {
 				lock (Sync) {
 					if (_logPath == null) {
@@ -55,20 +55,10 @@ namespace Plukit.Base {
 					return _logPath;
 				}
 			}
-			set {
-				lock (Sync) {
-					_logPath = value;
-					_fileFailed = false;
-				}
-			}
 		}
 
 		public static void WriteLine(string line) {
 			Write(line ?? "", false);
-		}
-
-		public static void WriteLine(string format, params object[] args) {
-			Write(string.Format(CultureInfo.InvariantCulture, format, args), false);
 		}
 
 		public static void LogException(Exception exception) {
@@ -85,18 +75,10 @@ namespace Plukit.Base {
 			Write("Unimportant exception: " + text, false);
 		}
 
-		public static void LogUnimportantException(Exception exception) {
-			LogUnimportantException(null, exception);
-		}
-
 		/// <summary>An exception that stops the program or a major part of it; the file is written at once.</summary>
 		public static void LogCriticalException(string message, Exception exception) {
 			Report("Critical exception", message, exception);
 			WriteLogs();
-		}
-
-		public static void LogCriticalException(Exception exception) {
-			LogCriticalException(null, exception);
 		}
 
 		private static void Report(string title, string message, Exception exception) {

@@ -137,6 +137,23 @@ namespace Plukit.Base
 			_items[_count] = default(T);
 		}
 
+		/// <summary>Removes count entries starting at index.</summary>
+		public void RemoveRange(int index, int count)
+		{
+			if (index < 0 || count < 0 || index + count > _count) throw new ArgumentOutOfRangeException("index");
+			if (count == 0) return;
+			Array.Copy(_items, index + count, _items, index, _count - index - count);
+			Array.Clear(_items, _count - count, count);
+			_count -= count;
+		}
+
+		/// <summary>Removes the last count entries, copying them into target from offset on (last entry first).</summary>
+		public void PopRange(T[] target, int offset, int count)
+		{
+			if (count < 0 || count > _count) throw new ArgumentOutOfRangeException("count");
+			for (int i = 0; i < count; i++) target[offset + i] = Pop();
+		}
+
 		/// <summary>Removes and returns the last entry.</summary>
 		public T Pop()
 		{

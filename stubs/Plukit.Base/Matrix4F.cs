@@ -172,6 +172,12 @@ namespace Plukit.Base
 			return Translate((float)offset.X, (float)offset.Y, (float)offset.Z);
 		}
 
+		/// <summary>Translation by the point's X, Y and Z (W is not used).</summary>
+		public Matrix4F Translate(Vector4F offset)
+		{
+			return Translate(offset.X, offset.Y, offset.Z);
+		}
+
 		public Matrix4F Multiply(ref Matrix4F other)
 		{
 			Matrix4F result;

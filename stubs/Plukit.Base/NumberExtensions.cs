@@ -105,6 +105,20 @@ namespace Plukit.Base
 			return checked((int)value);
 		}
 
+		/// <summary>The value as an int; throws OverflowException when it does not fit.</summary>
+		public static int SafeCastToInt(this ulong value)
+		{
+			return checked((int)value);
+		}
+
+		/// <summary>Where value lies between from and to, as 0..1 (kept within 0..1).</summary>
+		public static float ClampedInverseLerp(this float value, float from, float to)
+		{
+			if (to == from) return value >= to ? 1f : 0f;
+			float t = (value - from) / (to - from);
+			return t < 0 ? 0 : t > 1 ? 1 : t;
+		}
+
 		/// <summary>A byte count for people: "512 bytes", "1.5 KB", "2.25 GB".</summary>
 		public static string StrFormatByteSize(this long bytes)
 		{

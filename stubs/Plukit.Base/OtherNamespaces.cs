@@ -1,10 +1,15 @@
-// Stands in for small Plukit/Lansatia namespaces the game imports (outside library).
-namespace Plukit.Base.Platform { public static class PlatformPlaceholder { } }
-namespace Plukit.Base.Crypto { public static class CryptoPlaceholder { } }
-namespace Plukit.Base.Serialization { public static class SerializationPlaceholder { } }
-namespace Plukit.Base.NetSpeak { public static class NetSpeakPlaceholder { } }
-namespace Plukit.Formats.Flux { public static class FluxPlaceholder { } }
-namespace Plukit.Components.Collection { public static class CollectionPlaceholder { } }
-namespace Plukit.Pathfinding.HiPA { public static class HiPAPlaceholder { } }
-namespace Lansatia.Jumpspace.Shells { public static class ShellsPlaceholder { } }
-namespace Lansatia.ReliableEndpoint { public static class ReliableEndpointPlaceholder { } }
+// Stands in for namespaces of the maker's libraries (Plukit, Lansatia; outside this repository)
+// that files in src/ import but take no type from: each needs one type so that its "using"
+// compiles. The types themselves are not used.
+namespace Plukit.Base.Serialization { /// <summary>Marks the namespace; not used.</summary>
+	public static class NamespaceMarker { } }
+namespace Plukit.Base.NetSpeak { /// <summary>Marks the namespace; not used.</summary>
+	public static class NamespaceMarker { } }
+namespace Plukit.Formats.Flux { /// <summary>Marks the namespace; not used.</summary>
+	public static class NamespaceMarker { } }
+namespace Plukit.Components.Collection { /// <summary>Marks the namespace; not used.</summary>
+	public static class NamespaceMarker { } }
+namespace Plukit.Pathfinding.HiPA { /// <summary>Marks the namespace; not used.</summary>
+	public static class NamespaceMarker { } }
+namespace Lansatia.Jumpspace.Shells { /// <summary>Marks the namespace; not used.</summary>
+	public static class NamespaceMarker { } }

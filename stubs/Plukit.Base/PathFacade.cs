@@ -41,16 +41,8 @@ namespace Plukit.Base {
 			return Path.GetFileName(Native(path));
 		}
 
-		public static string GetFileNameWithoutExtension(string path) {
-			return Path.GetFileNameWithoutExtension(Native(path));
-		}
-
 		public static string GetDirectoryName(string path) {
 			return Path.GetDirectoryName(Native(path));
-		}
-
-		public static string GetExtension(string path) {
-			return Path.GetExtension(Native(path));
 		}
 
 		/// <summary>Like Path.ChangeExtension; the separators in path are kept as given.</summary>

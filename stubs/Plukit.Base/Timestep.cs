@@ -17,7 +17,6 @@ namespace Plukit.Base
 		/// so an unset field (default(Timestep)) reads as null.</summary>
 		public static readonly Timestep Null = default(Timestep);
 		public static readonly Timestep Zero = new Timestep(0L);
-		public static readonly Timestep MaxValue = new Timestep(long.MaxValue);
 
 		/// <summary>Microseconds since the clock's start.</summary>
 		public readonly long Step;
@@ -32,44 +31,9 @@ namespace Plukit.Base
 			return Step == 0L;
 		}
 
-		public static bool IsNullOrZero(Timestep timestep)
-		{
-			return timestep.Step == 0L;
-		}
-
-		public double Seconds
-		{
-			get { return Step / (double)UnitsPerSecond; }
-		}
-
-		public double ToSeconds()
-		{
-			return Step / (double)UnitsPerSecond;
-		}
-
-		public static Timestep FromSeconds(double seconds)
-		{
-			return new Timestep((long)Math.Round(seconds * UnitsPerSecond));
-		}
-
-		public static long SecondsToSteps(double seconds)
-		{
-			return (long)Math.Round(seconds * UnitsPerSecond);
-		}
-
-		public static Timestep FromMilliseconds(double milliseconds)
-		{
-			return new Timestep((long)Math.Round(milliseconds * UnitsPerMillisecond));
-		}
-
 		public static Timestep Max(Timestep a, Timestep b)
 		{
 			return a.Step >= b.Step ? a : b;
-		}
-
-		public static Timestep Min(Timestep a, Timestep b)
-		{
-			return a.Step <= b.Step ? a : b;
 		}
 
 		public static Timestep operator +(Timestep a, long b)
@@ -91,11 +55,6 @@ namespace Plukit.Base
 		public static long operator -(Timestep a, Timestep b)
 		{
 			return a.Step - b.Step;
-		}
-
-		public static Timestep operator ++(Timestep a)
-		{
-			return new Timestep(a.Step + 1);
 		}
 
 		public static bool operator ==(Timestep a, Timestep b) { return a.Step == b.Step; }

@@ -40,16 +40,6 @@ namespace Plukit.Base
 			return value;
 		}
 
-		public bool TryDequeue(out T value)
-		{
-			if (_queue.Count == 0) {
-				value = default(T);
-				return false;
-			}
-			value = Dequeue();
-			return true;
-		}
-
 		public T Peek()
 		{
 			return _queue.Peek();

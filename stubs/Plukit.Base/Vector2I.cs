@@ -21,6 +21,12 @@ namespace Plukit.Base
 			Y = y;
 		}
 
+		public Vector2I(int value)
+		{
+			X = value;
+			Y = value;
+		}
+
 		public static Vector2I Min(Vector2I a, Vector2I b)
 		{
 			return new Vector2I(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y));

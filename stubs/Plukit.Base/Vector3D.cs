@@ -16,7 +16,6 @@ namespace Plukit.Base
 		public static readonly Vector3D One = new Vector3D(1, 1, 1);
 		public static readonly Vector3D UnitX = new Vector3D(1, 0, 0);
 		public static readonly Vector3D UnitY = new Vector3D(0, 1, 0);
-		public static readonly Vector3D UnitZ = new Vector3D(0, 0, 1);
 		public static readonly Vector3D NaN = new Vector3D(double.NaN, double.NaN, double.NaN);
 
 		public Vector3D(double x, double y, double z)
@@ -56,6 +55,12 @@ namespace Plukit.Base
 			return new Vector3D(X, 0, Z);
 		}
 
+		/// <summary>(X, Z): the ground-plane part.</summary>
+		public Vector2D XZ()
+		{
+			return new Vector2D(X, Z);
+		}
+
 		public Vector3D _0Y0()
 		{
 			return new Vector3D(0, Y, 0);
@@ -64,11 +69,6 @@ namespace Plukit.Base
 		public static double Dot(Vector3D a, Vector3D b)
 		{
 			return a.X * b.X + a.Y * b.Y + a.Z * b.Z;
-		}
-
-		public static Vector3D Cross(Vector3D a, Vector3D b)
-		{
-			return new Vector3D(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
 		}
 
 		public static double DiffLengthSquared(Vector3D a, Vector3D b)

@@ -17,13 +17,11 @@ namespace Plukit.Base
 		public static readonly Vector3F One = new Vector3F(1, 1, 1);
 		public static readonly Vector3F UnitX = new Vector3F(1, 0, 0);
 		public static readonly Vector3F UnitY = new Vector3F(0, 1, 0);
-		public static readonly Vector3F UnitZ = new Vector3F(0, 0, 1);
 		public static readonly Vector3F Up = new Vector3F(0, 1, 0);
 		public static readonly Vector3F Down = new Vector3F(0, -1, 0);
 		public static readonly Vector3F Left = new Vector3F(-1, 0, 0);
 		public static readonly Vector3F Right = new Vector3F(1, 0, 0);
 		public static readonly Vector3F Forward = new Vector3F(0, 0, -1);
-		public static readonly Vector3F Backward = new Vector3F(0, 0, 1);
 
 		public Vector3F(float x, float y, float z)
 		{
@@ -74,11 +72,6 @@ namespace Plukit.Base
 		public static float Dot(Vector3F a, Vector3F b)
 		{
 			return a.X * b.X + a.Y * b.Y + a.Z * b.Z;
-		}
-
-		public static Vector3F Cross(Vector3F a, Vector3F b)
-		{
-			return new Vector3F(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
 		}
 
 		public static float Distance(Vector3F a, Vector3F b)
@@ -139,6 +132,12 @@ namespace Plukit.Base
 		public Vector3D ToVector3D()
 		{
 			return new Vector3D(X, Y, Z);
+		}
+
+		/// <summary>As a point: (X, Y, Z, 1).</summary>
+		public Vector4F ToVector4F()
+		{
+			return new Vector4F(X, Y, Z, 1f);
 		}
 
 		public Vector4F ToVector4F(float w)

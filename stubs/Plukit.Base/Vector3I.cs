@@ -23,7 +23,6 @@ namespace Plukit.Base
 		public static readonly Vector3I AntiUnitZ = new Vector3I(0, 0, -1);
 		public static readonly Vector3I Up = new Vector3I(0, 1, 0);
 		public static readonly Vector3I MaxValue = new Vector3I(int.MaxValue, int.MaxValue, int.MaxValue);
-		public static readonly Vector3I MinValue = new Vector3I(int.MinValue, int.MinValue, int.MinValue);
 
 		public Vector3I(int x, int y, int z)
 		{

@@ -22,11 +22,6 @@ namespace Plukit.Base
 			}
 		}
 
-		public int Count
-		{
-			get { return _entries.Count; }
-		}
-
 		/// <summary>An entry chosen by weight; default(T) when the pool is empty.</summary>
 		public T Pick(DeterministicRandom random)
 		{

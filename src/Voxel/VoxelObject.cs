@@ -1,0 +1,7 @@
+using System;
+using Plukit.Base;
+
+namespace Dornenor.Voxel {
+	public sealed class VoxelObject {
+	}
+}
