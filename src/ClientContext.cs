@@ -72,7 +72,7 @@ namespace Dornenor {
 		/// disposes.
 		/// </summary>
 		public static void Initialize(bool skipResourceInitializations, bool disableSteam, bool reload = false) {
-			GameContextInitFlags flags = (reload ? GameContextInitFlags.SkipCachedContent : GameContextInitFlags.None);
+			GameContextInitFlags flags = (reload ? GameContextInitFlags.Reload : GameContextInitFlags.None);
 			if(skipResourceInitializations) {
 				flags |= GameContextInitFlags.SkipResourceInits;
 			}

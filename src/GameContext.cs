@@ -115,6 +115,7 @@ namespace Dornenor {
         public static ReputationDatabase ReputationDatabase { get; private set; }
         public static DornenorNetRelays DornenorNetRelays { get; private set; }
         public static OnScreenGuidesDatabase OnScreenGuidesDatabase { get; private set; }
+        public static Dornenor.Trace.TraceRecorder Recorder { get { return Dornenor.Trace.TraceRecorder.Instance; } }
 
         public static DebugGraphics DebugGraphics = new DebugGraphics();
 

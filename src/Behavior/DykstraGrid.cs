@@ -108,6 +108,17 @@ namespace Dornenor.Behavior
         }
 
         /// <summary>
+        /// Reads the whole tile box, waiting for its chunks to load (debug commands).
+        /// </summary>
+        public void FetchBlocking(EntityUniverseFacade facade)
+        {
+            if (_fetched) return;
+            if (!facade.ReadTileRegion(_tileOrigin, _tileSize, _tiles, TileAccessFlags.SynchronousWait, ChunkFetchKind.Synchronous, EntityId.NullEntityId)) return;
+            for (var i = 0; i < _tileLoaded.Length; i++) _tileLoaded[i] = true;
+            _fetched = true;
+        }
+
+        /// <summary>
         /// Splits the tile box along chunk borders, so FetchHurried can keep what loads and
         /// retry only the rest.
         /// </summary>

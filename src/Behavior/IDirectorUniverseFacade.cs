@@ -16,7 +16,9 @@ namespace Dornenor.Behavior {
 	/// <summary>
 	/// The universe as the village director, its villagers, totems, quests and dialogue see it:
 	/// entities, tiles, time, weather, festivals, mail and world generation data. The server's
-	/// DirectorUniverseFacade implements it over the Universe.
+	/// DirectorUniverseFacade implements it over the Universe. A dropped item handed to a player
+	/// lands with no look vector and is picked up at once unless the caller says otherwise; a
+	/// world data query without a limit finds every match.
 	/// </summary>
 	public interface IDirectorUniverseFacade {
 		bool TryGetEntity(EntityId entityId, out Entity entity);
@@ -27,7 +29,7 @@ namespace Dornenor.Behavior {
 		void DropChunks(DroppedChunkRegion region);
 		bool ReadTileIds(Vector3I position, Vector3I size, uint[] tiles, TileAccessFlags accessFlags, ChunkFetchKind kind, EntityId entityId);
 		bool ReadTileIdsEagerly(Vector3I position, Vector3I size, uint[] tiles, TileAccessFlags accessFlags, ChunkFetchKind kind, EntityId entityId);
-		void SpawnDroppedItem(Entity parent, ItemStack stack, Vector3D position, Vector3D velocity, Vector3D lookVector, bool worldDrop, bool attemptPickup, int despawnDay = -1);
+		void SpawnDroppedItem(Entity parent, ItemStack stack, Vector3D position, Vector3D velocity, Vector3D lookVector = default(Vector3D), bool worldDrop = true, bool attemptPickup = true, int despawnDay = -1);
 		bool IsItemInArea(Vector3D pos, float radius, Item item);
 		bool HasRegisteredShippingBox(Entity owner);
 		void EntityRayIntersect(RayD ray, long tag, double rayLimit, Entity self, ref EntityUniverseFacade.EntityRayResult result);
@@ -65,7 +67,7 @@ namespace Dornenor.Behavior {
 		bool IsMailSent(string uid, MailItem mail);
 		bool DoesUnclaimedMailItemsContainItem(string uid, Item item);
 		int CountItemsWithCodeInMail(string uid, string code);
-		void SparseQueryWorldGenMapData(Func<WorldGenConfiguration, WorldGenConfiguration.MapData, Vector3I, bool> findLocationFunc, Lyst<Vector3I> results, Vector3I resultOffset, int searchLimit);
+		void SparseQueryWorldGenMapData(Func<WorldGenConfiguration, WorldGenConfiguration.MapData, Vector3I, bool> findLocationFunc, Lyst<Vector3I> results, Vector3I resultOffset, int searchLimit = int.MaxValue);
 		bool QueryWorldGenStructureData(string structure, out StructureTemplate template, out Vector3I location, out uint rotation);
 		void SpawnRosemaryRabbit(string name, string type);
 		void SpawnPetForVillager(string petCode, string villagerCode);

@@ -1,23 +1,24 @@
 namespace Dornenor.Checks {
 	/// <summary>
-	/// One line of the system check: what was measured, what it was, what the game needs, and
-	/// whether it passed.
+	/// One line of the start-up hardware check: what was measured, the value found, the minimum
+	/// asked for, and whether the machine meets it. Unknown values pass, so a machine is never
+	/// refused for what could not be read.
 	/// </summary>
 	public sealed class Entry {
 		public readonly string Name;
-		public readonly string Value;
+		public readonly string Found;
 		public readonly string Required;
 		public readonly bool Passed;
 
-		public Entry(string name, string value, string required, bool passed) {
+		public Entry(string name, string found, string required, bool passed) {
 			Name = name;
-			Value = value;
+			Found = found;
 			Required = required;
 			Passed = passed;
 		}
 
 		public override string ToString() {
-			return (Passed ? "[ok]   " : "[FAIL] ") + Name + ": " + Value + (string.IsNullOrEmpty(Required) ? "" : " (needs " + Required + ")");
+			return (Passed ? "[ok]   " : "[FAIL] ") + Name + ": " + Found + " (minimum " + Required + ")";
 		}
 	}
 }

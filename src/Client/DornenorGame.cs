@@ -47,7 +47,7 @@ namespace Dornenor.Client {
                 throw new ArgumentNullException("clp");
             }
 
-            string gameVersion = Dornenor.Client.Properties.ContentRootVersion;
+            string gameVersion = Dornenor.Properties.ContentRootVersion;
             if (string.IsNullOrEmpty(gameVersion) || gameVersion == "null") {
                 gameVersion = "Development Build";
             }

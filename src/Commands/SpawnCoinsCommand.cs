@@ -70,7 +70,7 @@ namespace Dornenor.Commands
 			}
 			// Currency.ConvertAmount splits the amount into coin stacks, and each stack is dropped
 			// on its own.
-			ItemStack[] coins = Currency.ConvertAmount(amount);
+			var coins = Currency.ConvertAmount(amount);
 			foreach(ItemStack itemStack in coins)
 			{
 				// Each stack is thrown upward at 12 with a random sideways push; Next(-2, 2) gives

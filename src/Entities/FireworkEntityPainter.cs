@@ -66,7 +66,7 @@ namespace Dornenor.Entities
             out Vector3D position, out Vector3D velocity, out Heading heading, out Vector3I? standing
         )
         {
-            long lag = ClientContext.ServerLagEstimator.Sample(step);
+            Timestep lag = ClientContext.ServerLagEstimator.Sample(step);
 
             bool havePositionValue = _history.ReadHistoricalData(lag, out position, out velocity, out heading, out standing);
             if (!havePositionValue)

@@ -84,7 +84,7 @@ namespace Dornenor.Entities
             // Position is made relative to the render origin before it becomes a float, which
             // keeps precision far from the origin.
             Matrix4F worldMatrix = Matrix4F.CreateTranslationAndMultiply((position - renderOrigin).ToVector3F(), ref matrix);
-            ClientContext.ItemRendererManager.RenderInWorldFullSized(logic.Item, graphics, ref worldMatrix);
+            ClientContext.ItemRendererManager.RenderInWorldFullSized(logic.Item, graphics, ref worldMatrix, false, false);
 
             // Particles are drawn only in normal render mode, not in other passes.
             if (renderMode == RenderMode.Normal)

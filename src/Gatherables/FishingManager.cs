@@ -141,7 +141,7 @@ namespace Dornenor.Gatherables
                     // earlier, but Store overwrites the command fields every time.
                     commands.Dequeue().Store(blob);
                     viewport.SendPacket(
-                        Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.FishingCommand, blob, null, true));
+                        Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.FishingCommand, blob, (Blob)null, true));
                 }
 
             }

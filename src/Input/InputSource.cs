@@ -303,7 +303,7 @@ namespace Dornenor.Input {
 			return false;
 		}
 
-		public bool IsInterfaceDownClicked(InterfaceLogicalButton key, bool skipLetters) {
+		public bool IsInterfaceDownClicked(InterfaceLogicalButton key, bool skipLetters = false) {
 			if (!_active) {
 				return false;
 			}

@@ -22,6 +22,11 @@ namespace Dornenor.Items {
 		/// <summary>
 		/// This is a separate bit from SynchronousWait; setting one does not imply the other.
 		/// </summary>
-		SynchronousWaitDontThrow = 512
+		SynchronousWaitDontThrow = 512,
+		CheckEntities = 1024,
+		NonServerTopLevel = 2048,
+		Synchronous = 4096,
+		TileBehaviorCall = 8192,
+		IgnoreUnloaded = 16384
 	}
 }

@@ -21,7 +21,6 @@ namespace Dornenor.LivingWorld
         /// Planned falls as fractions of the night window, in order; the first are the next due.
         /// </summary>
         private readonly Lyst<double> _pending = new Lyst<double>();
-        private readonly Lyst<Entity> _players = new Lyst<Entity>();
 
         public StarBitsManager(Universe universe)
         {
@@ -105,29 +104,50 @@ namespace Dornenor.LivingWorld
             return Math.Min(1.0, into / length);
         }
 
+        private void SpawnForPlayers(Universe universe, bool landNow)
+        {
+            Item item;
+            if (!TrySpawnStarBitsItem(out item)) return;
+            SpawnStarBits(universe, item, landNow);
+        }
+
+        /// <summary>
+        /// Makes the star bits item; false when the item database has no such item.
+        /// </summary>
+        public static bool TrySpawnStarBitsItem(out Item item)
+        {
+            var blob = BlobAllocator.Blob(true);
+            blob.SetString("code", ItemCode);
+            item = GameContext.ItemDatabase.SpawnItem(blob, null);
+            Blob.Deallocate(ref blob);
+            return item != null && item != Item.NullItem;
+        }
+
+        public static void SpawnStarBits(EntityUniverseFacade facade, Item item)
+        {
+            SpawnStarBits(facade, item, false);
+        }
+
         /// <summary>
         /// Drops one star bits pickup for each player: it lands within StarBitsSpawnTargetRadius of
         /// the player, coming from StarBitsSpawnHeight above and up to StarBitsSpawnRadius aside,
         /// aimed so that it reaches the spot falling at half gravity. A late fall starts on its
-        /// spot just above the player's height.
+        /// spot just above the player's height. The item is copied into each pickup, so one item
+        /// serves for all.
         /// </summary>
-        private void SpawnForPlayers(Universe universe, bool landNow)
+        private static void SpawnStarBits(EntityUniverseFacade facade, Item item, bool landNow)
         {
-            universe.GetPlayers(_players);
-            foreach (var player in _players)
+            var players = new Lyst<Entity>();
+            facade.GetPlayers(players);
+            var random = GameContext.RandomSource;
+            foreach (var player in players)
             {
                 if (player.PlayerEntityLogic == null) continue;
 
-                var random = GameContext.RandomSource;
-                var origin = player.Physics.Position;
-                var target = origin + RandomHorizontal(random, Constants.StarBitsSpawnTargetRadius);
-
-                var item = SpawnItem();
-                if (item == Item.NullItem) break;
-
+                var target = player.Physics.Position + RandomHorizontal(random, Constants.StarBitsSpawnTargetRadius);
                 if (landNow)
                 {
-                    StarBitsEntityBuilder.SpawnStarBits(universe, item, target + new Vector3D(0.0, 2.0, 0.0), Vector3D.Zero);
+                    StarBitsEntityBuilder.SpawnStarBits(facade, item, target + new Vector3D(0.0, 2.0, 0.0), Vector3D.Zero);
                     continue;
                 }
 
@@ -137,18 +157,8 @@ namespace Dornenor.LivingWorld
                 var fallSeconds = gravity > 0 ? Math.Sqrt(2.0 * height / gravity) : 1.0;
                 var delta = target - start;
                 var velocity = new Vector3D(delta.X / fallSeconds, 0.0, delta.Z / fallSeconds);
-                StarBitsEntityBuilder.SpawnStarBits(universe, item, start, velocity);
+                StarBitsEntityBuilder.SpawnStarBits(facade, item, start, velocity);
             }
-            _players.Clear();
-        }
-
-        private static Item SpawnItem()
-        {
-            var blob = BlobAllocator.Blob(true);
-            blob.SetString("code", ItemCode);
-            var item = GameContext.ItemDatabase.SpawnItem(blob, null);
-            Blob.Deallocate(ref blob);
-            return item;
         }
 
         private static Vector3D RandomHorizontal(DeterministicRandom random, double radius)

@@ -107,6 +107,7 @@ namespace Dornenor.Lod {
 				if(!TryGetValue(key, out value)) throw new KeyNotFoundException();
 				return value;
 			}
+			set { Set(key, value); }
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]

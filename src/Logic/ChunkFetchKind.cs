@@ -26,5 +26,7 @@ namespace Dornenor.Logic {
 		LivingWorldGathering,
 		ImportExport,
 		DropChunks,
+		AvatarPhysics,
+		EntityPhysics,
 	}
 }

@@ -142,7 +142,7 @@ namespace Dornenor.Logic
 
                                 Blob deletionBlob = BlobAllocator.Blob(true);
                                 deletionBlob.SetLong("id", entityId.Id);
-                                deletionPacket = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.DeleteEntity, deletionBlob, null, true);
+                                deletionPacket = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.DeleteEntity, deletionBlob, (Blob)null, true);
                                 Blob.Deallocate(ref deletionBlob);
                             }
 
@@ -237,7 +237,7 @@ namespace Dornenor.Logic
 
                         if (deletePacket == null)
                         {
-                            deletePacket = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.DeleteEntity, updateBlob, null, true);
+                            deletePacket = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.DeleteEntity, updateBlob, (Blob)null, true);
                         }
 
                         view.SendPacket(deletePacket.Clone());

@@ -124,7 +124,7 @@ namespace Dornenor.Logic {
             }
 
             var dataPacket = Allocator.DataPacketAllocator.Allocate();
-            dataPacket.Initialize(DataPacketKind.InterruptionUpdate, blob, null, true);
+            dataPacket.Initialize(DataPacketKind.InterruptionUpdate, blob, (Blob)null, true);
             foreach (var viewport in viewports) {
                 viewport.SendPacket(dataPacket.Clone());
             }

@@ -141,7 +141,7 @@ namespace Dornenor.Mail
         /// A non-empty code looks up the definition and takes its kind from there; with an empty
         /// code the blob's "kind" is used. An unknown code or kind throws.
         /// </summary>
-        public MailItem CreateMail(Blob config, MailItem spare)
+        public MailItem CreateMail(Blob config, MailItem spare = null)
         {
             MailDefinition definition = null;
 

@@ -290,7 +290,7 @@ namespace Dornenor.Modes {
             obj2.SetLong("count", singleplayerWorlds.Count);
             obj2.SetString("noBaseCancel", ClientContext.LanguageDatabase.GetTranslationString("singleplayer.baseOffCancel"));
 
-            obj2.SetBool("steam", ClientContext.PlatformManager.Platform.Available && PlatformManager.Client != PlatformClient.None);
+            obj2.SetBool("steam", ClientContext.PlatformManager.Platform.Available && PlatformManager.Client != PlatformManager.PlatformClient.None);
             _surface.CallFunction("listSinglePlayerWorlds", obj2.ToString());
             Blob.Deallocate(ref obj2);
         }
@@ -301,7 +301,7 @@ namespace Dornenor.Modes {
             blob.SetString("password", _serverPassword);
             blob.SetBool("fullClaimStandalone", IsStandalone());
             blob.SetString("standaloneText", ClientContext.LanguageDatabase.GetTranslationString("multiplayerMenu.playWithFriendsStandalone"));
-            blob.SetBool("steam", ClientContext.PlatformManager.Platform.Available && PlatformManager.Client != PlatformClient.None);
+            blob.SetBool("steam", ClientContext.PlatformManager.Platform.Available && PlatformManager.Client != PlatformManager.PlatformClient.None);
             blob.SetString("steamText", ClientContext.LanguageDatabase.GetTranslationString("multiplayerMenu.playWithFriends"));
             _surface.CallFunction("setupServerHostname", blob.ToString());
             Blob.Deallocate(ref blob);

@@ -99,7 +99,7 @@ namespace Dornenor.Rendering {
 							slotPosition,
 							false,
 							hovering,
-							ref matrix);
+							ref matrix, 0.0f);
 					}
 
 				}

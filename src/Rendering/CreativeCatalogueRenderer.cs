@@ -103,7 +103,7 @@ namespace Dornenor.Rendering {
 					position,
 					true,
 					hovering,
-					ref matrix);
+					ref matrix, 0.0f);
 			}
 
 			//If currently dragging, then render the held item at the mouse position
@@ -125,7 +125,7 @@ namespace Dornenor.Rendering {
 							graphics.GetMousePosition().ToVector2F(),
 							false,
 							true,
-							ref matrix);
+							ref matrix, 0.0f);
 					}
 				}
 			}

@@ -7,6 +7,12 @@ namespace Dornenor.Rendering {
 		Shadow,
 		Inside,
 		Outline,
-		Overlay
+		Overlay,
+		// Other names callers use for the normal world pass.
+		Default = Normal,
+		Regular = Normal,
+		Deferred = Normal,
+		World = Normal,
+		Map = Normal
 	}
 }

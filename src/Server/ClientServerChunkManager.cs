@@ -90,7 +90,7 @@ namespace Dornenor.Server {
                         Blob header = BlobAllocator.Blob(true);
                         Plukit.Base.BlobExtensions.SetVector3I(header.FetchBlob("chunk"), key.Vector3I());
                         _connection.SendPacket(Allocator.DataPacketAllocator.Allocate().Initialize(
-                            DataPacketKind.ChunkDenied, header, null, true));
+                            DataPacketKind.ChunkDenied, header, (Blob)null, true));
                         Blob.Deallocate(ref header);
                         continue;
                     }
@@ -122,7 +122,7 @@ namespace Dornenor.Server {
                     entry.Mode = EntryMode.Active;
 
                     Blob.Deallocate(ref info);
-                    Tiles.Chunk.Release(ref chunk, CT.Unknown);
+                    Tiles.Chunk.Release(ref chunk, Tiles.CT.Unknown);
                 }
 
                 // The loop stopped early, so the sentinel is still queued. This rotates the queue
@@ -150,7 +150,7 @@ namespace Dornenor.Server {
             Plukit.Base.BlobExtensions.SetVector3I(data.FetchBlob("position"), key);
             data.SetLong("tile", tile.Data);
             _connection.SendPacket(Allocator.DataPacketAllocator.Allocate().Initialize(
-                DataPacketKind.UpdateTile, data, null, true));
+                DataPacketKind.UpdateTile, data, (Blob)null, true));
             Blob.Deallocate(ref data);
         }
 
@@ -163,7 +163,7 @@ namespace Dornenor.Server {
             Plukit.Base.BlobExtensions.SetVector3I(data.FetchBlob("near"), nearKey.Vector3I());
             Plukit.Base.BlobExtensions.SetVector3I(data.FetchBlob("far"), farKey.Vector3I());
             _connection.SendPacket(Allocator.DataPacketAllocator.Allocate().Initialize(
-                DataPacketKind.DropChunks, data, null, true));
+                DataPacketKind.DropChunks, data, (Blob)null, true));
             Blob.Deallocate(ref data);
         }
     }

@@ -117,7 +117,7 @@ namespace Dornenor.Server {
 			Allocator.MemoryStreamAllocator.Release(ref ins);
             responseBlob.SetString("datastreamcrc", datacrc.ToString());
             responseBlob.SetString("compressedcrc", compressedcrc.ToString());
-            SendPacket(Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.DescribeBundle, responseBlob, outs));
+            SendPacket(Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.DescribeBundle, responseBlob, outs, true));
             Blob.Deallocate(ref responseBlob);
             Blob.Deallocate(ref describedBlob);
         }

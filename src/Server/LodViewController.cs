@@ -233,7 +233,6 @@ namespace Dornenor.Server
             lock (_lock)
             {
                 _deleteQueue.Clear();
-                _hasCarry = false;
                 _removalScratch.Clear();
                 foreach (var pair in _entries)
                 {
@@ -245,7 +244,10 @@ namespace Dornenor.Server
                 }
 
                 for (var i = 0; i < _removalScratch.Count; i++)
+                {
                     _entries.Remove(_removalScratch[i]);
+                    _requested.Remove(_removalScratch[i]);
+                }
                 _removalScratch.Clear();
             }
         }

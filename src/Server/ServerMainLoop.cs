@@ -572,7 +572,7 @@ namespace Dornenor.Server
             Blob responseParams = responseBlob.FetchBlob("responseParams");
             // The unmute message takes no parameters, so the count is zero.
             responseParams.SetLong("count", 0);
-            var response = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.ConsoleResponse, responseBlob, null, true);
+            var response = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.ConsoleResponse, responseBlob, (Blob)null, true);
             var removeQueue= new List<string>();
             foreach (string uid in expiredMutes)
             {
@@ -624,7 +624,7 @@ namespace Dornenor.Server
                 var messageBlob = BlobAllocator.Blob(true);
                 messageBlob.SetString("response", "irc> " + message);
 
-                var packet = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.ConsoleResponse, messageBlob, null, true);
+                var packet = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.ConsoleResponse, messageBlob, (Blob)null, true);
                 foreach (var connection in _connections)
                     if (connection.IsFullyConnected())
                         connection.SendPacket(packet.Clone());
@@ -828,7 +828,7 @@ namespace Dornenor.Server
                 if (_ircBot != null) _ircBot.SendMessage("# Client disconnected :" + connection.Credentials.Username);
 
                 Logger.WriteLine("Removing disconnected client entity id " + id.ToString(CultureInfo.InvariantCulture));
-                _universeManager.AddHistory(Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.DestroyConnectionEntity, blob, null, true));
+                _universeManager.AddHistory(Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.DestroyConnectionEntity, blob, (Blob)null, true));
 
                 Blob.Deallocate(ref blob);
 
@@ -841,7 +841,7 @@ namespace Dornenor.Server
                 playerBlob.SetString("type", "string");
                 responseParams.SetLong("count", 1);
 
-                var response = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.ConsoleResponse, responseBlob, null, true);
+                var response = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.ConsoleResponse, responseBlob, (Blob)null, true);
                 foreach (var connections in _connections)
                 {
                     // Connections that share the leaving player's uid are skipped, so a player's
@@ -896,7 +896,7 @@ namespace Dornenor.Server
                 }
             }
 
-            var response = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.PlayerListUpdate, playerListResponseBlob, null, true);
+            var response = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.PlayerListUpdate, playerListResponseBlob, (Blob)null, true);
             foreach (var connections in _connections)
             {
                 if (connections.IsFullyConnected()) connections.SendPacket(response.Clone());
@@ -943,7 +943,7 @@ namespace Dornenor.Server
                 mailPlayerList.Add(playerBlob);
             }
 
-            var response = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.MailPlayerListUpdate, playerListResponseBlob, null, true);
+            var response = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.MailPlayerListUpdate, playerListResponseBlob, (Blob)null, true);
             foreach (ClientServerConnection connections in _connections)
             {
                 if (connections.IsFullyConnected()) connections.SendPacket(response.Clone());
@@ -972,7 +972,7 @@ namespace Dornenor.Server
                 ServerContext.FestivalDatabase.GetCalendarFestivalData(calendarBlob, season);
             }
 
-            var response = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.CalendarUpdate, calendarBlob, null, true);
+            var response = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.CalendarUpdate, calendarBlob, (Blob)null, true);
             foreach (var connections in _connections)
             {
                 if (connections.IsFullyConnected()) connections.SendPacket(response.Clone());
@@ -1042,8 +1042,8 @@ namespace Dornenor.Server
 
 
                 Logger.WriteLine("Assigning client '" + connection.Credentials.Username + "' new entity id " + newEntityId.ToString());
-                _universeManager.AddHistory(Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.CreateConnectionEntity, helloClients, null, true));
-                connection.SendPacket(Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.SetControlledEntity, helloClients, null, true));
+                _universeManager.AddHistory(Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.CreateConnectionEntity, helloClients, (Blob)null, true));
+                connection.SendPacket(Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.SetControlledEntity, helloClients, (Blob)null, true));
                 Blob.Deallocate(ref helloClients);
 
                 ServerContext.VillageDirector.SendUnlocksToJoiningPlayer(connection);
@@ -1065,7 +1065,7 @@ namespace Dornenor.Server
                 playerBlob.SetString("type", "string");
                 responseParams.SetLong("count", 1);
 
-                var response = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.ConsoleResponse, responseBlob, null, true);
+                var response = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.ConsoleResponse, responseBlob, (Blob)null, true);
                 foreach (var connections in _connections)
                 {
                     // Don't send the "x joined" message to duplicate local connections (fly mode, etc)
@@ -1095,7 +1095,7 @@ namespace Dornenor.Server
         {
             var blob = BlobAllocator.Blob(true);
             blob.SetTimestep("timestep", timestep);
-            var packet = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.ClockTick, blob, null, true);
+            var packet = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.ClockTick, blob, (Blob)null, true);
             Blob.Deallocate(ref blob);
 
             foreach (var connection in _connections)
@@ -1113,7 +1113,7 @@ namespace Dornenor.Server
         {
             var blob = BlobAllocator.Blob(true);
             blob.SetTimestep("timestep", timestep);
-            var packet = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.StepStart, blob, null, true);
+            var packet = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.StepStart, blob, (Blob)null, true);
             Blob.Deallocate(ref blob);
 
             foreach (var connection in _connections)
@@ -1210,7 +1210,7 @@ namespace Dornenor.Server
                     //Respond to command
                     Blob responseBlob = BlobAllocator.Blob(true);
                     CreateResponseBlob(responseBlob, response, responseParams);
-                    connection.SendPacket(Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.ConsoleResponse, responseBlob, null, true));
+                    connection.SendPacket(Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.ConsoleResponse, responseBlob, (Blob)null, true));
                     Blob.Deallocate(ref responseBlob);
                 }
                 else
@@ -1229,7 +1229,7 @@ namespace Dornenor.Server
                         Console.WriteLine("[muted](" + dateString + ")<" + connection.Credentials.Username + ">: " + message);
                         Blob responseBlob = BlobAllocator.Blob(true);
                         CreateResponseBlob(responseBlob, "server.youAreMuted", new object[0]);
-                        connection.SendPacket(Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.ConsoleResponse, responseBlob, null, true));
+                        connection.SendPacket(Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.ConsoleResponse, responseBlob, (Blob)null, true));
                         Blob.Deallocate(ref responseBlob);
                     }
                 }
@@ -1342,7 +1342,7 @@ namespace Dornenor.Server
             var connections = FetchConnectionsByUid(uid);
             var blob = BlobAllocator.Blob(true);
             CreateResponseBlob(blob, message, parameters);
-            var packet = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.ConsoleResponse, blob, null, true);
+            var packet = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.ConsoleResponse, blob, (Blob)null, true);
             foreach (var connection in connections)
             {
                 connection.SendPacket(packet.Clone());

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime;
 using System.Runtime.CompilerServices;
 using Plukit.Base;
 using Dornenor.Draw;

@@ -40,9 +40,15 @@ namespace Plukit.Base
 			return value;
 		}
 
-		public T Peek()
+		/// <summary>The value at the front without taking it; false when the queue is empty.</summary>
+		public bool Peek(out T value)
 		{
-			return _queue.Peek();
+			if (_queue.Count == 0) {
+				value = default(T);
+				return false;
+			}
+			value = _queue.Peek();
+			return true;
 		}
 
 		public bool Contains(T value)

@@ -54,6 +54,11 @@ namespace Plukit.Base
 		public static bool operator ==(Vector2I a, Vector2I b) { return a.X == b.X && a.Y == b.Y; }
 		public static bool operator !=(Vector2I a, Vector2I b) { return a.X != b.X || a.Y != b.Y; }
 
+		public Vector2F ToVector2F()
+		{
+			return new Vector2F(X, Y);
+		}
+
 		public long LengthSquared()
 		{
 			return (long)X * X + (long)Y * Y;

@@ -355,7 +355,7 @@ namespace Dornenor.FarmAnimals.Pets
         
         public void DropItem(ItemStack stack, EntityUniverseFacade facade, Vector3D velocity)
         {
-            ItemEntityBuilder.SpawnDroppedItem(Entity, facade, stack, this.Entity.Physics.Position, velocity, this.Heading().ToVector());
+            ItemEntityBuilder.SpawnDroppedItem(Entity, facade, stack, this.Entity.Physics.Position, velocity, this.Heading().ToVector(), SpawnDroppedFlags.None);
             BaseEffects.DropItemEffect(Entity);
         }
 
