@@ -72,7 +72,7 @@ namespace Dornenor {
 		public static void Initialize(bool startDatabase, bool revalidate, string storageName) {
 			_storageName = storageName;
 			// Revalidate replaces LoadDefinitions rather than adding to it.
-			var flags = revalidate ? GameContextInitFlags.Revalidate : GameContextInitFlags.LoadDefinitions;
+			var flags = revalidate ? GameContextInitFlags.Revalidate : GameContextInitFlags.None;
 			// GameContext is set up before any server database is created.
 			GameContext.Initialize(flags, storageName);
 			StructureDatabase = new StructureDatabase();

@@ -57,6 +57,11 @@ namespace Dornenor.Core {
             return new Heading(X, 0f);
         }
 
+        /// <summary>The same heading turned further by angle radians about the vertical axis.</summary>
+        public Heading RotateX(float angle) {
+            return new Heading(WrapAngle(X + (double)angle), Y);
+        }
+
         /// <summary>Looks the opposite way.</summary>
         public Heading Invert() {
             return new Heading(WrapAngle(X + Math.PI), -Y);

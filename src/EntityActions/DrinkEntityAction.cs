@@ -210,7 +210,7 @@ namespace Dornenor.EntityActions
                 }
                 else
                 {
-                    logic.ItemFacade.ConsumeOneActiveItemAndProduceItem(ItemStack.NullInstance, facade);
+                    logic.ItemFacade.ConsumeOneActiveItemAndProduceItem(ItemStack.Null, facade);
                 }
 
                 RunAnimation(entity, "dornenor.emote.Drink.end", "End");

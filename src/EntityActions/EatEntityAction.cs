@@ -204,7 +204,7 @@ namespace Dornenor.EntityActions
                 }
                 else
                 {
-                    logic.ItemFacade.ConsumeOneActiveItemAndProduceItem(ItemStack.NullInstance, facade);
+                    logic.ItemFacade.ConsumeOneActiveItemAndProduceItem(ItemStack.Null, facade);
                 }
 
                 RunAnimation(entity, "dornenor.emote.Eat.end", "End");

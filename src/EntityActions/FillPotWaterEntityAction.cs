@@ -3,6 +3,7 @@ using Plukit.Base;
 using Dornenor.Effects;
 using Dornenor.Entities;
 using Dornenor.Gatherables;
+using Dornenor.Items;
 using Dornenor.Logic;
 using Dornenor.TileStates;
 

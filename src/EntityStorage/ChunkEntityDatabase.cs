@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Plukit.Base;
 using Dornenor.Logic;
+using Dornenor.Core;
 
 namespace Dornenor.EntityStorage {
     public sealed class ChunkEntityDatabase : IDisposable {

@@ -16,7 +16,8 @@ namespace Dornenor.Platform
         public enum PlatformClient
         {
             Galaxy,
-            Steam
+            Steam,
+            None
         }
 
         public static readonly PlatformClient Client;

@@ -1767,7 +1767,7 @@ namespace Dornenor.Player
 		/// A locked action keeps its own position lock, so only the conversation flag and partner
 		/// change. Being locked in a conversation follows whether a position was given.
 		/// </summary>
-		public void SetLockedInConversation(Vector3D? lockedPosition, Heading? lookTowards, EntityId partner, Timestep startTimestep, bool lockToAss = false)
+		public void SetLockedInConversation(Vector3D? lockedPosition = null, Heading? lookTowards = null, EntityId partner = default(EntityId), Timestep startTimestep = default(Timestep), bool lockToAss = false)
 		{
 			if (!DoingLockedAction())
 			{

@@ -179,7 +179,7 @@ namespace Dornenor.Rendering {
 							graphics.GetMousePosition().ToVector2F(),
 							false,
 							true,
-							ref matrix);
+							ref matrix, 0.0f);
 					}
 				}
 			}

@@ -217,7 +217,7 @@ namespace Dornenor.TileStates {
         /// When returnsFromQuest is false the position stays Vector3D.Zero and is never used,
         /// because the inner TryReturn only moves the entity in that case.
         /// </summary>
-        public static bool TryReturn(Entity playerEntity, Vector3D backupReturnPosition, bool returnsFromQuest, String requiredGlobal, String[] setGlobal, bool[] setGlobalValue, String teleportEffect = DefaultTeleportEffect) {
+        public static bool TryReturn(Entity playerEntity, Vector3D backupReturnPosition, bool returnsFromQuest, String requiredGlobal = null, String[] setGlobal = null, bool[] setGlobalValue = null, String teleportEffect = DefaultTeleportEffect) {
             var returnPosition = Vector3D.Zero;
             if (returnsFromQuest) {
                 if (playerEntity.PlayerEntityLogic != null) {

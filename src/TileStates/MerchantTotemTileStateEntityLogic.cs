@@ -108,7 +108,7 @@ namespace Dornenor.TileStates {
             if (_stallLoc.HasValue && (!(!_sellBoxLoc.HasValue && !Merchant.SellBox.IsNullOrEmpty()) || _tryPlacedSellBox)) {
                 uint variant = _configuration.Rotation(_variant);
                 // The merchant faces the totem's rotated -Z direction.
-                Heading heading = Heading.FromVector(_configuration.RotatePosition(variant, new Vector3D(0.0, 0.0, -1.0)));
+                Heading heading = Core.Heading.FromVector(_configuration.RotatePosition(variant, new Vector3D(0.0, 0.0, -1.0)));
                 Vector3D vector3D = _configuration.RotatePosition(variant, Merchant.MerchantOffset);
                 MerchantDockTileStateEntityLogic entityLogic = universe.FetchTileStateEntityLogic(_stallLoc.Value, TileAccessFlags.None, ChunkFetchKind.MerchantTotem, EntityId.NullEntityId) as MerchantDockTileStateEntityLogic;
                 // If the stall's tile-state entity does not exist yet, the spawn waits for a later

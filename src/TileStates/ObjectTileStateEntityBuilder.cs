@@ -1,6 +1,7 @@
 using System;
 using Plukit.Base;
 using Dornenor.Logic;
+using Dornenor.Tiles;
 
 namespace Dornenor.TileStates {
     /// <summary>

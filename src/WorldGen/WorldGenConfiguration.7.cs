@@ -67,7 +67,7 @@ public partial class WorldGenConfiguration
                     {
                         for (var x = 0; x < dimensions.X; x++)
                         {
-                            checkedChunkKeys.Add(new ChunkKey(transform.ApplyW1(x, y, z)));
+                            checkedChunkKeys.Add(new ChunkKey(transform.ApplyW1(new Vector3I(x, y, z))));
                         }
                     }
                 }

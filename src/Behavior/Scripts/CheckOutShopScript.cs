@@ -6,6 +6,7 @@ namespace Dornenor.Behavior.Scripts
     using Dornenor.Core;
     using Dornenor.Items;
     using Tiles;
+    using Dornenor.Logic;
 
     /// <summary>
     /// Browses up to five display objects in a random shop, sometimes picking items up, then pays

@@ -3,6 +3,7 @@ using Plukit.Base;
 using Dornenor.Core;
 using Dornenor.Client;
 using Dornenor.EntityActions;
+using Dornenor.Items;
 using Dornenor.Logic;
 using Dornenor.Tiles;
 

@@ -37,7 +37,7 @@ namespace Dornenor.Behavior.Conversation.DialogueCommands {
 			// The drop sits between the begin and end emote steps, so the item appears
 			// mid-animation.
 			yield return speaker.GetStep() + speaker.Emote("dornenor.emote.DockItem.begin");
-			ServerContext.VillageDirector.UniverseFacade.SpawnDroppedItem(api.PlayerEntity, new ItemStack(item, 1), speaker.Physics().Position, speaker.Heading().ToVector());
+			ServerContext.VillageDirector.UniverseFacade.SpawnDroppedItem(api.PlayerEntity, new ItemStack(item, 1), speaker.Physics().Position, speaker.Heading().ToVector(), Vector3D.Zero, true, true);
 			yield return speaker.GetStep() + speaker.Emote("dornenor.emote.DockItem.end");
 		}
 		public void Verify(string[] bits, Yarn.Dialogue dialogue) { }
