@@ -1,5 +1,4 @@
 using Plukit.Base;
-using Dornenor.Base;
 using Dornenor.Items;
 using Dornenor.Logic;
 using Dornenor.Server;

@@ -2549,7 +2549,7 @@ namespace Dornenor.Behavior {
                     if (FestivalDatabase.IsBetween(dnc.GetCalendarDayOfSeason() + 1, _template.ResetDay, _template.ResetDay + 1)) {
                         // The phase gate makes the timed reset fire once per qualifying day, not
                         // every tick.
-                        if (this._resetGate.CheckAndUpdate(dnc, debug: false)) {
+                        if (this._resetGate.CheckAndUpdate(dnc)) {
                             _resetRequested = true;
                             if (_template.NotifyReset) {
                                 bool global;

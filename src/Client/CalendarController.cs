@@ -1,5 +1,4 @@
 using Plukit.Base;
-using Dornenor.Gui;
 using Dornenor.Rendering;
 
 namespace Dornenor.Client

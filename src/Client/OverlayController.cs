@@ -15,7 +15,6 @@ using Dornenor.Items;
 using Dornenor.Logic;
 using Dornenor.Network;
 using Dornenor.Player;
-using Dornenor.Telemetry;
 using Timer = System.Timers.Timer;
 
 namespace Dornenor.Client {

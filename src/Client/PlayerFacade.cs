@@ -4,11 +4,9 @@ using System.Diagnostics;
 using JetBrains.Annotations;
 using Plukit.Base;
 using Dornenor.Achievements;
-using Dornenor.Client.Rendering;
 using Dornenor.Core;
 using Dornenor.Crafting;
 using Dornenor.Effects;
-using Dornenor.Effects.Overlays;
 using Dornenor.Items;
 using Dornenor.Items.Pricing;
 using Dornenor.Logic;
@@ -17,7 +15,6 @@ using Dornenor.Mail;
 using Dornenor.Notifications;
 using Dornenor.Player;
 using Dornenor.Rendering;
-using Dornenor.Utils;
 
 namespace Dornenor.Client {
 	/// <summary>

@@ -3,7 +3,6 @@ using Dornenor.Items;
 using Dornenor.Logic;
 using Dornenor.Player;
 using Dornenor.Server;
-using Dornenor.Video;
 namespace Dornenor.Commands {
 	/// <summary>
 	/// Raises or lowers by one the mood of the farm animal the caller is looking at.

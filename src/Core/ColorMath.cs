@@ -64,7 +64,7 @@ namespace Dornenor.Core
 			return result.ToString("X", CultureInfo.InvariantCulture).PadLeft(8, '0');
 		}
 
-		public static Color ParseString(string color)
+		public static Color ParseString(this string color)
 		{
 			var result = new Color();
 
@@ -80,7 +80,7 @@ namespace Dornenor.Core
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
         [System.Runtime.TargetedPatchingOptOut("Performance critical to inline this type of method across NGen image boundaries")]
-        public static Vector4F FromSrgbColorToLinearVec4(Color color)
+        public static Vector4F FromSrgbColorToLinearVec4(this Color color)
 		{
 			// Color packs R in the low byte and A in the high byte, so the channels are read by
 			// shifting in that order.
@@ -103,7 +103,7 @@ namespace Dornenor.Core
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
         [System.Runtime.TargetedPatchingOptOut("Performance critical to inline this type of method across NGen image boundaries")]
-        public static Color FromLinearVec4ToSrgbColor(Vector4F linear)
+        public static Color FromLinearVec4ToSrgbColor(this Vector4F linear)
 		{
 			var result = new Color();
 
@@ -327,7 +327,7 @@ namespace Dornenor.Core
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
         [System.Runtime.TargetedPatchingOptOut("Performance critical to inline this type of method across NGen image boundaries")]
-        public static RootedColor FromLinearVec4ToRootedColor(Vector4F vec4)
+        public static RootedColor FromLinearVec4ToRootedColor(this Vector4F vec4)
 		{
 			var rcol = RootedColor.Black;
 

@@ -4,7 +4,6 @@ using System.Net.Sockets;
 using Plukit.Base;
 using Dornenor.Collections;
 using Dornenor.Core;
-using Dornenor.Logging;
 using Dornenor.Platform;
 using Dornenor.DornenorNet;
 

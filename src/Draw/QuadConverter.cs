@@ -10,7 +10,7 @@ using Dornenor.Core;
 
 namespace Dornenor.Draw {
 	
-	public unsafe sealed class QuadConverter {
+	public unsafe sealed partial class QuadConverter {
 
 		/// <summary>
 		/// Per-user scratch state: depth buckets keyed by an int and six face buckets, one per axis

@@ -7,9 +7,7 @@ using Dornenor.Logic;
 using Dornenor.Particles;
 using Dornenor.Player;
 using Dornenor.Rendering;
-using BlendState=Dornenor.Draw.BlendState;
 using Microsoft.Xna.Framework.Graphics;
-using Dornenor.Logging;
 
 namespace Dornenor.FarmAnimals
 {

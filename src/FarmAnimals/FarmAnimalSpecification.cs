@@ -1,8 +1,6 @@
 using System.Linq;
 using Plukit.Base;
-using Dornenor.Episodes;
 using Dornenor.Expressions;
-using Dornenor.Food;
 using Dornenor.Player;
 using Dornenor.Rendering;
 

@@ -396,7 +396,7 @@ namespace Dornenor.Gatherables
 
         public override void Restore()
         {
-            _heading = Plukit.Base.Heading.FromBlob(_blob.GetBlob("heading"));
+            _heading = Core.Heading.FromBlob(_blob.GetBlob("heading"));
             TileLocation = _blob.GetBlob("tileLocation").GetVector3I();
             _tileCenter = _blob.GetBlob("tileCenter").GetVector3D();
             // When "alive" is missing, the creature is treated as alive. The next update then

@@ -1,9 +1,9 @@
 namespace Dornenor.Input {
 	/// <summary>
 	/// Pad buttons and stick directions, named as in bindings files ("dornenor.gamePadAxis.&lt;Name&gt;").
-	/// InputSampler keeps one state per member, indexed by value, so the values run 0..n-1 and
-	/// no two names may share one (GamePadAxisHelper.Mapping.Add would throw). Each stick axis is
-	/// split into two one-directional members.
+	/// InputSampler keeps one state per sampled member, indexed by value, so those values run
+	/// 0..n-1. Each stick axis is split into two one-directional members. The names at the end
+	/// share the value of a sampled member, so they read the same state.
 	/// </summary>
 	public enum GamePadAxis {
 		ButtonA,
@@ -31,15 +31,15 @@ namespace Dornenor.Input {
 		RightStickLeft,
 		RightStickRight,
 
-		// Names the input code reads apart from the sampled ones above: the menu toggle, the
-		// default of an empty pad query, the right stick press for absolute look, and the
-		// left stick directions for double presses.
-		A,
-		Back,
-		RightStick,
-		LeftStickXLeft,
-		LeftStickXRight,
-		LeftStickYUp,
-		LeftStickYDown
+		// Other names the input code reads for sampled members: the menu toggle, the default
+		// of an empty pad query, the right stick press for absolute look, and the left stick
+		// directions for double presses.
+		A = ButtonA,
+		Back = ButtonBack,
+		RightStick = ButtonRightStick,
+		LeftStickXLeft = LeftStickLeft,
+		LeftStickXRight = LeftStickRight,
+		LeftStickYUp = LeftStickUp,
+		LeftStickYDown = LeftStickDown
 	}
 }

@@ -19,6 +19,11 @@ namespace Dornenor.Input {
 			// Names and Values come from the same enum in the same order, so each index pairs a
 			// value with its name.
 			for (int i = 0; i < Names.Length; ++i) {
+				// A name that shares its value with another (GamePadAxis.Back and ButtonBack)
+				// keeps the entries of the name met first.
+				if (Mapping.ContainsKey(Values[i])) {
+					continue;
+				}
 				// Add throws on a duplicate key, so two enum names sharing one value would make
 				// the type initializer fail.
 				Mapping.Add(Values[i], Names[i]);

@@ -197,7 +197,7 @@ namespace Dornenor.Items {
 					else{
 						var particleOffset = BaseEffects.FetchTileObjectParticleOffset(compoundTile, rayBlock);
 						// The particle colour comes from the south face.
-						var faceColor = compoundTile.Configuration.FaceColor[(int)Direction.South];
+						var faceColor = compoundTile.Configuration.FaceColor[(int)Axis.SouthIsMoreY];
 
 						BaseEffects.BreakTileEffect(
 							render.Entity,

@@ -54,7 +54,7 @@ namespace Dornenor.Items {
 
             // The collision boxes of the icon model are scaled by iconScale, so the bounding box
             // matches the drawn icon. With iconScale 0.5, a 1-unit box becomes 0.5.
-            CollisionBoxF[] iconBoxes = VoxelResourceLoader.FetchCollisionBoxesSync(Dornenor.Core.GameContext.Resources, config.GetString("icon"));
+            CollisionBoxF[] iconBoxes = VoxelResourceLoader.FetchCollisionBoxesSync(GameContext.Resources, config.GetString("icon"));
             Shape boxShape = CollisionBoxF.BoundingBox(iconBoxes).ToShape().Scale(IconScale);
             // The icon is shifted so its bottom centre sits at the origin. The item then rests on
             // the surface it is dropped on.

@@ -23,6 +23,16 @@ namespace Dornenor.Lod {
 		private Entry _head;
 		private int _count;
 
+		public LodChunkKeyMap() {
+		}
+
+		/// <summary>
+		/// Keeps capacity entries ready in the free list, so the first adds allocate nothing.
+		/// </summary>
+		public LodChunkKeyMap(int capacity) {
+			for(var i = 0; i < capacity; i++) _freeList.Enqueue(new Entry());
+		}
+
 		/// <summary>
 		/// Walks the buckets rather than the _head list, so order follows the hash layout, not
 		/// insertion order.
@@ -266,6 +276,18 @@ namespace Dornenor.Lod {
 				_freeList.Enqueue(forwardChain);
 				_count--;
 			}
+		}
+
+		public bool ContainsKey(LodChunkKey key) {
+			return Contains(key);
+		}
+
+		/// <summary>
+		/// Like Set, but a key already present throws.
+		/// </summary>
+		public void Add(LodChunkKey key, T value) {
+			if(Contains(key)) throw new ArgumentException("Key already present: " + key);
+			Set(key, value);
 		}
 
 		public bool Contains(LodChunkKey key) {

@@ -533,7 +533,7 @@ namespace Dornenor.Logic
             }
 
             // Coins always report as fitting, without any slot being checked.
-            if (stack.Item is Currency.Coin)
+            if (stack.Item is Items.Currency.Coin)
             {
                 return true;
             }

@@ -11,7 +11,7 @@ namespace Dornenor.Logic
 			return (value & flag) == flag;
 		}
 		
-		public static Season FromInt(int value)
+		public static Season FromInt(this int value)
 		{
 			// Season values are bit flags, so index n maps to 2^n, e.g. 2 gives the third flag.
 			return (Season)(int)Math.Pow(2, value);

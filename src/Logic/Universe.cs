@@ -1222,9 +1222,9 @@ namespace Dornenor.Logic {
 			if (blockingTotem != null) {
 				var totemTSE = FetchTileStateEntityLogic(blockingTotem.Location(), accessFlags, kind, entityId) as TotemTileStateEntityLogic;
 				if (totemTSE != null) {
-					ParticleLineEntityBuilder.SpawnLine(entity, this, location.ToTileCenterVector3D(), totemTSE.GetTileCenter());
+					ParticleLineEntityBuilder.SpawnLine(entity, this, location.ToTileCenterVector3D(), totemTSE.GetTileCenter(), 10f, 1f, "dornenor.effect.totem.BlockingLine");
 				} else {
-					ParticleLineEntityBuilder.SpawnLine(entity, this, location.ToTileCenterVector3D(), blockingTotem.Location().ToTileCenterVector3D());
+					ParticleLineEntityBuilder.SpawnLine(entity, this, location.ToTileCenterVector3D(), blockingTotem.Location().ToTileCenterVector3D(), 10f, 1f, "dornenor.effect.totem.BlockingLine");
 				}
 			}
 		}

@@ -7,6 +7,7 @@ using Plukit.Pathfinding.HiPA;
 using Dornenor.Client;
 using Dornenor.Collections;
 using Dornenor.Core;
+using Dornenor.Draw;
 using Dornenor.Editor;
 using Dornenor.EntityPhysics;
 using Dornenor.Items;

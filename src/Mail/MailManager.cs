@@ -5,6 +5,7 @@ using Dornenor.Core;
 using Dornenor.Items;
 using Dornenor.Player;
 using Dornenor.Logic;
+using Dornenor.Mail.MailComponents;
 
 namespace Dornenor.Mail
 {

@@ -71,6 +71,7 @@ namespace Dornenor.Server
         private Vector3I _viewCell;
         private bool _viewDirty;
         private Timestep _lastRetryScan;
+        private Timestep _lastRemovalScan;
 
         public LodViewController(ClientServerConnection connection, LodServer lodServer)
         {
@@ -182,10 +183,12 @@ namespace Dornenor.Server
             {
                 if (_disposed || !_enabled) return;
 
+                var rebuilt = false;
                 if (_viewDirty && _positionSet)
                 {
                     _viewDirty = false;
                     RebuildView();
+                    rebuilt = true;
                 }
 
                 if (_now - _lastRetryScan >= RequestRetryDelayMillis * Timestep.UnitsPerMillisecond)
@@ -194,7 +197,14 @@ namespace Dornenor.Server
                     RetryStaleRequests();
                 }
 
-                RemoveExpired();
+                // Expiry is checked after each rebuild and otherwise once per cooldown, not on
+                // every update.
+                if (rebuilt || _now - _lastRemovalScan >= Constants.LodViewControllerSetPositionCooldown * (long)Timestep.UnitsPerMillisecond)
+                {
+                    _lastRemovalScan = _now;
+                    RemoveExpired();
+                }
+
                 SendQueued();
             }
         }

@@ -459,7 +459,7 @@ namespace Dornenor.Server {
                     chunk.Acquire(CT.Unknown);
                     _workerChunkCacheLock.ExitReadLock();
 
-                    if (chunk.GenerationLevel < ChunkGenerationLevel.Completed) {
+                    if (chunk.GenerationLevel < ChunkGenerationLevel.Lighted) {
                         Chunk.Release(ref chunk, CT.Unknown);
                         return false;
                     }
@@ -474,7 +474,7 @@ namespace Dornenor.Server {
                 // A miss loads the chunk from the database, or allocates an empty one, and places
                 // it in the worker cache. Later levels then find it there.
                 chunk = InnerGetChunk(request, ChunkGenerationLevel.None);
-                var result = chunk.GenerationLevel >= ChunkGenerationLevel.Completed;
+                var result = chunk.GenerationLevel >= ChunkGenerationLevel.Lighted;
                 Chunk.Release(ref chunk, CT.Unknown);
                 return result;
             }

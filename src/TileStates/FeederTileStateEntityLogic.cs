@@ -93,7 +93,7 @@ namespace Dornenor.TileStates
       // An item that is a tool for this tile is left to its own handling. Otherwise the fill path
       // would take over the click.
       ItemStack itemStack = entity.Inventory.ActiveItem();
-      if (itemStack.Item.HasAssociatedToolComponent((IComponentContainer) this._configuration.Components))
+      if (itemStack.Item.HasAssociatedToolComponent(this._configuration.Components))
         return;
       FeederHelperComponentBuilder.FeederHelperComponent helperComponent = itemStack.Item.GetComponents().GetOrDefault<FeederHelperComponentBuilder.FeederHelperComponent>();
       string str = (string) null;

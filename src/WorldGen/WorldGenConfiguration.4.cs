@@ -147,7 +147,7 @@ namespace Dornenor.WorldGen {
             var spawnIndex = new Vector3I(Size.X / 2, 0, Size.Y / 2);
 
             foreach(var featureSpec in features) {
-                if(featureSpec.Kind != StructureKind.SpawnFeature) {
+                if(featureSpec.Kind != StructureKind.SpawnFarm) {
                     continue;
                 }
 

@@ -32,6 +32,7 @@ namespace Dornenor.WorldGen {
 		[Flags]
 		public enum PathMask: byte {
 			NoPath = 0,
+			None = NoPath,
 			IsPath = 1,
 			HasWaypoint = 2,
 			HasLightpost = 4,

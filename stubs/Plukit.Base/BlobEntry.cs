@@ -122,6 +122,11 @@ namespace Plukit.Base {
 			throw WrongKind("String");
 		}
 
+		/// <summary>As GetString, but an entry without a kind gives defaultValue.</summary>
+		public string GetString(string defaultValue) {
+			return _kind == BlobEntryKind.None ? defaultValue : GetString();
+		}
+
 		public Timestep GetTimestep() {
 			return new Timestep(GetLong());
 		}

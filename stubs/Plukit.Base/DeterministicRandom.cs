@@ -217,6 +217,13 @@ namespace Plukit.Base
 			return options[WeighedIndex(options, options.Count)].Value();
 		}
 
+		/// <summary>Builds the result of a factory chosen among the listed ones, each with a chance
+		/// proportional to its weight (the key).</summary>
+		public T WeighedChoice<T>(params KeyValuePair<double, Func<T>>[] options)
+		{
+			return WeighedChoice((IList<KeyValuePair<double, Func<T>>>)options);
+		}
+
 		/// <summary>A cheap hash of a position, for picks that must depend only on where they are.</summary>
 		public static long BuildBadHash(long x, long y, long z)
 		{

@@ -96,6 +96,18 @@ namespace Plukit.Base {
 			random.Shuffle(list);
 		}
 
+		/// <summary>Shuffles a play list for its next pass: as Shuffle, but the entry that was last
+		/// (just played) does not come first, so no song plays twice in a row across passes.</summary>
+		public static void SongShuffle<T>(this IList<T> list, DeterministicRandom random) {
+			if (list.Count < 2) return;
+			T justPlayed = list[list.Count - 1];
+			random.Shuffle(list);
+			if (!EqualityComparer<T>.Default.Equals(list[0], justPlayed)) return;
+			int other = 1 + random.Next(list.Count - 1);
+			list[0] = list[other];
+			list[other] = justPlayed;
+		}
+
 		public static void Shuffle<T>(this IList<T> list) {
 			lock (SharedRandom) {
 				SharedRandom.Shuffle(list);
@@ -183,6 +195,11 @@ namespace Plukit.Base {
 
 	/// <summary>Helpers on strings.</summary>
 	public static class StringExtensions {
+		/// <summary>The text followed by each of the others, in order.</summary>
+		public static string Concat(this string first, params string[] rest) {
+			return first + string.Concat(rest);
+		}
+
 		/// <summary>A yes/no word ("true", "on", "yes", "1"...) as a bool; anything else throws.</summary>
 		public static bool Parse(this string value) {
 			bool result;
@@ -210,6 +227,11 @@ namespace Plukit.Base {
 			var comparison = Path.DirectorySeparatorChar == '\\' ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
 			if (fullPath.StartsWith(fullRoot, comparison)) return fullPath.Substring(fullRoot.Length);
 			return fullPath;
+		}
+
+		/// <summary>string.Format with the invariant culture: the format is this string.</summary>
+		public static string FormatInvariantCulture(this string format, params object[] args) {
+			return string.Format(CultureInfo.InvariantCulture, format, args);
 		}
 
 		public static bool IsValidServername(this string name) {
@@ -351,6 +373,12 @@ namespace Plukit.Base {
 		public static float Smoohtstep(float amount, float from, float to) {
 			var t = amount < 0f ? 0f : amount > 1f ? 1f : amount;
 			t = t * t * (3f - 2f * t);
+			return from + (to - from) * t;
+		}
+
+		public static double Smoohtstep(double amount, double from, double to) {
+			var t = amount < 0.0 ? 0.0 : amount > 1.0 ? 1.0 : amount;
+			t = t * t * (3.0 - 2.0 * t);
 			return from + (to - from) * t;
 		}
 

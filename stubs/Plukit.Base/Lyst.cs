@@ -137,6 +137,12 @@ namespace Plukit.Base
 			_items[_count] = default(T);
 		}
 
+		/// <summary>Reverses the order of the entries in place.</summary>
+		public void ReverseValues()
+		{
+			Array.Reverse(_items, 0, _count);
+		}
+
 		/// <summary>Removes count entries starting at index.</summary>
 		public void RemoveRange(int index, int count)
 		{

@@ -14,7 +14,9 @@ namespace Plukit.Base
 		public float M31, M32, M33, M34;
 		public float M41, M42, M43, M44;
 
-		public static readonly Matrix4F Identity = new Matrix4F(
+		// A plain static field, not readonly: callers pass it by ref (ref Matrix4F.Identity) to
+		// methods that only read it.
+		public static Matrix4F Identity = new Matrix4F(
 			1, 0, 0, 0,
 			0, 1, 0, 0,
 			0, 0, 1, 0,
@@ -279,6 +281,12 @@ namespace Plukit.Base
 				(a * jo_kn - b * io_km + c * in_jm) * inv,
 				-(a * fo_gn - b * eo_gm + c * en_fm) * inv,
 				(a * fk_gj - b * ek_gi + c * ej_fi) * inv);
+		}
+
+		/// <summary>The vector transformed by this matrix (row vector times matrix).</summary>
+		public Vector4F Apply(Vector4F vector)
+		{
+			return Vector4F.Transform(vector, ref this);
 		}
 
 		/// <summary>a then b: the product a * b.</summary>

@@ -71,6 +71,12 @@ namespace Plukit.Base
 			return result < 0 ? result + modulus : result;
 		}
 
+		/// <summary>The value, negated when negate is true.</summary>
+		public static double Negate(this double value, bool negate)
+		{
+			return negate ? -value : value;
+		}
+
 		public static float Lerp(this float from, float to, float amount)
 		{
 			return from + (to - from) * amount;
@@ -90,6 +96,15 @@ namespace Plukit.Base
 		{
 			if (to == from) return value >= to ? 1f : 0f;
 			double t = (value - from) / (double)(to - from);
+			return (float)(t < 0 ? 0 : t > 1 ? 1 : t);
+		}
+
+		/// <summary>As above, for ends given as floating point numbers (worked out in double, so
+		/// large values such as timestep counts keep their precision).</summary>
+		public static float ClampedInverseLerp(this long value, double from, double to)
+		{
+			if (to == from) return value >= to ? 1f : 0f;
+			double t = (value - from) / (to - from);
 			return (float)(t < 0 ? 0 : t > 1 ? 1 : t);
 		}
 

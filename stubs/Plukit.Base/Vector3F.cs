@@ -89,6 +89,12 @@ namespace Plukit.Base
 			return new Vector3F(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z));
 		}
 
+		/// <summary>Each component made non-negative.</summary>
+		public static Vector3F Abs(Vector3F v)
+		{
+			return new Vector3F(Math.Abs(v.X), Math.Abs(v.Y), Math.Abs(v.Z));
+		}
+
 		public static Vector3F Lerp(Vector3F a, Vector3F b, float amount)
 		{
 			return new Vector3F(a.X + (b.X - a.X) * amount, a.Y + (b.Y - a.Y) * amount, a.Z + (b.Z - a.Z) * amount);

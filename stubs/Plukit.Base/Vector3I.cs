@@ -64,6 +64,18 @@ namespace Plukit.Base
 		}
 
 		/// <summary>Each component rounded down to the integer below (toward negative infinity).</summary>
+		/// <summary>The smallest of this and the three others in each component.</summary>
+		public Vector3I Min(Vector3I b, Vector3I c, Vector3I d)
+		{
+			return Min(Min(this, b), Min(c, d));
+		}
+
+		/// <summary>The largest of this and the three others in each component.</summary>
+		public Vector3I Max(Vector3I b, Vector3I c, Vector3I d)
+		{
+			return Max(Max(this, b), Max(c, d));
+		}
+
 		public static Vector3I QhFloor(Vector3D v)
 		{
 			return new Vector3I((int)Math.Floor(v.X), (int)Math.Floor(v.Y), (int)Math.Floor(v.Z));
@@ -213,6 +225,21 @@ namespace Plukit.Base
 			if (ax >= ay && ax >= az) return X > 0 ? Axis.PositiveX : Axis.NegativeX;
 			if (ay >= az) return Y > 0 ? Axis.PositiveY : Axis.NegativeY;
 			return Z > 0 ? Axis.PositiveZ : Axis.NegativeZ;
+		}
+
+		/// <summary>The distance toward the named face: Neg faces give the coordinate on that axis,
+		/// Pos faces its negation (so a larger value lies further back from the face).</summary>
+		public int DistanceAlongAxis(Axis face)
+		{
+			switch (face) {
+				case Axis.NegativeX: return X;
+				case Axis.PositiveX: return -X;
+				case Axis.NegativeY: return Y;
+				case Axis.PositiveY: return -Y;
+				case Axis.NegativeZ: return Z;
+				case Axis.PositiveZ: return -Z;
+				default: throw new ArgumentOutOfRangeException("face", "axis out of range " + face);
+			}
 		}
 
 		/// <summary>The unit step toward the face (zero for Axis.None).</summary>

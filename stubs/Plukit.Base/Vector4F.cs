@@ -49,6 +49,12 @@ namespace Plukit.Base
 			W += value.W * scale;
 		}
 
+		/// <summary>X, Y and Z; W is dropped.</summary>
+		public Vector3F ToVector3F()
+		{
+			return new Vector3F(X, Y, Z);
+		}
+
 		public static Vector4F Lerp(Vector4F a, Vector4F b, float amount)
 		{
 			return new Vector4F(a.X + (b.X - a.X) * amount, a.Y + (b.Y - a.Y) * amount, a.Z + (b.Z - a.Z) * amount, a.W + (b.W - a.W) * amount);

@@ -15,7 +15,6 @@ using Dornenor.Notifications;
 using Dornenor.Player;
 using Dornenor.Reputation;
 using Dornenor.Rendering;
-using Dornenor.Rooms;
 
 namespace Dornenor.Behavior.Entities {
 	/// <summary>

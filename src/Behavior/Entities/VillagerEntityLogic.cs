@@ -12,7 +12,6 @@ using Dornenor.Notifications;
 using Dornenor.Player;
 using Dornenor.Rendering;
 using Dornenor.Sky;
-using Dornenor.Villages;
 
 namespace Dornenor.Behavior.Entities {
 	public class VillagerEntityLogic : EntityLogic, IEntityAnimationFacade {

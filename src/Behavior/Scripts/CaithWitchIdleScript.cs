@@ -4,7 +4,6 @@ using Plukit.Base;
 using Dornenor.Behavior.Entities;
 using Dornenor.Core;
 using Dornenor.Logic;
-using Dornenor.Villagers;
 
 namespace Dornenor.Behavior.Scripts
 {

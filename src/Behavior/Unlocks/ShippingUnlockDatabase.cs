@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Plukit.Base;
 using Dornenor.Collections;
-using Dornenor.Emotes;
 using Dornenor.Farming;
 using Dornenor.Items;
 using Dornenor.Items.ItemComponents;

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using Dornenor.Core;
 using Plukit.Base;
 using Dornenor.Logic;
-using Dornenor.Server.Modding;
 using Dornenor.Entities;
 
 namespace Dornenor.FarmAnimals.Pets

@@ -1,7 +1,6 @@
 using Plukit.Base;
 using Dornenor.Core;
 using Dornenor.Logic;
-using Dornenor.Behind;
 using Constants = Dornenor.Core.Constants;
 
 namespace Dornenor.FarmAnimals.Pets {

@@ -1,6 +1,5 @@
 using System;
 using Plukit.Base;
-using Dornenor.Behind;
 using Dornenor.Collections;
 using Dornenor.Core;
 using Dornenor.Effects;

@@ -4,7 +4,6 @@ using Plukit.Base;
 using Dornenor.Behavior;
 using Dornenor.Core;
 using Dornenor.Effects;
-using Dornenor.Emote;
 using Dornenor.Entities;
 using Dornenor.Logic;
 using Dornenor.Player;

@@ -3,6 +3,7 @@ using Dornenor.Client;
 using Dornenor.Collections;
 using Dornenor.Logic;
 using Dornenor.Notifications;
+using Dornenor.Player;
 using Dornenor.Tiles;
 
 namespace Dornenor.Items.BuildingTools

@@ -6,6 +6,7 @@ namespace Dornenor.TileStates.Docks {
 		Open,
 		Changing,
 		Closed,
-		Default
+		Default,
+		OpenCooking
 	}
 }

@@ -1,4 +1,5 @@
 using Plukit.Base;
+using Dornenor.Behaviour;
 using Dornenor.Client;
 using Dornenor.Core;
 using Dornenor.Draw;

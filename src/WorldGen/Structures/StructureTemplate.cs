@@ -624,7 +624,7 @@ namespace Dornenor.WorldGen.Structures {
                                         !config.GetBool("attemptRecycle", true),
                                         false,
                                         false,
-                                        WorldGenConfiguration.BiomeType.ForestBiome,
+                                        WorldGenConfiguration.BiomeType.Forest,
                                         chance,
                                         config.GetString("customBiome", ""),
                                         false

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Plukit.Base;
 using Dornenor.Items;
 using Dornenor.Items.Pricing;
-using Dornenor.Json;
 using Dornenor.Logic;
 
 namespace Dornenor.Behavior.Conversation.DialogueCommands {

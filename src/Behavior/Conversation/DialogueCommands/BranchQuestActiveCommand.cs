@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Plukit.Base;
 using Dornenor.Activities;
-using Dornenor.Locations;
 
 namespace Dornenor.Behavior.Conversation.DialogueCommands {
 	/// <summary>

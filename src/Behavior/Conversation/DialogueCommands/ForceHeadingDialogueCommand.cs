@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Plukit.Base;
-using Dornenor.Utility;
 using Dornenor.Core;
 
 namespace Dornenor.Behavior.Conversation.DialogueCommands {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Plukit.Base;
-using Dornenor.Compression;
 using Dornenor.Crafting;
 using Dornenor.Logic;
 

@@ -1,0 +1,36 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using Plukit.Base;
+
+namespace Dornenor.Tools {
+    /// <summary>
+    /// Builds the cache files that a normal start reads but never writes: a start without
+    /// StoreBundle throws "no valid cache file found" for a voxel drawable (the loading model that
+    /// CharacterDesignDatabase loads on every start). This runs the game's own initialisation once
+    /// with StoreBundle, which rescans content/, writes each missing "&lt;file&gt;.cache" beside its
+    /// source and rewrites asset.bundle. Run it from the output folder after any content change,
+    /// then run tools/make_asset_bundle.py so that asset.bundle lists the new cache files.
+    /// </summary>
+    public static class Program {
+        public static int Main(string[] args) {
+            try {
+                Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
+                Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+                Thread.CurrentThread.CurrentUICulture = CultureInfo.InvariantCulture;
+                Loader.RegisterAssembly(Assembly.GetAssembly(typeof(GameContext)));
+                GameContext.Initialize(GameContextInitFlags.StoreBundle, null);
+                GameContext.Deinitialize();
+                Logger.WriteLine("Content caches built.");
+                Logger.WriteLogs();
+                return 0;
+            } catch (Exception e) {
+                Logger.LogCriticalException("Building content caches failed", e);
+                Logger.WriteLogs();
+                return 1;
+            }
+        }
+    }
+}
