@@ -35,6 +35,8 @@ namespace Dornenor.Core {
         /// tiles rather than chunks. It has to stay in step with ChunkZeroOffset and ChunkShift.
         /// </summary>
         public const int ChunkTileZeroOffset = 1 << 23;
+        /// <summary>Half a turn (180 degrees) in radians.</summary>
+        public const float Radiant180 = (float)Math.PI;
         /// <summary>
         /// (1 &lt;&lt; 21) - 1 = 2,097,151, which keeps the low 21 bits of a chunk coordinate.
         /// </summary>

@@ -20,7 +20,6 @@ using Dornenor.TileStates;
 using Dornenor.TileStates.Docks;
 using Dornenor.TileStates.Totems;
 using Dornenor.Tiles;
-using Dornenor.Village;
 
 namespace Dornenor.Destruction
 {

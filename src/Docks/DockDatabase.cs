@@ -9,7 +9,6 @@ using Dornenor.Draw;
 using Dornenor.Effects;
 using Dornenor.Logic;
 using Dornenor.Modding;
-using Dornenor.Sounds;
 using Dornenor.Voxel;
 
 namespace Dornenor.Docks

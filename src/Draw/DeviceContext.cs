@@ -568,6 +568,14 @@ namespace Dornenor.Draw {
 			ApplyShaderValue(TextureParameter, texture);
 		}
 
+		/// <summary>
+		/// Binds a texture to a named shader parameter, as SetTextureCube does for cube maps.
+		/// </summary>
+		public void SetTexture(string parameter, Texture2D texture) {
+			_shaderValues[parameter] = texture;
+			ApplyShaderValue(parameter, texture);
+		}
+
 		public void SetTextureCube(string parameter, TextureCube texture) {
 			_shaderValues[parameter] = texture;
 			ApplyShaderValue(parameter, texture);

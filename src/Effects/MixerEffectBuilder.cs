@@ -1,6 +1,5 @@
 using Plukit.Base;
 using Dornenor.Logic;
-using Dornenor.TileStates.Cooking;
 using Dornenor.TileStates.Docks;
 
 namespace Dornenor.Effects

@@ -5,7 +5,6 @@ using Dornenor.Draw;
 using Dornenor.Logic;
 using Dornenor.Rendering;
 using Dornenor.Sound;
-using Dornenor.TileStates.TextToSpeech;
 
 namespace Dornenor.Effects
 {

@@ -1,7 +1,6 @@
 using System;
 using Plukit.Base;
 using Dornenor.Core;
-using Dornenor.DataBinding;
 using Dornenor.Items;
 using Dornenor.Logic;
 

@@ -1,7 +1,6 @@
 using Plukit.Base;
 using Dornenor.Collections;
 using Dornenor.Effects;
-using Dornenor.Emitters;
 using Dornenor.Items;
 using Dornenor.Items.Harvesting.Axe;
 using Dornenor.Logic;
@@ -9,7 +8,6 @@ using Dornenor.Notifications;
 using Dornenor.Particles;
 using Dornenor.Player;
 using Dornenor.Rendering;
-using Dornenor.Sounds;
 using Dornenor.Tiles;
 using Constants = Dornenor.Core.Constants;
 

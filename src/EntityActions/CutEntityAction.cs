@@ -3,8 +3,6 @@ using Dornenor.Items;
 using Dornenor.Logic;
 using Dornenor.Rendering;
 using Dornenor.TileStates.Docks;
-using Dornenor.TileStates.Docks.Reactions;
-using Dornenor.TileStates.Docks.Sites;
 
 namespace Dornenor.EntityActions {
 	/// <summary>

@@ -2,10 +2,8 @@ using Dornenor.Items;
 using Dornenor.Items.Harvesting;
 using Dornenor.Logic;
 using Dornenor.Particles;
-using Dornenor.Sounds;
 using Dornenor.TileStates;
 using Dornenor.TileStates.Docks;
-using Dornenor.TileStates.Docks.Sites;
 using Dornenor.Tiles;
 
 namespace Dornenor.EntityActions {

@@ -1,11 +1,9 @@
 using Plukit.Base;
-using Dornenor.Emitters;
 using Dornenor.Items;
 using Dornenor.Logic;
 using Dornenor.Particles;
 using Dornenor.Player;
 using Dornenor.Rendering;
-using Dornenor.Sounds;
 using Dornenor.TileStates.Docks;
 
 namespace Dornenor.EntityActions

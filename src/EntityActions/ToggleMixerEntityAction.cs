@@ -1,7 +1,6 @@
 using Plukit.Base;
 using Dornenor.Logic;
 using Dornenor.Rendering;
-using Dornenor.Sounds;
 
 namespace Dornenor.EntityActions {
 

@@ -1,11 +1,9 @@
 using Plukit.Base;
 using Dornenor.Effects;
-using Dornenor.Emitters;
 using Dornenor.Items;
 using Dornenor.Logic;
 using Dornenor.Particles;
 using Dornenor.Rendering;
-using Dornenor.Sounds;
 using Dornenor.Tiles;
 
 namespace Dornenor.EntityActions {

@@ -4,7 +4,6 @@ using Plukit.Base;
 using Dornenor.Collections;
 using Dornenor.Core;
 using Dornenor.Draw;
-using Dornenor.FileFormat;
 using static Dornenor.Gfx.AnimationDatabase;
 using Dornenor.Voxel;
 using GameContext = Dornenor.GameContext;

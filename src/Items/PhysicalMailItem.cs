@@ -1,6 +1,5 @@
 using System;
 using Plukit.Base;
-using Dornenor.Animation;
 using Dornenor.Client;
 using Dornenor.Collections;
 using Dornenor.Core;

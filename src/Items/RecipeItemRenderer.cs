@@ -2,7 +2,6 @@ using System;
 using Plukit.Base;
 using Dornenor.Core;
 using Dornenor.Draw;
-using Dornenor.Inputs;
 using Dornenor.Logic;
 using Dornenor.Rendering;
 

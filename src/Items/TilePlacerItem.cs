@@ -16,7 +16,6 @@ using Dornenor.Rendering;
 using Dornenor.Server;
 using Dornenor.Tiles;
 using Dornenor.Translation;
-using Dornenor.Utils;
 
 namespace Dornenor.Items
 {

@@ -390,7 +390,7 @@ namespace Dornenor.Lod
 					_lodEnabled = Constants.LodEnabled;
 					Blob settings = BlobAllocator.Blob(keepMemory: true);
 					settings.SetBool("enabled", _lodEnabled);
-					connection.Write(Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.LodSettings, settings, null, ownBlobs: true));
+					connection.Write(Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.LodSettings, settings, null, writeDataFull: true));
 					Blob.Deallocate(ref settings);
 					if (!_lodEnabled)
 					{

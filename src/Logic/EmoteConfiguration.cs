@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Plukit.Base;
 using Dornenor.Core;
 using Dornenor.Effects;
-using Dornenor.Extensions;
 using Dornenor.Tiles;
 using Dornenor.Voxel;
 using Dornenor.Sound;

@@ -5,7 +5,6 @@ using System.Linq;
 using Plukit.Base;
 using Dornenor.Items;
 using Dornenor.Modding;
-using Dornenor.Calls;
 using Dornenor.Translation;
 using Dornenor.Utilities;
 using Dornenor.Rendering;

@@ -5,13 +5,11 @@ using Plukit.Base;
 using Dornenor.Behavior.Unlocks;
 using Dornenor.Collections;
 using Dornenor.Core;
-using Dornenor.Documents;
 using Dornenor.Items;
 using Dornenor.Items.ItemComponents;
 using Dornenor.Notifications;
 using Dornenor.Player;
 using Dornenor.TileStates.Docks;
-using Dornenor.Villages;
 using Constants = Dornenor.Core.Constants;
 
 namespace Dornenor.Logic

@@ -8,16 +8,10 @@ using Dornenor.Client;
 using Dornenor.Collections;
 using Dornenor.Core;
 using Dornenor.Draw;
-using Dornenor.Editor;
-using Dornenor.EntityPhysics;
 using Dornenor.Items;
-using Dornenor.Melody;
 using Dornenor.Network;
-using Dornenor.Scripting;
 using Dornenor.Tiles;
-using Dornenor.Tiles.TilePhysics;
 using Dornenor.Trace;
-using Dornenor.World;
 
 namespace Dornenor.Logic {
 	/// <summary>

@@ -3,11 +3,9 @@ using System.Runtime.ConstrainedExecution;
 using System.Runtime.Versioning;
 using Plukit.Base;
 using Dornenor.Core;
-using Dornenor.Editor;
 using Dornenor.Items;
 using Dornenor.Logic;
 using Dornenor.Tiles;
-using Dornenor.World;
 
 namespace Dornenor.Logic {
 	/// <summary>

@@ -7,7 +7,6 @@ using Dornenor.Gatherables;
 using Dornenor.Items;
 using Dornenor.Notifications;
 using Dornenor.Player;
-using Dornenor.Portal;
 using Dornenor.TileStates;
 using Dornenor.TileStates.Docks;
 using Plukit.Base;

@@ -9,7 +9,6 @@ using Dornenor.Core;
 using Dornenor.Draw;
 using Dornenor.Lod;
 using Dornenor.Logic;
-using Dornenor.Physics;
 using Dornenor.Player;
 using Dornenor.Sky;
 using Dornenor.Trace;

@@ -1,7 +1,6 @@
 using System;
 using Plukit.Base;
 using Dornenor.Core;
-using Dornenor.DayNight;
 using Dornenor.Effects;
 using Dornenor.Entities;
 using Dornenor.EntityActions;

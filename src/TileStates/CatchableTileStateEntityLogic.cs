@@ -4,7 +4,6 @@ using Plukit.Base;
 using Dornenor.Collections;
 using Dornenor.Core;
 using Dornenor.Effects;
-using Dornenor.Emitter;
 using Dornenor.Gatherables;
 using Dornenor.Items;
 using Dornenor.Logic;

@@ -2,7 +2,6 @@ namespace Dornenor.TileStates;
 
 using Dornenor.Client;
 using Dornenor.Draw;
-using Dornenor.Emitter;
 using Dornenor.Logic;
 using Plukit.Base;
 using Dornenor.Rendering;

@@ -2,15 +2,12 @@ using System;
 using Plukit.Base;
 using Dornenor.Core;
 using Dornenor.Effects;
-using Dornenor.Emitters;
 using Dornenor.EntityActions;
 using Dornenor.Gfx;
 using Dornenor.Items;
 using Dornenor.Logic;
-using Dornenor.Physics;
 using Dornenor.Player;
 using Dornenor.Tiles;
-using Dornenor.TileStates.Animation;
 
 namespace Dornenor.TileStates {
     /// <summary>

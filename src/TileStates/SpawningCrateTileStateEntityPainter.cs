@@ -7,7 +7,6 @@ using Dornenor.Draw;
 using Dornenor.FarmAnimals;
 using Dornenor.Gfx;
 using Dornenor.Logic;
-using Dornenor.Profiling;
 using Dornenor.Rendering;
 using Dornenor.Tiles;
 using Dornenor.Voxel;

@@ -427,7 +427,7 @@ namespace Dornenor.Tiles {
                     this._singularLighting.Lighting.G == this._singularLighting.Lighting.B &&
                     this._singularEmissive.Lighting.PackedValue == 0) {
                     stream.WriteVlq(9);
-                    stream.WriteByte((byte) GenerationLevel.MakeCompact());
+                    stream.WriteByte((byte) ChunkGenerationLevelHelper.MakeCompact(GenerationLevel));
                     stream.WriteByte(this._singularLighting.Lighting.R);
                     stream.WriteByte(this._singularLighting.Lighting.A);
                     stream.WriteVlqu(this._singular.Data);
@@ -1031,6 +1031,23 @@ namespace Dornenor.Tiles {
                                 Configuration = mapping[soffset[7].Data & 0xFFFF].V
                             };
                         }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Writes whether each of the 8×8×8 tiles is solid into a larger buffer, laid out as in
+        /// ReadTiles: x is contiguous from offset, z and y advance by the given strides.
+        /// </summary>
+        public unsafe void ReadSolid(bool* buffer, int offset, int zstride, int ystride) {
+            var mapping = GameContext.TileMapping;
+            for (var y = 0; y < 8; y++) {
+                for (var z = 0; z < 8; z++) {
+                    var dst = buffer + offset + y * ystride + z * zstride;
+                    for (var x = 0; x < 8; x++) {
+                        var tile = this._tiles == null ? this._singular : this._tiles[(y << 3 | z) << 3 | x];
+                        dst[x] = mapping[tile.Data & 0xFFFF].V.Solid;
                     }
                 }
             }

@@ -5,7 +5,6 @@ using System.Linq;
 using Plukit.Base;
 using Dornenor.Behaviour;
 using Dornenor.Client;
-using Dornenor.Clipboard;
 using Dornenor.Collections;
 using Dornenor.Core;
 using Dornenor.Draw;

@@ -5,9 +5,7 @@ using Plukit.Base;
 using Dornenor.Collections;
 using Dornenor.Core;
 using Dornenor.Logic;
-using Dornenor.Passage;
 using Dornenor.Tiles;
-using Dornenor.Timing;
 using Dornenor.WorldGen.Structures;
 
 namespace Dornenor.WorldGen {

@@ -2,14 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Plukit.Base;
-using Dornenor.Chunks;
 using Dornenor.Collections;
 using Dornenor.Core;
 using Dornenor.Effects;
 using Dornenor.Logic;
 using Dornenor.Rendering;
 using Dornenor.Tiles;
-using Dornenor.WorldGen.BuildingGenerators;
 using Dornenor.WorldGen.Structures;
 
 namespace Dornenor.WorldGen {

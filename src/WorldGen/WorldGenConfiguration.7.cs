@@ -6,13 +6,10 @@ using Plukit.Formats.Flux;
 using Simplex;
 using Dornenor.Collections;
 using Dornenor.Core;
-using Dornenor.Flux;
 using Dornenor.Logic;
 using Dornenor.Server;
 using Dornenor.Tiles;
-using Dornenor.WorldGen.Assets;
 using Dornenor.WorldGen.Structures;
-using Dornenor.WorldGen.Trees;
 using Constants=Dornenor.Core.Constants;
 using Extensions=Plukit.Base.Extensions;
 

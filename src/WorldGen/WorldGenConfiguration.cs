@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using Plukit.Base;
 using Simplex;
-using Dornenor.ActorHelpers;
 using Dornenor.Collections;
 using Dornenor.Core;
 using Dornenor.Gatherables;
@@ -13,7 +12,6 @@ using Dornenor.Logic;
 using Dornenor.Tiles;
 using Dornenor.Voxel;
 using VectorMath = Plukit.Base.VectorMath;
-using Random = Dornenor.Core.Random;
 
 namespace Dornenor.WorldGen {
     public partial class WorldGenConfiguration {

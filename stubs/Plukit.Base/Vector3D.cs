@@ -25,6 +25,13 @@ namespace Plukit.Base
 			Z = z;
 		}
 
+		public Vector3D(Vector3F value)
+		{
+			X = value.X;
+			Y = value.Y;
+			Z = value.Z;
+		}
+
 		public Vector3D(double value)
 		{
 			X = value;

@@ -262,7 +262,8 @@ namespace Plukit.Base
 		{
 			var a = FromHeading(u);
 			var b = FromHeading(v);
-			var cross = new Vector3I(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
+			// The face that quads wound clockwise along u then v are seen from: v x u.
+			var cross = new Vector3I(b.Y * a.Z - b.Z * a.Y, b.Z * a.X - b.X * a.Z, b.X * a.Y - b.Y * a.X);
 			return cross.MajorFacingDirection();
 		}
 

@@ -3,7 +3,6 @@ using Dornenor.Client;
 using Dornenor.Collections;
 using Dornenor.Core;
 using Dornenor.EntityActions;
-using Dornenor.ItemActions;
 using Dornenor.Logic;
 using Dornenor.Tiles;
 

@@ -10,7 +10,6 @@ using Dornenor.FarmAnimals;
 using Dornenor.Items.Gathering.Net;
 using Dornenor.Items.ItemComponents;
 using Dornenor.Logic;
-using Dornenor.OpenPlanets;
 using Dornenor.Rendering;
 using Dornenor.Tiles;
 

@@ -6,7 +6,6 @@ using Dornenor.EntityActions;
 using Dornenor.Farming;
 using Dornenor.FarmAnimals;
 using Dornenor.Logic;
-using Dornenor.OpenPlanets;
 using Dornenor.Rendering;
 using Dornenor.Tiles;
 

@@ -3,7 +3,6 @@ using Plukit.Base;
 using Dornenor.Core;
 using Dornenor.Draw;
 using Dornenor.Farming;
-using Dornenor.Parameters;
 using Dornenor.Particles;
 using Dornenor.Rendering;
 

@@ -3,7 +3,6 @@ using Plukit.Base;
 using Dornenor.Draw;
 using Dornenor.Farming;
 using Dornenor.Logic;
-using Dornenor.Parameters;
 using Dornenor.Particles;
 using Dornenor.Rendering;
 using Dornenor.Tiles;

@@ -9,8 +9,6 @@ using Dornenor.Entities;
 using Dornenor.Items.ItemComponents;
 using Dornenor.Logic;
 using Dornenor.Notifications;
-using Dornenor.Parts;
-using Dornenor.Piping;
 using Dornenor.Player;
 using Dornenor.Tiles;
 using ItemStack = Dornenor.Logic.ItemStack;

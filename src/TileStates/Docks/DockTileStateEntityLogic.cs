@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Plukit.Base;
 using static Dornenor.Allocator;
-using Dornenor.Audio;
 using Dornenor.Collections;
 using Dornenor.Core;
 using Dornenor.Crafting;

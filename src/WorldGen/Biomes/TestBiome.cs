@@ -5,7 +5,6 @@ using Simplex;
 using Dornenor.Behavior;
 using Dornenor.Collections;
 using Dornenor.Core;
-using Dornenor.Creatures;
 using Dornenor.Farming;
 using Dornenor.Items;
 using Dornenor.Server;

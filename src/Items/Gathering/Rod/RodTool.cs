@@ -7,7 +7,6 @@ using Dornenor.Core;
 using Dornenor.EntityActions;
 using Dornenor.Gatherables;
 using Dornenor.Logic;
-using Dornenor.Lua;
 using Dornenor.Notifications;
 using Dornenor.Particles;
 using Dornenor.Player;

@@ -1,5 +1,4 @@
 using Plukit.Base;
-using Dornenor.Assets;
 using Dornenor.AutoTiling;
 using Dornenor.Collections;
 using Dornenor.Core;
