@@ -1,14 +1,11 @@
-// Stands in for Plukit.Base.Wrapper<T> (the maker's base library): a reference box around one
-// value, so that it can be shared and replaced in place. Written from the callers in src/.
+// Stands in for Plukit.Base.Wrapper<T> (the maker's base library): a value-type box around one
+// value. Callers keep arrays of it (default element = empty, `default(Wrapper<T>)` clears a slot)
+// so that storing a reference into the array needs no covariance check. Written from the callers in src/.
 namespace Plukit.Base
 {
-	public class Wrapper<T>
+	public struct Wrapper<T>
 	{
 		public T Value;
-
-		public Wrapper()
-		{
-		}
 
 		public Wrapper(T value)
 		{
