@@ -36,6 +36,8 @@ namespace Dornenor {
 		private static extern bool SetProcessDPIAware();
 
 		public static void SignalDpiAware() {
+			// DPI awareness is a Windows process setting; the Kernel32/SHCore/user32 exports exist only there.
+			if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
 			try {
 				// Checks the export before calling it, so a system whose SHCore lacks it does not
 				// throw at the call.

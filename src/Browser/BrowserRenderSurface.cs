@@ -199,7 +199,8 @@ namespace Dornenor.Browser
             script.Append(function);
             script.Append("(");
             bool first = true;
-            foreach (var a in arguments)
+            // Call(name, null) binds to the params overload with a null array: no arguments.
+            foreach (var a in arguments ?? new string[0])
             {
                 if (!first) script.Append(",");
                 first = false;

@@ -21,6 +21,7 @@ namespace Dornenor.Input {
         /// result is cut at the first NUL, because the rest of the buffer is padding.
         /// </summary>
         private static string GetKeyboardLayoutName() {
+            if (!IsWindows) return "";
             StringBuilder name = new StringBuilder(new String(' ', 256));
             NativeMethods.GetKeyboardLayoutName(name);
             string lang = name.ToString();
@@ -39,10 +40,13 @@ namespace Dornenor.Input {
         /// CultureInfo accepts directly. 0x04090409, for example, gives 0x0409, which is en-US.
         /// </summary>
         private static string GetKeyboardLayoutLanguage() {
+            if (!IsWindows) return CultureInfo.InstalledUICulture.Name;
             return new CultureInfo(NativeMethods.GetKeyboardLayout(0).ToInt32() & 0xFFFF).Name;
         }
 
         private bool _autoDetectControlScheme;
+        // The user32 keyboard calls exist only on Windows; elsewhere the scan code names come from passes 1 and 4.
+        private static readonly bool IsWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
 
         private readonly Dictionary<GameLogicalButton, List<InputMapping>> _defaultGameLogicalMappings =
             new Dictionary<GameLogicalButton, List<InputMapping>>(GameLogicalButtonHelper.EqualityComparer);
@@ -111,7 +115,7 @@ namespace Dornenor.Input {
             // MAPVK_VSC_TO_VK_EX turns each scan code into a virtual key, and ToUnicode in pass 3
             // needs that virtual key.
             uint[] virtualKeys = new uint[256];
-            for (uint i = 0; i < 256; i++)
+            for (uint i = 0; IsWindows && i < 256; i++)
                 virtualKeys[i] = NativeMethods.MapVirtualKey(i, (uint)NativeMethods.MapVK.MAPVK_VSC_TO_VK_EX);
 
             // Follow the same preference order as Windows does for translating scancodes, which seems to be:
@@ -135,7 +139,7 @@ namespace Dornenor.Input {
             }
 
             // 2. Try and get the current keyboard layout name
-            for (int i = 0; i < 256; i++) {
+            for (int i = 0; IsWindows && i < 256; i++) {
                 var buffer = new StringBuilder(bufferSize);
                 // GetKeyNameText expects the scan code in bits 16 to 23 of lParam. Scan code 0x1E,
                 // for example, becomes 0x1E0000.
@@ -164,7 +168,7 @@ namespace Dornenor.Input {
             }
 
             // 3. Try and get the actual Unicode translation
-            for (uint i = 0; i < 256; i++) {
+            for (uint i = 0; IsWindows && i < 256; i++) {
                 var buffer = new StringBuilder(bufferSize);
                 NativeMethods.ToUnicode(virtualKeys[i], 0u, keyboardState, buffer, bufferSize, 0u);
 

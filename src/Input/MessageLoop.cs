@@ -24,6 +24,8 @@ namespace Dornenor.Input {
 			}
 
 			_handleMessage = handleMessage;
+			// Window procedures and IME contexts are Windows-only; elsewhere there is no procedure to replace.
+			if (Environment.OSVersion.Platform != PlatformID.Win32NT) { _initialized = true; return; }
 
 			// The delegate is kept in a static field and pinned with a GCHandle, because native
 			// code holds only the function pointer and would crash if the delegate were collected.

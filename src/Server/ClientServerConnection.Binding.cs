@@ -43,7 +43,7 @@ namespace Dornenor.Server {
 			Blob.Deallocate(ref blob);
 		}
 		public void HandshakeBegin(DataPacket packet, Timestep clockNow) {
-			if (_mode != ClientMode.Invalid) {
+			if (_mode != ClientMode.Pre) {
 				throw new InvalidOperationException("Incorrect state for this packet");
 			}
             var stream = _serverAuth.Handshake2(packet.CopyData());

@@ -288,7 +288,10 @@ namespace Dornenor.Translation {
 				var userPreferredLanguages = new List<string>(); // languages as defined by user in Windows 10; Control Panel -> Clock, Language and Region -> Language
 				// The first call passes a null buffer to get the needed size. The second call
 				// fills the buffer.
-				if (GetUserPreferredUILanguages(MUI_LANGUAGE_NAME, out languageCount, null, ref bufferSize)) {
+				// Kernel32 has the preferred list only on Windows; elsewhere the installed UI culture stands for it.
+				if (Environment.OSVersion.Platform != PlatformID.Win32NT) {
+					if (!String.IsNullOrEmpty(System.Globalization.CultureInfo.InstalledUICulture.Name)) userPreferredLanguages.Add(System.Globalization.CultureInfo.InstalledUICulture.Name);
+				} else if (GetUserPreferredUILanguages(MUI_LANGUAGE_NAME, out languageCount, null, ref bufferSize)) {
 					buffer.EnsureCapacity((int)bufferSize);
 					if (GetUserPreferredUILanguages(MUI_LANGUAGE_NAME, out languageCount, buffer, ref bufferSize)) {
 						// The buffer holds null-separated names, which can leave empty entries. An
