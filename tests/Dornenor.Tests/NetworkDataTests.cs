@@ -1,8 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 using Dornenor.Core;
 using Dornenor.Data;
 using Plukit.Base;
@@ -14,34 +10,15 @@ namespace Dornenor.Tests {
     /// connection arrives whole, with its kind and blob, on the other.
     /// </summary>
     public class NetworkDataTests {
-        internal static int FreePort() {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
-        internal static T WaitFor<T>(Func<T> poll, Action pump = null) where T : class {
-            var watch = Stopwatch.StartNew();
-            while (watch.Elapsed < TimeSpan.FromSeconds(20)) {
-                if (pump != null) pump();
-                var result = poll();
-                if (result != null) return result;
-                Thread.Sleep(5);
-            }
-            throw new TimeoutException("Nothing arrived");
-        }
-
         [Fact]
         public void PacketCrossesLoopbackBothWays() {
-            Constants.PortNumber = FreePort();
+            Constants.PortNumber = Programs.FreePort();
             var server = new NetworkDataServer(true, false, null, null);
             server.Start();
             try {
                 var client = NetworkDataClient.Connect("127.0.0.1:" + Constants.PortNumber);
                 bool p2p;
-                var accepted = WaitFor(() => server.FetchNewConnection(out p2p), server.Update);
+                var accepted = Programs.WaitFor(() => server.FetchNewConnection(out p2p), server.Update);
 
                 var blob = BlobAllocator.Blob(true);
                 blob.SetString("message", "hello farm");
@@ -49,7 +26,7 @@ namespace Dornenor.Tests {
                 blob.FetchBlob("nested").SetBool("ripe", true);
                 client.Write(Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.ConsoleMessage, blob));
 
-                var received = WaitFor(() => accepted.Read(), server.Update);
+                var received = Programs.WaitFor(() => accepted.Read(), server.Update);
                 Assert.Equal(DataPacketKind.ConsoleMessage, received.Kind);
                 Assert.Equal("hello farm", received.Blob.GetString("message"));
                 Assert.Equal(1234567890123L, received.Blob.GetLong("coins"));
@@ -58,7 +35,7 @@ namespace Dornenor.Tests {
                 var reply = BlobAllocator.Blob(true);
                 reply.SetString("answer", "welcome");
                 accepted.Write(Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.ConsoleMessage, reply));
-                var back = WaitFor(() => client.Read());
+                var back = Programs.WaitFor(() => client.Read());
                 Assert.Equal("welcome", back.Blob.GetString("answer"));
                 client.Dispose();
                 accepted.Dispose();

@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Text;
 using Xunit;
 
@@ -25,6 +28,25 @@ namespace Dornenor.Tests {
         /// <summary>The game reads ./content_root.txt, so in-process code runs from out/ like the programs.</summary>
         public static void EnterOut() {
             Directory.SetCurrentDirectory(Out);
+        }
+
+        public static int FreePort() {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public static T WaitFor<T>(Func<T> poll, Action pump = null) where T : class {
+            var watch = Stopwatch.StartNew();
+            while (watch.Elapsed < TimeSpan.FromSeconds(20)) {
+                if (pump != null) pump();
+                var result = poll();
+                if (result != null) return result;
+                Thread.Sleep(5);
+            }
+            throw new TimeoutException("Nothing arrived");
         }
 
         public sealed class Running : IDisposable {
