@@ -1,5 +1,9 @@
 using System.IO;
+using System.Reflection;
 using System.Text.RegularExpressions;
+using Dornenor.Client;
+using Dornenor.Modes;
+using Plukit.Base;
 using Xunit;
 
 namespace Dornenor.Tests {
@@ -14,6 +18,25 @@ namespace Dornenor.Tests {
                 Assert.True(watch.Elapsed.TotalSeconds < 120 && !client.HasExited, "the client never controlled its player:\n" + client.Output);
                 System.Threading.Thread.Sleep(50);
             }
+        }
+
+        /// <summary>Started with no argument, the game loads the start menu and keeps running its loop.</summary>
+        [Fact]
+        public void ClientWithoutArgumentsReachesStartMenu() {
+            Programs.EnterOut();
+            MustBeOnRenderThread.MarkRenderThread();
+            Loader.RegisterAssembly(typeof(GameContext).Assembly);
+            var game = new DornenorGame(() => false, new CommandLineParser(new string[0]));
+            var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+            object mode = null;
+            for (var frame = 0; frame < 600; frame++) {
+                game.RunOneFrame();
+                mode = typeof(DornenorGame).GetField("_currentGameMode", flags).GetValue(game);
+                if (mode is StartMenu && (bool)typeof(StartMenu).GetField("_loaded", flags).GetValue(mode)) break;
+                System.Threading.Thread.Sleep(10);
+            }
+            Assert.IsType<StartMenu>(mode);
+            Assert.True((bool)typeof(StartMenu).GetField("_loaded", flags).GetValue(mode));
         }
 
         [Fact]
