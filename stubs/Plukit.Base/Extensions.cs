@@ -263,8 +263,10 @@ namespace Plukit.Base {
 
 	/// <summary>Checks on names the player types.</summary>
 	public static class Checks {
-		private const int MinStorageNameLength = 1;
-		private const int MaxStorageNameLength = 64;
+		// GameContext.ContentPath refuses a storage name that fails IsValidServername as not "between
+		// 3 and 16 characters long"; the start menu's too-short/too-long checks share these bounds.
+		private const int MinStorageNameLength = 3;
+		private const int MaxStorageNameLength = 16;
 
 		/// <summary>3 to 32 letters, digits, '_', '-' or '.'.</summary>
 		public static bool IsValidUsername(string name) {
@@ -276,11 +278,11 @@ namespace Plukit.Base {
 		}
 
 		/// <summary>
-		/// A name that can be a folder name on every system: not empty or too long, no path or
+		/// A name that can be a folder name on every system: not too short or too long, no path or
 		/// reserved characters, not only dots or spaces, no leading or trailing space.
 		/// </summary>
 		public static bool IsValidServername(string name) {
-			if (string.IsNullOrEmpty(name) || IsLocalContentStorageNameTooLong(name)) return false;
+			if (IsLocalContentStorageNameTooShort(name) || IsLocalContentStorageNameTooLong(name)) return false;
 			if (name.Trim() != name || name.Trim('.', ' ').Length == 0) return false;
 			foreach (var c in name) {
 				if (c < 32 || "<>:\"/\\|?*".IndexOf(c) >= 0) return false;

@@ -22,6 +22,7 @@ namespace Dornenor.Tests {
         public long PlayerId;
         private readonly string _storage;
         private readonly string _credentials;
+        private readonly bool _keep;
 
         /// <summary>Content and bundle only, as a joining client has them before its world loads.</summary>
         public static void ClientSideContext() {
@@ -32,6 +33,14 @@ namespace Dornenor.Tests {
             _contextReady = true;
         }
 
+        private static bool Listening(int port) {
+            try {
+                using (new System.Net.Sockets.TcpClient("127.0.0.1", port)) return true;
+            } catch (System.Net.Sockets.SocketException) {
+                return false;
+            }
+        }
+
         public static DataPacket Packet(DataPacketKind kind, MemoryStream data) {
             return Allocator.DataPacketAllocator.Allocate().Initialize(kind, data, false);
         }
@@ -40,14 +49,16 @@ namespace Dornenor.Tests {
             return Allocator.DataPacketAllocator.Allocate().Initialize(kind, blob, (Blob)null, true);
         }
 
-        public JoinedClient(string serverArguments = "") {
+        /// <param name="storage">A world (and player) to start again later: Dispose then keeps both; DeleteWorld removes them.</param>
+        public JoinedClient(string serverArguments = "", string storage = null, string server = "Dornenor.Server.exe") {
             ClientSideContext();
             var port = Programs.FreePort();
-            _storage = "Test" + port;
-            _credentials = Path.Combine(Path.GetTempPath(), "dornenor-test-" + port);
+            _keep = storage != null;
+            _storage = storage ?? "Test" + port;
+            _credentials = Path.Combine(Path.GetTempPath(), "dornenor-test-" + _storage);
             Directory.CreateDirectory(_credentials);
-            Server = new Programs.Running("Dornenor.Server.exe", "--local --port=" + port + " --storage=" + _storage + " --name=" + _storage + " " + serverArguments);
-            Server.WaitFor("Listening on");
+            Server = new Programs.Running(server, "--local --port=" + port + " --storage=" + _storage + " --name=" + _storage + " " + serverArguments);
+            Programs.WaitFor(() => Listening(port) ? Server : null);
             var auth = new ClientAuth(_credentials);
             Assert.True(auth.ValidCredentials());
             Connection = NetworkDataClient.Connect("127.0.0.1:" + port);
@@ -113,9 +124,14 @@ namespace Dornenor.Tests {
         public void Dispose() {
             Connection.Dispose();
             Server.Dispose();
-            var world = Path.Combine(Programs.Root, "LocalContent", _storage);
+            if (!_keep) DeleteWorld(_storage);
+        }
+
+        public static void DeleteWorld(string storage) {
+            var world = Path.Combine(Programs.Root, "LocalContent", storage);
             if (Directory.Exists(world)) Directory.Delete(world, true);
-            Directory.Delete(_credentials, true);
+            var credentials = Path.Combine(Path.GetTempPath(), "dornenor-test-" + storage);
+            if (Directory.Exists(credentials)) Directory.Delete(credentials, true);
         }
     }
 }

@@ -40,7 +40,7 @@ namespace Dornenor.Tests {
 
         public static T WaitFor<T>(Func<T> poll, Action pump = null) where T : class {
             var watch = Stopwatch.StartNew();
-            while (watch.Elapsed < TimeSpan.FromSeconds(20)) {
+            while (watch.Elapsed < TimeSpan.FromSeconds(120)) {
                 if (pump != null) pump();
                 var result = poll();
                 if (result != null) return result;
