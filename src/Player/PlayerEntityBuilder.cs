@@ -3,10 +3,10 @@ using Dornenor.Logic;
 namespace Dornenor.Player
 {
     /// <summary>
-    /// Registers the logic of the "player" entity kind, the kind Universe gives the entity it
+    /// Registers the logic and painter of the "player" entity kind, the kind Universe gives the entity it
     /// creates for each joining connection.
     /// </summary>
-    internal sealed class PlayerEntityBuilder : IEntityLogicBuilder2
+    internal sealed class PlayerEntityBuilder : IEntityPainterBuilder, IEntityLogicBuilder2
     {
         public string Kind => KindCode;
 
@@ -15,6 +15,11 @@ namespace Dornenor.Player
         EntityLogic IEntityLogicBuilder.Instance(Entity entity, bool server)
         {
             return new PlayerEntityLogic(entity);
+        }
+
+        EntityPainter IEntityPainterBuilder.Instance()
+        {
+            return new PlayerEntityPainter();
         }
 
         public void Load()

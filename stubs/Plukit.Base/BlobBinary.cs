@@ -127,17 +127,25 @@ namespace Plukit.Base {
 			ulong header = ReadVlqu(stream);
 			bool full = (header & 1UL) != 0;
 			ulong count = header >> 1;
-			if (full) blob.Clear();
+			// A full blob replaces the contents, but a sub-blob that stays is refilled in place:
+			// callers keep references to sub-blobs (an entity's logic, physics and effects blobs).
+			var kept = full ? new HashSet<string>(StringComparer.Ordinal) : null;
 			for (ulong i = 0; i < count; i++) {
 				string key = ReadString(stream);
 				if (key == null) throw new InvalidDataException("Blob stream has an entry without a key.");
+				if (kept != null) kept.Add(key);
 				int kind = ReadByte(stream);
 				if (kind == KindDeleted) {
 					blob.Delete(key);
-				} else if (kind == KindChanges) {
+				} else if (kind == KindChanges || kind == KindBlob) {
 					Read(blob.FetchBlob(key), stream, depth + 1);
 				} else {
 					ReadValue(blob.InternalFetchEntry(key), kind, stream, depth);
+				}
+			}
+			if (kept != null) {
+				foreach (var key in blob.KeyValueIteratable.Keys) {
+					if (!kept.Contains(key)) blob.Delete(key);
 				}
 			}
 		}

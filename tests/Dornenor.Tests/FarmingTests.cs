@@ -1,0 +1,102 @@
+using System.Diagnostics;
+using System.IO;
+using Dornenor.Data;
+using Dornenor.Items.Pricing;
+using Plukit.Base;
+using Xunit;
+
+namespace Dornenor.Tests {
+    public class FarmingTests {
+        private const string Plant = "dornenor.plant.crop.Turnip";
+
+        /// <summary>The player's entity blob as the client keeps it: each update packet applied in turn.</summary>
+        private sealed class PlayerView {
+            private readonly JoinedClient _client;
+            public readonly Blob State = BlobAllocator.Blob(true);
+
+            public PlayerView(JoinedClient client) {
+                _client = client;
+            }
+
+            /// <summary>Sends extended actions the way the client's avatar packet carries them (before the avatar state).</summary>
+            public void Send(params Blob[] actions) {
+                var stream = new MemoryStream();
+                foreach (var action in actions) {
+                    stream.WriteByte(254);
+                    action.WriteFull(stream);
+                }
+                stream.WriteByte(252);
+                BlobAllocator.Blob(true).WriteFull(stream);
+                stream.Seek(0, SeekOrigin.Begin);
+                _client.Connection.Write(JoinedClient.Packet(DataPacketKind.AvatarUpdate, stream));
+            }
+
+            /// <summary>Applies updates of the player until its money reads the expected amount (or 20 s pass).</summary>
+            public long WaitMoney(long expected) {
+                long money = -1;
+                var watch = Stopwatch.StartNew();
+                while (money != expected && watch.Elapsed.TotalSeconds < 20) {
+                    var packet = _client.Next();
+                    if (packet.Kind == DataPacketKind.UpdateEntity && packet.Blob.GetLong("id") == _client.PlayerId) {
+                        packet.ApplyData(State);
+                        money = State.FetchBlob("inventory").GetLong("currency", -1);
+                    }
+                    packet.Recycle();
+                }
+                return money;
+            }
+        }
+
+        private static Blob Seed() {
+            var item = BlobAllocator.Blob(true);
+            item.SetString("kind", "dornenor.item.Seed");
+            item.SetString("plant", Plant);
+            return item;
+        }
+
+        private static Blob Buy(int quantity) {
+            var action = BlobAllocator.Blob(true);
+            action.SetString("action", "buyItem");
+            action.SetString("mode", "firstFreeSlot");
+            action.SetLong("quantity", quantity);
+            action.FetchBlob("item").MergeFrom(Seed());
+            return action;
+        }
+
+        private static Blob Sell(string amountType, int held) {
+            var action = BlobAllocator.Blob(true);
+            action.SetString("action", "sellItem");
+            action.SetLong("index", 0);
+            action.SetString("amountType", amountType);
+            action.SetLong("heldQuantity", held);
+            return action;
+        }
+
+        /// <summary>Shop: buying takes the price (value 10) in coins, selling gives the sell price (6), and a purchase the player cannot afford is refused.</summary>
+        [Fact]
+        public void BuyingTakesCoinsSellingGivesThemAndTooDearIsRefused() {
+            using (var client = new JoinedClient()) {
+                var view = new PlayerView(client);
+                view.Send(Buy(2));
+                Assert.Equal(80, view.WaitMoney(80));
+                view.Send(Sell("single", 2));
+                Assert.Equal(86, view.WaitMoney(86));
+                // 9 seeds cost 90 of the 86 coins: refused, nothing charged and nothing given,
+                // so selling everything left in the slot brings only the one seed's price.
+                view.Send(Buy(9), Sell("all", 99));
+                Assert.Equal(92, view.WaitMoney(92));
+            }
+        }
+
+        /// <summary>Prices: a computed price rounds up to four significant digits, and a zero or negative one is free.</summary>
+        [Fact]
+        public void PricesRoundUpToFourSignificantDigits() {
+            Assert.Equal(6, PricingManager.ConvertToFourSigLeadingDigits(5.992f));
+            Assert.Equal(10, PricingManager.ConvertToFourSigLeadingDigits(10f));
+            Assert.Equal(12350, PricingManager.ConvertToFourSigLeadingDigits(12345.6f));
+            Assert.Equal(1001, PricingManager.ConvertToFourSigLeadingDigits(1000.01f));
+            Assert.Equal(0, PricingManager.ConvertToFourSigLeadingDigits(0f));
+            Assert.Equal(0, PricingManager.ConvertToFourSigLeadingDigits(-3f));
+        }
+    }
+}
