@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using Dornenor;
 using Dornenor.Data;
 using Dornenor.Items.Pricing;
 using Plukit.Base;
@@ -97,6 +98,24 @@ namespace Dornenor.Tests {
             Assert.Equal(1001, PricingManager.ConvertToFourSigLeadingDigits(1000.01f));
             Assert.Equal(0, PricingManager.ConvertToFourSigLeadingDigits(0f));
             Assert.Equal(0, PricingManager.ConvertToFourSigLeadingDigits(-3f));
+        }
+
+        /// <summary>Growth: a planted Turnip seed needs watering, grows one stage to "grown", and the grown stage grows no further.</summary>
+        [Fact]
+        public void PlantedSeedGrowsOneStageThenStops() {
+            Programs.EnterOut();
+            Loader.RegisterAssembly(typeof(GameContext).Assembly);
+            GameContext.Initialize(GameContextInitFlags.None, null);
+            var plant = GameContext.PlantDatabase.Get(Plant);
+            var random = new DeterministicRandom(7);
+            var seed = plant.MakePlantedSeed(random);
+            Assert.True(GameContext.PlantDatabase.IsGrowable(seed));
+            Assert.True(GameContext.PlantDatabase.RequiresWatering(seed));
+            Assert.Equal("seed", plant.GetGrowthStage(seed).Code);
+            Assert.True(plant.CanGrow(seed));
+            var grown = plant.MakeGrowTile(seed, random);
+            Assert.Equal("grown", plant.GetGrowthStage(grown).Code);
+            Assert.False(plant.CanGrow(grown));
         }
     }
 }
