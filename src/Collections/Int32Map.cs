@@ -19,27 +19,6 @@ namespace Dornenor.Collections
         private int _freeList;
         private int _freeCount;
 
-        public int Count
-        {
-            // _count is the high-water mark of used entries, including the freed ones.
-            get { return _count - _freeCount; }
-        }
-
-        public TValue this[int key]
-        {
-            get
-            {
-                int index = FindEntry(key);
-                if (index < 0)
-                    ThrowHelper.KeyNotFoundException();
-                return _entries[index].Value;
-            }
-            set
-            {
-                Insert(key, value, false);
-            }
-        }
-
         public Int32Map() : this(0) {}
 
         public Int32Map(int capacity)
@@ -66,11 +45,6 @@ namespace Dornenor.Collections
             _count = 0;
             _freeCount = 0;
             ++_version;
-        }
-
-        public bool ContainsKey(int key)
-        {
-            return FindEntry(key) >= 0;
         }
 
         private int FindEntry(int key)
@@ -183,49 +157,6 @@ namespace Dornenor.Collections
             _entries = destEntries;
         }
 
-        /// <summary>
-        /// Replaces the contents of result with every value, in storage order.
-        /// </summary>
-        public void Entries(Lyst<TValue> result)
-        {
-            result.Clear();
-
-            foreach (var item in this)
-                result.Add(item.Value);
-        }
-
-        public bool Remove(int key)
-        {
-            if (_buckets != null)
-            {
-                int hashCode = key & int.MaxValue;
-                int targetBucket = hashCode % _buckets.Length;
-                int prevIndex = -1;
-                for (int index = _buckets[targetBucket]; index >= 0; index = _entries[index].Next)
-                {
-                    if (_entries[index].HashCode == hashCode && _entries[index].Key == key)
-                    {
-                        if (prevIndex < 0)
-                            _buckets[targetBucket] = _entries[index].Next;
-                        else
-                            _entries[prevIndex].Next = _entries[index].Next;
-                        // A -1 hash marks the entry free for enumeration and Resize. The key and
-                        // value are cleared so that references are not held.
-                        _entries[index].HashCode = -1;
-                        _entries[index].Next = _freeList;
-                        _entries[index].Key = default(int);
-                        _entries[index].Value = default(TValue);
-                        _freeList = index;
-                        ++_freeCount;
-                        ++_version;
-                        return true;
-                    }
-                    prevIndex = index;
-                }
-            }
-            return false;
-        }
-
         public bool TryGetValue(int key, out TValue value)
         {
             int index = FindEntry(key);
@@ -236,31 +167,6 @@ namespace Dornenor.Collections
             }
             value = default(TValue);
             return false;
-        }
-
-        /// <summary>
-        /// Replaces the value in place and returns the old one. It does not change the version, so
-        /// live enumerators keep working.
-        /// </summary>
-        public bool TrySwapValue(int key, TValue swapValue, out TValue value)
-        {
-            int index = FindEntry(key);
-            if (index >= 0)
-            {
-                value = _entries[index].Value;
-                _entries[index].Value = swapValue;
-                return true;
-            }
-            value = default(TValue);
-            return false;
-        }
-
-        internal TValue GetValueOrDefault(int key)
-        {
-            int index = FindEntry(key);
-            if (index >= 0)
-                return _entries[index].Value;
-            return default(TValue);
         }
 
         public Enumerator GetEnumerator()
@@ -284,8 +190,6 @@ namespace Dornenor.Collections
             private readonly int _version;
             private int _index;
             private KeyValuePair<int, TValue> _current;
-            internal const int DictEntry = 1;
-            internal const int KeyValuePair = 2;
 
             public void Reset()
             {
@@ -346,54 +250,6 @@ namespace Dornenor.Collections
             public int Next;
             public int Key;
             public TValue Value;
-        }
-
-        /// <summary>
-        /// Removes matching pairs while walking with a live enumerator. Removals are deferred until
-        /// the walk completes, so the version check holds.
-        /// </summary>
-        public void RemoveAllRecursive(Func<KeyValuePair<int, TValue>, bool> condition)
-        {
-            if (Count == 0)
-                return;
-            var itemIt = GetEnumerator();
-            if (itemIt.MoveNext()) RecursiveRemoveAll(condition, ref itemIt, 0);
-        }
-
-        private void RecursiveRemoveAll(Func<KeyValuePair<int, TValue>, bool> condition,
-                ref Enumerator enumerator, int depth)
-        {
-            // Beyond 100 nested matches, the remaining matches are gathered into a list instead of
-            // recursing, which bounds stack depth.
-            if (depth > 100)
-            {
-                var toRemove = new Lyst<int>();
-
-                do
-                {
-                    if (condition(enumerator.Current))
-                    {
-                        toRemove.Add(enumerator.Current.Key);
-                    }
-                } while (enumerator.MoveNext());
-
-                foreach (var remove in toRemove)
-                    Remove(remove);
-
-                return;
-            }
-
-            // Skips non-matching pairs from the enumerator's current position, and returns when
-            // the walk ends.
-            while (!condition(enumerator.Current))
-                if (!enumerator.MoveNext()) return;
-
-            var valueToMove = enumerator.Current.Key;
-            // Recurses for later matches first, so this key is removed only after enumeration has
-            // finished.
-            if (enumerator.MoveNext()) RecursiveRemoveAll(condition, ref enumerator, depth + 1);
-
-            Remove(valueToMove);
         }
     }
 }

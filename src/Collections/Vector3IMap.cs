@@ -68,11 +68,6 @@ namespace Dornenor.Collections
             ++_version;
         }
 
-        public bool ContainsKey(Vector3I key)
-        {
-            return FindEntry(key) >= 0;
-        }
-
         private int FindEntry(Vector3I key)
         {
             if (_buckets != null)
@@ -183,17 +178,6 @@ namespace Dornenor.Collections
             _entries = destEntries;
         }
 
-        /// <summary>
-        /// Replaces the contents of result with every value, in storage order.
-        /// </summary>
-        public void Entries(Lyst<TValue> result)
-        {
-            result.Clear();
-
-            foreach (var item in this)
-                result.Add(item.Value);
-        }
-
         public bool Remove(Vector3I key)
         {
             if (_buckets != null)
@@ -238,31 +222,6 @@ namespace Dornenor.Collections
             return false;
         }
 
-        /// <summary>
-        /// Replaces the value in place and returns the old one. It does not change the version, so
-        /// live enumerators keep working.
-        /// </summary>
-        public bool TrySwapValue(Vector3I key, TValue swapValue, out TValue value)
-        {
-            int index = FindEntry(key);
-            if (index >= 0)
-            {
-                value = _entries[index].Value;
-                _entries[index].Value = swapValue;
-                return true;
-            }
-            value = default(TValue);
-            return false;
-        }
-
-        internal TValue GetValueOrDefault(Vector3I key)
-        {
-            int index = FindEntry(key);
-            if (index >= 0)
-                return _entries[index].Value;
-            return default(TValue);
-        }
-
         public Enumerator GetEnumerator()
         {
             return new Enumerator(this);
@@ -284,8 +243,6 @@ namespace Dornenor.Collections
             private readonly int _version;
             private int _index;
             private KeyValuePair<Vector3I, TValue> _current;
-            internal const int DictEntry = 1;
-            internal const int KeyValuePair = 2;
 
             public void Reset()
             {
@@ -346,54 +303,6 @@ namespace Dornenor.Collections
             public int Next;
             public Vector3I Key;
             public TValue Value;
-        }
-
-        /// <summary>
-        /// Removes matching pairs while walking with a live enumerator. Removals are deferred until
-        /// the walk completes, so the version check holds.
-        /// </summary>
-        public void RemoveAllRecursive(Func<KeyValuePair<Vector3I, TValue>, bool> condition)
-        {
-            if (Count == 0)
-                return;
-            var itemIt = GetEnumerator();
-            if (itemIt.MoveNext()) RecursiveRemoveAll(condition, ref itemIt, 0);
-        }
-
-        private void RecursiveRemoveAll(Func<KeyValuePair<Vector3I, TValue>, bool> condition,
-                ref Enumerator enumerator, int depth)
-        {
-            // Beyond 100 nested matches, the remaining matches are gathered into a list instead of
-            // recursing, which bounds stack depth.
-            if (depth > 100)
-            {
-                var toRemove = new Lyst<Vector3I>();
-
-                do
-                {
-                    if (condition(enumerator.Current))
-                    {
-                        toRemove.Add(enumerator.Current.Key);
-                    }
-                } while (enumerator.MoveNext());
-
-                foreach (var remove in toRemove)
-                    Remove(remove);
-
-                return;
-            }
-
-            // Skips non-matching pairs from the enumerator's current position, and returns when
-            // the walk ends.
-            while (!condition(enumerator.Current))
-                if (!enumerator.MoveNext()) return;
-
-            var valueToMove = enumerator.Current.Key;
-            // Recurses for later matches first, so this key is removed only after enumeration has
-            // finished.
-            if (enumerator.MoveNext()) RecursiveRemoveAll(condition, ref enumerator, depth + 1);
-
-            Remove(valueToMove);
         }
     }
 }

@@ -15,10 +15,6 @@ namespace Dornenor.Lod {
 			_keys = new HashSet<LodChunkKey>(LodChunkKeyComparer.Instance);
 		}
 
-		public int Count {
-			get { return _keys.Count; }
-		}
-
 		public bool Contains(LodChunkKey key) {
 			return _keys.Contains(key);
 		}
