@@ -1,8 +1,12 @@
 using System.Diagnostics;
 using System.IO;
 using Dornenor;
+using Dornenor.Core;
 using Dornenor.Data;
+using Dornenor.Items;
+using Dornenor.Items.ItemComponents;
 using Dornenor.Items.Pricing;
+using Dornenor.TileStates;
 using Plukit.Base;
 using Xunit;
 
@@ -116,6 +120,41 @@ namespace Dornenor.Tests {
             var grown = plant.MakeGrowTile(seed, random);
             Assert.Equal("grown", plant.GetGrowthStage(grown).Code);
             Assert.False(plant.CanGrow(grown));
+        }
+
+        private static Item Tool(string kind, string code) {
+            var blob = BlobAllocator.Blob(true);
+            blob.SetString("kind", kind);
+            blob.SetString("code", code);
+            var item = GameContext.ItemDatabase.SpawnItemOrThrow(blob, null);
+            Blob.Deallocate(ref blob);
+            return item;
+        }
+
+        /// <summary>Soil (farming.config as the server loads it): the hoe tills dirt under open sky into tilled dirt, which takes water and seeds, and the watering can's watered dirt dries back; all carry the dirt tile state the tools act through.</summary>
+        [Fact]
+        public void HoeTillsDirtAndTilledDirtTakesWater() {
+            Programs.EnterOut();
+            Loader.RegisterAssembly(typeof(GameContext).Assembly);
+            GameContext.Initialize(GameContextInitFlags.None, null);
+            var farming = GameContext.FarmingDatabase;
+            var dirt = GameContext.TileDatabase.GetTileConfiguration(Constants.DirtCode).MakeTile();
+            var sky = GameContext.TileDatabase.GetTileConfiguration(Constants.SkyCode).MakeTile();
+            Assert.True(Tool("dornenor.item.Hoe", HoeableComponent.RequiredToolCode).HasAssociatedToolComponent(dirt.Configuration.Components));
+            Assert.NotNull(Tool("dornenor.item.WateringCan", "dornenor.item.tool.WateringCan"));
+            Assert.True(farming.IsMaterialTillable(dirt.Configuration));
+            Assert.False(farming.IsMaterialWaterable(dirt.Configuration));
+            Assert.False(farming.IsValidMaterialAboveTillable(dirt));
+            var tilled = farming.MakeTilledMaterial(dirt, sky).Configuration;
+            Assert.True(farming.IsTilledMaterial(tilled));
+            Assert.True(farming.IsMaterialWaterable(tilled));
+            Assert.False(farming.IsWateredMaterial(tilled));
+            var watered = GameContext.TileDatabase.GetTileConfiguration("dornenor.tile.dirt.WateredDirt");
+            Assert.True(farming.IsWateredMaterial(watered));
+            Assert.True(farming.IsTilledMaterial(watered));
+            Assert.False(farming.IsMaterialWaterable(watered));
+            foreach (var soil in new[] { dirt.Configuration, tilled, watered })
+                Assert.Equal(DirtTileStateBuilder.KindCode(), soil.TileStateKind);
         }
     }
 }
