@@ -197,14 +197,14 @@ namespace Dornenor.Irc {
 
                                                 this._receiveEvent.Set();
                                             }
+                                        }
 
-                                            // Joins the channel when numeric 221 arrives;
-                                            // connection registration is taken as complete at that
-                                            // point.
-                                            if (parts.Length == 4 && parts[1] == "221") {
-                                                socket.Write("JOIN " + this._channel);
-                                            }
-
+                                        // Joins the channel when numeric 221 arrives;
+                                        // connection registration is taken as complete at that
+                                        // point.
+                                        var numeric = message.Split(new[] { ' ' }, 4);
+                                        if (numeric.Length == 4 && numeric[1] == "221") {
+                                            socket.Write("JOIN " + this._channel);
                                         }
 
                                         if (!noLog) Logger.WriteLine("irc< " + message);

@@ -1,0 +1,42 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Dornenor.Core;
+using Xunit;
+
+namespace Dornenor.Tests {
+    /// <summary>
+    /// The IRC bridge that ServerMainLoop starts when server.config enables "irc", against a listener
+    /// on loopback that speaks the registration part of IRC.
+    /// </summary>
+    public class IrcTests {
+        /// <summary>Registration answered with numeric 221: the bridge joins its channel.</summary>
+        [Fact]
+        public void BridgeJoinsItsChannelWhenRegistrationCompletes() {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var type = typeof(GameContext).Assembly.GetType("Dornenor.Irc.IrcConnector");
+            var bridge = (IDisposable)Activator.CreateInstance(type, "127.0.0.1", port, "farmbot", "#farm");
+            try {
+                var accept = listener.AcceptTcpClientAsync();
+                Assert.True(accept.Wait(TimeSpan.FromSeconds(30)), "the bridge never connected");
+                using (var client = accept.Result) {
+                    client.ReceiveTimeout = 20000;
+                    var stream = client.GetStream();
+                    var reader = new StreamReader(stream, Encoding.UTF8);
+                    Assert.StartsWith("NICK farmbot", reader.ReadLine());
+                    Assert.StartsWith("USER farmbot", reader.ReadLine());
+                    var answer = Encoding.UTF8.GetBytes(":irc.test 001 farmbot :Welcome\r\n:irc.test 221 farmbot +i\r\n");
+                    stream.Write(answer, 0, answer.Length);
+                    Assert.Equal("JOIN #farm", reader.ReadLine());
+                }
+            } finally {
+                bridge.Dispose();
+                listener.Stop();
+            }
+        }
+    }
+}
