@@ -71,7 +71,6 @@ namespace Dornenor {
 		/// </summary>
 		public static void Initialize(bool startDatabase, bool revalidate, string storageName) {
 			_storageName = storageName;
-			// Revalidate replaces LoadDefinitions rather than adding to it.
 			var flags = revalidate ? GameContextInitFlags.Revalidate : GameContextInitFlags.None;
 			// GameContext is set up before any server database is created.
 			GameContext.Initialize(flags, storageName);

@@ -1,7 +1,5 @@
-// The annotations that the game's own copy (Annotations.cs) and its users name but that the first
-// commit does not hold: PathReferenceAttribute (base of AspMvcViewAttribute and
-// AspMvcPartialViewAttribute), NotNullAttribute (used in Annotations.cs) and CanBeNullAttribute
-// (used by ReactionDatabase). Written from those users.
+// Annotations that Annotations.cs and its users name: PathReferenceAttribute (base of
+// AspMvcViewAttribute and AspMvcPartialViewAttribute), NotNullAttribute and CanBeNullAttribute.
 using System;
 
 namespace Dornenor.Annotations

@@ -24,8 +24,6 @@ namespace Dornenor.Input {
 				if (Mapping.ContainsKey(Values[i])) {
 					continue;
 				}
-				// Add throws on a duplicate key, so two enum names sharing one value would make
-				// the type initializer fail.
 				Mapping.Add(Values[i], Names[i]);
 				// Keys take the form "dornenor.gamePadAxis." plus the enum name.
 				TranslationKeys[Values[i]] = "dornenor.gamePadAxis." + Names[i];

@@ -8,11 +8,10 @@ namespace Dornenor.Rendering {
 		Inside,
 		Outline,
 		Overlay,
-		// Other names callers use for the normal world pass.
-		Default = Normal,
-		Regular = Normal,
-		Deferred = Normal,
-		World = Normal,
-		Map = Normal
+		Default,
+		Regular,
+		Deferred,
+		World,
+		Map
 	}
 }

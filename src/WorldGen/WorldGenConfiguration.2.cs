@@ -270,7 +270,7 @@ namespace Dornenor.WorldGen {
                         for (var i = 0; i < _biomeMap.Length; ++i) {
                             var location = To2D(i, Size.X) + Offset;
                             // Forest is checked first, then meadow; a cell that is neither becomes
-                            // flatland.
+                            // Normal.
                             _biomeMap[i] = IsForestV1(forestNoiseSource, location.X, location.Y) ? (byte)BiomeType.Forest : IsMeadowV1(forestNoiseSource, location.X, location.Y) ? (byte)BiomeType.Meadow : (byte)BiomeType.Normal;
                             _biomeStippleMap[i] = IsBiomeAllowedStippleV1(NoiseSource, location.X, location.Y);
                         }

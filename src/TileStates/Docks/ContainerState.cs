@@ -1,6 +1,6 @@
 namespace Dornenor.TileStates.Docks {
 	/// <summary>
-	/// Default is the last member, not the zero value; zero is Open.
+	/// Default is not the zero value; zero is Open.
 	/// </summary>
 	public enum ContainerState {
 		Open,
