@@ -68,20 +68,13 @@ namespace CefSharp {
         void SetSupportedSchemes(string[] schemes);
     }
 
-    /// <summary>Keeps what it is told; there are no cookies to store.</summary>
+    /// <summary>Accepts what it is told; there are no cookies to store.</summary>
     internal sealed class CookieManager : ICookieManager {
-        public string StoragePath { get; private set; }
-        public bool PersistSessionCookies { get; private set; }
-        public string[] SupportedSchemes { get; private set; }
-
         public bool SetStoragePath(string path, bool persistSessionCookies) {
-            StoragePath = path;
-            PersistSessionCookies = persistSessionCookies;
             return true;
         }
 
         public void SetSupportedSchemes(string[] schemes) {
-            SupportedSchemes = schemes == null ? new string[0] : (string[])schemes.Clone();
         }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for CefSharp's RequestContext and RequestContextSettings: the request context a
-// browser loads through. Registered scheme handler factories are kept by scheme and domain.
+// browser loads through. No request is made, so a registered scheme handler factory is accepted
+// and not kept.
 using System;
-using System.Collections.Generic;
 
 namespace CefSharp {
     public sealed class RequestContextSettings {
@@ -10,7 +10,6 @@ namespace CefSharp {
     }
 
     public sealed class RequestContext : IDisposable {
-        private readonly Dictionary<string, ISchemeHandlerFactory> _schemeHandlerFactories = new Dictionary<string, ISchemeHandlerFactory>();
         private readonly RequestContextSettings _settings;
         private bool _disposed;
 
@@ -19,25 +18,13 @@ namespace CefSharp {
             _settings = settings;
         }
 
-        /// <summary>
-        /// Registers (or replaces) the factory for requests to scheme://domain. Scheme and domain
-        /// are case-insensitive, as in URLs.
-        /// </summary>
         public bool RegisterSchemeHandlerFactory(string schemeName, string domainName, ISchemeHandlerFactory factory) {
             if (_disposed) throw new ObjectDisposedException("RequestContext");
-            if (string.IsNullOrEmpty(schemeName)) throw new ArgumentNullException("schemeName");
-            if (factory == null) throw new ArgumentNullException("factory");
-            _schemeHandlerFactories[Key(schemeName, domainName)] = factory;
             return true;
-        }
-
-        private static string Key(string schemeName, string domainName) {
-            return schemeName.ToLowerInvariant() + "://" + (domainName ?? "").ToLowerInvariant();
         }
 
         public void Dispose() {
             _disposed = true;
-            _schemeHandlerFactories.Clear();
         }
     }
 }

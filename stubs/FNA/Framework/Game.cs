@@ -39,7 +39,8 @@ namespace Microsoft.Xna.Framework {
         private const int MaxFixedStepsPerTick = 5;
 
         private readonly GameComponentCollection components = new GameComponentCollection();
-        private readonly GameServiceContainer services = new GameServiceContainer();
+        // The GraphicsDeviceManager made for this game registers itself here.
+        internal IGraphicsDeviceManager graphicsDeviceManager;
         private readonly GameWindow window = new GameWindow();
         private readonly GameTime gameTime = new GameTime();
         private readonly Stopwatch gameTimer = new Stopwatch();
@@ -65,7 +66,6 @@ namespace Microsoft.Xna.Framework {
         }
 
         public GameComponentCollection Components { get { return components; } }
-        public GameServiceContainer Services { get { return services; } }
         public GameWindow Window { get { return window; } }
         public bool IsFixedTimeStep { get; set; }
         public bool IsMouseVisible { get; set; }
@@ -97,10 +97,10 @@ namespace Microsoft.Xna.Framework {
             set { maxElapsedTime = value; }
         }
 
-        /// <summary>The device of the registered IGraphicsDeviceService, once it has been created.</summary>
+        /// <summary>The device of the registered GraphicsDeviceManager, once it has been created.</summary>
         public GraphicsDevice GraphicsDevice {
             get {
-                IGraphicsDeviceService service = (IGraphicsDeviceService)services.GetService(typeof(IGraphicsDeviceService));
+                IGraphicsDeviceService service = (IGraphicsDeviceService)graphicsDeviceManager;
                 if (service == null) {
                     throw new InvalidOperationException("No Graphics Device Service");
                 }
@@ -260,7 +260,7 @@ namespace Microsoft.Xna.Framework {
         }
 
         protected virtual bool BeginDraw() {
-            IGraphicsDeviceManager manager = (IGraphicsDeviceManager)services.GetService(typeof(IGraphicsDeviceManager));
+            IGraphicsDeviceManager manager = graphicsDeviceManager;
             return manager == null || manager.BeginDraw();
         }
 
@@ -275,7 +275,7 @@ namespace Microsoft.Xna.Framework {
 
         /// <summary>Presents the frame: with no window there is nothing to show.</summary>
         protected virtual void EndDraw() {
-            IGraphicsDeviceManager manager = (IGraphicsDeviceManager)services.GetService(typeof(IGraphicsDeviceManager));
+            IGraphicsDeviceManager manager = graphicsDeviceManager;
             if (manager != null) {
                 manager.EndDraw();
             }
@@ -324,7 +324,7 @@ namespace Microsoft.Xna.Framework {
                         disposable.Dispose();
                     }
                 }
-                IGraphicsDeviceManager manager = (IGraphicsDeviceManager)services.GetService(typeof(IGraphicsDeviceManager));
+                IGraphicsDeviceManager manager = graphicsDeviceManager;
                 IDisposable disposableManager = manager as IDisposable;
                 if (disposableManager != null) {
                     disposableManager.Dispose();
@@ -334,7 +334,7 @@ namespace Microsoft.Xna.Framework {
         }
 
         private void DoInitialize() {
-            IGraphicsDeviceManager manager = (IGraphicsDeviceManager)services.GetService(typeof(IGraphicsDeviceManager));
+            IGraphicsDeviceManager manager = graphicsDeviceManager;
             if (manager != null) {
                 manager.CreateDevice();
             }

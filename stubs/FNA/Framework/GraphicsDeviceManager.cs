@@ -29,8 +29,7 @@ namespace Microsoft.Xna.Framework {
             PreferredBackBufferFormat = SurfaceFormat.Color;
             PreferredDepthStencilFormat = DepthFormat.Depth24;
             SynchronizeWithVerticalRetrace = true;
-            game.Services.AddService(typeof(IGraphicsDeviceManager), this);
-            game.Services.AddService(typeof(IGraphicsDeviceService), this);
+            game.graphicsDeviceManager = this;
         }
 
         public GraphicsDevice GraphicsDevice { get { return graphicsDevice; } }
