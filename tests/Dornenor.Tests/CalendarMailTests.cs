@@ -106,12 +106,19 @@ namespace Dornenor.Tests {
             }
         }
 
-        /// <summary>The reward mail arrives by /mailcode; claiming gives its item, and a second claim gives nothing more.</summary>
+        /// <summary>
+        /// /checkMail with an empty mailbox says so; the reward mail arrives by /mailcode; claiming
+        /// gives its item, and a second claim gives nothing more; /createMail gives a mail item.
+        /// </summary>
         [Fact]
         public void MailByCodeIsClaimedOnce() {
             using (var player = new Player()) {
+                Assert.Equal("commands.success", player.Console("/checkMail"));
+                player.Until(p => player.Notified("dornenor.notifications.mail.NoMail"));
+
                 Assert.Equal("commands.mail.success", player.Console("/mailcode dornenor.mail.AchievementReward"));
                 player.Wait(l => l.GetLong("mailCount", 0) == 1);
+                Assert.Equal("commands.success", player.Console("/checkMail"));
                 player.RequestMail();
                 var mail = player.Logic.FetchBlob("mailbox").FetchBlob("0");
                 Assert.Equal("dornenor.mail.item", mail.GetString("kind"));
@@ -126,6 +133,9 @@ namespace Dornenor.Tests {
                 player.Command(ClaimMailItemsCommand.KindCode, b => { b.SetLong("offset", 0); b.SetLong("mail", 0); });
                 player.RequestMail();
                 Assert.Equal(1, player.Holds("dornenor.item.tool.WateringCan"));
+
+                Assert.Equal("commands.mail.success", player.Console("/createMail " + Me + " Hello Welcome"));
+                player.Until(p => player.Holds("dornenor.item.tool.Mail") == 1);
             }
         }
 
