@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using Dornenor.Data;
 using Dornenor.Player;
 using Plukit.Base;
@@ -15,95 +14,54 @@ namespace Dornenor.Tests {
     public class CalendarMailTests {
         private static readonly string Me = Environment.UserName;
 
-        private sealed class Player : IDisposable {
-            public readonly JoinedClient Client = new JoinedClient();
-            public readonly Blob Entity = BlobAllocator.Blob(true);
-            public readonly Blob WeatherState = BlobAllocator.Blob(true);
-            public Blob Logic => Entity.FetchBlob("logic");
-
-            public Player() {
-                try {
-                    Assert.Equal("commands.enablecheats.success", Console("/enablecheats"));
-                } catch {
-                    Client.Dispose();
-                    throw;
-                }
+        private static JoinedClient Join() {
+            var client = new JoinedClient();
+            try {
+                Assert.Equal("commands.enablecheats.success", client.Command("/enablecheats")[0]);
+            } catch {
+                client.Dispose();
+                throw;
             }
+            return client;
+        }
 
-            public void Dispose() {
-                Client.Dispose();
-            }
+        private static Blob Action(string action, Action<Blob> fill) {
+            var blob = BlobAllocator.Blob(true);
+            blob.SetString("action", action);
+            fill(blob);
+            return blob;
+        }
 
-            /// <summary>One extended action as PlayerFacade queues it, in the avatar packet (before the avatar state).</summary>
-            public void Command(string action, Action<Blob> fill = null) {
-                var blob = BlobAllocator.Blob(true);
-                blob.SetString("action", action);
-                if (fill != null) fill(blob);
-                var stream = new MemoryStream();
-                stream.WriteByte(254);
-                blob.WriteFull(stream);
-                stream.WriteByte(252);
-                BlobAllocator.Blob(true).WriteFull(stream);
-                stream.Seek(0, SeekOrigin.Begin);
-                Client.Connection.Write(JoinedClient.Packet(DataPacketKind.AvatarUpdate, stream));
-            }
+        private static Blob Logic(JoinedClient client) {
+            return client.Player.FetchBlob("logic");
+        }
 
-            public string Console(string line) {
-                var blob = BlobAllocator.Blob(true);
-                blob.SetString("message", line);
-                Client.Connection.Write(JoinedClient.Packet(DataPacketKind.ConsoleMessage, blob));
-                string response = null;
-                Until(p => { if (p.Kind == DataPacketKind.ConsoleResponse) response = p.Blob.GetString("response"); return response != null; });
-                return response;
-            }
+        /// <summary>True when the client's notification list holds one with this code.</summary>
+        private static bool Notified(JoinedClient client, string code) {
+            var list = Logic(client).FetchBlob("notifications");
+            for (var i = 0; i < list.GetLong("count", 0); i++)
+                if (list.FetchBlob(IntegerStrings.ToString(i)).GetString("code", "") == code) return true;
+            return false;
+        }
 
-            /// <summary>Reads packets (applying the player's updates) until done says so.</summary>
-            public void Until(Func<DataPacket, bool> done, int seconds = 60) {
-                var watch = Stopwatch.StartNew();
-                while (true) {
-                    Assert.True(watch.Elapsed.TotalSeconds < seconds, "the server never answered:\n" + Client.Server.Output);
-                    var packet = Client.Next();
-                    if ((packet.Kind == DataPacketKind.UpdateEntity || packet.Kind == DataPacketKind.CreateEntity) && packet.Blob.GetLong("id") == Client.PlayerId)
-                        packet.ApplyData(Entity);
-                    if (packet.Kind == DataPacketKind.WeatherUpdate)
-                        packet.ApplyData(WeatherState);
-                    var stop = done(packet);
-                    packet.Recycle();
-                    if (stop) return;
-                }
-            }
+        /// <summary>How many inventory entries name this item code.</summary>
+        private static int Holds(JoinedClient client, string itemCode) {
+            var text = client.Player.FetchBlob("inventory").ToString();
+            var count = 0;
+            for (var i = text.IndexOf(itemCode); i >= 0; i = text.IndexOf(itemCode, i + 1)) count++;
+            return count;
+        }
 
-            public void Wait(Func<Blob, bool> done) {
-                Until(p => done(Logic));
-            }
+        /// <summary>requestMail as MailboxController asks for the first page; waits for the new mailbox.</summary>
+        private static Blob RequestMail(JoinedClient client) {
+            var revision = Logic(client).GetLong("mailRevision", -1);
+            client.Avatar(Action(RequestMailCommand.KindCode, b => b.SetLong("offset", 0)));
+            client.Until(() => Logic(client).GetLong("mailRevision", -1) != revision, "mailbox");
+            return Logic(client).FetchBlob("mailbox");
+        }
 
-            /// <summary>True when the client's notification list holds one with this code.</summary>
-            public bool Notified(string code) {
-                var list = Logic.FetchBlob("notifications");
-                for (var i = 0; i < list.GetLong("count", 0); i++)
-                    if (list.FetchBlob(i.ToString()).GetString("code", "") == code) return true;
-                return false;
-            }
-
-            /// <summary>How many inventory entries name this item code.</summary>
-            public int Holds(string itemCode) {
-                var text = Entity.FetchBlob("inventory").ToString();
-                var count = 0;
-                for (var i = text.IndexOf(itemCode); i >= 0; i = text.IndexOf(itemCode, i + 1)) count++;
-                return count;
-            }
-
-            public void RequestMail() {
-                var revision = Logic.GetLong("mailRevision", -1);
-                Command(RequestMailCommand.KindCode, b => b.SetLong("offset", 0));
-                Wait(l => l.GetLong("mailRevision", -1) != revision);
-            }
-
-            /// <summary>Sends a weather command and waits until the client's weather state reads the expected code.</summary>
-            public void Weather(string command, string expected) {
-                Assert.EndsWith(".success", Console(command));
-                Until(p => WeatherState.GetString("weather", "") == expected, 20);
-            }
+        private static void Claim(JoinedClient client) {
+            client.Avatar(Action(ClaimMailItemsCommand.KindCode, b => { b.SetLong("offset", 0); b.SetLong("mail", 0); }));
         }
 
         /// <summary>
@@ -112,30 +70,28 @@ namespace Dornenor.Tests {
         /// </summary>
         [Fact]
         public void MailByCodeIsClaimedOnce() {
-            using (var player = new Player()) {
-                Assert.Equal("commands.success", player.Console("/checkMail"));
-                player.Until(p => player.Notified("dornenor.notifications.mail.NoMail"));
+            using (var client = Join()) {
+                Assert.Equal("commands.success", client.Command("/checkMail")[0]);
+                client.Until(() => Notified(client, "dornenor.notifications.mail.NoMail"), "no-mail notification");
 
-                Assert.Equal("commands.mail.success", player.Console("/mailcode dornenor.mail.AchievementReward"));
-                player.Wait(l => l.GetLong("mailCount", 0) == 1);
-                Assert.Equal("commands.success", player.Console("/checkMail"));
-                player.RequestMail();
-                var mail = player.Logic.FetchBlob("mailbox").FetchBlob("0");
+                Assert.Equal("commands.mail.success", client.Command("/mailcode dornenor.mail.AchievementReward")[0]);
+                client.Until(() => Logic(client).GetLong("mailCount", 0) == 1, "mail");
+                Assert.Equal("commands.success", client.Command("/checkMail")[0]);
+                var mail = RequestMail(client).FetchBlob("0");
                 Assert.Equal("dornenor.mail.item", mail.GetString("kind"));
                 Assert.False(mail.GetBool("claimed"));
-                Assert.Equal(0, player.Holds("dornenor.item.tool.WateringCan"));
+                Assert.Equal(0, Holds(client, "dornenor.item.tool.WateringCan"));
 
-                player.Command(ClaimMailItemsCommand.KindCode, b => { b.SetLong("offset", 0); b.SetLong("mail", 0); });
-                player.Until(p => player.Holds("dornenor.item.tool.WateringCan") == 1);
-                player.RequestMail();
-                Assert.True(player.Logic.FetchBlob("mailbox").FetchBlob("0").GetBool("claimed"));
+                Claim(client);
+                client.Until(() => Holds(client, "dornenor.item.tool.WateringCan") == 1, "claimed item");
+                Assert.True(RequestMail(client).FetchBlob("0").GetBool("claimed"));
 
-                player.Command(ClaimMailItemsCommand.KindCode, b => { b.SetLong("offset", 0); b.SetLong("mail", 0); });
-                player.RequestMail();
-                Assert.Equal(1, player.Holds("dornenor.item.tool.WateringCan"));
+                Claim(client);
+                RequestMail(client);
+                Assert.Equal(1, Holds(client, "dornenor.item.tool.WateringCan"));
 
-                Assert.Equal("commands.mail.success", player.Console("/createMail " + Me + " Hello Welcome"));
-                player.Until(p => player.Holds("dornenor.item.tool.Mail") == 1);
+                Assert.Equal("commands.mail.success", client.Command("/createMail " + Me + " Hello Welcome")[0]);
+                client.Until(() => Holds(client, "dornenor.item.tool.Mail") == 1, "mail item");
             }
         }
 
@@ -145,27 +101,49 @@ namespace Dornenor.Tests {
         /// </summary>
         [Fact]
         public void DroppingAnItemUnlocksTheStarterAchievement() {
-            using (var player = new Player()) {
-                Assert.Equal("commands.spawnItem.success", player.Console("/spawnitem dornenor.item.tool.Hoe"));
-                player.Until(p => player.Holds("dornenor.item.tool.Hoe") == 1);
-                Assert.False(player.Notified("dornenor.notifications.AchievementUnlocked"));
+            using (var client = Join()) {
+                Assert.Equal("commands.spawnItem.success", client.Command("/spawnitem dornenor.item.tool.Hoe")[0]);
+                client.Until(() => Holds(client, "dornenor.item.tool.Hoe") == 1, "hoe");
+                Assert.False(Notified(client, "dornenor.notifications.AchievementUnlocked"));
 
-                player.Command("dropItem", b => { b.SetLong("index", 0); b.SetLong("commandId", 1); });
-                player.Until(p => player.Notified("dornenor.notifications.AchievementUnlocked"));
+                client.Avatar(Action("dropItem", b => { b.SetLong("index", 0); b.SetLong("commandId", 1); }));
+                client.Until(() => Notified(client, "dornenor.notifications.AchievementUnlocked"), "achievement notification");
 
-                Assert.Equal("commands.success", player.Console("/forceAchievement dornenor.achievement.ThrowBall"));
-                Assert.Equal("commands.forceAchievement.noSuchAchievement", player.Console("/forceAchievement dornenor.achievement.Nothing"));
+                Assert.Equal("commands.success", client.Command("/forceAchievement dornenor.achievement.ThrowBall")[0]);
+                Assert.Equal("commands.forceAchievement.noSuchAchievement", client.Command("/forceAchievement dornenor.achievement.Nothing")[0]);
             }
         }
 
         /// <summary>/snow, /thunder and /sun each send the clients the weather they switch to.</summary>
         [Fact]
         public void WeatherCommandsReachTheClient() {
-            using (var player = new Player()) {
-                player.Weather("/snow", "dornenor.weather.LightSnow");
-                player.Weather("/thunder", "dornenor.weather.Thunderstorm");
-                player.Weather("/sun", "dornenor.weather.Sunny.Spring");
+            using (var client = Join()) {
+                var weather = BlobAllocator.Blob(true);
+                foreach (var change in new[] { new[] { "snow", "dornenor.weather.LightSnow" }, new[] { "thunder", "dornenor.weather.Thunderstorm" }, new[] { "sun", "dornenor.weather.Sunny.Spring" } }) {
+                    Assert.Equal("commands." + change[0] + ".success", client.Command("/" + change[0])[0]);
+                    var watch = Stopwatch.StartNew();
+                    while (weather.GetString("weather", "") != change[1]) {
+                        Assert.True(watch.Elapsed.TotalSeconds < 20, "no weather " + change[1]);
+                        var packet = client.NextOf(DataPacketKind.WeatherUpdate);
+                        packet.ApplyData(weather);
+                        packet.Recycle();
+                    }
+                }
             }
+        }
+
+        /// <summary>Reads packets until the calendar shows the day and the notification has come; returns that calendar.</summary>
+        private static Blob CalendarUntil(JoinedClient client, long day, string notification) {
+            Blob calendar = null;
+            var watch = Stopwatch.StartNew();
+            while (calendar == null || !Notified(client, notification)) {
+                Assert.True(watch.Elapsed.TotalSeconds < 60, "no day " + day + " with " + notification + ":\n" + client.Server.Output);
+                var packet = client.Next();
+                if (packet.Kind == DataPacketKind.CalendarUpdate && packet.Blob.GetLong("day") == day && packet.Blob.Contains("festivals"))
+                    calendar = packet.Blob.Clone();
+                packet.Recycle();
+            }
+            return calendar;
         }
 
         /// <summary>
@@ -174,20 +152,16 @@ namespace Dornenor.Tests {
         /// </summary>
         [Fact]
         public void FestivalStartsWhenTheCalendarReachesIt() {
-            using (var player = new Player()) {
-                Assert.Equal("commands.advanceTime.success", player.Console("/advanceTime 216"));
-                Blob calendar = null;
-                player.Until(p => {
-                    if (p.Kind == DataPacketKind.CalendarUpdate && p.Blob.Contains("festivals") && p.Blob.GetLong("day") == 9) calendar = p.Blob.Clone();
-                    return calendar != null && player.Notified("dornenor.notifications.festival.FestivalStarted");
-                });
+            using (var client = Join()) {
+                Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 216")[0]);
+                var calendar = CalendarUntil(client, 9, "dornenor.notifications.festival.FestivalStarted");
                 Assert.Equal("dornenor.season.Spring", calendar.GetString("seasonCode"));
                 var festival = calendar.FetchBlob("festivals").FetchBlob("0");
                 Assert.Equal("dornenor.festival.FlowerDay", festival.GetString("code"));
                 Assert.Equal(10, festival.FetchBlob("days").GetLong("0"));
 
-                Assert.Equal("commands.advanceTime.success", player.Console("/advanceTime 48"));
-                player.Until(p => player.Notified("dornenor.notifications.festival.FestivalEnded"));
+                Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 48")[0]);
+                client.Until(() => Notified(client, "dornenor.notifications.festival.FestivalEnded"), "festival end");
             }
         }
     }
