@@ -33,6 +33,8 @@ namespace Dornenor.Tests {
         public bool LookingAtTile, LookingAtEntity;
         public long EntityCursor;
         public int Slot;
+        /// <summary>Dock sites and reaction the client picked (avatar state key, e.g. "nearestFreeSite", "selectedReactionCode"); absent keys are sent empty.</summary>
+        public readonly Dictionary<string, string> Docking = new Dictionary<string, string>();
         private readonly EntityController _controller = new EntityController();
         private readonly Blob _avatar = BlobAllocator.Blob(true);
         private readonly Stopwatch _clock = Stopwatch.StartNew();
@@ -225,7 +227,7 @@ namespace Dornenor.Tests {
             _avatar.SetLong("entityCursor", EntityCursor);
             new ItemStack().Store(_avatar.FetchBlob("lookingAtDockedItem"));
             _avatar.SetLong("lookingAtDockedItemCount", 0);
-            foreach (var site in new[] { "dockedItemDockSite", "nearestFreeSite", "nearestSitSite", "nearestSite", "selectedReactionCode" }) _avatar.SetString(site, "");
+            foreach (var site in new[] { "dockedItemDockSite", "nearestFreeSite", "nearestSitSite", "nearestSite", "selectedReactionCode" }) _avatar.SetString(site, Docking.ContainsKey(site) ? Docking[site] : "");
             _avatar.SetLong("placementVariant", 0);
             _avatar.SetLong("placementRotation", 0);
             _avatar.SetLong("inventorySlot", Slot);

@@ -1,0 +1,138 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using Dornenor.Data;
+using Dornenor.Logic;
+using Dornenor.Tiles;
+using Plukit.Base;
+using Xunit;
+
+namespace Dornenor.Tests {
+    /// <summary>
+    /// Crafting, cooking and the recipe book, live: the player places a station, docks what it holds
+    /// (Main on a free site), crafts (Alt with the reaction the client picked) and takes the product
+    /// (Alt on the result site); the result is read from the dock and player entities the server sends.
+    /// </summary>
+    public class CraftingTests {
+        private const string Wood = "dornenor.item.crafting.Wood";
+        private const string Plank = "dornenor.item.crafting.Plank";
+
+        private static Vector3I Feet(JoinedClient client) {
+            var parts = client.Command("/position")[1].Trim('{', '}').Split(',').Select(p => double.Parse(p, CultureInfo.InvariantCulture)).ToArray();
+            return new Vector3I((int)Math.Floor(parts[0]), (int)Math.Floor(parts[1]), (int)Math.Floor(parts[2]));
+        }
+
+        /// <summary>The first non-Sky tile down a column two tiles beside the player.</summary>
+        private static Vector3I Ground(JoinedClient client) {
+            var at = Feet(client) + new Vector3I(2, 3, 0);
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            Func<string[]> tileAt = () => client.Command(string.Format("/tileAt {0},{1},{2}", at.X, at.Y, at.Z));
+            while (tileAt()[0] == "commands.tileAt.notFound") Assert.True(watch.Elapsed.TotalSeconds < 30, "chunk never loaded");
+            while (tileAt()[1] == "dornenor.tile.Sky") at -= new Vector3I(0, 1, 0);
+            return at;
+        }
+
+        private static int SlotOf(JoinedClient client, string key, string value) {
+            for (var slot = 0; slot < 40; slot++) {
+                var item = client.Item(slot);
+                if (item != null && item.GetString(key, "") == value) return slot;
+            }
+            return -1;
+        }
+
+        /// <summary>/spawntile's placer, aimed at the ground and clicked: the station stands on the spot above, and the client aims at it.</summary>
+        private static Vector3I PlaceStation(JoinedClient client, string tile) {
+            Assert.Equal("commands.spawnTile.success", client.Command("/spawntile " + tile)[0]);
+            client.Until(() => SlotOf(client, "tile", tile) >= 0, "placer");
+            client.Slot = SlotOf(client, "tile", tile);
+            client.Cursor = Ground(client);
+            client.Adjacent = client.Cursor + new Vector3I(0, 1, 0);
+            client.LookingAtTile = true;
+            Click(client, ControlAxis.Main);
+            client.Until(() => SlotOf(client, "tile", tile) < 0, "placer used up");
+            Idle(client);
+            client.Cursor = client.Adjacent;
+            client.Adjacent = client.Cursor + new Vector3I(0, 1, 0);
+            // The client subscribes to the chunks it shows, ClientWorldManager's ChunkSubscribe: the station's dock entity then reaches it.
+            var root = BlobAllocator.Blob(true);
+            root.FetchBlob("chunk").SetVector3I(new ChunkKey(client.Cursor).Vector3I());
+            client.Connection.Write(JoinedClient.Packet(DataPacketKind.ChunkSubscribe, root));
+            Blob.Deallocate(ref root);
+            return client.Cursor;
+        }
+
+        /// <summary>Press, then release: the client sends its avatar state every frame (here every 50 ms) until the server shows the axis in that state.</summary>
+        private static void Click(JoinedClient client, ControlAxis axis) {
+            Frames(client, () => client.Player.FetchBlob("inventory").GetLong("index", -1) == client.Slot, "slot " + client.Slot);
+            foreach (var force in new[] { 1f, 0f }) {
+                client.Forces[(int)axis] = force;
+                Frames(client, () => client.Player.FetchBlob("controller").FetchBlob(ControlAxisHelper.AsString(axis)).GetBool("down", false) == force > 0, axis + " " + force);
+            }
+        }
+
+        private static void Frames(JoinedClient client, Func<bool> done, string what) {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            do {
+                Assert.True(watch.Elapsed.TotalSeconds < 30, "no " + what + " within 30 s:\n" + client.Server.Output);
+                client.Avatar();
+                var frame = System.Diagnostics.Stopwatch.StartNew();
+                while (frame.ElapsedMilliseconds < 50) client.Next().Recycle();
+            } while (!done());
+        }
+
+        /// <summary>Until the player's last action (its end animation) is over, so the next press starts a new one.</summary>
+        private static void Idle(JoinedClient client) {
+            client.Until(() => client.Player.FetchBlob("logic").FetchBlob("actions").GetLong("count", 0) == 0, "player idle");
+        }
+
+        /// <summary>The docked item (code and count) on a site of the station's dock entity, as the client keeps it; null before the entity arrives or when the site is empty.</summary>
+        private static Tuple<string, long> Docked(JoinedClient client, string tile, int site) {
+            foreach (var entity in client.Entities.Values) {
+                var logic = entity.FetchBlob("logic");
+                if (logic.GetString("tile", "") != tile) continue;
+                var data = logic.FetchBlob("dockSites").FetchBlob(IntegerStrings.ToString(site));
+                if (data.GetLong("dockedItemsLength", 0) == 0) return null;
+                var docked = data.FetchBlob("dockedItem");
+                return Tuple.Create(docked.FetchBlob("item").GetString("code", ""), docked.GetLong("dockCount", 0));
+            }
+            return null;
+        }
+
+        /// <summary>Docks the held stack on the named site: Main while the client shows it as the nearest free site.</summary>
+        private static void Dock(JoinedClient client, string item, string site) {
+            client.Until(() => SlotOf(client, "code", item) >= 0, item);
+            client.Slot = SlotOf(client, "code", item);
+            client.Docking["nearestFreeSite"] = site;
+            client.Docking["nearestSite"] = site;
+            Click(client, ControlAxis.Main);
+            client.Until(() => SlotOf(client, "code", item) < 0, item + " docked");
+            client.Docking.Clear();
+            Idle(client);
+        }
+
+        /// <summary>Crafting: two Wood docked on the crafting station, Alt with the Plank reaction selected uses them up and puts a Plank on the result site; Alt there takes it into the inventory.</summary>
+        [Fact]
+        public void DockedIngredientsCraftIntoTheProduct() {
+            const string station = "dornenor.tile.crafting.CraftingStation";
+            using (var client = new JoinedClient()) {
+                client.Command("/enablecheats");
+                PlaceStation(client, station);
+                Assert.Equal("commands.giveRecipeItems.success", client.Command("/giveRecipeItems dornenor.recipe.crafting.Plank")[0]);
+                Dock(client, Wood, "left");
+                client.Until(() => Equals(Docked(client, station, 0), Tuple.Create(Wood, 2L)), "two Wood on the left site");
+
+                client.Docking["nearestSite"] = "right";
+                client.Docking["selectedReactionCode"] = "dornenor.reaction.crafting.Plank";
+                Click(client, ControlAxis.Alt);
+                client.Until(() => Equals(Docked(client, station, 2), Tuple.Create(Plank, 1L)) && Docked(client, station, 0) == null, "Plank on the result site, Wood used up");
+                Idle(client);
+
+                client.Docking.Clear();
+                client.Docking["dockedItemDockSite"] = "result";
+                client.Docking["nearestSite"] = "right";
+                Click(client, ControlAxis.Alt);
+                client.Until(() => SlotOf(client, "code", Plank) >= 0 && Docked(client, station, 2) == null, "Plank taken into the inventory");
+            }
+        }
+    }
+}
