@@ -87,15 +87,15 @@ namespace Dornenor.Tests {
 
         /// <summary>The docked item (code and count) on a site of the station's dock entity, as the client keeps it; null before the entity arrives or when the site is empty.</summary>
         private static Tuple<string, long> Docked(JoinedClient client, string tile, int site) {
-            foreach (var entity in client.Entities.Values) {
-                var logic = entity.FetchBlob("logic");
-                if (logic.GetString("tile", "") != tile) continue;
-                var data = logic.FetchBlob("dockSites").FetchBlob(IntegerStrings.ToString(site));
-                if (data.GetLong("dockedItemsLength", 0) == 0) return null;
-                var docked = data.FetchBlob("dockedItem");
-                return Tuple.Create(docked.FetchBlob("item").GetString("code", ""), docked.GetLong("dockCount", 0));
-            }
-            return null;
+            var data = DockSite(client, tile, site);
+            if (data == null || data.GetLong("dockedItemsLength", 0) == 0) return null;
+            var docked = data.FetchBlob("dockedItem");
+            return Tuple.Create(docked.FetchBlob("item").GetString("code", ""), docked.GetLong("dockCount", 0));
+        }
+
+        private static Blob DockSite(JoinedClient client, string tile, int site) {
+            var dock = client.Entities.Values.FirstOrDefault(entity => entity.FetchBlob("logic").GetString("tile", "") == tile);
+            return dock == null ? null : dock.FetchBlob("logic").FetchBlob("dockSites").FetchBlob(IntegerStrings.ToString(site));
         }
 
         /// <summary>Docks the held stack on the named site: Main while the client shows it as the nearest free site.</summary>
@@ -129,6 +129,8 @@ namespace Dornenor.Tests {
 
                 client.Docking.Clear();
                 client.Docking["dockedItemDockSite"] = "result";
+                client.LookingAtDockedItem = DockSite(client, station, 2).FetchBlob("dockedItem").FetchBlob("item");
+                client.LookingAtDockedItemCount = 1;
                 client.Docking["nearestSite"] = "right";
                 Click(client, ControlAxis.Alt);
                 client.Until(() => SlotOf(client, "code", Plank) >= 0 && Docked(client, station, 2) == null, "Plank taken into the inventory");

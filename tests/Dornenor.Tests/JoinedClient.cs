@@ -35,6 +35,9 @@ namespace Dornenor.Tests {
         public int Slot;
         /// <summary>Dock sites and reaction the client picked (avatar state key, e.g. "nearestFreeSite", "selectedReactionCode"); absent keys are sent empty.</summary>
         public readonly Dictionary<string, string> Docking = new Dictionary<string, string>();
+        /// <summary>The docked item (its item blob, as the dock entity shows it) and count under the cursor; null: none.</summary>
+        public Blob LookingAtDockedItem;
+        public long LookingAtDockedItemCount;
         private readonly EntityController _controller = new EntityController();
         private readonly Blob _avatar = BlobAllocator.Blob(true);
         private readonly Stopwatch _clock = Stopwatch.StartNew();
@@ -225,8 +228,8 @@ namespace Dornenor.Tests {
             _avatar.SetBool("swimming", false);
             _avatar.SetBool("mapMode", false);
             _avatar.SetLong("entityCursor", EntityCursor);
-            new ItemStack().Store(_avatar.FetchBlob("lookingAtDockedItem"));
-            _avatar.SetLong("lookingAtDockedItemCount", 0);
+            if (LookingAtDockedItem == null) new ItemStack().Store(_avatar.FetchBlob("lookingAtDockedItem")); else _avatar.FetchBlob("lookingAtDockedItem").AssignFrom(LookingAtDockedItem);
+            _avatar.SetLong("lookingAtDockedItemCount", LookingAtDockedItemCount);
             foreach (var site in new[] { "dockedItemDockSite", "nearestFreeSite", "nearestSitSite", "nearestSite", "selectedReactionCode" }) _avatar.SetString(site, Docking.ContainsKey(site) ? Docking[site] : "");
             _avatar.SetLong("placementVariant", 0);
             _avatar.SetLong("placementRotation", 0);
