@@ -15,7 +15,8 @@ namespace Dornenor.Tests {
     /// </summary>
     public class CraftingTests {
         private const string Wood = "dornenor.item.crafting.Wood";
-        private const string Plank = "dornenor.item.crafting.Plank";
+        private const string Stone = "dornenor.item.crafting.Stone";
+        private const string Post = "dornenor.item.crafting.Post";
 
         private static Vector3I Feet(JoinedClient client) {
             var parts = client.Command("/position")[1].Trim('{', '}').Split(',').Select(p => double.Parse(p, CultureInfo.InvariantCulture)).ToArray();
@@ -80,6 +81,13 @@ namespace Dornenor.Tests {
             } while (!done());
         }
 
+        private static bool Notified(JoinedClient client, string code) {
+            var notifications = client.Player.FetchBlob("logic").FetchBlob("notifications");
+            for (var i = 0; i < notifications.GetLong("count", 0); i++)
+                if (notifications.FetchBlob(IntegerStrings.ToString(i)).GetString("code", "") == code) return true;
+            return false;
+        }
+
         /// <summary>Until the player's last action (its end animation) is over, so the next press starts a new one.</summary>
         private static void Idle(JoinedClient client) {
             client.Until(() => client.Player.FetchBlob("logic").FetchBlob("actions").GetLong("count", 0) == 0, "player idle");
@@ -110,30 +118,72 @@ namespace Dornenor.Tests {
             Idle(client);
         }
 
-        /// <summary>Crafting: two Wood docked on the crafting station, Alt with the Plank reaction selected uses them up and puts a Plank on the result site; Alt there takes it into the inventory.</summary>
+        /// <summary>Crafting: Wood docked alone makes nothing (Alt with no reaction the client could pick: NotACraft, the Wood stays); with Stone beside it, Alt with the Post reaction selected uses both up and puts a Post on the result site; Alt there takes it into the inventory.</summary>
         [Fact]
         public void DockedIngredientsCraftIntoTheProduct() {
             const string station = "dornenor.tile.crafting.CraftingStation";
             using (var client = new JoinedClient()) {
                 client.Command("/enablecheats");
                 PlaceStation(client, station);
-                Assert.Equal("commands.giveRecipeItems.success", client.Command("/giveRecipeItems dornenor.recipe.crafting.Plank")[0]);
+                Assert.Equal("commands.giveRecipeItems.success", client.Command("/giveRecipeItems dornenor.recipe.crafting.Post")[0]);
                 Dock(client, Wood, "left");
-                client.Until(() => Equals(Docked(client, station, 0), Tuple.Create(Wood, 2L)), "two Wood on the left site");
+                client.Until(() => Equals(Docked(client, station, 0), Tuple.Create(Wood, 1L)), "Wood on the left site");
 
                 client.Docking["nearestSite"] = "right";
-                client.Docking["selectedReactionCode"] = "dornenor.reaction.crafting.Plank";
                 Click(client, ControlAxis.Alt);
-                client.Until(() => Equals(Docked(client, station, 2), Tuple.Create(Plank, 1L)) && Docked(client, station, 0) == null, "Plank on the result site, Wood used up");
+                client.Until(() => Notified(client, "dornenor.notifications.crafting.NotACraft"), "NotACraft");
+                Idle(client);
+                Assert.Null(Docked(client, station, 2));
+
+                Dock(client, Stone, "right");
+                client.Docking["nearestSite"] = "right";
+                client.Docking["selectedReactionCode"] = "dornenor.reaction.crafting.Post";
+                Click(client, ControlAxis.Alt);
+                client.Until(() => Equals(Docked(client, station, 2), Tuple.Create(Post, 1L)) && Docked(client, station, 0) == null && Docked(client, station, 1) == null, "Post on the result site, Wood and Stone used up");
                 Idle(client);
 
                 client.Docking.Clear();
                 client.Docking["dockedItemDockSite"] = "result";
+                client.Docking["nearestSite"] = "right";
                 client.LookingAtDockedItem = DockSite(client, station, 2).FetchBlob("dockedItem").FetchBlob("item");
                 client.LookingAtDockedItemCount = 1;
-                client.Docking["nearestSite"] = "right";
                 Click(client, ControlAxis.Alt);
-                client.Until(() => SlotOf(client, "code", Plank) >= 0 && Docked(client, station, 2) == null, "Plank taken into the inventory");
+                client.Until(() => SlotOf(client, "code", Post) >= 0 && Docked(client, station, 2) == null, "Post taken into the inventory");
+            }
+        }
+
+        /// <summary>Cooking: an Egg docked on the cooking station starts its timed reaction at once (the station is busy); a second later the FriedEgg lies on the result site.</summary>
+        [Fact]
+        public void DockedIngredientCooksIntoTheDish() {
+            const string station = "dornenor.tile.crafting.CookingStation";
+            using (var client = new JoinedClient()) {
+                client.Command("/enablecheats");
+                PlaceStation(client, station);
+                Assert.Equal("commands.giveRecipeItems.success", client.Command("/giveRecipeItems dornenor.recipe.crafting.FriedEgg")[0]);
+                Dock(client, "dornenor.item.crafting.Egg", "left");
+                client.Until(() => Equals(Docked(client, station, 2), Tuple.Create("dornenor.item.crafting.FriedEgg", 1L)) && Docked(client, station, 0) == null, "FriedEgg on the result site");
+            }
+        }
+
+        private static long Learnt(JoinedClient client, string type, int index, string code) {
+            var book = client.Player.FetchBlob("recipeBook");
+            return book.FetchBlob(type + "Recipes").GetString(IntegerStrings.ToString(index), "") == code ? book.GetLong(type + "Count", 0) : -1;
+        }
+
+        /// <summary>Recipe book: a new player knows the starter Plank; reading the Post scroll (Main) learns Post, notifies and uses the scroll up; /giveallrecipes teaches the cooking recipe too.</summary>
+        [Fact]
+        public void RecipesUnlockAndReachTheClient() {
+            using (var client = new JoinedClient()) {
+                client.Until(() => Learnt(client, "crafting", 0, "dornenor.recipe.crafting.Plank") == 1, "starter Plank recipe");
+                client.Command("/enablecheats");
+                Assert.Equal("commands.spawnItem.success", client.Command("/spawnitem {\\\"kind\\\":\\\"dornenor.item.Recipe\\\",\\\"recipe\\\":\\\"dornenor.recipe.crafting.Post\\\"}")[0]);
+                client.Until(() => SlotOf(client, "recipe", "dornenor.recipe.crafting.Post") >= 0, "Post scroll");
+                client.Slot = SlotOf(client, "recipe", "dornenor.recipe.crafting.Post");
+                Click(client, ControlAxis.Main);
+                client.Until(() => Learnt(client, "crafting", 1, "dornenor.recipe.crafting.Post") == 2 && Notified(client, "dornenor.notifications.recipeLearnt"), "Post learnt");
+                client.Until(() => SlotOf(client, "recipe", "dornenor.recipe.crafting.Post") < 0, "scroll used up");
+                Assert.Equal("commands.giveallrecipes.success", client.Command("/giveallrecipes")[0]);
+                client.Until(() => Learnt(client, "cooking", 0, "dornenor.recipe.crafting.FriedEgg") == 1 && client.Player.FetchBlob("recipeBook").GetLong("craftingCount", 0) == 2, "every recipe");
             }
         }
     }
