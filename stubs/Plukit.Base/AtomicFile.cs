@@ -7,8 +7,8 @@ using System.Text;
 
 namespace Plukit.Base {
 	/// <summary>
-	/// Every write goes to "&lt;path&gt;.new" first, is flushed to disk, and then renamed over the
-	/// target in one step, so the target holds either the old or the new content. Reads take the
+	/// Every write goes to a temporary file of its own, "&lt;path&gt;.&lt;unique&gt;.new", first, is flushed
+	/// to disk, and then renamed over the target in one step, so the target holds either the old or the new content. Reads take the
 	/// whole file at once.
 	/// </summary>
 	public static class AtomicFile {
@@ -83,7 +83,7 @@ namespace Plukit.Base {
 			path = Native(path);
 			var dir = Path.GetDirectoryName(Path.GetFullPath(path));
 			if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-			var temp = path + TempSuffix;
+			var temp = path + "." + Guid.NewGuid().ToString("N") + TempSuffix;
 			using (var file = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None)) {
 				write(file);
 				file.Flush(true);
@@ -94,8 +94,13 @@ namespace Plukit.Base {
 		/// <summary>Renames source to destination in one step, replacing destination.</summary>
 		private static void Replace(string source, string destination) {
 			if (!File.Exists(destination)) {
-				File.Move(source, destination);
-				return;
+				try {
+					File.Move(source, destination);
+					return;
+				} catch (IOException) {
+					// Another writer put the destination there first: replace it as below.
+					if (!File.Exists(destination)) throw;
+				}
 			}
 			try {
 				File.Replace(source, destination, null);
@@ -115,11 +120,13 @@ namespace Plukit.Base {
 			Replace(source, destination);
 		}
 
-		/// <summary>Deletes the file (and a leftover temporary file); a missing file is not an error.</summary>
+		/// <summary>Deletes the file (and leftover temporary files); a missing file is not an error.</summary>
 		public static void Delete(string path) {
 			path = Native(path);
 			if (File.Exists(path)) File.Delete(path);
-			if (File.Exists(path + TempSuffix)) File.Delete(path + TempSuffix);
+			var dir = Path.GetDirectoryName(Path.GetFullPath(path));
+			if (!Directory.Exists(dir)) return;
+			foreach (var temp in Directory.GetFiles(dir, Path.GetFileName(path) + ".*" + TempSuffix)) File.Delete(temp);
 		}
 
 		internal static bool Exists(string path) {
