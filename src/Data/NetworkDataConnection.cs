@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Net.Sockets;
@@ -19,6 +20,7 @@ namespace Dornenor.Data {
 		private bool _localConnection;
 		private readonly MemoryStream _sendCombineBuffer = new MemoryStream(sendCombineBufferSize);
 		private const int sendCombineBufferSize = 65536;
+		private const int disconnectGraceMilliseconds = 2000;
 
 		public NetworkDataConnection(Socket socket, IDisposable owner, bool local) {
 			_owner = owner;
@@ -217,7 +219,17 @@ namespace Dornenor.Data {
 							Send(sendPacket.DataStream.GetBuffer(), (int)dataStart, dataLength);
 						}
 
+						var disconnect = sendPacket.Kind == DataPacketKind.Disconnect;
 						sendPacket.Recycle();
+						if(disconnect) {
+							// The Disconnect that ServerFail queued is the last packet: the client gets a moment
+							// to read it and close, then the connection ends.
+							SendFlush();
+							var waited = Stopwatch.StartNew();
+							while(!Closed() && waited.ElapsedMilliseconds < disconnectGraceMilliseconds) Thread.Sleep(10);
+							Close();
+							break;
+						}
 					}
 
 					SendFlush();

@@ -23,6 +23,8 @@ namespace Dornenor.Tests {
         private readonly string _storage;
         private readonly string _credentials;
         private readonly bool _keep;
+        private readonly int _port;
+        private readonly JoinedClient _host;
 
         /// <summary>Content and bundle only, as a joining client has them before its world loads.</summary>
         public static void ClientSideContext() {
@@ -50,14 +52,16 @@ namespace Dornenor.Tests {
         }
 
         /// <param name="storage">A world (and player) to start again later: Dispose then keeps both; DeleteWorld removes them.</param>
-        public JoinedClient(string serverArguments = "", string storage = null, string server = "Dornenor.Server.exe") {
+        /// <param name="host">Joins the host's server as another player (credentials of storage) instead of starting one.</param>
+        public JoinedClient(string serverArguments = "", string storage = null, string server = "Dornenor.Server.exe", JoinedClient host = null) {
             ClientSideContext();
-            var port = Programs.FreePort();
+            _host = host;
+            var port = _port = host != null ? host._port : Programs.FreePort();
             _keep = storage != null;
             _storage = storage ?? "Test" + port;
             _credentials = Path.Combine(Path.GetTempPath(), "dornenor-test-" + _storage);
             Directory.CreateDirectory(_credentials);
-            Server = new Programs.Running(server, "--local --port=" + port + " --storage=" + _storage + " --name=" + _storage + " " + serverArguments);
+            Server = host != null ? host.Server : new Programs.Running(server, "--local --port=" + port + " --storage=" + _storage + " --name=" + _storage + " " + serverArguments);
             Programs.WaitFor(() => Listening(port) ? Server : null);
             var auth = new ClientAuth(_credentials);
             Assert.True(auth.ValidCredentials());
@@ -123,7 +127,7 @@ namespace Dornenor.Tests {
 
         public void Dispose() {
             Connection.Dispose();
-            Server.Dispose();
+            if (_host == null) Server.Dispose();
             if (!_keep) DeleteWorld(_storage);
         }
 

@@ -1,0 +1,93 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Dornenor.Auth;
+using Dornenor.Data;
+using Plukit.Base;
+using Xunit;
+
+namespace Dornenor.Tests {
+    /// <summary>
+    /// The client's screens, mods that Loader loads from the working folder, /kick, and AtomicFile.
+    /// </summary>
+    public class ScreensModsTests {
+        private static void Send(JoinedClient client, string line) {
+            var blob = BlobAllocator.Blob(true);
+            blob.SetString("message", line);
+            client.Connection.Write(JoinedClient.Packet(DataPacketKind.ConsoleMessage, blob));
+            Blob.Deallocate(ref blob);
+        }
+
+        private static string[] Command(JoinedClient client, string line) {
+            Send(client, line);
+            var packet = client.NextOf(DataPacketKind.ConsoleResponse);
+            // "server.playerJoin" and "server.playerLeave" come between the answers.
+            while (packet.Blob.GetString("response").StartsWith("server.")) {
+                packet.Recycle();
+                packet = client.NextOf(DataPacketKind.ConsoleResponse);
+            }
+            var parameters = packet.Blob.GetBlob("responseParams");
+            var answer = new string[1 + parameters.GetLong("count", 0)];
+            answer[0] = packet.Blob.GetString("response");
+            for (var i = 1; i < answer.Length; i++) answer[i] = parameters.GetBlob(IntegerStrings.ToString(i - 1)).GetString("param");
+            packet.Recycle();
+            return answer;
+        }
+
+        /// <summary>/kick: the server sends the kicked player the reason and ends its connection, even when that client keeps it open; it leaves /players.</summary>
+        [Fact]
+        public void KickEndsTheKickedPlayersConnection() {
+            using (var host = new JoinedClient()) {
+                var guestStorage = "Guest" + Programs.FreePort();
+                try {
+                    var credentials = Path.Combine(Path.GetTempPath(), "dornenor-test-" + guestStorage);
+                    Directory.CreateDirectory(credentials);
+                    using (new ClientAuth(credentials)) { }
+                    var file = Path.Combine(credentials, "credentials.json");
+                    File.WriteAllText(file, File.ReadAllText(file).Replace("\"" + Environment.UserName + "\"", "\"Guest\""));
+                    using (var guest = new JoinedClient("", guestStorage, host: host)) {
+                        Assert.Equal("commands.enablecheats.success", Command(host, "/enablecheats")[0]);
+                        Assert.Contains("Guest", Command(host, "/players")[1]);
+                        Assert.Equal(new[] { "commands.kick.success", "Guest" }, Command(host, "/kick Guest"));
+                        Assert.Contains("kicked", guest.NextOf(DataPacketKind.Disconnect).Blob.GetString("error"));
+                        Programs.WaitFor(() => {
+                            var packet = guest.Connection.Read();
+                            if (packet != null) packet.Recycle();
+                            return guest.Connection.Closed() ? guest : null;
+                        });
+                        Assert.Equal(new[] { "commands.players.success", Environment.UserName }, Command(host, "/players"));
+                    }
+                } finally {
+                    JoinedClient.DeleteWorld(guestStorage);
+                }
+            }
+        }
+
+        /// <summary>Writers at once on one file (two clients from one out/) each write through their own temporary file; the file ends whole.</summary>
+        [Fact]
+        public void AtomicFileWritersAtOnceEachUseTheirOwnTemporaryFile() {
+            var dir = Path.Combine(Path.GetTempPath(), "dornenor-atomic-" + Guid.NewGuid().ToString("N"));
+            var path = Path.Combine(dir, "options.json");
+            try {
+                var texts = Enumerable.Range(0, 8).Select(i => new string((char)('a' + i), 100000)).ToArray();
+                var failures = new System.Collections.Concurrent.ConcurrentQueue<Exception>();
+                var threads = texts.Select(text => new Thread(() => {
+                    try {
+                        for (var i = 0; i < 10; i++) AtomicFile.WriteText(path, text);
+                    } catch (Exception e) {
+                        failures.Enqueue(e);
+                    }
+                })).ToArray();
+                foreach (var thread in threads) thread.Start();
+                foreach (var thread in threads) thread.Join();
+                Assert.Empty(failures);
+                Assert.Contains(AtomicFile.ReadText(path), texts);
+                AtomicFile.Delete(path);
+                Assert.Empty(Directory.GetFiles(dir));
+            } finally {
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            }
+        }
+    }
+}
