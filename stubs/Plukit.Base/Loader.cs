@@ -9,14 +9,16 @@ using System.Reflection;
 
 namespace Plukit.Base {
 	/// <summary>
-	/// Keeps the assemblies registered with RegisterAssembly (the game, mods) and a block list of
-	/// assembly file names. Instance calls create one new instance of every non-abstract class
-	/// with a parameterless constructor, in a registered and not blocked assembly, that implements
-	/// (or derives from) the asked type.
+	/// Keeps the assemblies registered with RegisterAssembly (the game) and a block list of
+	/// assembly file names; each mod assembly ("*.mod") of the working folder that the block list
+	/// does not name is loaded too. Instance calls create one new instance of every non-abstract
+	/// class with a parameterless constructor, in a registered or mod assembly that is not
+	/// blocked, that implements (or derives from) the asked type.
 	/// </summary>
 	public static class Loader {
 		private static readonly List<Assembly> Assemblies = new List<Assembly>();
 		private static readonly HashSet<string> Blocked = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+		private static readonly Dictionary<string, Assembly> Mods = new Dictionary<string, Assembly>();
 
 		public static void RegisterAssembly(Assembly assembly) {
 			if (assembly == null) throw new ArgumentNullException("assembly");
@@ -26,8 +28,25 @@ namespace Plukit.Base {
 		}
 
 		private static Assembly[] RegisteredAssemblies() {
+			Assembly[] registered;
 			lock (Assemblies) {
-				return Assemblies.ToArray();
+				registered = Assemblies.ToArray();
+			}
+			return registered.Concat(ModAssemblies()).Distinct().ToArray();
+		}
+
+		/// <summary>The "*.mod" assemblies of the working folder that the block list does not name, each loaded once.</summary>
+		private static IEnumerable<Assembly> ModAssemblies() {
+			foreach (var file in Directory.GetFiles(Directory.GetCurrentDirectory(), "*.mod")) {
+				var name = Path.GetFileNameWithoutExtension(file);
+				lock (Blocked) {
+					if (Blocked.Contains(Path.GetFileName(file)) || Blocked.Contains(name) || Blocked.Contains(name + ".dll")) continue;
+				}
+				Assembly assembly;
+				lock (Mods) {
+					if (!Mods.TryGetValue(file, out assembly)) Mods[file] = assembly = Assembly.LoadFrom(file);
+				}
+				yield return assembly;
 			}
 		}
 

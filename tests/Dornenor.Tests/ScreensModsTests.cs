@@ -89,5 +89,56 @@ namespace Dornenor.Tests {
                 if (Directory.Exists(dir)) Directory.Delete(dir, true);
             }
         }
+
+        /// <summary>A mod as a player installs it: its assembly, renamed *.mod, in the working folder (out/).</summary>
+        private static string CompileMod(string name) {
+            var source = "using System; using Plukit.Base; using Dornenor.Items; using Dornenor.Logic; using Dornenor.Modding; using Dornenor.Tiles;\n" +
+                "public class " + name + " : IModHookV4 {\n" +
+                "  private bool _updated;\n" +
+                "  public void GameContextInitializeInit() { Console.WriteLine(\"" + name + ": GameContextInitializeInit\"); }\n" +
+                "  public void UniverseUpdateBefore(Universe universe, Timestep step) { if (!_updated) Console.WriteLine(\"" + name + ": UniverseUpdateBefore\"); _updated = true; }\n" +
+                "  public void GameContextInitializeBefore() {} public void GameContextInitializeAfter() {} public void GameContextDeinitialize() {}\n" +
+                "  public void GameContextReloadBefore() {} public void GameContextReloadAfter() {} public void UniverseUpdateAfter() {}\n" +
+                "  public void ClientContextInitializeInit() {} public void ClientContextInitializeBefore() {} public void ClientContextInitializeAfter() {}\n" +
+                "  public void ClientContextDeinitialize() {} public void ClientContextReloadBefore() {} public void ClientContextReloadAfter() {}\n" +
+                "  public void CleanupOldSession() {} public void Dispose() {}\n" +
+                "  public bool CanPlaceTile(Entity e, Vector3I l, Tile t, TileAccessFlags f) { return true; }\n" +
+                "  public bool CanReplaceTile(Entity e, Vector3I l, Tile t, TileAccessFlags f) { return true; }\n" +
+                "  public bool CanRemoveTile(Entity e, Vector3I l, TileAccessFlags f) { return true; }\n" +
+                "  public bool CanInteractWithTile(Entity e, Vector3F l, Tile t) { return true; }\n" +
+                "  public bool CanInteractWithEntity(Entity e, Entity l) { return true; }\n" +
+                "}\n";
+            var path = Path.Combine(Programs.Out, name + ".mod");
+            var options = new System.CodeDom.Compiler.CompilerParameters(new[] { "System.dll", Path.Combine(Programs.Out, "Dornenor.dll"), Path.Combine(Programs.Out, "Plukit.Base.dll") }, path);
+            using (var compiler = new Microsoft.CSharp.CSharpCodeProvider()) {
+                var result = compiler.CompileAssemblyFromSource(options, source);
+                Assert.False(result.Errors.HasErrors, string.Join("\n", result.Output.Cast<string>()));
+            }
+            return path;
+        }
+
+        /// <summary>Mods: the server loads a *.mod of its working folder and calls its IModHookV4; once modblocklist.config names it, it is not loaded.</summary>
+        [Fact]
+        public void ModHookIsCalledUntilTheBlockListNamesIt() {
+            var name = "ModHook" + Programs.FreePort();
+            var mod = CompileMod(name);
+            var blocklist = Path.Combine(Programs.Root, "content", "modblocklist.config");
+            var original = File.ReadAllText(blocklist);
+            try {
+                using (var server = new Programs.Running("Dornenor.Server.exe", "--local --port=" + Programs.FreePort() + " --storage=" + name)) {
+                    server.WaitFor(name + ": GameContextInitializeInit");
+                    server.WaitFor(name + ": UniverseUpdateBefore");
+                }
+                File.WriteAllText(blocklist, "{ \"dlls\": [ \"" + name + ".mod\" ] }");
+                using (var server = new Programs.Running("Dornenor.Server.exe", "--local --port=" + Programs.FreePort() + " --storage=" + name)) {
+                    server.WaitFor("Listening on");
+                    Assert.DoesNotContain(name + ":", server.Output);
+                }
+            } finally {
+                File.WriteAllText(blocklist, original);
+                File.Delete(mod);
+                JoinedClient.DeleteWorld(name);
+            }
+        }
     }
 }
