@@ -1,8 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Dornenor.Auth;
+using Dornenor.Client;
+using Dornenor.Logic;
+using Dornenor.Modes;
 using Dornenor.Data;
 using Plukit.Base;
 using Xunit;
@@ -140,5 +144,73 @@ namespace Dornenor.Tests {
                 JoinedClient.DeleteWorld(name);
             }
         }
+
+        /// <summary>
+        /// Screens job: a client (Dornenor.Client's game, run in this process on this thread so the
+        /// test can act as its input) joins a running server; then what the inventory key does
+        /// (UserInput: GameMenu.ShowActive on the render thread) opens the inventory, and the client
+        /// goes on without landing on the error screen.
+        /// </summary>
+        [Fact]
+        public void InventoryAndTheOtherScreensOpenInAJoinedClient() {
+            var port = Programs.FreePort();
+            var storage = "Test" + port;
+            try {
+                using (var server = new Programs.Running("Dornenor.Server.exe", "--local --port=" + port + " --storage=" + storage)) {
+                    server.WaitFor("Listening on");
+                    Programs.EnterOut();
+                    MustBeOnRenderThread.MarkRenderThread();
+                    Loader.RegisterAssembly(typeof(GameContext).Assembly);
+                    var game = new DornenorGame(() => false, new CommandLineParser(new[] { "-disableSteam", "-connect", "127.0.0.1:" + port }));
+                    var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+                    Func<object> mode = () => typeof(DornenorGame).GetField("_currentGameMode", flags).GetValue(game);
+                    Func<EntityId> controlled = () => {
+                        var loop = mode() as ClientMainLoop;
+                        if (loop == null) return EntityId.NullEntityId;
+                        return ((EntityControllerDriver)typeof(ClientMainLoop).GetField("_controller", flags).GetValue(loop)).ControlledEntityId;
+                    };
+                    Action frames = () => {
+                        for (var frame = 0; frame < 10; frame++) {
+                            game.RunOneFrame();
+                            Thread.Sleep(10);
+                        }
+                    };
+                    var watch = System.Diagnostics.Stopwatch.StartNew();
+                    while (controlled().IsNull()) {
+                        Assert.True(watch.Elapsed.TotalSeconds < 120, "never joined: " + mode());
+                        Assert.IsNotType<ErrorScreen>(mode());
+                        game.RunOneFrame();
+                        Thread.Sleep(10);
+                    }
+                    frames();
+                    var overlay = ClientContext.OverlayController;
+                    overlay.GameMenu.ShowActive();
+                    frames();
+                    Assert.IsType<ClientMainLoop>(mode());
+                    Assert.True(overlay.GameMenu.IsOpen());
+
+                    // The other screens that keys and server effects open, each then closed as Esc closes them.
+                    var swap = typeof(InGameMenuController).GetMethod("SwapActiveGameMenu", flags);
+                    var screens = new Action[] {
+                        () => swap.Invoke(overlay.GameMenu, new object[] { "{ to: \"Collections\", from: \"Inventory\" }" }),
+                        () => swap.Invoke(overlay.GameMenu, new object[] { "{ to: \"CraftBook\", from: \"Collections\" }" }),
+                        () => overlay.GameMenu.ShowInventory(), () => overlay.QuestLog.Show(), () => overlay.EscapeMenu.Show(false),
+                        () => overlay.Options.Show(), () => overlay.PlayerList.Show(), () => overlay.Chat.Show(true),
+                        () => overlay.Mailbox.Show(), () => overlay.ShippingCatalogue.Show(), () => overlay.CharacterCreator.Show(false),
+                        () => overlay.CalendarController.Show(), () => overlay.Wardrobe.Show(), () => overlay.GuidesMenuController.Show(),
+                        () => overlay.DialogueOptions.ShowDialogueOptions(), () => overlay.Fishing.Show(), () => overlay.Interruptions.ShowNightTransition(),
+                    };
+                    foreach (var screen in screens) {
+                        screen();
+                        frames();
+                        overlay.Hide();
+                        Assert.IsType<ClientMainLoop>(mode());
+                    }
+                }
+            } finally {
+                JoinedClient.DeleteWorld(storage);
+            }
+        }
+
     }
 }
