@@ -161,6 +161,8 @@ namespace Dornenor.Tests {
                     Programs.EnterOut();
                     MustBeOnRenderThread.MarkRenderThread();
                     Loader.RegisterAssembly(typeof(GameContext).Assembly);
+                    // A program starts Cef once; a game run earlier in this test process left it started.
+                    CefSharp.Cef.Shutdown();
                     var game = new DornenorGame(() => false, new CommandLineParser(new[] { "-disableSteam", "-connect", "127.0.0.1:" + port }));
                     var flags = BindingFlags.NonPublic | BindingFlags.Instance;
                     Func<object> mode = () => typeof(DornenorGame).GetField("_currentGameMode", flags).GetValue(game);
