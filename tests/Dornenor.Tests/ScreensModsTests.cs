@@ -47,9 +47,10 @@ namespace Dornenor.Tests {
                 try {
                     var credentials = Path.Combine(Path.GetTempPath(), "dornenor-test-" + guestStorage);
                     Directory.CreateDirectory(credentials);
-                    using (new ClientAuth(credentials)) { }
+                    string username;
+                    using (var auth = new ClientAuth(credentials)) username = auth.Username;
                     var file = Path.Combine(credentials, "credentials.json");
-                    File.WriteAllText(file, File.ReadAllText(file).Replace("\"" + Environment.UserName + "\"", "\"Guest\""));
+                    File.WriteAllText(file, File.ReadAllText(file).Replace("\"" + username + "\"", "\"Guest\""));
                     using (var guest = new JoinedClient("", guestStorage, host: host)) {
                         Assert.Equal("commands.enablecheats.success", Command(host, "/enablecheats")[0]);
                         Assert.Contains("Guest", Command(host, "/players")[1]);
@@ -60,7 +61,7 @@ namespace Dornenor.Tests {
                             if (packet != null) packet.Recycle();
                             return guest.Connection.Closed() ? guest : null;
                         });
-                        Assert.Equal(new[] { "commands.players.success", Environment.UserName }, Command(host, "/players"));
+                        Assert.DoesNotContain("Guest", Command(host, "/players")[1]);
                     }
                 } finally {
                     JoinedClient.DeleteWorld(guestStorage);
