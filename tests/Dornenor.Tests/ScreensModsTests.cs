@@ -16,29 +16,6 @@ namespace Dornenor.Tests {
     /// The client's screens, mods that Loader loads from the working folder, /kick, and AtomicFile.
     /// </summary>
     public class ScreensModsTests {
-        private static void Send(JoinedClient client, string line) {
-            var blob = BlobAllocator.Blob(true);
-            blob.SetString("message", line);
-            client.Connection.Write(JoinedClient.Packet(DataPacketKind.ConsoleMessage, blob));
-            Blob.Deallocate(ref blob);
-        }
-
-        private static string[] Command(JoinedClient client, string line) {
-            Send(client, line);
-            var packet = client.NextOf(DataPacketKind.ConsoleResponse);
-            // "server.playerJoin" and "server.playerLeave" come between the answers.
-            while (packet.Blob.GetString("response").StartsWith("server.")) {
-                packet.Recycle();
-                packet = client.NextOf(DataPacketKind.ConsoleResponse);
-            }
-            var parameters = packet.Blob.GetBlob("responseParams");
-            var answer = new string[1 + parameters.GetLong("count", 0)];
-            answer[0] = packet.Blob.GetString("response");
-            for (var i = 1; i < answer.Length; i++) answer[i] = parameters.GetBlob(IntegerStrings.ToString(i - 1)).GetString("param");
-            packet.Recycle();
-            return answer;
-        }
-
         /// <summary>/kick: the server sends the kicked player the reason and ends its connection, even when that client keeps it open; it leaves /players.</summary>
         [Fact]
         public void KickEndsTheKickedPlayersConnection() {
@@ -52,16 +29,16 @@ namespace Dornenor.Tests {
                     var file = Path.Combine(credentials, "credentials.json");
                     File.WriteAllText(file, File.ReadAllText(file).Replace("\"" + username + "\"", "\"Guest\""));
                     using (var guest = new JoinedClient("", guestStorage, host: host)) {
-                        Assert.Equal("commands.enablecheats.success", Command(host, "/enablecheats")[0]);
-                        Assert.Contains("Guest", Command(host, "/players")[1]);
-                        Assert.Equal(new[] { "commands.kick.success", "Guest" }, Command(host, "/kick Guest"));
+                        Assert.Equal("commands.enablecheats.success", host.Command("/enablecheats")[0]);
+                        Assert.Contains("Guest", host.Command("/players")[1]);
+                        Assert.Equal(new[] { "commands.kick.success", "Guest" }, host.Command("/kick Guest"));
                         Assert.Contains("kicked", guest.NextOf(DataPacketKind.Disconnect).Blob.GetString("error"));
                         Programs.WaitFor(() => {
                             var packet = guest.Connection.Read();
                             if (packet != null) packet.Recycle();
                             return guest.Connection.Closed() ? guest : null;
                         });
-                        Assert.DoesNotContain("Guest", Command(host, "/players")[1]);
+                        Assert.DoesNotContain("Guest", host.Command("/players")[1]);
                     }
                 } finally {
                     JoinedClient.DeleteWorld(guestStorage);
