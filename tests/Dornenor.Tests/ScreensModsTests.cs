@@ -139,7 +139,7 @@ namespace Dornenor.Tests {
                     Programs.EnterOut();
                     MustBeOnRenderThread.MarkRenderThread();
                     Loader.RegisterAssembly(typeof(GameContext).Assembly);
-                    // A program starts Cef once; a game run earlier in this test process left it started.
+                    // A program starts Cef once: a game run earlier in this test process left it started (this one does too, see finally).
                     CefSharp.Cef.Shutdown();
                     var game = new DornenorGame(() => false, new CommandLineParser(new[] { "-disableSteam", "-connect", "127.0.0.1:" + port }));
                     var flags = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -188,6 +188,7 @@ namespace Dornenor.Tests {
                     }
                 }
             } finally {
+                CefSharp.Cef.Shutdown();
                 JoinedClient.DeleteWorld(storage);
             }
         }
