@@ -7,9 +7,9 @@ using System.Text;
 
 namespace Plukit.Base {
 	/// <summary>
-	/// Every write goes to a temporary file of its own, "&lt;path&gt;.&lt;unique&gt;.new", first, is flushed
-	/// to disk, and then renamed over the target in one step, so the target holds either the old or the new content. Reads take the
-	/// whole file at once.
+	/// Every write goes to a temporary file of its own, "&lt;path&gt;.&lt;unique&gt;.new", first, is
+	/// flushed to disk, and then renamed over the target in one step, so the target holds either the
+	/// old or the new content. Reads take the whole file at once.
 	/// </summary>
 	public static class AtomicFile {
 		private const string TempSuffix = ".new";
