@@ -25,6 +25,8 @@ namespace Dornenor.Tests {
         private readonly string _storage;
         private readonly string _credentials;
         private readonly bool _keep;
+        private readonly int _port;
+        private readonly JoinedClient _host;
         /// <summary>Every entity the server shows this client, as the client keeps it: CreateEntity, then each UpdateEntity applied in turn.</summary>
         public readonly Dictionary<long, Blob> Entities = new Dictionary<long, Blob>();
         /// <summary>Axis forces (index: ControlAxis) and aim as PlayerFacade hands them to AvatarController.SetCursor; Avatar() sends them.</summary>
@@ -69,14 +71,16 @@ namespace Dornenor.Tests {
         }
 
         /// <param name="storage">A world (and player) to start again later: Dispose then keeps both; DeleteWorld removes them.</param>
-        public JoinedClient(string serverArguments = "", string storage = null, string server = "Dornenor.Server.exe") {
+        /// <param name="host">Joins the host's server as another player (credentials of storage) instead of starting one.</param>
+        public JoinedClient(string serverArguments = "", string storage = null, string server = "Dornenor.Server.exe", JoinedClient host = null) {
             ClientSideContext();
-            var port = Programs.FreePort();
+            _host = host;
+            var port = _port = host != null ? host._port : Programs.FreePort();
             _keep = storage != null;
             _storage = storage ?? "Test" + port;
             _credentials = Path.Combine(Path.GetTempPath(), "dornenor-test-" + _storage);
             Directory.CreateDirectory(_credentials);
-            Server = new Programs.Running(server, "--local --port=" + port + " --storage=" + _storage + " --name=" + _storage + " " + serverArguments);
+            Server = host != null ? host.Server : new Programs.Running(server, "--local --port=" + port + " --storage=" + _storage + " --name=" + _storage + " " + serverArguments);
             Programs.WaitFor(() => Listening(port) ? Server : null);
             var auth = new ClientAuth(_credentials);
             Assert.True(auth.ValidCredentials());
@@ -262,7 +266,7 @@ namespace Dornenor.Tests {
 
         public void Dispose() {
             Connection.Dispose();
-            Server.Dispose();
+            if (_host == null) Server.Dispose();
             if (!_keep) DeleteWorld(_storage);
         }
 
