@@ -75,6 +75,36 @@ namespace Dornenor.Tests {
             }
         }
 
+        /// <summary>Break: a placed clay block dug out with the shovel (Main on it) is gone for /tileAt and for the player's view, and its placer comes back.</summary>
+        [Fact]
+        public void ShovelledTileIsRemovedAndGivesItsItem() {
+            const string clay = "dornenor.tile.block.Clay";
+            using (var client = new JoinedClient()) {
+                client.Command("/enablecheats");
+                AimAtGround(client);
+                client.Subscribe(client.Adjacent);
+                Place(client, clay);
+                Assert.Equal(clay, TileAt(client, client.Adjacent));
+                Assert.Equal("commands.spawnItem.success", client.Command("/spawnitem dornenor.item.tool.Shovel")[0]);
+                client.Until(() => Enumerable.Range(0, 40).Any(i => client.Item(i) != null && client.Item(i).GetString("code", "") == "dornenor.item.tool.Shovel"), "shovel");
+                client.Slot = Enumerable.Range(0, 40).First(i => client.Item(i) != null && client.Item(i).GetString("code", "") == "dornenor.item.tool.Shovel");
+                client.Cursor = client.Adjacent;
+                client.Adjacent = client.Cursor + new Vector3I(0, 1, 0);
+                client.Tiles.Clear();
+                // A press while the placing action still plays its end animation restarts that
+                // action, so the player presses again until the shovel digs.
+                var watch = Stopwatch.StartNew();
+                while (!client.Tiles.ContainsKey(client.Cursor)) {
+                    Assert.True(watch.Elapsed.TotalSeconds < 30, "the shovel never dug");
+                    client.Click(ControlAxis.Main);
+                    var wait = Stopwatch.StartNew();
+                    while (!client.Tiles.ContainsKey(client.Cursor) && wait.ElapsedMilliseconds < 1000) client.Next().Recycle();
+                }
+                Assert.Equal("dornenor.tile.Sky", TileAt(client, client.Cursor));
+                client.Until(() => SlotOf(client, clay) >= 0, "clay placer back");
+            }
+        }
+
         /// <summary>Kept: a placed tile is still there after the server stops and starts again on the same storage.</summary>
         [Fact]
         public void PlacedTileIsKeptAcrossARestart() {
