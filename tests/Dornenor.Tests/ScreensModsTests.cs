@@ -20,28 +20,17 @@ namespace Dornenor.Tests {
         [Fact]
         public void KickEndsTheKickedPlayersConnection() {
             using (var host = new JoinedClient()) {
-                var guestStorage = "Guest" + Programs.FreePort();
-                try {
-                    var credentials = Path.Combine(Path.GetTempPath(), "dornenor-test-" + guestStorage);
-                    Directory.CreateDirectory(credentials);
-                    string username;
-                    using (var auth = new ClientAuth(credentials)) username = auth.Username;
-                    var file = Path.Combine(credentials, "credentials.json");
-                    File.WriteAllText(file, File.ReadAllText(file).Replace("\"" + username + "\"", "\"Guest\""));
-                    using (var guest = new JoinedClient("", guestStorage, host: host)) {
-                        Assert.Equal("commands.enablecheats.success", host.Command("/enablecheats")[0]);
-                        Assert.Contains("Guest", host.Command("/players")[1]);
-                        Assert.Equal(new[] { "commands.kick.success", "Guest" }, host.Command("/kick Guest"));
-                        Assert.Contains("kicked", guest.NextOf(DataPacketKind.Disconnect).Blob.GetString("error"));
-                        Programs.WaitFor(() => {
-                            var packet = guest.Connection.Read();
-                            if (packet != null) packet.Recycle();
-                            return guest.Connection.Closed() ? guest : null;
-                        });
-                        Assert.DoesNotContain("Guest", host.Command("/players")[1]);
-                    }
-                } finally {
-                    JoinedClient.DeleteWorld(guestStorage);
+                using (var guest = new JoinedClient(host, "Guest")) {
+                    Assert.Equal("commands.enablecheats.success", host.Command("/enablecheats")[0]);
+                    Assert.Contains("Guest", host.Command("/players")[1]);
+                    Assert.Equal(new[] { "commands.kick.success", "Guest" }, host.Command("/kick Guest"));
+                    Assert.Contains("kicked", guest.NextOf(DataPacketKind.Disconnect).Blob.GetString("error"));
+                    Programs.WaitFor(() => {
+                        var packet = guest.Connection.Read();
+                        if (packet != null) packet.Recycle();
+                        return guest.Connection.Closed() ? guest : null;
+                    });
+                    Assert.DoesNotContain("Guest", host.Command("/players")[1]);
                 }
             }
         }
