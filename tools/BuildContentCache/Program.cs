@@ -11,7 +11,7 @@ namespace Dornenor.Tools {
     /// StoreBundle throws "no valid cache file found" for a voxel drawable (the loading model that
     /// CharacterDesignDatabase loads on every start). This runs the game's own initialisation once
     /// with StoreBundle, which rescans content/, writes each missing "&lt;file&gt;.cache" beside its
-    /// source and rewrites asset.bundle. Run it from the output folder after any content change,
+    /// source and rewrites asset.bundle, then compiles the dialogue. Run it from the output folder after any content change,
     /// then run tools/make_asset_bundle.py so that asset.bundle lists the new cache files.
     /// </summary>
     public static class Program {
@@ -22,6 +22,9 @@ namespace Dornenor.Tools {
                 Thread.CurrentThread.CurrentUICulture = CultureInfo.InvariantCulture;
                 Loader.RegisterAssembly(Assembly.GetAssembly(typeof(GameContext)));
                 GameContext.Initialize(GameContextInitFlags.StoreBundle, null);
+                // Dialogue as a Revalidate start loads it: each source is validated and its compiled
+                // program written beside it ("<source>.yarn"), which a normal start only reads.
+                GameContext.DialogueDatabase.Initialize(true);
                 GameContext.Deinitialize();
                 Logger.WriteLine("Content caches built.");
                 Logger.WriteLogs();
