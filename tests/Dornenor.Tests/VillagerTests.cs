@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics;
 using System.Linq;
 using Dornenor.Data;
@@ -32,11 +33,66 @@ namespace Dornenor.Tests {
             return client.Entities.First(e => e.Value.FetchBlob("logic").GetString("displayName", "") == "dornenor.villager.FarmFan.name").Key;
         }
 
+        /// <summary>Reads packets until the condition holds; the first night transition stops time (and talk) for up to 30 s.</summary>
+        private static void Await(JoinedClient client, Func<bool> done, Func<string> what) {
+            var watch = Stopwatch.StartNew();
+            while (!done()) {
+                Assert.True(watch.Elapsed.TotalSeconds < 60, "not reached: " + what());
+                client.Next().Recycle();
+            }
+        }
+
+        /// <summary>The client's avatar update carrying one PlayerFacade command.</summary>
+        private static void Facade(JoinedClient client, string action, System.Action<Blob> fill) {
+            var blob = BlobAllocator.Blob(true);
+            blob.SetString("action", action);
+            fill(blob);
+            client.Avatar(blob);
+        }
+
         /// <summary>The static villager arrives at a night transition; /tpVillagerHere finds it by name and its entity reaches the client.</summary>
         [Fact]
         public void VillagerLivesInTheVillage() {
             using (var client = new JoinedClient("--seed=1")) {
                 ArrivedVillager(client);
+            }
+        }
+
+        /// <summary>
+        /// Conversation and reputation: the player wakes from the night's faint as the interruption
+        /// overlay ends it, then talks to FarmFan (Alt on the villager). DialogueState runs the
+        /// compiled introduction: its first line reaches the client as the villager's say, its options
+        /// as the player's dialogue options; the chosen option's node runs adjustReputation (the
+        /// reputation reaches the client in the player's blob, as /updateReputation's does) and
+        /// giveItemToPlayer.
+        /// </summary>
+        [Fact]
+        public void TalkRunsTheDialogueAndRaisesReputation() {
+            using (var client = new JoinedClient("--seed=1")) {
+                var villager = ArrivedVillager(client);
+                Facade(client, "requestFaint", b => b.SetBool("faint", false));
+                client.Until(() => client.Player.FetchBlob("logic").FetchBlob("actions").GetLong("count", 0) == 0, "awake");
+                Assert.Equal("commands.tpvillagerhere.success", client.Command("/tpVillagerHere FarmFan")[0]);
+
+                client.LookingAtEntity = true;
+                client.EntityCursor = villager;
+                client.Click(ControlAxis.Alt);
+                Func<string> said = () => client.Entities[villager].FetchBlob("effects").GetString("sayText", "");
+                Await(client, () => said() == "dornenor.dialogue.FarmFan.Introduction.line:hello", said);
+                var options = client.Player.FetchBlob("logic").FetchBlob("dialogueOptions");
+                Await(client, () => options.GetLong("count", 0) == 2, options.ToString);
+                Assert.Equal("line:askVillage", options.GetString("0"));
+                Assert.Equal("line:askBye", options.GetString("1"));
+
+                Facade(client, "dialogueSelection", b => b.SetLong("choice", 0));
+                Await(client, () => said() == "dornenor.dialogue.FarmFan.Introduction.line:gift", said);
+                var reputation = client.Player.FetchBlob("logic").FetchBlob("reputation");
+                Await(client, () => reputation.GetLong("dornenor.villager.FarmFan.name", 0) == 5, reputation.ToString);
+                var items = client.Player.FetchBlob("inventory").FetchBlob("items");
+                Await(client, () => items.ToString().Contains("dornenor.item.tool.Hoe"), items.ToString);
+
+                Assert.Equal("commands.updateReputation.success", client.Command("/updateReputation FarmFan 10")[0]);
+                Await(client, () => reputation.GetLong("dornenor.villager.FarmFan.name", 0) == 15, reputation.ToString);
             }
         }
     }
