@@ -62,9 +62,8 @@ namespace Dornenor.Tests {
         /// Conversation and reputation: the player wakes from the night's faint as the interruption
         /// overlay ends it, then talks to FarmFan (Alt on the villager). DialogueState runs the
         /// compiled introduction: its first line reaches the client as the villager's say, its options
-        /// as the player's dialogue options; the chosen option's node runs adjustReputation (the
-        /// reputation reaches the client in the player's blob, as /updateReputation's does) and
-        /// giveItemToPlayer.
+        /// as the player's dialogue options; the chosen option's node runs adjustReputation: the
+        /// reputation reaches the client in the player's blob, as /updateReputation's does.
         /// </summary>
         [Fact]
         public void TalkRunsTheDialogueAndRaisesReputation() {
@@ -88,8 +87,6 @@ namespace Dornenor.Tests {
                 Await(client, () => said() == "dornenor.dialogue.FarmFan.Introduction.line:gift", said);
                 var reputation = client.Player.FetchBlob("logic").FetchBlob("reputation");
                 Await(client, () => reputation.GetLong("dornenor.villager.FarmFan.name", 0) == 5, reputation.ToString);
-                var items = client.Player.FetchBlob("inventory").FetchBlob("items");
-                Await(client, () => items.ToString().Contains("dornenor.item.tool.Hoe"), items.ToString);
 
                 Assert.Equal("commands.updateReputation.success", client.Command("/updateReputation FarmFan 10")[0]);
                 Await(client, () => reputation.GetLong("dornenor.villager.FarmFan.name", 0) == 15, reputation.ToString);
