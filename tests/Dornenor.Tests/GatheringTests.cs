@@ -52,7 +52,7 @@ namespace Dornenor.Tests {
         }
 
         private static void Holds(JoinedClient client, string code) {
-            client.Until(() => SlotOf(client, code) >= 0, code + " in the inventory");
+            client.Until(() => SlotOf(client, code) >= 0, code + " in the inventory " + client.Player.FetchBlob("logic").FetchBlob("notifications") + " ENT " + string.Join(",", client.Entities.Values.Select(e => e.GetString("kind", "?"))));
         }
 
         /// <summary>Gives the item (/spawnitem) and takes it in hand.</summary>
@@ -68,9 +68,33 @@ namespace Dornenor.Tests {
             Holds(client, tile);
             client.Slot = SlotOf(client, tile);
             Aim(client, on);
-            client.Click(ControlAxis.Main);
+            Click(client, ControlAxis.Main);
             client.Until(() => SlotOf(client, tile) < 0, tile + " placed");
+            Idle(client);
             return on + new Vector3I(0, 1, 0);
+        }
+
+        /// <summary>Press, then release: the client sends its avatar state every frame (here every 50 ms) until the server shows the axis in that state; then waits until the player's action is over, so the next press starts a new one.</summary>
+        private static void Click(JoinedClient client, ControlAxis axis) {
+            Frames(client, () => client.Player.FetchBlob("inventory").GetLong("index", -1) == client.Slot, "slot " + client.Slot);
+            foreach (var force in new[] { 1f, 0f }) {
+                client.Forces[(int)axis] = force;
+                Frames(client, () => client.Player.FetchBlob("controller").FetchBlob(ControlAxisHelper.AsString(axis)).GetBool("down", false) == force > 0, axis + " " + force);
+            }
+        }
+
+        private static void Frames(JoinedClient client, Func<bool> done, string what) {
+            var watch = Stopwatch.StartNew();
+            do {
+                Assert.True(watch.Elapsed.TotalSeconds < 30, "no " + what + " within 30 s:\n" + client.Server.Output);
+                client.Avatar();
+                var frame = Stopwatch.StartNew();
+                while (frame.ElapsedMilliseconds < 50) client.Next().Recycle();
+            } while (!done());
+        }
+
+        private static void Idle(JoinedClient client) {
+            client.Until(() => client.Player.FetchBlob("logic").FetchBlob("actions").GetLong("count", 0) == 0, "player idle");
         }
 
         private static bool Notified(JoinedClient client, string code) {
@@ -87,11 +111,11 @@ namespace Dornenor.Tests {
                 Take(client, "dornenor.item.tool.FishingRod");
 
                 Aim(client, Ground(client, -2, 0));
-                client.Click(ControlAxis.Main);
+                Click(client, ControlAxis.Main);
                 client.Until(() => Notified(client, "dornenor.notifications.fishing.noFish"), "noFish");
 
                 Aim(client, water);
-                client.Click(ControlAxis.Main);
+                Click(client, ControlAxis.Main);
                 while (true) {
                     var packet = client.NextOf(DataPacketKind.FishingCommand);
                     var show = packet.Blob.GetString("command") == "Show";
@@ -114,7 +138,7 @@ namespace Dornenor.Tests {
                 var butterfly = Place(client, "dornenor.tile.gatherable.Butterfly", Ground(client, 2, 0));
                 Take(client, "dornenor.item.tool.Net");
                 Aim(client, butterfly);
-                client.Click(ControlAxis.Main);
+                Click(client, ControlAxis.Main);
                 Holds(client, "dornenor.item.gatherable.Butterfly");
             }
         }
@@ -128,7 +152,7 @@ namespace Dornenor.Tests {
                 foreach (var helper in new[] { "dornenor.item.gatherable.QueenBee", "dornenor.item.gatherable.WorkerBee", "dornenor.item.tool.Smoker", "dornenor.item.gatherable.HoneyJar" }) {
                     Take(client, helper);
                     Aim(client, apiary);
-                    client.Click(ControlAxis.Main);
+                    Click(client, ControlAxis.Main);
                     if (helper.EndsWith("Smoker")) continue;
                     client.Until(() => SlotOf(client, helper) < 0, helper + " used");
                 }
@@ -147,21 +171,21 @@ namespace Dornenor.Tests {
                 var flower = Place(client, "dornenor.plant.flower.Bluebell", Ground(client, 0, 2));
 
                 Aim(client, tree);
-                client.Click(ControlAxis.Alt);
+                Click(client, ControlAxis.Alt);
                 Holds(client, "dornenor.item.gatherable.Apple");
 
                 Aim(client, flower);
-                client.Click(ControlAxis.Alt);
+                Click(client, ControlAxis.Alt);
                 Holds(client, "dornenor.plant.flower.Bluebell");
 
                 Take(client, "dornenor.item.tool.Axe");
                 Aim(client, tree);
-                client.Click(ControlAxis.Main);
+                Click(client, ControlAxis.Main);
                 Holds(client, "dornenor.item.gatherable.Wood");
 
                 Take(client, "dornenor.item.tool.Pickaxe");
                 Aim(client, boulder);
-                client.Click(ControlAxis.Main);
+                Click(client, ControlAxis.Main);
                 Holds(client, "dornenor.item.gatherable.Stone");
             }
         }
