@@ -108,17 +108,22 @@ namespace Dornenor.Tests {
                 client.Command("/enablecheats");
                 var ground = Ground(client, 2, 0);
                 var water = Place(client, "dornenor.tile.ocean.OceanTile", ground);
+                Assert.Equal("dornenor.tile.ocean.OceanTile", TileAt(client, water));
                 Take(client, "dornenor.item.tool.FishingRod");
 
                 Aim(client, Ground(client, -2, 0));
                 Click(client, ControlAxis.Main);
                 client.Until(() => Notified(client, "dornenor.notifications.fishing.noFish"), "noFish");
+                Assert.False(Notified(client, "dornenor.notifications.fishing.fishHooked"));
 
+                Idle(client);
                 Aim(client, water);
                 Click(client, ControlAxis.Main);
+                var watch = Stopwatch.StartNew();
                 while (true) {
-                    var packet = client.NextOf(DataPacketKind.FishingCommand);
-                    var show = packet.Blob.GetString("command") == "Show";
+                    Assert.True(watch.Elapsed.TotalSeconds < 30, "no reel game: " + client.Player.FetchBlob("logic").FetchBlob("notifications"));
+                    var packet = client.Next();
+                    var show = packet.Kind == DataPacketKind.FishingCommand && packet.Blob.GetString("command") == "Show";
                     packet.Recycle();
                     if (show) break;
                 }
