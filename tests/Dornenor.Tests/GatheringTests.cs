@@ -158,6 +158,7 @@ namespace Dornenor.Tests {
                     Take(client, helper);
                     Aim(client, apiary);
                     Click(client, ControlAxis.Main);
+                    Idle(client);
                     if (helper.EndsWith("Smoker")) continue;
                     client.Until(() => SlotOf(client, helper) < 0, helper + " used");
                 }
