@@ -52,7 +52,11 @@ namespace Dornenor.Tests {
         }
 
         private static void Holds(JoinedClient client, string code) {
-            client.Until(() => SlotOf(client, code) >= 0, code + " in the inventory " + client.Player.FetchBlob("logic").FetchBlob("notifications") + " ENT " + string.Join(",", client.Entities.Values.Select(e => e.GetString("kind", "?"))));
+            var watch = Stopwatch.StartNew();
+            while (SlotOf(client, code) < 0) {
+                Assert.True(watch.Elapsed.TotalSeconds < 30, "no " + code + " in the inventory; notifications: " + client.Player.FetchBlob("logic").FetchBlob("notifications"));
+                client.Next().Recycle();
+            }
         }
 
         /// <summary>Gives the item (/spawnitem) and takes it in hand.</summary>
@@ -184,11 +188,13 @@ namespace Dornenor.Tests {
                 Click(client, ControlAxis.Alt);
                 Holds(client, "dornenor.plant.flower.Bluebell");
 
+                Idle(client);
                 Take(client, "dornenor.item.tool.Axe");
                 Aim(client, tree);
                 Click(client, ControlAxis.Main);
                 Holds(client, "dornenor.item.gatherable.Wood");
 
+                Idle(client);
                 Take(client, "dornenor.item.tool.Pickaxe");
                 Aim(client, boulder);
                 Click(client, ControlAxis.Main);
