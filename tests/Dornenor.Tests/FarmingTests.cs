@@ -104,9 +104,9 @@ namespace Dornenor.Tests {
             Assert.Equal(0, PricingManager.ConvertToFourSigLeadingDigits(-3f));
         }
 
-        /// <summary>Growth: a planted Turnip seed needs watering, grows one stage to "grown", and the grown stage grows no further.</summary>
+        /// <summary>Growth: a planted Turnip seed needs watering, grows stage by stage to "grown", and the grown stage grows no further.</summary>
         [Fact]
-        public void PlantedSeedGrowsOneStageThenStops() {
+        public void PlantedSeedGrowsStageByStageThenStops() {
             Programs.EnterOut();
             Loader.RegisterAssembly(typeof(GameContext).Assembly);
             GameContext.Initialize(GameContextInitFlags.None, null);
@@ -117,8 +117,11 @@ namespace Dornenor.Tests {
             Assert.True(GameContext.PlantDatabase.RequiresWatering(seed));
             Assert.Equal("seed", plant.GetGrowthStage(seed).Code);
             Assert.True(plant.CanGrow(seed));
-            var grown = plant.MakeGrowTile(seed, random);
+            var sprout = plant.MakeGrowTile(seed, random);
+            Assert.Equal("sprout", plant.GetGrowthStage(sprout).Code);
+            var grown = plant.MakeGrowTile(sprout, random);
             Assert.Equal("grown", plant.GetGrowthStage(grown).Code);
+            Assert.True(plant.CanBePicked(grown));
             Assert.False(plant.CanGrow(grown));
         }
 
