@@ -80,11 +80,11 @@ namespace Dornenor.Tests {
         private static void Use(JoinedClient client, int slot, Vector3I at, Func<bool> result, string what, ControlAxis axis = ControlAxis.Main) {
             client.Slot = slot;
             Aim(client, at);
-            for (var press = 0; press < 5; press++) {
+            for (var press = 0; press < 8; press++) {
                 client.Click(axis);
-                if (Within(client, 6, result)) return;
+                if (Within(client, 3, result)) return;
             }
-            Assert.Fail("no " + what + " after five presses");
+            Assert.Fail("no " + what + " after eight presses");
         }
 
         /// <summary>A seed stack for /spawnitem, its quotes escaped as ConsoleCommandParser wants them.</summary>
