@@ -24,8 +24,6 @@ namespace Dornenor.Items {
 		/// </summary>
 		SynchronousWaitDontThrow = 512,
 		CheckEntities = 1024,
-		NonServerTopLevel = 2048,
-		Synchronous = 4096,
 		TileBehaviorCall = 8192,
 		IgnoreUnloaded = 16384
 	}

@@ -200,9 +200,9 @@ namespace Dornenor.LivingWorld {
                 }
             }
 
-            // NonServerTopLevel is used when ignoreUnbreakable is set, so the stall tiles can be
+            // OverrideUnbreakable is added when ignoreUnbreakable is set, so the stall tiles can be
             // removed regardless of that restriction.
-            var access = ignoreUnbreakable ? TileAccessFlags.NonServerTopLevel : TileAccessFlags.Synchronous;
+            var access = ignoreUnbreakable ? TileAccessFlags.OverrideUnbreakable | TileAccessFlags.SynchronousWait : TileAccessFlags.SynchronousWait;
             universe.RemoveTile(null, location, access, ChunkFetchKind.Synchronous, EntityId.NullEntityId);
 
             if(entry.SellBoxLocation.HasValue) {
