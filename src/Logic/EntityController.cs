@@ -27,6 +27,7 @@ namespace Dornenor.Logic
 		/// reloads every axis.
 		/// </summary>
 		private long _revision = 1;
+		private long _avatarRevision = -1;
 		private Timestep _lastUpdate;
 		private bool _suppressed;
 		private Timestep _handledPacketTimestep;
@@ -166,8 +167,8 @@ namespace Dornenor.Logic
 		public void ApplyAvatarState(Blob blob)
 		{
 			var newRevision = (int)blob.GetLong("revision", -1);
-			if (newRevision != this._revision) {
-				this._revision = newRevision;
+			if (newRevision != this._avatarRevision) {
+				this._avatarRevision = newRevision;
 				for (var a = 0; a < this._states.Length; a++) {
 					var state = this._states[a].Value;
 					var stateBlob = blob.FetchBlob(ControlAxisHelper.AsString((ControlAxis)a));
