@@ -33,6 +33,8 @@ namespace Dornenor.Tests {
         public bool LookingAtTile, LookingAtEntity;
         public long EntityCursor;
         public int Slot;
+        /// <summary>The dock sites the client found nearest the cursor (AvatarController.SetCursor), by site name.</summary>
+        public string DockedItemDockSite = "", NearestFreeSite = "", NearestSite = "";
         private readonly EntityController _controller = new EntityController();
         private readonly Blob _avatar = BlobAllocator.Blob(true);
         private readonly Stopwatch _clock = Stopwatch.StartNew();
@@ -225,7 +227,10 @@ namespace Dornenor.Tests {
             _avatar.SetLong("entityCursor", EntityCursor);
             new ItemStack().Store(_avatar.FetchBlob("lookingAtDockedItem"));
             _avatar.SetLong("lookingAtDockedItemCount", 0);
-            foreach (var site in new[] { "dockedItemDockSite", "nearestFreeSite", "nearestSitSite", "nearestSite", "selectedReactionCode" }) _avatar.SetString(site, "");
+            foreach (var site in new[] { "nearestSitSite", "selectedReactionCode" }) _avatar.SetString(site, "");
+            _avatar.SetString("dockedItemDockSite", DockedItemDockSite);
+            _avatar.SetString("nearestFreeSite", NearestFreeSite);
+            _avatar.SetString("nearestSite", NearestSite);
             _avatar.SetLong("placementVariant", 0);
             _avatar.SetLong("placementRotation", 0);
             _avatar.SetLong("inventorySlot", Slot);
