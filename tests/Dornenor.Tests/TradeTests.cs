@@ -133,5 +133,24 @@ namespace Dornenor.Tests {
                 Assert.Equal(70, Money(client));
             }
         }
+
+        /// <summary>Shipping job: two seeds docked on the placed crate's sell site leave the inventory, and after the night their sale is paid into the crate (shipping.MoneyReceived).</summary>
+        [Fact]
+        public void ShippedItemsAreSoldOvernightIntoTheCrate() {
+            using (var client = Join()) {
+                var crate = PlaceCrate(client);
+                client.Avatar(Seeds("buyItem", 2));
+                client.Until(() => Money(client) == 80 && SlotOf(client, Turnip) >= 0, "two seeds bought");
+                client.Slot = SlotOf(client, Turnip);
+                Aim(client, crate, crate + Up, "sell", "sell");
+                client.Avatar(); // the aim reaches the server before the click, as the client's cursor does
+                System.Threading.Thread.Sleep(1500);
+                Click(client, ControlAxis.Main);
+                client.Until(() => SlotOf(client, Turnip) < 0, "the seeds docked");
+                Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
+                client.Until(() => Notified(client, "shipping.MoneyReceived"), "the sale reported");
+                Assert.True(SlotOf(client, Turnip) < 0);
+            }
+        }
     }
 }
