@@ -229,7 +229,9 @@ namespace Dornenor.Logic {
             case ChunkFetchKind.MerchantTotem:
             case ChunkFetchKind.TotemTileRegionBatch:
             case ChunkFetchKind.LivingWorldGathering:
-            case ChunkFetchKind.ImportExport: {
+            case ChunkFetchKind.ImportExport:
+            case ChunkFetchKind.AvatarPhysics:
+            case ChunkFetchKind.EntityPhysics: {
                 return true;
             }
             case ChunkFetchKind.PlayerEntityChunkRadiusHint:
