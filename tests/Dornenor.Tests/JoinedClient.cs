@@ -1,10 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Dornenor.Auth;
 using Dornenor.Core;
 using Dornenor.Data;
+using Dornenor.Logic;
 using Plukit.Base;
 using Plukit.Base.Crypto;
 using Xunit;
@@ -23,6 +25,18 @@ namespace Dornenor.Tests {
         private readonly string _storage;
         private readonly string _credentials;
         private readonly bool _keep;
+        /// <summary>Every entity the server shows this client, as the client keeps it: CreateEntity, then each UpdateEntity applied in turn.</summary>
+        public readonly Dictionary<long, Blob> Entities = new Dictionary<long, Blob>();
+        /// <summary>Axis forces (index: ControlAxis) and aim as PlayerFacade hands them to AvatarController.SetCursor; Avatar() sends them.</summary>
+        public readonly float[] Forces = new float[ControlAxisHelper.Values.Length];
+        public Vector3I Cursor, Adjacent;
+        public bool LookingAtTile, LookingAtEntity;
+        public long EntityCursor;
+        public int Slot;
+        private readonly EntityController _controller = new EntityController();
+        private readonly Blob _avatar = BlobAllocator.Blob(true);
+        private readonly Stopwatch _clock = Stopwatch.StartNew();
+        private bool _avatarSent;
 
         /// <summary>Content and bundle only, as a joining client has them before its world loads.</summary>
         public static void ClientSideContext() {
@@ -107,7 +121,7 @@ namespace Dornenor.Tests {
                 Assert.True(watch.Elapsed.TotalSeconds < 120, "nothing from the server for 120 s:\n" + Server.Output);
                 Assert.False(Connection.Closed(), "connection closed: " + Connection.GetFailure() + "\n" + Server.Output);
                 var packet = Connection.Read();
-                if (packet != null) return packet;
+                if (packet != null) return Track(packet);
                 Thread.Sleep(5);
             }
         }
@@ -118,6 +132,126 @@ namespace Dornenor.Tests {
                 var packet = Next();
                 if (packet.Kind == kind) return packet;
                 packet.Recycle();
+            }
+        }
+
+        private DataPacket Track(DataPacket packet) {
+            if (packet.Kind == DataPacketKind.CreateEntity) Entities[packet.Blob.GetLong("id")] = BlobAllocator.Blob(true);
+            if (packet.Kind == DataPacketKind.DeleteEntity) Entities.Remove(packet.Blob.GetLong("id"));
+            Blob entity;
+            if ((packet.Kind == DataPacketKind.CreateEntity || packet.Kind == DataPacketKind.UpdateEntity) && Entities.TryGetValue(packet.Blob.GetLong("id"), out entity))
+                packet.ApplyData(entity);
+            return packet;
+        }
+
+        /// <summary>This client's player entity as the server last sent it.</summary>
+        public Blob Player { get { return Entities[PlayerId]; } }
+
+        /// <summary>The item blob (kind, code or tile, quantity) in an inventory slot of this player, as EntityInventoryItems.Store writes it; null when empty.</summary>
+        public Blob Item(int slot) {
+            Blob item;
+            var found = Player.FetchBlob("inventory").FetchBlob("items").FetchBlob(IntegerStrings.ToString(slot / 10)).TryGetBlob(IntegerStrings.ToString(slot % 10), out item);
+            return found && item.FetchBlob("item").GetLong("quantity", 0) > 0 ? item.FetchBlob("item") : null;
+        }
+
+        /// <summary>Reads (and tracks) packets until the condition holds; fails after 30 s.</summary>
+        public void Until(Func<bool> done, string what = "condition") {
+            var watch = Stopwatch.StartNew();
+            while (!done()) {
+                Assert.True(watch.Elapsed.TotalSeconds < 30, "no " + what + " within 30 s:\n" + Server.Output);
+                Next().Recycle();
+            }
+        }
+
+        /// <summary>A typed line, as ChatController sends it.</summary>
+        public void Send(string line) {
+            var blob = BlobAllocator.Blob(true);
+            blob.SetString("message", line);
+            Connection.Write(Packet(DataPacketKind.ConsoleMessage, blob));
+            Blob.Deallocate(ref blob);
+        }
+
+        /// <summary>The answer as ChatController.ReceiveConsoleResponse reads it: the key, then its parameters (server.* broadcasts skipped).</summary>
+        public string[] Command(string line) {
+            Send(line);
+            while (true) {
+                var packet = NextOf(DataPacketKind.ConsoleResponse);
+                var parameters = packet.Blob.GetBlob("responseParams");
+                var answer = new string[1 + parameters.GetLong("count", 0)];
+                answer[0] = packet.Blob.GetString("response");
+                for (var i = 1; i < answer.Length; i++) answer[i] = parameters.GetBlob(IntegerStrings.ToString(i - 1)).GetString("param");
+                packet.Recycle();
+                if (!answer[0].StartsWith("server.")) return answer;
+            }
+        }
+
+        /// <summary>
+        /// One avatar step as ClientMainLoop sends it: the forces and the extended actions go through
+        /// a real EntityController (HandleControllerUpdate, Update), then AvatarController.BuildChangesStream's
+        /// layout: the extended actions, then the state AvatarController.Store writes (full the first time).
+        /// The physics part echoes the player's position and revision as last received.
+        /// </summary>
+        public void Avatar(params Blob[] actions) {
+            var input = new MemoryStream();
+            for (var a = 0; a < Forces.Length; a++) {
+                input.WriteByte((byte)a);
+                input.WriteFloat(Forces[a]);
+            }
+            foreach (var action in actions) {
+                input.WriteByte(254);
+                action.WriteFull(input);
+            }
+            input.Seek(0, SeekOrigin.Begin);
+            var step = new Timestep(1 + _clock.ElapsedTicks * Timestep.UnitsPerSecond / Stopwatch.Frequency);
+            _controller.HandleControllerUpdate(step, input);
+            _controller.Update(step);
+            var physics = Player.FetchBlob("physics");
+            _avatar.SetLong("version", 1);
+            _avatar.SetBool("important", _controller.ImportantChange);
+            var state = _avatar.FetchBlob("physics");
+            state.FetchBlob("velocity").SetVector3D(Vector3D.Zero);
+            state.SetBool("standing", false);
+            state.FetchBlob("position").SetVector3D(physics.FetchBlob("position").GetVector3D());
+            state.SetLong("revision", physics.GetLong("revision", 0));
+            state.SetTimestep("timestep", step);
+            _controller.Store(_avatar.FetchBlob("controller"));
+            _avatar.FetchBlob("tileCursor").SetVector3I(Cursor);
+            _avatar.FetchBlob("tileCursorAdjacent").SetVector3I(Adjacent);
+            _avatar.FetchBlob("tileCursorHitPoint").SetVector3D(Cursor.ToTileCenterVector3D());
+            _avatar.SetBool("lookingAtTile", LookingAtTile);
+            _avatar.SetBool("lookingAtEntity", LookingAtEntity);
+            _avatar.SetBool("swimming", false);
+            _avatar.SetBool("mapMode", false);
+            _avatar.SetLong("entityCursor", EntityCursor);
+            new ItemStack().Store(_avatar.FetchBlob("lookingAtDockedItem"));
+            _avatar.SetLong("lookingAtDockedItemCount", 0);
+            foreach (var site in new[] { "dockedItemDockSite", "nearestFreeSite", "nearestSitSite", "nearestSite", "selectedReactionCode" }) _avatar.SetString(site, "");
+            _avatar.SetLong("placementVariant", 0);
+            _avatar.SetLong("placementRotation", 0);
+            _avatar.SetLong("inventorySlot", Slot);
+            _avatar.SetLong("inventorySlotRevision", Player.FetchBlob("logic").GetLong("activeInventorySlotRevision", 0));
+            var data = new MemoryStream();
+            _controller.WriteExtendedActions(data);
+            _controller.ClearExtendedCommands();
+            if (_avatarSent) _avatar.Write(data); else _avatar.WriteFull(data);
+            _avatarSent = true;
+            _avatar.ResetUpdated();
+            data.Seek(0, SeekOrigin.Begin);
+            Connection.Write(Packet(DataPacketKind.AvatarUpdate, data));
+        }
+
+        /// <summary>
+        /// Presses the axis (Main: use the held item, Alt: interact) until the server shows it down, then
+        /// releases it until the server shows it up. Each change takes two steps as on the real client
+        /// (the edge, then the held state), so the controller revisions advance as the server expects.
+        /// </summary>
+        public void Click(ControlAxis axis = ControlAxis.Main) {
+            if (!_avatarSent) Avatar();
+            foreach (var force in new[] { 1f, 0f }) {
+                Forces[(int)axis] = force;
+                Avatar();
+                Avatar();
+                Until(() => Player.FetchBlob("controller").FetchBlob(ControlAxisHelper.AsString(axis)).GetBool("down", false) == force > 0, axis + " " + force);
             }
         }
 
