@@ -16,9 +16,9 @@ namespace Dornenor.Logic {
 		static ControlAxisHelper() {
 			ServerImportantClickAxis = new bool[Values.Length];
 			for (var i = 0; i < ServerImportantClickAxis.Length; i++) {
-				// Every axis at or after Jump in declaration order is marked server-important, so
-				// new axes placed after Jump inherit this.
-				ServerImportantClickAxis[i] = (i >= (int)ControlAxis.Jump);
+				// Every click axis, from Main on in declaration order, is marked server-important, so
+				// new axes placed after it inherit this.
+				ServerImportantClickAxis[i] = (i >= (int)ControlAxis.Main);
 			}
 		}
 
