@@ -531,7 +531,7 @@ namespace Dornenor.LivingWorld
             // check if player can afford it
             if (!player.Inventory.CanAfford(cost))
             {
-                Notification notification = GameContext.NotificationDatabase.CreateNotificationFromCode("dornenor.notifications.shipping.NotEnoughMoney", player.Step, NotificationParams.EmptyParams, false);
+                Notification notification = GameContext.NotificationDatabase.CreateNotificationFromCode("dornenor.notifications.shipping.notEnoughMoney", player.Step, NotificationParams.EmptyParams, false);
                 logic.ShowNotification(notification);
                 return;
             }
@@ -727,7 +727,7 @@ namespace Dornenor.LivingWorld
 
             if (!player.Inventory.CanAfford(newValue))
             {
-                Notification notification = GameContext.NotificationDatabase.CreateNotificationFromCode("dornenor.notifications.shipping.NotEnoughMoney", player.Step, NotificationParams.EmptyParams, false);
+                Notification notification = GameContext.NotificationDatabase.CreateNotificationFromCode("dornenor.notifications.shipping.notEnoughMoney", player.Step, NotificationParams.EmptyParams, false);
                 logic.ShowNotification(notification);
                 return false;
             }
