@@ -1,0 +1,216 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Dornenor.Auth;
+using Dornenor.Client;
+using Dornenor.Logic;
+using Dornenor.Modes;
+using Dornenor.Data;
+using Plukit.Base;
+using Xunit;
+
+namespace Dornenor.Tests {
+    /// <summary>
+    /// The client's screens, mods that Loader loads from the working folder, /kick, and AtomicFile.
+    /// </summary>
+    public class ScreensModsTests {
+        private static void Send(JoinedClient client, string line) {
+            var blob = BlobAllocator.Blob(true);
+            blob.SetString("message", line);
+            client.Connection.Write(JoinedClient.Packet(DataPacketKind.ConsoleMessage, blob));
+            Blob.Deallocate(ref blob);
+        }
+
+        private static string[] Command(JoinedClient client, string line) {
+            Send(client, line);
+            var packet = client.NextOf(DataPacketKind.ConsoleResponse);
+            // "server.playerJoin" and "server.playerLeave" come between the answers.
+            while (packet.Blob.GetString("response").StartsWith("server.")) {
+                packet.Recycle();
+                packet = client.NextOf(DataPacketKind.ConsoleResponse);
+            }
+            var parameters = packet.Blob.GetBlob("responseParams");
+            var answer = new string[1 + parameters.GetLong("count", 0)];
+            answer[0] = packet.Blob.GetString("response");
+            for (var i = 1; i < answer.Length; i++) answer[i] = parameters.GetBlob(IntegerStrings.ToString(i - 1)).GetString("param");
+            packet.Recycle();
+            return answer;
+        }
+
+        /// <summary>/kick: the server sends the kicked player the reason and ends its connection, even when that client keeps it open; it leaves /players.</summary>
+        [Fact]
+        public void KickEndsTheKickedPlayersConnection() {
+            using (var host = new JoinedClient()) {
+                var guestStorage = "Guest" + Programs.FreePort();
+                try {
+                    var credentials = Path.Combine(Path.GetTempPath(), "dornenor-test-" + guestStorage);
+                    Directory.CreateDirectory(credentials);
+                    using (new ClientAuth(credentials)) { }
+                    var file = Path.Combine(credentials, "credentials.json");
+                    File.WriteAllText(file, File.ReadAllText(file).Replace("\"" + Environment.UserName + "\"", "\"Guest\""));
+                    using (var guest = new JoinedClient("", guestStorage, host: host)) {
+                        Assert.Equal("commands.enablecheats.success", Command(host, "/enablecheats")[0]);
+                        Assert.Contains("Guest", Command(host, "/players")[1]);
+                        Assert.Equal(new[] { "commands.kick.success", "Guest" }, Command(host, "/kick Guest"));
+                        Assert.Contains("kicked", guest.NextOf(DataPacketKind.Disconnect).Blob.GetString("error"));
+                        Programs.WaitFor(() => {
+                            var packet = guest.Connection.Read();
+                            if (packet != null) packet.Recycle();
+                            return guest.Connection.Closed() ? guest : null;
+                        });
+                        Assert.Equal(new[] { "commands.players.success", Environment.UserName }, Command(host, "/players"));
+                    }
+                } finally {
+                    JoinedClient.DeleteWorld(guestStorage);
+                }
+            }
+        }
+
+        /// <summary>Writers at once on one file (two clients from one out/) each write through their own temporary file; the file ends whole.</summary>
+        [Fact]
+        public void AtomicFileWritersAtOnceEachUseTheirOwnTemporaryFile() {
+            var dir = Path.Combine(Path.GetTempPath(), "dornenor-atomic-" + Guid.NewGuid().ToString("N"));
+            var path = Path.Combine(dir, "options.json");
+            try {
+                var texts = Enumerable.Range(0, 8).Select(i => new string((char)('a' + i), 100000)).ToArray();
+                var failures = new System.Collections.Concurrent.ConcurrentQueue<Exception>();
+                var threads = texts.Select(text => new Thread(() => {
+                    try {
+                        for (var i = 0; i < 10; i++) AtomicFile.WriteText(path, text);
+                    } catch (Exception e) {
+                        failures.Enqueue(e);
+                    }
+                })).ToArray();
+                foreach (var thread in threads) thread.Start();
+                foreach (var thread in threads) thread.Join();
+                Assert.Empty(failures);
+                Assert.Contains(AtomicFile.ReadText(path), texts);
+                AtomicFile.Delete(path);
+                Assert.Empty(Directory.GetFiles(dir));
+            } finally {
+                if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            }
+        }
+
+        /// <summary>A mod as a player installs it: its assembly, renamed *.mod, in the working folder (out/).</summary>
+        private static string CompileMod(string name) {
+            var source = "using System; using Plukit.Base; using Dornenor.Items; using Dornenor.Logic; using Dornenor.Modding; using Dornenor.Tiles;\n" +
+                "public class " + name + " : IModHookV4 {\n" +
+                "  private bool _updated;\n" +
+                "  public void GameContextInitializeInit() { Console.WriteLine(\"" + name + ": GameContextInitializeInit\"); }\n" +
+                "  public void UniverseUpdateBefore(Universe universe, Timestep step) { if (!_updated) Console.WriteLine(\"" + name + ": UniverseUpdateBefore\"); _updated = true; }\n" +
+                "  public void GameContextInitializeBefore() {} public void GameContextInitializeAfter() {} public void GameContextDeinitialize() {}\n" +
+                "  public void GameContextReloadBefore() {} public void GameContextReloadAfter() {} public void UniverseUpdateAfter() {}\n" +
+                "  public void ClientContextInitializeInit() {} public void ClientContextInitializeBefore() {} public void ClientContextInitializeAfter() {}\n" +
+                "  public void ClientContextDeinitialize() {} public void ClientContextReloadBefore() {} public void ClientContextReloadAfter() {}\n" +
+                "  public void CleanupOldSession() {} public void Dispose() {}\n" +
+                "  public bool CanPlaceTile(Entity e, Vector3I l, Tile t, TileAccessFlags f) { return true; }\n" +
+                "  public bool CanReplaceTile(Entity e, Vector3I l, Tile t, TileAccessFlags f) { return true; }\n" +
+                "  public bool CanRemoveTile(Entity e, Vector3I l, TileAccessFlags f) { return true; }\n" +
+                "  public bool CanInteractWithTile(Entity e, Vector3F l, Tile t) { return true; }\n" +
+                "  public bool CanInteractWithEntity(Entity e, Entity l) { return true; }\n" +
+                "}\n";
+            var path = Path.Combine(Programs.Out, name + ".mod");
+            var options = new System.CodeDom.Compiler.CompilerParameters(new[] { "System.dll", Path.Combine(Programs.Out, "Dornenor.dll"), Path.Combine(Programs.Out, "Plukit.Base.dll") }, path);
+            using (var compiler = new Microsoft.CSharp.CSharpCodeProvider()) {
+                var result = compiler.CompileAssemblyFromSource(options, source);
+                Assert.False(result.Errors.HasErrors, string.Join("\n", result.Output.Cast<string>()));
+            }
+            return path;
+        }
+
+        /// <summary>Mods: the server loads a *.mod of its working folder and calls its IModHookV4; once modblocklist.config names it, it is not loaded.</summary>
+        [Fact]
+        public void ModHookIsCalledUntilTheBlockListNamesIt() {
+            var name = "ModHook" + Programs.FreePort();
+            var mod = CompileMod(name);
+            var blocklist = Path.Combine(Programs.Root, "content", "modblocklist.config");
+            var original = File.ReadAllText(blocklist);
+            try {
+                using (var server = new Programs.Running("Dornenor.Server.exe", "--local --port=" + Programs.FreePort() + " --storage=" + name)) {
+                    server.WaitFor(name + ": GameContextInitializeInit");
+                    server.WaitFor(name + ": UniverseUpdateBefore");
+                }
+                File.WriteAllText(blocklist, "{ \"dlls\": [ \"" + name + ".mod\" ] }");
+                using (var server = new Programs.Running("Dornenor.Server.exe", "--local --port=" + Programs.FreePort() + " --storage=" + name)) {
+                    server.WaitFor("Listening on");
+                    Assert.DoesNotContain(name + ":", server.Output);
+                }
+            } finally {
+                File.WriteAllText(blocklist, original);
+                File.Delete(mod);
+                JoinedClient.DeleteWorld(name);
+            }
+        }
+
+        /// <summary>
+        /// Screens job: a client (Dornenor.Client's game, run in this process on this thread so the
+        /// test can act as its input) joins a running server; then what the inventory key does
+        /// (UserInput: GameMenu.ShowActive on the render thread) opens the inventory, and the client
+        /// goes on without landing on the error screen.
+        /// </summary>
+        [Fact]
+        public void InventoryAndTheOtherScreensOpenInAJoinedClient() {
+            var port = Programs.FreePort();
+            var storage = "Test" + port;
+            try {
+                using (var server = new Programs.Running("Dornenor.Server.exe", "--local --port=" + port + " --storage=" + storage)) {
+                    server.WaitFor("Listening on");
+                    Programs.EnterOut();
+                    MustBeOnRenderThread.MarkRenderThread();
+                    Loader.RegisterAssembly(typeof(GameContext).Assembly);
+                    var game = new DornenorGame(() => false, new CommandLineParser(new[] { "-disableSteam", "-connect", "127.0.0.1:" + port }));
+                    var flags = BindingFlags.NonPublic | BindingFlags.Instance;
+                    Func<object> mode = () => typeof(DornenorGame).GetField("_currentGameMode", flags).GetValue(game);
+                    Func<EntityId> controlled = () => {
+                        var loop = mode() as ClientMainLoop;
+                        if (loop == null) return EntityId.NullEntityId;
+                        return ((EntityControllerDriver)typeof(ClientMainLoop).GetField("_controller", flags).GetValue(loop)).ControlledEntityId;
+                    };
+                    Action frames = () => {
+                        for (var frame = 0; frame < 10; frame++) {
+                            game.RunOneFrame();
+                            Thread.Sleep(10);
+                        }
+                    };
+                    var watch = System.Diagnostics.Stopwatch.StartNew();
+                    while (controlled().IsNull()) {
+                        Assert.True(watch.Elapsed.TotalSeconds < 120, "never joined: " + mode());
+                        Assert.IsNotType<ErrorScreen>(mode());
+                        game.RunOneFrame();
+                        Thread.Sleep(10);
+                    }
+                    frames();
+                    var overlay = ClientContext.OverlayController;
+                    overlay.GameMenu.ShowActive();
+                    frames();
+                    Assert.IsType<ClientMainLoop>(mode());
+                    Assert.True(overlay.GameMenu.IsOpen());
+
+                    // The other screens that keys and server effects open, each then closed as Esc closes them.
+                    var swap = typeof(InGameMenuController).GetMethod("SwapActiveGameMenu", flags);
+                    var screens = new Action[] {
+                        () => swap.Invoke(overlay.GameMenu, new object[] { "{ to: \"Collections\", from: \"Inventory\" }" }),
+                        () => swap.Invoke(overlay.GameMenu, new object[] { "{ to: \"CraftBook\", from: \"Collections\" }" }),
+                        () => overlay.GameMenu.ShowInventory(), () => overlay.QuestLog.Show(), () => overlay.EscapeMenu.Show(false),
+                        () => overlay.Options.Show(), () => overlay.PlayerList.Show(), () => overlay.Chat.Show(true),
+                        () => overlay.Mailbox.Show(), () => overlay.ShippingCatalogue.Show(), () => overlay.CharacterCreator.Show(false),
+                        () => overlay.CalendarController.Show(), () => overlay.Wardrobe.Show(), () => overlay.GuidesMenuController.Show(),
+                        () => overlay.DialogueOptions.ShowDialogueOptions(), () => overlay.Fishing.Show(), () => overlay.Interruptions.ShowNightTransition(),
+                    };
+                    foreach (var screen in screens) {
+                        screen();
+                        frames();
+                        overlay.Hide();
+                        Assert.IsType<ClientMainLoop>(mode());
+                    }
+                }
+            } finally {
+                JoinedClient.DeleteWorld(storage);
+            }
+        }
+
+    }
+}
