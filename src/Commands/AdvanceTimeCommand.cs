@@ -82,7 +82,7 @@ namespace Dornenor.Commands
 			}
 			// For example, day 3 at phase 0.25 gives 3.25.
 			float initialTime = (float)initialDay + initialPhase;
-			api.Facade().AdvanceTime(amountHours);
+			api.Facade().AdvanceTime(amountHours / 24.0);
 			// Fetched again after the advance so the final values come from the updated cycle.
 			dayNightCycle = api.Facade().DayNightCycle();
 			int finalDay = dayNightCycle.Day;
