@@ -37,6 +37,12 @@ namespace Dornenor.Tests {
             client.LookingAtEntity = false;
         }
 
+        /// <summary>Subscribes the chunks (8 tiles) around the player, as the client's view does, so the animals there are shown.</summary>
+        private static void View(JoinedClient client) {
+            var feet = Feet(client);
+            client.Subscribe((from x in Enumerable.Range(-2, 5) from y in Enumerable.Range(-1, 3) from z in Enumerable.Range(-2, 5) select feet + new Vector3I(x * 8, y * 8, z * 8)).ToArray());
+        }
+
         private static int SlotOf(JoinedClient client, string field, string code) {
             for (var slot = 0; slot < 40; slot++) {
                 var item = client.Item(slot);
@@ -51,10 +57,37 @@ namespace Dornenor.Tests {
             client.Slot = SlotOf(client, field, code);
         }
 
-        private static long Animal(JoinedClient client, string kind) {
+        /// <summary>The animal of that specification code, once the server shows it (FarmAnimalEntityLogic.Store writes logic.specification).</summary>
+        private static long Animal(JoinedClient client, string code) {
             long id = 0;
-            client.Until(() => (id = client.Entities.Where(e => e.Value.GetString("kind", "") == kind).Select(e => e.Key).FirstOrDefault()) != 0, kind);
+            client.Until(() => (id = client.Entities.Where(e => e.Value.FetchBlob("logic").FetchBlob("specification").GetString("code", "") == code).Select(e => e.Key).FirstOrDefault()) != 0, code);
             return id;
+        }
+
+        /// <summary>Clicks once the player's previous action (placing, using) has ended, as a player waits for the animation.</summary>
+        private static void Click(JoinedClient client, ControlAxis axis) {
+            client.Until(() => client.Player.FetchBlob("logic").FetchBlob("actions").GetLong("count", 0) == 0, "player idle");
+            client.Click(axis);
+        }
+
+        private static long Stat(JoinedClient client, long animal, string stat) {
+            return client.Entities[animal].FetchBlob("logic").FetchBlob("status").GetLong(stat, -1);
+        }
+
+        /// <summary>
+        /// Aims at the animal and clicks once it is in a behaviour that takes a click (FarmAnimalEntityLogic.Interact
+        /// ignores clicks while it eats, sleeps or emotes), again if it had just changed, until the result shows.
+        /// </summary>
+        private static void Interact(JoinedClient client, long animal, ControlAxis axis, Func<bool> done, string what) {
+            var switchable = new[] { "Idle", "Wander", "LookAtPlayer", "Follow" }.Select(b => "dornenor.farmAnimalBehaviour." + b).ToArray();
+            AimAt(client, animal);
+            for (var attempt = 0; !done(); attempt++) {
+                Assert.True(attempt < 3, what);
+                client.Until(() => switchable.Contains(client.Entities[animal].FetchBlob("logic").GetString("behaviourKind", "")), "animal free for " + what);
+                Click(client, axis);
+                var watch = Stopwatch.StartNew();
+                client.Until(() => done() || watch.Elapsed.TotalSeconds > 3, what);
+            }
         }
 
         private static void AimAt(JoinedClient client, long entity) {
@@ -71,34 +104,36 @@ namespace Dornenor.Tests {
         public void CowFromACrateIsFedPettedAndMilkedNextDay() {
             using (var client = new JoinedClient()) {
                 client.Command("/enablecheats");
+                View(client);
                 AimAtGround(client, 2);
                 Hold(client, "/spawntile dornenor.tile.farmAnimals.CowCrate", "tile", "dornenor.tile.farmAnimals.CowCrate");
-                client.Click(ControlAxis.Main);
-                System.Threading.Thread.Sleep(3000);
-                Console.Error.WriteLine("DEBUG tile " + TileAt(client, client.Adjacent) + " slot " + SlotOf(client, "tile", "dornenor.tile.farmAnimals.CowCrate") + " kinds " + string.Join(",", client.Entities.Select(e => e.Value.GetString("kind", "?") + "/" + string.Join(";", e.Value.KeyValueIteratable.Select(k => k.Key)))));
-                var cow = Animal(client, "dornenor.entity.FarmAnimal");
+                Click(client, ControlAxis.Main);
+                var cow = Animal(client, "dornenor.farmAnimal.Cow");
+                Assert.Equal(4, Stat(client, cow, "mood"));
 
                 AimAtGround(client, -2);
                 Hold(client, "/spawntile dornenor.tile.farmAnimals.Feeder", "tile", "dornenor.tile.farmAnimals.Feeder");
-                client.Click(ControlAxis.Main);
-                var feeder = client.Adjacent;
+                Click(client, ControlAxis.Main);
                 Hold(client, "/spawnitem dornenor.item.farmAnimals.Hay", "code", "dornenor.item.farmAnimals.Hay");
-                client.Cursor = feeder;
-                client.Click(ControlAxis.Main);
-                Assert.Equal("dornenor.tile.farmAnimals.Feeder.full", TileAt(client, feeder));
-                client.Until(() => client.Entities[cow].FetchBlob("logic").FetchBlob("stats").GetLong("hunger", 1) == 0, "cow fed at the feeder");
+                client.Cursor = client.Adjacent;
+                Click(client, ControlAxis.Main);
+                client.Until(() => TileAt(client, client.Cursor) == "dornenor.tile.farmAnimals.Feeder.full", "feeder filled");
+                client.Until(() => Stat(client, cow, "hunger") == 0, "cow fed at the feeder");
 
                 client.Slot = 9;
-                AimAt(client, cow);
-                client.Click(ControlAxis.Alt);
-                client.Until(() => client.Entities[cow].FetchBlob("logic").FetchBlob("stats").GetLong("mood", 4) == 5, "cow petted");
+                Interact(client, cow, ControlAxis.Alt, () => Stat(client, cow, "mood") == 5, "cow petted");
 
+                // Next day: fed, healthy and petted, the cow's mood turns good (6) and it has milk.
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
-                client.Until(() => client.Entities[cow].FetchBlob("logic").FetchBlob("stats").GetLong("milk", 0) == 1, "milk the next day");
+                client.Until(() => Stat(client, cow, "milk") == 1, "milk the next day");
+                Assert.Equal(6, Stat(client, cow, "mood"));
+                // As the night transition screen sends when it closes: the player wakes from the faint.
+                var wake = BlobAllocator.Blob(true);
+                wake.SetString("action", "requestFaint");
+                client.Avatar(wake);
                 Hold(client, "/spawnitem dornenor.item.farmAnimals.Milker", "code", "dornenor.item.farmAnimals.Milker");
-                AimAt(client, cow);
-                client.Click(ControlAxis.Main);
-                client.Until(() => SlotOf(client, "code", "dornenor.item.farmAnimals.Milk") >= 0, "milk in the inventory");
+                Interact(client, cow, ControlAxis.Main, () => SlotOf(client, "code", "dornenor.item.farmAnimals.Milk") >= 0, "milk in the inventory");
+                Assert.Equal(0, Stat(client, cow, "milk"));
             }
         }
     }
