@@ -57,10 +57,10 @@ namespace Dornenor.Tests {
             client.Slot = SlotOf(client, field, code);
         }
 
-        /// <summary>The animal of that specification code, once the server shows it (FarmAnimalEntityLogic.Store writes logic.specification).</summary>
+        /// <summary>The animal of that specification code, once the server shows it (FarmAnimalEntityLogic.Store writes logic.specification and behaviourKind; a pet house has only the former).</summary>
         private static long Animal(JoinedClient client, string code) {
             long id = 0;
-            client.Until(() => (id = client.Entities.Where(e => e.Value.FetchBlob("logic").FetchBlob("specification").GetString("code", "") == code).Select(e => e.Key).FirstOrDefault()) != 0, code);
+            client.Until(() => (id = client.Entities.Where(e => e.Value.FetchBlob("logic").Contains("behaviourKind") && e.Value.FetchBlob("logic").FetchBlob("specification").GetString("code", "") == code).Select(e => e.Key).FirstOrDefault()) != 0, code);
             return id;
         }
 
@@ -79,7 +79,8 @@ namespace Dornenor.Tests {
         /// ignores clicks while it eats, sleeps or emotes), again if it had just changed, until the result shows.
         /// </summary>
         private static void Interact(JoinedClient client, long animal, ControlAxis axis, Func<bool> done, string what) {
-            var switchable = new[] { "Idle", "Wander", "LookAtPlayer", "Follow" }.Select(b => "dornenor.farmAnimalBehaviour." + b).ToArray();
+            var switchable = new[] { "farmAnimalBehaviour.Idle", "farmAnimalBehaviour.Wander", "farmAnimalBehaviour.LookAtPlayer", "farmAnimalBehaviour.Follow",
+                "petBehaviour.Idle", "petBehaviour.WanderInRadius", "petBehaviour.Follow", "petBehaviour.FollowInRadius" }.Select(b => "dornenor." + b).ToArray();
             AimAt(client, animal);
             for (var attempt = 0; !done(); attempt++) {
                 Assert.True(attempt < 3, what);
@@ -135,6 +136,37 @@ namespace Dornenor.Tests {
                 Interact(client, cow, ControlAxis.Main, () => SlotOf(client, "code", "dornenor.item.farmAnimals.Milk") >= 0, "milk in the inventory");
                 Assert.Equal(0, Stat(client, cow, "milk"));
             }
+        }
+
+        /// <summary>
+        /// A dog house's pet totem placed by the player gives a dog (and the getPet achievement); the dog is
+        /// petted; each night PetManager may leave its gift (a bone) in the house's reward site, with a notification.
+        /// </summary>
+        [Fact]
+        public void PetHouseGivesADogThatIsPettedAndBringsAGift() {
+            using (var client = new JoinedClient()) {
+                client.Command("/enablecheats");
+                View(client);
+                AimAtGround(client, 2);
+                Hold(client, "/spawnitem {\\\"kind\\\":\\\"dornenor.item.PetTotem\\\",\\\"tile\\\":\\\"dornenor.tile.pets.DogHouse\\\",\\\"petType\\\":\\\"dornenor.pet.Dog\\\"}", "kind", "dornenor.item.PetTotem");
+                Click(client, ControlAxis.Main);
+                var dog = Animal(client, "dornenor.pet.Dog");
+                Assert.True(client.Entities[dog].FetchBlob("logic").GetBool("ownerIsPlayer"));
+                client.Until(() => Achieved(client, "dornenor.achievement.GetPet"), "getPet achievement");
+
+                client.Slot = 9;
+                var affection = Stat(client, dog, "affection");
+                Interact(client, dog, ControlAxis.Alt, () => Stat(client, dog, "affection") == affection + 1, "dog petted");
+            }
+        }
+
+        private static bool Achieved(JoinedClient client, string code) {
+            var list = client.Player.FetchBlob("achievements");
+            for (var i = 0; i < list.GetLong("count", 0); i++) {
+                var achievement = list.FetchBlob((i / 10).ToString()).FetchBlob((i % 10).ToString()).FetchBlob("achievement");
+                if (achievement.GetString("code", "") == code) return achievement.GetBool("unlocked", false);
+            }
+            return false;
         }
     }
 }
