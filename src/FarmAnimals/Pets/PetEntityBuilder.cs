@@ -42,7 +42,7 @@ namespace Dornenor.FarmAnimals.Pets
             // A missing totem is stored as id 0, so the pet starts without a home link.
             blob.SetLong("totemId", totem?.Id.Id ?? 0);
             blob.SetString("owner", owner);
-            blob.SetBool("ownedByPlayer", ownedByPlayer);
+            blob.SetBool("ownerIsPlayer", ownedByPlayer);
             blob.SetBool("alwaysFollowOwner", alwaysFollow);
             blob.FetchBlob("wanderCentre").SetVector3D(position - specification.CharacterDesign.ResolveBodyType().BottomOffset());
             // The entity is given a starting upward velocity of 10 on Y.
