@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.IO;
 using System.Threading;
 using Dornenor.Auth;
@@ -20,13 +21,16 @@ namespace Dornenor.Tests {
     internal sealed class JoinedClient : IDisposable {
         private static bool _contextReady;
         public readonly Programs.Running Server;
-        public readonly DataConnection Connection;
+        public DataConnection Connection { get; private set; }
         public long PlayerId;
         private readonly string _storage;
         private readonly string _credentials;
-        private readonly bool _keep;
+        private readonly bool _keep, _guest;
+        private readonly int _port;
         /// <summary>Every entity the server shows this client, as the client keeps it: CreateEntity, then each UpdateEntity applied in turn.</summary>
         public readonly Dictionary<long, Blob> Entities = new Dictionary<long, Blob>();
+        /// <summary>Tile data of every UpdateTile received, by position (chunks must be subscribed first: Subscribe).</summary>
+        public readonly Dictionary<Vector3I, uint> Tiles = new Dictionary<Vector3I, uint>();
         /// <summary>Axis forces (index: ControlAxis) and aim as PlayerFacade hands them to AvatarController.SetCursor; Avatar() sends them.</summary>
         public readonly float[] Forces = new float[ControlAxisHelper.Values.Length];
         public Vector3I Cursor, Adjacent;
@@ -73,9 +77,31 @@ namespace Dornenor.Tests {
             Directory.CreateDirectory(_credentials);
             Server = new Programs.Running(server, "--local --port=" + port + " --storage=" + _storage + " --name=" + _storage + " " + serverArguments);
             Programs.WaitFor(() => Listening(port) ? Server : null);
+            _port = port;
+            Connection = Join(null);
+        }
+
+        /// <summary>Another player, signed in under another name, on the host's server (which the host disposes).</summary>
+        public JoinedClient(JoinedClient host, string name) {
+            Server = host.Server;
+            _port = host._port;
+            _guest = true;
+            _storage = host._storage + name;
+            _credentials = Path.Combine(Path.GetTempPath(), "dornenor-test-" + _storage);
+            Directory.CreateDirectory(_credentials);
+            Connection = Join(name);
+        }
+
+        private DataConnection Join(string name) {
             var auth = new ClientAuth(_credentials);
             Assert.True(auth.ValidCredentials());
-            Connection = NetworkDataClient.Connect("127.0.0.1:" + port);
+            if (name != null) {
+                var file = Path.Combine(_credentials, "credentials.json");
+                File.WriteAllText(file, File.ReadAllText(file).Replace("\"" + auth.Username + "\"", "\"" + name + "\""));
+                auth = new ClientAuth(_credentials);
+            }
+            var connection = NetworkDataClient.Connect("127.0.0.1:" + _port);
+            Connection = connection;
             Connection.Write(Packet(DataPacketKind.HandshakeBegin, auth.Handshake1()));
 
             bool hello = false, created = false;
@@ -112,6 +138,7 @@ namespace Dornenor.Tests {
                 }
                 packet.Recycle();
             }
+            return connection;
         }
 
         /// <summary>The next packet from the server; fails if none comes within two minutes.</summary>
@@ -141,7 +168,24 @@ namespace Dornenor.Tests {
             Blob entity;
             if ((packet.Kind == DataPacketKind.CreateEntity || packet.Kind == DataPacketKind.UpdateEntity) && Entities.TryGetValue(packet.Blob.GetLong("id"), out entity))
                 packet.ApplyData(entity);
+            if (packet.Kind == DataPacketKind.UpdateTile) Tiles[packet.Blob.FetchBlob("position").GetVector3I()] = (uint)packet.Blob.GetLong("tile");
             return packet;
+        }
+
+        /// <summary>Subscribes to the chunks holding the tiles, as ClientWorldManager does, and waits for their ChunkData; then their entities come as CreateEntity/UpdateEntity and tile changes as UpdateTile (Tiles).</summary>
+        public void Subscribe(params Vector3I[] tiles) {
+            var wanted = new HashSet<Vector3I>(tiles.Select(tile => new Dornenor.Tiles.ChunkKey(tile).Vector3I()));
+            foreach (var key in wanted) {
+                var root = BlobAllocator.Blob(true);
+                root.FetchBlob("chunk").SetVector3I(key);
+                Connection.Write(Packet(DataPacketKind.ChunkSubscribe, root));
+                Blob.Deallocate(ref root);
+            }
+            while (wanted.Count > 0) {
+                var packet = NextOf(DataPacketKind.ChunkData);
+                wanted.Remove(packet.Blob.FetchBlob("chunk").GetVector3I());
+                packet.Recycle();
+            }
         }
 
         /// <summary>This client's player entity as the server last sent it.</summary>
@@ -214,7 +258,14 @@ namespace Dornenor.Tests {
             state.FetchBlob("position").SetVector3D(physics.FetchBlob("position").GetVector3D());
             state.SetLong("revision", physics.GetLong("revision", 0));
             state.SetTimestep("timestep", step);
-            _controller.Store(_avatar.FetchBlob("controller"));
+            var controller = _avatar.FetchBlob("controller");
+            var revision = controller.GetLong("revision", 0);
+            _controller.Store(controller);
+            // The server stores an applied controller state under the next revision, which this
+            // client's own counter would reach next and be ignored with; so a changed state goes
+            // out numbered past both the sent and the server's revision.
+            if (controller.GetLong("revision", 0) != revision)
+                controller.SetLong("revision", Math.Max(revision, Player.FetchBlob("controller").GetLong("revision", 0)) + 2);
             _avatar.FetchBlob("tileCursor").SetVector3I(Cursor);
             _avatar.FetchBlob("tileCursorAdjacent").SetVector3I(Adjacent);
             _avatar.FetchBlob("tileCursorHitPoint").SetVector3D(Cursor.ToTileCenterVector3D());
@@ -242,22 +293,26 @@ namespace Dornenor.Tests {
 
         /// <summary>
         /// Presses the axis (Main: use the held item, Alt: interact) until the server shows it down, then
-        /// releases it until the server shows it up. Each change takes two steps as on the real client
-        /// (the edge, then the held state), so the controller revisions advance as the server expects.
+        /// releases it until the server shows it up. Each change takes two steps as on the real client:
+        /// the edge (click flag), then the held state.
         /// </summary>
         public void Click(ControlAxis axis = ControlAxis.Main) {
             if (!_avatarSent) Avatar();
             foreach (var force in new[] { 1f, 0f }) {
                 Forces[(int)axis] = force;
                 Avatar();
-                Avatar();
-                Until(() => Player.FetchBlob("controller").FetchBlob(ControlAxisHelper.AsString(axis)).GetBool("down", false) == force > 0, axis + " " + force);
+                var step = Stopwatch.StartNew();
+                // Further steps go out while waiting, as the real client sends one per step.
+                Until(() => {
+                    if (step.ElapsedMilliseconds > 50) { Avatar(); step.Restart(); }
+                    return Player.FetchBlob("controller").FetchBlob(ControlAxisHelper.AsString(axis)).GetBool("down", false) == force > 0;
+                }, axis + " " + force);
             }
         }
 
         public void Dispose() {
             Connection.Dispose();
-            Server.Dispose();
+            if (!_guest) Server.Dispose();
             if (!_keep) DeleteWorld(_storage);
         }
 
