@@ -18,7 +18,7 @@ namespace Dornenor.Items {
 		/// placed.
 		/// </summary>
 		Dornenor.FarmAnimals.Pets.PetSpecification _pet = null;
-		AnimalStatus _stats = new AnimalStatus();
+		AnimalStatus _stats = new Dornenor.FarmAnimals.Pets.PetStatus();
 
 		internal PetTotemItem(PetTotemItemBuilder builder, Blob blob) : base(builder, blob) {
 			_petTotemBuilder = builder;

@@ -116,7 +116,7 @@ namespace Dornenor.TileStates
           this._specification = new PetSpecification();
         this._specification.Restore(this._blob.GetBlob("specification"));
         if (this._stats == null)
-          this._stats = new AnimalStatus();
+          this._stats = new PetStatus();
         this._stats.Restore(this._blob.GetBlob("stats"));
       }
       base.Restore();
@@ -159,7 +159,7 @@ namespace Dornenor.TileStates
       }
       else
         this._specification = (PetSpecification) null;
-      this._stats = new AnimalStatus();
+      this._stats = new PetStatus();
       if (data.Contains("stats"))
         this._stats.Restore(data.GetBlob("stats"));
       this.NeedsStore();
@@ -173,7 +173,7 @@ namespace Dornenor.TileStates
     {
       this._specification = new PetSpecification();
       this._specification.Restore(blob.GetBlob("specification"));
-      this._stats = new AnimalStatus();
+      this._stats = new PetStatus();
       this._stats.Restore(blob.GetBlob("stats"));
       this.Store();
       this.Entity.HasChangesToPersist = true;
