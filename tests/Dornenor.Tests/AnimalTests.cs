@@ -148,15 +148,18 @@ namespace Dornenor.Tests {
                 client.Command("/enablecheats");
                 View(client);
                 AimAtGround(client, 2);
-                Hold(client, "/spawnitem {\\\"kind\\\":\\\"dornenor.item.PetTotem\\\",\\\"tile\\\":\\\"dornenor.tile.pets.DogHouse\\\",\\\"petType\\\":\\\"dornenor.pet.Dog\\\"}", "kind", "dornenor.item.PetTotem");
+                Hold(client, "/spawnitem {\\\"kind\\\":\\\"dornenor.item.PetTotem\\\",\\\"tile\\\":\\\"dornenor.tile.pets.DogHouse\\\",\\\"petType\\\":\\\"dornenor.pet.Dog\\\",\\\"stats\\\":{\\\"mood\\\":6,\\\"affection\\\":2}}", "kind", "dornenor.item.PetTotem");
                 Click(client, ControlAxis.Main);
                 var dog = Animal(client, "dornenor.pet.Dog");
                 Assert.True(client.Entities[dog].FetchBlob("logic").GetBool("ownerIsPlayer"));
                 client.Until(() => Achieved(client, "dornenor.achievement.GetPet"), "getPet achievement");
 
+                // The status the totem carries (as a picked-up pet house's totem does) is the dog's.
+                Assert.Equal(new long[] { 6, 2 }, new[] { Stat(client, dog, "mood"), Stat(client, dog, "affection") });
+
                 client.Slot = 9;
-                var affection = Stat(client, dog, "affection");
-                Interact(client, dog, ControlAxis.Alt, () => Stat(client, dog, "affection") == affection + 1, "dog petted");
+                Interact(client, dog, ControlAxis.Alt, () => Stat(client, dog, "affection") == 3, "dog petted");
+                Assert.Equal(7, Stat(client, dog, "mood"));
             }
         }
 
