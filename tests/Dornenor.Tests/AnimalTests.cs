@@ -139,11 +139,11 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>
-        /// A dog house's pet totem placed by the player gives a dog (and the getPet achievement); the dog is
-        /// petted; each night PetManager may leave its gift (a bone) in the house's reward site, with a notification.
+        /// A dog house's pet totem placed by the player gives a dog with the totem's status (and the getPet
+        /// achievement); the dog is petted. (Its nightly gift is a one-in-four roll: PetEntityLogic.FoundGift.)
         /// </summary>
         [Fact]
-        public void PetHouseGivesADogThatIsPettedAndBringsAGift() {
+        public void PetHouseGivesADogThatIsPetted() {
             using (var client = new JoinedClient()) {
                 client.Command("/enablecheats");
                 View(client);
