@@ -151,8 +151,8 @@ namespace Dornenor.Tests {
             var watch = Stopwatch.StartNew();
             while (true) {
                 Assert.True(watch.Elapsed.TotalSeconds < 120, "nothing from the server for 120 s:\n" + Server.Output);
-                Assert.False(Connection.Closed(), "connection closed: " + Connection.GetFailure() + "\n" + Server.Output);
                 var packet = Connection.Read();
+                if (packet == null && Connection.Closed()) Assert.Fail("connection closed: " + Connection.GetFailure() + "\n" + Server.Output);
                 if (packet != null) return Track(packet);
                 Thread.Sleep(5);
             }

@@ -80,22 +80,8 @@ namespace Dornenor.Tests {
             client.Until(() => SlotOf(client, tile) >= 0, tile);
             Aim(client, at - Up, at, "", "");
             client.Slot = SlotOf(client, tile);
-            Click(client, ControlAxis.Main);
+            client.Click(ControlAxis.Main);
             client.Until(() => SlotOf(client, tile) < 0, tile + " placed");
-        }
-
-        /// <summary>
-        /// Press, then release, each edge and its held state as two avatar steps (as JoinedClient.Click),
-        /// a few server ticks apart; the effect is read afterwards, as the server does not always show
-        /// the held button back.
-        /// </summary>
-        private static void Click(JoinedClient client, ControlAxis axis) {
-            foreach (var force in new[] { 1f, 0f }) {
-                client.Forces[(int)axis] = force;
-                client.Avatar();
-                client.Avatar();
-                System.Threading.Thread.Sleep(300);
-            }
         }
 
         private static void Aim(JoinedClient client, Vector3I cursor, Vector3I adjacent, string site, string freeSite) {
@@ -145,7 +131,7 @@ namespace Dornenor.Tests {
                 Aim(client, crate, crate + Up, "sell", "sell");
                 client.Avatar(); // the aim reaches the server before the click, as the client's cursor does
                 System.Threading.Thread.Sleep(1500);
-                Click(client, ControlAxis.Main);
+                client.Click(ControlAxis.Main);
                 client.Until(() => SlotOf(client, Turnip) < 0, "the seeds docked");
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
                 client.Until(() => Notified(client, "shipping.MoneyReceived"), "the sale reported");
