@@ -38,7 +38,6 @@ namespace CefSharp {
 
     /// <summary>Creates the handler for a request to a registered scheme://domain.</summary>
     public interface ISchemeHandlerFactory {
-        IResourceHandler Create(IBrowser browser, IFrame frame, string schemeName, IRequest request);
     }
 
     public interface IResourceHandlerFactory {

@@ -27,9 +27,6 @@ namespace Galaxy.Api {
 	public class IListenerRegistrar {
 		private readonly Dictionary<ListenerType, List<IGalaxyListener>> _listeners = new Dictionary<ListenerType, List<IGalaxyListener>>();
 
-		internal IListenerRegistrar() {
-		}
-
 		public void Register(ListenerType listenerType, IGalaxyListener listener) {
 			if (listener == null) throw new ArgumentNullException("listener");
 			List<IGalaxyListener> list;

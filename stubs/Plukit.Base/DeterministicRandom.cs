@@ -199,12 +199,6 @@ namespace Plukit.Base
 			return last;
 		}
 
-		/// <summary>The value of an entry chosen with a chance proportional to its weight (the key).</summary>
-		public T WeighedChoice<T>(IList<KeyValuePair<double, T>> options)
-		{
-			return options[WeighedIndex(options, options.Count)].Value;
-		}
-
 		/// <summary>As WeighedChoice, among the first count entries only.</summary>
 		public T WeighedChoice<T>(IList<KeyValuePair<double, T>> options, int count)
 		{

@@ -19,10 +19,6 @@ namespace Plukit.Base {
 			return value < min ? min : value > max ? max : value;
 		}
 
-		public static long Clamp(long value, long min, long max) {
-			return value < min ? min : value > max ? max : value;
-		}
-
 		public static float Clamp(float value, float min, float max) {
 			return value < min ? min : value > max ? max : value;
 		}
@@ -254,11 +250,6 @@ namespace Plukit.Base {
 			if (value >= 0 && value < CacheSize) return Cache[value];
 			return value.ToString(CultureInfo.InvariantCulture);
 		}
-
-		public static string ToString(long value) {
-			if (value >= 0 && value < CacheSize) return Cache[value];
-			return value.ToString(CultureInfo.InvariantCulture);
-		}
 	}
 
 	/// <summary>Checks on names the player types.</summary>
@@ -369,13 +360,6 @@ namespace Plukit.Base {
 
 		public static double Linear(double amount, double from, double to) {
 			return from + (to - from) * amount;
-		}
-
-		/// <summary>Smoothstep (3t² - 2t³ of the clamped amount) from "from" to "to".</summary>
-		public static float Smoohtstep(float amount, float from, float to) {
-			var t = amount < 0f ? 0f : amount > 1f ? 1f : amount;
-			t = t * t * (3f - 2f * t);
-			return from + (to - from) * t;
 		}
 
 		public static double Smoohtstep(double amount, double from, double to) {

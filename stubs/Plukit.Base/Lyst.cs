@@ -24,11 +24,6 @@ namespace Plukit.Base
 			_items = new T[Math.Max(capacity, 1)];
 		}
 
-		public Lyst(IEnumerable<T> items) : this()
-		{
-			AddAll(items);
-		}
-
 		/// <summary>The backing array; only the first Count entries are the list's.</summary>
 		public T[] Internal
 		{

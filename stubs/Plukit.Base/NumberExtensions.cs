@@ -91,14 +91,6 @@ namespace Plukit.Base
 			return (from + delta * amount).Wrap(min, max);
 		}
 
-		/// <summary>Where value lies between from and to, as 0..1 (kept within 0..1).</summary>
-		public static float ClampedInverseLerp(this long value, long from, long to)
-		{
-			if (to == from) return value >= to ? 1f : 0f;
-			double t = (value - from) / (double)(to - from);
-			return (float)(t < 0 ? 0 : t > 1 ? 1 : t);
-		}
-
 		/// <summary>As above, for ends given as floating point numbers (worked out in double, so
 		/// large values such as timestep counts keep their precision).</summary>
 		public static float ClampedInverseLerp(this long value, double from, double to)

@@ -88,11 +88,6 @@ namespace Plukit.Base
 			return new Shape(Kind, Center + offset, Radius);
 		}
 
-		public Shape Translate(Vector3F offset)
-		{
-			return new Shape(Kind, Center + offset, Radius);
-		}
-
 		/// <summary>Scaled about the origin.</summary>
 		public Shape Scale(double factor)
 		{

@@ -50,13 +50,7 @@ namespace Plukit.Base
 
 		public static Vector2D operator +(Vector2D a, Vector2D b) { return new Vector2D(a.X + b.X, a.Y + b.Y); }
 		public static Vector2D operator -(Vector2D a, Vector2D b) { return new Vector2D(a.X - b.X, a.Y - b.Y); }
-		public static Vector2D operator -(Vector2D a) { return new Vector2D(-a.X, -a.Y); }
 		public static Vector2D operator *(Vector2D a, double b) { return new Vector2D(a.X * b, a.Y * b); }
-		public static Vector2D operator *(double b, Vector2D a) { return new Vector2D(a.X * b, a.Y * b); }
-		public static Vector2D operator /(Vector2D a, double b) { return new Vector2D(a.X / b, a.Y / b); }
-
-		public static bool operator ==(Vector2D a, Vector2D b) { return a.X == b.X && a.Y == b.Y; }
-		public static bool operator !=(Vector2D a, Vector2D b) { return !(a == b); }
 
 		public bool Equals(Vector2D other)
 		{

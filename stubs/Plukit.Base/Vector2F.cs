@@ -31,10 +31,7 @@ namespace Plukit.Base
 
 		public static Vector2F operator +(Vector2F a, Vector2F b) { return new Vector2F(a.X + b.X, a.Y + b.Y); }
 		public static Vector2F operator -(Vector2F a, Vector2F b) { return new Vector2F(a.X - b.X, a.Y - b.Y); }
-		public static Vector2F operator -(Vector2F a) { return new Vector2F(-a.X, -a.Y); }
 		public static Vector2F operator *(Vector2F a, float b) { return new Vector2F(a.X * b, a.Y * b); }
-		public static Vector2F operator *(float b, Vector2F a) { return new Vector2F(a.X * b, a.Y * b); }
-		public static Vector2F operator *(Vector2F a, Vector2F b) { return new Vector2F(a.X * b.X, a.Y * b.Y); }
 		public static Vector2F operator /(Vector2F a, float b) { return new Vector2F(a.X / b, a.Y / b); }
 		public static Vector2F operator /(Vector2F a, Vector2F b) { return new Vector2F(a.X / b.X, a.Y / b.Y); }
 

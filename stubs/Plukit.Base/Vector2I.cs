@@ -46,10 +46,8 @@ namespace Plukit.Base
 		public static Vector2I operator -(Vector2I a, Vector2I b) { return new Vector2I(a.X - b.X, a.Y - b.Y); }
 		public static Vector2I operator -(Vector2I a) { return new Vector2I(-a.X, -a.Y); }
 		public static Vector2I operator *(Vector2I a, int b) { return new Vector2I(a.X * b, a.Y * b); }
-		public static Vector2I operator *(int b, Vector2I a) { return new Vector2I(a.X * b, a.Y * b); }
 		public static Vector2I operator *(Vector2I a, Vector2I b) { return new Vector2I(a.X * b.X, a.Y * b.Y); }
 		public static Vector2I operator /(Vector2I a, int b) { return new Vector2I(a.X / b, a.Y / b); }
-		public static Vector2I operator /(Vector2I a, Vector2I b) { return new Vector2I(a.X / b.X, a.Y / b.Y); }
 
 		public static bool operator ==(Vector2I a, Vector2I b) { return a.X == b.X && a.Y == b.Y; }
 		public static bool operator !=(Vector2I a, Vector2I b) { return a.X != b.X || a.Y != b.Y; }

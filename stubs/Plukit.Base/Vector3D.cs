@@ -126,12 +126,8 @@ namespace Plukit.Base
 		public static Vector3D operator -(Vector3D a, Vector3D b) { return new Vector3D(a.X - b.X, a.Y - b.Y, a.Z - b.Z); }
 		public static Vector3D operator -(Vector3D a) { return new Vector3D(-a.X, -a.Y, -a.Z); }
 		public static Vector3D operator *(Vector3D a, double b) { return new Vector3D(a.X * b, a.Y * b, a.Z * b); }
-		public static Vector3D operator *(double b, Vector3D a) { return new Vector3D(a.X * b, a.Y * b, a.Z * b); }
 		public static Vector3D operator *(Vector3D a, Vector3D b) { return new Vector3D(a.X * b.X, a.Y * b.Y, a.Z * b.Z); }
 		public static Vector3D operator /(Vector3D a, double b) { return new Vector3D(a.X / b, a.Y / b, a.Z / b); }
-		public static Vector3D operator /(Vector3D a, Vector3D b) { return new Vector3D(a.X / b.X, a.Y / b.Y, a.Z / b.Z); }
-		public static Vector3D operator +(Vector3D a, Vector3F b) { return new Vector3D(a.X + b.X, a.Y + b.Y, a.Z + b.Z); }
-		public static Vector3D operator -(Vector3D a, Vector3F b) { return new Vector3D(a.X - b.X, a.Y - b.Y, a.Z - b.Z); }
 
 		public static bool operator ==(Vector3D a, Vector3D b) { return a.X == b.X && a.Y == b.Y && a.Z == b.Z; }
 		public static bool operator !=(Vector3D a, Vector3D b) { return !(a == b); }

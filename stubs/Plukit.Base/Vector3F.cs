@@ -64,11 +64,6 @@ namespace Plukit.Base
 			return copy;
 		}
 
-		public Vector3F X0Z()
-		{
-			return new Vector3F(X, 0, Z);
-		}
-
 		public static float Dot(Vector3F a, Vector3F b)
 		{
 			return a.X * b.X + a.Y * b.Y + a.Z * b.Z;
@@ -100,12 +95,6 @@ namespace Plukit.Base
 			return new Vector3F(a.X + (b.X - a.X) * amount, a.Y + (b.Y - a.Y) * amount, a.Z + (b.Z - a.Z) * amount);
 		}
 
-		/// <summary>The point transformed by the matrix (row vector times matrix, translation in row 4).</summary>
-		public static Vector3F Transform(Vector3F v, Matrix4F m)
-		{
-			return Transform(v, ref m);
-		}
-
 		public static Vector3F Transform(Vector3F v, ref Matrix4F m)
 		{
 			return new Vector3F(
@@ -130,7 +119,6 @@ namespace Plukit.Base
 		public static Vector3F operator *(float b, Vector3F a) { return new Vector3F(a.X * b, a.Y * b, a.Z * b); }
 		public static Vector3F operator *(Vector3F a, Vector3F b) { return new Vector3F(a.X * b.X, a.Y * b.Y, a.Z * b.Z); }
 		public static Vector3F operator /(Vector3F a, float b) { return new Vector3F(a.X / b, a.Y / b, a.Z / b); }
-		public static Vector3F operator /(Vector3F a, Vector3F b) { return new Vector3F(a.X / b.X, a.Y / b.Y, a.Z / b.Z); }
 
 		public static bool operator ==(Vector3F a, Vector3F b) { return a.X == b.X && a.Y == b.Y && a.Z == b.Z; }
 		public static bool operator !=(Vector3F a, Vector3F b) { return !(a == b); }

@@ -102,11 +102,6 @@ namespace Plukit.Base
 			return new Vector3I((int)Math.Round(v.X), (int)Math.Round(v.Y), (int)Math.Round(v.Z));
 		}
 
-		public static Vector3I Round(Vector3F v)
-		{
-			return new Vector3I((int)Math.Round(v.X), (int)Math.Round(v.Y), (int)Math.Round(v.Z));
-		}
-
 		/// <summary>Reads "x,y,z" (also "(x, y, z)" or space separated), as ToString writes it.</summary>
 		public static Vector3I Parse(string text)
 		{
@@ -123,15 +118,7 @@ namespace Plukit.Base
 		public static Vector3I operator -(Vector3I a, Vector3I b) { return new Vector3I(a.X - b.X, a.Y - b.Y, a.Z - b.Z); }
 		public static Vector3I operator -(Vector3I a) { return new Vector3I(-a.X, -a.Y, -a.Z); }
 		public static Vector3I operator *(Vector3I a, int b) { return new Vector3I(a.X * b, a.Y * b, a.Z * b); }
-		public static Vector3I operator *(int b, Vector3I a) { return new Vector3I(a.X * b, a.Y * b, a.Z * b); }
-		public static Vector3I operator *(Vector3I a, Vector3I b) { return new Vector3I(a.X * b.X, a.Y * b.Y, a.Z * b.Z); }
 		public static Vector3I operator /(Vector3I a, int b) { return new Vector3I(a.X / b, a.Y / b, a.Z / b); }
-		public static Vector3I operator /(Vector3I a, Vector3I b) { return new Vector3I(a.X / b.X, a.Y / b.Y, a.Z / b.Z); }
-		public static Vector3D operator +(Vector3I a, Vector3D b) { return new Vector3D(a.X + b.X, a.Y + b.Y, a.Z + b.Z); }
-		public static Vector3D operator +(Vector3D a, Vector3I b) { return new Vector3D(a.X + b.X, a.Y + b.Y, a.Z + b.Z); }
-		public static Vector3D operator -(Vector3I a, Vector3D b) { return new Vector3D(a.X - b.X, a.Y - b.Y, a.Z - b.Z); }
-		public static Vector3D operator -(Vector3D a, Vector3I b) { return new Vector3D(a.X - b.X, a.Y - b.Y, a.Z - b.Z); }
-		public static Vector3D operator *(Vector3I a, double b) { return new Vector3D(a.X * b, a.Y * b, a.Z * b); }
 
 		public static bool operator ==(Vector3I a, Vector3I b) { return a.X == b.X && a.Y == b.Y && a.Z == b.Z; }
 		public static bool operator !=(Vector3I a, Vector3I b) { return a.X != b.X || a.Y != b.Y || a.Z != b.Z; }

@@ -24,14 +24,6 @@ namespace Plukit.Base
 			W = w;
 		}
 
-		public Vector4F(Vector3F xyz, float w)
-		{
-			X = xyz.X;
-			Y = xyz.Y;
-			Z = xyz.Z;
-			W = w;
-		}
-
 		public Vector4F(float value)
 		{
 			X = value;
@@ -60,12 +52,6 @@ namespace Plukit.Base
 			return new Vector4F(a.X + (b.X - a.X) * amount, a.Y + (b.Y - a.Y) * amount, a.Z + (b.Z - a.Z) * amount, a.W + (b.W - a.W) * amount);
 		}
 
-		/// <summary>Row vector times matrix.</summary>
-		public static Vector4F Transform(Vector4F v, Matrix4F m)
-		{
-			return Transform(v, ref m);
-		}
-
 		public static Vector4F Transform(Vector4F v, ref Matrix4F m)
 		{
 			return new Vector4F(
@@ -76,11 +62,8 @@ namespace Plukit.Base
 		}
 
 		public static Vector4F operator +(Vector4F a, Vector4F b) { return new Vector4F(a.X + b.X, a.Y + b.Y, a.Z + b.Z, a.W + b.W); }
-		public static Vector4F operator -(Vector4F a, Vector4F b) { return new Vector4F(a.X - b.X, a.Y - b.Y, a.Z - b.Z, a.W - b.W); }
-		public static Vector4F operator -(Vector4F a) { return new Vector4F(-a.X, -a.Y, -a.Z, -a.W); }
 		public static Vector4F operator *(Vector4F a, float b) { return new Vector4F(a.X * b, a.Y * b, a.Z * b, a.W * b); }
 		public static Vector4F operator *(float b, Vector4F a) { return new Vector4F(a.X * b, a.Y * b, a.Z * b, a.W * b); }
-		public static Vector4F operator *(Vector4F a, Vector4F b) { return new Vector4F(a.X * b.X, a.Y * b.Y, a.Z * b.Z, a.W * b.W); }
 		public static Vector4F operator /(Vector4F a, float b) { return new Vector4F(a.X / b, a.Y / b, a.Z / b, a.W / b); }
 
 		public static bool operator ==(Vector4F a, Vector4F b) { return a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W; }

@@ -29,12 +29,6 @@ namespace Plukit.Base
 			W = w;
 		}
 
-		public static Vector4I operator +(Vector4I a, Vector4I b) { return new Vector4I(a.X + b.X, a.Y + b.Y, a.Z + b.Z, a.W + b.W); }
-		public static Vector4I operator -(Vector4I a, Vector4I b) { return new Vector4I(a.X - b.X, a.Y - b.Y, a.Z - b.Z, a.W - b.W); }
-
-		public static bool operator ==(Vector4I a, Vector4I b) { return a.X == b.X && a.Y == b.Y && a.Z == b.Z && a.W == b.W; }
-		public static bool operator !=(Vector4I a, Vector4I b) { return !(a == b); }
-
 		public bool Equals(Vector4I other)
 		{
 			return X == other.X && Y == other.Y && Z == other.Z && W == other.W;

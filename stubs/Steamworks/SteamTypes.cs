@@ -18,10 +18,6 @@ namespace Steamworks {
 			return new CSteamID(value);
 		}
 
-		public static explicit operator ulong(CSteamID that) {
-			return that.m_SteamID;
-		}
-
 		public static bool operator ==(CSteamID x, CSteamID y) {
 			return x.m_SteamID == y.m_SteamID;
 		}

@@ -9,7 +9,6 @@ namespace Yarn
 	{
 		void SetValue(string variableName, Value value);
 		Value GetValue(string variableName);
-		void Clear();
 	}
 
 	public abstract class BaseVariableStorage : VariableStorage

@@ -34,8 +34,5 @@ namespace CefSharp.Internals {
 
     /// <summary>What a browser control asks of its adapter.</summary>
     public interface IBrowserAdapter {
-        bool IsDisposed { get; }
-        JavascriptObjectRepository JavascriptObjectRepository { get; }
-        IBrowser GetBrowser(int browserId);
     }
 }

@@ -26,18 +26,6 @@ namespace CefSharp.Internals {
             }
         }
 
-        public bool TryGetObject(string name, out object value) {
-            lock (_sync) {
-                BoundObject bound;
-                if (name != null && _objects.TryGetValue(name, out bound)) {
-                    value = bound.Value;
-                    return true;
-                }
-            }
-            value = null;
-            return false;
-        }
-
         internal void Clear() {
             lock (_sync) _objects.Clear();
         }

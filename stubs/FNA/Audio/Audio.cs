@@ -29,7 +29,6 @@ namespace Microsoft.Xna.Framework.Audio {
         public Vector3 Forward { get; set; }
         public Vector3 Position { get; set; }
         public Vector3 Up { get; set; }
-        public Vector3 Velocity { get; set; }
     }
 
     public class AudioListener {
@@ -41,18 +40,12 @@ namespace Microsoft.Xna.Framework.Audio {
         public Vector3 Forward { get; set; }
         public Vector3 Position { get; set; }
         public Vector3 Up { get; set; }
-        public Vector3 Velocity { get; set; }
     }
 
     public sealed class SoundEffect : IDisposable {
         private static float masterVolume = 1f;
 
         private readonly byte[] buffer;
-
-        /// <summary>16-bit PCM data; loopStart and loopLength are in samples (0, 0 for the whole sound).</summary>
-        public SoundEffect(byte[] buffer, int sampleRate, AudioChannels channels)
-            : this(buffer, 0, buffer == null ? 0 : buffer.Length, sampleRate, channels, 0, 0) {
-        }
 
         public SoundEffect(byte[] buffer, int offset, int count, int sampleRate, AudioChannels channels, int loopStart, int loopLength) {
             if (buffer == null) {
@@ -87,10 +80,6 @@ namespace Microsoft.Xna.Framework.Audio {
             }
         }
 
-        public static float DistanceScale { get; set; } = 1f;
-        public static float DopplerScale { get; set; } = 1f;
-        public static float SpeedOfSound { get; set; } = 343.5f;
-
         public TimeSpan Duration { get; private set; }
         public string Name { get; set; }
         public bool IsDisposed { get; private set; }
@@ -106,20 +95,6 @@ namespace Microsoft.Xna.Framework.Audio {
             return new SoundEffectInstance(this);
         }
 
-        /// <summary>Fire-and-forget play at full volume; true as the sound was accepted.</summary>
-        public bool Play() {
-            return Play(1f, 0f, 0f);
-        }
-
-        public bool Play(float volume, float pitch, float pan) {
-            SoundEffectInstance instance = CreateInstance();
-            instance.Volume = volume;
-            instance.Pitch = pitch;
-            instance.Pan = pan;
-            instance.Play();
-            return true;
-        }
-
         public void Dispose() {
             IsDisposed = true;
         }
@@ -131,7 +106,6 @@ namespace Microsoft.Xna.Framework.Audio {
         private SoundState state = SoundState.Stopped;
         private float volume = 1f;
         private float pitch;
-        private float pan;
 
         internal SoundEffectInstance(SoundEffect parent) {
             this.parent = parent;
@@ -154,11 +128,6 @@ namespace Microsoft.Xna.Framework.Audio {
         public float Pitch {
             get { return pitch; }
             set { pitch = MathHelper.Clamp(value, -1f, 1f); }
-        }
-
-        public float Pan {
-            get { return pan; }
-            set { pan = MathHelper.Clamp(value, -1f, 1f); }
         }
 
         /// <summary>Playing until the sound's length, scaled by pitch, has passed on the clock.</summary>

@@ -18,29 +18,6 @@ namespace Microsoft.Xna.Framework {
             A = ClampByte(alpha);
         }
 
-        public Color(float r, float g, float b) : this(r, g, b, 1f) {
-        }
-
-        public Color(float r, float g, float b, float alpha) {
-            packedValue = 0;
-            R = FloatToByte(r);
-            G = FloatToByte(g);
-            B = FloatToByte(b);
-            A = FloatToByte(alpha);
-        }
-
-        public Color(Vector3 color) : this(color.X, color.Y, color.Z, 1f) {
-        }
-
-        public Color(Vector4 color) : this(color.X, color.Y, color.Z, color.W) {
-        }
-
-        public Color(Color color, int alpha) : this(color.R, color.G, color.B, alpha) {
-        }
-
-        public Color(Color color, float alpha) : this(color.R, color.G, color.B, FloatToByte(alpha)) {
-        }
-
         public byte R {
             get { return (byte)packedValue; }
             set { packedValue = (packedValue & 0xFFFFFF00u) | value; }
@@ -66,38 +43,9 @@ namespace Microsoft.Xna.Framework {
             set { packedValue = value; }
         }
 
-        public Vector3 ToVector3() {
-            return new Vector3(R / 255f, G / 255f, B / 255f);
-        }
-
-        public Vector4 ToVector4() {
-            return new Vector4(R / 255f, G / 255f, B / 255f, A / 255f);
-        }
-
         /// <summary>Premultiplies the colour channels by alpha.</summary>
         public static Color FromNonPremultiplied(int r, int g, int b, int a) {
             return new Color(r * a / 255, g * a / 255, b * a / 255, a);
-        }
-
-        public static Color FromNonPremultiplied(Vector4 vector) {
-            return new Color(vector.X * vector.W, vector.Y * vector.W, vector.Z * vector.W, vector.W);
-        }
-
-        public static Color Lerp(Color value1, Color value2, float amount) {
-            amount = MathHelper.Clamp(amount, 0f, 1f);
-            return new Color(
-                (int)MathHelper.Lerp(value1.R, value2.R, amount),
-                (int)MathHelper.Lerp(value1.G, value2.G, amount),
-                (int)MathHelper.Lerp(value1.B, value2.B, amount),
-                (int)MathHelper.Lerp(value1.A, value2.A, amount));
-        }
-
-        public static Color Multiply(Color value, float scale) {
-            return new Color((int)(value.R * scale), (int)(value.G * scale), (int)(value.B * scale), (int)(value.A * scale));
-        }
-
-        public static Color operator *(Color value, float scale) {
-            return Multiply(value, scale);
         }
 
         public static bool operator ==(Color a, Color b) {
@@ -128,10 +76,6 @@ namespace Microsoft.Xna.Framework {
             return (byte)(value < 0 ? 0 : (value > 255 ? 255 : value));
         }
 
-        private static byte FloatToByte(float value) {
-            return (byte)MathHelper.Clamp(value * 255f, 0f, 255f);
-        }
-
         private static Color Named(uint argb) {
             // Named colours are given as 0xAARRGGBB, the way they are usually written.
             Color c = new Color();
@@ -144,12 +88,9 @@ namespace Microsoft.Xna.Framework {
 
         public static Color Transparent { get { return new Color(); } }
         public static Color White { get { return Named(0xFFFFFFFF); } }
-        public static Color Black { get { return Named(0xFF000000); } }
         public static Color Red { get { return Named(0xFFFF0000); } }
-        public static Color Green { get { return Named(0xFF008000); } }
         public static Color Blue { get { return Named(0xFF0000FF); } }
         public static Color Yellow { get { return Named(0xFFFFFF00); } }
-        public static Color Gray { get { return Named(0xFF808080); } }
         public static Color Orange { get { return Named(0xFFFFA500); } }
         public static Color OrangeRed { get { return Named(0xFFFF4500); } }
         public static Color Purple { get { return Named(0xFF800080); } }

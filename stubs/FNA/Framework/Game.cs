@@ -23,15 +23,6 @@ namespace Microsoft.Xna.Framework {
             TotalGameTime = TimeSpan.Zero;
             ElapsedGameTime = TimeSpan.Zero;
         }
-
-        public GameTime(TimeSpan totalGameTime, TimeSpan elapsedGameTime) : this(totalGameTime, elapsedGameTime, false) {
-        }
-
-        public GameTime(TimeSpan totalGameTime, TimeSpan elapsedGameTime, bool isRunningSlowly) {
-            TotalGameTime = totalGameTime;
-            ElapsedGameTime = elapsedGameTime;
-            IsRunningSlowly = isRunningSlowly;
-        }
     }
 
     public class Game : IDisposable {
@@ -64,38 +55,10 @@ namespace Microsoft.Xna.Framework {
         ~Game() {
             Dispose(false);
         }
-
-        public GameComponentCollection Components { get { return components; } }
         public GameWindow Window { get { return window; } }
         public bool IsFixedTimeStep { get; set; }
         public bool IsMouseVisible { get; set; }
         public bool IsActive { get; internal set; }
-        public bool IsDisposed { get { return isDisposed; } }
-
-        public TimeSpan TargetElapsedTime {
-            get { return targetElapsedTime; }
-            set {
-                if (value <= TimeSpan.Zero) {
-                    throw new ArgumentOutOfRangeException("value", "TargetElapsedTime must be positive");
-                }
-                targetElapsedTime = value;
-            }
-        }
-
-        public TimeSpan InactiveSleepTime {
-            get { return inactiveSleepTime; }
-            set {
-                if (value < TimeSpan.Zero) {
-                    throw new ArgumentOutOfRangeException("value", "InactiveSleepTime must not be negative");
-                }
-                inactiveSleepTime = value;
-            }
-        }
-
-        public TimeSpan MaxElapsedTime {
-            get { return maxElapsedTime; }
-            set { maxElapsedTime = value; }
-        }
 
         /// <summary>The device of the registered GraphicsDeviceManager, once it has been created.</summary>
         public GraphicsDevice GraphicsDevice {
@@ -107,9 +70,6 @@ namespace Microsoft.Xna.Framework {
                 return service.GraphicsDevice;
             }
         }
-
-        public event EventHandler<EventArgs> Activated;
-        public event EventHandler<EventArgs> Deactivated;
         public event EventHandler<EventArgs> Disposed;
         public event EventHandler<EventArgs> Exiting;
 
@@ -159,19 +119,6 @@ namespace Microsoft.Xna.Framework {
         /// <summary>Asks the loop to stop once the current frame's update has finished; that frame is not drawn.</summary>
         public void Exit() {
             runApplication = false;
-            suppressDraw = true;
-        }
-
-        public void ResetElapsedTime() {
-            if (hasInitialized) {
-                gameTimer.Restart();
-                previousTicks = 0;
-                accumulatedElapsedTime = TimeSpan.Zero;
-                gameTime.ElapsedGameTime = TimeSpan.Zero;
-            }
-        }
-
-        public void SuppressDraw() {
             suppressDraw = true;
         }
 
@@ -241,9 +188,6 @@ namespace Microsoft.Xna.Framework {
         protected virtual void LoadContent() {
         }
 
-        protected virtual void UnloadContent() {
-        }
-
         protected virtual void BeginRun() {
         }
 
@@ -285,18 +229,6 @@ namespace Microsoft.Xna.Framework {
         protected virtual bool ShowMissingRequirementMessage(Exception exception) {
             FNALoggerEXT.LogError(exception == null ? "Missing requirement" : exception.ToString());
             return true;
-        }
-
-        protected virtual void OnActivated(object sender, EventArgs args) {
-            if (Activated != null) {
-                Activated(this, args);
-            }
-        }
-
-        protected virtual void OnDeactivated(object sender, EventArgs args) {
-            if (Deactivated != null) {
-                Deactivated(this, args);
-            }
         }
 
         protected virtual void OnExiting(object sender, EventArgs args) {

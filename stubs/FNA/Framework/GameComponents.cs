@@ -11,13 +11,11 @@ namespace Microsoft.Xna.Framework {
 
     public interface IUpdateable {
         bool Enabled { get; }
-        int UpdateOrder { get; }
         void Update(GameTime gameTime);
     }
 
     public interface IDrawable {
         bool Visible { get; }
-        int DrawOrder { get; }
         void Draw(GameTime gameTime);
     }
 

@@ -17,10 +17,6 @@ namespace Microsoft.Xna.Framework {
         /// <summary>No native window exists, so there is no handle.</summary>
         public IntPtr Handle { get { return IntPtr.Zero; } }
 
-        public bool AllowUserResizing { get; set; }
-        public bool IsBorderlessEXT { get; set; }
-        public string ScreenDeviceName { get { return "Headless"; } }
-
         public event EventHandler<EventArgs> ClientSizeChanged;
 
         internal void SetClientSize(int width, int height) {

@@ -3,10 +3,8 @@ using System;
 
 namespace Microsoft.Xna.Framework {
     public static class MathHelper {
-        public const float E = (float)Math.E;
         public const float Pi = (float)Math.PI;
         public const float PiOver2 = (float)(Math.PI / 2.0);
-        public const float PiOver4 = (float)(Math.PI / 4.0);
         public const float TwoPi = (float)(Math.PI * 2.0);
 
         public static float Clamp(float value, float min, float max) {
@@ -26,22 +24,6 @@ namespace Microsoft.Xna.Framework {
 
         public static float ToRadians(float degrees) {
             return (float)(degrees * (Math.PI / 180.0));
-        }
-
-        public static float ToDegrees(float radians) {
-            return (float)(radians * (180.0 / Math.PI));
-        }
-
-        public static float Min(float value1, float value2) {
-            return Math.Min(value1, value2);
-        }
-
-        public static float Max(float value1, float value2) {
-            return Math.Max(value1, value2);
-        }
-
-        public static float Distance(float value1, float value2) {
-            return Math.Abs(value1 - value2);
         }
 
         /// <summary>Brings an angle into the range -Pi..Pi.</summary>

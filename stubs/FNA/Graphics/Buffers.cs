@@ -1,5 +1,5 @@
-// Stand-in for FNA's Microsoft.Xna.Framework.Graphics VertexBuffer, DynamicVertexBuffer,
-// IndexBuffer and DynamicIndexBuffer: each keeps its bytes in memory, so data set is data got back.
+// Stand-in for FNA's Microsoft.Xna.Framework.Graphics VertexBuffer, DynamicVertexBuffer
+// and IndexBuffer: each keeps its bytes in memory, so data set is data got back.
 using System;
 
 namespace Microsoft.Xna.Framework.Graphics {
@@ -8,10 +8,6 @@ namespace Microsoft.Xna.Framework.Graphics {
 
         public VertexBuffer(GraphicsDevice graphicsDevice, VertexDeclaration vertexDeclaration, int vertexCount, BufferUsage bufferUsage)
             : this(graphicsDevice, vertexDeclaration, vertexCount, bufferUsage, false) {
-        }
-
-        public VertexBuffer(GraphicsDevice graphicsDevice, Type type, int vertexCount, BufferUsage bufferUsage)
-            : this(graphicsDevice, VertexDeclaration.FromType(type), vertexCount, bufferUsage, false) {
         }
 
         protected VertexBuffer(GraphicsDevice graphicsDevice, VertexDeclaration vertexDeclaration, int vertexCount, BufferUsage bufferUsage, bool dynamic) {
@@ -34,10 +30,6 @@ namespace Microsoft.Xna.Framework.Graphics {
         public BufferUsage BufferUsage { get; private set; }
         public int VertexCount { get; private set; }
         public VertexDeclaration VertexDeclaration { get; private set; }
-
-        public void SetData<T>(T[] data) where T : struct {
-            SetData(0, data, 0, data == null ? 0 : data.Length, 0);
-        }
 
         public void SetData<T>(T[] data, int startIndex, int elementCount) where T : struct {
             SetData(0, data, startIndex, elementCount, 0);
@@ -63,30 +55,6 @@ namespace Microsoft.Xna.Framework.Graphics {
             }
         }
 
-        public void GetData<T>(T[] data) where T : struct {
-            GetData(0, data, 0, data == null ? 0 : data.Length, 0);
-        }
-
-        public void GetData<T>(T[] data, int startIndex, int elementCount) where T : struct {
-            GetData(0, data, startIndex, elementCount, 0);
-        }
-
-        public void GetData<T>(int offsetInBytes, T[] data, int startIndex, int elementCount, int vertexStride) where T : struct {
-            AssertNotDisposed();
-            int size = ResourceData.SizeOf<T>();
-            if (vertexStride == 0 || vertexStride == size) {
-                ResourceData.CopyOut(this.data, offsetInBytes, data, startIndex, elementCount);
-                return;
-            }
-            if (vertexStride < size) {
-                throw new ArgumentOutOfRangeException("vertexStride", "The vertex stride is too small for the type of data requested.");
-            }
-            ResourceData.CheckRange(data, startIndex, elementCount);
-            for (int i = 0; i < elementCount; i++) {
-                ResourceData.CopyOut(this.data, offsetInBytes + i * vertexStride, data, startIndex + i, 1);
-            }
-        }
-
         /// <summary>Copies dataLength bytes from the pointer into the buffer at offsetInBytes.</summary>
         public void SetDataPointerEXT(int offsetInBytes, IntPtr data, int dataLength, SetDataOptions options) {
             AssertNotDisposed();
@@ -102,33 +70,12 @@ namespace Microsoft.Xna.Framework.Graphics {
             : base(graphicsDevice, vertexDeclaration, vertexCount, bufferUsage, true) {
         }
 
-        public DynamicVertexBuffer(GraphicsDevice graphicsDevice, Type type, int vertexCount, BufferUsage bufferUsage)
-            : base(graphicsDevice, VertexDeclaration.FromType(type), vertexCount, bufferUsage, true) {
-        }
-
         /// <summary>Never true here: the buffer lives in main memory, which a device loss cannot take.</summary>
         public bool IsContentLost { get { return false; } }
-
-        public event EventHandler<EventArgs> ContentLost;
-
-        public void SetData<T>(T[] data, int startIndex, int elementCount, SetDataOptions options) where T : struct {
-            SetData(0, data, startIndex, elementCount, 0, options);
-        }
-
-        public void SetData<T>(int offsetInBytes, T[] data, int startIndex, int elementCount, int vertexStride, SetDataOptions options) where T : struct {
-            if (options == SetDataOptions.Discard) {
-                SetDataPointerEXT(0, IntPtr.Zero, 0, SetDataOptions.Discard);
-            }
-            SetData(offsetInBytes, data, startIndex, elementCount, vertexStride);
-        }
     }
 
     public class IndexBuffer : GraphicsResource {
         private readonly byte[] data;
-
-        public IndexBuffer(GraphicsDevice graphicsDevice, IndexElementSize indexElementSize, int indexCount, BufferUsage bufferUsage)
-            : this(graphicsDevice, indexElementSize, indexCount, bufferUsage, false) {
-        }
 
         public IndexBuffer(GraphicsDevice graphicsDevice, Type indexType, int indexCount, BufferUsage usage)
             : this(graphicsDevice, SizeForType(indexType), indexCount, usage, false) {
@@ -156,34 +103,9 @@ namespace Microsoft.Xna.Framework.Graphics {
             SetData(0, data, 0, data == null ? 0 : data.Length);
         }
 
-        public void SetData<T>(T[] data, int startIndex, int elementCount) where T : struct {
-            SetData(0, data, startIndex, elementCount);
-        }
-
         public void SetData<T>(int offsetInBytes, T[] data, int startIndex, int elementCount) where T : struct {
             AssertNotDisposed();
             ResourceData.CopyIn(this.data, offsetInBytes, data, startIndex, elementCount);
-        }
-
-        public void GetData<T>(T[] data) where T : struct {
-            GetData(0, data, 0, data == null ? 0 : data.Length);
-        }
-
-        public void GetData<T>(T[] data, int startIndex, int elementCount) where T : struct {
-            GetData(0, data, startIndex, elementCount);
-        }
-
-        public void GetData<T>(int offsetInBytes, T[] data, int startIndex, int elementCount) where T : struct {
-            AssertNotDisposed();
-            ResourceData.CopyOut(this.data, offsetInBytes, data, startIndex, elementCount);
-        }
-
-        public void SetDataPointerEXT(int offsetInBytes, IntPtr data, int dataLength, SetDataOptions options) {
-            AssertNotDisposed();
-            if (options == SetDataOptions.Discard) {
-                Array.Clear(this.data, 0, this.data.Length);
-            }
-            ResourceData.CopyIn(this.data, offsetInBytes, data, dataLength);
         }
 
         private static IndexElementSize SizeForType(Type type) {
@@ -195,19 +117,5 @@ namespace Microsoft.Xna.Framework.Graphics {
             }
             throw new ArgumentOutOfRangeException("indexType", "Index buffers can only be created for types that are sixteen or thirty two bits in length");
         }
-    }
-
-    public class DynamicIndexBuffer : IndexBuffer {
-        public DynamicIndexBuffer(GraphicsDevice graphicsDevice, IndexElementSize indexElementSize, int indexCount, BufferUsage usage)
-            : base(graphicsDevice, indexElementSize, indexCount, usage, true) {
-        }
-
-        public DynamicIndexBuffer(GraphicsDevice graphicsDevice, Type indexType, int indexCount, BufferUsage usage)
-            : base(graphicsDevice, indexType == typeof(short) || indexType == typeof(ushort) ? IndexElementSize.SixteenBits : IndexElementSize.ThirtyTwoBits, indexCount, usage, true) {
-        }
-
-        public bool IsContentLost { get { return false; } }
-
-        public event EventHandler<EventArgs> ContentLost;
     }
 }

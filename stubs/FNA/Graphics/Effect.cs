@@ -23,22 +23,6 @@ namespace Microsoft.Xna.Framework.Graphics {
             Techniques = new EffectTechniqueCollection(this);
         }
 
-        protected Effect(Effect cloneSource) {
-            if (cloneSource == null) {
-                throw new ArgumentNullException("cloneSource");
-            }
-            GraphicsDevice = cloneSource.GraphicsDevice;
-            EffectCode = cloneSource.EffectCode;
-            Parameters = cloneSource.Parameters.Clone();
-            Techniques = new EffectTechniqueCollection(this);
-            foreach (EffectTechnique technique in cloneSource.Techniques) {
-                Techniques.GetOrAdd(technique.Name);
-            }
-            if (cloneSource.currentTechnique != null) {
-                currentTechnique = Techniques[cloneSource.currentTechnique.Name];
-            }
-        }
-
         internal byte[] EffectCode { get; private set; }
         public EffectParameterCollection Parameters { get; private set; }
         public EffectTechniqueCollection Techniques { get; private set; }
@@ -57,10 +41,6 @@ namespace Microsoft.Xna.Framework.Graphics {
                 }
                 currentTechnique = value;
             }
-        }
-
-        public virtual Effect Clone() {
-            return new Effect(this);
         }
 
         protected internal virtual void OnApply() {
@@ -99,7 +79,6 @@ namespace Microsoft.Xna.Framework.Graphics {
     }
 
     public sealed class EffectAnnotationCollection : IEnumerable<EffectAnnotation> {
-        public int Count { get { return 0; } }
 
         public IEnumerator<EffectAnnotation> GetEnumerator() {
             return ((IEnumerable<EffectAnnotation>)new EffectAnnotation[0]).GetEnumerator();
@@ -111,10 +90,6 @@ namespace Microsoft.Xna.Framework.Graphics {
     }
 
     public sealed class EffectAnnotation {
-        private EffectAnnotation() {
-        }
-
-        public string Name { get; private set; }
     }
 
     public sealed class EffectPassCollection : IEnumerable<EffectPass> {
@@ -122,14 +97,6 @@ namespace Microsoft.Xna.Framework.Graphics {
 
         internal EffectPassCollection(IEnumerable<EffectPass> passes) {
             this.passes = new List<EffectPass>(passes);
-        }
-
-        public int Count { get { return passes.Count; } }
-
-        public EffectPass this[int index] { get { return passes[index]; } }
-
-        public EffectPass this[string name] {
-            get { return passes.Find(p => p.Name == name); }
         }
 
         public List<EffectPass>.Enumerator GetEnumerator() {
@@ -190,10 +157,6 @@ namespace Microsoft.Xna.Framework.Graphics {
         internal EffectParameterCollection() {
         }
 
-        public int Count { get { return parameters.Count; } }
-
-        public EffectParameter this[int index] { get { return parameters[index]; } }
-
         /// <summary>The parameter of that name, made on first request.</summary>
         public EffectParameter this[string name] {
             get {
@@ -208,16 +171,6 @@ namespace Microsoft.Xna.Framework.Graphics {
                 }
                 return parameter;
             }
-        }
-
-        internal EffectParameterCollection Clone() {
-            EffectParameterCollection result = new EffectParameterCollection();
-            foreach (EffectParameter parameter in parameters) {
-                EffectParameter copy = parameter.Clone();
-                result.byName.Add(copy.Name, copy);
-                result.parameters.Add(copy);
-            }
-            return result;
         }
 
         public IEnumerator<EffectParameter> GetEnumerator() {
@@ -243,113 +196,12 @@ namespace Microsoft.Xna.Framework.Graphics {
         public string Semantic { get; private set; }
         public EffectAnnotationCollection Annotations { get; private set; }
 
-        /// <summary>Class and type follow the value last set; Void and Object before any.</summary>
-        public EffectParameterClass ParameterClass {
-            get {
-                if (value is bool || value is int || value is float || value is float[] || value is int[] || value is bool[]) {
-                    return EffectParameterClass.Scalar;
-                }
-                if (value is Vector2 || value is Vector3 || value is Vector4 || value is Vector2[] || value is Vector3[] || value is Vector4[]) {
-                    return EffectParameterClass.Vector;
-                }
-                if (value is Matrix || value is Matrix[]) {
-                    return EffectParameterClass.Matrix;
-                }
-                return EffectParameterClass.Object;
-            }
-        }
-
-        public EffectParameterType ParameterType {
-            get {
-                if (value is bool || value is bool[]) {
-                    return EffectParameterType.Bool;
-                }
-                if (value is int || value is int[]) {
-                    return EffectParameterType.Int32;
-                }
-                if (value is string) {
-                    return EffectParameterType.String;
-                }
-                if (value is TextureCube) {
-                    return EffectParameterType.TextureCube;
-                }
-                if (value is Texture2D) {
-                    return EffectParameterType.Texture2D;
-                }
-                if (value is Texture) {
-                    return EffectParameterType.Texture;
-                }
-                if (value == null) {
-                    return EffectParameterType.Void;
-                }
-                return EffectParameterType.Single;
-            }
-        }
-
-        internal EffectParameter Clone() {
-            EffectParameter copy = new EffectParameter(Name);
-            ICloneable cloneable = value as ICloneable;
-            copy.value = cloneable != null && value is Array ? cloneable.Clone() : value;
-            return copy;
-        }
-
         public void SetValue(bool value) { this.value = value; }
-        public void SetValue(int value) { this.value = value; }
         public void SetValue(float value) { this.value = value; }
-        public void SetValue(float[] value) { this.value = CopyOf(value); }
         public void SetValue(Vector2 value) { this.value = value; }
-        public void SetValue(Vector2[] value) { this.value = CopyOf(value); }
         public void SetValue(Vector3 value) { this.value = value; }
-        public void SetValue(Vector3[] value) { this.value = CopyOf(value); }
         public void SetValue(Vector4 value) { this.value = value; }
-        public void SetValue(Vector4[] value) { this.value = CopyOf(value); }
         public void SetValue(Matrix value) { this.value = value; }
-        public void SetValue(Matrix[] value) { this.value = CopyOf(value); }
         public void SetValue(Texture value) { this.value = value; }
-        public void SetValue(string value) { this.value = value; }
-
-        public void SetValueTranspose(Matrix value) {
-            this.value = Matrix.Transpose(value);
-        }
-
-        public bool GetValueBoolean() { return Get<bool>(); }
-        public int GetValueInt32() { return Get<int>(); }
-        public float GetValueSingle() { return Get<float>(); }
-        public float[] GetValueSingleArray(int count) { return Take(Get<float[]>(), count); }
-        public Vector2 GetValueVector2() { return Get<Vector2>(); }
-        public Vector2[] GetValueVector2Array() { return CopyOf(Get<Vector2[]>()); }
-        public Vector3 GetValueVector3() { return Get<Vector3>(); }
-        public Vector3[] GetValueVector3Array() { return CopyOf(Get<Vector3[]>()); }
-        public Vector4 GetValueVector4() { return Get<Vector4>(); }
-        public Vector4[] GetValueVector4Array() { return CopyOf(Get<Vector4[]>()); }
-        public Matrix GetValueMatrix() { return Get<Matrix>(); }
-        public Matrix[] GetValueMatrixArray(int count) { return Take(Get<Matrix[]>(), count); }
-        public Matrix GetValueMatrixTranspose() { return Matrix.Transpose(Get<Matrix>()); }
-        public Texture2D GetValueTexture2D() { return value as Texture2D; }
-        public TextureCube GetValueTextureCube() { return value as TextureCube; }
-        public string GetValueString() { return value as string; }
-
-        private T Get<T>() {
-            if (value == null) {
-                return default(T);
-            }
-            if (!(value is T)) {
-                throw new InvalidCastException("Parameter " + Name + " holds a " + value.GetType().Name + ", not a " + typeof(T).Name);
-            }
-            return (T)value;
-        }
-
-        private static T[] CopyOf<T>(T[] source) {
-            return source == null ? null : (T[])source.Clone();
-        }
-
-        private static T[] Take<T>(T[] source, int count) {
-            if (source == null) {
-                return null;
-            }
-            T[] result = new T[Math.Min(count, source.Length)];
-            Array.Copy(source, result, result.Length);
-            return result;
-        }
     }
 }

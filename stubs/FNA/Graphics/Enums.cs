@@ -139,14 +139,6 @@ namespace Microsoft.Xna.Framework.Graphics {
         SourceAlphaSaturation
     }
 
-    public enum BlendFunction {
-        Add,
-        Subtract,
-        ReverseSubtract,
-        Max,
-        Min
-    }
-
     [Flags]
     public enum ColorWriteChannels {
         None = 0,
@@ -185,11 +177,6 @@ namespace Microsoft.Xna.Framework.Graphics {
         CullCounterClockwiseFace
     }
 
-    public enum FillMode {
-        Solid,
-        WireFrame
-    }
-
     public enum TextureAddressMode {
         Wrap,
         Clamp,
@@ -214,39 +201,5 @@ namespace Microsoft.Xna.Framework.Graphics {
         Texture,
         BackToFront,
         FrontToBack
-    }
-
-    [Flags]
-    public enum SpriteEffects {
-        None = 0,
-        FlipHorizontally = 1,
-        FlipVertically = 2
-    }
-
-    public enum GraphicsDeviceStatus {
-        Normal,
-        Lost,
-        NotReset
-    }
-
-    public enum EffectParameterClass {
-        Scalar,
-        Vector,
-        Matrix,
-        Object,
-        Struct
-    }
-
-    public enum EffectParameterType {
-        Void,
-        Bool,
-        Int32,
-        Single,
-        String,
-        Texture,
-        Texture1D,
-        Texture2D,
-        Texture3D,
-        TextureCube
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for FNA's Microsoft.Xna.Framework.Graphics GraphicsDevice, PresentationParameters,
-// Viewport, GraphicsAdapter, DisplayMode, IGraphicsDeviceService and the sampler and texture
+// Viewport, GraphicsAdapter, IGraphicsDeviceService and the sampler and texture
 // slot collections. The device keeps every state and binding set on it; clearing, drawing and
 // presenting draw nothing, as there is no display.
 using System;
@@ -8,10 +8,6 @@ using System.Collections.Generic;
 namespace Microsoft.Xna.Framework.Graphics {
     public interface IGraphicsDeviceService {
         GraphicsDevice GraphicsDevice { get; }
-        event EventHandler<EventArgs> DeviceCreated;
-        event EventHandler<EventArgs> DeviceDisposing;
-        event EventHandler<EventArgs> DeviceReset;
-        event EventHandler<EventArgs> DeviceResetting;
     }
 
     [Serializable]
@@ -27,53 +23,12 @@ namespace Microsoft.Xna.Framework.Graphics {
             minDepth = 0f;
             maxDepth = 1f;
         }
-
-        public Viewport(Rectangle bounds) : this(bounds.X, bounds.Y, bounds.Width, bounds.Height) {
-        }
-
-        public int X { get { return x; } set { x = value; } }
-        public int Y { get { return y; } set { y = value; } }
         public int Width { get { return width; } set { width = value; } }
         public int Height { get { return height; } set { height = value; } }
-        public float MinDepth { get { return minDepth; } set { minDepth = value; } }
-        public float MaxDepth { get { return maxDepth; } set { maxDepth = value; } }
-
-        public float AspectRatio {
-            get { return (height == 0 || width == 0) ? 0f : (float)width / height; }
-        }
 
         public Rectangle Bounds {
             get { return new Rectangle(x, y, width, height); }
             set { x = value.X; y = value.Y; width = value.Width; height = value.Height; }
-        }
-
-        public Rectangle TitleSafeArea { get { return Bounds; } }
-
-        /// <summary>Object space to screen space: x, y in pixels and z in MinDepth..MaxDepth.</summary>
-        public Vector3 Project(Vector3 source, Matrix projection, Matrix view, Matrix world) {
-            Matrix m = world * view * projection;
-            Vector4 v = Vector4.Transform(source, m);
-            if (v.W != 0f && v.W != 1f) {
-                v /= v.W;
-            }
-            return new Vector3(
-                (v.X + 1f) * 0.5f * width + x,
-                (-v.Y + 1f) * 0.5f * height + y,
-                v.Z * (maxDepth - minDepth) + minDepth);
-        }
-
-        /// <summary>Screen space back to object space, the inverse of Project.</summary>
-        public Vector3 Unproject(Vector3 source, Matrix projection, Matrix view, Matrix world) {
-            Matrix m = Matrix.Invert(world * view * projection);
-            Vector3 s = new Vector3(
-                (source.X - x) / width * 2f - 1f,
-                -((source.Y - y) / height * 2f - 1f),
-                (source.Z - minDepth) / (maxDepth - minDepth));
-            Vector4 v = Vector4.Transform(s, m);
-            if (v.W != 0f && v.W != 1f) {
-                v /= v.W;
-            }
-            return new Vector3(v.X, v.Y, v.Z);
         }
 
         public override string ToString() {
@@ -94,53 +49,22 @@ namespace Microsoft.Xna.Framework.Graphics {
         public SurfaceFormat BackBufferFormat { get; set; }
         public int BackBufferWidth { get; set; }
         public int BackBufferHeight { get; set; }
-        public Rectangle Bounds { get { return new Rectangle(0, 0, BackBufferWidth, BackBufferHeight); } }
         public IntPtr DeviceWindowHandle { get; set; }
         public DepthFormat DepthStencilFormat { get; set; }
         public bool IsFullScreen { get; set; }
         public int MultiSampleCount { get; set; }
         public PresentInterval PresentationInterval { get; set; }
         public RenderTargetUsage RenderTargetUsage { get; set; }
-
-        public PresentationParameters Clone() {
-            return (PresentationParameters)MemberwiseClone();
-        }
-    }
-
-    public class DisplayMode {
-        internal DisplayMode(int width, int height, SurfaceFormat format) {
-            Width = width;
-            Height = height;
-            Format = format;
-        }
-
-        public int Width { get; private set; }
-        public int Height { get; private set; }
-        public SurfaceFormat Format { get; private set; }
-        public float AspectRatio { get { return (float)Width / Height; } }
-        public Rectangle TitleSafeArea { get { return new Rectangle(0, 0, Width, Height); } }
-
-        public override string ToString() {
-            return "{Width:" + Width + " Height:" + Height + " Format:" + Format + "}";
-        }
     }
 
     /// <summary>The one adapter of a headless machine, with a single 1920x1080 mode.</summary>
     public sealed class GraphicsAdapter {
         private static readonly GraphicsAdapter defaultAdapter = new GraphicsAdapter();
-        private readonly DisplayMode mode = new DisplayMode(1920, 1080, SurfaceFormat.Color);
 
         private GraphicsAdapter() {
         }
 
         public static GraphicsAdapter DefaultAdapter { get { return defaultAdapter; } }
-        public static IList<GraphicsAdapter> Adapters { get { return new[] { defaultAdapter }; } }
-        public DisplayMode CurrentDisplayMode { get { return mode; } }
-        public IEnumerable<DisplayMode> SupportedDisplayModes { get { return new[] { mode }; } }
-        public string Description { get { return "Headless"; } }
-        public string DeviceName { get { return "Headless"; } }
-        public bool IsDefaultAdapter { get { return true; } }
-        public bool IsWideScreen { get { return true; } }
     }
 
     public sealed class SamplerStateCollection {
@@ -207,8 +131,6 @@ namespace Microsoft.Xna.Framework.Graphics {
         public GraphicsAdapter Adapter { get; private set; }
         public GraphicsProfile GraphicsProfile { get; private set; }
         public PresentationParameters PresentationParameters { get; private set; }
-        public DisplayMode DisplayMode { get { return Adapter.CurrentDisplayMode; } }
-        public GraphicsDeviceStatus GraphicsDeviceStatus { get { return GraphicsDeviceStatus.Normal; } }
         public bool IsDisposed { get; private set; }
 
         public SamplerStateCollection SamplerStates { get; private set; }
@@ -218,7 +140,6 @@ namespace Microsoft.Xna.Framework.Graphics {
         public IndexBuffer Indices { get; set; }
         public Color BlendFactor { get; set; }
         public int MultiSampleMask { get; set; }
-        public int ReferenceStencil { get; set; }
         public Rectangle ScissorRectangle { get; set; }
 
         public BlendState BlendState {
@@ -255,27 +176,15 @@ namespace Microsoft.Xna.Framework.Graphics {
             get { return viewport; }
             set { viewport = value; }
         }
-
-        public event EventHandler<EventArgs> DeviceLost;
         public event EventHandler<EventArgs> DeviceReset;
         public event EventHandler<EventArgs> DeviceResetting;
         public event EventHandler<EventArgs> Disposing;
 
-        public void Clear(Color color) {
-        }
-
         public void Clear(ClearOptions options, Color color, float depth, int stencil) {
-        }
-
-        public void Clear(ClearOptions options, Vector4 color, float depth, int stencil) {
         }
 
         public void Present() {
             AssertNotDisposed();
-        }
-
-        public void Reset() {
-            Reset(PresentationParameters);
         }
 
         public void Reset(PresentationParameters presentationParameters) {
@@ -312,10 +221,6 @@ namespace Microsoft.Xna.Framework.Graphics {
             }
         }
 
-        public VertexBufferBinding[] GetVertexBuffers() {
-            return vertexBuffers.ToArray();
-        }
-
         /// <summary>Binds a render target (null for the back buffer); the viewport takes its size.</summary>
         public void SetRenderTarget(RenderTarget2D renderTarget) {
             if (renderTarget == null) {
@@ -345,39 +250,11 @@ namespace Microsoft.Xna.Framework.Graphics {
             AssertNotDisposed();
         }
 
-        public void DrawIndexedPrimitives(PrimitiveType primitiveType, int baseVertex, int minVertexIndex, int numVertices, int startIndex, int primitiveCount) {
-            AssertNotDisposed();
-        }
-
-        public void DrawIndexedPrimitives(PrimitiveType primitiveType, int baseVertex, int startIndex, int primitiveCount) {
-            AssertNotDisposed();
-        }
-
         public void DrawInstancedPrimitives(PrimitiveType primitiveType, int baseVertex, int minVertexIndex, int numVertices, int startIndex, int primitiveCount, int instanceCount) {
             AssertNotDisposed();
         }
 
-        public void DrawUserPrimitives<T>(PrimitiveType primitiveType, T[] vertexData, int vertexOffset, int primitiveCount) where T : struct, IVertexType {
-            AssertNotDisposed();
-        }
-
         public void DrawUserPrimitives<T>(PrimitiveType primitiveType, T[] vertexData, int vertexOffset, int primitiveCount, VertexDeclaration vertexDeclaration) where T : struct {
-            AssertNotDisposed();
-        }
-
-        public void DrawUserIndexedPrimitives<T>(PrimitiveType primitiveType, T[] vertexData, int vertexOffset, int numVertices, short[] indexData, int indexOffset, int primitiveCount) where T : struct, IVertexType {
-            AssertNotDisposed();
-        }
-
-        public void DrawUserIndexedPrimitives<T>(PrimitiveType primitiveType, T[] vertexData, int vertexOffset, int numVertices, int[] indexData, int indexOffset, int primitiveCount) where T : struct, IVertexType {
-            AssertNotDisposed();
-        }
-
-        public void DrawUserIndexedPrimitives<T>(PrimitiveType primitiveType, T[] vertexData, int vertexOffset, int numVertices, short[] indexData, int indexOffset, int primitiveCount, VertexDeclaration vertexDeclaration) where T : struct {
-            AssertNotDisposed();
-        }
-
-        public void DrawUserIndexedPrimitives<T>(PrimitiveType primitiveType, T[] vertexData, int vertexOffset, int numVertices, int[] indexData, int indexOffset, int primitiveCount, VertexDeclaration vertexDeclaration) where T : struct {
             AssertNotDisposed();
         }
 

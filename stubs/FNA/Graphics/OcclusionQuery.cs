@@ -18,15 +18,6 @@ namespace Microsoft.Xna.Framework.Graphics {
             get { return ended; }
         }
 
-        public int PixelCount {
-            get {
-                if (!ended) {
-                    throw new InvalidOperationException("The query has not completed.");
-                }
-                return 0;
-            }
-        }
-
         public void Begin() {
             if (inBeginEndPair) {
                 throw new InvalidOperationException("End() must be called before calling Begin()");

@@ -33,21 +33,6 @@ namespace Microsoft.Xna.Framework.Graphics {
             }
         }
 
-        /// <summary>Copies elementCount elements from store at byteOffset into data from startIndex on.</summary>
-        public static void CopyOut<T>(byte[] store, int byteOffset, T[] data, int startIndex, int elementCount) where T : struct {
-            CheckRange(data, startIndex, elementCount);
-            int size = SizeOf<T>();
-            int length = elementCount * size;
-            CheckStore(store, byteOffset, length);
-            GCHandle handle = GCHandle.Alloc(data, GCHandleType.Pinned);
-            try {
-                IntPtr target = IntPtr.Add(handle.AddrOfPinnedObject(), startIndex * size);
-                Marshal.Copy(store, byteOffset, target, length);
-            } finally {
-                handle.Free();
-            }
-        }
-
         public static void CopyIn(byte[] store, int byteOffset, IntPtr data, int length) {
             if (data == IntPtr.Zero && length > 0) {
                 throw new ArgumentNullException("data");
@@ -55,16 +40,6 @@ namespace Microsoft.Xna.Framework.Graphics {
             CheckStore(store, byteOffset, length);
             if (length > 0) {
                 Marshal.Copy(data, store, byteOffset, length);
-            }
-        }
-
-        public static void CopyOut(byte[] store, int byteOffset, IntPtr data, int length) {
-            if (data == IntPtr.Zero && length > 0) {
-                throw new ArgumentNullException("data");
-            }
-            CheckStore(store, byteOffset, length);
-            if (length > 0) {
-                Marshal.Copy(store, byteOffset, data, length);
             }
         }
 

@@ -21,20 +21,8 @@ namespace Microsoft.Xna.Framework.Graphics {
         public Effect Effect { get; private set; }
         public Matrix TransformMatrix { get; private set; }
 
-        public void Begin() {
-            Begin(SpriteSortMode.Deferred, null, null, null, null, null, Matrix.Identity);
-        }
-
-        public void Begin(SpriteSortMode sortMode, BlendState blendState) {
-            Begin(sortMode, blendState, null, null, null, null, Matrix.Identity);
-        }
-
         public void Begin(SpriteSortMode sortMode, BlendState blendState, SamplerState samplerState, DepthStencilState depthStencilState, RasterizerState rasterizerState) {
             Begin(sortMode, blendState, samplerState, depthStencilState, rasterizerState, null, Matrix.Identity);
-        }
-
-        public void Begin(SpriteSortMode sortMode, BlendState blendState, SamplerState samplerState, DepthStencilState depthStencilState, RasterizerState rasterizerState, Effect effect) {
-            Begin(sortMode, blendState, samplerState, depthStencilState, rasterizerState, effect, Matrix.Identity);
         }
 
         /// <summary>Null states take XNA's defaults. In Immediate mode they are set on the device at once.</summary>
@@ -65,31 +53,11 @@ namespace Microsoft.Xna.Framework.Graphics {
             }
         }
 
-        public void Draw(Texture2D texture, Vector2 position, Color color) {
-            CheckDraw(texture);
-        }
-
         public void Draw(Texture2D texture, Rectangle destinationRectangle, Color color) {
             CheckDraw(texture);
         }
 
-        public void Draw(Texture2D texture, Vector2 position, Rectangle? sourceRectangle, Color color) {
-            CheckDraw(texture);
-        }
-
         public void Draw(Texture2D texture, Rectangle destinationRectangle, Rectangle? sourceRectangle, Color color) {
-            CheckDraw(texture);
-        }
-
-        public void Draw(Texture2D texture, Vector2 position, Rectangle? sourceRectangle, Color color, float rotation, Vector2 origin, float scale, SpriteEffects effects, float layerDepth) {
-            CheckDraw(texture);
-        }
-
-        public void Draw(Texture2D texture, Vector2 position, Rectangle? sourceRectangle, Color color, float rotation, Vector2 origin, Vector2 scale, SpriteEffects effects, float layerDepth) {
-            CheckDraw(texture);
-        }
-
-        public void Draw(Texture2D texture, Rectangle destinationRectangle, Rectangle? sourceRectangle, Color color, float rotation, Vector2 origin, SpriteEffects effects, float layerDepth) {
             CheckDraw(texture);
         }
 

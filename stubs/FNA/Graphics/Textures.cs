@@ -64,25 +64,6 @@ namespace Microsoft.Xna.Framework.Graphics {
             }
         }
 
-        internal static void GetLevelData<T>(byte[] level, SurfaceFormat format, int levelWidth, int levelHeight, Rectangle? rect, T[] data, int startIndex, int elementCount) where T : struct {
-            ResourceData.CheckRange(data, startIndex, elementCount);
-            int elementSize = ResourceData.SizeOf<T>();
-            byte[] target = new byte[elementCount * elementSize];
-            int written = 0;
-            int total;
-            CopyRect(level, format, levelWidth, levelHeight, rect, (offset, length) => {
-                int n = Math.Min(length, target.Length - written);
-                if (n > 0) {
-                    Buffer.BlockCopy(level, offset, target, written, n);
-                }
-                written += length;
-            }, out total);
-            if (total != target.Length) {
-                throw new ArgumentException("The data passed has a length of " + target.Length + " but " + total + " is required.");
-            }
-            ResourceData.CopyOut(target, 0, data, startIndex, elementCount);
-        }
-
         internal static void SetLevelPointer(byte[] level, SurfaceFormat format, int levelWidth, int levelHeight, Rectangle? rect, IntPtr data, int dataLength) {
             if (data == IntPtr.Zero) {
                 throw new ArgumentNullException("data");
@@ -127,16 +108,8 @@ namespace Microsoft.Xna.Framework.Graphics {
         public int Width { get; private set; }
         public int Height { get; private set; }
 
-        public Rectangle Bounds {
-            get { return new Rectangle(0, 0, Width, Height); }
-        }
-
         public void SetData<T>(T[] data) where T : struct {
             SetData(0, null, data, 0, data == null ? 0 : data.Length);
-        }
-
-        public void SetData<T>(T[] data, int startIndex, int elementCount) where T : struct {
-            SetData(0, null, data, startIndex, elementCount);
         }
 
         public void SetData<T>(int level, Rectangle? rect, T[] data, int startIndex, int elementCount) where T : struct {
@@ -149,20 +122,6 @@ namespace Microsoft.Xna.Framework.Graphics {
             AssertNotDisposed();
             CheckLevel(level);
             SetLevelPointer(levels[level], Format, LevelWidth(level), LevelHeight(level), rect, data, dataLength);
-        }
-
-        public void GetData<T>(T[] data) where T : struct {
-            GetData(0, null, data, 0, data == null ? 0 : data.Length);
-        }
-
-        public void GetData<T>(T[] data, int startIndex, int elementCount) where T : struct {
-            GetData(0, null, data, startIndex, elementCount);
-        }
-
-        public void GetData<T>(int level, Rectangle? rect, T[] data, int startIndex, int elementCount) where T : struct {
-            AssertNotDisposed();
-            CheckLevel(level);
-            GetLevelData(levels[level], Format, LevelWidth(level), LevelHeight(level), rect, data, startIndex, elementCount);
         }
 
         /// <summary>An RGBA texture of the decoded image, its colour premultiplied by alpha as FNA does.</summary>
@@ -286,34 +245,10 @@ namespace Microsoft.Xna.Framework.Graphics {
             SetData(cubeMapFace, 0, null, data, 0, data == null ? 0 : data.Length);
         }
 
-        public void SetData<T>(CubeMapFace cubeMapFace, T[] data, int startIndex, int elementCount) where T : struct {
-            SetData(cubeMapFace, 0, null, data, startIndex, elementCount);
-        }
-
         public void SetData<T>(CubeMapFace cubeMapFace, int level, Rectangle? rect, T[] data, int startIndex, int elementCount) where T : struct {
             AssertNotDisposed();
             int size = LevelSize(level);
             SetLevelData(faces[(int)cubeMapFace][level], Format, size, size, rect, data, startIndex, elementCount);
-        }
-
-        public void SetDataPointerEXT(CubeMapFace cubeMapFace, int level, Rectangle? rect, IntPtr data, int dataLength) {
-            AssertNotDisposed();
-            int size = LevelSize(level);
-            SetLevelPointer(faces[(int)cubeMapFace][level], Format, size, size, rect, data, dataLength);
-        }
-
-        public void GetData<T>(CubeMapFace cubeMapFace, T[] data) where T : struct {
-            GetData(cubeMapFace, 0, null, data, 0, data == null ? 0 : data.Length);
-        }
-
-        public void GetData<T>(CubeMapFace cubeMapFace, T[] data, int startIndex, int elementCount) where T : struct {
-            GetData(cubeMapFace, 0, null, data, startIndex, elementCount);
-        }
-
-        public void GetData<T>(CubeMapFace cubeMapFace, int level, Rectangle? rect, T[] data, int startIndex, int elementCount) where T : struct {
-            AssertNotDisposed();
-            int size = LevelSize(level);
-            GetLevelData(faces[(int)cubeMapFace][level], Format, size, size, rect, data, startIndex, elementCount);
         }
 
         private int LevelSize(int level) {
@@ -327,15 +262,9 @@ namespace Microsoft.Xna.Framework.Graphics {
     public interface IRenderTarget {
         int Width { get; }
         int Height { get; }
-        RenderTargetUsage RenderTargetUsage { get; }
-        DepthFormat DepthStencilFormat { get; }
-        int MultiSampleCount { get; }
     }
 
     public class RenderTarget2D : Texture2D, IRenderTarget {
-        public RenderTarget2D(GraphicsDevice graphicsDevice, int width, int height)
-            : this(graphicsDevice, width, height, false, SurfaceFormat.Color, DepthFormat.None, 0, RenderTargetUsage.DiscardContents) {
-        }
 
         public RenderTarget2D(GraphicsDevice graphicsDevice, int width, int height, bool mipMap, SurfaceFormat preferredFormat, DepthFormat preferredDepthFormat)
             : this(graphicsDevice, width, height, mipMap, preferredFormat, preferredDepthFormat, 0, RenderTargetUsage.DiscardContents) {
@@ -351,11 +280,6 @@ namespace Microsoft.Xna.Framework.Graphics {
         public DepthFormat DepthStencilFormat { get; private set; }
         public int MultiSampleCount { get; private set; }
         public RenderTargetUsage RenderTargetUsage { get; private set; }
-
-        /// <summary>Never true here: the contents live in main memory.</summary>
-        public bool IsContentLost { get { return false; } }
-
-        public event EventHandler<EventArgs> ContentLost;
     }
 
     public struct RenderTargetBinding {
@@ -368,10 +292,6 @@ namespace Microsoft.Xna.Framework.Graphics {
             }
             RenderTarget = renderTarget;
             CubeMapFace = CubeMapFace.PositiveX;
-        }
-
-        public static implicit operator RenderTargetBinding(RenderTarget2D renderTarget) {
-            return new RenderTargetBinding(renderTarget);
         }
     }
 }

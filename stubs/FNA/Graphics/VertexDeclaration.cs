@@ -64,29 +64,6 @@ namespace Microsoft.Xna.Framework.Graphics {
 
         public int VertexStride { get; private set; }
 
-        public VertexElement[] GetVertexElements() {
-            return (VertexElement[])elements.Clone();
-        }
-
-        /// <summary>The declaration of an IVertexType struct, read from a default instance.</summary>
-        public static VertexDeclaration FromType(Type vertexType) {
-            if (vertexType == null) {
-                throw new ArgumentNullException("vertexType", "Cannot be null");
-            }
-            if (!vertexType.IsValueType) {
-                throw new ArgumentException("vertexType", "Must be value type");
-            }
-            IVertexType type = Activator.CreateInstance(vertexType) as IVertexType;
-            if (type == null) {
-                throw new ArgumentException("vertexData does not inherit IVertexType");
-            }
-            VertexDeclaration declaration = type.VertexDeclaration;
-            if (declaration == null) {
-                throw new ArgumentException("vertexType's VertexDeclaration cannot be null");
-            }
-            return declaration;
-        }
-
         private static int GetStride(VertexElement[] elements) {
             if (elements == null) {
                 return 0;
@@ -103,7 +80,6 @@ namespace Microsoft.Xna.Framework.Graphics {
     }
 
     public struct VertexBufferBinding {
-        public static readonly VertexBufferBinding None = new VertexBufferBinding(null);
 
         public VertexBuffer VertexBuffer { get; private set; }
         public int VertexOffset { get; private set; }

@@ -42,20 +42,12 @@ namespace Microsoft.Xna.Framework.Input {
     }
 
     public struct GamePadThumbSticks {
-        public GamePadThumbSticks(Vector2 leftPosition, Vector2 rightPosition) : this() {
-            Left = leftPosition;
-            Right = rightPosition;
-        }
 
         public Vector2 Left { get; private set; }
         public Vector2 Right { get; private set; }
     }
 
     public struct GamePadTriggers {
-        public GamePadTriggers(float leftTrigger, float rightTrigger) : this() {
-            Left = MathHelper.Clamp(leftTrigger, 0f, 1f);
-            Right = MathHelper.Clamp(rightTrigger, 0f, 1f);
-        }
 
         public float Left { get; private set; }
         public float Right { get; private set; }
@@ -63,41 +55,16 @@ namespace Microsoft.Xna.Framework.Input {
 
     public struct GamePadState {
         private readonly Buttons buttons;
-
-        public GamePadState(GamePadThumbSticks thumbSticks, GamePadTriggers triggers, Buttons buttons) : this() {
-            ThumbSticks = thumbSticks;
-            Triggers = triggers;
-            this.buttons = buttons;
-        }
-
-        public bool IsConnected { get; internal set; }
-        public int PacketNumber { get; internal set; }
         public GamePadThumbSticks ThumbSticks { get; private set; }
         public GamePadTriggers Triggers { get; private set; }
 
         public bool IsButtonDown(Buttons button) {
             return (buttons & button) == button;
         }
-
-        public bool IsButtonUp(Buttons button) {
-            return (buttons & button) != button;
-        }
     }
 
     public struct GamePadCapabilities {
         public bool IsConnected { get; internal set; }
-        public GamePadType GamePadType { get; internal set; }
-    }
-
-    public enum GamePadType {
-        Unknown,
-        GamePad
-    }
-
-    public enum GamePadDeadZone {
-        None,
-        IndependentAxes,
-        Circular
     }
 
     public static class GamePad {
@@ -105,17 +72,8 @@ namespace Microsoft.Xna.Framework.Input {
             return new GamePadState();
         }
 
-        public static GamePadState GetState(PlayerIndex playerIndex, GamePadDeadZone deadZoneMode) {
-            return new GamePadState();
-        }
-
         public static GamePadCapabilities GetCapabilities(PlayerIndex playerIndex) {
             return new GamePadCapabilities();
-        }
-
-        /// <summary>No pad to shake: reports that the vibration was not applied.</summary>
-        public static bool SetVibration(PlayerIndex playerIndex, float leftMotor, float rightMotor) {
-            return false;
         }
     }
 }

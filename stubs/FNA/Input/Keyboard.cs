@@ -1,13 +1,9 @@
-// Stand-in for FNA's Microsoft.Xna.Framework.Input Keyboard, KeyboardState, Keys and KeyState:
+// Stand-in for FNA's Microsoft.Xna.Framework.Input Keyboard, KeyboardState and Keys:
 // the keyboard of a machine with no display, on which no key is ever down.
 using System;
 using System.Collections.Generic;
 
 namespace Microsoft.Xna.Framework.Input {
-    public enum KeyState {
-        Up,
-        Down
-    }
 
     /// <summary>Key codes with XNA's values (the Windows virtual-key codes).</summary>
     public enum Keys {
@@ -171,34 +167,14 @@ namespace Microsoft.Xna.Framework.Input {
     public struct KeyboardState {
         private readonly Keys[] pressed;
 
-        public KeyboardState(params Keys[] keys) {
-            pressed = keys == null ? new Keys[0] : (Keys[])keys.Clone();
-        }
-
-        public KeyState this[Keys key] {
-            get { return IsKeyDown(key) ? KeyState.Down : KeyState.Up; }
-        }
-
         public bool IsKeyDown(Keys key) {
             return pressed != null && Array.IndexOf(pressed, key) >= 0;
-        }
-
-        public bool IsKeyUp(Keys key) {
-            return !IsKeyDown(key);
-        }
-
-        public Keys[] GetPressedKeys() {
-            return pressed == null ? new Keys[0] : (Keys[])pressed.Clone();
         }
     }
 
     public static class Keyboard {
         /// <summary>No keyboard sends anything here: every key is up.</summary>
         public static KeyboardState GetState() {
-            return new KeyboardState();
-        }
-
-        public static KeyboardState GetState(PlayerIndex playerIndex) {
             return new KeyboardState();
         }
     }

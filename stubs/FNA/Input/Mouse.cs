@@ -62,9 +62,6 @@ namespace Microsoft.Xna.Framework.Input {
         /// </summary>
         public static Action<int> ClickedEXT;
 
-        public static IntPtr WindowHandle { get; set; }
-        public static bool IsRelativeMouseModeEXT { get; set; }
-
         public static MouseState GetState() {
             return new MouseState(x, y, 0, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released, ButtonState.Released);
         }
