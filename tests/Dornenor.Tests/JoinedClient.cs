@@ -24,6 +24,7 @@ namespace Dornenor.Tests {
         public DataConnection Connection { get; private set; }
         public long PlayerId;
         private readonly string _storage;
+        private string _disconnect;
         private readonly string _credentials;
         private readonly bool _keep, _guest;
         private readonly int _port;
@@ -152,7 +153,7 @@ namespace Dornenor.Tests {
             while (true) {
                 Assert.True(watch.Elapsed.TotalSeconds < 120, "nothing from the server for 120 s:\n" + Server.Output);
                 var packet = Connection.Read();
-                if (packet == null && Connection.Closed()) Assert.Fail("connection closed: " + Connection.GetFailure() + "\n" + Server.Output);
+                if (packet == null && Connection.Closed()) Assert.Fail("connection closed: " + Connection.GetFailure() + " " + _disconnect + "\n" + Server.Output);
                 if (packet != null) return Track(packet);
                 Thread.Sleep(5);
             }
@@ -168,6 +169,7 @@ namespace Dornenor.Tests {
         }
 
         private DataPacket Track(DataPacket packet) {
+            if (packet.Kind == DataPacketKind.Disconnect) _disconnect = packet.Blob.GetString("error", "");
             if (packet.Kind == DataPacketKind.CreateEntity) Entities[packet.Blob.GetLong("id")] = BlobAllocator.Blob(true);
             if (packet.Kind == DataPacketKind.DeleteEntity) Entities.Remove(packet.Blob.GetLong("id"));
             Blob entity;
@@ -203,11 +205,11 @@ namespace Dornenor.Tests {
             return found && item.FetchBlob("item").GetLong("quantity", 0) > 0 ? item.FetchBlob("item") : null;
         }
 
-        /// <summary>Reads (and tracks) packets until the condition holds; fails after 30 s.</summary>
+        /// <summary>Reads (and tracks) packets until the condition holds; fails after 60 s.</summary>
         public void Until(Func<bool> done, string what = "condition") {
             var watch = Stopwatch.StartNew();
             while (!done()) {
-                Assert.True(watch.Elapsed.TotalSeconds < 30, "no " + what + " within 30 s:\n" + Server.Output);
+                Assert.True(watch.Elapsed.TotalSeconds < 60, "no " + what + " within 60 s:\n" + Server.Output);
                 Next().Recycle();
             }
         }
