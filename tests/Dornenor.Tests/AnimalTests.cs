@@ -101,7 +101,7 @@ namespace Dornenor.Tests {
         /// A cow crate placed by the player releases a cow; the player fills a feeder with hay, the
         /// cow eats there, the player pets it, and after the night the cow is milked into the inventory.
         /// </summary>
-        [Fact]
+        [LiveFact]
         public void CowFromACrateIsFedPettedAndMilkedNextDay() {
             using (var client = new JoinedClient()) {
                 client.Command("/enablecheats");
@@ -142,7 +142,7 @@ namespace Dornenor.Tests {
         /// A dog house's pet totem placed by the player gives a dog with the totem's status (and the getPet
         /// achievement); the dog is petted. (Its nightly gift is a one-in-four roll: PetEntityLogic.FoundGift.)
         /// </summary>
-        [Fact]
+        [LiveFact]
         public void PetHouseGivesADogThatIsPetted() {
             using (var client = new JoinedClient()) {
                 client.Command("/enablecheats");

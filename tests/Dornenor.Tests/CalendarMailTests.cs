@@ -68,7 +68,7 @@ namespace Dornenor.Tests {
         /// /checkMail with an empty mailbox says so; the reward mail arrives by /mailcode; claiming
         /// gives its item, and a second claim gives nothing more; /createMail gives a mail item.
         /// </summary>
-        [Fact]
+        [LiveFact]
         public void MailByCodeIsClaimedOnce() {
             using (var client = Join()) {
                 Assert.Equal("commands.success", client.Command("/checkMail")[0]);
@@ -99,7 +99,7 @@ namespace Dornenor.Tests {
         /// Dropping an item (the inventory screen's dropItem) is the first achievement event, which
         /// unlocks the starter achievement and tells the client; /forceAchievement knows the codes.
         /// </summary>
-        [Fact]
+        [LiveFact]
         public void DroppingAnItemUnlocksTheStarterAchievement() {
             using (var client = Join()) {
                 Assert.Equal("commands.spawnItem.success", client.Command("/spawnitem dornenor.item.tool.Hoe")[0]);
@@ -115,7 +115,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>/snow, /thunder and /sun each send the clients the weather they switch to.</summary>
-        [Fact]
+        [LiveFact]
         public void WeatherCommandsReachTheClient() {
             using (var client = Join()) {
                 var weather = BlobAllocator.Blob(true);
@@ -150,7 +150,7 @@ namespace Dornenor.Tests {
         /// Advancing the calendar to the flower festival's first day starts it: the client is told
         /// and its calendar shows the day and the festival's days; two days on it has ended.
         /// </summary>
-        [Fact]
+        [LiveFact]
         public void FestivalStartsWhenTheCalendarReachesIt() {
             using (var client = Join()) {
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 216")[0]);

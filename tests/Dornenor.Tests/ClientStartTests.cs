@@ -21,7 +21,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Started with no argument, the game loads the start menu and keeps running its loop.</summary>
-        [Fact]
+        [LiveFact]
         public void ClientWithoutArgumentsReachesStartMenu() {
             Programs.EnterOut();
             MustBeOnRenderThread.MarkRenderThread();
@@ -39,7 +39,7 @@ namespace Dornenor.Tests {
             Assert.True((bool)typeof(StartMenu).GetField("_loaded", flags).GetValue(mode));
         }
 
-        [Fact]
+        [LiveFact]
         public void ClientConnectsToRunningServer() {
             var port = Programs.FreePort();
             var storage = "Test" + port;
@@ -57,7 +57,7 @@ namespace Dornenor.Tests {
             }
         }
 
-        [Fact]
+        [LiveFact]
         public void ClientStartsLocalServerAndJoinsIt() {
             var storage = "Test" + Programs.FreePort();
             try {

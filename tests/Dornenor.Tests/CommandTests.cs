@@ -10,7 +10,7 @@ namespace Dornenor.Tests {
     /// </summary>
     public class CommandTests {
         /// <summary>Command job: the local owner turns cheats on with /enablecheats, then /weather rain makes it rain on the client.</summary>
-        [Fact]
+        [LiveFact]
         public void TypedCommandRunsAndItsEffectReachesTheClient() {
             using (var client = new JoinedClient()) {
                 Assert.Equal(new[] { "commands.enablecheats.success" }, client.Command("/enablecheats"));
@@ -26,7 +26,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Without the "console" right only public commands run; with it an unknown word is named back; a line without the token is chat.</summary>
-        [Fact]
+        [LiveFact]
         public void RightsGateCommandsUnknownWordsAreNamedAndOtherLinesAreSaid() {
             using (var client = new JoinedClient()) {
                 Assert.Equal("commands.noRights", client.Command("/weather rain")[0]);
@@ -43,7 +43,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Quotes and backslashes join words as ConsoleCommandParser reads them; a broken line is refused with the parser's reason.</summary>
-        [Fact]
+        [LiveFact]
         public void QuotesAndEscapesShapeArgumentsAndBrokenLinesAreRefused() {
             using (var client = new JoinedClient()) {
                 var unclosed = client.Command("/weather \"rain");

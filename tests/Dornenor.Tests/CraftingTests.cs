@@ -119,7 +119,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Crafting: Wood docked alone makes nothing (Alt with no reaction the client could pick: NotACraft, the Wood stays); with Stone beside it, Alt with the Post reaction selected uses both up and puts a Post on the result site; Alt there takes it into the inventory.</summary>
-        [Fact]
+        [LiveFact]
         public void DockedIngredientsCraftIntoTheProduct() {
             const string station = "dornenor.tile.crafting.CraftingStation";
             using (var client = new JoinedClient()) {
@@ -153,7 +153,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Cooking: an Egg docked on the cooking station starts its timed reaction at once (the station is busy); a second later the FriedEgg lies on the result site.</summary>
-        [Fact]
+        [LiveFact]
         public void DockedIngredientCooksIntoTheDish() {
             const string station = "dornenor.tile.crafting.CookingStation";
             using (var client = new JoinedClient()) {
@@ -171,7 +171,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Recipe book: a new player knows the starter Plank; reading the Post scroll (Main) learns Post, notifies and uses the scroll up; /giveallrecipes teaches the cooking recipe too.</summary>
-        [Fact]
+        [LiveFact]
         public void RecipesUnlockAndReachTheClient() {
             using (var client = new JoinedClient()) {
                 client.Until(() => Learnt(client, "crafting", 0, "dornenor.recipe.crafting.Plank") == 1, "starter Plank recipe");

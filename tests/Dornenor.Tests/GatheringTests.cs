@@ -106,7 +106,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Fishing: a cast onto the ground finds no fish (noFish); a cast onto water hooks one, the reel game's Show reaches the client, and its success answer lands the fish in the inventory.</summary>
-        [Fact]
+        [LiveFact]
         public void RodCatchesAFishInWaterAndNothingOnLand() {
             using (var client = new JoinedClient()) {
                 client.Command("/enablecheats");
@@ -140,7 +140,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Bug net: the butterfly of Butterfly.item (its catchable tile, with its bug) is caught with the net.</summary>
-        [Fact]
+        [LiveFact]
         public void NetCatchesTheButterfly() {
             using (var client = new JoinedClient()) {
                 client.Command("/enablecheats");
@@ -153,7 +153,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Apiary: a queen and a worker fill it, it waits for the smoker, and once smoked the jar collects its honey.</summary>
-        [Fact]
+        [LiveFact]
         public void SmokedApiaryGivesHoney() {
             using (var client = new JoinedClient()) {
                 client.Command("/enablecheats");
@@ -171,7 +171,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Trees, rocks, flowers: the apple tree on dirt is shaken by hand (Alt) for an apple, then chopped with the axe for wood; the boulder is broken with the pickaxe for stone; the bluebell is picked by hand.</summary>
-        [Fact]
+        [LiveFact]
         public void TreeShakenAndChoppedBoulderMinedFlowerPicked() {
             using (var client = new JoinedClient()) {
                 client.Command("/enablecheats");

@@ -13,7 +13,7 @@ namespace Dornenor.Tests {
     /// </summary>
     public class IrcTests {
         /// <summary>Registration answered with numeric 221: the bridge joins its channel.</summary>
-        [Fact]
+        [LiveFact]
         public void BridgeJoinsItsChannelWhenRegistrationCompletes() {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

@@ -90,7 +90,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>A mail sent to the player arrives in the page requestMail fetches, and markMailRead marks it read.</summary>
-        [Fact]
+        [LiveFact]
         public void MailArrivesAndIsMarkedRead() {
             var player = new Player();
             using (player.Client) {
@@ -115,7 +115,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>A quest in the journal reaches the client's journal, its entry comes on request, and a dailies request answers.</summary>
-        [Fact]
+        [LiveFact]
         public void JournalAnswersQuestAndDailyRequests() {
             var player = new Player();
             using (player.Client) {
@@ -140,7 +140,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Requests naming what doesn't exist change nothing: mail to an unknown player, marking a mail past the inbox, showing an unknown quest.</summary>
-        [Fact]
+        [LiveFact]
         public void RequestsForMissingThingsChangeNothing() {
             var player = new Player();
             using (player.Client) {
@@ -159,7 +159,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>The calendar data the server sends on join lists each festival with its days in the season.</summary>
-        [Fact]
+        [LiveFact]
         public void CalendarListsFestivalDays() {
             JoinedClient.ClientSideContext();
             var festivals = new FestivalDatabase();

@@ -17,7 +17,7 @@ namespace Dornenor.Tests {
     /// </summary>
     public class ScreensModsTests {
         /// <summary>/kick: the server sends the kicked player the reason and ends its connection, even when that client keeps it open; it leaves /players.</summary>
-        [Fact]
+        [LiveFact]
         public void KickEndsTheKickedPlayersConnection() {
             using (var host = new JoinedClient()) {
                 using (var guest = new JoinedClient(host, "Guest")) {
@@ -36,7 +36,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Writers at once on one file (two clients from one out/) each write through their own temporary file; the file ends whole.</summary>
-        [Fact]
+        [LiveFact]
         public void AtomicFileWritersAtOnceEachUseTheirOwnTemporaryFile() {
             var dir = Path.Combine(Path.GetTempPath(), "dornenor-atomic-" + Guid.NewGuid().ToString("N"));
             var path = Path.Combine(dir, "options.json");
@@ -89,7 +89,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Mods: the server loads a *.mod of its working folder and calls its IModHookV4; once modblocklist.config names it, it is not loaded.</summary>
-        [Fact]
+        [LiveFact]
         public void ModHookIsCalledUntilTheBlockListNamesIt() {
             var name = "ModHook" + Programs.FreePort();
             var mod = CompileMod(name);
@@ -118,7 +118,7 @@ namespace Dornenor.Tests {
         /// (UserInput: GameMenu.ShowActive on the render thread) opens the inventory, and the client
         /// goes on without landing on the error screen.
         /// </summary>
-        [Fact]
+        [LiveFact]
         public void InventoryAndTheOtherScreensOpenInAJoinedClient() {
             var port = Programs.FreePort();
             var storage = "Test" + port;

@@ -61,10 +61,13 @@ namespace Dornenor.Tests {
             return blob;
         }
 
-        /// <summary>An open-air tile beside the player, two up.</summary>
+        /// <summary>The open-air tile on the ground beside the player.</summary>
         private static Vector3I Spot(JoinedClient client, int along) {
             var at = client.Player.FetchBlob("physics").FetchBlob("position").GetVector3D();
-            return new Vector3I((int)Math.Floor(at.X) + along, (int)Math.Floor(at.Y) + 2, (int)Math.Floor(at.Z));
+            var spot = new Vector3I((int)Math.Floor(at.X) + along, (int)Math.Floor(at.Y) + 3, (int)Math.Floor(at.Z));
+            client.Until(() => TileAt(client, spot) != null, "the chunk loaded");
+            while (TileAt(client, spot - Up) == "dornenor.tile.Sky") spot -= Up;
+            return spot;
         }
 
         /// <summary>The tile code at a location as /tileAt answers it; null while its chunk is not loaded.</summary>
@@ -105,7 +108,7 @@ namespace Dornenor.Tests {
         /// cannot afford is refused with its notification and costs nothing; an affordable one from the
         /// catalogue is paid for (10 a seed) and is delivered to the crate overnight.
         /// </summary>
-        [Fact]
+        [LiveFact]
         public void PlacedCrateIsThePlayersAndOrdersArePaidAndDeliveredToIt() {
             using (var client = Join()) {
                 var crate = PlaceCrate(client);
@@ -121,7 +124,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Shipping job: two seeds docked on the placed crate's sell site leave the inventory, and after the night their sale is paid into the crate (shipping.MoneyReceived).</summary>
-        [Fact]
+        [LiveFact]
         public void ShippedItemsAreSoldOvernightIntoTheCrate() {
             using (var client = Join()) {
                 var crate = PlaceCrate(client);
@@ -140,7 +143,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Merchant job, its arrival: the merchant's totem, once placed, sets up the stall two tiles behind it and the sell box beside the stall.</summary>
-        [Fact]
+        [LiveFact]
         public void MerchantTotemSetsUpStallAndSellBox() {
             using (var client = Join()) {
                 var totem = Spot(client, 2);

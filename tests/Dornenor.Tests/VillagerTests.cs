@@ -51,7 +51,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>The static villager arrives at a night transition; /tpVillagerHere finds it by name and its entity reaches the client.</summary>
-        [Fact]
+        [LiveFact]
         public void VillagerLivesInTheVillage() {
             using (var client = new JoinedClient("--seed=1")) {
                 ArrivedVillager(client);
@@ -65,7 +65,7 @@ namespace Dornenor.Tests {
         /// as the player's dialogue options; the chosen option's node runs adjustReputation: the
         /// reputation reaches the client in the player's blob, as /updateReputation's does.
         /// </summary>
-        [Fact]
+        [LiveFact]
         public void TalkRunsTheDialogueAndRaisesReputation() {
             using (var client = new JoinedClient("--seed=1")) {
                 var villager = ArrivedVillager(client);

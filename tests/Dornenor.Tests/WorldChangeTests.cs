@@ -62,7 +62,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Place: the tile appears where the player aimed, the other player receives the change, /tileAt reads it.</summary>
-        [Fact]
+        [LiveFact]
         public void PlacedTileReachesTheOtherPlayer() {
             using (var host = new JoinedClient())
             using (var guest = new JoinedClient(host, "Guest")) {
@@ -76,7 +76,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Break: a placed clay block dug out with the shovel (Main on it) is gone for /tileAt and for the player's view, and its placer comes back.</summary>
-        [Fact]
+        [LiveFact]
         public void ShovelledTileIsRemovedAndGivesItsItem() {
             const string clay = "dornenor.tile.block.Clay";
             using (var client = new JoinedClient()) {
@@ -106,7 +106,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Kept: a placed tile is still there after the server stops and starts again on the same storage.</summary>
-        [Fact]
+        [LiveFact]
         public void PlacedTileIsKeptAcrossARestart() {
             var storage = "Placed" + Programs.FreePort();
             try {
@@ -127,7 +127,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Pick up: an item the player dropped (dropItem) is taken back with the hands (Alt on the item), with an itemReceived notification.</summary>
-        [Fact]
+        [LiveFact]
         public void DroppedItemIsPickedUpWithTheHands() {
             using (var client = new JoinedClient()) {
                 client.Command("/enablecheats");
@@ -150,7 +150,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Coins: /spawncoins drops petal coins that the player picks up into its currency.</summary>
-        [Fact]
+        [LiveFact]
         public void SpawnedCoinsArePickedUpIntoCurrency() {
             using (var client = new JoinedClient()) {
                 client.Command("/enablecheats");
@@ -161,7 +161,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Emote: /emote wave plays dornenor.emote.Wave on the player, and the other player sees it.</summary>
-        [Fact]
+        [LiveFact]
         public void WaveIsSeenByTheOtherPlayer() {
             using (var host = new JoinedClient())
             using (var guest = new JoinedClient(host, "Guest")) {

@@ -64,7 +64,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>World generation: a seed always grows the same terrain, another seed a different one.</summary>
-        [Fact]
+        [LiveFact]
         public void SameSeedGrowsSameTerrainOtherSeedAnother() {
             Vector3I spawn;
             Dictionary<ChunkKey, uint[]> first;
@@ -84,7 +84,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Keeping the world: after the --local stop (last player left) a restart under another seed serves the kept terrain and player position.</summary>
-        [Fact]
+        [LiveFact]
         public void WorldAndPlayerSurviveStopAndRestart() {
             var storage = "Keep" + Programs.FreePort();
             try {
@@ -117,7 +117,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>The world folder rule: storage names that fail IsValidServername are refused and make no folder.</summary>
-        [Fact]
+        [LiveFact]
         public void InvalidStorageNamesAreRefused() {
             Programs.EnterOut();
             string root, path;
