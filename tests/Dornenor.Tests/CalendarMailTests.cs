@@ -14,17 +14,6 @@ namespace Dornenor.Tests {
     public class CalendarMailTests {
         private static readonly string Me = Environment.UserName;
 
-        private static JoinedClient Join() {
-            var client = new JoinedClient();
-            try {
-                Assert.Equal("commands.enablecheats.success", client.Command("/enablecheats")[0]);
-            } catch {
-                client.Dispose();
-                throw;
-            }
-            return client;
-        }
-
         private static Blob Action(string action, Action<Blob> fill) {
             var blob = BlobAllocator.Blob(true);
             blob.SetString("action", action);
@@ -70,7 +59,7 @@ namespace Dornenor.Tests {
         /// </summary>
         [LiveFact]
         public void MailByCodeIsClaimedOnce() {
-            using (var client = Join()) {
+            using (var client = JoinedClient.WithCheats()) {
                 Assert.Equal("commands.success", client.Command("/checkMail")[0]);
                 client.Until(() => Notified(client, "dornenor.notifications.mail.NoMail"), "no-mail notification");
 
@@ -101,7 +90,7 @@ namespace Dornenor.Tests {
         /// </summary>
         [LiveFact]
         public void DroppingAnItemUnlocksTheStarterAchievement() {
-            using (var client = Join()) {
+            using (var client = JoinedClient.WithCheats()) {
                 Assert.Equal("commands.spawnItem.success", client.Command("/spawnitem dornenor.item.tool.Hoe")[0]);
                 client.Until(() => Holds(client, "dornenor.item.tool.Hoe") == 1, "hoe");
                 Assert.False(Notified(client, "dornenor.notifications.AchievementUnlocked"));
@@ -117,7 +106,7 @@ namespace Dornenor.Tests {
         /// <summary>/snow, /thunder and /sun each send the clients the weather they switch to.</summary>
         [LiveFact]
         public void WeatherCommandsReachTheClient() {
-            using (var client = Join()) {
+            using (var client = JoinedClient.WithCheats()) {
                 var weather = BlobAllocator.Blob(true);
                 foreach (var change in new[] { new[] { "snow", "dornenor.weather.LightSnow" }, new[] { "thunder", "dornenor.weather.Thunderstorm" }, new[] { "sun", "dornenor.weather.Sunny.Spring" } }) {
                     Assert.Equal("commands." + change[0] + ".success", client.Command("/" + change[0])[0]);
@@ -152,7 +141,7 @@ namespace Dornenor.Tests {
         /// </summary>
         [LiveFact]
         public void FestivalStartsWhenTheCalendarReachesIt() {
-            using (var client = Join()) {
+            using (var client = JoinedClient.WithCheats()) {
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 216")[0]);
                 var calendar = CalendarUntil(client, 9, "dornenor.notifications.festival.FestivalStarted");
                 Assert.Equal("dornenor.season.Spring", calendar.GetString("seasonCode"));

@@ -317,6 +317,73 @@ namespace Dornenor.Tests {
             }
         }
 
+        /// <summary>The tile holding the player's feet, as /position answers.</summary>
+        public Vector3I Feet() {
+            var parts = Command("/position")[1].Trim('{', '}').Split(',').Select(p => double.Parse(p, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            return new Vector3I((int)Math.Floor(parts[0]), (int)Math.Floor(parts[1]), (int)Math.Floor(parts[2]));
+        }
+
+        /// <summary>/tileAt's answer (key, tile code, ...) once the chunk is loaded; fails after 30 s.</summary>
+        public string[] TileReply(Vector3I at) {
+            var watch = Stopwatch.StartNew();
+            while (true) {
+                var reply = Command(string.Format("/tileAt {0},{1},{2}", at.X, at.Y, at.Z));
+                if (reply[0].StartsWith("commands.tileAt.success")) return reply;
+                Assert.True(reply[0] == "commands.tileAt.notFound" && watch.Elapsed.TotalSeconds < 30, string.Join(" ", reply) + " at " + at);
+            }
+        }
+
+        public string TileAt(Vector3I at) { return TileReply(at)[1]; }
+
+        /// <summary>The top solid tile beside the feet, (dx, dz) away.</summary>
+        public Vector3I Ground(int dx, int dz = 0) {
+            var at = Feet() + new Vector3I(dx, 3, dz);
+            while (TileAt(at) == "dornenor.tile.Sky") at -= new Vector3I(0, 1, 0);
+            return at;
+        }
+
+        /// <summary>Aims at a tile's top face, as PlayerFacade hands the tile cursor on.</summary>
+        public void Aim(Vector3I at) {
+            Cursor = at;
+            Adjacent = at + new Vector3I(0, 1, 0);
+            LookingAtTile = true;
+            LookingAtEntity = false;
+        }
+
+        /// <summary>The first slot whose item has this code, tile, plant or kind; -1: none.</summary>
+        public int SlotOf(string value) {
+            for (var slot = 0; slot < 40; slot++) {
+                var item = Item(slot);
+                if (item != null && new[] { "code", "tile", "plant", "kind" }.Any(key => item.GetString(key, "") == value)) return slot;
+            }
+            return -1;
+        }
+
+        /// <summary>Whether the player's notifications hold one with this code.</summary>
+        public bool Notified(string code) {
+            var notifications = Player.FetchBlob("logic").FetchBlob("notifications");
+            for (var i = 0; i < notifications.GetLong("count", 0); i++)
+                if (notifications.FetchBlob(IntegerStrings.ToString(i)).GetString("code", "") == code) return true;
+            return false;
+        }
+
+        /// <summary>Waits until the player runs no action (a tool's end animation restarts on a press).</summary>
+        public void Idle() {
+            Until(() => Player.FetchBlob("logic").FetchBlob("actions").GetLong("count", 0) == 0, "player idle");
+        }
+
+        /// <summary>A client on a new server, with cheats enabled.</summary>
+        public static JoinedClient WithCheats() {
+            var client = new JoinedClient();
+            try {
+                Assert.Equal("commands.enablecheats.success", client.Command("/enablecheats")[0]);
+            } catch {
+                client.Dispose();
+                throw;
+            }
+            return client;
+        }
+
         public void Dispose() {
             Connection.Dispose();
             if (!_guest) Server.Dispose();
