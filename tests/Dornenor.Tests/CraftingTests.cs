@@ -1,5 +1,4 @@
 using System;
-using System.Globalization;
 using System.Linq;
 using Dornenor.Data;
 using Dornenor.Logic;
@@ -18,40 +17,15 @@ namespace Dornenor.Tests {
         private const string Stone = "dornenor.item.crafting.Stone";
         private const string Post = "dornenor.item.crafting.Post";
 
-        private static Vector3I Feet(JoinedClient client) {
-            var parts = client.Command("/position")[1].Trim('{', '}').Split(',').Select(p => double.Parse(p, CultureInfo.InvariantCulture)).ToArray();
-            return new Vector3I((int)Math.Floor(parts[0]), (int)Math.Floor(parts[1]), (int)Math.Floor(parts[2]));
-        }
-
-        /// <summary>The first non-Sky tile down a column two tiles beside the player.</summary>
-        private static Vector3I Ground(JoinedClient client) {
-            var at = Feet(client) + new Vector3I(2, 3, 0);
-            var watch = System.Diagnostics.Stopwatch.StartNew();
-            Func<string[]> tileAt = () => client.Command(string.Format("/tileAt {0},{1},{2}", at.X, at.Y, at.Z));
-            while (tileAt()[0] == "commands.tileAt.notFound") Assert.True(watch.Elapsed.TotalSeconds < 30, "chunk never loaded");
-            while (tileAt()[1] == "dornenor.tile.Sky") at -= new Vector3I(0, 1, 0);
-            return at;
-        }
-
-        private static int SlotOf(JoinedClient client, string key, string value) {
-            for (var slot = 0; slot < 40; slot++) {
-                var item = client.Item(slot);
-                if (item != null && item.GetString(key, "") == value) return slot;
-            }
-            return -1;
-        }
-
         /// <summary>/spawntile's placer, aimed at the ground and clicked: the station stands on the spot above, and the client aims at it.</summary>
         private static Vector3I PlaceStation(JoinedClient client, string tile) {
             Assert.Equal("commands.spawnTile.success", client.Command("/spawntile " + tile)[0]);
-            client.Until(() => SlotOf(client, "tile", tile) >= 0, "placer");
-            client.Slot = SlotOf(client, "tile", tile);
-            client.Cursor = Ground(client);
-            client.Adjacent = client.Cursor + new Vector3I(0, 1, 0);
-            client.LookingAtTile = true;
-            Click(client, ControlAxis.Main);
-            client.Until(() => SlotOf(client, "tile", tile) < 0, "placer used up");
-            Idle(client);
+            client.Until(() => client.SlotOf(tile) >= 0, "placer");
+            client.Slot = client.SlotOf(tile);
+            client.Aim(client.Ground(2));
+            client.Click(ControlAxis.Main);
+            client.Until(() => client.SlotOf(tile) < 0, "placer used up");
+            client.Idle();
             client.Cursor = client.Adjacent;
             client.Adjacent = client.Cursor + new Vector3I(0, 1, 0);
             // The client subscribes to the chunks it shows, ClientWorldManager's ChunkSubscribe: the station's dock entity then reaches it.
@@ -60,37 +34,6 @@ namespace Dornenor.Tests {
             client.Connection.Write(JoinedClient.Packet(DataPacketKind.ChunkSubscribe, root));
             Blob.Deallocate(ref root);
             return client.Cursor;
-        }
-
-        /// <summary>Press, then release: the client sends its avatar state every frame (here every 50 ms) until the server shows the axis in that state.</summary>
-        private static void Click(JoinedClient client, ControlAxis axis) {
-            Frames(client, () => client.Player.FetchBlob("inventory").GetLong("index", -1) == client.Slot, "slot " + client.Slot);
-            foreach (var force in new[] { 1f, 0f }) {
-                client.Forces[(int)axis] = force;
-                Frames(client, () => client.Player.FetchBlob("controller").FetchBlob(ControlAxisHelper.AsString(axis)).GetBool("down", false) == force > 0, axis + " " + force);
-            }
-        }
-
-        private static void Frames(JoinedClient client, Func<bool> done, string what) {
-            var watch = System.Diagnostics.Stopwatch.StartNew();
-            do {
-                Assert.True(watch.Elapsed.TotalSeconds < 30, "no " + what + " within 30 s:\n" + client.Server.Output);
-                client.Avatar();
-                var frame = System.Diagnostics.Stopwatch.StartNew();
-                while (frame.ElapsedMilliseconds < 50) client.Next().Recycle();
-            } while (!done());
-        }
-
-        private static bool Notified(JoinedClient client, string code) {
-            var notifications = client.Player.FetchBlob("logic").FetchBlob("notifications");
-            for (var i = 0; i < notifications.GetLong("count", 0); i++)
-                if (notifications.FetchBlob(IntegerStrings.ToString(i)).GetString("code", "") == code) return true;
-            return false;
-        }
-
-        /// <summary>Until the player's last action (its end animation) is over, so the next press starts a new one.</summary>
-        private static void Idle(JoinedClient client) {
-            client.Until(() => client.Player.FetchBlob("logic").FetchBlob("actions").GetLong("count", 0) == 0, "player idle");
         }
 
         /// <summary>The docked item (code and count) on a site of the station's dock entity, as the client keeps it; null before the entity arrives or when the site is empty.</summary>
@@ -108,14 +51,14 @@ namespace Dornenor.Tests {
 
         /// <summary>Docks the held stack on the named site: Main while the client shows it as the nearest free site.</summary>
         private static void Dock(JoinedClient client, string item, string site) {
-            client.Until(() => SlotOf(client, "code", item) >= 0, item);
-            client.Slot = SlotOf(client, "code", item);
+            client.Until(() => client.SlotOf(item) >= 0, item);
+            client.Slot = client.SlotOf(item);
             client.Docking["nearestFreeSite"] = site;
             client.Docking["nearestSite"] = site;
-            Click(client, ControlAxis.Main);
-            client.Until(() => SlotOf(client, "code", item) < 0, item + " docked");
+            client.Click(ControlAxis.Main);
+            client.Until(() => client.SlotOf(item) < 0, item + " docked");
             client.Docking.Clear();
-            Idle(client);
+            client.Idle();
         }
 
         /// <summary>Crafting: Wood docked alone makes nothing (Alt with no reaction the client could pick: NotACraft, the Wood stays); with Stone beside it, Alt with the Post reaction selected uses both up and puts a Post on the result site; Alt there takes it into the inventory.</summary>
@@ -130,25 +73,25 @@ namespace Dornenor.Tests {
                 client.Until(() => Equals(Docked(client, station, 0), Tuple.Create(Wood, 1L)), "Wood on the left site");
 
                 client.Docking["nearestSite"] = "right";
-                Click(client, ControlAxis.Alt);
-                client.Until(() => Notified(client, "dornenor.notifications.crafting.NotACraft"), "NotACraft");
-                Idle(client);
+                client.Click(ControlAxis.Alt);
+                client.Until(() => client.Notified("dornenor.notifications.crafting.NotACraft"), "NotACraft");
+                client.Idle();
                 Assert.Null(Docked(client, station, 2));
 
                 Dock(client, Stone, "right");
                 client.Docking["nearestSite"] = "right";
                 client.Docking["selectedReactionCode"] = "dornenor.reaction.crafting.Post";
-                Click(client, ControlAxis.Alt);
+                client.Click(ControlAxis.Alt);
                 client.Until(() => Equals(Docked(client, station, 2), Tuple.Create(Post, 1L)) && Docked(client, station, 0) == null && Docked(client, station, 1) == null, "Post on the result site, Wood and Stone used up");
-                Idle(client);
+                client.Idle();
 
                 client.Docking.Clear();
                 client.Docking["dockedItemDockSite"] = "result";
                 client.Docking["nearestSite"] = "right";
                 client.LookingAtDockedItem = DockSite(client, station, 2).FetchBlob("dockedItem").FetchBlob("item");
                 client.LookingAtDockedItemCount = 1;
-                Click(client, ControlAxis.Alt);
-                client.Until(() => SlotOf(client, "code", Post) >= 0 && Docked(client, station, 2) == null, "Post taken into the inventory");
+                client.Click(ControlAxis.Alt);
+                client.Until(() => client.SlotOf(Post) >= 0 && Docked(client, station, 2) == null, "Post taken into the inventory");
             }
         }
 
@@ -177,11 +120,11 @@ namespace Dornenor.Tests {
                 client.Until(() => Learnt(client, "crafting", 0, "dornenor.recipe.crafting.Plank") == 1, "starter Plank recipe");
                 client.Command("/enablecheats");
                 Assert.Equal("commands.spawnItem.success", client.Command("/spawnitem {\\\"kind\\\":\\\"dornenor.item.Recipe\\\",\\\"recipe\\\":\\\"dornenor.recipe.crafting.Post\\\"}")[0]);
-                client.Until(() => SlotOf(client, "recipe", "dornenor.recipe.crafting.Post") >= 0, "Post scroll");
-                client.Slot = SlotOf(client, "recipe", "dornenor.recipe.crafting.Post");
-                Click(client, ControlAxis.Main);
-                client.Until(() => Learnt(client, "crafting", 1, "dornenor.recipe.crafting.Post") == 2 && Notified(client, "dornenor.notifications.recipeLearnt"), "Post learnt");
-                client.Until(() => SlotOf(client, "recipe", "dornenor.recipe.crafting.Post") < 0, "scroll used up");
+                client.Until(() => client.SlotOf("dornenor.recipe.crafting.Post") >= 0, "Post scroll");
+                client.Slot = client.SlotOf("dornenor.recipe.crafting.Post");
+                client.Click(ControlAxis.Main);
+                client.Until(() => Learnt(client, "crafting", 1, "dornenor.recipe.crafting.Post") == 2 && client.Notified("dornenor.notifications.recipeLearnt"), "Post learnt");
+                client.Until(() => client.SlotOf("dornenor.recipe.crafting.Post") < 0, "scroll used up");
                 Assert.Equal("commands.giveallrecipes.success", client.Command("/giveallrecipes")[0]);
                 client.Until(() => Learnt(client, "cooking", 0, "dornenor.recipe.crafting.FriedEgg") == 1 && client.Player.FetchBlob("recipeBook").GetLong("craftingCount", 0) == 2, "every recipe");
             }

@@ -305,6 +305,12 @@ namespace Dornenor.Tests {
         /// </summary>
         public void Click(ControlAxis axis = ControlAxis.Main) {
             if (!_avatarSent) Avatar();
+            var frame = Stopwatch.StartNew();
+            // The chosen slot first, so the press acts with the item held there.
+            Until(() => {
+                if (frame.ElapsedMilliseconds > 50) { Avatar(); frame.Restart(); }
+                return Player.FetchBlob("inventory").GetLong("index", -1) == Slot;
+            }, "slot " + Slot);
             foreach (var force in new[] { 1f, 0f }) {
                 Forces[(int)axis] = force;
                 Avatar();
@@ -350,11 +356,11 @@ namespace Dornenor.Tests {
             LookingAtEntity = false;
         }
 
-        /// <summary>The first slot whose item has this code, tile, plant or kind; -1: none.</summary>
+        /// <summary>The first slot whose item has this code, tile, plant, kind or recipe; -1: none.</summary>
         public int SlotOf(string value) {
             for (var slot = 0; slot < 40; slot++) {
                 var item = Item(slot);
-                if (item != null && new[] { "code", "tile", "plant", "kind" }.Any(key => item.GetString(key, "") == value)) return slot;
+                if (item != null && new[] { "code", "tile", "plant", "kind", "recipe" }.Any(key => item.GetString(key, "") == value)) return slot;
             }
             return -1;
         }

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Globalization;
 using System.Linq;
 using Dornenor.Logic;
 using Plukit.Base;
@@ -15,50 +14,17 @@ namespace Dornenor.Tests {
     public class WorldChangeTests {
         private const string Dirt = "dornenor.tile.dirt.Dirt";
 
-        private static Vector3I Feet(JoinedClient client) {
-            var reply = client.Command("/position");
-            var parts = reply[1].Trim('{', '}').Split(',').Select(p => double.Parse(p, CultureInfo.InvariantCulture)).ToArray();
-            return new Vector3I((int)Math.Floor(parts[0]), (int)Math.Floor(parts[1]), (int)Math.Floor(parts[2]));
-        }
-
-        /// <summary>The tile code /tileAt reports; waits while the chunk is still loading (notFound).</summary>
-        private static string TileAt(JoinedClient client, Vector3I at) {
-            var watch = Stopwatch.StartNew();
-            while (true) {
-                var reply = client.Command(string.Format("/tileAt {0},{1},{2}", at.X, at.Y, at.Z));
-                if (reply[0].StartsWith("commands.tileAt.success")) return reply[1];
-                Assert.True(reply[0] == "commands.tileAt.notFound" && watch.Elapsed.TotalSeconds < 30, string.Join(" ", reply) + " at " + at);
-            }
-        }
-
-        /// <summary>Aims at the first solid tile down the column two tiles beside the player; the open tile above it is where a placed tile goes.</summary>
-        private static void AimAtGround(JoinedClient client) {
-            var at = Feet(client) + new Vector3I(2, 3, 0);
-            while (TileAt(client, at) == "dornenor.tile.Sky") at -= new Vector3I(0, 1, 0);
-            client.Cursor = at;
-            client.Adjacent = at + new Vector3I(0, 1, 0);
-            client.LookingAtTile = true;
-        }
-
-        private static int SlotOf(JoinedClient client, string tile) {
-            for (var slot = 0; slot < 40; slot++) {
-                var item = client.Item(slot);
-                if (item != null && item.GetString("tile", "") == tile) return slot;
-            }
-            return -1;
-        }
-
         private static void Spawn(JoinedClient client, string tile) {
             Assert.Equal("commands.spawnTile.success", client.Command("/spawntile " + tile)[0]);
-            client.Until(() => SlotOf(client, tile) >= 0, "placer in the inventory");
-            client.Slot = SlotOf(client, tile);
+            client.Until(() => client.SlotOf(tile) >= 0, "placer in the inventory");
+            client.Slot = client.SlotOf(tile);
         }
 
         /// <summary>Places a Placer item from /spawntile with a Main click, as the player holding it does; it is used up.</summary>
         private static void Place(JoinedClient client, string tile) {
             Spawn(client, tile);
             client.Click(ControlAxis.Main);
-            client.Until(() => SlotOf(client, tile) < 0, "placer used up");
+            client.Until(() => client.SlotOf(tile) < 0, "placer used up");
         }
 
         /// <summary>Place: the tile appears where the player aimed, the other player receives the change, /tileAt reads it.</summary>
@@ -67,11 +33,11 @@ namespace Dornenor.Tests {
             using (var host = new JoinedClient())
             using (var guest = new JoinedClient(host, "Guest")) {
                 host.Command("/enablecheats");
-                AimAtGround(host);
+                host.Aim(host.Ground(2));
                 guest.Subscribe(host.Adjacent);
                 Place(host, Dirt);
                 guest.Until(() => guest.Tiles.ContainsKey(host.Adjacent), "tile update at the other player");
-                Assert.Equal(Dirt, TileAt(guest, host.Adjacent));
+                Assert.Equal(Dirt, guest.TileAt(host.Adjacent));
             }
         }
 
@@ -81,13 +47,13 @@ namespace Dornenor.Tests {
             const string clay = "dornenor.tile.block.Clay";
             using (var client = new JoinedClient()) {
                 client.Command("/enablecheats");
-                AimAtGround(client);
+                client.Aim(client.Ground(2));
                 client.Subscribe(client.Adjacent);
                 Place(client, clay);
-                Assert.Equal(clay, TileAt(client, client.Adjacent));
+                Assert.Equal(clay, client.TileAt(client.Adjacent));
                 Assert.Equal("commands.spawnItem.success", client.Command("/spawnitem dornenor.item.tool.Shovel")[0]);
-                client.Until(() => Enumerable.Range(0, 40).Any(i => client.Item(i) != null && client.Item(i).GetString("code", "") == "dornenor.item.tool.Shovel"), "shovel");
-                client.Slot = Enumerable.Range(0, 40).First(i => client.Item(i) != null && client.Item(i).GetString("code", "") == "dornenor.item.tool.Shovel");
+                client.Until(() => client.SlotOf("dornenor.item.tool.Shovel") >= 0, "shovel");
+                client.Slot = client.SlotOf("dornenor.item.tool.Shovel");
                 client.Cursor = client.Adjacent;
                 client.Adjacent = client.Cursor + new Vector3I(0, 1, 0);
                 client.Tiles.Clear();
@@ -100,8 +66,8 @@ namespace Dornenor.Tests {
                     var wait = Stopwatch.StartNew();
                     while (!client.Tiles.ContainsKey(client.Cursor) && wait.ElapsedMilliseconds < 1000) client.Next().Recycle();
                 }
-                Assert.Equal("dornenor.tile.Sky", TileAt(client, client.Cursor));
-                client.Until(() => SlotOf(client, clay) >= 0, "clay placer back");
+                Assert.Equal("dornenor.tile.Sky", client.TileAt(client.Cursor));
+                client.Until(() => client.SlotOf(clay) >= 0, "clay placer back");
             }
         }
 
@@ -113,14 +79,14 @@ namespace Dornenor.Tests {
                 Vector3I placed;
                 using (var client = new JoinedClient("", storage)) {
                     client.Command("/enablecheats");
-                    AimAtGround(client);
+                    client.Aim(client.Ground(2));
                     Place(client, Dirt);
                     placed = client.Adjacent;
                     client.Connection.Dispose();
                     client.Server.WaitFor("Server stopped.", 60);
                 }
                 using (var client = new JoinedClient("", storage))
-                    Assert.Equal(Dirt, TileAt(client, placed));
+                    Assert.Equal(Dirt, client.TileAt(placed));
             } finally {
                 JoinedClient.DeleteWorld(storage);
             }
@@ -131,7 +97,7 @@ namespace Dornenor.Tests {
         public void DroppedItemIsPickedUpWithTheHands() {
             using (var client = new JoinedClient()) {
                 client.Command("/enablecheats");
-                var feet = Feet(client);
+                var feet = client.Feet();
                 client.Subscribe(Enumerable.Range(0, 9).Select(i => feet + new Vector3I(i % 3 * 8 - 8, 0, i / 3 * 8 - 8)).ToArray());
                 Spawn(client, Dirt);
                 var drop = BlobAllocator.Blob(true);
@@ -140,11 +106,11 @@ namespace Dornenor.Tests {
                 client.Avatar(drop);
                 long dropped = 0;
                 client.Until(() => (dropped = client.Entities.Where(e => e.Value.FetchBlob("logic").FetchBlob("item").GetString("tile", "") == Dirt).Select(e => e.Key).FirstOrDefault()) != 0, "item on the ground");
-                Assert.Equal(-1, SlotOf(client, Dirt));
+                Assert.Equal(-1, client.SlotOf(Dirt));
                 client.LookingAtEntity = true;
                 client.EntityCursor = dropped;
                 client.Click(ControlAxis.Alt);
-                client.Until(() => SlotOf(client, Dirt) >= 0, "item back in the inventory");
+                client.Until(() => client.SlotOf(Dirt) >= 0, "item back in the inventory");
                 client.Until(() => client.Player.FetchBlob("logic").FetchBlob("notifications").ToString().Contains("dornenor.notifications.itemReceived"), "itemReceived notification");
             }
         }
