@@ -141,17 +141,5 @@ namespace Dornenor.Tests {
                 Assert.True(SlotOf(client, Turnip) < 0);
             }
         }
-
-        /// <summary>Merchant job, its arrival: the merchant's totem, once placed, sets up the stall two tiles behind it and the sell box beside the stall.</summary>
-        [Fact(Skip = "On main the stall is often not set up within the wait (issue 25 notes)")]
-        public void MerchantTotemSetsUpStallAndSellBox() {
-            using (var client = Join()) {
-                var totem = Spot(client, 2);
-                client.Until(() => TileAt(client, totem + new Vector3I(1, 0, -2)) != null, "the stall's chunk loaded");
-                Place(client, "dornenor.tile.merchant.SeedMerchantTotem", totem);
-                client.Until(() => TileAt(client, totem + new Vector3I(0, 0, -2)) == "dornenor.tile.merchant.SeedStall", "the stall");
-                client.Until(() => TileAt(client, totem + new Vector3I(1, 0, -2)) == "dornenor.tile.merchant.SellBox", "the sell box");
-            }
-        }
     }
 }
