@@ -50,7 +50,7 @@ namespace Dornenor.Tests {
         /// Merchant job: with a VIP-merchant totem in the village, the next day (/advanceTime 24) the
         /// village brings the merchant, whose totem sets up the stall behind it and the sell box beside;
         /// the player buys two seeds from the stall (alt on its stock) and sells them back through the
-        /// sell box (main docks them, alt sells), and the money follows.
+        /// sell box (main docks them, alt sells), and the money follows; a tool stays unbuyable.
         /// </summary>
         [LiveFact]
         public void MerchantArrivesOnItsDayAndTradesAtItsStall() {
@@ -68,6 +68,8 @@ namespace Dornenor.Tests {
                 var stock = Dock(client, stall).FetchBlob("dockSites").FetchBlob("0");
                 client.Until(() => stock.FetchBlob("dockedItem").FetchBlob("item").GetString("plant", "") == Turnip, "seeds on the stall");
 
+                // The shop screen's buyItem for a tool, which has no pricing ("should not be buyable"), is refused.
+                client.Avatar(BuyItem("dornenor.item.tool.Hoe"));
                 client.Aim(stall);
                 client.Docking["dockedItemDockSite"] = "stock";
                 client.LookingAtDockedItem = stock.FetchBlob("dockedItem").FetchBlob("item");
@@ -77,6 +79,7 @@ namespace Dornenor.Tests {
                 client.Until(() => client.SlotOf(Turnip) >= 0 && Money(client) == 80, "two seeds bought for 20");
                 Assert.Equal(2, client.Item(client.SlotOf(Turnip)).GetLong("quantity"));
                 Assert.True(client.Notified("dornenor.notifications.merchant.paid"));
+                Assert.True(client.SlotOf("dornenor.item.tool.Hoe") < 0);
 
                 client.Docking.Clear();
                 client.LookingAtDockedItem = null;
@@ -94,6 +97,16 @@ namespace Dornenor.Tests {
                 client.Click(ControlAxis.Alt);
                 client.Until(() => client.Notified("dornenor.notifications.merchant.received") && Money(client) > 80, "the sale paid");
             }
+        }
+
+        /// <summary>The shop screen's purchase of one item into the first free slot, as InventoryBuyItemCommand reads it.</summary>
+        private static Blob BuyItem(string code) {
+            var blob = BlobAllocator.Blob(true);
+            blob.SetString("action", "buyItem");
+            blob.SetString("mode", "firstFreeSlot");
+            blob.SetLong("quantity", 1);
+            blob.FetchBlob("item").SetString("code", code);
+            return blob;
         }
 
         private static Blob Wake() {
