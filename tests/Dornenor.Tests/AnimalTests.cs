@@ -12,62 +12,31 @@ namespace Dornenor.Tests {
     /// Main (use the held tool) and Alt (interact) clicks aimed at the animal, as the client sends them.
     /// </summary>
     public class AnimalTests {
-        private static Vector3I Feet(JoinedClient client) {
-            var reply = client.Command("/position");
-            var parts = reply[1].Trim('{', '}').Split(',').Select(p => double.Parse(p, CultureInfo.InvariantCulture)).ToArray();
-            return new Vector3I((int)Math.Floor(parts[0]), (int)Math.Floor(parts[1]), (int)Math.Floor(parts[2]));
-        }
-
-        private static string TileAt(JoinedClient client, Vector3I at) {
-            var watch = Stopwatch.StartNew();
-            while (true) {
-                var reply = client.Command(string.Format("/tileAt {0},{1},{2}", at.X, at.Y, at.Z));
-                if (reply[0].StartsWith("commands.tileAt.success")) return reply[1];
-                Assert.True(reply[0] == "commands.tileAt.notFound" && watch.Elapsed.TotalSeconds < 30, string.Join(" ", reply) + " at " + at);
-            }
-        }
-
-        /// <summary>Aims at the ground a few tiles beside the player; the tile above it is where a placed tile goes.</summary>
-        private static void AimAtGround(JoinedClient client, int dx) {
-            var at = Feet(client) + new Vector3I(dx, 3, 0);
-            while (TileAt(client, at) == "dornenor.tile.Sky") at -= new Vector3I(0, 1, 0);
-            client.Cursor = at;
-            client.Adjacent = at + new Vector3I(0, 1, 0);
-            client.LookingAtTile = true;
-            client.LookingAtEntity = false;
-        }
-
         /// <summary>Subscribes the chunks (8 tiles) around the player, as the client's view does, so the animals there are shown.</summary>
         private static void View(JoinedClient client) {
-            var feet = Feet(client);
+            var feet = client.Feet();
             client.Subscribe((from x in Enumerable.Range(-2, 5) from y in Enumerable.Range(-1, 3) from z in Enumerable.Range(-2, 5) select feet + new Vector3I(x * 8, y * 8, z * 8)).ToArray());
         }
 
-        private static int SlotOf(JoinedClient client, string field, string code) {
-            for (var slot = 0; slot < 40; slot++) {
-                var item = client.Item(slot);
-                if (item != null && item.GetString(field, "") == code) return slot;
-            }
-            return -1;
-        }
-
-        private static void Hold(JoinedClient client, string line, string field, string code) {
+        private static void Hold(JoinedClient client, string line, string code) {
             Assert.EndsWith(".success", client.Command(line)[0]);
-            client.Until(() => SlotOf(client, field, code) >= 0, code + " in the inventory");
-            client.Slot = SlotOf(client, field, code);
+            client.Until(() => client.SlotOf(code) >= 0, code + " in the inventory");
+            client.Slot = client.SlotOf(code);
         }
 
-        /// <summary>The animal of that specification code, once the server shows it (FarmAnimalEntityLogic.Store writes logic.specification and behaviourKind; a pet house has only the former).</summary>
-        private static long Animal(JoinedClient client, string code) {
-            long id = 0;
-            client.Until(() => (id = client.Entities.Where(e => e.Value.FetchBlob("logic").Contains("behaviourKind") && e.Value.FetchBlob("logic").FetchBlob("specification").GetString("code", "") == code).Select(e => e.Key).FirstOrDefault()) != 0, code);
-            return id;
+        /// <summary>The animals of that specification code once the server shows as many (FarmAnimalEntityLogic.Store writes logic.specification and behaviourKind; a pet house has only the former).</summary>
+        private static long[] Animals(JoinedClient client, string code, int count = 1) {
+            Func<long[]> found = () => client.Entities.Where(e => e.Value.FetchBlob("logic").Contains("behaviourKind") && e.Value.FetchBlob("logic").FetchBlob("specification").GetString("code", "") == code).Select(e => e.Key).ToArray();
+            client.Until(() => found().Length >= count, count + " " + code);
+            return found();
         }
 
-        /// <summary>Clicks once the player's previous action (placing, using) has ended, as a player waits for the animation.</summary>
-        private static void Click(JoinedClient client, ControlAxis axis) {
-            client.Until(() => client.Player.FetchBlob("logic").FetchBlob("actions").GetLong("count", 0) == 0, "player idle");
-            client.Click(axis);
+        private static string Behaviour(JoinedClient client, long animal) {
+            return client.Entities[animal].FetchBlob("logic").GetString("behaviourKind", "");
+        }
+
+        private static Vector3D Position(Blob entity) {
+            return entity.FetchBlob("physics").FetchBlob("position").GetVector3D();
         }
 
         private static long Stat(JoinedClient client, long animal, string stat) {
@@ -84,8 +53,9 @@ namespace Dornenor.Tests {
             AimAt(client, animal);
             for (var attempt = 0; !done(); attempt++) {
                 Assert.True(attempt < 3, what);
-                client.Until(() => switchable.Contains(client.Entities[animal].FetchBlob("logic").GetString("behaviourKind", "")), "animal free for " + what);
-                Click(client, axis);
+                client.Until(() => switchable.Contains(Behaviour(client, animal)), "animal free for " + what);
+                client.Idle();
+                client.Click(axis);
                 var watch = Stopwatch.StartNew();
                 client.Until(() => done() || watch.Elapsed.TotalSeconds > 3, what);
             }
@@ -103,22 +73,23 @@ namespace Dornenor.Tests {
         /// </summary>
         [LiveFact]
         public void CowFromACrateIsFedPettedAndMilkedNextDay() {
-            using (var client = new JoinedClient()) {
-                client.Command("/enablecheats");
+            using (var client = JoinedClient.WithCheats()) {
                 View(client);
-                AimAtGround(client, 2);
-                Hold(client, "/spawntile dornenor.tile.farmAnimals.CowCrate", "tile", "dornenor.tile.farmAnimals.CowCrate");
-                Click(client, ControlAxis.Main);
-                var cow = Animal(client, "dornenor.farmAnimal.Cow");
+                client.Aim(client.Ground(2));
+                Hold(client, "/spawntile dornenor.tile.farmAnimals.CowCrate", "dornenor.tile.farmAnimals.CowCrate");
+                client.Click(ControlAxis.Main);
+                var cow = Animals(client, "dornenor.farmAnimal.Cow")[0];
                 Assert.Equal(4, Stat(client, cow, "mood"));
 
-                AimAtGround(client, -2);
-                Hold(client, "/spawntile dornenor.tile.farmAnimals.Feeder", "tile", "dornenor.tile.farmAnimals.Feeder");
-                Click(client, ControlAxis.Main);
-                Hold(client, "/spawnitem dornenor.item.farmAnimals.Hay", "code", "dornenor.item.farmAnimals.Hay");
+                client.Aim(client.Ground(-2));
+                Hold(client, "/spawntile dornenor.tile.farmAnimals.Feeder", "dornenor.tile.farmAnimals.Feeder");
+                client.Idle();
+                client.Click(ControlAxis.Main);
+                Hold(client, "/spawnitem dornenor.item.farmAnimals.Hay", "dornenor.item.farmAnimals.Hay");
                 client.Cursor = client.Adjacent;
-                Click(client, ControlAxis.Main);
-                client.Until(() => TileAt(client, client.Cursor) == "dornenor.tile.farmAnimals.Feeder.full", "feeder filled");
+                client.Idle();
+                client.Click(ControlAxis.Main);
+                client.Until(() => client.TileAt(client.Cursor) == "dornenor.tile.farmAnimals.Feeder.full", "feeder filled");
                 client.Until(() => Stat(client, cow, "hunger") == 0, "cow fed at the feeder");
 
                 client.Slot = 9;
@@ -128,39 +99,83 @@ namespace Dornenor.Tests {
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
                 client.Until(() => Stat(client, cow, "milk") == 1, "milk the next day");
                 Assert.Equal(6, Stat(client, cow, "mood"));
-                // As the night transition screen sends when it closes: the player wakes from the faint.
-                var wake = BlobAllocator.Blob(true);
-                wake.SetString("action", "requestFaint");
-                client.Avatar(wake);
-                Hold(client, "/spawnitem dornenor.item.farmAnimals.Milker", "code", "dornenor.item.farmAnimals.Milker");
-                Interact(client, cow, ControlAxis.Main, () => SlotOf(client, "code", "dornenor.item.farmAnimals.Milk") >= 0, "milk in the inventory");
+                Wake(client);
+                Hold(client, "/spawnitem dornenor.item.farmAnimals.Milker", "dornenor.item.farmAnimals.Milker");
+                Interact(client, cow, ControlAxis.Main, () => client.SlotOf("dornenor.item.farmAnimals.Milk") >= 0, "milk in the inventory");
                 Assert.Equal(0, Stat(client, cow, "milk"));
             }
         }
 
+        /// <summary>As the night transition screen sends when it closes: the player wakes from the faint.</summary>
+        private static void Wake(JoinedClient client) {
+            var wake = BlobAllocator.Blob(true);
+            wake.SetString("action", "requestFaint");
+            wake.SetBool("faint", false);
+            client.Avatar(wake);
+        }
+
         /// <summary>
-        /// A dog house's pet totem placed by the player gives a dog with the totem's status (and the getPet
-        /// achievement); the dog is petted. (Its nightly gift is a one-in-four roll: PetEntityLogic.FoundGift.)
+        /// Pet houses placed by the player from pet totems give dogs with the totems' status (and the getPet
+        /// achievement). Petted, a dog's affection reaches 3 (its mood 7) and it follows the player, nine tiles
+        /// away too. A dog that likes its owner, is in a good mood and follows nobody (its owner went off beyond
+        /// its follow distance) finds a gift overnight one time in four (PetEntityLogic.FoundGift), which
+        /// PetManager docks in its house's reward site, telling the owner; with twelve dogs at least one
+        /// brings one in 1 - 0.75^12 = 97 % of nights.
         /// </summary>
         [LiveFact]
-        public void PetHouseGivesADogThatIsPetted() {
-            using (var client = new JoinedClient()) {
-                client.Command("/enablecheats");
+        public void PetHousesGiveDogsThatFollowAndBringGifts() {
+            const int dogCount = 12;
+            using (var client = JoinedClient.WithCheats()) {
                 View(client);
-                AimAtGround(client, 2);
-                Hold(client, "/spawnitem {\\\"kind\\\":\\\"dornenor.item.PetTotem\\\",\\\"tile\\\":\\\"dornenor.tile.pets.DogHouse\\\",\\\"petType\\\":\\\"dornenor.pet.Dog\\\",\\\"stats\\\":{\\\"mood\\\":6,\\\"affection\\\":2}}", "kind", "dornenor.item.PetTotem");
-                Click(client, ControlAxis.Main);
-                var dog = Animal(client, "dornenor.pet.Dog");
-                Assert.True(client.Entities[dog].FetchBlob("logic").GetBool("ownerIsPlayer"));
+                var start = client.Feet();
+                Hold(client, "/spawnitem {\\\"kind\\\":\\\"dornenor.item.PetTotem\\\",\\\"tile\\\":\\\"dornenor.tile.pets.DogHouse\\\",\\\"petType\\\":\\\"dornenor.pet.Dog\\\",\\\"stats\\\":{\\\"mood\\\":6,\\\"affection\\\":2},\\\"quantity\\\":" + dogCount + "}", "dornenor.item.PetTotem");
+                // One house per spot around the player; a spot where the house can't stand (or a swallowed press) is passed by.
+                Func<long> totems = () => client.Item(client.Slot) == null ? 0 : client.Item(client.Slot).GetLong("quantity", 0);
+                foreach (var spot in (from dx in new[] { -3, -1, 1, 3 } from dz in new[] { -3, -1, 1, 3 } select new { dx, dz })) {
+                    if (totems() == 0) break;
+                    client.Aim(client.Ground(spot.dx, spot.dz));
+                    var left = totems();
+                    client.Idle();
+                    client.Click(ControlAxis.Main);
+                    var watch = Stopwatch.StartNew();
+                    client.Until(() => totems() < left || watch.Elapsed.TotalSeconds > 3, "house placed");
+                }
+                Assert.Equal(0, totems());
+                var dogs = Animals(client, "dornenor.pet.Dog", dogCount);
+                Assert.True(client.Entities[dogs[0]].FetchBlob("logic").GetBool("ownerIsPlayer"));
                 client.Until(() => Achieved(client, "dornenor.achievement.GetPet"), "getPet achievement");
-
                 // The status the totem carries (as a picked-up pet house's totem does) is the dog's.
-                Assert.Equal(new long[] { 6, 2 }, new[] { Stat(client, dog, "mood"), Stat(client, dog, "affection") });
+                Assert.Equal(new long[] { 6, 2 }, new[] { Stat(client, dogs[0], "mood"), Stat(client, dogs[0], "affection") });
 
                 client.Slot = 9;
-                Interact(client, dog, ControlAxis.Alt, () => Stat(client, dog, "affection") == 3, "dog petted");
-                Assert.Equal(7, Stat(client, dog, "mood"));
+                foreach (var dog in dogs) Interact(client, dog, ControlAxis.Alt, () => Stat(client, dog, "affection") == 3, "dog petted");
+                Assert.All(dogs, dog => Assert.Equal(7, Stat(client, dog, "mood")));
+
+                // Nine tiles east of the first dog: beyond PetFollowMinFollowDistance (7), within its maxFollowDistance (16).
+                var dogAt = Position(client.Entities[dogs[0]]);
+                Teleport(client, new Vector3I((int)Math.Floor(dogAt.X) + 9, start.Y, (int)Math.Floor(dogAt.Z)));
+                client.Until(() => Behaviour(client, dogs[0]) == "dornenor.petBehaviour.Follow", "the dog following");
+                var distance = (Position(client.Entities[dogs[0]]) - Position(client.Player)).Length();
+                client.Until(() => (Position(client.Entities[dogs[0]]) - Position(client.Player)).Length() < distance - 2, "the dog coming after the player");
+
+                // Thirty tiles west, beyond every dog's follow distance, the player spends the night.
+                Teleport(client, start - new Vector3I(30, 0, 0));
+                Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
+                client.Until(() => client.Notified("dornenor.notifications.PetGiftReceived"), "a pet's gift");
+                Wake(client);
+                Teleport(client, start);
+                client.Until(() => client.Entities.Values.Any(e => e.FetchBlob("logic").GetString("tile", "") == "dornenor.tile.pets.DogHouse"
+                    && e.FetchBlob("logic").FetchBlob("dockSites").FetchBlob("0").FetchBlob("dockedItem").FetchBlob("item").GetString("code", "") == "dornenor.item.pets.Bone"), "the bone in a dog house's reward site");
             }
+        }
+
+        /// <summary>/teleport onto the ground at that column (its x and z).</summary>
+        private static void Teleport(JoinedClient client, Vector3I column) {
+            var to = new Vector3I(column.X, client.Feet().Y + 3, column.Z);
+            while (client.TileAt(to) != "dornenor.tile.Sky") to += new Vector3I(0, 1, 0);
+            while (client.TileAt(to - new Vector3I(0, 1, 0)) == "dornenor.tile.Sky") to -= new Vector3I(0, 1, 0);
+            Assert.Equal("commands.teleport.success", client.Command(string.Format("/teleport {0},{1},{2}", to.X, to.Y, to.Z))[0]);
+            client.Until(() => (Position(client.Player) - to.ToVector3D()).Length() < 2, "the player at " + to);
         }
 
         private static bool Achieved(JoinedClient client, string code) {
