@@ -23,11 +23,9 @@ namespace Dornenor.Tests {
             Assert.Equal("commands.enablecheats.success", client.Command("/enablecheats")[0]);
             Assert.Equal("commands.novillagerbyname", client.Command("/tpVillagerHere FarmFan")[0]);
             Assert.Equal("commands.teleport.success", client.Command("/teleport -15,2,8")[0]);
-            var watch = Stopwatch.StartNew();
             Programs.WaitFor(() => {
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
-                var pause = watch.Elapsed.TotalSeconds + 1;
-                while (watch.Elapsed.TotalSeconds < pause) client.Next().Recycle();
+                Pause(client, 1);
                 return client.Command("/tpVillagerHere FarmFan")[0] == "commands.tpvillagerhere.success" ? "" : null;
             });
             client.Until(() => client.Entities.Any(e => e.Value.FetchBlob("logic").GetString("displayName", "") == "dornenor.villager.FarmFan.name"), "villager entity");
@@ -42,16 +40,34 @@ namespace Dornenor.Tests {
             return blob;
         }
 
+        /// <summary>
+        /// Reads packets until the condition holds, sending an avatar step every half second as the
+        /// real client sends one each frame: a client that sends nothing for 30 s (the socket timeout)
+        /// is dropped, and a night transition's stop lasts that long. Fails after 60 s.
+        /// </summary>
+        private static void Wait(JoinedClient client, Func<bool> done, string what) {
+            var watch = Stopwatch.StartNew();
+            var step = Stopwatch.StartNew();
+            while (!done()) {
+                Assert.True(watch.Elapsed.TotalSeconds < 60, "no " + what + " within 60 s:\n" + client.Server.Output);
+                if (step.ElapsedMilliseconds > 500) {
+                    client.Avatar();
+                    step.Restart();
+                }
+                client.Next().Recycle();
+            }
+        }
+
         /// <summary>Reads packets for a while, as the client does between its actions.</summary>
         private static void Pause(JoinedClient client, double seconds) {
             var watch = Stopwatch.StartNew();
-            while (watch.Elapsed.TotalSeconds < seconds) client.Next().Recycle();
+            Wait(client, () => watch.Elapsed.TotalSeconds >= seconds, "pause");
         }
 
         /// <summary>After a night the player wakes from its faint as the interruption overlay ends it.</summary>
         private static void Wake(JoinedClient client) {
             client.Avatar(Act("requestFaint", b => b.SetBool("faint", false)));
-            client.Idle();
+            Wait(client, () => client.Player.FetchBlob("logic").FetchBlob("actions").GetLong("count", 0) == 0, "awake player");
         }
 
         /// <summary>The villager's say effect as the client receives it.</summary>
@@ -61,18 +77,30 @@ namespace Dornenor.Tests {
 
         /// <summary>The next line the villager says after the given say step; a night transition stops talk for up to 30 s.</summary>
         private static string Line(JoinedClient client, long villager, long after) {
-            client.Until(() => Say(client, villager).GetLong("sayTimestep", 0) != after, "villager's line");
+            Wait(client, () => Say(client, villager).GetLong("sayTimestep", 0) != after, "villager's line");
             return Say(client, villager).GetString("sayText", "");
         }
 
-        /// <summary>Brings the villager over and talks to it (Alt on the villager); returns its first line.</summary>
+        /// <summary>
+        /// Brings the villager over and talks to it (Alt on the villager) until it answers; returns its
+        /// first line. A press within a second of a finished dialogue is dropped (DialogueFinishDelay),
+        /// so the player presses again every 5 s, as a player would.
+        /// </summary>
         private static string Talk(JoinedClient client, long villager) {
             Assert.Equal("commands.tpvillagerhere.success", client.Command("/tpVillagerHere FarmFan")[0]);
             var after = Say(client, villager).GetLong("sayTimestep", 0);
             client.LookingAtEntity = true;
             client.EntityCursor = villager;
-            client.Click(ControlAxis.Alt);
-            return Line(client, villager, after);
+            var press = new Stopwatch();
+            Wait(client, () => {
+                if (Say(client, villager).GetLong("sayTimestep", 0) != after) return true;
+                if (!press.IsRunning || press.Elapsed.TotalSeconds > 5) {
+                    client.Click(ControlAxis.Alt);
+                    press.Restart();
+                }
+                return false;
+            }, "answer from the villager");
+            return Say(client, villager).GetString("sayText", "");
         }
 
         /// <summary>Picks a dialogue option as the dialogue screen sends it; returns the line that follows.</summary>
@@ -124,25 +152,26 @@ namespace Dornenor.Tests {
         /// requestGoToQuestIfAvailable, the player accepts (acceptQuest, and the daily quest reaches
         /// the client's journal), fetches a turnip (/spawnitem) and talks again: completeQuest takes
         /// the turnip, marks the daily complete and drops the petals reward, which the player picks
-        /// up. /completeQuest then completes a journal quest credited to FarmFan.
+        /// up (coins go to the player's petals). /completeQuest then completes a journal quest credited to FarmFan.
         /// </summary>
         [LiveFact]
         public void QuestIsAcceptedAndCompletedByBringingTheTurnip() {
             using (var client = new JoinedClient("--seed=1")) {
                 var villager = ArrivedVillager(client);
-                Wake(client);
                 const string quest = "dornenor.dialogue.FarmFan.Quest.";
                 var nights = 0;
-                string line;
-                // Only a night gives quests, and it picks the kind at random (a delivery needs a
-                // second villager): talk, and pass nights until FarmFan asks.
-                while ((line = Talk(client, villager)) != quest + "line:ask") {
-                    Assert.Equal("dornenor.dialogue.FarmFan.Introduction.line:hello", line);
-                    Assert.Equal("dornenor.dialogue.FarmFan.Introduction.line:bye", Choose(client, villager, 1));
+                // The village gives quests at a night transition (FarmFan arrived after that
+                // night's pick) and picks the kind at random; a delivery needs a second villager,
+                // so some nights give none: pass nights until FarmFan asks.
+                while (true) {
                     Assert.True(++nights <= 6, "no quest after 6 nights");
                     Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
                     Pause(client, 1);
                     Wake(client);
+                    var line = Talk(client, villager);
+                    if (line == quest + "line:ask") break;
+                    Assert.Equal("dornenor.dialogue.FarmFan.Introduction.line:hello", line);
+                    Assert.Equal("dornenor.dialogue.FarmFan.Introduction.line:bye", Choose(client, villager, 1));
                 }
                 Func<PlayerJournalClient> journal = () => {
                     var read = new PlayerJournalClient();
@@ -158,11 +187,13 @@ namespace Dornenor.Tests {
                 Assert.Equal("commands.spawnItem.success", client.Command("/spawnitem dornenor.item.crop.Turnip")[0]);
                 client.Until(() => client.SlotOf("dornenor.item.crop.Turnip") >= 0, "turnip");
 
+                Func<long> petals = () => client.Player.FetchBlob("inventory").GetLong("currency", 0);
+                var before = petals();
                 Pause(client, 1.5);
                 Assert.Equal(quest + "line:done", Talk(client, villager));
                 client.Until(() => client.SlotOf("dornenor.item.crop.Turnip") < 0, "turnip handed over");
                 client.Until(() => journal().Dailies[0].Complete, "daily quest complete");
-                client.Until(() => client.SlotOf("dornenor.item.currency.Petal") >= 0, "petals reward");
+                client.Until(() => petals() == before + 10, "the 10 petals reward");
 
                 Assert.Equal("commands.completeQuest.success", client.Command("/completeQuest dornenor.quest.FarmFanTurnips FarmFan")[0]);
                 client.Until(() => journal().OrderedQuests.Any(q => q.QuestCode == "dornenor.quest.FarmFanTurnips.quest" && q.Complete), "journal quest complete");
