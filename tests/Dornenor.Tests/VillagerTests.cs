@@ -10,7 +10,7 @@ using Xunit;
 namespace Dornenor.Tests {
     /// <summary>
     /// The FarmFan villager of the village that a new world is built with: found by the console
-    /// commands, talked to with the client's interaction, its reputation; driven by console lines
+    /// commands, talked to with the client's interaction, its reputation and its quest; driven by console lines
     /// and the client's avatar updates, read from what the server sends back.
     /// </summary>
     public class VillagerTests {
@@ -28,7 +28,7 @@ namespace Dornenor.Tests {
                 Pause(client, 1);
                 return client.Command("/tpVillagerHere FarmFan")[0] == "commands.tpvillagerhere.success" ? "" : null;
             });
-            client.Until(() => client.Entities.Any(e => e.Value.FetchBlob("logic").GetString("displayName", "") == "dornenor.villager.FarmFan.name"), "villager entity");
+            Wait(client, () => client.Entities.Any(e => e.Value.FetchBlob("logic").GetString("displayName", "") == "dornenor.villager.FarmFan.name"), "villager entity");
             return client.Entities.First(e => e.Value.FetchBlob("logic").GetString("displayName", "") == "dornenor.villager.FarmFan.name").Key;
         }
 
@@ -42,8 +42,8 @@ namespace Dornenor.Tests {
 
         /// <summary>
         /// Reads packets until the condition holds, sending an avatar step every half second as the
-        /// real client sends one each frame: a client that sends nothing for 30 s (the socket timeout)
-        /// is dropped, and a night transition's stop lasts that long. Fails after 60 s.
+        /// real client sends one each frame (the server's socket drops a client silent for 30 s, as
+        /// long as a night transition stops time). Fails after 60 s.
         /// </summary>
         private static void Wait(JoinedClient client, Func<bool> done, string what) {
             var watch = Stopwatch.StartNew();
@@ -152,7 +152,8 @@ namespace Dornenor.Tests {
         /// requestGoToQuestIfAvailable, the player accepts (acceptQuest, and the daily quest reaches
         /// the client's journal), fetches a turnip (/spawnitem) and talks again: completeQuest takes
         /// the turnip, marks the daily complete and drops the petals reward, which the player picks
-        /// up (coins go to the player's petals). /completeQuest then completes a journal quest credited to FarmFan.
+        /// up (coins go to the player's petals). /completeQuest then completes a journal quest
+        /// credited to FarmFan.
         /// </summary>
         [LiveFact]
         public void QuestIsAcceptedAndCompletedByBringingTheTurnip() {
