@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using Dornenor.Data;
+using Dornenor.Journal;
 using Dornenor.Logic;
 using Plukit.Base;
 using Xunit;
@@ -9,7 +10,7 @@ using Xunit;
 namespace Dornenor.Tests {
     /// <summary>
     /// The FarmFan villager of the village that a new world is built with: found by the console
-    /// commands, talked to with the client's interaction, its reputation; driven by console lines
+    /// commands, talked to with the client's interaction, its reputation and its quest; driven by console lines
     /// and the client's avatar updates, read from what the server sends back.
     /// </summary>
     public class VillagerTests {
@@ -22,32 +23,91 @@ namespace Dornenor.Tests {
             Assert.Equal("commands.enablecheats.success", client.Command("/enablecheats")[0]);
             Assert.Equal("commands.novillagerbyname", client.Command("/tpVillagerHere FarmFan")[0]);
             Assert.Equal("commands.teleport.success", client.Command("/teleport -15,2,8")[0]);
-            var watch = Stopwatch.StartNew();
             Programs.WaitFor(() => {
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
-                var pause = watch.Elapsed.TotalSeconds + 1;
-                while (watch.Elapsed.TotalSeconds < pause) client.Next().Recycle();
+                Pause(client, 1);
                 return client.Command("/tpVillagerHere FarmFan")[0] == "commands.tpvillagerhere.success" ? "" : null;
             });
-            client.Until(() => client.Entities.Any(e => e.Value.FetchBlob("logic").GetString("displayName", "") == "dornenor.villager.FarmFan.name"), "villager entity");
+            Wait(client, () => client.Entities.Any(e => e.Value.FetchBlob("logic").GetString("displayName", "") == "dornenor.villager.FarmFan.name"), "villager entity");
             return client.Entities.First(e => e.Value.FetchBlob("logic").GetString("displayName", "") == "dornenor.villager.FarmFan.name").Key;
         }
 
-        /// <summary>Reads packets until the condition holds; the first night transition stops time (and talk) for up to 30 s.</summary>
-        private static void Await(JoinedClient client, Func<bool> done, Func<string> what) {
+        /// <summary>One PlayerFacade command for the client's avatar update.</summary>
+        private static Blob Act(string action, Action<Blob> fill) {
+            var blob = BlobAllocator.Blob(true);
+            blob.SetString("action", action);
+            fill(blob);
+            return blob;
+        }
+
+        /// <summary>
+        /// Reads packets until the condition holds, sending an avatar step every half second as the
+        /// real client sends one each frame (the server's socket drops a client silent for 30 s, as
+        /// long as a night transition stops time). Fails after 60 s.
+        /// </summary>
+        private static void Wait(JoinedClient client, Func<bool> done, string what) {
             var watch = Stopwatch.StartNew();
+            var step = Stopwatch.StartNew();
             while (!done()) {
-                Assert.True(watch.Elapsed.TotalSeconds < 60, "not reached: " + what());
+                Assert.True(watch.Elapsed.TotalSeconds < 60, "no " + what + " within 60 s:\n" + client.Server.Output);
+                if (step.ElapsedMilliseconds > 500) {
+                    client.Avatar();
+                    step.Restart();
+                }
                 client.Next().Recycle();
             }
         }
 
-        /// <summary>The client's avatar update carrying one PlayerFacade command.</summary>
-        private static void Facade(JoinedClient client, string action, System.Action<Blob> fill) {
-            var blob = BlobAllocator.Blob(true);
-            blob.SetString("action", action);
-            fill(blob);
-            client.Avatar(blob);
+        /// <summary>Reads packets for a while, as the client does between its actions.</summary>
+        private static void Pause(JoinedClient client, double seconds) {
+            var watch = Stopwatch.StartNew();
+            Wait(client, () => watch.Elapsed.TotalSeconds >= seconds, "pause");
+        }
+
+        /// <summary>After a night the player wakes from its faint as the interruption overlay ends it.</summary>
+        private static void Wake(JoinedClient client) {
+            client.Avatar(Act("requestFaint", b => b.SetBool("faint", false)));
+            Wait(client, () => client.Player.FetchBlob("logic").FetchBlob("actions").GetLong("count", 0) == 0, "awake player");
+        }
+
+        /// <summary>The villager's say effect as the client receives it.</summary>
+        private static Blob Say(JoinedClient client, long villager) {
+            return client.Entities[villager].FetchBlob("effects");
+        }
+
+        /// <summary>The next line the villager says after the given say step; a night transition stops talk for up to 30 s.</summary>
+        private static string Line(JoinedClient client, long villager, long after) {
+            Wait(client, () => Say(client, villager).GetLong("sayTimestep", 0) != after, "villager's line");
+            return Say(client, villager).GetString("sayText", "");
+        }
+
+        /// <summary>
+        /// Brings the villager over and talks to it (Alt on the villager) until it answers; returns its
+        /// first line. A press within a second of a finished dialogue is dropped (DialogueFinishDelay),
+        /// so the player presses again every 5 s, as a player would.
+        /// </summary>
+        private static string Talk(JoinedClient client, long villager) {
+            Assert.Equal("commands.tpvillagerhere.success", client.Command("/tpVillagerHere FarmFan")[0]);
+            var after = Say(client, villager).GetLong("sayTimestep", 0);
+            client.LookingAtEntity = true;
+            client.EntityCursor = villager;
+            var press = new Stopwatch();
+            Wait(client, () => {
+                if (Say(client, villager).GetLong("sayTimestep", 0) != after) return true;
+                if (!press.IsRunning || press.Elapsed.TotalSeconds > 5) {
+                    client.Click(ControlAxis.Alt);
+                    press.Restart();
+                }
+                return false;
+            }, "answer from the villager");
+            return Say(client, villager).GetString("sayText", "");
+        }
+
+        /// <summary>Picks a dialogue option as the dialogue screen sends it; returns the line that follows.</summary>
+        private static string Choose(JoinedClient client, long villager, int choice) {
+            var after = Say(client, villager).GetLong("sayTimestep", 0);
+            client.Avatar(Act("dialogueSelection", b => b.SetLong("choice", choice)));
+            return Line(client, villager, after);
         }
 
         /// <summary>The static villager arrives at a night transition; /tpVillagerHere finds it by name and its entity reaches the client.</summary>
@@ -69,27 +129,75 @@ namespace Dornenor.Tests {
         public void TalkRunsTheDialogueAndRaisesReputation() {
             using (var client = new JoinedClient("--seed=1")) {
                 var villager = ArrivedVillager(client);
-                Facade(client, "requestFaint", b => b.SetBool("faint", false));
-                client.Until(() => client.Player.FetchBlob("logic").FetchBlob("actions").GetLong("count", 0) == 0, "awake");
-                Assert.Equal("commands.tpvillagerhere.success", client.Command("/tpVillagerHere FarmFan")[0]);
+                Wake(client);
 
-                client.LookingAtEntity = true;
-                client.EntityCursor = villager;
-                client.Click(ControlAxis.Alt);
-                Func<string> said = () => client.Entities[villager].FetchBlob("effects").GetString("sayText", "");
-                Await(client, () => said() == "dornenor.dialogue.FarmFan.Introduction.line:hello", said);
+                Assert.Equal("dornenor.dialogue.FarmFan.Introduction.line:hello", Talk(client, villager));
                 var options = client.Player.FetchBlob("logic").FetchBlob("dialogueOptions");
-                Await(client, () => options.GetLong("count", 0) == 2, options.ToString);
+                client.Until(() => options.GetLong("count", 0) == 2, "dialogue options");
                 Assert.Equal("line:askVillage", options.GetString("0"));
                 Assert.Equal("line:askBye", options.GetString("1"));
 
-                Facade(client, "dialogueSelection", b => b.SetLong("choice", 0));
-                Await(client, () => said() == "dornenor.dialogue.FarmFan.Introduction.line:gift", said);
+                Assert.Equal("dornenor.dialogue.FarmFan.Introduction.line:gift", Choose(client, villager, 0));
                 var reputation = client.Player.FetchBlob("logic").FetchBlob("reputation");
-                Await(client, () => reputation.GetLong("dornenor.villager.FarmFan.name", 0) == 5, reputation.ToString);
+                client.Until(() => reputation.GetLong("dornenor.villager.FarmFan.name", 0) == 5, "reputation 5");
 
                 Assert.Equal("commands.updateReputation.success", client.Command("/updateReputation FarmFan 10")[0]);
-                Await(client, () => reputation.GetLong("dornenor.villager.FarmFan.name", 0) == 15, reputation.ToString);
+                client.Until(() => reputation.GetLong("dornenor.villager.FarmFan.name", 0) == 15, "reputation 15");
+            }
+        }
+
+        /// <summary>
+        /// A villager quest: at a night transition the village gives FarmFan a quest (a fetch quest
+        /// for the turnip it likes, or a lost turnip); its dialogue asks for it through
+        /// requestGoToQuestIfAvailable, the player accepts (acceptQuest, and the daily quest reaches
+        /// the client's journal), fetches a turnip (/spawnitem) and talks again: completeQuest takes
+        /// the turnip, marks the daily complete and drops the petals reward, which the player picks
+        /// up (coins go to the player's petals). /completeQuest then completes a journal quest
+        /// credited to FarmFan.
+        /// </summary>
+        [LiveFact]
+        public void QuestIsAcceptedAndCompletedByBringingTheTurnip() {
+            using (var client = new JoinedClient("--seed=1")) {
+                var villager = ArrivedVillager(client);
+                const string quest = "dornenor.dialogue.FarmFan.Quest.";
+                var nights = 0;
+                // The village gives quests at a night transition (FarmFan arrived after that
+                // night's pick) and picks the kind at random; a delivery needs a second villager,
+                // so some nights give none: pass nights until FarmFan asks.
+                while (true) {
+                    Assert.True(++nights <= 6, "no quest after 6 nights");
+                    Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
+                    Pause(client, 1);
+                    Wake(client);
+                    var line = Talk(client, villager);
+                    if (line == quest + "line:ask") break;
+                    Assert.Equal("dornenor.dialogue.FarmFan.Introduction.line:hello", line);
+                    Assert.Equal("dornenor.dialogue.FarmFan.Introduction.line:bye", Choose(client, villager, 1));
+                }
+                Func<PlayerJournalClient> journal = () => {
+                    var read = new PlayerJournalClient();
+                    read.Restore(client.Player.FetchBlob("logic").FetchBlob("journal"));
+                    return read;
+                };
+                Assert.Equal(quest + "line:accepted", Choose(client, villager, 0));
+                client.Until(() => journal().Dailies.Count == 1, "the daily quest in the journal");
+                Assert.False(journal().Dailies[0].Complete);
+
+                Pause(client, 1.5); // DialogueFinishDelay: a talk right after the end is ignored
+                Assert.Equal(quest + "line:waiting", Talk(client, villager));
+                Assert.Equal("commands.spawnItem.success", client.Command("/spawnitem dornenor.item.crop.Turnip")[0]);
+                client.Until(() => client.SlotOf("dornenor.item.crop.Turnip") >= 0, "turnip");
+
+                Func<long> petals = () => client.Player.FetchBlob("inventory").GetLong("currency", 0);
+                var before = petals();
+                Pause(client, 1.5);
+                Assert.Equal(quest + "line:done", Talk(client, villager));
+                client.Until(() => client.SlotOf("dornenor.item.crop.Turnip") < 0, "turnip handed over");
+                client.Until(() => journal().Dailies[0].Complete, "daily quest complete");
+                client.Until(() => petals() == before + 10, "the 10 petals reward");
+
+                Assert.Equal("commands.completeQuest.success", client.Command("/completeQuest dornenor.quest.FarmFanTurnips FarmFan")[0]);
+                client.Until(() => journal().OrderedQuests.Any(q => q.QuestCode == "dornenor.quest.FarmFanTurnips.quest" && q.Complete), "journal quest complete");
             }
         }
     }
