@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Dornenor.Logic;
 using Plukit.Base;
 using Xunit;
@@ -14,38 +15,14 @@ namespace Dornenor.Tests {
         private const string Turnip = "dornenor.plant.crop.Turnip";
         private static readonly Vector3I Up = new Vector3I(0, 1, 0);
 
-        private static JoinedClient Join() {
-            var client = new JoinedClient();
-            try {
-                Assert.Equal("commands.enablecheats.success", client.Command("/enablecheats")[0]);
-            } catch {
-                client.Dispose();
-                throw;
-            }
-            return client;
-        }
-
         private static long Money(JoinedClient client) {
             return client.Player.FetchBlob("inventory").GetLong("currency", 100);
         }
 
-        /// <summary>The first slot whose item names the value (its tile, plant or kind), or -1.</summary>
-        private static int SlotOf(JoinedClient client, string value) {
-            for (var i = 0; i < 40; i++) {
-                var item = client.Item(i);
-                if (item == null) continue;
-                foreach (var key in new[] { "tile", "plant", "kind" })
-                    if (item.GetString(key, "") == value) return i;
-            }
-            return -1;
-        }
-
-        /// <summary>Whether the player's notifications (as PlayerEntityLogic stores them) show the code now.</summary>
-        private static bool Notified(JoinedClient client, string code) {
-            var list = client.Player.FetchBlob("logic").FetchBlob("notifications");
-            for (var i = 0; i < list.GetLong("count", 0); i++)
-                if (list.FetchBlob(IntegerStrings.ToString(i)).GetString("code", "") == "dornenor.notifications." + code) return true;
-            return false;
+        /// <summary>How many stacks the crate's sell site holds, as the crate entity (subscribed chunk) shows it: -1 one, 0 none.</summary>
+        private static long SellSiteLength(JoinedClient client) {
+            var crate = client.Entities.Values.FirstOrDefault(entity => entity.FetchBlob("logic").GetString("tile", "") == Crate);
+            return crate == null ? 1 : crate.FetchBlob("logic").FetchBlob("dockSites").FetchBlob("0").GetLong("dockedItemsLength", 1);
         }
 
         /// <summary>A shop or catalogue action on Turnip seeds, as InventoryBuyItemCommand / OrderItemCommand read it.</summary>
@@ -61,46 +38,22 @@ namespace Dornenor.Tests {
             return blob;
         }
 
-        /// <summary>An open-air tile beside the player, two up; on the ground below it when asked.</summary>
-        private static Vector3I Spot(JoinedClient client, int along, bool ground = false) {
-            var at = client.Player.FetchBlob("physics").FetchBlob("position").GetVector3D();
-            var spot = new Vector3I((int)Math.Floor(at.X) + along, (int)Math.Floor(at.Y) + 2, (int)Math.Floor(at.Z));
-            client.Until(() => TileAt(client, spot) != null, "the chunk loaded");
-            while (ground && TileAt(client, spot - Up) == "dornenor.tile.Sky") spot -= Up;
-            return spot;
-        }
-
-        /// <summary>The tile code at a location as /tileAt answers it; null while its chunk is not loaded.</summary>
-        private static string TileAt(JoinedClient client, Vector3I at) {
-            var answer = client.Command("/tileAt " + at.X + "," + at.Y + "," + at.Z);
-            return answer[0].StartsWith("commands.tileAt.success") ? answer[1] : null;
-        }
-
-        /// <summary>Places the tile of a placer (/spawntile) with a main click at the spot.</summary>
-        private static void Place(JoinedClient client, string tile, Vector3I at) {
-            client.Until(() => TileAt(client, at) != null, "the chunk loaded");
+        /// <summary>Places the tile of a placer (/spawntile) with a main click on the ground tile.</summary>
+        private static void Place(JoinedClient client, string tile, Vector3I ground) {
             Assert.Equal("commands.spawnTile.success", client.Command("/spawntile " + tile)[0]);
-            client.Until(() => SlotOf(client, tile) >= 0, tile);
-            Aim(client, at - Up, at, "", "");
-            client.Slot = SlotOf(client, tile);
+            client.Until(() => client.SlotOf(tile) >= 0, tile);
+            client.Aim(ground);
+            client.Slot = client.SlotOf(tile);
             client.Click(ControlAxis.Main);
-            client.Until(() => SlotOf(client, tile) < 0, tile + " placed");
+            client.Until(() => client.SlotOf(tile) < 0, tile + " placed");
         }
 
-        private static void Aim(JoinedClient client, Vector3I cursor, Vector3I adjacent, string site, string freeSite) {
-            client.Cursor = cursor;
-            client.Adjacent = adjacent;
-            client.LookingAtTile = true;
-            client.Docking["nearestSite"] = site;
-            client.Docking["nearestFreeSite"] = freeSite;
-        }
-
-        /// <summary>The crate placed by the player is the player's (shipping.Claimed).</summary>
+        /// <summary>The crate placed by the player on the ground beside it is the player's (shipping.Claimed).</summary>
         private static Vector3I PlaceCrate(JoinedClient client) {
-            var at = Spot(client, 2, true);
-            Place(client, Crate, at);
-            client.Until(() => Notified(client, "shipping.Claimed"), "the crate claimed");
-            return at;
+            var ground = client.Ground(2);
+            Place(client, Crate, ground);
+            client.Until(() => client.Notified("dornenor.notifications.shipping.Claimed"), "the crate claimed");
+            return ground + Up;
         }
 
         /// <summary>
@@ -110,47 +63,46 @@ namespace Dornenor.Tests {
         /// </summary>
         [LiveFact]
         public void PlacedCrateIsThePlayersAndOrdersArePaidAndDeliveredToIt() {
-            using (var client = Join()) {
+            using (var client = JoinedClient.WithCheats()) {
                 var crate = PlaceCrate(client);
-                Assert.Equal(Crate, TileAt(client, crate));
+                Assert.Equal(Crate, client.TileAt(crate));
                 client.Avatar(Seeds("orderItem", 20));
-                client.Until(() => Notified(client, "shipping.notEnoughMoney"), "the dear order refused");
+                client.Until(() => client.Notified("dornenor.notifications.shipping.notEnoughMoney"), "the dear order refused");
                 client.Avatar(Seeds("orderItem", 3));
-                client.Until(() => Notified(client, "shipping.OrderSuccess") && Money(client) == 70, "the order paid");
+                client.Until(() => client.Notified("dornenor.notifications.shipping.OrderSuccess") && Money(client) == 70, "the order paid");
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
-                client.Until(() => Notified(client, "shipping.ItemsReceived"), "the order delivered");
+                client.Until(() => client.Notified("dornenor.notifications.shipping.ItemsReceived"), "the order delivered");
                 Assert.Equal(70, Money(client));
             }
         }
 
-        /// <summary>Shipping job: two seeds docked on the placed crate's sell site leave the inventory, and after the night their sale is paid into the crate (shipping.MoneyReceived).</summary>
+        /// <summary>Shipping job: two seeds docked on the placed crate's sell site leave the inventory; after the night they are gone, their sale is paid into the crate (shipping.MoneyReceived), and opening the crate pays the player.</summary>
         [LiveFact]
         public void ShippedItemsAreSoldOvernightIntoTheCrate() {
-            using (var client = Join()) {
+            using (var client = JoinedClient.WithCheats()) {
                 var crate = PlaceCrate(client);
+                client.Subscribe(crate);
                 client.Avatar(Seeds("buyItem", 2));
-                client.Until(() => Money(client) == 80 && SlotOf(client, Turnip) >= 0, "two seeds bought");
-                client.Slot = SlotOf(client, Turnip);
-                Aim(client, crate, crate + Up, "sell", "sell");
+                client.Until(() => Money(client) == 80 && client.SlotOf(Turnip) >= 0, "two seeds bought");
+                client.Slot = client.SlotOf(Turnip);
+                client.Aim(crate);
+                client.Docking["nearestSite"] = client.Docking["nearestFreeSite"] = "sell";
                 client.Avatar(); // the aim reaches the server before the click, as the client's cursor does
                 System.Threading.Thread.Sleep(1500);
                 client.Click(ControlAxis.Main);
-                client.Until(() => SlotOf(client, Turnip) < 0, "the seeds docked");
+                client.Until(() => client.SlotOf(Turnip) < 0 && SellSiteLength(client) == -1, "the seeds docked");
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
-                client.Until(() => Notified(client, "shipping.MoneyReceived"), "the sale reported");
-                Assert.True(SlotOf(client, Turnip) < 0);
-            }
-        }
-
-        /// <summary>Merchant job, its arrival: the merchant's totem, once placed, sets up the stall two tiles behind it and the sell box beside the stall.</summary>
-        [Fact(Skip = "On main the stall is often not set up within the wait (issue 25 notes)")]
-        public void MerchantTotemSetsUpStallAndSellBox() {
-            using (var client = Join()) {
-                var totem = Spot(client, 2);
-                client.Until(() => TileAt(client, totem + new Vector3I(1, 0, -2)) != null, "the stall's chunk loaded");
-                Place(client, "dornenor.tile.merchant.SeedMerchantTotem", totem);
-                client.Until(() => TileAt(client, totem + new Vector3I(0, 0, -2)) == "dornenor.tile.merchant.SeedStall", "the stall");
-                client.Until(() => TileAt(client, totem + new Vector3I(1, 0, -2)) == "dornenor.tile.merchant.SellBox", "the sell box");
+                client.Until(() => client.Notified("dornenor.notifications.shipping.MoneyReceived"), "the sale reported");
+                client.Until(() => SellSiteLength(client) == 0, "the sold seeds gone from the crate");
+                Assert.True(client.SlotOf(Turnip) < 0);
+                var wake = BlobAllocator.Blob(true);
+                wake.SetString("action", "requestFaint");
+                wake.SetBool("faint", false);
+                client.Avatar(wake);
+                // Opening the crate (alt on its inbox) pays the sale out: 2 seeds at 6.
+                client.Docking["nearestSite"] = "inbox";
+                client.Docking["nearestFreeSite"] = "";
+                client.Until(() => { client.Click(ControlAxis.Alt); return Money(client) == 92; }, "the sale paid to the player");
             }
         }
     }
