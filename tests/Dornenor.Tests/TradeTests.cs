@@ -56,10 +56,22 @@ namespace Dornenor.Tests {
             return ground + Up;
         }
 
+        /// <summary>Wakes the player after the night, then opens the crate (alt on its inbox) until what it holds has reached the player.</summary>
+        private static void Open(JoinedClient client, Vector3I crate, Func<bool> received, string what) {
+            var wake = BlobAllocator.Blob(true);
+            wake.SetString("action", "requestFaint");
+            wake.SetBool("faint", false);
+            client.Avatar(wake);
+            client.Aim(crate);
+            client.Docking["nearestSite"] = "inbox";
+            client.Docking["nearestFreeSite"] = "";
+            client.Until(() => { client.Click(ControlAxis.Alt); return received(); }, what);
+        }
+
         /// <summary>
         /// Shipping box and ordering: the crate the player places is the player's; an order the player
         /// cannot afford is refused with its notification and costs nothing; an affordable one from the
-        /// catalogue is paid for (10 a seed) and is delivered to the crate overnight.
+        /// catalogue is paid for (10 a seed), is delivered to the crate overnight and reaches the player when the crate is opened.
         /// </summary>
         [LiveFact]
         public void PlacedCrateIsThePlayersAndOrdersArePaidAndDeliveredToIt() {
@@ -73,6 +85,7 @@ namespace Dornenor.Tests {
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
                 client.Until(() => client.Notified("dornenor.notifications.shipping.ItemsReceived"), "the order delivered");
                 Assert.Equal(70, Money(client));
+                Open(client, crate, () => client.SlotOf(Turnip) >= 0 && client.Item(client.SlotOf(Turnip)).GetLong("quantity", 0) == 3, "the three seeds taken from the crate");
             }
         }
 
@@ -95,14 +108,7 @@ namespace Dornenor.Tests {
                 client.Until(() => client.Notified("dornenor.notifications.shipping.MoneyReceived"), "the sale reported");
                 client.Until(() => SellSiteLength(client) == 0, "the sold seeds gone from the crate");
                 Assert.True(client.SlotOf(Turnip) < 0);
-                var wake = BlobAllocator.Blob(true);
-                wake.SetString("action", "requestFaint");
-                wake.SetBool("faint", false);
-                client.Avatar(wake);
-                // Opening the crate (alt on its inbox) pays the sale out: 2 seeds at 6.
-                client.Docking["nearestSite"] = "inbox";
-                client.Docking["nearestFreeSite"] = "";
-                client.Until(() => { client.Click(ControlAxis.Alt); return Money(client) == 92; }, "the sale paid to the player");
+                Open(client, crate, () => Money(client) == 92, "the sale (2 seeds at 6) paid to the player");
             }
         }
     }
