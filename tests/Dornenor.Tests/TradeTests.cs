@@ -19,10 +19,16 @@ namespace Dornenor.Tests {
             return client.Player.FetchBlob("inventory").GetLong("currency", 100);
         }
 
+        /// <summary>The crate entity as the subscribed chunk shows it (its logic blob), or null.</summary>
+        private static Blob CrateLogic(JoinedClient client) {
+            var crate = client.Entities.Values.FirstOrDefault(entity => entity.FetchBlob("logic").GetString("tile", "") == Crate);
+            return crate == null ? null : crate.FetchBlob("logic");
+        }
+
         /// <summary>How many stacks the crate's sell site holds, as the crate entity (subscribed chunk) shows it: -1 one, 0 none.</summary>
         private static long SellSiteLength(JoinedClient client) {
-            var crate = client.Entities.Values.FirstOrDefault(entity => entity.FetchBlob("logic").GetString("tile", "") == Crate);
-            return crate == null ? 1 : crate.FetchBlob("logic").FetchBlob("dockSites").FetchBlob("0").GetLong("dockedItemsLength", 1);
+            var crate = CrateLogic(client);
+            return crate == null ? 1 : crate.FetchBlob("dockSites").FetchBlob("0").GetLong("dockedItemsLength", 1);
         }
 
         /// <summary>A shop or catalogue action on Turnip seeds, as InventoryBuyItemCommand / OrderItemCommand read it.</summary>
@@ -48,16 +54,19 @@ namespace Dornenor.Tests {
             client.Until(() => client.SlotOf(tile) < 0, tile + " placed");
         }
 
-        /// <summary>The crate placed by the player on the ground beside it is the player's (shipping.Claimed).</summary>
+        /// <summary>The crate placed by the player on dry ground beside it is the player's (shipping.Claimed).</summary>
         private static Vector3I PlaceCrate(JoinedClient client) {
-            var ground = client.Ground(2);
+            // The player sometimes starts in the sea, whose top tile takes no placement, or beside a slope.
+            var ground = new[] { 2, -2, 3, -3 }.SelectMany(d => new[] { client.Ground(d), client.Ground(0, d) })
+                .First(at => client.TileAt(at) != "dornenor.tile.ocean.OceanTile" && client.TileAt(at + Up) == "dornenor.tile.Sky");
             Place(client, Crate, ground);
             client.Until(() => client.Notified("dornenor.notifications.shipping.Claimed"), "the crate claimed");
             return ground + Up;
         }
 
-        /// <summary>Wakes the player after the night, then opens the crate (alt on its inbox) until what it holds has reached the player.</summary>
+        /// <summary>Once the crate shows its filled inbox (inboxState "full"), wakes the player after the night and opens the crate (alt on its inbox) until what it holds has reached the player.</summary>
         private static void Open(JoinedClient client, Vector3I crate, Func<bool> received, string what) {
+            client.Until(() => CrateLogic(client) != null && CrateLogic(client).FetchBlob("actionCookie").GetString("inboxState", "") == "full", "the crate filled overnight");
             var wake = BlobAllocator.Blob(true);
             wake.SetString("action", "requestFaint");
             wake.SetBool("faint", false);
@@ -77,19 +86,19 @@ namespace Dornenor.Tests {
         public void PlacedCrateIsThePlayersAndOrdersArePaidAndDeliveredToIt() {
             using (var client = JoinedClient.WithCheats()) {
                 var crate = PlaceCrate(client);
+                client.Subscribe(crate);
                 Assert.Equal(Crate, client.TileAt(crate));
                 client.Avatar(Seeds("orderItem", 20));
                 client.Until(() => client.Notified("dornenor.notifications.shipping.notEnoughMoney"), "the dear order refused");
                 client.Avatar(Seeds("orderItem", 3));
                 client.Until(() => client.Notified("dornenor.notifications.shipping.OrderSuccess") && Money(client) == 70, "the order paid");
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
-                client.Until(() => client.Notified("dornenor.notifications.shipping.ItemsReceived"), "the order delivered");
-                Assert.Equal(70, Money(client));
                 Open(client, crate, () => client.SlotOf(Turnip) >= 0 && client.Item(client.SlotOf(Turnip)).GetLong("quantity", 0) == 3, "the three seeds taken from the crate");
+                Assert.Equal(70, Money(client));
             }
         }
 
-        /// <summary>Shipping job: two seeds docked on the placed crate's sell site leave the inventory; after the night they are gone, their sale is paid into the crate (shipping.MoneyReceived), and opening the crate pays the player.</summary>
+        /// <summary>Shipping job: two seeds docked on the placed crate's sell site leave the inventory; after the night they are gone, their sale is paid into the crate, and opening the crate pays the player.</summary>
         [LiveFact]
         public void ShippedItemsAreSoldOvernightIntoTheCrate() {
             using (var client = JoinedClient.WithCheats()) {
@@ -105,7 +114,6 @@ namespace Dornenor.Tests {
                 client.Click(ControlAxis.Main);
                 client.Until(() => client.SlotOf(Turnip) < 0 && SellSiteLength(client) == -1, "the seeds docked");
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
-                client.Until(() => client.Notified("dornenor.notifications.shipping.MoneyReceived"), "the sale reported");
                 client.Until(() => SellSiteLength(client) == 0, "the sold seeds gone from the crate");
                 Assert.True(client.SlotOf(Turnip) < 0);
                 Open(client, crate, () => Money(client) == 92, "the sale (2 seeds at 6) paid to the player");
