@@ -65,11 +65,14 @@ namespace Dornenor.Activities
         public override void Setup(IDirectorUniverseFacade facade)
         {           
             var v = ServerContext.VillageDirector.Village.GetVillager(Giver);
+            // A giver not yet in the world, or no waypoint away from it, leaves nowhere to drop the item.
+            if (v.EntityLogic == null) return;
             var waypoint = v.Village.WaypointManager.PathFinder.FindRandomWaypoint(
                 v,
                 WaypointDatabase.Any,
                 false,
                 true);
+            if (waypoint == null) return;
             var position = waypoint.Position;
             facade.SpawnDroppedItem(
                 v.Entity(),
