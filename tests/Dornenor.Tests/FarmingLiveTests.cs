@@ -1,6 +1,4 @@
 using System;
-using System.Globalization;
-using System.Linq;
 using Dornenor.Logic;
 using Plukit.Base;
 using Xunit;
@@ -14,53 +12,17 @@ namespace Dornenor.Tests {
     public class FarmingLiveTests {
         private static readonly Vector3I Up = new Vector3I(0, 1, 0);
 
-        private static string[] TileAt(JoinedClient client, Vector3I at) {
-            var reply = client.Command(string.Format("/tileAt {0},{1},{2}", at.X, at.Y, at.Z));
-            Assert.True(reply[0].StartsWith("commands.tileAt.success"), string.Join(" ", reply) + " at " + at);
-            return reply;
-        }
-
         /// <summary>The plant (or soil) code at a tile and its alt (the plant's growth stage).</summary>
         private static string Stage(JoinedClient client, Vector3I at) {
-            var reply = TileAt(client, at);
+            var reply = client.TileReply(at);
             return reply[1] + "#" + reply[4];
-        }
-
-        /// <summary>The first solid tile down the column beside the player's feet.</summary>
-        private static Vector3I Ground(JoinedClient client, Vector3I feet, int dx, int dz) {
-            var at = feet + new Vector3I(dx, 3, dz);
-            var watch = System.Diagnostics.Stopwatch.StartNew();
-            while (client.Command(string.Format("/tileAt {0},{1},{2}", at.X, at.Y, at.Z))[0] == "commands.tileAt.notFound") Assert.True(watch.Elapsed.TotalSeconds < 30, "chunk never loaded");
-            while (TileAt(client, at)[1] == "dornenor.tile.Sky") at -= Up;
-            return at;
-        }
-
-        private static int SlotOf(JoinedClient client, string key, string value) {
-            for (var slot = 0; slot < 40; slot++) {
-                var item = client.Item(slot);
-                if (item != null && item.GetString(key, "") == value) return slot;
-            }
-            return -1;
-        }
-
-        private static bool Notified(JoinedClient client, string code) {
-            var notifications = client.Player.FetchBlob("logic").FetchBlob("notifications");
-            for (var i = 0; i < notifications.GetLong("count", 0); i++)
-                if (notifications.FetchBlob(IntegerStrings.ToString(i)).GetString("code", "") == code) return true;
-            return false;
-        }
-
-        private static void Aim(JoinedClient client, Vector3I at) {
-            client.Cursor = at;
-            client.Adjacent = at + Up;
-            client.LookingAtTile = true;
         }
 
         /// <summary>A tile from /spawntile, placed on top of the ground tile.</summary>
         private static void Place(JoinedClient client, string tile, Vector3I ground) {
             Assert.Equal("commands.spawnTile.success", client.Command("/spawntile " + tile)[0]);
-            client.Until(() => SlotOf(client, "tile", tile) >= 0, tile + " placer");
-            Use(client, SlotOf(client, "tile", tile), ground, () => TileAt(client, ground + Up)[1] == tile, tile + " placed");
+            client.Until(() => client.SlotOf(tile) >= 0, tile + " placer");
+            Use(client, client.SlotOf(tile), ground, () => client.TileAt(ground + Up) == tile, tile + " placed");
         }
 
         /// <summary>Reads (and tracks) packets until the condition holds or the seconds pass.</summary>
@@ -74,13 +36,14 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>
-        /// Aims at a tile and presses, as a player does, until the result shows: a press that lands
-        /// while the previous tool swing still plays is taken by that swing, so it is pressed again.
+        /// Aims at a tile and presses, as a player does, until the result shows: each press waits for
+        /// the previous action (a tool's end animation takes a press as its own).
         /// </summary>
         private static void Use(JoinedClient client, int slot, Vector3I at, Func<bool> result, string what, ControlAxis axis = ControlAxis.Main) {
             client.Slot = slot;
-            Aim(client, at);
+            client.Aim(at);
             for (var press = 0; press < 8; press++) {
+                client.Idle();
                 client.Click(axis);
                 if (Within(client, 3, result)) return;
             }
@@ -113,15 +76,12 @@ namespace Dornenor.Tests {
         /// grown while the unwatered one stays a seed; an Alt press harvests the Turnip into the inventory;
         /// the summer Lettuce is refused in spring (WrongSeason.1) and takes once summer comes.
         /// </summary>
-        [Fact(Skip = "With the village in the world, the server closes this client's connection during the first night (issue 20 notes)")]
+        [LiveFact]
         public void CropGrowsDayByDayFromHoeToHarvest() {
-            using (var client = new JoinedClient()) {
-                Assert.Equal("commands.enablecheats.success", client.Command("/enablecheats")[0]);
-                var position = client.Command("/position")[1].Trim('{', '}').Split(',').Select(p => double.Parse(p, CultureInfo.InvariantCulture)).ToArray();
-                var feet = new Vector3I((int)Math.Floor(position[0]), (int)Math.Floor(position[1]), (int)Math.Floor(position[2]));
-                var groundA = Ground(client, feet, 2, 0);
-                var groundB = Ground(client, feet, 2, 2);
-                var groundW = Ground(client, feet, 2, -2);
+            using (var client = JoinedClient.WithCheats()) {
+                var groundA = client.Ground(2, 0);
+                var groundB = client.Ground(2, 2);
+                var groundW = client.Ground(2, -2);
                 Place(client, "dornenor.tile.dirt.Dirt", groundA);
                 Place(client, "dornenor.tile.dirt.Dirt", groundB);
                 Place(client, "dornenor.tile.ocean.OceanTile", groundW);
@@ -129,24 +89,24 @@ namespace Dornenor.Tests {
 
                 foreach (var item in new[] { "dornenor.item.tool.Hoe", "dornenor.item.tool.WateringCan", Seeds("dornenor.plant.crop.Turnip"), Seeds("dornenor.crop.Lettuce") })
                     Assert.Equal("commands.spawnItem.success", client.Command("/spawnitem " + item)[0]);
-                client.Until(() => SlotOf(client, "plant", "dornenor.crop.Lettuce") >= 0, "tools and seeds");
-                var hoe = SlotOf(client, "code", "dornenor.item.tool.Hoe");
-                var can = SlotOf(client, "code", "dornenor.item.tool.WateringCan");
-                var turnip = SlotOf(client, "plant", "dornenor.plant.crop.Turnip");
-                var lettuce = SlotOf(client, "plant", "dornenor.crop.Lettuce");
+                client.Until(() => client.SlotOf("dornenor.crop.Lettuce") >= 0, "tools and seeds");
+                var hoe = client.SlotOf("dornenor.item.tool.Hoe");
+                var can = client.SlotOf("dornenor.item.tool.WateringCan");
+                var turnip = client.SlotOf("dornenor.plant.crop.Turnip");
+                var lettuce = client.SlotOf("dornenor.crop.Lettuce");
 
-                Use(client, turnip, a, () => Notified(client, "dornenor.notifications.needTilledTile"), "needTilledTile");
+                Use(client, turnip, a, () => client.Notified("dornenor.notifications.needTilledTile"), "needTilledTile");
                 Assert.Equal("dornenor.tile.Sky#0", Stage(client, a + Up));
                 foreach (var plot in new[] { a, b })
-                    Use(client, hoe, plot, () => TileAt(client, plot)[1] == "dornenor.tile.dirt.TilledDirt", "tilled " + plot);
-                Use(client, lettuce, a, () => Notified(client, "dornenor.notifications.season.WrongSeason.1"), "WrongSeason.1");
+                    Use(client, hoe, plot, () => client.TileAt(plot) == "dornenor.tile.dirt.TilledDirt", "tilled " + plot);
+                Use(client, lettuce, a, () => client.Notified("dornenor.notifications.season.WrongSeason.1"), "WrongSeason.1");
                 foreach (var plot in new[] { a, b })
                     Use(client, turnip, plot, () => Stage(client, plot + Up) == "dornenor.tile.crop.Turnip#0", "seed planted " + plot);
 
-                Use(client, can, a, () => TileAt(client, a)[1] == "dornenor.tile.dirt.WateredDirt", "watered");
+                Use(client, can, a, () => client.TileAt(a) == "dornenor.tile.dirt.WateredDirt", "watered");
                 Assert.True(Water(client, can) < 100);
                 client.Slot = can;
-                Aim(client, water);
+                client.Aim(water);
                 client.Forces[(int)ControlAxis.Main] = 1;
                 client.Avatar();
                 client.Until(() => Water(client, can) == 100, "can filled");
@@ -154,12 +114,12 @@ namespace Dornenor.Tests {
                 client.Avatar();
 
                 NextDay(client, a + Up, "dornenor.tile.crop.Turnip#1");
-                Assert.Equal("dornenor.tile.dirt.TilledDirt", TileAt(client, a)[1]);
-                Use(client, can, a, () => TileAt(client, a)[1] == "dornenor.tile.dirt.WateredDirt", "watered again");
+                Assert.Equal("dornenor.tile.dirt.TilledDirt", client.TileAt(a));
+                Use(client, can, a, () => client.TileAt(a) == "dornenor.tile.dirt.WateredDirt", "watered again");
                 NextDay(client, a + Up, "dornenor.tile.crop.Turnip#2");
                 Assert.Equal("dornenor.tile.crop.Turnip#0", Stage(client, b + Up));
 
-                Use(client, hoe, a, () => SlotOf(client, "code", "dornenor.item.crop.Turnip") >= 0, "harvested Turnip", ControlAxis.Alt);
+                Use(client, hoe, a, () => client.SlotOf("dornenor.item.crop.Turnip") >= 0, "harvested Turnip", ControlAxis.Alt);
                 Assert.Equal("dornenor.tile.Sky#0", Stage(client, a + Up));
 
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 720")[0]);
