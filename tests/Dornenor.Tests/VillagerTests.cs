@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using Dornenor.Data;
+using Dornenor.Journal;
 using Dornenor.Logic;
 using Plukit.Base;
 using Xunit;
@@ -33,21 +34,52 @@ namespace Dornenor.Tests {
             return client.Entities.First(e => e.Value.FetchBlob("logic").GetString("displayName", "") == "dornenor.villager.FarmFan.name").Key;
         }
 
-        /// <summary>Reads packets until the condition holds; the first night transition stops time (and talk) for up to 30 s.</summary>
-        private static void Await(JoinedClient client, Func<bool> done, Func<string> what) {
-            var watch = Stopwatch.StartNew();
-            while (!done()) {
-                Assert.True(watch.Elapsed.TotalSeconds < 60, "not reached: " + what());
-                client.Next().Recycle();
-            }
-        }
-
-        /// <summary>The client's avatar update carrying one PlayerFacade command.</summary>
-        private static void Facade(JoinedClient client, string action, System.Action<Blob> fill) {
+        /// <summary>One PlayerFacade command for the client's avatar update.</summary>
+        private static Blob Act(string action, Action<Blob> fill) {
             var blob = BlobAllocator.Blob(true);
             blob.SetString("action", action);
             fill(blob);
-            client.Avatar(blob);
+            return blob;
+        }
+
+        /// <summary>Reads packets for a while, as the client does between its actions.</summary>
+        private static void Pause(JoinedClient client, double seconds) {
+            var watch = Stopwatch.StartNew();
+            while (watch.Elapsed.TotalSeconds < seconds) client.Next().Recycle();
+        }
+
+        /// <summary>After a night the player wakes from its faint as the interruption overlay ends it.</summary>
+        private static void Wake(JoinedClient client) {
+            client.Avatar(Act("requestFaint", b => b.SetBool("faint", false)));
+            client.Idle();
+        }
+
+        /// <summary>The villager's say effect as the client receives it.</summary>
+        private static Blob Say(JoinedClient client, long villager) {
+            return client.Entities[villager].FetchBlob("effects");
+        }
+
+        /// <summary>The next line the villager says after the given say step; a night transition stops talk for up to 30 s.</summary>
+        private static string Line(JoinedClient client, long villager, long after) {
+            client.Until(() => Say(client, villager).GetLong("sayTimestep", 0) != after, "villager's line");
+            return Say(client, villager).GetString("sayText", "");
+        }
+
+        /// <summary>Brings the villager over and talks to it (Alt on the villager); returns its first line.</summary>
+        private static string Talk(JoinedClient client, long villager) {
+            Assert.Equal("commands.tpvillagerhere.success", client.Command("/tpVillagerHere FarmFan")[0]);
+            var after = Say(client, villager).GetLong("sayTimestep", 0);
+            client.LookingAtEntity = true;
+            client.EntityCursor = villager;
+            client.Click(ControlAxis.Alt);
+            return Line(client, villager, after);
+        }
+
+        /// <summary>Picks a dialogue option as the dialogue screen sends it; returns the line that follows.</summary>
+        private static string Choose(JoinedClient client, long villager, int choice) {
+            var after = Say(client, villager).GetLong("sayTimestep", 0);
+            client.Avatar(Act("dialogueSelection", b => b.SetLong("choice", choice)));
+            return Line(client, villager, after);
         }
 
         /// <summary>The static villager arrives at a night transition; /tpVillagerHere finds it by name and its entity reaches the client.</summary>
@@ -69,27 +101,71 @@ namespace Dornenor.Tests {
         public void TalkRunsTheDialogueAndRaisesReputation() {
             using (var client = new JoinedClient("--seed=1")) {
                 var villager = ArrivedVillager(client);
-                Facade(client, "requestFaint", b => b.SetBool("faint", false));
-                client.Until(() => client.Player.FetchBlob("logic").FetchBlob("actions").GetLong("count", 0) == 0, "awake");
-                Assert.Equal("commands.tpvillagerhere.success", client.Command("/tpVillagerHere FarmFan")[0]);
+                Wake(client);
 
-                client.LookingAtEntity = true;
-                client.EntityCursor = villager;
-                client.Click(ControlAxis.Alt);
-                Func<string> said = () => client.Entities[villager].FetchBlob("effects").GetString("sayText", "");
-                Await(client, () => said() == "dornenor.dialogue.FarmFan.Introduction.line:hello", said);
+                Assert.Equal("dornenor.dialogue.FarmFan.Introduction.line:hello", Talk(client, villager));
                 var options = client.Player.FetchBlob("logic").FetchBlob("dialogueOptions");
-                Await(client, () => options.GetLong("count", 0) == 2, options.ToString);
+                client.Until(() => options.GetLong("count", 0) == 2, "dialogue options");
                 Assert.Equal("line:askVillage", options.GetString("0"));
                 Assert.Equal("line:askBye", options.GetString("1"));
 
-                Facade(client, "dialogueSelection", b => b.SetLong("choice", 0));
-                Await(client, () => said() == "dornenor.dialogue.FarmFan.Introduction.line:gift", said);
+                Assert.Equal("dornenor.dialogue.FarmFan.Introduction.line:gift", Choose(client, villager, 0));
                 var reputation = client.Player.FetchBlob("logic").FetchBlob("reputation");
-                Await(client, () => reputation.GetLong("dornenor.villager.FarmFan.name", 0) == 5, reputation.ToString);
+                client.Until(() => reputation.GetLong("dornenor.villager.FarmFan.name", 0) == 5, "reputation 5");
 
                 Assert.Equal("commands.updateReputation.success", client.Command("/updateReputation FarmFan 10")[0]);
-                Await(client, () => reputation.GetLong("dornenor.villager.FarmFan.name", 0) == 15, reputation.ToString);
+                client.Until(() => reputation.GetLong("dornenor.villager.FarmFan.name", 0) == 15, "reputation 15");
+            }
+        }
+
+        /// <summary>
+        /// A villager quest: at a night transition the village gives FarmFan a quest (a fetch quest
+        /// for the turnip it likes, or a lost turnip); its dialogue asks for it through
+        /// requestGoToQuestIfAvailable, the player accepts (acceptQuest, and the daily quest reaches
+        /// the client's journal), fetches a turnip (/spawnitem) and talks again: completeQuest takes
+        /// the turnip, marks the daily complete and drops the petals reward, which the player picks
+        /// up. /completeQuest then completes a journal quest credited to FarmFan.
+        /// </summary>
+        [LiveFact]
+        public void QuestIsAcceptedAndCompletedByBringingTheTurnip() {
+            using (var client = new JoinedClient("--seed=1")) {
+                var villager = ArrivedVillager(client);
+                Wake(client);
+                const string quest = "dornenor.dialogue.FarmFan.Quest.";
+                var nights = 0;
+                string line;
+                // Only a night gives quests, and it picks the kind at random (a delivery needs a
+                // second villager): talk, and pass nights until FarmFan asks.
+                while ((line = Talk(client, villager)) != quest + "line:ask") {
+                    Assert.Equal("dornenor.dialogue.FarmFan.Introduction.line:hello", line);
+                    Assert.Equal("dornenor.dialogue.FarmFan.Introduction.line:bye", Choose(client, villager, 1));
+                    Assert.True(++nights <= 6, "no quest after 6 nights");
+                    Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
+                    Pause(client, 1);
+                    Wake(client);
+                }
+                Func<PlayerJournalClient> journal = () => {
+                    var read = new PlayerJournalClient();
+                    read.Restore(client.Player.FetchBlob("logic").FetchBlob("journal"));
+                    return read;
+                };
+                Assert.Equal(quest + "line:accepted", Choose(client, villager, 0));
+                client.Until(() => journal().Dailies.Count == 1, "the daily quest in the journal");
+                Assert.False(journal().Dailies[0].Complete);
+
+                Pause(client, 1.5); // DialogueFinishDelay: a talk right after the end is ignored
+                Assert.Equal(quest + "line:waiting", Talk(client, villager));
+                Assert.Equal("commands.spawnItem.success", client.Command("/spawnitem dornenor.item.crop.Turnip")[0]);
+                client.Until(() => client.SlotOf("dornenor.item.crop.Turnip") >= 0, "turnip");
+
+                Pause(client, 1.5);
+                Assert.Equal(quest + "line:done", Talk(client, villager));
+                client.Until(() => client.SlotOf("dornenor.item.crop.Turnip") < 0, "turnip handed over");
+                client.Until(() => journal().Dailies[0].Complete, "daily quest complete");
+                client.Until(() => client.SlotOf("dornenor.item.currency.Petal") >= 0, "petals reward");
+
+                Assert.Equal("commands.completeQuest.success", client.Command("/completeQuest dornenor.quest.FarmFanTurnips FarmFan")[0]);
+                client.Until(() => journal().OrderedQuests.Any(q => q.QuestCode == "dornenor.quest.FarmFanTurnips.quest" && q.Complete), "journal quest complete");
             }
         }
     }
