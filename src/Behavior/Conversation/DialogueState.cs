@@ -30,7 +30,7 @@ namespace Dornenor.Behavior.Conversation
     /// through IDialogueCommandsApi, and mirrors spoken lines and chosen options into the player's
     /// journal when storing is on.
     /// </summary>
-    public class DialogueState : IDialogueCommandsApi
+    public class DialogueState : IDialogueCommandsApi, IDisposable
     {
         private const string StartDialog = "Start";
 
