@@ -200,5 +200,60 @@ namespace Dornenor.Tests {
                 client.Until(() => journal().OrderedQuests.Any(q => q.QuestCode == "dornenor.quest.FarmFanTurnips.quest" && q.Complete), "journal quest complete");
             }
         }
+
+        /// <summary>/teleport to the tile; waits for the server to have the player there.</summary>
+        private static void Teleport(JoinedClient client, Vector3I at) {
+            Assert.Equal("commands.teleport.success", client.Command(string.Format("/teleport {0},{1},{2}", at.X, at.Y, at.Z))[0]);
+            client.Until(() => client.Feet() == at, "the player at " + at);
+        }
+
+        /// <summary>Places a tile from a /spawntile placer on top of the ground tile (Main on it); returns where it went.</summary>
+        private static Vector3I Place(JoinedClient client, string tile, Vector3I ground) {
+            Assert.Equal("commands.spawnTile.success", client.Command("/spawntile " + tile)[0]);
+            client.Until(() => client.SlotOf(tile) >= 0, tile);
+            client.Slot = client.SlotOf(tile);
+            client.Aim(ground);
+            client.Idle();
+            client.Click(ControlAxis.Main);
+            client.Until(() => client.SlotOf(tile) < 0, tile + " placed");
+            client.Idle();
+            return ground + new Vector3I(0, 1, 0);
+        }
+
+        /// <summary>
+        /// FarmFan's job (dornenor.job.Fisher): in its working hours (16:00 to 18:00), with a fishing
+        /// spot totem in the village and water within two tiles of its feet, the villager takes its rod
+        /// and FishScript casts: the player places the totem and an ocean tile (/spawntile, Main), moves
+        /// the clock to the afternoon, brings FarmFan over (/tpVillagerHere) and talks to it; when the
+        /// talk ends the villager goes back to work and the client sees it play
+        /// dornenor.emote.FishingRod.cast.
+        /// </summary>
+        [LiveFact]
+        public void VillagerFishesAtTheFishingSpotInItsWorkingHours() {
+            using (var client = new JoinedClient("--seed=1")) {
+                var spawn = client.Feet();
+                var villager = ArrivedVillager(client);
+                Wake(client);
+                // The village square is under the sea: the player goes back to the dry spawn and stands
+                // on the ground there (its position is the body's, 1.5 above its feet), so
+                // /tpVillagerHere puts the villager on the ground beside it.
+                Teleport(client, spawn);
+                Teleport(client, client.Ground(0) + new Vector3I(0, 3, 0));
+                // FishScript looks for water from the tile the villager stands on downwards, as at a
+                // shore: the water goes on the lowest ground two tiles away, the totem on the highest.
+                var around = new[] { client.Ground(2), client.Ground(-2), client.Ground(0, 2), client.Ground(0, -2) }.OrderBy(at => at.Y).ToArray();
+                Assert.True(around[0].Y < client.Ground(0).Y, "no lower ground beside the spawn");
+                Place(client, "dornenor.tile.village.FishingSpotTotem", around[3]);
+                Assert.Equal("dornenor.tile.ocean.OceanTile", client.TileAt(Place(client, "dornenor.tile.ocean.OceanTile", around[0])));
+                Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 4")[0]);
+
+                // Its greeting or its quest question both end on their second option (bye, not now).
+                Talk(client, villager);
+                Wait(client, () => client.Player.FetchBlob("logic").FetchBlob("dialogueOptions").GetLong("count", 0) == 2, "dialogue options");
+                Choose(client, villager, 1);
+                client.Click(ControlAxis.Alt); // past the last line: the talk is over
+                Wait(client, () => Say(client, villager).ToString().Contains("dornenor.emote.FishingRod.cast"), "the villager's cast");
+            }
+        }
     }
 }
