@@ -13,9 +13,6 @@ namespace Dornenor.Tests {
     /// entity the server sends. Targets are placed first from /spawntile placers.
     /// </summary>
     public class GatheringTests {
-        /// <summary>A world whose spawn has dry land on every side: under a random seed the player sometimes spawns by the sea, and the targets then sit on water.</summary>
-        private const string DryLand = "--seed=1";
-
         private static void Holds(JoinedClient client, string code) {
             client.Until(() => client.SlotOf(code) >= 0, code + " in the inventory");
         }
@@ -69,7 +66,7 @@ namespace Dornenor.Tests {
         /// <summary>Fishing: a cast onto the ground finds no fish (noFish); a cast onto water hooks one, the reel game's Show reaches the client, and its success answer lands the fish in the inventory.</summary>
         [LiveFact]
         public void RodCatchesAFishInWaterAndNothingOnLand() {
-            using (var client = new JoinedClient(DryLand)) {
+            using (var client = new JoinedClient(JoinedClient.DryLand)) {
                 client.Command("/enablecheats");
                 var ground = client.Ground(2, 0);
                 var water = Place(client, "dornenor.tile.ocean.OceanTile", ground);
@@ -101,7 +98,7 @@ namespace Dornenor.Tests {
         /// <summary>Bug net: the butterfly of Butterfly.item (its catchable tile, with its bug) is caught with the net.</summary>
         [LiveFact]
         public void NetCatchesTheButterfly() {
-            using (var client = new JoinedClient(DryLand)) {
+            using (var client = new JoinedClient(JoinedClient.DryLand)) {
                 client.Command("/enablecheats");
                 var butterfly = Place(client, "dornenor.tile.gatherable.Butterfly", client.Ground(2, 0));
                 // The tile's state brings its bug (BugEntityLogic, at the tile); the net catches only a bug that is there.
@@ -117,7 +114,7 @@ namespace Dornenor.Tests {
         /// <summary>Apiary: a queen and a worker fill it, it waits for the smoker, and once smoked the jar collects its honey.</summary>
         [LiveFact]
         public void SmokedApiaryGivesHoney() {
-            using (var client = new JoinedClient(DryLand)) {
+            using (var client = new JoinedClient(JoinedClient.DryLand)) {
                 client.Command("/enablecheats");
                 var apiary = Place(client, "dornenor.tile.gatherable.Apiary", client.Ground(2, 0));
                 foreach (var helper in new[] { "dornenor.item.gatherable.QueenBee", "dornenor.item.gatherable.WorkerBee", "dornenor.item.tool.Smoker", "dornenor.item.gatherable.HoneyJar" }) {
@@ -134,7 +131,7 @@ namespace Dornenor.Tests {
         /// <summary>Trees, rocks, flowers: the apple tree on dirt is shaken by hand (Alt) for an apple, then chopped with the axe for wood; the boulder is broken with the pickaxe for stone; the bluebell is picked by hand.</summary>
         [LiveFact]
         public void TreeShakenAndChoppedBoulderMinedFlowerPicked() {
-            using (var client = new JoinedClient(DryLand)) {
+            using (var client = new JoinedClient(JoinedClient.DryLand)) {
                 client.Command("/enablecheats");
                 var dirt = Place(client, "dornenor.tile.dirt.Dirt", client.Ground(2, 0));
                 var tree = Place(client, "dornenor.tile.tree.AppleTree", dirt);

@@ -378,9 +378,12 @@ namespace Dornenor.Tests {
             Until(() => Player.FetchBlob("logic").FetchBlob("actions").GetLong("count", 0) == 0, "player idle");
         }
 
+        /// <summary>A world seed whose spawn has dry land on every side (a random one may start the player in the sea).</summary>
+        public const string DryLand = "--seed=1";
+
         /// <summary>A client on a new server, with cheats enabled.</summary>
-        public static JoinedClient WithCheats() {
-            var client = new JoinedClient();
+        public static JoinedClient WithCheats(string serverArguments = "") {
+            var client = new JoinedClient(serverArguments);
             try {
                 Assert.Equal("commands.enablecheats.success", client.Command("/enablecheats")[0]);
             } catch {

@@ -84,7 +84,7 @@ namespace Dornenor.Tests {
         /// </summary>
         [LiveFact]
         public void PlacedCrateIsThePlayersAndOrdersArePaidAndDeliveredToIt() {
-            using (var client = JoinedClient.WithCheats()) {
+            using (var client = JoinedClient.WithCheats(JoinedClient.DryLand)) {
                 var crate = PlaceCrate(client);
                 client.Subscribe(crate);
                 Assert.Equal(Crate, client.TileAt(crate));
@@ -101,7 +101,7 @@ namespace Dornenor.Tests {
         /// <summary>Shipping job: two seeds docked on the placed crate's sell site leave the inventory; after the night they are gone, their sale is paid into the crate, and opening the crate pays the player.</summary>
         [LiveFact]
         public void ShippedItemsAreSoldOvernightIntoTheCrate() {
-            using (var client = JoinedClient.WithCheats()) {
+            using (var client = JoinedClient.WithCheats(JoinedClient.DryLand)) {
                 var crate = PlaceCrate(client);
                 client.Subscribe(crate);
                 client.Avatar(Seeds("buyItem", 2));
