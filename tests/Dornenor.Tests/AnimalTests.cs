@@ -98,19 +98,11 @@ namespace Dornenor.Tests {
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
                 client.Until(() => Stat(client, cow, "milk") == 1, "milk the next day");
                 Assert.Equal(6, Stat(client, cow, "mood"));
-                Wake(client);
+                client.Wake();
                 Hold(client, "/spawnitem dornenor.item.farmAnimals.Milker", "dornenor.item.farmAnimals.Milker");
                 Interact(client, cow, ControlAxis.Main, () => client.SlotOf("dornenor.item.farmAnimals.Milk") >= 0, "milk in the inventory");
                 Assert.Equal(0, Stat(client, cow, "milk"));
             }
-        }
-
-        /// <summary>As the night transition screen sends when it closes: the player wakes from the faint.</summary>
-        private static void Wake(JoinedClient client) {
-            var wake = BlobAllocator.Blob(true);
-            wake.SetString("action", "requestFaint");
-            wake.SetBool("faint", false);
-            client.Avatar(wake);
         }
 
         /// <summary>
@@ -161,7 +153,7 @@ namespace Dornenor.Tests {
                 Teleport(client, start - new Vector3I(30, 0, 0));
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
                 client.Until(() => client.Notified("dornenor.notifications.PetGiftReceived"), "a pet's gift");
-                Wake(client);
+                client.Wake();
                 Teleport(client, start);
                 client.Until(() => client.Entities.Values.Any(e => e.FetchBlob("logic").GetString("tile", "") == "dornenor.tile.pets.DogHouse"
                     && e.FetchBlob("logic").FetchBlob("dockSites").FetchBlob("0").FetchBlob("dockedItem").FetchBlob("item").GetString("code", "") == "dornenor.item.pets.Bone"), "the bone in a dog house's reward site");

@@ -64,10 +64,7 @@ namespace Dornenor.Tests {
             Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
             client.Until(() => Stage(client, watched) == expected, "day pass: " + expected + " at " + watched);
             // The night transition fainted the player; the client's overlay, once hidden, asks to wake.
-            var wake = BlobAllocator.Blob(true);
-            wake.SetString("action", "requestFaint");
-            wake.SetBool("faint", false);
-            client.Avatar(wake);
+            client.Wake();
         }
 
         /// <summary>

@@ -378,6 +378,27 @@ namespace Dornenor.Tests {
             Until(() => Player.FetchBlob("logic").FetchBlob("actions").GetLong("count", 0) == 0, "player idle");
         }
 
+        /// <summary>Places a tile from a /spawntile placer on top of the ground tile (Main on it); returns where it went.</summary>
+        public Vector3I Place(string tile, Vector3I ground) {
+            Assert.Equal("commands.spawnTile.success", Command("/spawntile " + tile)[0]);
+            Until(() => SlotOf(tile) >= 0, tile);
+            Slot = SlotOf(tile);
+            Aim(ground);
+            Idle();
+            Click(ControlAxis.Main);
+            Until(() => SlotOf(tile) < 0, tile + " placed");
+            Idle();
+            return ground + new Vector3I(0, 1, 0);
+        }
+
+        /// <summary>As the night transition screen sends when it closes: the player wakes from the faint.</summary>
+        public void Wake() {
+            var wake = BlobAllocator.Blob(true);
+            wake.SetString("action", "requestFaint");
+            wake.SetBool("faint", false);
+            Avatar(wake);
+        }
+
         /// <summary>A world seed whose spawn has dry land on every side (a random one may start the player in the sea).</summary>
         public const string DryLand = "--seed=1";
 

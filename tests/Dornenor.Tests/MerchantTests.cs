@@ -29,17 +29,6 @@ namespace Dornenor.Tests {
             }
         }
 
-        /// <summary>Places the tile of a placer (/spawntile) with a main click on the ground tile below the spot.</summary>
-        private static void Place(JoinedClient client, string tile, Vector3I at) {
-            Assert.Equal("commands.spawnTile.success", client.Command("/spawntile " + tile)[0]);
-            client.Until(() => client.SlotOf(tile) >= 0, tile);
-            client.Aim(at - Up);
-            client.Slot = client.SlotOf(tile);
-            client.Idle();
-            client.Click(ControlAxis.Main);
-            client.Until(() => client.SlotOf(tile) < 0, tile + " placed");
-        }
-
         /// <summary>The tile-state entity of a dock tile at a location, as the server sent it; null while not seen.</summary>
         private static Blob Dock(JoinedClient client, Vector3I at) {
             return client.Entities.Values.Select(entity => entity.FetchBlob("logic"))
@@ -59,10 +48,10 @@ namespace Dornenor.Tests {
                 var vip = Spot(client, new Vector3I(0, 0, 1), new Vector3I(0, 0, -1), new Vector3I(1, 0, -1));
                 var stall = vip + new Vector3I(0, 0, -1);
                 var box = vip + new Vector3I(1, 0, -1);
-                Place(client, "dornenor.tile.village.VIPMerchantTotem", vip);
+                client.Place("dornenor.tile.village.VIPMerchantTotem", vip - Up);
                 client.Subscribe(stall, box);
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
-                client.Avatar(Wake());
+                client.Wake();
                 client.Until(() => client.TileAt(stall) == Stall && client.TileAt(box) == SellBox, "the stall and sell box");
                 client.Until(() => Dock(client, stall) != null, "the stall's dock");
                 var stock = Dock(client, stall).FetchBlob("dockSites").FetchBlob("0");
@@ -109,19 +98,12 @@ namespace Dornenor.Tests {
             return blob;
         }
 
-        private static Blob Wake() {
-            var blob = BlobAllocator.Blob(true);
-            blob.SetString("action", "requestFaint");
-            blob.SetBool("faint", false);
-            return blob;
-        }
-
         /// <summary>A merchant totem placed by the player sets up the stall two tiles behind it and the sell box beside the stall, and leaves no totem tile behind.</summary>
         [LiveFact]
         public void MerchantTotemSetsUpStallAndSellBox() {
             using (var client = JoinedClient.WithCheats()) {
                 var totem = Spot(client, new Vector3I(0, 0, -2), new Vector3I(1, 0, -2));
-                Place(client, "dornenor.tile.merchant.SeedMerchantTotem", totem);
+                client.Place("dornenor.tile.merchant.SeedMerchantTotem", totem - Up);
                 client.Until(() => client.TileAt(totem + new Vector3I(0, 0, -2)) == Stall, "the stall");
                 client.Until(() => client.TileAt(totem + new Vector3I(1, 0, -2)) == SellBox, "the sell box");
                 Assert.Equal("dornenor.tile.Sky", client.TileAt(totem));

@@ -44,22 +44,12 @@ namespace Dornenor.Tests {
             return blob;
         }
 
-        /// <summary>Places the tile of a placer (/spawntile) with a main click on the ground tile.</summary>
-        private static void Place(JoinedClient client, string tile, Vector3I ground) {
-            Assert.Equal("commands.spawnTile.success", client.Command("/spawntile " + tile)[0]);
-            client.Until(() => client.SlotOf(tile) >= 0, tile);
-            client.Aim(ground);
-            client.Slot = client.SlotOf(tile);
-            client.Click(ControlAxis.Main);
-            client.Until(() => client.SlotOf(tile) < 0, tile + " placed");
-        }
-
         /// <summary>The crate placed by the player on dry ground beside it is the player's (shipping.Claimed).</summary>
         private static Vector3I PlaceCrate(JoinedClient client) {
             // The player sometimes starts in the sea, whose top tile takes no placement, or beside a slope.
             var ground = new[] { 2, -2, 3, -3 }.SelectMany(d => new[] { client.Ground(d), client.Ground(0, d) })
                 .First(at => client.TileAt(at) != "dornenor.tile.ocean.OceanTile" && client.TileAt(at + Up) == "dornenor.tile.Sky");
-            Place(client, Crate, ground);
+            client.Place(Crate, ground);
             client.Until(() => client.Notified("dornenor.notifications.shipping.Claimed"), "the crate claimed");
             return ground + Up;
         }
@@ -67,10 +57,7 @@ namespace Dornenor.Tests {
         /// <summary>Once the crate shows its filled inbox (inboxState "full"), wakes the player after the night and opens the crate (alt on its inbox) until what it holds has reached the player.</summary>
         private static void Open(JoinedClient client, Vector3I crate, Func<bool> received, string what) {
             client.Until(() => CrateLogic(client) != null && CrateLogic(client).FetchBlob("actionCookie").GetString("inboxState", "") == "full", "the crate filled overnight");
-            var wake = BlobAllocator.Blob(true);
-            wake.SetString("action", "requestFaint");
-            wake.SetBool("faint", false);
-            client.Avatar(wake);
+            client.Wake();
             client.Aim(crate);
             client.Docking["nearestSite"] = "inbox";
             client.Docking["nearestFreeSite"] = "";

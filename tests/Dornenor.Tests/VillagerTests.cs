@@ -66,7 +66,7 @@ namespace Dornenor.Tests {
 
         /// <summary>After a night the player wakes from its faint as the interruption overlay ends it.</summary>
         private static void Wake(JoinedClient client) {
-            client.Avatar(Act("requestFaint", b => b.SetBool("faint", false)));
+            client.Wake();
             Wait(client, () => client.Player.FetchBlob("logic").FetchBlob("actions").GetLong("count", 0) == 0, "awake player");
         }
 
@@ -207,19 +207,6 @@ namespace Dornenor.Tests {
             client.Until(() => client.Feet() == at, "the player at " + at);
         }
 
-        /// <summary>Places a tile from a /spawntile placer on top of the ground tile (Main on it); returns where it went.</summary>
-        private static Vector3I Place(JoinedClient client, string tile, Vector3I ground) {
-            Assert.Equal("commands.spawnTile.success", client.Command("/spawntile " + tile)[0]);
-            client.Until(() => client.SlotOf(tile) >= 0, tile);
-            client.Slot = client.SlotOf(tile);
-            client.Aim(ground);
-            client.Idle();
-            client.Click(ControlAxis.Main);
-            client.Until(() => client.SlotOf(tile) < 0, tile + " placed");
-            client.Idle();
-            return ground + new Vector3I(0, 1, 0);
-        }
-
         /// <summary>
         /// FarmFan's job (dornenor.job.Fisher): in its working hours (16:00 to 18:00), with a fishing
         /// spot totem in the village and water within two tiles of its feet, the villager takes its rod
@@ -243,8 +230,8 @@ namespace Dornenor.Tests {
                 // shore: the water goes on the lowest ground two tiles away, the totem on the highest.
                 var around = new[] { client.Ground(2), client.Ground(-2), client.Ground(0, 2), client.Ground(0, -2) }.OrderBy(at => at.Y).ToArray();
                 Assert.True(around[0].Y < client.Ground(0).Y, "no lower ground beside the spawn");
-                Place(client, "dornenor.tile.village.FishingSpotTotem", around[3]);
-                Assert.Equal("dornenor.tile.ocean.OceanTile", client.TileAt(Place(client, "dornenor.tile.ocean.OceanTile", around[0])));
+                client.Place("dornenor.tile.village.FishingSpotTotem", around[3]);
+                Assert.Equal("dornenor.tile.ocean.OceanTile", client.TileAt(client.Place("dornenor.tile.ocean.OceanTile", around[0])));
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 4")[0]);
 
                 // Its greeting or its quest question both end on their second option (bye, not now).
