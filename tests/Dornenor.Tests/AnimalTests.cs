@@ -46,13 +46,14 @@ namespace Dornenor.Tests {
         /// Aims at the animal and clicks once it is in a behaviour that takes a click (FarmAnimalEntityLogic.Interact
         /// ignores clicks while it eats, sleeps or emotes), again if it had just changed, until the result shows.
         /// </summary>
+        private static readonly string[] Switchable = new[] { "farmAnimalBehaviour.Idle", "farmAnimalBehaviour.Wander", "farmAnimalBehaviour.LookAtPlayer", "farmAnimalBehaviour.Follow",
+            "petBehaviour.Idle", "petBehaviour.WanderInRadius", "petBehaviour.Follow", "petBehaviour.FollowInRadius" }.Select(b => "dornenor." + b).ToArray();
+
         private static void Interact(JoinedClient client, long animal, ControlAxis axis, Func<bool> done, string what) {
-            var switchable = new[] { "farmAnimalBehaviour.Idle", "farmAnimalBehaviour.Wander", "farmAnimalBehaviour.LookAtPlayer", "farmAnimalBehaviour.Follow",
-                "petBehaviour.Idle", "petBehaviour.WanderInRadius", "petBehaviour.Follow", "petBehaviour.FollowInRadius" }.Select(b => "dornenor." + b).ToArray();
             AimAt(client, animal);
             for (var attempt = 0; !done(); attempt++) {
                 Assert.True(attempt < 3, what);
-                client.Until(() => switchable.Contains(Behaviour(client, animal)), "animal free for " + what);
+                client.Until(() => Switchable.Contains(Behaviour(client, animal)), "animal free for " + what);
                 client.Idle();
                 client.Click(axis);
                 var watch = Stopwatch.StartNew();
@@ -138,8 +139,20 @@ namespace Dornenor.Tests {
                 // The status the totem carries (as a picked-up pet house's totem does) is the dog's.
                 Assert.Equal(new long[] { 6, 2 }, new[] { Stat(client, dogs[0], "mood"), Stat(client, dogs[0], "affection") });
 
+                // Each click goes to a dog that is free to take it; a dog busy drinking, sitting or begging waits its turn.
                 client.Slot = 9;
-                foreach (var dog in dogs) Interact(client, dog, ControlAxis.Alt, () => Stat(client, dog, "affection") == 3, "dog petted");
+                Func<long, bool> petted = dog => Stat(client, dog, "affection") == 3;
+                var petting = Stopwatch.StartNew();
+                while (!dogs.All(petted)) {
+                    Assert.True(petting.Elapsed.TotalSeconds < 240, "dogs not petted, in: " + string.Join(", ", dogs.Where(dog => !petted(dog)).Select(dog => Behaviour(client, dog))));
+                    var free = dogs.FirstOrDefault(dog => !petted(dog) && Switchable.Contains(Behaviour(client, dog)));
+                    if (free == 0) { client.Next().Recycle(); continue; }
+                    AimAt(client, free);
+                    client.Idle();
+                    client.Click(ControlAxis.Alt);
+                    var clicked = Stopwatch.StartNew();
+                    client.Until(() => petted(free) || clicked.Elapsed.TotalSeconds > 3, "dog petted");
+                }
                 Assert.All(dogs, dog => Assert.Equal(7, Stat(client, dog, "mood")));
 
                 // Nine tiles east of the first dog: beyond PetFollowMinFollowDistance (7), within its maxFollowDistance (16).
