@@ -43,13 +43,14 @@ namespace Dornenor.Tests {
             return client.Entities[animal].FetchBlob("logic").FetchBlob("status").GetLong(stat, -1);
         }
 
+        /// <summary>Switchable behaviours (IsSwitchable) that these animals walk in and that take an interaction click.</summary>
+        private static readonly string[] Switchable = new[] { "farmAnimalBehaviour.Idle", "farmAnimalBehaviour.Wander", "farmAnimalBehaviour.LookAtPlayer", "farmAnimalBehaviour.Follow",
+            "petBehaviour.Idle", "petBehaviour.WanderInRadius", "petBehaviour.Follow", "petBehaviour.FollowInRadius" }.Select(b => "dornenor." + b).ToArray();
+
         /// <summary>
         /// Aims at the animal and clicks once it is in a behaviour that takes a click (FarmAnimalEntityLogic.Interact
         /// ignores clicks while it eats, sleeps or emotes), again if it had just changed, until the result shows.
         /// </summary>
-        private static readonly string[] Switchable = new[] { "farmAnimalBehaviour.Idle", "farmAnimalBehaviour.Wander", "farmAnimalBehaviour.LookAtPlayer", "farmAnimalBehaviour.Follow",
-            "petBehaviour.Idle", "petBehaviour.WanderInRadius", "petBehaviour.Follow", "petBehaviour.FollowInRadius" }.Select(b => "dornenor." + b).ToArray();
-
         private static void Interact(JoinedClient client, long animal, ControlAxis axis, Func<bool> done, string what) {
             AimAt(client, animal);
             for (var attempt = 0; !done(); attempt++) {

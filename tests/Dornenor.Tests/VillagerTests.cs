@@ -113,7 +113,7 @@ namespace Dornenor.Tests {
         /// <summary>The static villager arrives at a night transition; /tpVillagerHere finds it by name and its entity reaches the client.</summary>
         [LiveFact]
         public void VillagerLivesInTheVillage() {
-            using (var client = new JoinedClient("--seed=1")) {
+            using (var client = new JoinedClient(JoinedClient.DryLand)) {
                 ArrivedVillager(client);
             }
         }
@@ -127,7 +127,7 @@ namespace Dornenor.Tests {
         /// </summary>
         [LiveFact]
         public void TalkRunsTheDialogueAndRaisesReputation() {
-            using (var client = new JoinedClient("--seed=1")) {
+            using (var client = new JoinedClient(JoinedClient.DryLand)) {
                 var villager = ArrivedVillager(client);
                 Wake(client);
 
@@ -157,7 +157,7 @@ namespace Dornenor.Tests {
         /// </summary>
         [LiveFact]
         public void QuestIsAcceptedAndCompletedByBringingTheTurnip() {
-            using (var client = new JoinedClient("--seed=1")) {
+            using (var client = new JoinedClient(JoinedClient.DryLand)) {
                 var villager = ArrivedVillager(client);
                 const string quest = "dornenor.dialogue.FarmFan.Quest.";
                 var nights = 0;
@@ -217,7 +217,7 @@ namespace Dornenor.Tests {
         /// </summary>
         [LiveFact]
         public void VillagerFishesAtTheFishingSpotInItsWorkingHours() {
-            using (var client = new JoinedClient("--seed=1")) {
+            using (var client = new JoinedClient(JoinedClient.DryLand)) {
                 var spawn = client.Feet();
                 var villager = ArrivedVillager(client);
                 Wake(client);
