@@ -17,9 +17,9 @@ namespace Dornenor.Tests {
             client.Until(() => client.SlotOf(code) >= 0, code + " in the inventory");
         }
 
-        /// <summary>Gives the item (/spawnitem, or a placer from /spawntile) and takes it in hand: the avatar state names the slot until the server shows it active.</summary>
+        /// <summary>Gives the item (/spawnitem, or a placer from /spawntile) unless the player has one, and takes it in hand: the avatar state names the slot until the server shows it active.</summary>
         private static void Take(JoinedClient client, string command, string code) {
-            Assert.EndsWith(".success", client.Command(command + " " + code)[0]);
+            if (client.SlotOf(code) < 0) Assert.EndsWith(".success", client.Command(command + " " + code)[0]);
             Holds(client, code);
             client.Slot = client.SlotOf(code);
             var step = Stopwatch.StartNew();
@@ -111,18 +111,25 @@ namespace Dornenor.Tests {
             }
         }
 
-        /// <summary>Apiary: a queen and a worker fill it, it waits for the smoker, and once smoked the jar collects its honey.</summary>
+        /// <summary>Apiary: the smoker on the empty apiary is refused (needsQueen); a queen and a worker fill it, it waits for the smoker (the jar before it is refused: calmWorkers), and once smoked the jar collects its honey.</summary>
         [LiveFact]
         public void SmokedApiaryGivesHoney() {
             using (var client = new JoinedClient(JoinedClient.DryLand)) {
                 client.Command("/enablecheats");
                 var apiary = Place(client, "dornenor.tile.gatherable.Apiary", client.Ground(2, 0));
-                foreach (var helper in new[] { "dornenor.item.gatherable.QueenBee", "dornenor.item.gatherable.WorkerBee", "dornenor.item.tool.Smoker", "dornenor.item.gatherable.HoneyJar" }) {
+                foreach (var step in new[] {
+                        new[] { "dornenor.item.tool.Smoker", "dornenor.notifications.apiary.needsQueen" },
+                        new[] { "dornenor.item.gatherable.QueenBee", null },
+                        new[] { "dornenor.item.gatherable.WorkerBee", null },
+                        new[] { "dornenor.item.gatherable.HoneyJar", "dornenor.notifications.apiary.calmWorkers" },
+                        new[] { "dornenor.item.tool.Smoker", null },
+                        new[] { "dornenor.item.gatherable.HoneyJar", null } }) {
+                    var helper = step[0];
                     Take(client, "/spawnitem", helper);
                     Use(client, apiary);
                     client.Idle();
-                    if (helper.EndsWith("Smoker")) continue;
-                    client.Until(() => client.SlotOf(helper) < 0, helper + " used");
+                    if (step[1] != null) client.Until(() => client.Notified(step[1]), step[1]);
+                    else if (!helper.EndsWith("Smoker")) client.Until(() => client.SlotOf(helper) < 0, helper + " used");
                 }
                 Holds(client, "dornenor.item.gatherable.Honey");
             }

@@ -69,6 +69,16 @@ namespace Dornenor.Tests {
                 Assert.Equal(2, client.Item(client.SlotOf(Turnip)).GetLong("quantity"));
                 Assert.True(client.Notified("dornenor.notifications.merchant.paid"));
                 Assert.True(client.SlotOf("dornenor.item.tool.Hoe") < 0);
+                // The shop screen's sellItem (a hotbar slot quick-added, as CreativeCatalogueController sends it) for a shovel, which has no pricing, is refused.
+                Assert.Equal("commands.spawnItem.success", client.Command("/spawnitem dornenor.item.tool.Shovel")[0]);
+                client.Until(() => client.SlotOf("dornenor.item.tool.Shovel") >= 0, "the shovel");
+                var sell = BlobAllocator.Blob(true);
+                sell.SetString("action", "sellItem");
+                sell.SetLong("index", client.SlotOf("dornenor.item.tool.Shovel"));
+                sell.SetString("amountType", "single");
+                client.Avatar(sell);
+                client.Until(() => client.Notified("dornenor.notifications.notSellable"), "the shovel refused");
+                Assert.True(client.SlotOf("dornenor.item.tool.Shovel") >= 0);
 
                 client.Docking.Clear();
                 client.LookingAtDockedItem = null;
