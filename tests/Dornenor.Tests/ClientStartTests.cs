@@ -21,7 +21,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Started with no argument, the game loads the start menu and keeps running its loop.</summary>
-        [LiveFact]
+        [Fact]
         public void ClientWithoutArgumentsReachesStartMenu() {
             Programs.EnterOut();
             MustBeOnRenderThread.MarkRenderThread();

@@ -100,7 +100,7 @@ See you soon. #line:bye
         }
 
         /// <summary>A villager dialogue compiles, loads from its compiled program and runs: lines, the command, the options, and the branch its own variable chooses.</summary>
-        [LiveFact]
+        [Fact]
         public void VillagerDialogueRunsFromCompiledProgram() {
             Build(Villager);
             // The compiled program lies beside its source; the content build lists it in the bundle.
@@ -119,7 +119,7 @@ See you soon. #line:bye
         }
 
         /// <summary>Validation rejects a line without a translation id, and a command the game does not know even in a branch the first run does not take.</summary>
-        [LiveFact]
+        [Fact]
         public void ValidationRejectsUntranslatedLinesAndUnknownCommands() {
             var untranslated = Assert.ThrowsAny<Exception>(() => Build("title: Start\n---\nHello, neighbour!\n===\n"));
             Assert.Contains("Untranslated dialogue file: " + Source, untranslated.ToString());

@@ -94,7 +94,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Prices: a computed price rounds up to four significant digits, and a zero or negative one is free.</summary>
-        [LiveFact]
+        [Fact]
         public void PricesRoundUpToFourSignificantDigits() {
             Assert.Equal(6, PricingManager.ConvertToFourSigLeadingDigits(5.992f));
             Assert.Equal(10, PricingManager.ConvertToFourSigLeadingDigits(10f));
@@ -105,7 +105,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Growth: a planted Turnip seed needs watering, grows stage by stage to "grown", and the grown stage grows no further.</summary>
-        [LiveFact]
+        [Fact]
         public void PlantedSeedGrowsStageByStageThenStops() {
             Programs.EnterOut();
             Loader.RegisterAssembly(typeof(GameContext).Assembly);
@@ -135,7 +135,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Soil (farming.config as the server loads it): the hoe tills dirt under open sky into tilled dirt, which takes water and seeds, and the watering can's watered dirt dries back; all carry the dirt tile state the tools act through.</summary>
-        [LiveFact]
+        [Fact]
         public void HoeTillsDirtAndTilledDirtTakesWater() {
             Programs.EnterOut();
             Loader.RegisterAssembly(typeof(GameContext).Assembly);

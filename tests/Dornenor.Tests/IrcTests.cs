@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using Dornenor.Core;
 using Xunit;
 
@@ -13,8 +14,8 @@ namespace Dornenor.Tests {
     /// </summary>
     public class IrcTests {
         /// <summary>Registration answered with numeric 221: the bridge joins its channel.</summary>
-        [LiveFact]
-        public void BridgeJoinsItsChannelWhenRegistrationCompletes() {
+        [Fact]
+        public async Task BridgeJoinsItsChannelWhenRegistrationCompletes() {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -22,8 +23,8 @@ namespace Dornenor.Tests {
             var bridge = (IDisposable)Activator.CreateInstance(type, "127.0.0.1", port, "farmbot", "#farm");
             try {
                 var accept = listener.AcceptTcpClientAsync();
-                Assert.True(accept.Wait(TimeSpan.FromSeconds(30)), "the bridge never connected");
-                using (var client = accept.Result) {
+                Assert.True(await Task.WhenAny(accept, Task.Delay(TimeSpan.FromSeconds(30))) == accept, "the bridge never connected");
+                using (var client = await accept) {
                     client.ReceiveTimeout = 20000;
                     var stream = client.GetStream();
                     var reader = new StreamReader(stream, Encoding.UTF8);

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -8,8 +10,10 @@ using Xunit.Sdk;
 
 namespace Dornenor.Tests {
     /// <summary>
-    /// A live test: a server program and a signed-in client on a busy machine. A run that fails is run
-    /// once more from a new server before the failure counts, as a player would try again.
+    /// A live test: a test that starts the server or client program, on a busy machine. A run that fails is
+    /// run once more from a new server before the failure counts, as a player would try again; the first
+    /// run's failure is told in a diagnostic message, which dotnet test prints (xunit.runner.json).
+    /// Tests that start no program are plain [Fact]s.
     /// </summary>
     [XunitTestCaseDiscoverer("Dornenor.Tests.LiveFactDiscoverer", "Dornenor.Tests")]
     [AttributeUsage(AttributeTargets.Method)]
@@ -42,7 +46,7 @@ namespace Dornenor.Tests {
                     held.Release();
                     return summary;
                 }
-                sink.OnMessage(new DiagnosticMessage("{0} failed once; running it again", DisplayName));
+                sink.OnMessage(new DiagnosticMessage("{0} failed once; running it again. The first run's failure:{1}", DisplayName, held.Failures()));
             }
         }
     }
@@ -59,6 +63,15 @@ namespace Dornenor.Tests {
         public bool QueueMessage(IMessageSinkMessage message) {
             lock (_messages) _messages.Add(message);
             return true;
+        }
+
+        /// <summary>The held failures' messages and stack traces, as a failed test shows them.</summary>
+        public string Failures() {
+            var text = new StringBuilder();
+            lock (_messages)
+                foreach (var failure in _messages.OfType<IFailureInformation>())
+                    text.AppendLine().AppendLine(string.Join(Environment.NewLine, failure.Messages)).Append(string.Join(Environment.NewLine, failure.StackTraces));
+            return text.ToString();
         }
 
         public void Release() {

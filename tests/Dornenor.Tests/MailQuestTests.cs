@@ -159,7 +159,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>The calendar data the server sends on join lists each festival with its days in the season.</summary>
-        [LiveFact]
+        [Fact]
         public void CalendarListsFestivalDays() {
             JoinedClient.ClientSideContext();
             var festivals = new FestivalDatabase();

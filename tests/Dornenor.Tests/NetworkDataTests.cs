@@ -10,7 +10,7 @@ namespace Dornenor.Tests {
     /// connection arrives whole, with its kind and blob, on the other.
     /// </summary>
     public class NetworkDataTests {
-        [LiveFact]
+        [Fact]
         public void PacketCrossesLoopbackBothWays() {
             Constants.PortNumber = Programs.FreePort();
             var server = new NetworkDataServer(true, false, null, null);

@@ -117,7 +117,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>The world folder rule: storage names that fail IsValidServername are refused and make no folder.</summary>
-        [LiveFact]
+        [Fact]
         public void InvalidStorageNamesAreRefused() {
             Programs.EnterOut();
             string root, path;
