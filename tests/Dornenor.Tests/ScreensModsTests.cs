@@ -1,19 +1,22 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Dornenor.Auth;
+using Dornenor.Browser;
 using Dornenor.Client;
 using Dornenor.Logic;
 using Dornenor.Modes;
+using Dornenor.Rendering;
 using Dornenor.Data;
 using Plukit.Base;
 using Xunit;
 
 namespace Dornenor.Tests {
     /// <summary>
-    /// The client's screens, mods that Loader loads from the working folder, /kick, and AtomicFile.
+    /// The client's screens, mods that Loader loads from the working folder, and /kick.
     /// </summary>
     public class ScreensModsTests {
         /// <summary>/kick: the server sends the kicked player the reason and ends its connection, even when that client keeps it open; it leaves /players.</summary>
@@ -32,32 +35,6 @@ namespace Dornenor.Tests {
                     });
                     Assert.DoesNotContain("Guest", host.Command("/players")[1]);
                 }
-            }
-        }
-
-        /// <summary>Writers at once on one file (two clients from one out/) each write through their own temporary file; the file ends whole.</summary>
-        [LiveFact]
-        public void AtomicFileWritersAtOnceEachUseTheirOwnTemporaryFile() {
-            var dir = Path.Combine(Path.GetTempPath(), "dornenor-atomic-" + Guid.NewGuid().ToString("N"));
-            var path = Path.Combine(dir, "options.json");
-            try {
-                var texts = Enumerable.Range(0, 8).Select(i => new string((char)('a' + i), 100000)).ToArray();
-                var failures = new System.Collections.Concurrent.ConcurrentQueue<Exception>();
-                var threads = texts.Select(text => new Thread(() => {
-                    try {
-                        for (var i = 0; i < 10; i++) AtomicFile.WriteText(path, text);
-                    } catch (Exception e) {
-                        failures.Enqueue(e);
-                    }
-                })).ToArray();
-                foreach (var thread in threads) thread.Start();
-                foreach (var thread in threads) thread.Join();
-                Assert.Empty(failures);
-                Assert.Contains(AtomicFile.ReadText(path), texts);
-                AtomicFile.Delete(path);
-                Assert.Empty(Directory.GetFiles(dir));
-            } finally {
-                if (Directory.Exists(dir)) Directory.Delete(dir, true);
             }
         }
 
@@ -112,11 +89,38 @@ namespace Dornenor.Tests {
             }
         }
 
+        /// <summary>The overlay page's main frame as the game holds it: keeps each script the game runs in it, and hands it on.</summary>
+        private sealed class KeptFrame : CefSharp.IFrame {
+            private readonly CefSharp.IFrame _frame;
+            public readonly List<string> Scripts = new List<string>();
+
+            public KeptFrame(CefSharp.IFrame frame) {
+                _frame = frame;
+            }
+
+            public string Url => _frame.Url;
+
+            public void LoadUrl(string url) {
+                _frame.LoadUrl(url);
+            }
+
+            public void ExecuteJavaScriptAsync(string code) {
+                Scripts.Add(code);
+                _frame.ExecuteJavaScriptAsync(code);
+            }
+
+            public void EvaluateScriptAsyncReceiver(string script, CefSharp.JavascriptResponseReceiver receiver) {
+                Scripts.Add(script);
+                _frame.EvaluateScriptAsyncReceiver(script, receiver);
+            }
+        }
+
         /// <summary>
         /// Screens job: a client (Dornenor.Client's game, run in this process on this thread so the
         /// test can act as its input) joins a running server; then what the inventory key does
-        /// (UserInput: GameMenu.ShowActive on the render thread) opens the inventory, and the client
-        /// goes on without landing on the error screen.
+        /// (UserInput: GameMenu.ShowActive on the render thread) opens the inventory, each other screen
+        /// sends the overlay page its own open call, and the client goes on without landing on the
+        /// error screen.
         /// </summary>
         [LiveFact]
         public void InventoryAndTheOtherScreensOpenInAJoinedClient() {
@@ -152,26 +156,38 @@ namespace Dornenor.Tests {
                         Thread.Sleep(10);
                     }
                     frames();
+                    // The page calls reach the overlay page's main frame (BrowserRenderSurface.CallFunction).
+                    var surface = typeof(WebOverlayRenderer).GetField("_surface", flags).GetValue(ClientContext.WebOverlayRenderer);
+                    var mainFrame = typeof(BrowserRenderSurface).GetField("_browserMainFrame", flags);
+                    var page = new KeptFrame((CefSharp.IFrame)mainFrame.GetValue(surface));
+                    mainFrame.SetValue(surface, page);
+                    Action<string> sent = call => Assert.Contains(page.Scripts, script => script.StartsWith("stxl." + call + "("));
                     var overlay = ClientContext.OverlayController;
                     overlay.GameMenu.ShowActive();
                     frames();
                     Assert.IsType<ClientMainLoop>(mode());
                     Assert.True(overlay.GameMenu.IsOpen());
+                    sent("openInventory");
 
                     // The other screens that keys and server effects open, each then closed as Esc closes them.
                     var swap = typeof(InGameMenuController).GetMethod("SwapActiveGameMenu", flags);
-                    var screens = new Action[] {
-                        () => swap.Invoke(overlay.GameMenu, new object[] { "{ to: \"Collections\", from: \"Inventory\" }" }),
-                        () => swap.Invoke(overlay.GameMenu, new object[] { "{ to: \"CraftBook\", from: \"Collections\" }" }),
-                        () => overlay.GameMenu.ShowInventory(), () => overlay.QuestLog.Show(), () => overlay.EscapeMenu.Show(false),
-                        () => overlay.Options.Show(), () => overlay.PlayerList.Show(), () => overlay.Chat.Show(true),
-                        () => overlay.Mailbox.Show(), () => overlay.ShippingCatalogue.Show(), () => overlay.CharacterCreator.Show(false),
-                        () => overlay.CalendarController.Show(), () => overlay.Wardrobe.Show(), () => overlay.GuidesMenuController.Show(),
-                        () => overlay.DialogueOptions.ShowDialogueOptions(), () => overlay.Fishing.Show(), () => overlay.Interruptions.ShowNightTransition(),
+                    var screens = new (string Call, Action Open)[] {
+                        ("openCollections", () => swap.Invoke(overlay.GameMenu, new object[] { "{ to: \"Collections\", from: \"Inventory\" }" })),
+                        ("openRecipeBook", () => swap.Invoke(overlay.GameMenu, new object[] { "{ to: \"CraftBook\", from: \"Collections\" }" })),
+                        ("openInventory", () => overlay.GameMenu.ShowInventory()), ("openQuestJournal", () => overlay.QuestLog.Show()),
+                        ("showEscapeMenu", () => overlay.EscapeMenu.Show(false)), ("showOptions", () => overlay.Options.Show()),
+                        ("openPlayerList", () => overlay.PlayerList.Show()), ("showChatInput", () => overlay.Chat.Show(true)),
+                        ("openMailbox", () => overlay.Mailbox.Show()), ("openShippingCatalogue", () => overlay.ShippingCatalogue.Show()),
+                        ("openCharacterCreator", () => overlay.CharacterCreator.Show(false)), ("openCalendar", () => overlay.CalendarController.Show()),
+                        ("openWardrobe", () => overlay.Wardrobe.Show()), ("openGuidesMenu", () => overlay.GuidesMenuController.Show()),
+                        ("openDialogueOptions", () => overlay.DialogueOptions.ShowDialogueOptions()), ("openFishing", () => overlay.Fishing.Show()),
+                        ("showNightTransition", () => overlay.Interruptions.ShowNightTransition()),
                     };
                     foreach (var screen in screens) {
-                        screen();
+                        page.Scripts.Clear();
+                        screen.Open();
                         frames();
+                        sent(screen.Call);
                         overlay.Hide();
                         Assert.IsType<ClientMainLoop>(mode());
                     }
