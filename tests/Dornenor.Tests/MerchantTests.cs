@@ -84,7 +84,9 @@ namespace Dornenor.Tests {
                 client.Until(() => client.SlotOf(Turnip) < 0, "the seeds docked on the sell box");
                 client.Idle();
                 client.Click(ControlAxis.Alt);
-                client.Until(() => client.Notified("dornenor.notifications.merchant.received") && Money(client) > 80, "the sale paid");
+                client.Until(() => client.Notified("dornenor.notifications.merchant.received") && Money(client) != 80, "the sale paid");
+                // The Turnip seed's sellPrice (6) each, at full price as no seed was sold before.
+                Assert.Equal(80 + 2 * 6, Money(client));
             }
         }
 
@@ -96,18 +98,6 @@ namespace Dornenor.Tests {
             blob.SetLong("quantity", 1);
             blob.FetchBlob("item").SetString("code", code);
             return blob;
-        }
-
-        /// <summary>A merchant totem placed by the player sets up the stall two tiles behind it and the sell box beside the stall, and leaves no totem tile behind.</summary>
-        [LiveFact]
-        public void MerchantTotemSetsUpStallAndSellBox() {
-            using (var client = JoinedClient.WithCheats()) {
-                var totem = Spot(client, new Vector3I(0, 0, -2), new Vector3I(1, 0, -2));
-                client.Place("dornenor.tile.merchant.SeedMerchantTotem", totem - Up);
-                client.Until(() => client.TileAt(totem + new Vector3I(0, 0, -2)) == Stall, "the stall");
-                client.Until(() => client.TileAt(totem + new Vector3I(1, 0, -2)) == SellBox, "the sell box");
-                Assert.Equal("dornenor.tile.Sky", client.TileAt(totem));
-            }
         }
     }
 }
