@@ -25,14 +25,6 @@ namespace Dornenor.Tests {
             return client.Player.FetchBlob("logic");
         }
 
-        /// <summary>True when the client's notification list holds one with this code.</summary>
-        private static bool Notified(JoinedClient client, string code) {
-            var list = Logic(client).FetchBlob("notifications");
-            for (var i = 0; i < list.GetLong("count", 0); i++)
-                if (list.FetchBlob(IntegerStrings.ToString(i)).GetString("code", "") == code) return true;
-            return false;
-        }
-
         /// <summary>How many inventory entries name this item code.</summary>
         private static int Holds(JoinedClient client, string itemCode) {
             var text = client.Player.FetchBlob("inventory").ToString();
@@ -61,7 +53,7 @@ namespace Dornenor.Tests {
         public void MailByCodeIsClaimedOnce() {
             using (var client = JoinedClient.WithCheats()) {
                 Assert.Equal("commands.success", client.Command("/checkMail")[0]);
-                client.Until(() => Notified(client, "dornenor.notifications.mail.NoMail"), "no-mail notification");
+                client.Until(() => client.Notified("dornenor.notifications.mail.NoMail"), "no-mail notification");
 
                 Assert.Equal("commands.mail.success", client.Command("/mailcode dornenor.mail.AchievementReward")[0]);
                 client.Until(() => Logic(client).GetLong("mailCount", 0) == 1, "mail");
@@ -93,22 +85,25 @@ namespace Dornenor.Tests {
             using (var client = JoinedClient.WithCheats()) {
                 Assert.Equal("commands.spawnItem.success", client.Command("/spawnitem dornenor.item.tool.Hoe")[0]);
                 client.Until(() => Holds(client, "dornenor.item.tool.Hoe") == 1, "hoe");
-                Assert.False(Notified(client, "dornenor.notifications.AchievementUnlocked"));
+                Assert.False(client.Notified("dornenor.notifications.AchievementUnlocked"));
 
                 client.Avatar(Action("dropItem", b => { b.SetLong("index", 0); b.SetLong("commandId", 1); }));
-                client.Until(() => Notified(client, "dornenor.notifications.AchievementUnlocked"), "achievement notification");
+                client.Until(() => client.Notified("dornenor.notifications.AchievementUnlocked"), "achievement notification");
 
                 Assert.Equal("commands.success", client.Command("/forceAchievement dornenor.achievement.ThrowBall")[0]);
                 Assert.Equal("commands.forceAchievement.noSuchAchievement", client.Command("/forceAchievement dornenor.achievement.Nothing")[0]);
             }
         }
 
-        /// <summary>/snow, /thunder and /sun each send the clients the weather they switch to.</summary>
+        /// <summary>
+        /// /sun sends the clients the season's sunny weather (its own pick, not SetWeather's, which
+        /// CommandTests' /weather rain takes); /snow first, so that the sunny weather comes from /sun.
+        /// </summary>
         [LiveFact]
-        public void WeatherCommandsReachTheClient() {
+        public void SunCommandSendsTheSeasonsSunnyWeather() {
             using (var client = JoinedClient.WithCheats()) {
                 var weather = BlobAllocator.Blob(true);
-                foreach (var change in new[] { new[] { "snow", "dornenor.weather.LightSnow" }, new[] { "thunder", "dornenor.weather.Thunderstorm" }, new[] { "sun", "dornenor.weather.Sunny.Spring" } }) {
+                foreach (var change in new[] { new[] { "snow", "dornenor.weather.LightSnow" }, new[] { "sun", "dornenor.weather.Sunny.Spring" } }) {
                     Assert.Equal("commands." + change[0] + ".success", client.Command("/" + change[0])[0]);
                     var watch = Stopwatch.StartNew();
                     while (weather.GetString("weather", "") != change[1]) {
@@ -125,7 +120,7 @@ namespace Dornenor.Tests {
         private static Blob CalendarUntil(JoinedClient client, long day, string notification) {
             Blob calendar = null;
             var watch = Stopwatch.StartNew();
-            while (calendar == null || !Notified(client, notification)) {
+            while (calendar == null || !client.Notified(notification)) {
                 Assert.True(watch.Elapsed.TotalSeconds < 60, "no day " + day + " with " + notification + ":\n" + client.Server.Output);
                 var packet = client.Next();
                 if (packet.Kind == DataPacketKind.CalendarUpdate && packet.Blob.GetLong("day") == day && packet.Blob.Contains("festivals"))
@@ -150,7 +145,7 @@ namespace Dornenor.Tests {
                 Assert.Equal(10, festival.FetchBlob("days").GetLong("0"));
 
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 48")[0]);
-                client.Until(() => Notified(client, "dornenor.notifications.festival.FestivalEnded"), "festival end");
+                client.Until(() => client.Notified("dornenor.notifications.festival.FestivalEnded"), "festival end");
             }
         }
     }
