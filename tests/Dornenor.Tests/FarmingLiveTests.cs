@@ -18,13 +18,6 @@ namespace Dornenor.Tests {
             return reply[1] + "#" + reply[4];
         }
 
-        /// <summary>A tile from /spawntile, placed on top of the ground tile.</summary>
-        private static void Place(JoinedClient client, string tile, Vector3I ground) {
-            Assert.Equal("commands.spawnTile.success", client.Command("/spawntile " + tile)[0]);
-            client.Until(() => client.SlotOf(tile) >= 0, tile + " placer");
-            Use(client, client.SlotOf(tile), ground, () => client.TileAt(ground + Up) == tile, tile + " placed");
-        }
-
         /// <summary>Reads (and tracks) packets until the condition holds or the seconds pass.</summary>
         private static bool Within(JoinedClient client, double seconds, Func<bool> done) {
             var watch = System.Diagnostics.Stopwatch.StartNew();
@@ -79,9 +72,9 @@ namespace Dornenor.Tests {
                 var groundA = client.Ground(2, 0);
                 var groundB = client.Ground(2, 2);
                 var groundW = client.Ground(2, -2);
-                Place(client, "dornenor.tile.dirt.Dirt", groundA);
-                Place(client, "dornenor.tile.dirt.Dirt", groundB);
-                Place(client, "dornenor.tile.ocean.OceanTile", groundW);
+                client.Place("dornenor.tile.dirt.Dirt", groundA);
+                client.Place("dornenor.tile.dirt.Dirt", groundB);
+                client.Place("dornenor.tile.ocean.OceanTile", groundW);
                 Vector3I a = groundA + Up, b = groundB + Up, water = groundW + Up;
 
                 foreach (var item in new[] { "dornenor.item.tool.Hoe", "dornenor.item.tool.WateringCan", Seeds("dornenor.plant.crop.Turnip"), Seeds("dornenor.crop.Lettuce") })

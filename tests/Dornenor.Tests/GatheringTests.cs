@@ -54,22 +54,13 @@ namespace Dornenor.Tests {
             Holds(client, code);
         }
 
-        /// <summary>Places the tile on top of the tile at, with a placer from /spawntile; returns where it went.</summary>
-        private static Vector3I Place(JoinedClient client, string tile, Vector3I on) {
-            Take(client, "/spawntile", tile);
-            Use(client, on);
-            client.Until(() => client.SlotOf(tile) < 0, tile + " placed");
-            client.Idle();
-            return on + new Vector3I(0, 1, 0);
-        }
-
         /// <summary>Fishing: a cast onto the ground finds no fish (noFish); a cast onto water hooks one, the reel game's Show reaches the client, and its success answer lands the fish in the inventory.</summary>
         [LiveFact]
         public void RodCatchesAFishInWaterAndNothingOnLand() {
             using (var client = new JoinedClient(JoinedClient.DryLand)) {
                 client.Command("/enablecheats");
                 var ground = client.Ground(2, 0);
-                var water = Place(client, "dornenor.tile.ocean.OceanTile", ground);
+                var water = client.Place("dornenor.tile.ocean.OceanTile", ground);
                 Assert.Equal("dornenor.tile.ocean.OceanTile", client.TileAt(water));
                 Take(client, "/spawnitem", "dornenor.item.tool.FishingRod");
 
@@ -100,7 +91,7 @@ namespace Dornenor.Tests {
         public void NetCatchesTheButterfly() {
             using (var client = new JoinedClient(JoinedClient.DryLand)) {
                 client.Command("/enablecheats");
-                var butterfly = Place(client, "dornenor.tile.gatherable.Butterfly", client.Ground(2, 0));
+                var butterfly = client.Place("dornenor.tile.gatherable.Butterfly", client.Ground(2, 0));
                 // The tile's state brings its bug (BugEntityLogic, at the tile); the net catches only a bug that is there.
                 client.Subscribe(butterfly);
                 Blob bug;
@@ -116,7 +107,7 @@ namespace Dornenor.Tests {
         public void SmokedApiaryGivesHoney() {
             using (var client = new JoinedClient(JoinedClient.DryLand)) {
                 client.Command("/enablecheats");
-                var apiary = Place(client, "dornenor.tile.gatherable.Apiary", client.Ground(2, 0));
+                var apiary = client.Place("dornenor.tile.gatherable.Apiary", client.Ground(2, 0));
                 foreach (var helper in new[] { "dornenor.item.gatherable.QueenBee", "dornenor.item.gatherable.WorkerBee", "dornenor.item.tool.Smoker", "dornenor.item.gatherable.HoneyJar" }) {
                     Take(client, "/spawnitem", helper);
                     Use(client, apiary);
@@ -133,10 +124,10 @@ namespace Dornenor.Tests {
         public void TreeShakenAndChoppedBoulderMinedFlowerPicked() {
             using (var client = new JoinedClient(JoinedClient.DryLand)) {
                 client.Command("/enablecheats");
-                var dirt = Place(client, "dornenor.tile.dirt.Dirt", client.Ground(2, 0));
-                var tree = Place(client, "dornenor.tile.tree.AppleTree", dirt);
-                var boulder = Place(client, "dornenor.tile.gatherable.Boulder", client.Ground(-2, 0));
-                var flower = Place(client, "dornenor.plant.flower.Bluebell", client.Ground(0, 2));
+                var dirt = client.Place("dornenor.tile.dirt.Dirt", client.Ground(2, 0));
+                var tree = client.Place("dornenor.tile.tree.AppleTree", dirt);
+                var boulder = client.Place("dornenor.tile.gatherable.Boulder", client.Ground(-2, 0));
+                var flower = client.Place("dornenor.plant.flower.Bluebell", client.Ground(0, 2));
                 var feet = client.Feet();
                 client.Subscribe((from i in Enumerable.Range(0, 27) select feet + new Vector3I(i % 3 * 8 - 8, i / 3 % 3 * 8 - 8, i / 9 * 8 - 8)).ToArray());
 

@@ -46,7 +46,7 @@ namespace Dornenor.Tests {
 
         /// <summary>The crate placed by the player on dry ground beside it is the player's (shipping.Claimed).</summary>
         private static Vector3I PlaceCrate(JoinedClient client) {
-            // The player sometimes starts in the sea, whose top tile takes no placement, or beside a slope.
+            // The first ground beside the player that is dry land with open air above takes the crate.
             var ground = new[] { 2, -2, 3, -3 }.SelectMany(d => new[] { client.Ground(d), client.Ground(0, d) })
                 .First(at => client.TileAt(at) != "dornenor.tile.ocean.OceanTile" && client.TileAt(at + Up) == "dornenor.tile.Sky");
             client.Place(Crate, ground);
