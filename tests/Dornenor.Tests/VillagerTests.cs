@@ -234,10 +234,13 @@ namespace Dornenor.Tests {
                 Assert.Equal("dornenor.tile.ocean.OceanTile", client.TileAt(client.Place("dornenor.tile.ocean.OceanTile", around[0])));
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 4")[0]);
 
-                // Its greeting or its quest question both end on their second option (bye, not now).
-                Talk(client, villager);
+                // Its greeting or its quest question (the nights may have given it a quest) both end on
+                // their second option: bye, or not now.
+                var line = Talk(client, villager);
+                var greeting = line == "dornenor.dialogue.FarmFan.Introduction.line:hello";
+                if (!greeting) Assert.Equal("dornenor.dialogue.FarmFan.Quest.line:ask", line);
                 Wait(client, () => client.Player.FetchBlob("logic").FetchBlob("dialogueOptions").GetLong("count", 0) == 2, "dialogue options");
-                Choose(client, villager, 1);
+                Assert.Equal(greeting ? "dornenor.dialogue.FarmFan.Introduction.line:bye" : "dornenor.dialogue.FarmFan.Quest.line:later", Choose(client, villager, 1));
                 client.Click(ControlAxis.Alt); // past the last line: the talk is over
                 Wait(client, () => Say(client, villager).ToString().Contains("dornenor.emote.FishingRod.cast"), "the villager's cast");
             }
