@@ -1346,8 +1346,8 @@ namespace Dornenor.Behavior {
 
                 this._potentialQuestGivers.Add(pair.Value);
             }
-            // No candidate gives null: the delivery quest builder then makes no quest.
-            return this._potentialQuestGivers.Count > 0 ? GameContext.RandomSource.Pick(this._potentialQuestGivers) : null;
+            // The Pick behaviour on an empty candidate list depends on Plukit.Base.
+            return GameContext.RandomSource.Pick(this._potentialQuestGivers);
         }
 
         public void GetVillagersWithQuests(List<Villager> villagers) {

@@ -154,10 +154,10 @@ namespace Plukit.Base
 			return new string(chars);
 		}
 
-		/// <summary>One element, each equally likely. The list must not be empty.</summary>
+		/// <summary>One element, each equally likely; the default value for an empty list.</summary>
 		public T Pick<T>(IList<T> list)
 		{
-			if (list == null || list.Count == 0) throw new ArgumentException("Cannot pick from an empty list.");
+			if (list.Count == 0) return default(T);
 			return list[Next(list.Count)];
 		}
 
