@@ -65,14 +65,14 @@ namespace Dornenor.Activities
         public override void Setup(IDirectorUniverseFacade facade)
         {           
             var v = ServerContext.VillageDirector.Village.GetVillager(Giver);
-            // A giver not yet in the world, or no waypoint away from it, leaves nowhere to drop the item.
+            // A giver spawned at the previous night has no entity until the universe adds it; a night
+            // that comes before then (two quick /advanceTime) leaves no position to pick a waypoint from.
             if (v.EntityLogic == null) return;
             var waypoint = v.Village.WaypointManager.PathFinder.FindRandomWaypoint(
                 v,
                 WaypointDatabase.Any,
                 false,
                 true);
-            if (waypoint == null) return;
             var position = waypoint.Position;
             facade.SpawnDroppedItem(
                 v.Entity(),
