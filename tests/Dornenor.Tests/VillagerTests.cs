@@ -15,14 +15,15 @@ namespace Dornenor.Tests {
     /// </summary>
     public class VillagerTests {
         /// <summary>
-        /// Seed 1 builds the spawn village's centre (the TownHall totem and a ChillSpot waypoint)
-        /// near -15,-4,8; the player goes there, so its chunks load, and passes nights until the
-        /// static villager has arrived at the waypoint; /tpVillagerHere then brings it over.
+        /// Seed 1 builds the spawn village's centre (the TownHall totem at -37,-4,9 and ChillSpot
+        /// waypoints at -34,-4,9 and -22,-4,9, on the sea floor); the player goes there, so its chunks
+        /// load, and passes nights until the static villager has arrived at a waypoint; /tpVillagerHere
+        /// then brings it over.
         /// </summary>
         private static long ArrivedVillager(JoinedClient client) {
             Assert.Equal("commands.enablecheats.success", client.Command("/enablecheats")[0]);
             Assert.Equal("commands.novillagerbyname", client.Command("/tpVillagerHere FarmFan")[0]);
-            Assert.Equal("commands.teleport.success", client.Command("/teleport -15,2,8")[0]);
+            Assert.Equal("commands.teleport.success", client.Command("/teleport -28,2,16")[0]);
             Programs.WaitFor(() => {
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
                 Pause(client, 1);
@@ -198,6 +199,50 @@ namespace Dornenor.Tests {
 
                 Assert.Equal("commands.completeQuest.success", client.Command("/completeQuest dornenor.quest.FarmFanTurnips FarmFan")[0]);
                 client.Until(() => journal().OrderedQuests.Any(q => q.QuestCode == "dornenor.quest.FarmFanTurnips.quest" && q.Complete), "journal quest complete");
+            }
+        }
+
+        /// <summary>
+        /// The lost-item quest: on a night that gives FarmFan this quest (its kind is drawn each night,
+        /// and a given quest keeps FarmFan out of the next night's draw) the lost turnip is dropped at a
+        /// village waypoint away from FarmFan. The player accepts the quest, goes to the turnip
+        /// (/teleport) and walking near it takes it up; the next talk takes it back and completes the
+        /// daily quest.
+        /// </summary>
+        [LiveFact]
+        public void LostItemIsFoundAtAWaypointAndBroughtBack() {
+            using (var client = new JoinedClient(JoinedClient.DryLand)) {
+                var villager = ArrivedVillager(client);
+                // The village square's chunks (x -40 to -9, z 0 to 23, the sea floor), as the client
+                // subscribes to those it shows: their entities reach it.
+                client.Subscribe((from x in Enumerable.Range(-5, 4) from z in Enumerable.Range(0, 3) select new Vector3I(x * 8, -4, z * 8)).ToArray());
+                const string turnip = "dornenor.item.crop.Turnip";
+                Func<long> lost = () => client.Entities.Where(e => e.Value.FetchBlob("logic").FetchBlob("item").GetString("code", "") == turnip).Select(e => e.Key).FirstOrDefault();
+                var nights = 0;
+                while (lost() == 0) {
+                    Assert.True(++nights <= 40, "no lost item after 40 nights");
+                    Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
+                    Pause(client, 1);
+                    Wake(client);
+                    Pause(client, 1);
+                }
+                const string quest = "dornenor.dialogue.FarmFan.Quest.";
+                Assert.Equal(quest + "line:ask", Talk(client, villager));
+                Assert.Equal(quest + "line:accepted", Choose(client, villager, 0));
+                Assert.Equal(-1, client.SlotOf(turnip));
+
+                var at = client.Entities[lost()].FetchBlob("physics").FetchBlob("position").GetVector3D();
+                Teleport(client, Vector3I.QhFloor(at) + new Vector3I(0, 1, 0));
+                client.Until(() => client.SlotOf(turnip) >= 0, "the lost turnip picked up");
+
+                Pause(client, 1.5); // DialogueFinishDelay: a talk right after the end is ignored
+                Assert.Equal(quest + "line:done", Talk(client, villager));
+                client.Until(() => client.SlotOf(turnip) < 0, "turnip handed over");
+                var journal = new PlayerJournalClient();
+                client.Until(() => {
+                    journal.Restore(client.Player.FetchBlob("logic").FetchBlob("journal"));
+                    return journal.Dailies.Count == 1 && journal.Dailies[0].Complete;
+                }, "daily quest complete");
             }
         }
 
