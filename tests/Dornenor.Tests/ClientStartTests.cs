@@ -1,7 +1,13 @@
+using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using Dornenor.Auth;
 using Dornenor.Client;
+using Dornenor.Data;
+using Dornenor.Logic;
 using Dornenor.Modes;
 using Plukit.Base;
 using Xunit;
@@ -12,10 +18,12 @@ namespace Dornenor.Tests {
     /// with -start it starts its own local server through LocalServerManager and joins that.
     /// </summary>
     public class ClientStartTests {
-        private static void WaitForPlayer(Programs.Running client) {
+        /// <param name="step">Run while waiting, e.g. another player's avatar step.</param>
+        private static void WaitForPlayer(Programs.Running client, Action step = null) {
             var watch = System.Diagnostics.Stopwatch.StartNew();
             while (!Regex.IsMatch(client.Output, "Now controlling entity: [1-9]")) {
                 Assert.True(watch.Elapsed.TotalSeconds < 120 && !client.HasExited, "the client never controlled its player:\n" + client.Output);
+                if (step != null) step();
                 System.Threading.Thread.Sleep(50);
             }
         }
@@ -68,6 +76,57 @@ namespace Dornenor.Tests {
             } finally {
                 var world = Path.Combine(Programs.Root, "LocalContent", storage);
                 if (Directory.Exists(world)) Directory.Delete(world, true);
+            }
+        }
+
+        /// <summary>
+        /// The client beside another player at play: a second player (signed in as JoinedClient is, made an
+        /// operator by the world's owner) says a line, places a clay block and digs it out with the shovel, and
+        /// a night passes. The client draws that player's effects and sounds and the night overlay, and stays
+        /// in the world: still running, no critical exception, its player still on the server.
+        /// </summary>
+        [LiveFact]
+        public void ClientStaysInTheWorldBesideAnotherPlayer() {
+            const string clay = "dornenor.tile.block.Clay", shovel = "dornenor.item.tool.Shovel";
+            using (var owner = JoinedClient.WithCheats(JoinedClient.DryLand)) {
+                var port = Regex.Match(owner.Server.Output, @"Listening on : [0-9.]+:(\d+)").Groups[1].Value;
+                using (var client = new Programs.Running("Dornenor.Client.exe", "-disableSteam -connect 127.0.0.1:" + port)) {
+                    WaitForPlayer(client, () => owner.Avatar());
+                    using (var player = new JoinedClient(owner, "Guest")) {
+                        Assert.Equal("commands.op.success", owner.Command("/op Guest")[0]);
+                        owner.Connection.Dispose();
+                        player.Send("Hello there!");
+                        var block = player.Place(clay, player.Ground(2));
+                        Assert.Equal("commands.spawnItem.success", player.Command("/spawnitem " + shovel)[0]);
+                        player.Until(() => player.SlotOf(shovel) >= 0, shovel);
+                        player.Slot = player.SlotOf(shovel);
+                        player.Aim(block);
+                        // A press during the placing action's end animation restarts that action: press until the shovel digs.
+                        var digging = new Stopwatch();
+                        player.Until(() => {
+                            if (player.SlotOf(clay) >= 0) return true;
+                            if (!digging.IsRunning || digging.Elapsed.TotalSeconds > 3) { player.Click(ControlAxis.Main); digging.Restart(); }
+                            return false;
+                        }, "clay placer back");
+                        Assert.Equal("commands.advanceTime.success", player.Command("/advanceTime 24")[0]);
+                        // The client gets the night transition as this player does, then shows its overlay.
+                        for (var night = false; !night; ) {
+                            var packet = player.Next();
+                            night = packet.Kind == DataPacketKind.InterruptionUpdate && packet.Blob.GetBool("transition");
+                            packet.Recycle();
+                        }
+                        var watch = Stopwatch.StartNew();
+                        player.Until(() => watch.Elapsed.TotalSeconds > 5, "the client through the night");
+                        player.Wake();
+                        Assert.False(client.HasExited || client.Output.Contains("Critical exception"), client.Output);
+                        Assert.Contains("<Guest>Hello there!", client.Output);
+                        string name;
+                        using (var auth = new ClientAuth(Programs.Root)) name = auth.Username;
+                        // The owner has left: the client's player and this one are the server's players.
+                        var players = player.Command("/players")[1].Split(new[] { ", " }, StringSplitOptions.None);
+                        Assert.Equal(new[] { "Guest", name }.OrderBy(n => n), players.OrderBy(n => n));
+                    }
+                }
             }
         }
     }
