@@ -75,7 +75,7 @@ namespace Dornenor.Tests {
         /// </summary>
         [LiveFact]
         public void CowFromACrateIsFedPettedAndMilkedNextDay() {
-            using (var client = JoinedClient.WithCheats()) {
+            using (var client = JoinedClient.WithCheats(JoinedClient.DryLand)) {
                 View(client);
                 client.Aim(client.Ground(2));
                 Hold(client, "/spawntile dornenor.tile.farmAnimals.CowCrate", "dornenor.tile.farmAnimals.CowCrate");
@@ -119,7 +119,7 @@ namespace Dornenor.Tests {
         [LiveFact]
         public void PetHousesGiveDogsThatFollowAndBringGifts() {
             const int dogCount = 12;
-            using (var client = JoinedClient.WithCheats()) {
+            using (var client = JoinedClient.WithCheats(JoinedClient.DryLand)) {
                 View(client);
                 var start = client.Feet();
                 Hold(client, "/spawnitem {\\\"kind\\\":\\\"dornenor.item.PetTotem\\\",\\\"tile\\\":\\\"dornenor.tile.pets.DogHouse\\\",\\\"petType\\\":\\\"dornenor.pet.Dog\\\",\\\"stats\\\":{\\\"mood\\\":6,\\\"affection\\\":2},\\\"quantity\\\":" + dogCount + "}", "dornenor.item.PetTotem");
@@ -161,11 +161,17 @@ namespace Dornenor.Tests {
                 Assert.All(dogs, dog => Assert.Equal(7, Stat(client, dog, "mood")));
 
                 // Nine tiles east of the first dog: beyond PetFollowMinFollowDistance (7), within its maxFollowDistance (16).
+                // A following dog that runs into a house or another dog for a second stops following (FollowPetEntityBehaviour),
+                // so any petted dog that follows and comes 2 tiles closer counts.
                 var dogAt = Position(client.Entities[dogs[0]]);
                 Teleport(client, new Vector3I((int)Math.Floor(dogAt.X) + 9, start.Y, (int)Math.Floor(dogAt.Z)));
-                client.Until(() => Behaviour(client, dogs[0]) == "dornenor.petBehaviour.Follow", "the dog following");
-                var distance = (Position(client.Entities[dogs[0]]) - Position(client.Player)).Length();
-                client.Until(() => (Position(client.Entities[dogs[0]]) - Position(client.Player)).Length() < distance - 2, "the dog coming after the player");
+                Func<long, double> distance = dog => client.Entities.ContainsKey(dog) ? (Position(client.Entities[dog]) - Position(client.Player)).Length() : double.MaxValue;
+                var before = dogs.ToDictionary(dog => dog, distance);
+                var following = new System.Collections.Generic.HashSet<long>();
+                client.Until(() => {
+                    following.UnionWith(dogs.Where(dog => Behaviour(client, dog) == "dornenor.petBehaviour.Follow"));
+                    return following.Any(dog => distance(dog) < before[dog] - 2);
+                }, "a dog following the player");
 
                 // Thirty tiles west, beyond every dog's follow distance, the player spends the night.
                 Teleport(client, start - new Vector3I(30, 0, 0));

@@ -65,7 +65,7 @@ namespace Dornenor.Tests {
         [LiveFact]
         public void DockedIngredientsCraftIntoTheProduct() {
             const string station = "dornenor.tile.crafting.CraftingStation";
-            using (var client = new JoinedClient()) {
+            using (var client = new JoinedClient(JoinedClient.DryLand)) {
                 client.Command("/enablecheats");
                 PlaceStation(client, station);
                 Assert.Equal("commands.giveRecipeItems.success", client.Command("/giveRecipeItems dornenor.recipe.crafting.Post")[0]);
@@ -99,7 +99,7 @@ namespace Dornenor.Tests {
         [LiveFact]
         public void DockedIngredientCooksIntoTheDish() {
             const string station = "dornenor.tile.crafting.CookingStation";
-            using (var client = new JoinedClient()) {
+            using (var client = new JoinedClient(JoinedClient.DryLand)) {
                 client.Command("/enablecheats");
                 PlaceStation(client, station);
                 Assert.Equal("commands.giveRecipeItems.success", client.Command("/giveRecipeItems dornenor.recipe.crafting.FriedEgg")[0]);
@@ -116,7 +116,7 @@ namespace Dornenor.Tests {
         /// <summary>Recipe book: a new player knows the starter Plank; reading the Post scroll (Main) learns Post, notifies and uses the scroll up; /giveallrecipes teaches the cooking recipe too.</summary>
         [LiveFact]
         public void RecipesUnlockAndReachTheClient() {
-            using (var client = new JoinedClient()) {
+            using (var client = new JoinedClient(JoinedClient.DryLand)) {
                 client.Until(() => Learnt(client, "crafting", 0, "dornenor.recipe.crafting.Plank") == 1, "starter Plank recipe");
                 client.Command("/enablecheats");
                 Assert.Equal("commands.spawnItem.success", client.Command("/spawnitem {\\\"kind\\\":\\\"dornenor.item.Recipe\\\",\\\"recipe\\\":\\\"dornenor.recipe.crafting.Post\\\"}")[0]);

@@ -68,7 +68,7 @@ namespace Dornenor.Tests {
         /// </summary>
         [LiveFact]
         public void CropGrowsDayByDayFromHoeToHarvest() {
-            using (var client = JoinedClient.WithCheats()) {
+            using (var client = JoinedClient.WithCheats(JoinedClient.DryLand)) {
                 var groundA = client.Ground(2, 0);
                 var groundB = client.Ground(2, 2);
                 var groundW = client.Ground(2, -2);

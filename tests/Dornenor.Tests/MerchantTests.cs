@@ -43,7 +43,7 @@ namespace Dornenor.Tests {
         /// </summary>
         [LiveFact]
         public void MerchantArrivesOnItsDayAndTradesAtItsStall() {
-            using (var client = JoinedClient.WithCheats()) {
+            using (var client = JoinedClient.WithCheats(JoinedClient.DryLand)) {
                 // The merchant's totem goes in front of the VIP totem (its frontSide), the stall two behind that.
                 var vip = Spot(client, new Vector3I(0, 0, 1), new Vector3I(0, 0, -1), new Vector3I(1, 0, -1));
                 var stall = vip + new Vector3I(0, 0, -1);

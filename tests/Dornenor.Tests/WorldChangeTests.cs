@@ -30,7 +30,7 @@ namespace Dornenor.Tests {
         /// <summary>Place: the tile appears where the player aimed, the other player receives the change, /tileAt reads it.</summary>
         [LiveFact]
         public void PlacedTileReachesTheOtherPlayer() {
-            using (var host = new JoinedClient())
+            using (var host = new JoinedClient(JoinedClient.DryLand))
             using (var guest = new JoinedClient(host, "Guest")) {
                 host.Command("/enablecheats");
                 host.Aim(host.Ground(2));
@@ -45,7 +45,7 @@ namespace Dornenor.Tests {
         [LiveFact]
         public void ShovelledTileIsRemovedAndGivesItsItem() {
             const string clay = "dornenor.tile.block.Clay";
-            using (var client = new JoinedClient()) {
+            using (var client = new JoinedClient(JoinedClient.DryLand)) {
                 client.Command("/enablecheats");
                 client.Aim(client.Ground(2));
                 client.Subscribe(client.Adjacent);
@@ -77,7 +77,7 @@ namespace Dornenor.Tests {
             var storage = "Placed" + Programs.FreePort();
             try {
                 Vector3I placed;
-                using (var client = new JoinedClient("", storage)) {
+                using (var client = new JoinedClient(JoinedClient.DryLand, storage)) {
                     client.Command("/enablecheats");
                     client.Aim(client.Ground(2));
                     Place(client, Dirt);
@@ -85,7 +85,7 @@ namespace Dornenor.Tests {
                     client.Connection.Dispose();
                     client.Server.WaitFor("Server stopped.", 60);
                 }
-                using (var client = new JoinedClient("", storage))
+                using (var client = new JoinedClient(JoinedClient.DryLand, storage))
                     Assert.Equal(Dirt, client.TileAt(placed));
             } finally {
                 JoinedClient.DeleteWorld(storage);
@@ -95,7 +95,7 @@ namespace Dornenor.Tests {
         /// <summary>Pick up: an item the player dropped (dropItem) is taken back with the hands (Alt on the item), with an itemReceived notification.</summary>
         [LiveFact]
         public void DroppedItemIsPickedUpWithTheHands() {
-            using (var client = new JoinedClient()) {
+            using (var client = new JoinedClient(JoinedClient.DryLand)) {
                 client.Command("/enablecheats");
                 var feet = client.Feet();
                 client.Subscribe(Enumerable.Range(0, 9).Select(i => feet + new Vector3I(i % 3 * 8 - 8, 0, i / 3 * 8 - 8)).ToArray());
@@ -118,7 +118,7 @@ namespace Dornenor.Tests {
         /// <summary>Coins: /spawncoins drops petal coins that the player picks up into its currency.</summary>
         [LiveFact]
         public void SpawnedCoinsArePickedUpIntoCurrency() {
-            using (var client = new JoinedClient()) {
+            using (var client = new JoinedClient(JoinedClient.DryLand)) {
                 client.Command("/enablecheats");
                 var before = client.Player.FetchBlob("inventory").GetLong("currency", 0);
                 Assert.Equal("commands.spawnCoins.success", client.Command("/spawncoins 25")[0]);
@@ -129,7 +129,7 @@ namespace Dornenor.Tests {
         /// <summary>Emote: /emote wave plays dornenor.emote.Wave on the player, and the other player sees it.</summary>
         [LiveFact]
         public void WaveIsSeenByTheOtherPlayer() {
-            using (var host = new JoinedClient())
+            using (var host = new JoinedClient(JoinedClient.DryLand))
             using (var guest = new JoinedClient(host, "Guest")) {
                 guest.Until(() => guest.Entities.ContainsKey(host.PlayerId), "the host's player");
                 Assert.Equal("", host.Command("/emote wave")[0]);
