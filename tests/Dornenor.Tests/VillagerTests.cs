@@ -104,8 +104,9 @@ namespace Dornenor.Tests {
             return Say(client, villager).GetString("sayText", "");
         }
 
-        /// <summary>Picks a dialogue option as the dialogue screen sends it; returns the line that follows.</summary>
+        /// <summary>Picks a dialogue option as the dialogue screen sends it, once the screen shows the options; returns the line that follows.</summary>
         private static string Choose(JoinedClient client, long villager, int choice) {
+            Wait(client, () => client.Player.FetchBlob("logic").FetchBlob("dialogueOptions").GetLong("count", 0) > choice, "dialogue options");
             var after = Say(client, villager).GetLong("sayTimestep", 0);
             client.Avatar(Act("dialogueSelection", b => b.SetLong("choice", choice)));
             return Line(client, villager, after);
