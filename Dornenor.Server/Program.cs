@@ -65,10 +65,12 @@ namespace Dornenor.Server {
                 ServerContext.Initialize(true, false, storage);
                 Allocator.SetMode(true);
 
-                ServerMainLoop loop = new ServerMainLoop(creative, name, null, seed, isLocal, 0, null, worldSize, farmCount, dornenorNetAddress, steamNetworking);
-                // A local server listens on the loopback interface only.
+                // A local server listens on the loopback interface only. It listens before the world
+                // loads: a client that started it connects after a fixed 3 s
+                // (DornenorGame.StartSinglePlayerImmediate), and its connection waits in the queue.
                 NetworkDataServer network = new NetworkDataServer(isLocal, steamNetworking, dornenorNetAddress, null);
                 network.Start();
+                ServerMainLoop loop = new ServerMainLoop(creative, name, null, seed, isLocal, 0, null, worldSize, farmCount, dornenorNetAddress, steamNetworking);
 
                 bool hadConnection = false;
                 DateTime emptySince = DateTime.UtcNow;

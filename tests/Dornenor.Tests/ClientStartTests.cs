@@ -16,7 +16,10 @@ namespace Dornenor.Tests {
     /// <summary>
     /// Dornenor.Client.exe as the README starts it: it joins a running server with -connect, and
     /// with -start it starts its own local server through LocalServerManager and joins that.
+    /// They run alone, after the other tests: the client connects to the server it started after a
+    /// fixed 3 s (DornenorGame.StartSinglePlayerImmediate), about the time a server takes to listen.
     /// </summary>
+    [Collection(nameof(ClientStartTests))]
     public class ClientStartTests {
         /// <param name="step">Run while waiting, e.g. another player's avatar step.</param>
         private static void WaitForPlayer(Programs.Running client, Action step = null) {
@@ -130,4 +133,7 @@ namespace Dornenor.Tests {
             }
         }
     }
+
+    [CollectionDefinition(nameof(ClientStartTests), DisableParallelization = true)]
+    public class ClientStartTestsAlone { }
 }
