@@ -77,8 +77,17 @@ namespace Dornenor.Tests {
                     Assert.True(Directory.Exists(Path.Combine(Programs.Root, "LocalContent", storage)));
                 }
             } finally {
+                // The local server saves the world and stops once its player has gone: deleting races that save.
                 var world = Path.Combine(Programs.Root, "LocalContent", storage);
-                if (Directory.Exists(world)) Directory.Delete(world, true);
+                Programs.WaitFor(() => {
+                    try {
+                        if (Directory.Exists(world)) Directory.Delete(world, true);
+                        return "";
+                    } catch (IOException) {
+                        System.Threading.Thread.Sleep(500);
+                        return null;
+                    }
+                });
             }
         }
 
