@@ -16,8 +16,8 @@ namespace Dornenor.Tests {
     /// <summary>
     /// Dornenor.Client.exe as the README starts it: it joins a running server with -connect, and
     /// with -start it starts its own local server through LocalServerManager and joins that.
-    /// They run alone, after the other tests: the client connects to the server it started after a
-    /// fixed 3 s (DornenorGame.StartSinglePlayerImmediate), about the time a server takes to listen.
+    /// Their collection runs with parallelization off: the client connects to the server it started
+    /// after a fixed 3 s (DornenorGame.StartSinglePlayerImmediate), not far from the time a server takes to listen.
     /// </summary>
     [Collection(nameof(ClientStartTests))]
     public class ClientStartTests {
