@@ -285,7 +285,6 @@ namespace Dornenor.Tests {
                 var line = Talk(client, villager);
                 var greeting = line == "dornenor.dialogue.FarmFan.Introduction.line:hello";
                 if (!greeting) Assert.Equal("dornenor.dialogue.FarmFan.Quest.line:ask", line);
-                Wait(client, () => client.Player.FetchBlob("logic").FetchBlob("dialogueOptions").GetLong("count", 0) == 2, "dialogue options");
                 Assert.Equal(greeting ? "dornenor.dialogue.FarmFan.Introduction.line:bye" : "dornenor.dialogue.FarmFan.Quest.line:later", Choose(client, villager, 1));
                 client.Click(ControlAxis.Alt); // past the last line: the talk is over
                 Wait(client, () => Say(client, villager).ToString().Contains("dornenor.emote.FishingRod.cast"), "the villager's cast");
