@@ -1,0 +1,66 @@
+using System;
+using System.Diagnostics;
+using Dornenor.Logic;
+using Plukit.Base;
+using Xunit;
+
+namespace Dornenor.Tests {
+    /// <summary>One server for the jobs below (each on its own spot beside the spawn).</summary>
+    public sealed class ToolUnlockCookingWorld : IDisposable {
+        internal readonly JoinedClient Client = JoinedClient.WithCheats(JoinedClient.DryLand);
+        public void Dispose() { Client.Dispose(); }
+    }
+
+    /// <summary>
+    /// Charged tool swings, item unlocks and the cutting and stirring stations, live: the player gets the
+    /// things with /spawnitem or /spawntile and uses them with Main or Alt; the result is read from what the
+    /// server sends back.
+    /// </summary>
+    public class ToolUnlockCookingTests : IClassFixture<ToolUnlockCookingWorld> {
+        private readonly JoinedClient _client;
+
+        public ToolUnlockCookingTests(ToolUnlockCookingWorld world) { _client = world.Client; }
+
+        /// <summary>Takes the item in hand: the avatar state names its slot until the server shows it active.</summary>
+        private void Take(string code) {
+            if (_client.SlotOf(code) < 0) Assert.Equal("commands.spawnItem.success", _client.Command("/spawnitem " + code)[0]);
+            _client.Until(() => _client.SlotOf(code) >= 0, code);
+            _client.Slot = _client.SlotOf(code);
+            var step = Stopwatch.StartNew();
+            _client.Until(() => {
+                if (step.ElapsedMilliseconds > 50) { _client.Avatar(); step.Restart(); }
+                return _client.Player.FetchBlob("inventory").GetLong("index", -1) == _client.Slot;
+            }, "slot " + _client.Slot);
+        }
+
+        /// <summary>
+        /// Hoe, axe, pickaxe and shovel, each held on Main on its target until the server shows the third charge
+        /// stage (chargeLoop3, after the charge1-3 emotes), then released: the player plays the full charge's swing (charge3Swing, the shovel's
+        /// charge3SwingDown), and the server logs no unknown emote.
+        /// </summary>
+        [LiveFact]
+        public void ToolsSwingAtFullCharge() {
+            var dirt = _client.Place("dornenor.tile.dirt.Dirt", _client.Ground(3));
+            var tree = _client.Place("dornenor.tile.tree.AppleTree", _client.Place("dornenor.tile.dirt.Dirt", _client.Ground(-3)));
+            var boulder = _client.Place("dornenor.tile.gatherable.Boulder", _client.Ground(0, 3));
+            var clay = _client.Place("dornenor.tile.block.Clay", _client.Ground(0, -3));
+            foreach (var job in new[] { Tuple.Create("Hoe", dirt, "Swing"), Tuple.Create("Axe", tree, "Swing"),
+                    Tuple.Create("Pickaxe", boulder, "Swing"), Tuple.Create("Shovel", clay, "SwingDown") }) {
+                Take("dornenor.item.tool." + job.Item1);
+                _client.Aim(job.Item2);
+                _client.Idle();
+                var swing = "dornenor.emote." + job.Item1 + ".charge3" + job.Item3;
+                                var step = Stopwatch.StartNew();
+                _client.Forces[(int)ControlAxis.Main] = 1;
+                _client.Until(() => {
+                    if (step.ElapsedMilliseconds > 50) { _client.Avatar(); step.Restart(); }
+                    if (_client.Player.FetchBlob("effects").ToString().Contains("dornenor.emote." + job.Item1 + ".chargeLoop3")) _client.Forces[(int)ControlAxis.Main] = 0;
+                    return _client.Player.FetchBlob("effects").ToString().Contains(swing);
+                }, swing);
+                _client.Forces[(int)ControlAxis.Main] = 0;
+                _client.Avatar();
+            }
+            Assert.DoesNotContain("Unknown emote", _client.Server.Output);
+        }
+    }
+}
