@@ -1,5 +1,7 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
+using Dornenor.Data;
 using Dornenor.Logic;
 using Plukit.Base;
 using Xunit;
@@ -61,6 +63,33 @@ namespace Dornenor.Tests {
                 _client.Avatar();
             }
             Assert.DoesNotContain("Unknown emote", _client.Server.Output);
+        }
+
+        /// <summary>
+        /// Unlocks: with shipping open (the player's shipping crate placed), the first Lantern the player
+        /// holds (a priced item not in the catalogue from the start) is sent to the client's shipping
+        /// catalogue (UnlockDatabaseUpdate) with the itemUnlocked notification naming it.
+        /// </summary>
+        [LiveFact]
+        public void FirstHeldItemIsUnlockedInTheCatalogue() {
+            const string lantern = "dornenor.item.generic.Lantern";
+            _client.Place("dornenor.tile.shipping.ShippingCrate", _client.Ground(4, 4));
+            _client.Until(() => _client.Notified("dornenor.notifications.shipping.Claimed"), "the crate claimed");
+            Assert.Equal("commands.spawnItem.success", _client.Command("/spawnitem " + lantern)[0]);
+            var watch = Stopwatch.StartNew();
+            bool catalogue = false, notified = false;
+            while (!(catalogue && notified)) {
+                Assert.True(watch.Elapsed.TotalSeconds < 60, "no unlock of the Lantern:\n" + _client.Server.Output);
+                var packet = _client.Next();
+                if (packet.Kind == DataPacketKind.UnlockDatabaseUpdate)
+                    catalogue |= packet.Blob.GetList("unlockedItems").Any(entry => entry.GetString() == lantern);
+                packet.Recycle();
+                var notifications = _client.Player.FetchBlob("logic").FetchBlob("notifications");
+                for (var i = 0; i < notifications.GetLong("count", 0); i++) {
+                    var notification = notifications.FetchBlob(IntegerStrings.ToString(i));
+                    notified |= notification.GetString("code", "") == "dornenor.notifications.itemUnlocked" && notification.FetchBlob("item").GetString("code", "") == lantern;
+                }
+            }
         }
     }
 }
