@@ -104,9 +104,15 @@ namespace Dornenor.Tests {
             return Say(client, villager).GetString("sayText", "");
         }
 
-        /// <summary>Picks a dialogue option as the dialogue screen sends it, once the screen shows the options; returns the line that follows.</summary>
+        /// <summary>
+        /// Picks a dialogue option as the dialogue screen sends it, once the screen shows the options; returns
+        /// the line that follows. A choice reaches only a villager within 7 tiles, and one brought over may
+        /// have drifted off (a night transition stalls the talk for 30 s): it is brought beside the player
+        /// again first, as a player walks back to it.
+        /// </summary>
         private static string Choose(JoinedClient client, long villager, int choice) {
             Wait(client, () => client.Player.FetchBlob("logic").FetchBlob("dialogueOptions").GetLong("count", 0) > choice, "dialogue options");
+            Assert.Equal("commands.tpvillagerhere.success", client.Command("/tpVillagerHere FarmFan")[0]);
             var after = Say(client, villager).GetLong("sayTimestep", 0);
             client.Avatar(Act("dialogueSelection", b => b.SetLong("choice", choice)));
             return Line(client, villager, after);
@@ -152,7 +158,8 @@ namespace Dornenor.Tests {
         /// A villager quest: at a night transition the village gives FarmFan a quest (a fetch quest
         /// for the turnip it likes, or a lost turnip); its dialogue asks for it through
         /// requestGoToQuestIfAvailable, the player accepts (acceptQuest, and the daily quest reaches
-        /// the client's journal), fetches a turnip (/spawnitem) and talks again: completeQuest takes
+        /// the client's journal); gone idle, the quest giver plays the quest emote; the player fetches a
+        /// turnip (/spawnitem) and talks again: completeQuest takes
         /// the turnip, marks the daily complete and drops the petals reward, which the player picks
         /// up (coins go to the player's petals). /completeQuest then completes a journal quest
         /// credited to FarmFan.
@@ -185,8 +192,17 @@ namespace Dornenor.Tests {
                 client.Until(() => journal().Dailies.Count == 1, "the daily quest in the journal");
                 Assert.False(journal().Dailies[0].Complete);
 
-                Pause(client, 1.5); // DialogueFinishDelay: a talk right after the end is ignored
-                Assert.Equal(quest + "line:waiting", Talk(client, villager));
+                // A quest giver going idle plays dornenor.emote.HasQuest one time in five (IdleNpcScript):
+                // the player talks (the quest waits for its turnip) and ends the talk until FarmFan shows it.
+                var emoted = false;
+                for (var talks = 1; !emoted; talks++) {
+                    Assert.True(talks <= 20, "no quest emote after 20 talks");
+                    Pause(client, 1.5); // DialogueFinishDelay: a talk right after the end is ignored
+                    Assert.Equal(quest + "line:waiting", Talk(client, villager));
+                    client.Click(ControlAxis.Alt); // past the last line: the talk is over, FarmFan goes idle
+                    var idle = Stopwatch.StartNew();
+                    Wait(client, () => (emoted = Say(client, villager).ToString().Contains("dornenor.emote.HasQuest")) || idle.Elapsed.TotalSeconds > 4, "idle villager");
+                }
                 Assert.Equal("commands.spawnItem.success", client.Command("/spawnitem dornenor.item.crop.Turnip")[0]);
                 client.Until(() => client.SlotOf("dornenor.item.crop.Turnip") >= 0, "turnip");
 
