@@ -91,5 +91,45 @@ namespace Dornenor.Tests {
                 }
             }
         }
+
+        /// <summary>
+        /// Cutting and stirring: the reagent docked (Main) on the cutting board or the mixing bowl, Alt held on the
+        /// station with its reaction selected runs the dock's craft action (CutFood, Stir) with the knife or spoon
+        /// in hand, and the dish lies on the result site.
+        /// </summary>
+        [LiveFact]
+        public void CutAndStirMakeTheirDishes() {
+            foreach (var job in new[] { new[] { "CuttingBoard", "SlicedTurnip", "dornenor.item.crop.Turnip", "Knife", "-4" },
+                    new[] { "MixingBowl", "Batter", "dornenor.item.crafting.Egg", "Spoon", "4" } }) {
+                var tile = "dornenor.tile.crafting." + job[0];
+                var dish = "dornenor.item.crafting." + job[1];
+                var station = _client.Place(tile, _client.Ground(int.Parse(job[4]), 4));
+                _client.Subscribe(station);
+                Assert.Equal("commands.giveRecipeItems.success", _client.Command("/giveRecipeItems dornenor.recipe.crafting." + job[1])[0]);
+                _client.Until(() => _client.SlotOf(job[2]) >= 0, job[2]);
+                _client.Slot = _client.SlotOf(job[2]);
+                _client.Aim(station);
+                _client.Docking["nearestFreeSite"] = _client.Docking["nearestSite"] = "left";
+                _client.Click(ControlAxis.Main);
+                _client.Until(() => _client.SlotOf(job[2]) < 0, job[2] + " docked");
+                _client.Idle();
+                _client.Docking["selectedReactionCode"] = "dornenor.reaction.crafting." + job[1];
+                Func<Blob> result = () => _client.Entities.Values.Where(e => e.FetchBlob("logic").GetString("tile", "") == tile)
+                    .Select(e => e.FetchBlob("logic").FetchBlob("dockSites").FetchBlob("1").FetchBlob("dockedItem").FetchBlob("item")).FirstOrDefault();
+                var tool = false;
+                var step = Stopwatch.StartNew();
+                _client.Forces[(int)ControlAxis.Alt] = 1;
+                _client.Until(() => {
+                    if (step.ElapsedMilliseconds > 50) { _client.Avatar(); step.Restart(); }
+                    tool |= _client.Player.ToString().Contains("dornenor.item.crafting." + job[3]);
+                    return result() != null && result().GetString("code", "") == dish;
+                }, dish + " on the result site");
+                _client.Forces[(int)ControlAxis.Alt] = 0;
+                _client.Avatar();
+                _client.Docking.Clear();
+                Assert.True(tool, job[3] + " in hand");
+                _client.Idle();
+            }
+        }
     }
 }
