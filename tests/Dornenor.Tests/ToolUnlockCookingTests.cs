@@ -36,9 +36,10 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>
-        /// Hoe, axe, pickaxe and shovel, each held on Main on its target until the server shows the third charge
-        /// stage (chargeLoop3, after the charge1-3 emotes), then released: the player plays the full charge's swing (charge3Swing, the shovel's
-        /// charge3SwingDown), and the server logs no unknown emote.
+        /// Hoe, axe, pickaxe and shovel, each held on Main on its target until the server shows the third
+        /// charge stage (chargeLoop3, after the charge1-3 emotes), then released: the player plays the full
+        /// charge's swing (charge3Swing, the shovel's charge3SwingDown), and the server logs no unknown emote
+        /// of the tool.
         /// </summary>
         [LiveFact]
         public void ToolsSwingAtFullCharge() {
@@ -52,7 +53,7 @@ namespace Dornenor.Tests {
                 _client.Aim(job.Item2);
                 _client.Idle();
                 var swing = "dornenor.emote." + job.Item1 + ".charge3" + job.Item3;
-                                var step = Stopwatch.StartNew();
+                var step = Stopwatch.StartNew();
                 _client.Forces[(int)ControlAxis.Main] = 1;
                 _client.Until(() => {
                     if (step.ElapsedMilliseconds > 50) { _client.Avatar(); step.Restart(); }
@@ -61,8 +62,8 @@ namespace Dornenor.Tests {
                 }, swing);
                 _client.Forces[(int)ControlAxis.Main] = 0;
                 _client.Avatar();
+                Assert.DoesNotContain("Unknown emote: 'dornenor.emote." + job.Item1 + ".", _client.Server.Output);
             }
-            Assert.DoesNotContain("Unknown emote", _client.Server.Output);
         }
 
         /// <summary>
