@@ -1,0 +1,194 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using Dornenor.Logic;
+using Plukit.Base;
+using Xunit;
+
+namespace Dornenor.Tests {
+    /// <summary>
+    /// One world for the animal, pet and player tools: a sheep from its crate, fed at a feeder and cheered
+    /// up (/changeMood), grows wool over one night (/advanceTime 24), in which FarmFan comes to the village;
+    /// then a cow from its crate. Each tool is held from /spawnitem and used with Main or Alt as the client sends them.
+    /// </summary>
+    public sealed class AnimalToolWorld : IDisposable {
+        internal readonly JoinedClient Client;
+        public readonly Vector3I Start;
+
+        public AnimalToolWorld() {
+            Client = JoinedClient.WithCheats(JoinedClient.DryLand);
+            try {
+                var client = Client;
+                Start = client.Feet();
+                AnimalToolTests.View(client);
+                client.Place("dornenor.tile.farmAnimals.SheepCrate", client.Ground(2));
+                var sheep = AnimalToolTests.Animals(client, AnimalToolTests.Sheep)[0];
+                var feeder = client.Place("dornenor.tile.farmAnimals.Feeder", client.Ground(-2));
+                AnimalToolTests.Hold(client, "/spawnitem dornenor.item.farmAnimals.Hay", "dornenor.item.farmAnimals.Hay");
+                client.Aim(feeder);
+                client.Click(ControlAxis.Main);
+                client.Until(() => AnimalToolTests.Stat(client, sheep, "hunger") == 0, "sheep fed at the feeder");
+                AnimalToolTests.AimAt(client, sheep);
+                for (var mood = 0; AnimalToolTests.Stat(client, sheep, "mood") < 6; mood++) {
+                    Assert.True(mood < 10, "sheep's mood raised");
+                    client.Avatar();
+                    client.Command("/changeMood true");
+                    client.Next().Recycle();
+                }
+                Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
+                client.Until(() => AnimalToolTests.Stat(client, sheep, "wool") == 1, "wool the next day");
+                client.Wake();
+                client.Place("dornenor.tile.farmAnimals.CowCrate", client.Ground(0, 3));
+                AnimalToolTests.Animals(client, AnimalToolTests.Cow);
+            } catch {
+                Client.Dispose();
+                throw;
+            }
+        }
+
+        public void Dispose() {
+            Client.Dispose();
+        }
+    }
+
+    public class AnimalToolTests : IClassFixture<AnimalToolWorld> {
+        internal const string Sheep = "dornenor.farmAnimal.Sheep", Cow = "dornenor.farmAnimal.Cow";
+        private readonly AnimalToolWorld _world;
+        private JoinedClient Client { get { return _world.Client; } }
+
+        public AnimalToolTests(AnimalToolWorld world) {
+            _world = world;
+        }
+
+        internal static void View(JoinedClient client) {
+            var feet = client.Feet();
+            client.Subscribe((from x in Enumerable.Range(-2, 5) from y in Enumerable.Range(-1, 3) from z in Enumerable.Range(-2, 5) select feet + new Vector3I(x * 8, y * 8, z * 8)).ToArray());
+        }
+
+        internal static void Hold(JoinedClient client, string line, string code) {
+            Assert.EndsWith(".success", client.Command(line)[0]);
+            client.Until(() => client.SlotOf(code) >= 0, code + " in the inventory");
+            client.Slot = client.SlotOf(code);
+        }
+
+        internal static long[] Animals(JoinedClient client, string code, int count = 1) {
+            Func<long[]> found = () => client.Entities.Where(e => e.Value.FetchBlob("logic").Contains("behaviourKind") && e.Value.FetchBlob("logic").FetchBlob("specification").GetString("code", "") == code).Select(e => e.Key).ToArray();
+            client.Until(() => found().Length >= count, count + " " + code);
+            return found();
+        }
+
+        internal static long Stat(JoinedClient client, long animal, string stat) {
+            return client.Entities[animal].FetchBlob("logic").FetchBlob("status").GetLong(stat, -1);
+        }
+
+        private static string Behaviour(JoinedClient client, long animal) {
+            Blob entity;
+            return client.Entities.TryGetValue(animal, out entity) ? entity.FetchBlob("logic").GetString("behaviourKind", "") : "";
+        }
+
+        private static string Name(JoinedClient client, long animal) {
+            return client.Entities[animal].FetchBlob("logic").FetchBlob("specification").GetString("displayName", "");
+        }
+
+        internal static void AimAt(JoinedClient client, long entity) {
+            client.LookingAtTile = false;
+            client.LookingAtEntity = true;
+            client.EntityCursor = entity;
+        }
+
+        private static readonly string[] Switchable = new[] { "farmAnimalBehaviour.Idle", "farmAnimalBehaviour.Wander", "farmAnimalBehaviour.LookAtPlayer", "farmAnimalBehaviour.Follow",
+            "petBehaviour.Idle", "petBehaviour.WanderInRadius", "petBehaviour.Follow", "petBehaviour.FollowInRadius" }.Select(b => "dornenor." + b).ToArray();
+
+        /// <summary>Aims at the animal and clicks once it takes a click, again if it had just changed, until the result shows.</summary>
+        private static void Interact(JoinedClient client, long animal, ControlAxis axis, Func<bool> done, string what) {
+            AimAt(client, animal);
+            for (var attempt = 0; !done(); attempt++) {
+                Assert.True(attempt < 3, what);
+                client.Until(() => Switchable.Contains(Behaviour(client, animal)), "animal free for " + what);
+                client.Idle();
+                client.Click(axis);
+                var watch = Stopwatch.StartNew();
+                client.Until(() => done() || watch.Elapsed.TotalSeconds > 3, what);
+            }
+        }
+
+        /// <summary>
+        /// Shears: Main with the shears on the woolly sheep drops its wool (taken into the inventory) and
+        /// lowers its wool count; the shorn sheep is refused (farmAnimal.HasNoWool), and so is a press aimed at no animal.
+        /// </summary>
+        [LiveFact]
+        public void ShearsTakeTheSheepsWool() {
+            var client = Client;
+            var sheep = Animals(client, Sheep)[0];
+            Hold(client, "/spawnitem dornenor.item.farmAnimals.Shears", "dornenor.item.farmAnimals.Shears");
+            Interact(client, sheep, ControlAxis.Main, () => client.SlotOf("dornenor.item.farmAnimals.Wool") >= 0, "wool in the inventory");
+            Assert.Equal(0, Stat(client, sheep, "wool"));
+            Interact(client, sheep, ControlAxis.Main, () => client.Notified("dornenor.notifications.farmAnimal.HasNoWool"), "no wool left");
+            client.Aim(client.Ground(1));
+            client.Idle();
+            client.Click(ControlAxis.Main);
+            client.Until(() => client.Notified("dornenor.notifications.shears.NotLookingAtShearableAnimal"), "not an animal");
+        }
+        /// <summary>Capture crate: Main on the cow boxes it into a recaptured-animal item; placing that lets the same cow out.</summary>
+        [LiveFact]
+        public void CaptureCrateBoxesTheCowAndPlacingItLetsItOut() {
+            var client = Client;
+            var cow = Animals(client, Cow)[0];
+            var name = Name(client, cow);
+            Hold(client, "/spawnitem dornenor.item.tool.captureCrate", "dornenor.item.tool.captureCrate");
+            Interact(client, cow, ControlAxis.Main, () => client.SlotOf("dornenor.item.RecapturedAnimalItem") >= 0, "the boxed cow in the inventory");
+            client.Until(() => !client.Entities.ContainsKey(cow), "the cow boxed");
+            Assert.True(client.Notified("dornenor.notifications.farmAnimal.Captured"));
+            Assert.Equal(Cow, client.Item(client.SlotOf("dornenor.item.RecapturedAnimalItem")).FetchBlob("specification").GetString("code"));
+            client.Slot = client.SlotOf("dornenor.item.RecapturedAnimalItem");
+            client.Aim(client.Ground(0, 3));
+            client.Idle();
+            client.Click(ControlAxis.Main);
+            var again = Animals(client, Cow)[0];
+            Assert.NotEqual(cow, again);
+            Assert.Equal(name, Name(client, again));
+        }
+
+        /// <summary>Renamer: Main on the cow opens the renamer page for it; the page's renameAnimal renames the cow and takes one renamer.</summary>
+        [LiveFact]
+        public void RenamerRenamesTheCow() {
+            var client = Client;
+            var cow = Animals(client, Cow)[0];
+            Hold(client, "/spawnitem {\\\"code\\\":\\\"dornenor.item.tool.Renamer\\\",\\\"quantity\\\":2}", "dornenor.item.tool.Renamer");
+            Interact(client, cow, ControlAxis.Main, () => Renamer(client).GetLong("id", 0) == cow, "the renamer page");
+            Assert.False(Renamer(client).GetBool("player", true));
+            client.Avatar(Action("renameAnimal", b => { b.SetString("name", "Bluebell"); b.SetLong("id", cow); }));
+            client.Until(() => Name(client, cow) == "Bluebell", "the cow renamed");
+            client.Until(() => client.Item(client.Slot).GetLong("quantity", 0) == 1, "one renamer taken");
+        }
+
+        /// <summary>Player renamer: Main opens the renamer page for the player; changeNickname with the item renames them for the other players too and takes the item.</summary>
+        [LiveFact]
+        public void PlayerRenamerChangesTheNicknameOthersSee() {
+            var client = Client;
+            using (var other = new JoinedClient(client, "Neighbour")) {
+                Hold(client, "/spawnitem dornenor.item.tool.PlayerRenamer", "dornenor.item.tool.PlayerRenamer");
+                client.Aim(client.Ground(1));
+                client.Idle();
+                client.Click(ControlAxis.Main);
+                client.Until(() => Renamer(client).GetLong("id", 0) == client.PlayerId && Renamer(client).GetBool("player", false), "the renamer page");
+                client.Avatar(Action("changeNickname", b => { b.SetString("name", "Farmer Rose"); b.SetBool("item", true); }));
+                client.Until(() => client.SlotOf("dornenor.item.tool.PlayerRenamer") < 0, "the player renamer taken");
+                other.Until(() => other.Entities.ContainsKey(client.PlayerId) && other.Entities[client.PlayerId].FetchBlob("logic").GetString("nickname", "") == "Farmer Rose", "the new name seen by the other player");
+            }
+        }
+
+        /// <summary>The renamer page's data as the server's ShowRenamer effect carries it (ShowRenamerEffectBuilder).</summary>
+        private static Blob Renamer(JoinedClient client) {
+            return client.Player.FetchBlob("effects").FetchBlob("triggerData").FetchBlob("dornenor.effect.ShowRenamer");
+        }
+
+        /// <summary>A page's call as OverlayController hands it to the avatar's extended actions.</summary>
+        private static Blob Action(string action, Action<Blob> fill) {
+            var blob = BlobAllocator.Blob(true);
+            blob.SetString("action", action);
+            fill(blob);
+            return blob;
+        }
+    }
+}
