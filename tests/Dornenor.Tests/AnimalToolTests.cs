@@ -178,6 +178,46 @@ namespace Dornenor.Tests {
             }
         }
 
+        /// <summary>
+        /// Whistle: Alt on the dog holding the whistle calls it (petBehaviour.Command: it comes and sits); holding
+        /// Main blows the whistle, and the sitting dog sleeps, rolls over or cheers and goes idle.
+        /// </summary>
+        [LiveFact]
+        public void WhistleCallsTheDogAndMakesItDoATrick() {
+            var client = Client;
+            Hold(client, "/spawnitem {\\\"kind\\\":\\\"dornenor.item.PetTotem\\\",\\\"tile\\\":\\\"dornenor.tile.pets.DogHouse\\\",\\\"petType\\\":\\\"dornenor.pet.Dog\\\"}", "dornenor.item.PetTotem");
+            client.Aim(client.Ground(-3, -3));
+            client.Idle();
+            client.Click(ControlAxis.Main);
+            var dog = Animals(client, "dornenor.pet.Dog")[0];
+            // The dog comes to the player's feet: the player stands on the ground (a joined player floats where it came in).
+            var ground = client.Ground(0) + new Vector3I(0, 1, 0);
+            Assert.Equal("commands.teleport.success", client.Command(string.Format("/teleport {0},{1},{2}", ground.X, ground.Y, ground.Z))[0]);
+            client.Until(() => (Position(client, client.PlayerId) - ground.ToVector3D()).Length() < 1, "the player on the ground");
+            Hold(client, "/spawnitem dornenor.item.tool.Whistle", "dornenor.item.tool.Whistle");
+            const string command = "dornenor.petBehaviour.Command";
+            Interact(client, dog, ControlAxis.Alt, () => Behaviour(client, dog) == command, "the dog called");
+            // Main held blows the whistle over and over; once the dog has come within 2.5 tiles and sits, a blow sets it off.
+            client.Forces[(int)ControlAxis.Main] = 1;
+            var step = Stopwatch.StartNew();
+            var near = false;
+            client.Until(() => {
+                if (step.ElapsedMilliseconds > 50) { client.Avatar(); step.Restart(); }
+                near |= (Position(client, dog) - Position(client, client.PlayerId)).Length() < 3;
+
+                return Behaviour(client, dog) != command;
+            }, "the dog's trick");
+            var trick = Behaviour(client, dog);
+            client.Forces[(int)ControlAxis.Main] = 0;
+            client.Avatar();
+            Assert.True(near, "the dog came; then " + trick);
+            Assert.Contains(trick, new[] { "dornenor.farmAnimalBehaviour.Sleep", "dornenor.petBehaviour.Rollover", "dornenor.petBehaviour.Idle" });
+        }
+
+        private static Vector3D Position(JoinedClient client, long entity) {
+            return client.Entities[entity].FetchBlob("physics").FetchBlob("position").GetVector3D();
+        }
+
         /// <summary>The renamer page's data as the server's ShowRenamer effect carries it (ShowRenamerEffectBuilder).</summary>
         private static Blob Renamer(JoinedClient client) {
             return client.Player.FetchBlob("effects").FetchBlob("triggerData").FetchBlob("dornenor.effect.ShowRenamer");
