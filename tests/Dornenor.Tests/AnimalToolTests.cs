@@ -218,6 +218,49 @@ namespace Dornenor.Tests {
             return client.Entities[entity].FetchBlob("physics").FetchBlob("position").GetVector3D();
         }
 
+        /// <summary>
+        /// Inspection tool: Main on an item dropped on the ground or on a tile shows inspectedItem with it; on FarmFan
+        /// (who came in the night), the cow or another player, inspectedEntity with what it is.
+        /// </summary>
+        [LiveFact]
+        public void InspectionToolTellsWhatItIsAimedAt() {
+            var client = Client;
+            Assert.Equal("commands.tpvillagerhere.success", client.Command("/tpVillagerHere FarmFan")[0]);
+            using (var other = new JoinedClient(client, "Visitor")) {
+                Hold(client, "/spawnitem dornenor.item.farmAnimals.Hay", "dornenor.item.farmAnimals.Hay");
+                client.Avatar(Action("dropItem", b => { b.SetLong("index", client.Slot); b.SetLong("commandId", 1); }));
+                Func<long> hay = () => client.Entities.FirstOrDefault(e => e.Value.FetchBlob("logic").Contains("birthTimestep") && e.Value.FetchBlob("logic").FetchBlob("item").GetString("code", "") == "dornenor.item.farmAnimals.Hay").Key;
+                client.Until(() => hay() != 0, "the hay on the ground");
+                Hold(client, "/spawnitem dornenor.item.tool.InspectionTool", "dornenor.item.tool.InspectionTool");
+                Inspect(client, hay(), "dornenor.notifications.inspectedItem", "dornenor.item.farmAnimals.Hay");
+                client.Until(() => client.Entities.Any(e => e.Value.FetchBlob("logic").GetString("displayName", "") == "dornenor.villager.FarmFan.name"), "FarmFan");
+                Inspect(client, client.Entities.First(e => e.Value.FetchBlob("logic").GetString("displayName", "") == "dornenor.villager.FarmFan.name").Key, "dornenor.notifications.inspectedEntity", "Villager");
+                Inspect(client, Animals(client, Cow)[0], "dornenor.notifications.inspectedEntity", Cow);
+                client.Until(() => client.Entities.ContainsKey(other.PlayerId), "the other player");
+                Inspect(client, other.PlayerId, "dornenor.notifications.inspectedEntity", "Visitor");
+                var ground = client.Ground(1);
+                var tile = client.TileAt(ground);
+                client.Aim(ground);
+                Inspect(client, 0, "dornenor.notifications.inspectedItem", tile);
+            }
+        }
+
+        /// <summary>Main with the held tool on the entity (0: on the aimed tile) until a notification of that code names the thing (its first parameter, or its item's code or tile).</summary>
+        private static void Inspect(JoinedClient client, long entity, string code, string thing) {
+            if (entity != 0) AimAt(client, entity);
+            client.Idle();
+            client.Click(ControlAxis.Main);
+            client.Until(() => {
+                var list = client.Player.FetchBlob("logic").FetchBlob("notifications");
+                for (var i = 0; i < list.GetLong("count", 0); i++) {
+                    var shown = list.FetchBlob(IntegerStrings.ToString(i));
+                    if (shown.GetString("code", "") == code && new[] { shown.FetchBlob("textParams").FetchBlob("0").GetString("string", ""),
+                        shown.FetchBlob("item").GetString("code", ""), shown.FetchBlob("item").GetString("tile", "") }.Contains(thing)) return true;
+                }
+                return false;
+            }, code + " " + thing);
+        }
+
         /// <summary>The renamer page's data as the server's ShowRenamer effect carries it (ShowRenamerEffectBuilder).</summary>
         private static Blob Renamer(JoinedClient client) {
             return client.Player.FetchBlob("effects").FetchBlob("triggerData").FetchBlob("dornenor.effect.ShowRenamer");
