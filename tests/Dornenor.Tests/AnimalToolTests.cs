@@ -214,6 +214,32 @@ namespace Dornenor.Tests {
             Assert.Contains(trick, new[] { "dornenor.farmAnimalBehaviour.Sleep", "dornenor.petBehaviour.Rollover", "dornenor.petBehaviour.Idle" });
         }
 
+        /// <summary>
+        /// Teleporter: Main with the teleporter takes the player to the offmap island; the return teleporter brings them
+        /// back where they stood, and is refused at home (teleport.NoTeleportAvailable).
+        /// </summary>
+        [LiveFact]
+        public void TeleporterTakesThePlayerToTheIslandAndBack() {
+            var client = Client;
+            const string go = "dornenor.item.tool.Teleporter", back = "dornenor.item.tool.TeleporterReturn";
+            Hold(client, "/spawnitem " + back, back);
+            client.Aim(client.Ground(1));
+            client.Idle();
+            client.Click(ControlAxis.Main);
+            client.Until(() => client.Notified("dornenor.notifications.teleport.NoTeleportAvailable"), "no teleport to return from");
+            var home = Position(client, client.PlayerId);
+            Hold(client, "/spawnitem " + go, go);
+            client.Idle();
+            client.Click(ControlAxis.Main);
+            client.Until(() => (Position(client, client.PlayerId) - home).Length() > 50, "the player on the island");
+            Assert.True(client.SlotOf(go) < 0);
+            client.Slot = client.SlotOf(back);
+            client.Idle();
+            client.Click(ControlAxis.Main);
+            client.Until(() => (Position(client, client.PlayerId) - home).Length() < 1, "the player back home");
+            Assert.True(client.SlotOf(back) < 0);
+        }
+
         private static Vector3D Position(JoinedClient client, long entity) {
             return client.Entities[entity].FetchBlob("physics").FetchBlob("position").GetVector3D();
         }
