@@ -13,13 +13,11 @@ namespace Dornenor.Tests {
     /// </summary>
     public sealed class AnimalToolWorld : IDisposable {
         internal readonly JoinedClient Client;
-        public readonly Vector3I Start;
 
         public AnimalToolWorld() {
             Client = JoinedClient.WithCheats(JoinedClient.DryLand);
             try {
                 var client = Client;
-                Start = client.Feet();
                 AnimalToolTests.View(client);
                 client.Place("dornenor.tile.farmAnimals.SheepCrate", client.Ground(2));
                 var sheep = AnimalToolTests.Animals(client, AnimalToolTests.Sheep)[0];
@@ -196,21 +194,24 @@ namespace Dornenor.Tests {
             client.Until(() => (Position(client, client.PlayerId) - ground.ToVector3D()).Length() < 1, "the player on the ground");
             Hold(client, "/spawnitem dornenor.item.tool.Whistle", "dornenor.item.tool.Whistle");
             const string command = "dornenor.petBehaviour.Command";
-            Interact(client, dog, ControlAxis.Alt, () => Behaviour(client, dog) == command, "the dog called");
             // Main held blows the whistle over and over; once the dog has come within 2.5 tiles and sits, a blow sets it off.
-            client.Forces[(int)ControlAxis.Main] = 1;
-            var step = Stopwatch.StartNew();
+            // A dog that gave up on the way (stuck behind a house or an animal) is called again.
             var near = false;
-            client.Until(() => {
-                if (step.ElapsedMilliseconds > 50) { client.Avatar(); step.Restart(); }
-                near |= (Position(client, dog) - Position(client, client.PlayerId)).Length() < 3;
-
-                return Behaviour(client, dog) != command;
-            }, "the dog's trick");
-            var trick = Behaviour(client, dog);
-            client.Forces[(int)ControlAxis.Main] = 0;
-            client.Avatar();
-            Assert.True(near, "the dog came; then " + trick);
+            var trick = "";
+            for (var call = 0; !near; call++) {
+                Assert.True(call < 3, "the dog never came; then " + trick);
+                Interact(client, dog, ControlAxis.Alt, () => Behaviour(client, dog) == command, "the dog called");
+                client.Forces[(int)ControlAxis.Main] = 1;
+                var step = Stopwatch.StartNew();
+                client.Until(() => {
+                    if (step.ElapsedMilliseconds > 50) { client.Avatar(); step.Restart(); }
+                    near |= (Position(client, dog) - Position(client, client.PlayerId)).Length() < 3;
+                    return Behaviour(client, dog) != command;
+                }, "the dog's trick");
+                trick = Behaviour(client, dog);
+                client.Forces[(int)ControlAxis.Main] = 0;
+                client.Avatar();
+            }
             Assert.Contains(trick, new[] { "dornenor.farmAnimalBehaviour.Sleep", "dornenor.petBehaviour.Rollover", "dornenor.petBehaviour.Idle" });
         }
 
