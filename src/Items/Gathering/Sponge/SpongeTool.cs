@@ -144,6 +144,7 @@ namespace Dornenor.Items.Gathering.Sponge
                         // Replace mode fills the removed tile's cell with sky instead of leaving
                         // the default result of destruction.
                         destructionEntityLogic.SetReplaceMode(GameContext.TileDatabase.GetTileConfiguration(Constants.SkyCode));
+                        destructionEntityLogic.SetIgnoreUnbreakable();
                         destructionEntityLogic.EnqueueDeferredDestructionQueue(entity.Step, current, tile);
                         UpdateData(entity, spongeConfig, tile.Configuration.Code);
                         return true;
