@@ -457,7 +457,7 @@ namespace Dornenor.Farming
                         // Unwatered soil under a plant that can neither wilt nor wither: the day
                         // is stamped as today and the loop stops, so those days are not simulated
                         // again on the next visit.
-                        if ((!waterd) && requiresWatering && !plant.CanWilt(plantTile, out jitter) && !plant.CanWither(plantTile, out jitter))
+                        if ((!waterd) && requiresWatering && !plant.CanWilt(plantTile, out jitter) && !plant.CanWither(plantTile, out jitter) && !sprinklerWatered)
                         {
                             TileUpdated(plantLocation, today, plant.GatherableIsHarvestable, season);
                             break;
