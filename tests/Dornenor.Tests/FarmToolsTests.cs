@@ -1,0 +1,209 @@
+using System;
+using System.Linq;
+using Dornenor.Logic;
+using Plukit.Base;
+using Xunit;
+
+namespace Dornenor.Tests {
+    /// <summary>One dry-land world with cheats for the farming tools' jobs, each on its own ground beside the spawn.</summary>
+    public sealed class FarmToolsWorld : IDisposable {
+        internal readonly JoinedClient Client = JoinedClient.WithCheats(JoinedClient.DryLand);
+        public void Dispose() { Client.Dispose(); }
+    }
+
+    /// <summary>
+    /// Scythe, mixed seeds, manure, magic water, weed killer and broom as a player uses them: the item
+    /// from /spawnitem, the tile from /spawntile, Main pressed or held with the tile cursor on the
+    /// target; the result read from /tileAt, the inventory, notifications and entities the server sends.
+    /// </summary>
+    public class FarmToolsTests : IClassFixture<FarmToolsWorld> {
+        private static readonly Vector3I Up = new Vector3I(0, 1, 0);
+        private const string Turnip = "dornenor.tile.crop.Turnip", Placer = "dornenor.item.Placer";
+        private readonly JoinedClient _client;
+
+        /// <summary>Each job starts with an empty inventory (the inventory screen's dropItem for each stack), so its items land in the hotbar.</summary>
+        public FarmToolsTests(FarmToolsWorld world) {
+            _client = world.Client;
+            _client.Idle();
+            var again = System.Diagnostics.Stopwatch.StartNew();
+            _client.Until(() => {
+                var left = Enumerable.Range(0, 40).Where(slot => _client.Item(slot) != null).ToList();
+                if (again.ElapsedMilliseconds > 1000) { left.ForEach(Drop); again.Restart(); }
+                return left.Count == 0;
+            }, "empty inventory");
+        }
+
+        private void Drop(int slot) {
+            var drop = BlobAllocator.Blob(true);
+            drop.SetString("action", "dropItem");
+            drop.SetLong("index", slot);
+            _client.Avatar(drop);
+        }
+
+        private string Stage(Vector3I at) {
+            var reply = _client.TileReply(at);
+            return reply[1] + "#" + reply[4];
+        }
+
+        /// <summary>
+        /// The first slot whose item is of the kind and has the value under the key; -1: none. The kind
+        /// tells items apart, as a slot's blob keeps the keys of the item it held before.
+        /// </summary>
+        private int Find(string kind, string value, string key = "code") {
+            for (var slot = 0; slot < 40; slot++) {
+                var item = _client.Item(slot);
+                if (item != null && item.GetString("kind", "") == kind && item.GetString(key, "") == value) return slot;
+            }
+            return -1;
+        }
+
+        /// <summary>The slot holding the item (a code, or a JSON stack for /spawnitem), spawned first when the player has none.</summary>
+        private int Give(string kind, string code, string item = null, string key = "code") {
+            if (Find(kind, code, key) < 0) Assert.Equal("commands.spawnItem.success", _client.Command("/spawnitem " + (item ?? code))[0]);
+            _client.Until(() => Find(kind, code, key) >= 0, code);
+            return Find(kind, code, key);
+        }
+
+        /// <summary>Presses Main on the tile until the result shows, each press after the previous action ends.</summary>
+        private void Use(int slot, Vector3I at, Func<bool> result, string what) {
+            _client.Slot = slot;
+            _client.Aim(at);
+            for (var press = 0; press < 8; press++) {
+                _client.Idle();
+                _client.Click(ControlAxis.Main);
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                while (watch.Elapsed.TotalSeconds < 3)
+                    if (result()) return; else _client.Next().Recycle();
+            }
+            Assert.Fail("no " + what + " after eight presses");
+        }
+
+        /// <summary>Holds Main (one avatar step every 50 ms) until the result shows, then lets go.</summary>
+        private void Hold(int slot, Func<bool> result, string what) {
+            _client.Slot = slot;
+            _client.Idle();
+            _client.Forces[(int)ControlAxis.Main] = 1;
+            var step = System.Diagnostics.Stopwatch.StartNew();
+            _client.Until(() => {
+                if (step.ElapsedMilliseconds > 50) { _client.Avatar(); step.Restart(); }
+                return result();
+            }, what);
+            _client.Forces[(int)ControlAxis.Main] = 0;
+            _client.Avatar();
+        }
+
+        /// <summary>Dirt placed on the ground (dx, dz) from the feet, tilled with the hoe, a turnip seed planted: the soil's place.</summary>
+        private Vector3I Plot(int dx, int dz) {
+            var soil = Place("dornenor.tile.dirt.Dirt", _client.Ground(dx, dz));
+            var hoe = Give("dornenor.item.Hoe", "dornenor.item.tool.Hoe");
+            Use(hoe, soil, () => _client.TileAt(soil) == "dornenor.tile.dirt.TilledDirt", "tilled");
+            var seeds = Give("dornenor.item.Seed", "dornenor.plant.crop.Turnip", "{\\\"kind\\\":\\\"dornenor.item.Seed\\\",\\\"plant\\\":\\\"dornenor.plant.crop.Turnip\\\",\\\"quantity\\\":5}", "plant");
+            Use(seeds, soil, () => Stage(soil + Up) == Turnip + "#0", "seed planted");
+            return soil;
+        }
+
+        /// <summary>A tile from a /spawntile placer put on top of the ground tile (Main on it).</summary>
+        private Vector3I Place(string tile, Vector3I ground) {
+            if (Find(Placer, tile, "tile") < 0) Assert.Equal("commands.spawnTile.success", _client.Command("/spawntile " + tile)[0]);
+            _client.Until(() => Find(Placer, tile, "tile") >= 0, tile);
+            Use(Find(Placer, tile, "tile"), ground, () => _client.TileAt(ground + Up) == tile, tile + " placed");
+            return ground + Up;
+        }
+
+        /// <summary>Magic water on planted soil: the seed is at once the ripe turnip (its first pickable stage).</summary>
+        private void Ripen(Vector3I soil) {
+            Use(Give("dornenor.item.MagicWater", "dornenor.item.farming.MagicWater"), soil, () => Stage(soil + Up) == Turnip + "#2", "ripe turnip");
+        }
+
+        /// <summary>/quickStart hands out the five starter items; the scythe cuts the ripe turnip into the inventory and breaks the seedling.</summary>
+        [LiveFact]
+        public void ScytheHarvestsRipeCropsAndBreaksTheRest() {
+            Assert.Equal("commands.quickStart.success", _client.Command("/quickStart")[0]);
+            foreach (var item in new[] { "Shovel", "Scythe", "Hoe", "WateringCan" })
+                _client.Until(() => Find("dornenor.item." + item, "dornenor.item.tool." + item) >= 0, item);
+            _client.Until(() => Find("dornenor.item.Seed", "dornenor.crop.Lettuce", "plant") >= 0, "lettuce seeds");
+            Vector3I ripe = Plot(2, 0), young = Plot(2, 1);
+            Ripen(ripe);
+            var scythe = Find("dornenor.item.Scythe", "dornenor.item.tool.Scythe");
+            Use(scythe, ripe + Up, () => Find("dornenor.item.CraftItem", "dornenor.item.crop.Turnip") >= 0, "harvested turnip");
+            Assert.Equal("dornenor.tile.Sky", _client.TileAt(ripe + Up));
+            Use(scythe, young + Up, () => _client.TileAt(young + Up) == "dornenor.tile.Sky", "seedling cut");
+        }
+
+        /// <summary>Mixed seeds are refused on untilled dirt (needTilledTile) and plant an in-season crop on tilled dirt.</summary>
+        [LiveFact]
+        public void MixedSeedsPlantARandomCropOnTilledDirt() {
+            var soil = Place("dornenor.tile.dirt.Dirt", _client.Ground(-2, 0));
+            var seeds = Give("dornenor.item.MixedSeeds", "dornenor.item.tool.MixedSeeds");
+            Use(seeds, soil, () => _client.Notified("dornenor.notifications.needTilledTile"), "needTilledTile");
+            Use(Give("dornenor.item.Hoe", "dornenor.item.tool.Hoe"), soil, () => _client.TileAt(soil) == "dornenor.tile.dirt.TilledDirt", "tilled");
+            Use(seeds, soil, () => _client.TileAt(soil + Up).StartsWith("dornenor.tile.crop."), "crop planted");
+        }
+
+        /// <summary>Manure is refused on a healthy turnip (WrongManureUse); left dry overnight the ripe turnip wilts, and manure makes it ripe again.</summary>
+        [LiveFact]
+        public void ManureRestoresAWiltedCrop() {
+            var soil = Plot(0, 2);
+            Ripen(soil);
+            var manure = Give("dornenor.item.Manure", "dornenor.item.farming.Manure", "{\\\"code\\\":\\\"dornenor.item.farming.Manure\\\",\\\"quantity\\\":3}");
+            Use(manure, soil, () => _client.Notified("dornenor.notifications.WrongManureUse"), "WrongManureUse");
+            Assert.Equal(Turnip + "#2", Stage(soil + Up));
+            Assert.Equal("commands.advanceTime.success", _client.Command("/advanceTime 24")[0]);
+            _client.Until(() => Stage(soil + Up) == Turnip + "#4", "wilted turnip");
+            _client.Wake();
+            Use(manure, soil, () => Stage(soil + Up) == Turnip + "#2", "turnip restored");
+        }
+
+        /// <summary>Magic water on planted dirt grows the seed at once to its first pickable stage, and is used up.</summary>
+        [LiveFact]
+        public void MagicWaterGrowsACropAtOnce() {
+            var soil = Plot(0, -2);
+            Give("dornenor.item.MagicWater", "dornenor.item.farming.MagicWater");
+            Ripen(soil);
+            _client.Until(() => Find("dornenor.item.MagicWater", "dornenor.item.farming.MagicWater") < 0, "magic water used up");
+        }
+
+        /// <summary>Held on a weed, the weed killer removes it; sprayed on the turnip beside it, the crop stays.</summary>
+        [LiveFact]
+        public void WeedKillerRemovesWeedsAndSparesCrops() {
+            var crop = Plot(1, -2) + Up;
+            var weed = Place("dornenor.tile.weed.Weed", _client.Ground(2, -2));
+            var killer = Give("dornenor.item.WeedKiller", "dornenor.item.tool.WeedKiller");
+            _client.Aim(weed);
+            Hold(killer, () => _client.TileAt(weed) == "dornenor.tile.Sky", "weed removed");
+            _client.Aim(crop);
+            var sprayed = System.Diagnostics.Stopwatch.StartNew();
+            Hold(killer, () => sprayed.Elapsed.TotalSeconds > 2, "two seconds of spray");
+            Assert.Equal(Turnip + "#0", Stage(crop));
+        }
+
+        /// <summary>
+        /// The broom sweeps leaves into their treasure (a stone), wears the three-alt dust pile down
+        /// one alt a pass until it is gone, and pushes a dropped item along the ground.
+        /// </summary>
+        [LiveFact]
+        public void BroomSweepsTilesAndPushesItems() {
+            var leaves = Place("dornenor.tile.weed.Leaves", _client.Ground(-2, -2));
+            var pile = Place("dornenor.tile.weed.DustPile", _client.Ground(-2, -1));
+            var broom = Give("dornenor.item.Broom", "dornenor.item.tool.Broom");
+            _client.Aim(leaves);
+            Hold(broom, () => _client.TileAt(leaves) == "dornenor.tile.Sky" && Find("dornenor.item.CraftItem", "dornenor.item.gatherable.Stone") >= 0, "leaves swept into a stone");
+
+            _client.Subscribe(pile, _client.Feet());
+            _client.Aim(pile);
+            Func<Blob> state = () => _client.Entities.Values.FirstOrDefault(e => e.FetchBlob("logic").GetString("tile", "") == "dornenor.tile.weed.DustPile");
+            Hold(broom, () => state() != null && state().FetchBlob("logic").GetLong("health", 0) == 1, "first pass");
+            Hold(broom, () => _client.TileAt(pile) == "dornenor.tile.Sky", "pile swept away");
+
+            Drop(Find("dornenor.item.CraftItem", "dornenor.item.gatherable.Stone"));
+            long dropped = 0;
+            _client.Until(() => (dropped = _client.Entities.Where(e => e.Value.FetchBlob("logic").FetchBlob("item").GetString("code", "") == "dornenor.item.gatherable.Stone").Select(e => e.Key).FirstOrDefault()) != 0, "stone on the ground");
+            Func<Vector3D> at = () => _client.Entities[dropped].FetchBlob("physics").FetchBlob("position").GetVector3D();
+            var before = at();
+            _client.LookingAtTile = false;
+            _client.LookingAtEntity = true;
+            _client.EntityCursor = dropped;
+            Hold(broom, () => (at() - before).Length() > 1, "stone pushed");
+        }
+    }
+}
