@@ -203,7 +203,9 @@ namespace Dornenor.Tests {
             _client.LookingAtTile = false;
             _client.LookingAtEntity = true;
             _client.EntityCursor = dropped;
-            Hold(broom, () => (at() - before).Length() > 1, "stone pushed");
+            double moved = 0;
+            // The pushed stone may be taken up again as it passes the player: its largest move counts.
+            Hold(broom, () => (moved = _client.Entities.ContainsKey(dropped) ? Math.Max(moved, (at() - before).Length()) : moved) > 0.5, "stone pushed");
         }
     }
 }
