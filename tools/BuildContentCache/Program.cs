@@ -25,6 +25,18 @@ namespace Dornenor.Tools {
                 // Dialogue as a Revalidate start loads it: each source is validated and its compiled
                 // program written beside it ("<source>.yarn"), which a normal start only reads.
                 GameContext.DialogueDatabase.Initialize(true);
+                // The layered drawable of each tile's customRendererVoxels, which the door and dock
+                // painters load on the client and only a StoreBundle start writes.
+                foreach (var file in GameContext.AssetBundleManager.FindByExtension(".tile")) {
+                    var tile = Dornenor.Core.BlobResourceLoader.FetchBlob(GameContext.Resources, file);
+                    var voxels = tile.GetString("customRendererVoxels", "");
+                    if (voxels.Length > 0) {
+                        var future = Dornenor.Voxel.VoxelResourceLoader.FetchLayeredVoxelDrawableFuture(GameContext.Resources, voxels);
+                        GameContext.Worker.PumpWhileWaiting(future);
+                        future.Result();
+                    }
+                    Blob.Deallocate(ref tile);
+                }
                 GameContext.Deinitialize();
                 Logger.WriteLine("Content caches built.");
                 Logger.WriteLogs();
