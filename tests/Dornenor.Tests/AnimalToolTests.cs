@@ -58,9 +58,10 @@ namespace Dornenor.Tests {
             _world = world;
         }
 
+        /// <summary>The chunks 24 tiles around and 16 below the player: the sheep and cow wander downhill for the minutes the class runs on a slow machine.</summary>
         internal static void View(JoinedClient client) {
             var feet = client.Feet();
-            client.Subscribe((from x in Enumerable.Range(-2, 5) from y in Enumerable.Range(-1, 3) from z in Enumerable.Range(-2, 5) select feet + new Vector3I(x * 8, y * 8, z * 8)).ToArray());
+            client.Subscribe((from x in Enumerable.Range(-3, 7) from y in Enumerable.Range(-2, 4) from z in Enumerable.Range(-3, 7) select feet + new Vector3I(x * 8, y * 8, z * 8)).ToArray());
         }
 
         internal static void Hold(JoinedClient client, string line, string code) {
