@@ -185,5 +185,29 @@ namespace Dornenor.Tests {
             _client.Until(() => _client.SlotOf(wood) >= 0, "treasure");
             Assert.Equal("dornenor.tile.chest.ChestOpen", _client.TileAt(at));
         }
+
+        /// <summary>Trash can: Main docks the held wood on its site; Alt destroys what is docked.</summary>
+        [LiveFact]
+        public void TrashCanDestroysWhatIsDocked() {
+            const string can = "dornenor.tile.trash.TrashCan";
+            const string wood = "dornenor.item.gatherable.Wood";
+            // A site with an item writes dockedItemsLength -1 and the stack under dockedItem (DockSite.InnerStore).
+            Func<long> docked = () => Logic(_client, can).FetchBlob("dockSites").FetchBlob("0").GetLong("dockedItemsLength", 0) == 0 ? 0 : Logic(_client, can).FetchBlob("dockSites").FetchBlob("0").FetchBlob("dockedItem").GetLong("dockCount", 0);
+            Put(_client, can, 0, 4);
+            Assert.EndsWith(".success", _client.Command("/spawnitem " + wood)[0]);
+            _client.Until(() => _client.SlotOf(wood) >= 0, wood);
+            _client.Slot = _client.SlotOf(wood);
+            _client.Docking["nearestFreeSite"] = "trash";
+            _client.Docking["nearestSite"] = "trash";
+            _client.Click(ControlAxis.Main);
+            _client.Until(() => _client.SlotOf(wood) < 0 && docked() == 1, "wood docked");
+            _client.Docking.Remove("nearestFreeSite");
+            _client.Idle();
+            // Alt on the can (its nearest site, not the docked item) runs its interactActionTrigger.
+            _client.Click(ControlAxis.Alt);
+            _client.Until(() => docked() == 0, "docked wood destroyed");
+            _client.Docking.Clear();
+            Assert.True(_client.SlotOf(wood) < 0);
+        }
     }
 }
