@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using Dornenor.Data;
 using Dornenor.Logic;
 using Plukit.Base;
 using Xunit;
@@ -137,6 +138,34 @@ namespace Dornenor.Tests {
                     guest.Until(() => EntityAt(guest, spots[i]) == 0, tiles[i] + "'s entity gone");
                 }
             }
+        }
+
+        /// <summary>
+        /// Lucky box: placed and looked at (which makes its entity and records the player), it opens by
+        /// itself and drops the lucky charm, which is unlocked; a second box, the pool now empty, tells
+        /// merchant.OutOfLuckyItems and comes back.
+        /// </summary>
+        [LiveFact]
+        public void LuckyBoxDropsALuckyItemThenComesBack() {
+            const string box = "dornenor.tile.lucky.LuckyBox", charm = "dornenor.item.lucky.LuckyCharm";
+            var at = _client.Place(box, _client.Ground(-4, -3));
+            _client.Subscribe(at);
+            _client.Aim(at);
+            _client.Avatar();
+            var unlocked = false;
+            var watch = Stopwatch.StartNew();
+            while (!(unlocked && (Carrying(_client, charm) != 0 || _client.SlotOf(charm) >= 0))) {
+                Assert.True(watch.Elapsed.TotalSeconds < 60, "no lucky charm dropped and unlocked within 60 s:\n" + _client.Server.Output);
+                var packet = _client.Next();
+                if (packet.Kind == DataPacketKind.UnlockDatabaseUpdate && packet.Blob.GetList("unlockedItems").Any(e => e.GetString() == charm)) unlocked = true;
+                packet.Recycle();
+            }
+            at = _client.Place(box, _client.Ground(-4, 3));
+            _client.Subscribe(at);
+            _client.Aim(at);
+            _client.Avatar();
+            _client.Until(() => _client.Notified("dornenor.notifications.merchant.OutOfLuckyItems"), "out of lucky items");
+            _client.Until(() => Carrying(_client, box) != 0 || _client.SlotOf(box) >= 0, "the box back");
         }
 
         /// <summary>
