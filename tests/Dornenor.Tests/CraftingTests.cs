@@ -113,7 +113,7 @@ namespace Dornenor.Tests {
             return book.FetchBlob(type + "Recipes").GetString(IntegerStrings.ToString(index), "") == code ? book.GetLong(type + "Count", 0) : -1;
         }
 
-        /// <summary>Recipe book: a new player knows the starter Plank; reading the Post scroll (Main) learns Post, notifies and uses the scroll up; /giveallrecipes teaches the cooking recipe too.</summary>
+        /// <summary>Recipe book: a new player knows the starter Plank; reading the Post scroll (Main) learns Post, notifies and uses the scroll up; /giveallrecipes teaches the three cooking recipes too.</summary>
         [LiveFact]
         public void RecipesUnlockAndReachTheClient() {
             using (var client = new JoinedClient(JoinedClient.DryLand)) {
@@ -126,7 +126,7 @@ namespace Dornenor.Tests {
                 client.Until(() => Learnt(client, "crafting", 1, "dornenor.recipe.crafting.Post") == 2 && client.Notified("dornenor.notifications.recipeLearnt"), "Post learnt");
                 client.Until(() => client.SlotOf("dornenor.recipe.crafting.Post") < 0, "scroll used up");
                 Assert.Equal("commands.giveallrecipes.success", client.Command("/giveallrecipes")[0]);
-                client.Until(() => Learnt(client, "cooking", 0, "dornenor.recipe.crafting.FriedEgg") == 1 && client.Player.FetchBlob("recipeBook").GetLong("craftingCount", 0) == 2, "every recipe");
+                client.Until(() => Enumerable.Range(0, 3).Any(i => Learnt(client, "cooking", i, "dornenor.recipe.crafting.FriedEgg") == 3) && client.Player.FetchBlob("recipeBook").GetLong("craftingCount", 0) == 2, "every recipe");
             }
         }
     }
