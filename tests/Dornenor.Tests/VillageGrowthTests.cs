@@ -29,7 +29,8 @@ namespace Dornenor.Tests {
             internal readonly JoinedClient Client = JoinedClient.WithCheats(JoinedClient.DryLand);
             public Vector3I Landing, LandingClay, Cottage, CottageClay;
             public int Nights, ArrivedAt, BrokenAt, LeftAt;
-            public bool Home, DeliveryDone, RecipeDone;
+            public bool Home, DeliveryDone, RecipeDone, Expired;
+            public string Held;
             public readonly System.Collections.Generic.Dictionary<string, Vector3I> Spots = new System.Collections.Generic.Dictionary<string, Vector3I>();
 
             public void Dispose() {
@@ -312,9 +313,16 @@ namespace Dornenor.Tests {
                 return said;
             };
             while (!done()) {
-                foreach (var giver in names.Where(name => Villager(client, name) != 0).ToArray()) {
+                foreach (var giver in names.Where(name => Villager(client, name) != 0 && (world.Held == null || world.Held == name)).ToArray()) {
                     var line = talk(giver);
-                    if (line.EndsWith("DeliveryQuest.line:ask") && !world.DeliveryDone) {
+                    if (line == "dornenor.dialogue.Visitor.DeliveryQuestExpired.line:expired") {
+                        world.Expired = true;
+                        world.Held = null;
+                    } else if (line.EndsWith("DeliveryQuest.line:ask") && world.DeliveryDone && !world.Expired && world.Held == null) {
+                        // A second parcel is kept (its villager not talked to) until its giver says it is too late.
+                        Assert.Equal("dornenor.dialogue.Visitor.DeliveryQuest.line:accepted", Choose(client, giver, 0));
+                        world.Held = giver;
+                    } else if (line.EndsWith("DeliveryQuest.line:ask") && !world.DeliveryDone) {
                         Assert.Equal("dornenor.dialogue.Visitor.DeliveryQuest.line:accepted", Choose(client, giver, 0));
                         client.Until(() => client.SlotOf("dornenor.item.crop.Turnip") >= 0, "the parcel (a turnip)");
                         var before = Petals(client);
@@ -342,7 +350,7 @@ namespace Dornenor.Tests {
                     }
                 }
                 if (done()) return;
-                Assert.True(world.Nights < 14, "the quest not done after 14 nights");
+                Assert.True(world.Nights < 16, "the quest not done after 16 nights");
                 Night(world);
             }
         }
@@ -353,10 +361,10 @@ namespace Dornenor.Tests {
             Quests(_world, () => _world.RecipeDone);
         }
 
-        /// <summary>Job 5: a delivery quest (the visitor's or FarmFan's): its parcel taken to the other villager (Alt) brings 10 petals.</summary>
+        /// <summary>Job 5: a delivery quest: its parcel taken to the other villager (Alt) brings 10 petals; a second one, kept past its day, its giver calls too late.</summary>
         [LiveFact]
         public void DeliveryQuestIsTakenToTheOtherVillager() {
-            Quests(_world, () => _world.DeliveryDone);
+            Quests(_world, () => _world.DeliveryDone && _world.Expired);
         }
     }
 }
