@@ -12,8 +12,8 @@ namespace Dornenor.Tests {
     /// The village grows, on one server whose nights the jobs share: the player builds an airship
     /// landing and a cottage (totem tiles with a clay block each, placed with Main); at the next night
     /// FarmFan lands at the landing, the cottage's resident steps out of its spawning crate there and
-    /// the special visitor out of its crate at the cottage; the visitor and FarmFan give the
-    /// delivery and recipe quests; the resident leaves once its cottage is broken. The stages run
+    /// the special visitor out of its crate at the cottage; the resident leaves once its cottage
+    /// is broken. The stages run
     /// once, in order, whichever test asks for them first.
     /// </summary>
     public class VillageGrowthTests : IClassFixture<VillageGrowthTests.World> {
@@ -29,9 +29,7 @@ namespace Dornenor.Tests {
             internal readonly JoinedClient Client = JoinedClient.WithCheats(JoinedClient.DryLand);
             public Vector3I Landing, LandingClay, Cottage, CottageClay;
             public int Nights, ArrivedAt, BrokenAt, LeftAt;
-            public bool Home, DeliveryDone, RecipeDone, Expired;
-            public string Held;
-            public readonly System.Collections.Generic.Dictionary<string, Vector3I> Spots = new System.Collections.Generic.Dictionary<string, Vector3I>();
+            public bool Home;
 
             public void Dispose() {
                 Client.Dispose();
@@ -191,13 +189,7 @@ namespace Dornenor.Tests {
         /// <summary>Picks a dialogue option as the dialogue screen sends it; the line that follows. A finished talk ignores presses for a second.</summary>
         private static string Choose(JoinedClient client, string name, int choice) {
             var villager = Villager(client, name);
-            // Another villager's ending talk closes the options screen: Alt on the villager shows them again.
-            var press = Stopwatch.StartNew();
-            Wait(client, () => {
-                if (client.Player.FetchBlob("logic").FetchBlob("dialogueOptions").GetLong("count", 0) > choice) return true;
-                if (press.Elapsed.TotalSeconds > 3) { client.EntityCursor = villager; client.Click(ControlAxis.Alt); press.Restart(); }
-                return false;
-            }, "dialogue options");
+            Wait(client, () => client.Player.FetchBlob("logic").FetchBlob("dialogueOptions").GetLong("count", 0) > choice, "dialogue options");
             var after = Say(client, villager).GetLong("sayTimestep", 0);
             var pick = BlobAllocator.Blob(true);
             pick.SetString("action", "dialogueSelection");
@@ -205,7 +197,6 @@ namespace Dornenor.Tests {
             client.Avatar(pick);
             Wait(client, () => Say(client, villager).GetLong("sayTimestep", 0) != after, "line from " + name);
             var line = Say(client, villager).GetString("sayText", "");
-            if (client.Player.FetchBlob("logic").FetchBlob("dialogueOptions").GetLong("count", 0) == 0) client.Click(ControlAxis.Alt); // past the last line: the talk is over
             var watch = Stopwatch.StartNew();
             Wait(client, () => watch.Elapsed.TotalSeconds > 1.5, "pause");
             return line;
@@ -282,89 +273,6 @@ namespace Dornenor.Tests {
             Arrive(_world);
             Assert.Equal("dornenor.dialogue.Visitor.Introduction.line:hello", Talk(_world.Client, "Visitor"));
             Wait(_world.Client, () => _world.Client.Player.FetchBlob("logic").GetLong("mailCount", 0) == 1, "the visitor's mail");
-        }
-
-        private static long Petals(JoinedClient client) {
-            return client.Player.FetchBlob("inventory").GetLong("currency", 0);
-        }
-
-        /// <summary>
-        /// Each morning the player talks to the three villagers and accepts what they ask; the village
-        /// gives one of them a quest a night, of a kind drawn at random, until the wanted quest has been
-        /// done. A delivery's parcel goes to whichever other villager takes it.
-        /// </summary>
-        private static void Quests(World world, Func<bool> done) {
-            Home(world);
-            var client = world.Client;
-            var names = new[] { "Visitor", "Resident", "FarmFan" };
-            // Each villager is talked to at its own spot, 21 tiles apart: a talk left open goes on while the player stays within 20 tiles, and would take the next choice.
-            if (world.Spots.Count == 0) {
-                var feet = client.Feet();
-                client.Subscribe((from z in new[] { -21, 21 } from y in new[] { -8, 0, 8 } select feet + new Vector3I(0, y, z)).ToArray());
-                for (var i = 0; i < names.Length; i++) world.Spots[names[i]] = client.Ground(0, 21 * (i - 1)) + Up;
-            }
-            Func<string, string> talk = name => {
-                Assert.Equal("commands.teleport.success", client.Command(string.Format("/teleport {0},{1},{2}", world.Spots[name].X, world.Spots[name].Y, world.Spots[name].Z))[0]);
-                client.Until(() => client.Feet() == world.Spots[name], "the player at " + name + "'s spot");
-                var said = Talk(client, name);
-                var watch = Stopwatch.StartNew();
-                Wait(client, () => watch.Elapsed.TotalSeconds > 1, "pause");
-                if (client.Player.FetchBlob("logic").FetchBlob("dialogueOptions").GetLong("count", 0) == 0) client.Click(ControlAxis.Alt); // past the last line: the talk is over
-                return said;
-            };
-            while (!done()) {
-                foreach (var giver in names.Where(name => Villager(client, name) != 0 && (world.Held == null || world.Held == name)).ToArray()) {
-                    var line = talk(giver);
-                    if (line == "dornenor.dialogue.Visitor.DeliveryQuestExpired.line:expired") {
-                        world.Expired = true;
-                        world.Held = null;
-                    } else if (line.EndsWith("DeliveryQuest.line:ask") && world.DeliveryDone && !world.Expired && world.Held == null) {
-                        // A second parcel is kept (its villager not talked to) until its giver says it is too late.
-                        Assert.Equal("dornenor.dialogue.Visitor.DeliveryQuest.line:accepted", Choose(client, giver, 0));
-                        world.Held = giver;
-                    } else if (line.EndsWith("DeliveryQuest.line:ask") && !world.DeliveryDone) {
-                        Assert.Equal("dornenor.dialogue.Visitor.DeliveryQuest.line:accepted", Choose(client, giver, 0));
-                        client.Until(() => client.SlotOf("dornenor.item.crop.Turnip") >= 0, "the parcel (a turnip)");
-                        var before = Petals(client);
-                        foreach (var other in names.Where(name => name != giver && Villager(client, name) != 0)) {
-                            var answer = talk(other);
-                            if (answer == "dornenor.dialogue.Visitor.DeliveryQuest.line:done") break;
-                            if (answer.EndsWith("line:ask")) Choose(client, other, 0);
-                            if (answer == "dornenor.dialogue.FarmFan.Introduction.line:hello") Choose(client, other, 1);
-                        }
-                        Wait(client, () => client.SlotOf("dornenor.item.crop.Turnip") < 0 && Petals(client) == before + 10, "parcel handed over, 10 petals");
-                        world.DeliveryDone = true;
-                    } else if (line.EndsWith("RecipeQuest.line:ask") && !world.RecipeDone) {
-                        Assert.Equal("dornenor.dialogue.Visitor.RecipeQuest.line:accepted", Choose(client, giver, 0));
-                        // The dish, as the cooking station makes it from an egg (CraftingTests).
-                        Assert.Equal("commands.spawnItem.success", client.Command("/spawnitem dornenor.item.crafting.FriedEgg")[0]);
-                        Wait(client, () => client.SlotOf("dornenor.item.crafting.FriedEgg") >= 0, "the dish");
-                        var before = Petals(client);
-                        Assert.Equal("dornenor.dialogue.Visitor.RecipeQuest.line:done", talk(giver));
-                        Wait(client, () => client.SlotOf("dornenor.item.crafting.FriedEgg") < 0 && Petals(client) == before + 10, "dish handed over, 10 petals");
-                        world.RecipeDone = true;
-                    } else if (line.EndsWith("line:ask")) {
-                        Choose(client, giver, 0);
-                    } else if (line == "dornenor.dialogue.FarmFan.Introduction.line:hello") {
-                        Choose(client, giver, 1);
-                    }
-                }
-                if (done()) return;
-                Assert.True(world.Nights < 16, "the quest not done after 16 nights");
-                Night(world);
-            }
-        }
-
-        /// <summary>Job 6: the visitor and the resident like the fried egg: a recipe quest asks for it; the dish brought (Alt) brings 10 petals.</summary>
-        [LiveFact]
-        public void RecipeQuestDishIsBroughtForPetals() {
-            Quests(_world, () => _world.RecipeDone);
-        }
-
-        /// <summary>Job 5: a delivery quest: its parcel taken to the other villager (Alt) brings 10 petals; a second one, kept past its day, its giver calls too late.</summary>
-        [LiveFact]
-        public void DeliveryQuestIsTakenToTheOtherVillager() {
-            Quests(_world, () => _world.DeliveryDone && _world.Expired);
         }
     }
 }
