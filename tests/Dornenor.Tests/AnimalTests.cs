@@ -17,14 +17,14 @@ namespace Dornenor.Tests {
             client.Subscribe((from x in Enumerable.Range(-2, 5) from y in Enumerable.Range(-1, 3) from z in Enumerable.Range(-2, 5) select feet + new Vector3I(x * 8, y * 8, z * 8)).ToArray());
         }
 
-        private static void Hold(JoinedClient client, string line, string code) {
+        internal static void Hold(JoinedClient client, string line, string code) {
             Assert.EndsWith(".success", client.Command(line)[0]);
             client.Until(() => client.SlotOf(code) >= 0, code + " in the inventory");
             client.Slot = client.SlotOf(code);
         }
 
         /// <summary>The animals of that specification code once the server shows as many (FarmAnimalEntityLogic.Store writes logic.specification and behaviourKind; a pet house has only the former).</summary>
-        private static long[] Animals(JoinedClient client, string code, int count = 1) {
+        internal static long[] Animals(JoinedClient client, string code, int count = 1) {
             Func<long[]> found = () => client.Entities.Where(e => e.Value.FetchBlob("logic").Contains("behaviourKind") && e.Value.FetchBlob("logic").FetchBlob("specification").GetString("code", "") == code).Select(e => e.Key).ToArray();
             client.Until(() => found().Length >= count, count + " " + code);
             return found();

@@ -20,9 +20,9 @@ namespace Dornenor.Tests {
                 var client = Client;
                 AnimalToolTests.View(client);
                 client.Place("dornenor.tile.farmAnimals.SheepCrate", client.Ground(2));
-                var sheep = AnimalToolTests.Animals(client, AnimalToolTests.Sheep)[0];
+                var sheep = AnimalTests.Animals(client, AnimalToolTests.Sheep)[0];
                 var feeder = client.Place("dornenor.tile.farmAnimals.Feeder", client.Ground(-2));
-                AnimalToolTests.Hold(client, "/spawnitem dornenor.item.farmAnimals.Hay", "dornenor.item.farmAnimals.Hay");
+                AnimalTests.Hold(client, "/spawnitem dornenor.item.farmAnimals.Hay", "dornenor.item.farmAnimals.Hay");
                 client.Aim(feeder);
                 client.Click(ControlAxis.Main);
                 client.Until(() => AnimalToolTests.Stat(client, sheep, "hunger") == 0, "sheep fed at the feeder");
@@ -37,7 +37,7 @@ namespace Dornenor.Tests {
                 client.Until(() => AnimalToolTests.Stat(client, sheep, "wool") == 1, "wool the next day");
                 client.Wake();
                 client.Place("dornenor.tile.farmAnimals.CowCrate", client.Ground(0, 3));
-                AnimalToolTests.Animals(client, AnimalToolTests.Cow);
+                AnimalTests.Animals(client, AnimalToolTests.Cow);
             } catch {
                 Client.Dispose();
                 throw;
@@ -62,18 +62,6 @@ namespace Dornenor.Tests {
         internal static void View(JoinedClient client) {
             var feet = client.Feet();
             client.Subscribe((from x in Enumerable.Range(-3, 7) from y in Enumerable.Range(-2, 4) from z in Enumerable.Range(-3, 7) select feet + new Vector3I(x * 8, y * 8, z * 8)).ToArray());
-        }
-
-        internal static void Hold(JoinedClient client, string line, string code) {
-            Assert.EndsWith(".success", client.Command(line)[0]);
-            client.Until(() => client.SlotOf(code) >= 0, code + " in the inventory");
-            client.Slot = client.SlotOf(code);
-        }
-
-        internal static long[] Animals(JoinedClient client, string code, int count = 1) {
-            Func<long[]> found = () => client.Entities.Where(e => e.Value.FetchBlob("logic").Contains("behaviourKind") && e.Value.FetchBlob("logic").FetchBlob("specification").GetString("code", "") == code).Select(e => e.Key).ToArray();
-            client.Until(() => found().Length >= count, count + " " + code);
-            return found();
         }
 
         internal static long Stat(JoinedClient client, long animal, string stat) {
@@ -118,8 +106,8 @@ namespace Dornenor.Tests {
         [LiveFact]
         public void ShearsTakeTheSheepsWool() {
             var client = Client;
-            var sheep = Animals(client, Sheep)[0];
-            Hold(client, "/spawnitem dornenor.item.farmAnimals.Shears", "dornenor.item.farmAnimals.Shears");
+            var sheep = AnimalTests.Animals(client, Sheep)[0];
+            AnimalTests.Hold(client, "/spawnitem dornenor.item.farmAnimals.Shears", "dornenor.item.farmAnimals.Shears");
             Interact(client, sheep, ControlAxis.Main, () => client.SlotOf("dornenor.item.farmAnimals.Wool") >= 0, "wool in the inventory");
             Assert.Equal(0, Stat(client, sheep, "wool"));
             Interact(client, sheep, ControlAxis.Main, () => client.Notified("dornenor.notifications.farmAnimal.HasNoWool"), "no wool left");
@@ -132,9 +120,9 @@ namespace Dornenor.Tests {
         [LiveFact]
         public void CaptureCrateBoxesTheCowAndPlacingItLetsItOut() {
             var client = Client;
-            var cow = Animals(client, Cow)[0];
+            var cow = AnimalTests.Animals(client, Cow)[0];
             var name = Name(client, cow);
-            Hold(client, "/spawnitem dornenor.item.tool.captureCrate", "dornenor.item.tool.captureCrate");
+            AnimalTests.Hold(client, "/spawnitem dornenor.item.tool.captureCrate", "dornenor.item.tool.captureCrate");
             Interact(client, cow, ControlAxis.Main, () => client.SlotOf("dornenor.item.RecapturedAnimalItem") >= 0, "the boxed cow in the inventory");
             client.Until(() => !client.Entities.ContainsKey(cow), "the cow boxed");
             Assert.True(client.Notified("dornenor.notifications.farmAnimal.Captured"));
@@ -143,7 +131,7 @@ namespace Dornenor.Tests {
             client.Aim(client.Ground(0, 3));
             client.Idle();
             client.Click(ControlAxis.Main);
-            var again = Animals(client, Cow)[0];
+            var again = AnimalTests.Animals(client, Cow)[0];
             Assert.NotEqual(cow, again);
             Assert.Equal(name, Name(client, again));
         }
@@ -152,8 +140,8 @@ namespace Dornenor.Tests {
         [LiveFact]
         public void RenamerRenamesTheCow() {
             var client = Client;
-            var cow = Animals(client, Cow)[0];
-            Hold(client, "/spawnitem {\\\"code\\\":\\\"dornenor.item.tool.Renamer\\\",\\\"quantity\\\":2}", "dornenor.item.tool.Renamer");
+            var cow = AnimalTests.Animals(client, Cow)[0];
+            AnimalTests.Hold(client, "/spawnitem {\\\"code\\\":\\\"dornenor.item.tool.Renamer\\\",\\\"quantity\\\":2}", "dornenor.item.tool.Renamer");
             Interact(client, cow, ControlAxis.Main, () => Renamer(client).GetLong("id", 0) == cow, "the renamer page");
             Assert.False(Renamer(client).GetBool("player", true));
             client.Avatar(Action("renameAnimal", b => { b.SetString("name", "Bluebell"); b.SetLong("id", cow); }));
@@ -166,7 +154,7 @@ namespace Dornenor.Tests {
         public void PlayerRenamerChangesTheNicknameOthersSee() {
             var client = Client;
             using (var other = new JoinedClient(client, "Neighbour")) {
-                Hold(client, "/spawnitem dornenor.item.tool.PlayerRenamer", "dornenor.item.tool.PlayerRenamer");
+                AnimalTests.Hold(client, "/spawnitem dornenor.item.tool.PlayerRenamer", "dornenor.item.tool.PlayerRenamer");
                 client.Aim(client.Ground(1));
                 client.Idle();
                 client.Click(ControlAxis.Main);
@@ -184,16 +172,16 @@ namespace Dornenor.Tests {
         [LiveFact]
         public void WhistleCallsTheDogAndMakesItDoATrick() {
             var client = Client;
-            Hold(client, "/spawnitem {\\\"kind\\\":\\\"dornenor.item.PetTotem\\\",\\\"tile\\\":\\\"dornenor.tile.pets.DogHouse\\\",\\\"petType\\\":\\\"dornenor.pet.Dog\\\"}", "dornenor.item.PetTotem");
+            AnimalTests.Hold(client, "/spawnitem {\\\"kind\\\":\\\"dornenor.item.PetTotem\\\",\\\"tile\\\":\\\"dornenor.tile.pets.DogHouse\\\",\\\"petType\\\":\\\"dornenor.pet.Dog\\\"}", "dornenor.item.PetTotem");
             client.Aim(client.Ground(-3, -3));
             client.Idle();
             client.Click(ControlAxis.Main);
-            var dog = Animals(client, "dornenor.pet.Dog")[0];
+            var dog = AnimalTests.Animals(client, "dornenor.pet.Dog")[0];
             // The dog comes to the player's feet: the player stands on the ground (a joined player floats where it came in).
             var ground = client.Ground(0) + new Vector3I(0, 1, 0);
             Assert.Equal("commands.teleport.success", client.Command(string.Format("/teleport {0},{1},{2}", ground.X, ground.Y, ground.Z))[0]);
             client.Until(() => (Position(client, client.PlayerId) - ground.ToVector3D()).Length() < 1, "the player on the ground");
-            Hold(client, "/spawnitem dornenor.item.tool.Whistle", "dornenor.item.tool.Whistle");
+            AnimalTests.Hold(client, "/spawnitem dornenor.item.tool.Whistle", "dornenor.item.tool.Whistle");
             const string command = "dornenor.petBehaviour.Command";
             // Main held blows the whistle over and over; once the dog has come within 2.5 tiles and sits, a blow sets it off.
             // A dog that gave up on the way (stuck behind a house or an animal) is called again.
@@ -224,13 +212,13 @@ namespace Dornenor.Tests {
         public void TeleporterTakesThePlayerToTheIslandAndBack() {
             var client = Client;
             const string go = "dornenor.item.tool.Teleporter", back = "dornenor.item.tool.TeleporterReturn";
-            Hold(client, "/spawnitem " + back, back);
+            AnimalTests.Hold(client, "/spawnitem " + back, back);
             client.Aim(client.Ground(1));
             client.Idle();
             client.Click(ControlAxis.Main);
             client.Until(() => client.Notified("dornenor.notifications.teleport.NoTeleportAvailable"), "no teleport to return from");
             var home = Position(client, client.PlayerId);
-            Hold(client, "/spawnitem " + go, go);
+            AnimalTests.Hold(client, "/spawnitem " + go, go);
             client.Idle();
             client.Click(ControlAxis.Main);
             client.Until(() => (Position(client, client.PlayerId) - home).Length() > 50, "the player on the island");
@@ -255,15 +243,15 @@ namespace Dornenor.Tests {
             var client = Client;
             Assert.Equal("commands.tpvillagerhere.success", client.Command("/tpVillagerHere FarmFan")[0]);
             using (var other = new JoinedClient(client, "Visitor")) {
-                Hold(client, "/spawnitem dornenor.item.farmAnimals.Hay", "dornenor.item.farmAnimals.Hay");
+                AnimalTests.Hold(client, "/spawnitem dornenor.item.farmAnimals.Hay", "dornenor.item.farmAnimals.Hay");
                 client.Avatar(Action("dropItem", b => { b.SetLong("index", client.Slot); b.SetLong("commandId", 1); }));
                 Func<long> hay = () => client.Entities.FirstOrDefault(e => e.Value.FetchBlob("logic").Contains("birthTimestep") && e.Value.FetchBlob("logic").FetchBlob("item").GetString("code", "") == "dornenor.item.farmAnimals.Hay").Key;
                 client.Until(() => hay() != 0, "the hay on the ground");
-                Hold(client, "/spawnitem dornenor.item.tool.InspectionTool", "dornenor.item.tool.InspectionTool");
+                AnimalTests.Hold(client, "/spawnitem dornenor.item.tool.InspectionTool", "dornenor.item.tool.InspectionTool");
                 Inspect(client, hay(), "dornenor.notifications.inspectedItem", "dornenor.item.farmAnimals.Hay");
                 client.Until(() => client.Entities.Any(e => e.Value.FetchBlob("logic").GetString("displayName", "") == "dornenor.villager.FarmFan.name"), "FarmFan");
                 Inspect(client, client.Entities.First(e => e.Value.FetchBlob("logic").GetString("displayName", "") == "dornenor.villager.FarmFan.name").Key, "dornenor.notifications.inspectedEntity", "Villager");
-                Inspect(client, Animals(client, Cow)[0], "dornenor.notifications.inspectedEntity", Cow);
+                Inspect(client, AnimalTests.Animals(client, Cow)[0], "dornenor.notifications.inspectedEntity", Cow);
                 client.Until(() => client.Entities.ContainsKey(other.PlayerId), "the other player");
                 Inspect(client, other.PlayerId, "dornenor.notifications.inspectedEntity", "Visitor");
                 var ground = client.Ground(1);

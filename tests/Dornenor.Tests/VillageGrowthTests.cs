@@ -37,19 +37,6 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Reads packets until the condition holds, with an avatar step every half second (a silent client is dropped after 30 s); fails after 90 s.</summary>
-        private static void Wait(JoinedClient client, Func<bool> done, string what) {
-            var watch = Stopwatch.StartNew();
-            var step = Stopwatch.StartNew();
-            while (!done()) {
-                Assert.True(watch.Elapsed.TotalSeconds < 90, "no " + what + " within 90 s:\n" + client.Server.Output);
-                if (step.ElapsedMilliseconds > 500) {
-                    client.Avatar();
-                    step.Restart();
-                }
-                client.Next().Recycle();
-            }
-        }
-
         /// <summary>A night passes (/advanceTime 24): the player wakes as the overlay ends, once the server ends the night transition.</summary>
         /// <returns>Whether the condition held at some moment of the night (time stands still while the overlay shows).</returns>
         private static bool Night(World world, Func<bool> seen = null) {
@@ -73,7 +60,7 @@ namespace Dornenor.Tests {
                 packet.Recycle();
             }
             client.Wake();
-            Wait(client, () => client.Player.FetchBlob("logic").FetchBlob("actions").GetLong("count", 0) == 0, "awake player");
+            VillagerTests.Wait(client, () => client.Player.FetchBlob("logic").FetchBlob("actions").GetLong("count", 0) == 0, "awake player", 90);
             if (world.LeftAt == 0 && client.Notified("dornenor.notifications.villagerLeftTown")) world.LeftAt = world.Nights;
             return held;
         }
@@ -92,7 +79,7 @@ namespace Dornenor.Tests {
                 client.Aim(totem);
                 EmptyHand(client);
                 client.Click(ControlAxis.Alt);
-                Wait(client, () => logic.GetLong("totemReqsRevision", -1) != revision, "totem requirements");
+                VillagerTests.Wait(client, () => logic.GetLong("totemReqsRevision", -1) != revision, "totem requirements", 90);
                 var close = BlobAllocator.Blob(true);
                 close.SetString("action", "closeTotemRequirements");
                 client.Avatar(close);
@@ -156,7 +143,7 @@ namespace Dornenor.Tests {
                 Assert.True(world.Nights < 2, "no resident and visitor after 2 nights");
                 Night(world);
                 var watch = Stopwatch.StartNew();
-                Wait(client, () => watch.Elapsed.TotalSeconds > 10 || (Villager(client, "Resident") != 0 && Villager(client, "Visitor") != 0), "the villagers stepping out");
+                VillagerTests.Wait(client, () => watch.Elapsed.TotalSeconds > 10 || (Villager(client, "Resident") != 0 && Villager(client, "Visitor") != 0), "the villagers stepping out", 90);
             }
             world.ArrivedAt = world.Nights;
         }
@@ -175,30 +162,30 @@ namespace Dornenor.Tests {
             client.EntityCursor = villager;
             EmptyHand(client);
             var press = new Stopwatch();
-            Wait(client, () => {
+            VillagerTests.Wait(client, () => {
                 if (Say(client, villager).GetLong("sayTimestep", 0) != after) return true;
                 if (!press.IsRunning || press.Elapsed.TotalSeconds > 5) {
                     client.Click(ControlAxis.Alt);
                     press.Restart();
                 }
                 return false;
-            }, "answer from " + name);
+            }, "answer from " + name, 90);
             return Say(client, villager).GetString("sayText", "");
         }
 
         /// <summary>Picks a dialogue option as the dialogue screen sends it; the line that follows. A finished talk ignores presses for a second.</summary>
         private static string Choose(JoinedClient client, string name, int choice) {
             var villager = Villager(client, name);
-            Wait(client, () => client.Player.FetchBlob("logic").FetchBlob("dialogueOptions").GetLong("count", 0) > choice, "dialogue options");
+            VillagerTests.Wait(client, () => client.Player.FetchBlob("logic").FetchBlob("dialogueOptions").GetLong("count", 0) > choice, "dialogue options", 90);
             var after = Say(client, villager).GetLong("sayTimestep", 0);
             var pick = BlobAllocator.Blob(true);
             pick.SetString("action", "dialogueSelection");
             pick.SetLong("choice", choice);
             client.Avatar(pick);
-            Wait(client, () => Say(client, villager).GetLong("sayTimestep", 0) != after, "line from " + name);
+            VillagerTests.Wait(client, () => Say(client, villager).GetLong("sayTimestep", 0) != after, "line from " + name, 90);
             var line = Say(client, villager).GetString("sayText", "");
             var watch = Stopwatch.StartNew();
-            Wait(client, () => watch.Elapsed.TotalSeconds > 1.5, "pause");
+            VillagerTests.Wait(client, () => watch.Elapsed.TotalSeconds > 1.5, "pause", 90);
             return line;
         }
 
@@ -235,12 +222,12 @@ namespace Dornenor.Tests {
             client.Aim(world.CottageClay);
             var digging = new Stopwatch();
             // A press during an action's end animation restarts that action: press until the shovel digs.
-            Wait(client, () => {
+            VillagerTests.Wait(client, () => {
                 if (client.TileAt(world.CottageClay) == "dornenor.tile.Sky") return true;
                 if (!digging.IsRunning || digging.Elapsed.TotalSeconds > 3) { client.Idle(); client.Click(ControlAxis.Main); digging.Restart(); }
                 return false;
-            }, "clay dug out");
-            Wait(client, () => client.Notified("dornenor.notifications.totem.BuildingInvalidated"), "the cottage broken");
+            }, "clay dug out", 90);
+            VillagerTests.Wait(client, () => client.Notified("dornenor.notifications.totem.BuildingInvalidated"), "the cottage broken", 90);
             Requirement(client, world.Cottage, Clay + " 0/1");
             world.BrokenAt = world.Nights;
         }
@@ -264,7 +251,7 @@ namespace Dornenor.Tests {
                 Night(_world);
             }
             Assert.Equal(_world.BrokenAt + 2, _world.LeftAt);
-            Wait(_world.Client, () => Villager(_world.Client, "Resident") == 0, "the resident gone");
+            VillagerTests.Wait(_world.Client, () => Villager(_world.Client, "Resident") == 0, "the resident gone", 90);
         }
 
         /// <summary>Job 4: the visitor (restrictedSpawn: after day 1, with a valid landing, at the cottage from its crate) has arrived, and its mail reached the player.</summary>
@@ -272,7 +259,7 @@ namespace Dornenor.Tests {
         public void SpecialVisitorArrivesWithItsMail() {
             Arrive(_world);
             Assert.Equal("dornenor.dialogue.Visitor.Introduction.line:hello", Talk(_world.Client, "Visitor"));
-            Wait(_world.Client, () => _world.Client.Player.FetchBlob("logic").GetLong("mailCount", 0) == 1, "the visitor's mail");
+            VillagerTests.Wait(_world.Client, () => _world.Client.Player.FetchBlob("logic").GetLong("mailCount", 0) == 1, "the visitor's mail", 90);
         }
     }
 }

@@ -44,13 +44,13 @@ namespace Dornenor.Tests {
         /// <summary>
         /// Reads packets until the condition holds, sending an avatar step every half second as the
         /// real client sends one each frame (the server's socket drops a client silent for 30 s, as
-        /// long as a night transition stops time). Fails after 60 s.
+        /// long as a night transition stops time). Fails after the given seconds (60).
         /// </summary>
-        private static void Wait(JoinedClient client, Func<bool> done, string what) {
+        internal static void Wait(JoinedClient client, Func<bool> done, string what, int seconds = 60) {
             var watch = Stopwatch.StartNew();
             var step = Stopwatch.StartNew();
             while (!done()) {
-                Assert.True(watch.Elapsed.TotalSeconds < 60, "no " + what + " within 60 s:\n" + client.Server.Output);
+                Assert.True(watch.Elapsed.TotalSeconds < seconds, "no " + what + " within " + seconds + " s:\n" + client.Server.Output);
                 if (step.ElapsedMilliseconds > 500) {
                     client.Avatar();
                     step.Restart();
