@@ -30,7 +30,7 @@ namespace Dornenor.Tests {
             return found();
         }
 
-        private static string Behaviour(JoinedClient client, long animal) {
+        internal static string Behaviour(JoinedClient client, long animal) {
             Blob entity;
             return client.Entities.TryGetValue(animal, out entity) ? entity.FetchBlob("logic").GetString("behaviourKind", "") : "";
         }
@@ -39,7 +39,7 @@ namespace Dornenor.Tests {
             return entity.FetchBlob("physics").FetchBlob("position").GetVector3D();
         }
 
-        private static long Stat(JoinedClient client, long animal, string stat) {
+        internal static long Stat(JoinedClient client, long animal, string stat) {
             return client.Entities[animal].FetchBlob("logic").FetchBlob("status").GetLong(stat, -1);
         }
 
@@ -51,7 +51,7 @@ namespace Dornenor.Tests {
         /// Aims at the animal and clicks once it is in a behaviour that takes a click (FarmAnimalEntityLogic.Interact
         /// ignores clicks while it eats, sleeps or emotes), again if it had just changed, until the result shows.
         /// </summary>
-        private static void Interact(JoinedClient client, long animal, ControlAxis axis, Func<bool> done, string what) {
+        internal static void Interact(JoinedClient client, long animal, ControlAxis axis, Func<bool> done, string what) {
             AimAt(client, animal);
             for (var attempt = 0; !done(); attempt++) {
                 Assert.True(attempt < 3, what);
@@ -63,7 +63,7 @@ namespace Dornenor.Tests {
             }
         }
 
-        private static void AimAt(JoinedClient client, long entity) {
+        internal static void AimAt(JoinedClient client, long entity) {
             client.LookingAtTile = false;
             client.LookingAtEntity = true;
             client.EntityCursor = entity;

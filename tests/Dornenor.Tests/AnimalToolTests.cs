@@ -25,16 +25,16 @@ namespace Dornenor.Tests {
                 AnimalTests.Hold(client, "/spawnitem dornenor.item.farmAnimals.Hay", "dornenor.item.farmAnimals.Hay");
                 client.Aim(feeder);
                 client.Click(ControlAxis.Main);
-                client.Until(() => AnimalToolTests.Stat(client, sheep, "hunger") == 0, "sheep fed at the feeder");
-                AnimalToolTests.AimAt(client, sheep);
-                for (var mood = 0; AnimalToolTests.Stat(client, sheep, "mood") < 6; mood++) {
+                client.Until(() => AnimalTests.Stat(client, sheep, "hunger") == 0, "sheep fed at the feeder");
+                AnimalTests.AimAt(client, sheep);
+                for (var mood = 0; AnimalTests.Stat(client, sheep, "mood") < 6; mood++) {
                     Assert.True(mood < 10, "sheep's mood raised");
                     client.Avatar();
                     client.Command("/changeMood true");
                     client.Next().Recycle();
                 }
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
-                client.Until(() => AnimalToolTests.Stat(client, sheep, "wool") == 1, "wool the next day");
+                client.Until(() => AnimalTests.Stat(client, sheep, "wool") == 1, "wool the next day");
                 client.Wake();
                 client.Place("dornenor.tile.farmAnimals.CowCrate", client.Ground(0, 3));
                 AnimalTests.Animals(client, AnimalToolTests.Cow);
@@ -64,39 +64,8 @@ namespace Dornenor.Tests {
             client.Subscribe((from x in Enumerable.Range(-3, 7) from y in Enumerable.Range(-2, 4) from z in Enumerable.Range(-3, 7) select feet + new Vector3I(x * 8, y * 8, z * 8)).ToArray());
         }
 
-        internal static long Stat(JoinedClient client, long animal, string stat) {
-            return client.Entities[animal].FetchBlob("logic").FetchBlob("status").GetLong(stat, -1);
-        }
-
-        private static string Behaviour(JoinedClient client, long animal) {
-            Blob entity;
-            return client.Entities.TryGetValue(animal, out entity) ? entity.FetchBlob("logic").GetString("behaviourKind", "") : "";
-        }
-
         private static string Name(JoinedClient client, long animal) {
             return client.Entities[animal].FetchBlob("logic").FetchBlob("specification").GetString("displayName", "");
-        }
-
-        internal static void AimAt(JoinedClient client, long entity) {
-            client.LookingAtTile = false;
-            client.LookingAtEntity = true;
-            client.EntityCursor = entity;
-        }
-
-        private static readonly string[] Switchable = new[] { "farmAnimalBehaviour.Idle", "farmAnimalBehaviour.Wander", "farmAnimalBehaviour.LookAtPlayer", "farmAnimalBehaviour.Follow",
-            "petBehaviour.Idle", "petBehaviour.WanderInRadius", "petBehaviour.Follow", "petBehaviour.FollowInRadius" }.Select(b => "dornenor." + b).ToArray();
-
-        /// <summary>Aims at the animal and clicks once it takes a click, again if it had just changed, until the result shows.</summary>
-        private static void Interact(JoinedClient client, long animal, ControlAxis axis, Func<bool> done, string what) {
-            AimAt(client, animal);
-            for (var attempt = 0; !done(); attempt++) {
-                Assert.True(attempt < 3, what);
-                client.Until(() => Switchable.Contains(Behaviour(client, animal)), "animal free for " + what);
-                client.Idle();
-                client.Click(axis);
-                var watch = Stopwatch.StartNew();
-                client.Until(() => done() || watch.Elapsed.TotalSeconds > 3, what);
-            }
         }
 
         /// <summary>
@@ -108,9 +77,9 @@ namespace Dornenor.Tests {
             var client = Client;
             var sheep = AnimalTests.Animals(client, Sheep)[0];
             AnimalTests.Hold(client, "/spawnitem dornenor.item.farmAnimals.Shears", "dornenor.item.farmAnimals.Shears");
-            Interact(client, sheep, ControlAxis.Main, () => client.SlotOf("dornenor.item.farmAnimals.Wool") >= 0, "wool in the inventory");
-            Assert.Equal(0, Stat(client, sheep, "wool"));
-            Interact(client, sheep, ControlAxis.Main, () => client.Notified("dornenor.notifications.farmAnimal.HasNoWool"), "no wool left");
+            AnimalTests.Interact(client, sheep, ControlAxis.Main, () => client.SlotOf("dornenor.item.farmAnimals.Wool") >= 0, "wool in the inventory");
+            Assert.Equal(0, AnimalTests.Stat(client, sheep, "wool"));
+            AnimalTests.Interact(client, sheep, ControlAxis.Main, () => client.Notified("dornenor.notifications.farmAnimal.HasNoWool"), "no wool left");
             client.Aim(client.Ground(1));
             client.Idle();
             client.Click(ControlAxis.Main);
@@ -123,7 +92,7 @@ namespace Dornenor.Tests {
             var cow = AnimalTests.Animals(client, Cow)[0];
             var name = Name(client, cow);
             AnimalTests.Hold(client, "/spawnitem dornenor.item.tool.captureCrate", "dornenor.item.tool.captureCrate");
-            Interact(client, cow, ControlAxis.Main, () => client.SlotOf("dornenor.item.RecapturedAnimalItem") >= 0, "the boxed cow in the inventory");
+            AnimalTests.Interact(client, cow, ControlAxis.Main, () => client.SlotOf("dornenor.item.RecapturedAnimalItem") >= 0, "the boxed cow in the inventory");
             client.Until(() => !client.Entities.ContainsKey(cow), "the cow boxed");
             Assert.True(client.Notified("dornenor.notifications.farmAnimal.Captured"));
             Assert.Equal(Cow, client.Item(client.SlotOf("dornenor.item.RecapturedAnimalItem")).FetchBlob("specification").GetString("code"));
@@ -142,7 +111,7 @@ namespace Dornenor.Tests {
             var client = Client;
             var cow = AnimalTests.Animals(client, Cow)[0];
             AnimalTests.Hold(client, "/spawnitem {\\\"code\\\":\\\"dornenor.item.tool.Renamer\\\",\\\"quantity\\\":2}", "dornenor.item.tool.Renamer");
-            Interact(client, cow, ControlAxis.Main, () => Renamer(client).GetLong("id", 0) == cow, "the renamer page");
+            AnimalTests.Interact(client, cow, ControlAxis.Main, () => Renamer(client).GetLong("id", 0) == cow, "the renamer page");
             Assert.False(Renamer(client).GetBool("player", true));
             client.Avatar(Action("renameAnimal", b => { b.SetString("name", "Bluebell"); b.SetLong("id", cow); }));
             client.Until(() => Name(client, cow) == "Bluebell", "the cow renamed");
@@ -189,15 +158,15 @@ namespace Dornenor.Tests {
             var trick = "";
             for (var call = 0; !near; call++) {
                 Assert.True(call < 3, "the dog never came; then " + trick);
-                Interact(client, dog, ControlAxis.Alt, () => Behaviour(client, dog) == command, "the dog called");
+                AnimalTests.Interact(client, dog, ControlAxis.Alt, () => AnimalTests.Behaviour(client, dog) == command, "the dog called");
                 client.Forces[(int)ControlAxis.Main] = 1;
                 var step = Stopwatch.StartNew();
                 client.Until(() => {
                     if (step.ElapsedMilliseconds > 50) { client.Avatar(); step.Restart(); }
                     near |= (Position(client, dog) - Position(client, client.PlayerId)).Length() < 3;
-                    return Behaviour(client, dog) != command;
+                    return AnimalTests.Behaviour(client, dog) != command;
                 }, "the dog's trick");
-                trick = Behaviour(client, dog);
+                trick = AnimalTests.Behaviour(client, dog);
                 client.Forces[(int)ControlAxis.Main] = 0;
                 client.Avatar();
             }
@@ -263,7 +232,7 @@ namespace Dornenor.Tests {
 
         /// <summary>Main with the held tool on the entity (0: on the aimed tile) until a notification of that code names the thing (its first parameter, or its item's code or tile).</summary>
         private static void Inspect(JoinedClient client, long entity, string code, string thing) {
-            if (entity != 0) AimAt(client, entity);
+            if (entity != 0) AnimalTests.AimAt(client, entity);
             client.Idle();
             client.Click(ControlAxis.Main);
             client.Until(() => {
