@@ -39,7 +39,7 @@ namespace Dornenor.Tests {
         /// <summary>Reads packets until the condition holds, with an avatar step every half second (a silent client is dropped after 30 s); fails after 90 s.</summary>
         /// <summary>A night passes (/advanceTime 24): the player wakes as the overlay ends, once the server ends the night transition.</summary>
         /// <returns>Whether the condition held at some moment of the night (time stands still while the overlay shows).</returns>
-        private static bool Night(World world, Func<bool> seen = null) {
+        internal static bool Night(World world, Func<bool> seen = null) {
             var client = world.Client;
             var held = false;
             Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
@@ -66,12 +66,12 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Holds an empty hand, as a player does to interact.</summary>
-        private static void EmptyHand(JoinedClient client) {
+        internal static void EmptyHand(JoinedClient client) {
             client.Slot = Enumerable.Range(0, 10).First(slot => client.Item(slot) == null);
         }
 
         /// <summary>Alt on the totem tile until its requirements screen shows the first required tile as wanted (obtained/count; a fresh totem is scanned a moment after placing).</summary>
-        private static void Requirement(JoinedClient client, Vector3I totem, string wanted) {
+        internal static void Requirement(JoinedClient client, Vector3I totem, string wanted) {
             var logic = client.Player.FetchBlob("logic");
             var shown = "";
             for (var press = 0; press < 5 && shown != wanted; press++) {
@@ -96,7 +96,7 @@ namespace Dornenor.Tests {
         /// first floor tile. A spawner crate needs an open tile with a floor, beside a required object:
         /// the tile above the second floor tile (the grass layers on the ground are not open).
         /// </summary>
-        private static Vector3I Site(JoinedClient client, int direction, string totem, out Vector3I totemAt) {
+        internal static Vector3I Site(JoinedClient client, int direction, string totem, out Vector3I totemAt) {
             const string floor = "dornenor.tile.newVillage.CobbleStonePath";
             for (var dx = 2 * direction; ; dx += direction) {
                 Assert.True(Math.Abs(dx) < 10, "no ground for a site beside the player");
@@ -111,7 +111,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Job 1: the landing totem stands by its site; its screen shows the clay missing, then, with the clay block placed, there.</summary>
-        private static void BuildLanding(World world) {
+        internal static void BuildLanding(World world) {
             if (world.LandingClay != Vector3I.Zero) return;
             var client = world.Client;
             // The chunks around the player, as the client subscribes to those it shows: they stay loaded for the totems' scans.
@@ -124,12 +124,12 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>The villager's entity as the client has it; 0 while none.</summary>
-        private static long Villager(JoinedClient client, string name) {
+        internal static long Villager(JoinedClient client, string name) {
             return client.Entities.Where(e => e.Value.FetchBlob("logic").GetString("displayName", "") == "dornenor.villager." + name + ".name").Select(e => e.Key).FirstOrDefault();
         }
 
         /// <summary>The cottage (totem and clay) on the other side of the player, then a night: FarmFan, the resident and the visitor arrive.</summary>
-        private static void Arrive(World world) {
+        internal static void Arrive(World world) {
             BuildLanding(world);
             if (world.ArrivedAt > 0) return;
             var client = world.Client;
@@ -148,12 +148,12 @@ namespace Dornenor.Tests {
             world.ArrivedAt = world.Nights;
         }
 
-        private static Blob Say(JoinedClient client, long villager) {
+        internal static Blob Say(JoinedClient client, long villager) {
             return client.Entities[villager].FetchBlob("effects");
         }
 
         /// <summary>Brings the villager over (/tpVillagerHere) and presses Alt on it every 5 s until it answers; its first line.</summary>
-        private static string Talk(JoinedClient client, string name) {
+        internal static string Talk(JoinedClient client, string name) {
             Assert.Equal("commands.tpvillagerhere.success", client.Command("/tpVillagerHere " + name)[0]);
             var villager = Villager(client, name);
             var after = Say(client, villager).GetLong("sayTimestep", 0);
@@ -174,7 +174,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Picks a dialogue option as the dialogue screen sends it; the line that follows. A finished talk ignores presses for a second.</summary>
-        private static string Choose(JoinedClient client, string name, int choice) {
+        internal static string Choose(JoinedClient client, string name, int choice) {
             var villager = Villager(client, name);
             VillagerTests.Wait(client, () => client.Player.FetchBlob("logic").FetchBlob("dialogueOptions").GetLong("count", 0) > choice, "dialogue options", 90);
             var after = Say(client, villager).GetLong("sayTimestep", 0);
@@ -196,7 +196,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>The resident is at home after a night that found it in the village: the night brings it back to the cottage, beside the cottage's clay, where its crate's spot is.</summary>
-        private static void Home(World world) {
+        internal static void Home(World world) {
             Arrive(world);
             if (world.Home) return;
             var client = world.Client;
@@ -207,12 +207,12 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Horizontal length.</summary>
-        private static double Flat(Vector3D v) {
+        internal static double Flat(Vector3D v) {
             return Math.Sqrt(v.X * v.X + v.Z * v.Z);
         }
 
         /// <summary>The cottage's clay dug out with the shovel (Main): the cottage's screen shows it missing.</summary>
-        private static void BreakCottage(World world) {
+        internal static void BreakCottage(World world) {
             Home(world);
             if (world.BrokenAt > 0) return;
             var client = world.Client;

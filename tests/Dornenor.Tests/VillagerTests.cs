@@ -34,7 +34,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>One PlayerFacade command for the client's avatar update.</summary>
-        private static Blob Act(string action, Action<Blob> fill) {
+        internal static Blob Act(string action, Action<Blob> fill) {
             var blob = BlobAllocator.Blob(true);
             blob.SetString("action", action);
             fill(blob);
@@ -60,13 +60,13 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Reads packets for a while, as the client does between its actions.</summary>
-        private static void Pause(JoinedClient client, double seconds) {
+        internal static void Pause(JoinedClient client, double seconds) {
             var watch = Stopwatch.StartNew();
             Wait(client, () => watch.Elapsed.TotalSeconds >= seconds, "pause");
         }
 
         /// <summary>After a night the player wakes from its faint as the interruption overlay ends it.</summary>
-        private static void Wake(JoinedClient client) {
+        internal static void Wake(JoinedClient client) {
             client.Wake();
             Wait(client, () => client.Player.FetchBlob("logic").FetchBlob("actions").GetLong("count", 0) == 0, "awake player");
         }
@@ -77,7 +77,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>The next line the villager says after the given say step; a night transition stops talk for up to 30 s.</summary>
-        private static string Line(JoinedClient client, long villager, long after) {
+        internal static string Line(JoinedClient client, long villager, long after) {
             Wait(client, () => Say(client, villager).GetLong("sayTimestep", 0) != after, "villager's line");
             return Say(client, villager).GetString("sayText", "");
         }
@@ -264,7 +264,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>/teleport to the tile; waits for the server to have the player there.</summary>
-        private static void Teleport(JoinedClient client, Vector3I at) {
+        internal static void Teleport(JoinedClient client, Vector3I at) {
             Assert.Equal("commands.teleport.success", client.Command(string.Format("/teleport {0},{1},{2}", at.X, at.Y, at.Z))[0]);
             client.Until(() => client.Feet() == at, "the player at " + at);
         }
