@@ -12,8 +12,8 @@ namespace Dornenor.Tests {
     /// The village grows, on one server whose nights the jobs share: the player builds an airship
     /// landing and a cottage (totem tiles with a clay block each, placed with Main); at the next night
     /// FarmFan lands at the landing, the cottage's resident steps out of its spawning crate there and
-    /// the special visitor out of its crate at the cottage; the resident leaves once its cottage
-    /// is broken. The stages run
+    /// the special visitor out of its crate at the cottage, and reads in its job's hours; the resident
+    /// leaves once its cottage is broken. The stages run
     /// once, in order, whichever test asks for them first.
     /// </summary>
     public class VillageGrowthTests : IClassFixture<VillageGrowthTests.World> {
@@ -29,7 +29,7 @@ namespace Dornenor.Tests {
             internal readonly JoinedClient Client = JoinedClient.WithCheats(JoinedClient.DryLand);
             public Vector3I Landing, LandingClay, Cottage, CottageClay;
             public int Nights, ArrivedAt, BrokenAt, LeftAt;
-            public bool Home;
+            public bool Home, Read;
 
             public void Dispose() {
                 Client.Dispose();
@@ -146,6 +146,10 @@ namespace Dornenor.Tests {
                 VillagerTests.Wait(client, () => watch.Elapsed.TotalSeconds > 10 || (Villager(client, "Resident") != 0 && Villager(client, "Visitor") != 0), "the villagers stepping out", 90);
             }
             world.ArrivedAt = world.Nights;
+            // Job 5's moment: the night leaves the clock in the early afternoon (each night keeps the time of
+            // day, which then runs on), inside the visitor's reading hours; later tests find it later.
+            var arrived = Stopwatch.StartNew();
+            VillagerTests.Wait(client, () => (world.Read = Reading(client)) || arrived.Elapsed.TotalSeconds > 30, "the visitor reading", 90);
         }
 
         internal static Blob Say(JoinedClient client, long villager) {
@@ -260,6 +264,27 @@ namespace Dornenor.Tests {
             Arrive(_world);
             Assert.Equal("dornenor.dialogue.Visitor.Introduction.line:hello", Talk(_world.Client, "Visitor"));
             VillagerTests.Wait(_world.Client, () => _world.Client.Player.FetchBlob("logic").GetLong("mailCount", 0) == 1, "the visitor's mail", 90);
+        }
+
+        /// <summary>The visitor holds the book (the item in its active slot) and plays its reading loop, as the client sees it.</summary>
+        internal static bool Reading(JoinedClient client) {
+            var visitor = client.Entities[Villager(client, "Visitor")];
+            var inventory = visitor.FetchBlob("inventory");
+            var slot = inventory.GetLong("index", 0);
+            var held = inventory.FetchBlob("items").FetchBlob(IntegerStrings.ToString(slot / 10)).FetchBlob(IntegerStrings.ToString(slot % 10)).FetchBlob("item");
+            return held.GetString("code", "") == "dornenor.item.generic.Book" && visitor.FetchBlob("effects").ToString().Contains("dornenor.emote.Read.loop");
+        }
+
+        /// <summary>
+        /// Job 5: the visitor's job (dornenor.job.Reader, 06:00 to 20:00) names ReadBookStandingJobScript: idle in
+        /// its hours, as just after its arrival, the visitor spawns a book (an item of the book and open
+        /// categories), holds it and reads.
+        /// </summary>
+        [LiveFact]
+        public void VisitorReadsABookInItsWorkingHours() {
+            Arrive(_world);
+            Assert.True(_world.Read, "the visitor never held the book and read after its arrival");
+            Assert.DoesNotContain("Failed to spawn a book", _world.Client.Server.Output);
         }
     }
 }
