@@ -37,20 +37,20 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>The docked item (code and count) on a site of the station's dock entity, as the client keeps it; null before the entity arrives or when the site is empty.</summary>
-        private static Tuple<string, long> Docked(JoinedClient client, string tile, int site) {
+        internal static Tuple<string, long> Docked(JoinedClient client, string tile, int site) {
             var data = DockSite(client, tile, site);
             if (data == null || data.GetLong("dockedItemsLength", 0) == 0) return null;
             var docked = data.FetchBlob("dockedItem");
             return Tuple.Create(docked.FetchBlob("item").GetString("code", ""), docked.GetLong("dockCount", 0));
         }
 
-        private static Blob DockSite(JoinedClient client, string tile, int site) {
+        internal static Blob DockSite(JoinedClient client, string tile, int site) {
             var dock = client.Entities.Values.FirstOrDefault(entity => entity.FetchBlob("logic").GetString("tile", "") == tile);
             return dock == null ? null : dock.FetchBlob("logic").FetchBlob("dockSites").FetchBlob(IntegerStrings.ToString(site));
         }
 
         /// <summary>Docks the held stack on the named site: Main while the client shows it as the nearest free site.</summary>
-        private static void Dock(JoinedClient client, string item, string site) {
+        internal static void Dock(JoinedClient client, string item, string site) {
             client.Until(() => client.SlotOf(item) >= 0, item);
             client.Slot = client.SlotOf(item);
             client.Docking["nearestFreeSite"] = site;
