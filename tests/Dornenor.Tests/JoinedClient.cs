@@ -179,7 +179,7 @@ namespace Dornenor.Tests {
             return packet;
         }
 
-        /// <summary>Subscribes to the chunks holding the tiles, as ClientWorldManager does, and waits for their ChunkData; then their entities come as CreateEntity/UpdateEntity and tile changes as UpdateTile (Tiles).</summary>
+        /// <summary>Subscribes to the chunks holding the tiles, as ClientWorldManager does, and waits for their ChunkData (or ChunkDenied, for one subscribed before); then their entities come as CreateEntity/UpdateEntity and tile changes as UpdateTile (Tiles).</summary>
         public void Subscribe(params Vector3I[] tiles) {
             var wanted = new HashSet<Vector3I>(tiles.Select(tile => new Dornenor.Tiles.ChunkKey(tile).Vector3I()));
             foreach (var key in wanted) {
@@ -189,8 +189,9 @@ namespace Dornenor.Tests {
                 Blob.Deallocate(ref root);
             }
             while (wanted.Count > 0) {
-                var packet = NextOf(DataPacketKind.ChunkData);
-                wanted.Remove(packet.Blob.FetchBlob("chunk").GetVector3I());
+                var packet = Next();
+                // A chunk subscribed before is denied (ClientServerChunkManager.SubscribeChunk): its data came then.
+                if (packet.Kind == DataPacketKind.ChunkData || packet.Kind == DataPacketKind.ChunkDenied) wanted.Remove(packet.Blob.FetchBlob("chunk").GetVector3I());
                 packet.Recycle();
             }
         }
