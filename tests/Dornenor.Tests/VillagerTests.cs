@@ -193,10 +193,11 @@ namespace Dornenor.Tests {
                 Assert.False(journal().Dailies[0].Complete);
 
                 // A quest giver going idle plays dornenor.emote.HasQuest one time in five (IdleNpcScript):
-                // the player talks (the quest waits for its turnip) and ends the talk until FarmFan shows it.
+                // the player talks (the quest waits for its turnip) and ends the talk until FarmFan shows it
+                // (20 talks were once not enough).
                 var emoted = false;
                 for (var talks = 1; !emoted; talks++) {
-                    Assert.True(talks <= 20, "no quest emote after 20 talks");
+                    Assert.True(talks <= 40, "no quest emote after 40 talks");
                     Pause(client, 1.5); // DialogueFinishDelay: a talk right after the end is ignored
                     Assert.Equal(quest + "line:waiting", Talk(client, villager));
                     client.Click(ControlAxis.Alt); // past the last line: the talk is over, FarmFan goes idle
