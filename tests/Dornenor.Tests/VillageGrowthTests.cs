@@ -36,7 +36,6 @@ namespace Dornenor.Tests {
             }
         }
 
-        /// <summary>Reads packets until the condition holds, with an avatar step every half second (a silent client is dropped after 30 s); fails after 90 s.</summary>
         /// <summary>A night passes (/advanceTime 24): the player wakes as the overlay ends, once the server ends the night transition.</summary>
         /// <returns>Whether the condition held at some moment of the night (time stands still while the overlay shows).</returns>
         internal static bool Night(World world, Func<bool> seen = null) {
