@@ -85,16 +85,26 @@ namespace Dornenor.Tests {
             }
         }
 
+        /// <summary>
+        /// Turnips in the inventory: the player may also hold lost-item quests' turnips, taken up
+        /// where the village drops them.
+        /// </summary>
+        private static long Turnips(JoinedClient client) {
+            return Enumerable.Range(0, 40).Select(client.Item).Where(item => item != null && item.GetString("code", "") == Turnip).Sum(item => item.GetLong("quantity", 0));
+        }
+
         /// <summary>Job 5: accept (first option); the parcel comes into the inventory; the other villager it is for takes it and drops 10 petals.</summary>
         private static void Deliver(JoinedClient client, string giver) {
+            var held = Turnips(client);
             Assert.Equal(Lines + "DeliveryQuest.line:accepted", Pick(client, giver, 0));
-            VillagerTests.Wait(client, () => client.SlotOf(Turnip) >= 0, "the parcel (a turnip)", 90);
+            VillagerTests.Wait(client, () => Turnips(client) > held, "the parcel (a turnip)", 90);
             Leave(client, giver);
             var before = Petals(client);
             foreach (var other in Names.Where(name => name != giver)) {
+                held = Turnips(client);
                 var line = VillageGrowthTests.Talk(client, other);
                 if (line == Lines + "DeliveryQuest.line:done") {
-                    VillagerTests.Wait(client, () => client.SlotOf(Turnip) < 0 && Petals(client) == before + 10, "parcel handed over, 10 petals", 90);
+                    VillagerTests.Wait(client, () => Turnips(client) < held && Petals(client) == before + 10, "parcel handed over, 10 petals", 90);
                     Leave(client, other);
                     return;
                 }
