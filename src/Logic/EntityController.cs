@@ -179,7 +179,7 @@ namespace Dornenor.Logic
 					newState.Down = stateBlob.GetBool("down");
 					newState.DownTimestep = stateBlob.GetTimestep("downts", Timestep.Null);
 					newState.UpTimestep = stateBlob.GetTimestep("upts", Timestep.Null);
-					this._statesNeedStoring[a] = !(newState.Force == state.Value.Force && newState.DownClick == state.Value.DownClick &&
+					this._statesNeedStoring[a] |= !(newState.Force == state.Value.Force && newState.DownClick == state.Value.DownClick &&
 						newState.UpClick == state.Value.UpClick && newState.Down == state.Value.Down && !(newState.DownTimestep != state.Value.DownTimestep))
 						|| newState.UpTimestep != state.Value.UpTimestep;
 					state.Value = newState;
