@@ -35,7 +35,7 @@ namespace Dornenor.Tests {
             return client.Entities.TryGetValue(animal, out entity) ? entity.FetchBlob("logic").GetString("behaviourKind", "") : "";
         }
 
-        private static Vector3D Position(Blob entity) {
+        internal static Vector3D Position(Blob entity) {
             return entity.FetchBlob("physics").FetchBlob("position").GetVector3D();
         }
 

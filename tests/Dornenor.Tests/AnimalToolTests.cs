@@ -113,7 +113,7 @@ namespace Dornenor.Tests {
             AnimalTests.Hold(client, "/spawnitem {\\\"code\\\":\\\"dornenor.item.tool.Renamer\\\",\\\"quantity\\\":2}", "dornenor.item.tool.Renamer");
             AnimalTests.Interact(client, cow, ControlAxis.Main, () => Renamer(client).GetLong("id", 0) == cow, "the renamer page");
             Assert.False(Renamer(client).GetBool("player", true));
-            client.Avatar(Action("renameAnimal", b => { b.SetString("name", "Bluebell"); b.SetLong("id", cow); }));
+            client.Avatar(VillagerTests.Act("renameAnimal", b => { b.SetString("name", "Bluebell"); b.SetLong("id", cow); }));
             client.Until(() => Name(client, cow) == "Bluebell", "the cow renamed");
             client.Until(() => client.Item(client.Slot).GetLong("quantity", 0) == 1, "one renamer taken");
         }
@@ -128,7 +128,7 @@ namespace Dornenor.Tests {
                 client.Idle();
                 client.Click(ControlAxis.Main);
                 client.Until(() => Renamer(client).GetLong("id", 0) == client.PlayerId && Renamer(client).GetBool("player", false), "the renamer page");
-                client.Avatar(Action("changeNickname", b => { b.SetString("name", "Farmer Rose"); b.SetBool("item", true); }));
+                client.Avatar(VillagerTests.Act("changeNickname", b => { b.SetString("name", "Farmer Rose"); b.SetBool("item", true); }));
                 client.Until(() => client.SlotOf("dornenor.item.tool.PlayerRenamer") < 0, "the player renamer taken");
                 other.Until(() => other.Entities.ContainsKey(client.PlayerId) && other.Entities[client.PlayerId].FetchBlob("logic").GetString("nickname", "") == "Farmer Rose", "the new name seen by the other player");
             }
@@ -149,7 +149,7 @@ namespace Dornenor.Tests {
             // The dog comes to the player's feet: the player stands on the ground (a joined player floats where it came in).
             var ground = client.Ground(0) + new Vector3I(0, 1, 0);
             Assert.Equal("commands.teleport.success", client.Command(string.Format("/teleport {0},{1},{2}", ground.X, ground.Y, ground.Z))[0]);
-            client.Until(() => (Position(client, client.PlayerId) - ground.ToVector3D()).Length() < 1, "the player on the ground");
+            client.Until(() => (AnimalTests.Position(client.Player) - ground.ToVector3D()).Length() < 1, "the player on the ground");
             AnimalTests.Hold(client, "/spawnitem dornenor.item.tool.Whistle", "dornenor.item.tool.Whistle");
             const string command = "dornenor.petBehaviour.Command";
             // Main held blows the whistle over and over; once the dog has come within 2.5 tiles and sits, a blow sets it off.
@@ -159,16 +159,10 @@ namespace Dornenor.Tests {
             for (var call = 0; !near; call++) {
                 Assert.True(call < 3, "the dog never came; then " + trick);
                 AnimalTests.Interact(client, dog, ControlAxis.Alt, () => AnimalTests.Behaviour(client, dog) == command, "the dog called");
-                client.Forces[(int)ControlAxis.Main] = 1;
-                var step = Stopwatch.StartNew();
-                client.Until(() => {
-                    if (step.ElapsedMilliseconds > 50) { client.Avatar(); step.Restart(); }
-                    near |= (Position(client, dog) - Position(client, client.PlayerId)).Length() < 3;
-                    return AnimalTests.Behaviour(client, dog) != command;
+                client.Hold(ControlAxis.Main, () => {
+                    near |= (AnimalTests.Position(client.Entities[dog]) - AnimalTests.Position(client.Player)).Length() < 3;
+                    return (trick = AnimalTests.Behaviour(client, dog)) != command;
                 }, "the dog's trick");
-                trick = AnimalTests.Behaviour(client, dog);
-                client.Forces[(int)ControlAxis.Main] = 0;
-                client.Avatar();
             }
             Assert.Contains(trick, new[] { "dornenor.farmAnimalBehaviour.Sleep", "dornenor.petBehaviour.Rollover", "dornenor.petBehaviour.Idle" });
         }
@@ -186,21 +180,17 @@ namespace Dornenor.Tests {
             client.Idle();
             client.Click(ControlAxis.Main);
             client.Until(() => client.Notified("dornenor.notifications.teleport.NoTeleportAvailable"), "no teleport to return from");
-            var home = Position(client, client.PlayerId);
+            var home = AnimalTests.Position(client.Player);
             AnimalTests.Hold(client, "/spawnitem " + go, go);
             client.Idle();
             client.Click(ControlAxis.Main);
-            client.Until(() => (Position(client, client.PlayerId) - home).Length() > 50, "the player on the island");
+            client.Until(() => (AnimalTests.Position(client.Player) - home).Length() > 50, "the player on the island");
             Assert.True(client.SlotOf(go) < 0);
             client.Slot = client.SlotOf(back);
             client.Idle();
             client.Click(ControlAxis.Main);
-            client.Until(() => (Position(client, client.PlayerId) - home).Length() < 1, "the player back home");
+            client.Until(() => (AnimalTests.Position(client.Player) - home).Length() < 1, "the player back home");
             Assert.True(client.SlotOf(back) < 0);
-        }
-
-        private static Vector3D Position(JoinedClient client, long entity) {
-            return client.Entities[entity].FetchBlob("physics").FetchBlob("position").GetVector3D();
         }
 
         /// <summary>
@@ -213,7 +203,7 @@ namespace Dornenor.Tests {
             Assert.Equal("commands.tpvillagerhere.success", client.Command("/tpVillagerHere FarmFan")[0]);
             using (var other = new JoinedClient(client, "Visitor")) {
                 AnimalTests.Hold(client, "/spawnitem dornenor.item.farmAnimals.Hay", "dornenor.item.farmAnimals.Hay");
-                client.Avatar(Action("dropItem", b => { b.SetLong("index", client.Slot); b.SetLong("commandId", 1); }));
+                client.Avatar(VillagerTests.Act("dropItem", b => { b.SetLong("index", client.Slot); b.SetLong("commandId", 1); }));
                 Func<long> hay = () => client.Entities.FirstOrDefault(e => e.Value.FetchBlob("logic").Contains("birthTimestep") && e.Value.FetchBlob("logic").FetchBlob("item").GetString("code", "") == "dornenor.item.farmAnimals.Hay").Key;
                 client.Until(() => hay() != 0, "the hay on the ground");
                 AnimalTests.Hold(client, "/spawnitem dornenor.item.tool.InspectionTool", "dornenor.item.tool.InspectionTool");
@@ -249,14 +239,6 @@ namespace Dornenor.Tests {
         /// <summary>The renamer page's data as the server's ShowRenamer effect carries it (ShowRenamerEffectBuilder).</summary>
         private static Blob Renamer(JoinedClient client) {
             return client.Player.FetchBlob("effects").FetchBlob("triggerData").FetchBlob("dornenor.effect.ShowRenamer");
-        }
-
-        /// <summary>A page's call as OverlayController hands it to the avatar's extended actions.</summary>
-        private static Blob Action(string action, Action<Blob> fill) {
-            var blob = BlobAllocator.Blob(true);
-            blob.SetString("action", action);
-            fill(blob);
-            return blob;
         }
     }
 }

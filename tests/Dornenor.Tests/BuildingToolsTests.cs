@@ -50,25 +50,16 @@ namespace Dornenor.Tests {
             Assert.Equal(code, _c.TileAt(at));
         }
 
-        /// <summary>The slot of a clay placer (JoinedClient.Place's SlotOf would also take a tool whose slot held one before, as the slot's blob keeps the old "tile").</summary>
-        protected int Placer(string tile = ClayTile) {
-            for (var slot = 0; slot < 40; slot++) {
-                var item = _c.Item(slot);
-                if (item != null && item.GetString("kind", "") == "dornenor.item.Placer" && item.GetString("tile", "") == tile) return slot;
-            }
-            return -1;
-        }
-
         /// <summary>A clay block on the ground (dx, dz) from the feet, with more stacked on it up to the height (as JoinedClient.Place); returns the top one.</summary>
         protected Vector3I Clay(int dx, int dz, int height = 1, string tile = ClayTile) {
             var at = _c.Ground(dx, dz);
             for (var i = 0; i < height; i++) {
                 Assert.Equal("commands.spawnTile.success", _c.Command("/spawntile " + tile)[0]);
-                Hold(() => Placer(tile), tile + " placer");
+                Hold(() => _c.SlotOf(tile), tile + " placer");
                 _c.Aim(at);
                 _c.Idle();
                 _c.Click(ControlAxis.Main);
-                _c.Until(() => Placer(tile) < 0, tile + " placed");
+                _c.Until(() => _c.SlotOf(tile) < 0, tile + " placed");
                 _c.Idle();
                 at += Up;
             }
@@ -181,7 +172,7 @@ namespace Dornenor.Tests {
             Expect(ClayTile, two + Up);
         }
 
-        /// <summary>Measuring tape: the first click marks a point, the second tells the distance.</summary>
+        /// <summary>Measuring tape: the first click marks a point, the second tells the distance (the notification's parameter).</summary>
         [LiveFact]
         public void MeasuringTapeTellsTheDistance() {
             Take("dornenor.item.tool.MeasuringTape", "dornenor.item.tool.MeasuringTape");
@@ -190,9 +181,15 @@ namespace Dornenor.Tests {
             Use(one);
             _c.Until(() => _c.Notified("dornenor.notifications.BuildingTools.MeasuringTapeOne"), "MeasuringTapeOne");
             Use(two);
-            _c.Until(() => _c.Notified("dornenor.notifications.BuildingTools.MeasuredDistance"), "MeasuredDistance");
-            var distance = (int)Math.Sqrt(49 + (two.Y - one.Y) * (two.Y - one.Y)) + 1;
-            Assert.Contains(distance.ToString(), _c.Player.FetchBlob("logic").FetchBlob("notifications").ToString());
+            Func<long> measured = () => {
+                var list = _c.Player.FetchBlob("logic").FetchBlob("notifications");
+                for (var i = 0; i < list.GetLong("count", 0); i++)
+                    if (list.FetchBlob(IntegerStrings.ToString(i)).GetString("code", "") == "dornenor.notifications.BuildingTools.MeasuredDistance")
+                        return list.FetchBlob(IntegerStrings.ToString(i)).FetchBlob("textParams").FetchBlob("0").GetLong("int", -1);
+                return -1;
+            };
+            _c.Until(() => measured() >= 0, "MeasuredDistance");
+            Assert.Equal((int)Math.Sqrt(49 + (two.Y - one.Y) * (two.Y - one.Y)) + 1, measured());
         }
 
     }
@@ -278,56 +275,6 @@ namespace Dornenor.Tests {
             Use(ground);
             _c.Until(() => _c.Player.FetchBlob("effects").ToString().Contains("Looking at:"), "the player's line");
             Assert.Contains(code, _c.Player.FetchBlob("effects").ToString());
-        }
-    }
-}
-
-namespace Dornenor.Tests {
-    /// <summary>
-    /// An item whose definition went with a removed mod, live: a kept world is stopped, the saved shovel's code in the
-    /// player's records is changed to one no content defines (as if its mod had gone), and the restarted server keeps
-    /// it as a placeholder holding the item's blob, saves it again as it was, and gives the item back once its code is
-    /// known again.
-    /// </summary>
-    public class PlaceholderItemTests {
-        private const string Shovel = "dornenor.item.tool.Shovel", Removed = "dornenor.item.mods.Shovel";
-
-        /// <summary>Stops the server as its last player leaves, then swaps the code in the player's saved records (same length).</summary>
-        private static void Stop(JoinedClient client, string storage, string from, string to) {
-            client.Connection.Dispose();
-            client.Server.WaitFor("Server stopped.", 60);
-            var records = Directory.GetFiles(Path.Combine(Programs.Root, "LocalContent", storage), "records.bbdb", SearchOption.AllDirectories).Single(f => f.Contains("player-"));
-            var text = System.Text.Encoding.GetEncoding(28591).GetString(File.ReadAllBytes(records));
-            Assert.Contains(from, text);
-            File.WriteAllBytes(records, System.Text.Encoding.GetEncoding(28591).GetBytes(text.Replace(from, to)));
-        }
-
-        private static Blob Slot(JoinedClient client, string kind) {
-            Blob found = null;
-            client.Until(() => (found = Enumerable.Range(0, 40).Select(client.Item).FirstOrDefault(i => i != null && i.GetString("kind", "") == kind)) != null, kind);
-            return found;
-        }
-
-        [LiveFact]
-        public void ItemOfARemovedModIsKeptAsPlaceholderAndComesBack() {
-            var storage = "Keep" + Programs.FreePort();
-            try {
-                using (var client = new JoinedClient("", storage)) {
-                    Assert.Equal("commands.enablecheats.success", client.Command("/enablecheats")[0]);
-                    Assert.Equal("commands.spawnItem.success", client.Command("/spawnitem " + Shovel)[0]);
-                    Slot(client, "dornenor.item.Shovel");
-                    Stop(client, storage, Shovel, Removed);
-                }
-                using (var client = new JoinedClient("", storage)) {
-                    Assert.Equal(Removed, Slot(client, "dornenor.item.Placeholder").FetchBlob("item").GetString("code"));
-                    Stop(client, storage, Removed, Shovel);
-                }
-                using (var client = new JoinedClient("", storage)) {
-                    Assert.Equal(Shovel, Slot(client, "dornenor.item.Shovel").GetString("code"));
-                }
-            } finally {
-                JoinedClient.DeleteWorld(storage);
-            }
         }
     }
 }

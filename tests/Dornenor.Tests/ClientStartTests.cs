@@ -68,6 +68,26 @@ namespace Dornenor.Tests {
             }
         }
 
+        /// <summary>Ends the local server the client started for the world (by its id): a --local server whose player never joined never ends.</summary>
+        private static void EndServer(string storage) {
+            foreach (var dir in Directory.GetDirectories("/proc")) {
+                int id;
+                string line;
+                if (!int.TryParse(Path.GetFileName(dir), out id)) continue;
+                try {
+                    line = File.ReadAllText(Path.Combine(dir, "cmdline"));
+                } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) {
+                    continue;
+                }
+                if (!line.Contains("Dornenor.Server.exe") || !line.Contains("\0--storage=" + storage + "\0")) continue;
+                try {
+                    using (var server = Process.GetProcessById(id)) server.Kill();
+                } catch (Exception e) when (e is ArgumentException || e is InvalidOperationException) {
+                    // It ended meanwhile.
+                }
+            }
+        }
+
         [LiveFact]
         public void ClientStartsLocalServerAndJoinsIt() {
             var storage = "Test" + Programs.FreePort();
@@ -77,6 +97,7 @@ namespace Dornenor.Tests {
                     Assert.True(Directory.Exists(Path.Combine(Programs.Root, "LocalContent", storage)));
                 }
             } finally {
+                EndServer(storage);
                 // The local server saves the world and stops once its player has gone: deleting races that save.
                 var world = Path.Combine(Programs.Root, "LocalContent", storage);
                 Programs.WaitFor(() => {
@@ -109,17 +130,9 @@ namespace Dornenor.Tests {
                         owner.Connection.Dispose();
                         player.Send("Hello there!");
                         var block = player.Place(clay, player.Ground(2));
-                        Assert.Equal("commands.spawnItem.success", player.Command("/spawnitem " + shovel)[0]);
-                        player.Until(() => player.SlotOf(shovel) >= 0, shovel);
-                        player.Slot = player.SlotOf(shovel);
-                        player.Aim(block);
-                        // A press during the placing action's end animation restarts that action: press until the shovel digs.
-                        var digging = new Stopwatch();
-                        player.Until(() => {
-                            if (player.SlotOf(clay) >= 0) return true;
-                            if (!digging.IsRunning || digging.Elapsed.TotalSeconds > 3) { player.Click(ControlAxis.Main); digging.Restart(); }
-                            return false;
-                        }, "clay placer back");
+                        AnimalTests.Hold(player, "/spawnitem " + shovel, shovel);
+                        VillageGrowthTests.Dig(player, block);
+                        player.Until(() => player.SlotOf(clay) >= 0, "clay placer back");
                         Assert.Equal("commands.advanceTime.success", player.Command("/advanceTime 24")[0]);
                         // The client gets the night transition as this player does, then shows its overlay.
                         for (var night = false; !night; ) {

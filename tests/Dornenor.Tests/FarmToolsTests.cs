@@ -18,7 +18,7 @@ namespace Dornenor.Tests {
     /// </summary>
     public class FarmToolsTests : IClassFixture<FarmToolsWorld> {
         private static readonly Vector3I Up = new Vector3I(0, 1, 0);
-        private const string Turnip = "dornenor.tile.crop.Turnip", Placer = "dornenor.item.Placer";
+        private const string Turnip = "dornenor.tile.crop.Turnip";
         private readonly JoinedClient _client;
 
         /// <summary>Each job starts with an empty inventory (the inventory screen's dropItem for each stack), so its items land in the hotbar.</summary>
@@ -45,23 +45,11 @@ namespace Dornenor.Tests {
             return reply[1] + "#" + reply[4];
         }
 
-        /// <summary>
-        /// The first slot whose item is of the kind and has the value under the key; -1: none. The kind
-        /// tells items apart, as a slot's blob keeps the keys of the item it held before.
-        /// </summary>
-        private int Find(string kind, string value, string key = "code") {
-            for (var slot = 0; slot < 40; slot++) {
-                var item = _client.Item(slot);
-                if (item != null && item.GetString("kind", "") == kind && item.GetString(key, "") == value) return slot;
-            }
-            return -1;
-        }
-
         /// <summary>The slot holding the item (a code, or a JSON stack for /spawnitem), spawned first when the player has none.</summary>
-        private int Give(string kind, string code, string item = null, string key = "code") {
-            if (Find(kind, code, key) < 0) Assert.Equal("commands.spawnItem.success", _client.Command("/spawnitem " + (item ?? code))[0]);
-            _client.Until(() => Find(kind, code, key) >= 0, code);
-            return Find(kind, code, key);
+        private int Give(string code, string item = null) {
+            if (_client.SlotOf(code) < 0) Assert.Equal("commands.spawnItem.success", _client.Command("/spawnitem " + (item ?? code))[0]);
+            _client.Until(() => _client.SlotOf(code) >= 0, code);
+            return _client.SlotOf(code);
         }
 
         /// <summary>Presses Main on the tile until the result shows, each press after the previous action ends.</summary>
@@ -78,41 +66,34 @@ namespace Dornenor.Tests {
             Assert.Fail("no " + what + " after eight presses");
         }
 
-        /// <summary>Holds Main (one avatar step every 50 ms) until the result shows, then lets go.</summary>
+        /// <summary>Holds Main with the slot's item until the result shows, then lets go.</summary>
         private void Hold(int slot, Func<bool> result, string what) {
             _client.Slot = slot;
             _client.Idle();
-            _client.Forces[(int)ControlAxis.Main] = 1;
-            var step = System.Diagnostics.Stopwatch.StartNew();
-            _client.Until(() => {
-                if (step.ElapsedMilliseconds > 50) { _client.Avatar(); step.Restart(); }
-                return result();
-            }, what);
-            _client.Forces[(int)ControlAxis.Main] = 0;
-            _client.Avatar();
+            _client.Hold(ControlAxis.Main, result, what);
         }
 
         /// <summary>Dirt placed on the ground (dx, dz) from the feet, tilled with the hoe, a turnip seed planted: the soil's place.</summary>
         private Vector3I Plot(int dx, int dz) {
             var soil = Place("dornenor.tile.dirt.Dirt", _client.Ground(dx, dz));
-            var hoe = Give("dornenor.item.Hoe", "dornenor.item.tool.Hoe");
+            var hoe = Give("dornenor.item.tool.Hoe");
             Use(hoe, soil, () => _client.TileAt(soil) == "dornenor.tile.dirt.TilledDirt", "tilled");
-            var seeds = Give("dornenor.item.Seed", "dornenor.plant.crop.Turnip", "{\\\"kind\\\":\\\"dornenor.item.Seed\\\",\\\"plant\\\":\\\"dornenor.plant.crop.Turnip\\\",\\\"quantity\\\":5}", "plant");
+            var seeds = Give("dornenor.plant.crop.Turnip", "{\\\"kind\\\":\\\"dornenor.item.Seed\\\",\\\"plant\\\":\\\"dornenor.plant.crop.Turnip\\\",\\\"quantity\\\":5}");
             Use(seeds, soil, () => Stage(soil + Up) == Turnip + "#0", "seed planted");
             return soil;
         }
 
         /// <summary>A tile from a /spawntile placer put on top of the ground tile (Main on it).</summary>
         private Vector3I Place(string tile, Vector3I ground) {
-            if (Find(Placer, tile, "tile") < 0) Assert.Equal("commands.spawnTile.success", _client.Command("/spawntile " + tile)[0]);
-            _client.Until(() => Find(Placer, tile, "tile") >= 0, tile);
-            Use(Find(Placer, tile, "tile"), ground, () => _client.TileAt(ground + Up) == tile, tile + " placed");
+            if (_client.SlotOf(tile) < 0) Assert.Equal("commands.spawnTile.success", _client.Command("/spawntile " + tile)[0]);
+            _client.Until(() => _client.SlotOf(tile) >= 0, tile);
+            Use(_client.SlotOf(tile), ground, () => _client.TileAt(ground + Up) == tile, tile + " placed");
             return ground + Up;
         }
 
         /// <summary>Magic water on planted soil: the seed is at once the ripe turnip (its first pickable stage).</summary>
         private void Ripen(Vector3I soil) {
-            Use(Give("dornenor.item.MagicWater", "dornenor.item.farming.MagicWater"), soil, () => Stage(soil + Up) == Turnip + "#2", "ripe turnip");
+            Use(Give("dornenor.item.farming.MagicWater"), soil, () => Stage(soil + Up) == Turnip + "#2", "ripe turnip");
         }
 
         /// <summary>/quickStart hands out the five starter items; the scythe cuts the ripe turnip into the inventory and breaks the seedling.</summary>
@@ -120,12 +101,12 @@ namespace Dornenor.Tests {
         public void ScytheHarvestsRipeCropsAndBreaksTheRest() {
             Assert.Equal("commands.quickStart.success", _client.Command("/quickStart")[0]);
             foreach (var item in new[] { "Shovel", "Scythe", "Hoe", "WateringCan" })
-                _client.Until(() => Find("dornenor.item." + item, "dornenor.item.tool." + item) >= 0, item);
-            _client.Until(() => Find("dornenor.item.Seed", "dornenor.crop.Lettuce", "plant") >= 0, "lettuce seeds");
+                _client.Until(() => _client.SlotOf("dornenor.item.tool." + item) >= 0, item);
+            _client.Until(() => _client.SlotOf("dornenor.crop.Lettuce") >= 0, "lettuce seeds");
             Vector3I ripe = Plot(2, 0), young = Plot(2, 1);
             Ripen(ripe);
-            var scythe = Find("dornenor.item.Scythe", "dornenor.item.tool.Scythe");
-            Use(scythe, ripe + Up, () => Find("dornenor.item.CraftItem", "dornenor.item.crop.Turnip") >= 0, "harvested turnip");
+            var scythe = _client.SlotOf("dornenor.item.tool.Scythe");
+            Use(scythe, ripe + Up, () => _client.SlotOf("dornenor.item.crop.Turnip") >= 0, "harvested turnip");
             Assert.Equal("dornenor.tile.Sky", _client.TileAt(ripe + Up));
             Use(scythe, young + Up, () => _client.TileAt(young + Up) == "dornenor.tile.Sky", "seedling cut");
         }
@@ -134,9 +115,9 @@ namespace Dornenor.Tests {
         [LiveFact]
         public void MixedSeedsPlantARandomCropOnTilledDirt() {
             var soil = Place("dornenor.tile.dirt.Dirt", _client.Ground(-2, 0));
-            var seeds = Give("dornenor.item.MixedSeeds", "dornenor.item.tool.MixedSeeds");
+            var seeds = Give("dornenor.item.tool.MixedSeeds");
             Use(seeds, soil, () => _client.Notified("dornenor.notifications.needTilledTile"), "needTilledTile");
-            Use(Give("dornenor.item.Hoe", "dornenor.item.tool.Hoe"), soil, () => _client.TileAt(soil) == "dornenor.tile.dirt.TilledDirt", "tilled");
+            Use(Give("dornenor.item.tool.Hoe"), soil, () => _client.TileAt(soil) == "dornenor.tile.dirt.TilledDirt", "tilled");
             Use(seeds, soil, () => _client.TileAt(soil + Up).StartsWith("dornenor.tile.crop."), "crop planted");
         }
 
@@ -145,7 +126,7 @@ namespace Dornenor.Tests {
         public void ManureRestoresAWiltedCrop() {
             var soil = Plot(0, 2);
             Ripen(soil);
-            var manure = Give("dornenor.item.Manure", "dornenor.item.farming.Manure", "{\\\"code\\\":\\\"dornenor.item.farming.Manure\\\",\\\"quantity\\\":3}");
+            var manure = Give("dornenor.item.farming.Manure", "{\\\"code\\\":\\\"dornenor.item.farming.Manure\\\",\\\"quantity\\\":3}");
             Use(manure, soil, () => _client.Notified("dornenor.notifications.WrongManureUse"), "WrongManureUse");
             Assert.Equal(Turnip + "#2", Stage(soil + Up));
             Assert.Equal("commands.advanceTime.success", _client.Command("/advanceTime 24")[0]);
@@ -158,9 +139,9 @@ namespace Dornenor.Tests {
         [LiveFact]
         public void MagicWaterGrowsACropAtOnce() {
             var soil = Plot(0, -2);
-            Give("dornenor.item.MagicWater", "dornenor.item.farming.MagicWater");
+            Give("dornenor.item.farming.MagicWater");
             Ripen(soil);
-            _client.Until(() => Find("dornenor.item.MagicWater", "dornenor.item.farming.MagicWater") < 0, "magic water used up");
+            _client.Until(() => _client.SlotOf("dornenor.item.farming.MagicWater") < 0, "magic water used up");
         }
 
         /// <summary>Held on a weed, the weed killer removes it; sprayed on the turnip beside it, the crop stays.</summary>
@@ -168,7 +149,7 @@ namespace Dornenor.Tests {
         public void WeedKillerRemovesWeedsAndSparesCrops() {
             var crop = Plot(1, -2) + Up;
             var weed = Place("dornenor.tile.weed.Weed", _client.Ground(2, -2));
-            var killer = Give("dornenor.item.WeedKiller", "dornenor.item.tool.WeedKiller");
+            var killer = Give("dornenor.item.tool.WeedKiller");
             _client.Aim(weed);
             Hold(killer, () => _client.TileAt(weed) == "dornenor.tile.Sky", "weed removed");
             _client.Aim(crop);
@@ -185,9 +166,9 @@ namespace Dornenor.Tests {
         public void BroomSweepsTilesAndPushesItems() {
             var leaves = Place("dornenor.tile.weed.Leaves", _client.Ground(-2, -2));
             var pile = Place("dornenor.tile.weed.DustPile", _client.Ground(-2, -1));
-            var broom = Give("dornenor.item.Broom", "dornenor.item.tool.Broom");
+            var broom = Give("dornenor.item.tool.Broom");
             _client.Aim(leaves);
-            Hold(broom, () => _client.TileAt(leaves) == "dornenor.tile.Sky" && Find("dornenor.item.CraftItem", "dornenor.item.gatherable.Stone") >= 0, "leaves swept into a stone");
+            Hold(broom, () => _client.TileAt(leaves) == "dornenor.tile.Sky" && _client.SlotOf("dornenor.item.gatherable.Stone") >= 0, "leaves swept into a stone");
 
             _client.Subscribe(pile, _client.Feet());
             _client.Aim(pile);
@@ -195,7 +176,7 @@ namespace Dornenor.Tests {
             Hold(broom, () => state() != null && state().FetchBlob("logic").GetLong("health", 0) == 1, "first pass");
             Hold(broom, () => _client.TileAt(pile) == "dornenor.tile.Sky", "pile swept away");
 
-            Drop(Find("dornenor.item.CraftItem", "dornenor.item.gatherable.Stone"));
+            Drop(_client.SlotOf("dornenor.item.gatherable.Stone"));
             long dropped = 0;
             _client.Until(() => (dropped = _client.Entities.Where(e => e.Value.FetchBlob("logic").FetchBlob("item").GetString("code", "") == "dornenor.item.gatherable.Stone").Select(e => e.Key).FirstOrDefault()) != 0, "stone on the ground");
             Func<Vector3D> at = () => _client.Entities[dropped].FetchBlob("physics").FetchBlob("position").GetVector3D();

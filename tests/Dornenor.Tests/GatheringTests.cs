@@ -18,16 +18,11 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Gives the item (/spawnitem, or a placer from /spawntile) unless the player has one, and takes it in hand: the avatar state names the slot until the server shows it active.</summary>
-        private static void Take(JoinedClient client, string command, string code) {
+        internal static void Take(JoinedClient client, string command, string code) {
             if (client.SlotOf(code) < 0) Assert.EndsWith(".success", client.Command(command + " " + code)[0]);
             Holds(client, code);
             client.Slot = client.SlotOf(code);
-            var step = Stopwatch.StartNew();
-            client.Avatar();
-            client.Until(() => {
-                if (step.ElapsedMilliseconds > 50) { client.Avatar(); step.Restart(); }
-                return client.Player.FetchBlob("inventory").GetLong("index", -1) == client.Slot;
-            }, "slot " + client.Slot);
+            client.Step(() => client.Player.FetchBlob("inventory").GetLong("index", -1) == client.Slot, "slot " + client.Slot);
         }
 
         /// <summary>Aims at the tile, then presses and releases the axis.</summary>
@@ -37,13 +32,13 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>
-        /// Waits for a tool's drop (a dropped item; the client sees it in the chunks it subscribed). The
-        /// player takes it up by itself when it lands within reach; one that rolled further off is
-        /// picked up by hand (Alt on it), as a player who walks over to it.
+        /// Waits for a tool's drop (a dropped item matching as JoinedClient.SlotOf does; the client sees it in the
+        /// chunks it subscribed). The player takes it up by itself when it lands within reach; one that rolled
+        /// further off is picked up by hand (Alt on it), as a player who walks over to it.
         /// </summary>
-        private static void Gathered(JoinedClient client, string code) {
+        internal static void Gathered(JoinedClient client, string code) {
             long lying = 0;
-            client.Until(() => client.SlotOf(code) >= 0 || (lying = client.Entities.Where(e => e.Value.FetchBlob("logic").FetchBlob("item").GetString("code", "") == code
+            client.Until(() => client.SlotOf(code) >= 0 || (lying = client.Entities.Where(e => JoinedClient.Holds(e.Value.FetchBlob("logic").FetchBlob("item"), code)
                 && e.Value.FetchBlob("physics").GetBool("standing", false)).Select(e => e.Key).FirstOrDefault()) != 0, code + " dropped");
             if (client.SlotOf(code) >= 0) return;
             client.Idle();

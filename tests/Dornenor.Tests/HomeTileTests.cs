@@ -18,18 +18,10 @@ namespace Dornenor.Tests {
         }
 
         private static readonly Vector3I Up = new Vector3I(0, 1, 0);
-        private static readonly System.Collections.Generic.HashSet<Tuple<JoinedClient, Vector3I>> Subscribed = new System.Collections.Generic.HashSet<Tuple<JoinedClient, Vector3I>>();
         private readonly JoinedClient _client;
 
         public HomeTileTests(World world) {
             _client = world.Client;
-        }
-
-        private static Blob Action(string action, Action<Blob> fill = null) {
-            var blob = BlobAllocator.Blob(true);
-            blob.SetString("action", action);
-            if (fill != null) fill(blob);
-            return blob;
         }
 
         /// <summary>The placed tile's entity (its logic blob) as the subscribed chunk shows it, or null.</summary>
@@ -56,8 +48,7 @@ namespace Dornenor.Tests {
             var ground = client.Ground(dx, dz);
             Assert.Equal("dornenor.tile.Sky", client.TileAt(ground + Up));
             var at = client.Place(tile, ground);
-            // A chunk is subscribed once: a second ChunkSubscribe brings no new ChunkData.
-            if (Subscribed.Add(Tuple.Create(client, new Dornenor.Tiles.ChunkKey(at).Vector3I()))) client.Subscribe(at);
+            client.Subscribe(at);
             client.Aim(at);
             client.Slot = Enumerable.Range(0, 10).First(slot => client.Item(slot) == null);
             client.Avatar();
@@ -91,7 +82,7 @@ namespace Dornenor.Tests {
                     at = Put(host, sign, 2, 0);
                     host.Click(ControlAxis.Alt);
                     host.Until(() => Triggered(host, "dornenor.effect.ShowSignSettings") != 0, "sign page");
-                    host.Avatar(Action("setSignData", b => b.SetString("text", "Welcome")));
+                    host.Avatar(VillagerTests.Act("setSignData", b => b.SetString("text", "Welcome")));
                     host.Until(() => written(host), "text on the sign");
                     using (var guest = new JoinedClient(host, "Guest")) {
                         guest.Subscribe(at);
@@ -123,11 +114,11 @@ namespace Dornenor.Tests {
             _client.Click(ControlAxis.Alt);
             _client.Until(() => Triggered(_client, "dornenor.effect.ShowMailbox") != 0, "mailbox shown");
             var revision = _client.Player.FetchBlob("logic").GetLong("mailRevision", -1);
-            _client.Avatar(Action(Dornenor.Player.RequestMailCommand.KindCode, b => b.SetLong("offset", 0)));
+            _client.Avatar(VillagerTests.Act(Dornenor.Player.RequestMailCommand.KindCode, b => b.SetLong("offset", 0)));
             _client.Until(() => _client.Player.FetchBlob("logic").GetLong("mailRevision", -1) != revision, "mail page");
-            _client.Avatar(Action(Dornenor.Player.ClaimMailItemsCommand.KindCode, b => { b.SetLong("offset", 0); b.SetLong("mail", 0); }));
+            _client.Avatar(VillagerTests.Act(Dornenor.Player.ClaimMailItemsCommand.KindCode, b => { b.SetLong("offset", 0); b.SetLong("mail", 0); }));
             _client.Until(() => _client.SlotOf("dornenor.item.tool.WateringCan") >= 0, "claimed item");
-            _client.Avatar(Action("closeMailbox"));
+            _client.Avatar(VillagerTests.Act("closeMailbox"));
             _client.Idle();
         }
 
@@ -142,7 +133,7 @@ namespace Dornenor.Tests {
             Assert.False(TriggerData(_client, counter).GetBool("containsMail", true));
 
             var money = Money(_client);
-            _client.Avatar(Action("writeMail", b => {
+            _client.Avatar(VillagerTests.Act("writeMail", b => {
                 b.SetString("uid", _client.Player.FetchBlob("logic").GetString("uid"));
                 b.SetString("subject", "Hello");
                 b.SetString("body", "Welcome");
@@ -191,21 +182,14 @@ namespace Dornenor.Tests {
         public void TrashCanDestroysWhatIsDocked() {
             const string can = "dornenor.tile.trash.TrashCan";
             const string wood = "dornenor.item.gatherable.Wood";
-            // A site with an item writes dockedItemsLength -1 and the stack under dockedItem (DockSite.InnerStore).
-            Func<long> docked = () => Logic(_client, can).FetchBlob("dockSites").FetchBlob("0").GetLong("dockedItemsLength", 0) == 0 ? 0 : Logic(_client, can).FetchBlob("dockSites").FetchBlob("0").FetchBlob("dockedItem").GetLong("dockCount", 0);
             Put(_client, can, 0, 4);
             Assert.EndsWith(".success", _client.Command("/spawnitem " + wood)[0]);
-            _client.Until(() => _client.SlotOf(wood) >= 0, wood);
-            _client.Slot = _client.SlotOf(wood);
-            _client.Docking["nearestFreeSite"] = "trash";
-            _client.Docking["nearestSite"] = "trash";
-            _client.Click(ControlAxis.Main);
-            _client.Until(() => _client.SlotOf(wood) < 0 && docked() == 1, "wood docked");
-            _client.Docking.Remove("nearestFreeSite");
-            _client.Idle();
+            CraftingTests.Dock(_client, wood, "trash");
+            _client.Until(() => Equals(CraftingTests.Docked(_client, can, 0), Tuple.Create(wood, 1L)), "wood docked");
             // Alt on the can (its nearest site, not the docked item) runs its interactActionTrigger.
+            _client.Docking["nearestSite"] = "trash";
             _client.Click(ControlAxis.Alt);
-            _client.Until(() => docked() == 0, "docked wood destroyed");
+            _client.Until(() => CraftingTests.Docked(_client, can, 0) == null, "docked wood destroyed");
             _client.Docking.Clear();
             Assert.True(_client.SlotOf(wood) < 0);
         }

@@ -357,13 +357,45 @@ namespace Dornenor.Tests {
             LookingAtEntity = false;
         }
 
-        /// <summary>The first slot whose item has this code, tile, plant, kind or recipe; -1: none.</summary>
+        /// <summary>The first slot whose item has this code, kind, or (as its kind writes them) tile, plant or recipe; -1: none.</summary>
         public int SlotOf(string value) {
-            for (var slot = 0; slot < 40; slot++) {
-                var item = Item(slot);
-                if (item != null && new[] { "code", "tile", "plant", "kind", "recipe" }.Any(key => item.GetString(key, "") == value)) return slot;
-            }
+            for (var slot = 0; slot < 40; slot++)
+                if (Holds(Item(slot), value)) return slot;
             return -1;
+        }
+
+        /// <summary>
+        /// Whether the item blob has this code, kind, or the tile, plant or recipe of a kind that writes one (Item.Store
+        /// writes code and kind; a placer or pet totem adds its tile, a seed its plant, a recipe its recipe). A slot's
+        /// blob keeps the keys of the item it held before, so another kind's key does not count.
+        /// </summary>
+        public static bool Holds(Blob item, string value) {
+            if (item == null) return false;
+            var kind = item.GetString("kind", "");
+            var key = kind == "dornenor.item.Placer" || kind == "dornenor.item.PetTotem" ? "tile" : kind == "dornenor.item.Seed" ? "plant" : kind == "dornenor.item.Recipe" ? "recipe" : "code";
+            return item.GetString("code", "") == value || kind == value || item.GetString(key, "") == value;
+        }
+
+        /// <summary>Reads packets until the condition holds, sending an avatar step every 50 ms as the client sends one each frame; fails after 60 s.</summary>
+        public void Step(Func<bool> done, string what) {
+            var step = Stopwatch.StartNew();
+            Avatar();
+            Until(() => {
+                if (step.ElapsedMilliseconds > 50) { Avatar(); step.Restart(); }
+                return done();
+            }, what);
+        }
+
+        /// <summary>Holds the axis down (with the chosen slot active first) until the condition holds, stepping as the client does; then lets go until the server shows it up.</summary>
+        public void Hold(ControlAxis axis, Func<bool> done, string what) {
+            Step(() => Player.FetchBlob("inventory").GetLong("index", -1) == Slot, "slot " + Slot);
+            Forces[(int)axis] = 1;
+            try {
+                Step(done, what);
+            } finally {
+                Forces[(int)axis] = 0;
+            }
+            Step(() => !Player.FetchBlob("controller").FetchBlob(ControlAxisHelper.AsString(axis)).GetBool("down", false), axis + " released");
         }
 
         /// <summary>Whether the player's notifications hold one with this code.</summary>

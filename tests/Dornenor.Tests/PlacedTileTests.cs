@@ -51,7 +51,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Buys one of what lies on a dock's stock site (Alt on the looked-at docked item, as the stall test does).</summary>
-        internal static void Buy(JoinedClient client, Vector3I stall, Blob stock) {
+        private static void Buy(JoinedClient client, Vector3I stall, Blob stock) {
             client.Aim(stall);
             client.Docking["dockedItemDockSite"] = "stock";
             client.LookingAtDockedItem = stock.FetchBlob("dockedItem").FetchBlob("item");
@@ -61,7 +61,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>The stock site of the dock at a location once something lies on it.</summary>
-        internal static Blob Stock(JoinedClient client, Vector3I at) {
+        private static Blob Stock(JoinedClient client, Vector3I at) {
             Blob site = null;
             client.Until(() => {
                 var id = EntityAt(client, at);
@@ -89,18 +89,7 @@ namespace Dornenor.Tests {
             _client.Slot = _client.SlotOf("dornenor.item.dispenser.EmptyJar");
             _client.Aim(at);
             _client.Idle();
-            _client.Click(ControlAxis.Alt); // the slot chosen and shown
-            var step = Stopwatch.StartNew();
-            _client.Forces[(int)ControlAxis.Alt] = 1;
-            try {
-                _client.Until(() => {
-                    if (step.ElapsedMilliseconds > 50) { _client.Avatar(); step.Restart(); }
-                    return _client.SlotOf("dornenor.item.dispenser.FullJar") >= 0;
-                }, "a full jar");
-            } finally {
-                _client.Forces[(int)ControlAxis.Alt] = 0;
-                _client.Avatar();
-            }
+            _client.Hold(ControlAxis.Alt, () => _client.SlotOf("dornenor.item.dispenser.FullJar") >= 0, "a full jar");
             Assert.True(_client.SlotOf("dornenor.item.dispenser.EmptyJar") < 0);
         }
 
@@ -124,17 +113,9 @@ namespace Dornenor.Tests {
                 }, at + " shown");
                 Alt(spots[2]);
                 _client.Until(() => _client.Player.FetchBlob("effects").ToString().Contains("dornenor.effect.ShowCalendar"), "the calendar opened");
-                Spawn("dornenor.item.tool.Shovel");
-                _client.Slot = _client.SlotOf("dornenor.item.tool.Shovel");
+                AnimalTests.Hold(_client, "/spawnitem dornenor.item.tool.Shovel", "dornenor.item.tool.Shovel");
                 for (var i = 0; i < tiles.Length; i++) {
-                    _client.Aim(spots[i]);
-                    // A press during the last action's end animation restarts it: press until the shovel digs.
-                    var digging = new Stopwatch();
-                    _client.Until(() => {
-                        if (_client.TileAt(spots[i]) != tiles[i]) return true;
-                        if (!digging.IsRunning || digging.Elapsed.TotalSeconds > 3) { _client.Click(ControlAxis.Main); digging.Restart(); }
-                        return false;
-                    }, tiles[i] + " dug out");
+                    VillageGrowthTests.Dig(_client, spots[i]);
                     guest.Until(() => EntityAt(guest, spots[i]) == 0, tiles[i] + "'s entity gone");
                 }
             }
@@ -193,28 +174,21 @@ namespace Dornenor.Tests {
             _client.Until(() => _client.Notified("dornenor.notifications.merchant.StarBitsPaid") && _client.SlotOf(firework) >= 0, "bought for star bits");
             Assert.True(_client.SlotOf(starBits) < 0);
         }
-    }
 
-    /// <summary>
-    /// The shop counter on its own server: its job needs a night, and a night in the world of the
-    /// other placed tiles (where the star-bits merchant has set up) did not end within minutes.
-    /// </summary>
-    public class ShopCounterTests {
         /// <summary>Shop counter: in its shop totem's region it is stocked at the night transition; Alt buys a good for petals.</summary>
         [LiveFact]
         public void ShopCounterIsStockedOvernightAndSells() {
-            using (var client = JoinedClient.WithCheats(JoinedClient.DryLand)) {
-                client.Place("dornenor.tile.shop.ShopTotem", client.Ground(3, 0));
-                var counter = client.Place("dornenor.tile.shop.ShopCounter", client.Ground(3, -1));
-                client.Subscribe(counter);
-                Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
-                client.Wake();
-                var stock = PlacedTileTests.Stock(client, counter);
-                var money = client.Player.FetchBlob("inventory").GetLong("currency", 100);
-                PlacedTileTests.Buy(client, counter, stock);
-                client.Until(() => client.SlotOf("dornenor.plant.crop.Turnip") >= 0, "a seed bought");
-                client.Until(() => client.Player.FetchBlob("inventory").GetLong("currency", 100) == money - 10, "10 petals paid");
-            }
+            var client = _client;
+            client.Place("dornenor.tile.shop.ShopTotem", client.Ground(0, -5));
+            var counter = client.Place("dornenor.tile.shop.ShopCounter", client.Ground(0, -6));
+            client.Subscribe(counter);
+            Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
+            client.Wake();
+            var stock = Stock(client, counter);
+            var money = client.Player.FetchBlob("inventory").GetLong("currency", 100);
+            Buy(client, counter, stock);
+            client.Until(() => client.SlotOf("dornenor.plant.crop.Turnip") >= 0, "a seed bought");
+            client.Until(() => client.Player.FetchBlob("inventory").GetLong("currency", 100) == money - 10, "10 petals paid");
         }
     }
 }

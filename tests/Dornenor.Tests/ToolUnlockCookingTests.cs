@@ -23,17 +23,6 @@ namespace Dornenor.Tests {
 
         public ToolUnlockCookingTests(ToolUnlockCookingWorld world) { _client = world.Client; }
 
-        /// <summary>Takes the item in hand: the avatar state names its slot until the server shows it active.</summary>
-        private void Take(string code) {
-            if (_client.SlotOf(code) < 0) Assert.Equal("commands.spawnItem.success", _client.Command("/spawnitem " + code)[0]);
-            _client.Until(() => _client.SlotOf(code) >= 0, code);
-            _client.Slot = _client.SlotOf(code);
-            var step = Stopwatch.StartNew();
-            _client.Until(() => {
-                if (step.ElapsedMilliseconds > 50) { _client.Avatar(); step.Restart(); }
-                return _client.Player.FetchBlob("inventory").GetLong("index", -1) == _client.Slot;
-            }, "slot " + _client.Slot);
-        }
 
         /// <summary>
         /// Hoe, axe, pickaxe and shovel, each held on Main on its target until the server shows the third
@@ -49,19 +38,14 @@ namespace Dornenor.Tests {
             var clay = _client.Place("dornenor.tile.block.Clay", _client.Ground(0, -3));
             foreach (var job in new[] { Tuple.Create("Hoe", dirt, "Swing"), Tuple.Create("Axe", tree, "Swing"),
                     Tuple.Create("Pickaxe", boulder, "Swing"), Tuple.Create("Shovel", clay, "SwingDown") }) {
-                Take("dornenor.item.tool." + job.Item1);
+                GatheringTests.Take(_client, "/spawnitem", "dornenor.item.tool." + job.Item1);
                 _client.Aim(job.Item2);
                 _client.Idle();
                 var swing = "dornenor.emote." + job.Item1 + ".charge3" + job.Item3;
-                var step = Stopwatch.StartNew();
-                _client.Forces[(int)ControlAxis.Main] = 1;
-                _client.Until(() => {
-                    if (step.ElapsedMilliseconds > 50) { _client.Avatar(); step.Restart(); }
+                _client.Hold(ControlAxis.Main, () => {
                     if (_client.Player.FetchBlob("effects").ToString().Contains("dornenor.emote." + job.Item1 + ".chargeLoop3")) _client.Forces[(int)ControlAxis.Main] = 0;
                     return _client.Player.FetchBlob("effects").ToString().Contains(swing);
                 }, swing);
-                _client.Forces[(int)ControlAxis.Main] = 0;
-                _client.Avatar();
                 Assert.DoesNotContain("Unknown emote: 'dornenor.emote." + job.Item1 + ".", _client.Server.Output);
             }
         }
@@ -107,26 +91,17 @@ namespace Dornenor.Tests {
                 var station = _client.Place(tile, _client.Ground(int.Parse(job[4]), 4));
                 _client.Subscribe(station);
                 Assert.Equal("commands.giveRecipeItems.success", _client.Command("/giveRecipeItems dornenor.recipe.crafting." + job[1])[0]);
-                _client.Until(() => _client.SlotOf(job[2]) >= 0, job[2]);
-                _client.Slot = _client.SlotOf(job[2]);
                 _client.Aim(station);
-                _client.Docking["nearestFreeSite"] = _client.Docking["nearestSite"] = "left";
-                _client.Click(ControlAxis.Main);
-                _client.Until(() => _client.SlotOf(job[2]) < 0, job[2] + " docked");
-                _client.Idle();
+                CraftingTests.Dock(_client, job[2], "left");
+                _client.Docking["nearestSite"] = "left";
                 _client.Docking["selectedReactionCode"] = "dornenor.reaction.crafting." + job[1];
                 Func<Blob> result = () => _client.Entities.Values.Where(e => e.FetchBlob("logic").GetString("tile", "") == tile)
                     .Select(e => e.FetchBlob("logic").FetchBlob("dockSites").FetchBlob("1").FetchBlob("dockedItem").FetchBlob("item")).FirstOrDefault();
                 var tool = false;
-                var step = Stopwatch.StartNew();
-                _client.Forces[(int)ControlAxis.Alt] = 1;
-                _client.Until(() => {
-                    if (step.ElapsedMilliseconds > 50) { _client.Avatar(); step.Restart(); }
+                _client.Hold(ControlAxis.Alt, () => {
                     tool |= _client.Player.ToString().Contains("dornenor.item.crafting." + job[3]);
                     return result() != null && result().GetString("code", "") == dish;
                 }, dish + " on the result site");
-                _client.Forces[(int)ControlAxis.Alt] = 0;
-                _client.Avatar();
                 _client.Docking.Clear();
                 Assert.True(tool, job[3] + " in hand");
                 _client.Idle();

@@ -70,7 +70,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Alt on the totem tile until its requirements screen shows the first required tile as wanted (obtained/count; a fresh totem is scanned a moment after placing).</summary>
-        internal static void Requirement(JoinedClient client, Vector3I totem, string wanted) {
+        private static void Requirement(JoinedClient client, Vector3I totem, string wanted) {
             var logic = client.Player.FetchBlob("logic");
             var shown = "";
             for (var press = 0; press < 5 && shown != wanted; press++) {
@@ -79,9 +79,7 @@ namespace Dornenor.Tests {
                 EmptyHand(client);
                 client.Click(ControlAxis.Alt);
                 VillagerTests.Wait(client, () => logic.GetLong("totemReqsRevision", -1) != revision, "totem requirements", 90);
-                var close = BlobAllocator.Blob(true);
-                close.SetString("action", "closeTotemRequirements");
-                client.Avatar(close);
+                client.Avatar(VillagerTests.Act("closeTotemRequirements"));
                 client.Idle();
                 var req = logic.FetchBlob("totemReqs").FetchBlob("totemTileReqs").FetchBlob("0").FetchBlob("0");
                 shown = req.GetString("tile", "") + " " + req.GetLong("obtained", 0) + "/" + req.GetLong("count", 0);
@@ -95,7 +93,7 @@ namespace Dornenor.Tests {
         /// first floor tile. A spawner crate needs an open tile with a floor, beside a required object:
         /// the tile above the second floor tile (the grass layers on the ground are not open).
         /// </summary>
-        internal static Vector3I Site(JoinedClient client, int direction, string totem, out Vector3I totemAt) {
+        private static Vector3I Site(JoinedClient client, int direction, string totem, out Vector3I totemAt) {
             const string floor = "dornenor.tile.newVillage.CobbleStonePath";
             for (var dx = 2 * direction; ; dx += direction) {
                 Assert.True(Math.Abs(dx) < 10, "no ground for a site beside the player");
@@ -110,7 +108,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Job 1: the landing totem stands by its site; its screen shows the clay missing, then, with the clay block placed, there.</summary>
-        internal static void BuildLanding(World world) {
+        private static void BuildLanding(World world) {
             if (world.LandingClay != Vector3I.Zero) return;
             var client = world.Client;
             // The chunks around the player, as the client subscribes to those it shows: they stay loaded for the totems' scans.
@@ -151,47 +149,6 @@ namespace Dornenor.Tests {
             VillagerTests.Wait(client, () => (world.Read = Reading(client)) || arrived.Elapsed.TotalSeconds > 30, "the visitor reading", 90);
         }
 
-        internal static Blob Say(JoinedClient client, long villager) {
-            return client.Entities[villager].FetchBlob("effects");
-        }
-
-        /// <summary>Brings the villager over (/tpVillagerHere) and presses Alt on it every 5 s until it answers; its first line.</summary>
-        internal static string Talk(JoinedClient client, string name) {
-            Assert.Equal("commands.tpvillagerhere.success", client.Command("/tpVillagerHere " + name)[0]);
-            var villager = Villager(client, name);
-            var after = Say(client, villager).GetLong("sayTimestep", 0);
-            client.LookingAtEntity = true;
-            client.LookingAtTile = false;
-            client.EntityCursor = villager;
-            EmptyHand(client);
-            var press = new Stopwatch();
-            VillagerTests.Wait(client, () => {
-                if (Say(client, villager).GetLong("sayTimestep", 0) != after) return true;
-                if (!press.IsRunning || press.Elapsed.TotalSeconds > 5) {
-                    client.Click(ControlAxis.Alt);
-                    press.Restart();
-                }
-                return false;
-            }, "answer from " + name, 90);
-            return Say(client, villager).GetString("sayText", "");
-        }
-
-        /// <summary>Picks a dialogue option as the dialogue screen sends it; the line that follows. A finished talk ignores presses for a second.</summary>
-        internal static string Choose(JoinedClient client, string name, int choice) {
-            var villager = Villager(client, name);
-            VillagerTests.Wait(client, () => client.Player.FetchBlob("logic").FetchBlob("dialogueOptions").GetLong("count", 0) > choice, "dialogue options", 90);
-            var after = Say(client, villager).GetLong("sayTimestep", 0);
-            var pick = BlobAllocator.Blob(true);
-            pick.SetString("action", "dialogueSelection");
-            pick.SetLong("choice", choice);
-            client.Avatar(pick);
-            VillagerTests.Wait(client, () => Say(client, villager).GetLong("sayTimestep", 0) != after, "line from " + name, 90);
-            var line = Say(client, villager).GetString("sayText", "");
-            var watch = Stopwatch.StartNew();
-            VillagerTests.Wait(client, () => watch.Elapsed.TotalSeconds > 1.5, "pause", 90);
-            return line;
-        }
-
         /// <summary>Job 1: the landing built to its requirement (a clay block within its area) is valid.</summary>
         [LiveFact]
         public void AirshipLandingIsBuiltToItsRequirements() {
@@ -199,37 +156,39 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>The resident is at home after a night that found it in the village: the night brings it back to the cottage, beside the cottage's clay, where its crate's spot is.</summary>
-        internal static void Home(World world) {
+        private static void Home(World world) {
             Arrive(world);
             if (world.Home) return;
             var client = world.Client;
-            Assert.Equal("dornenor.dialogue.Resident.Introduction.line:hello", Talk(client, "Resident"));
+            Assert.Equal("dornenor.dialogue.Resident.Introduction.line:hello", VillagerTests.Talk(client, "Resident"));
             var resident = Villager(client, "Resident");
             Assert.True(Night(world, () => Flat(client.Entities[resident].FetchBlob("physics").FetchBlob("position").GetVector3D() - (world.CottageClay + new Vector3I(0, 0, 1)).ToTileCenterVector3D()) < 0.8), "the resident not at home");
             world.Home = true;
         }
 
+        /// <summary>Main with the held shovel on the tile until it is dug out (sky); a press during an action's end animation restarts that action, so it presses again every 3 s.</summary>
+        internal static void Dig(JoinedClient client, Vector3I at) {
+            client.Aim(at);
+            var digging = new Stopwatch();
+            VillagerTests.Wait(client, () => {
+                if (client.TileAt(at) == "dornenor.tile.Sky") return true;
+                if (!digging.IsRunning || digging.Elapsed.TotalSeconds > 3) { client.Idle(); client.Click(ControlAxis.Main); digging.Restart(); }
+                return false;
+            }, at + " dug out", 90);
+        }
+
         /// <summary>Horizontal length.</summary>
-        internal static double Flat(Vector3D v) {
+        private static double Flat(Vector3D v) {
             return Math.Sqrt(v.X * v.X + v.Z * v.Z);
         }
 
         /// <summary>The cottage's clay dug out with the shovel (Main): the cottage's screen shows it missing.</summary>
-        internal static void BreakCottage(World world) {
+        private static void BreakCottage(World world) {
             Home(world);
             if (world.BrokenAt > 0) return;
             var client = world.Client;
-            Assert.Equal("commands.spawnItem.success", client.Command("/spawnitem dornenor.item.tool.Shovel")[0]);
-            client.Until(() => client.SlotOf("dornenor.item.tool.Shovel") >= 0, "shovel");
-            client.Slot = client.SlotOf("dornenor.item.tool.Shovel");
-            client.Aim(world.CottageClay);
-            var digging = new Stopwatch();
-            // A press during an action's end animation restarts that action: press until the shovel digs.
-            VillagerTests.Wait(client, () => {
-                if (client.TileAt(world.CottageClay) == "dornenor.tile.Sky") return true;
-                if (!digging.IsRunning || digging.Elapsed.TotalSeconds > 3) { client.Idle(); client.Click(ControlAxis.Main); digging.Restart(); }
-                return false;
-            }, "clay dug out", 90);
+            AnimalTests.Hold(client, "/spawnitem dornenor.item.tool.Shovel", "dornenor.item.tool.Shovel");
+            Dig(client, world.CottageClay);
             VillagerTests.Wait(client, () => client.Notified("dornenor.notifications.totem.BuildingInvalidated"), "the cottage broken", 90);
             Requirement(client, world.Cottage, Clay + " 0/1");
             world.BrokenAt = world.Nights;
@@ -261,12 +220,12 @@ namespace Dornenor.Tests {
         [LiveFact]
         public void SpecialVisitorArrivesWithItsMail() {
             Arrive(_world);
-            Assert.Equal("dornenor.dialogue.Visitor.Introduction.line:hello", Talk(_world.Client, "Visitor"));
+            Assert.Equal("dornenor.dialogue.Visitor.Introduction.line:hello", VillagerTests.Talk(_world.Client, "Visitor"));
             VillagerTests.Wait(_world.Client, () => _world.Client.Player.FetchBlob("logic").GetLong("mailCount", 0) == 1, "the visitor's mail", 90);
         }
 
         /// <summary>The visitor holds the book (the item in its active slot) and plays its reading loop, as the client sees it.</summary>
-        internal static bool Reading(JoinedClient client) {
+        private static bool Reading(JoinedClient client) {
             var visitor = client.Entities[Villager(client, "Visitor")];
             var inventory = visitor.FetchBlob("inventory");
             var slot = inventory.GetLong("index", 0);

@@ -69,12 +69,12 @@ namespace Dornenor.Tests {
             for (var tries = 1; ; tries++) {
                 Assert.True(tries <= 8, "the choice never reached " + name);
                 VillagerTests.Wait(client, () => options.GetLong("count", 0) > choice, "dialogue options", 90);
-                var after = VillageGrowthTests.Say(client, villager).GetLong("sayTimestep", 0);
+                var after = VillagerTests.Say(client, villager).GetLong("sayTimestep", 0);
                 client.Avatar(VillagerTests.Act("dialogueSelection", b => b.SetLong("choice", choice)));
                 var watch = Stopwatch.StartNew();
-                VillagerTests.Wait(client, () => VillageGrowthTests.Say(client, villager).GetLong("sayTimestep", 0) != after || watch.Elapsed.TotalSeconds > 8, "line from " + name, 90);
-                if (VillageGrowthTests.Say(client, villager).GetLong("sayTimestep", 0) != after) {
-                    var line = VillageGrowthTests.Say(client, villager).GetString("sayText", "");
+                VillagerTests.Wait(client, () => VillagerTests.Say(client, villager).GetLong("sayTimestep", 0) != after || watch.Elapsed.TotalSeconds > 8, "line from " + name, 90);
+                if (VillagerTests.Say(client, villager).GetLong("sayTimestep", 0) != after) {
+                    var line = VillagerTests.Say(client, villager).GetString("sayText", "");
                     VillagerTests.Pause(client, 1.5);
                     return line;
                 }
@@ -102,7 +102,7 @@ namespace Dornenor.Tests {
             var before = Petals(client);
             foreach (var other in Names.Where(name => name != giver)) {
                 held = Turnips(client);
-                var line = VillageGrowthTests.Talk(client, other);
+                var line = VillagerTests.Talk(client, other);
                 if (line == Lines + "DeliveryQuest.line:done") {
                     VillagerTests.Wait(client, () => Turnips(client) < held && Petals(client) == before + 10, "parcel handed over, 10 petals", 90);
                     Leave(client, other);
@@ -133,7 +133,7 @@ namespace Dornenor.Tests {
             client.LookingAtDockedItem = null;
             client.Idle();
             var before = Petals(client);
-            Assert.Equal(Lines + "RecipeQuest.line:done", VillageGrowthTests.Talk(client, giver));
+            Assert.Equal(Lines + "RecipeQuest.line:done", VillagerTests.Talk(client, giver));
             VillagerTests.Wait(client, () => client.SlotOf(Dish) < 0 && Petals(client) == before + 10, "dish handed over, 10 petals", 90);
             Leave(client, giver);
         }
@@ -156,7 +156,7 @@ namespace Dornenor.Tests {
                     var giver = quest.Groups[2].Value;
                     var wanted = kind == "DeliveryQuest" ? !_village.Delivered || _village.Kept == null : kind == "RecipeQuest" && !_village.Cooked;
                     // A quest of an earlier night (the arrival's) may be over by now.
-                    if (!wanted || VillageGrowthTests.Talk(client, giver) != Lines + kind + ".line:ask") {
+                    if (!wanted || VillagerTests.Talk(client, giver) != Lines + kind + ".line:ask") {
                         if (wanted) Leave(client, giver);
                     } else if (kind == "DeliveryQuest") {
                         if (!_village.Delivered) {
@@ -173,7 +173,7 @@ namespace Dornenor.Tests {
                     }
                 }
                 if (_village.Kept != null && !_village.Expired && given.Length == _village.Given) {
-                    var line = VillageGrowthTests.Talk(client, _village.Kept);
+                    var line = VillagerTests.Talk(client, _village.Kept);
                     _village.Expired = line == Lines + "DeliveryQuestExpired.line:expired";
                     if (!_village.Expired) Assert.Equal(Lines + "DeliveryQuest.line:waiting", line);
                     Leave(client, _village.Kept);

@@ -34,10 +34,10 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>One PlayerFacade command for the client's avatar update.</summary>
-        internal static Blob Act(string action, Action<Blob> fill) {
+        internal static Blob Act(string action, Action<Blob> fill = null) {
             var blob = BlobAllocator.Blob(true);
             blob.SetString("action", action);
-            fill(blob);
+            if (fill != null) fill(blob);
             return blob;
         }
 
@@ -66,32 +66,35 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>After a night the player wakes from its faint as the interruption overlay ends it.</summary>
-        internal static void Wake(JoinedClient client) {
+        private static void Wake(JoinedClient client) {
             client.Wake();
             Wait(client, () => client.Player.FetchBlob("logic").FetchBlob("actions").GetLong("count", 0) == 0, "awake player");
         }
 
         /// <summary>The villager's say effect as the client receives it.</summary>
-        private static Blob Say(JoinedClient client, long villager) {
+        internal static Blob Say(JoinedClient client, long villager) {
             return client.Entities[villager].FetchBlob("effects");
         }
 
         /// <summary>The next line the villager says after the given say step; a night transition stops talk for up to 30 s.</summary>
-        internal static string Line(JoinedClient client, long villager, long after) {
+        private static string Line(JoinedClient client, long villager, long after) {
             Wait(client, () => Say(client, villager).GetLong("sayTimestep", 0) != after, "villager's line");
             return Say(client, villager).GetString("sayText", "");
         }
 
         /// <summary>
-        /// Brings the villager over and talks to it (Alt on the villager) until it answers; returns its
-        /// first line. A press within a second of a finished dialogue is dropped (DialogueFinishDelay),
-        /// so the player presses again every 5 s, as a player would.
+        /// Brings the villager over (/tpVillagerHere) and talks to it (Alt on the villager, with an empty
+        /// hand) until it answers; returns its first line. A press within a second of a finished dialogue
+        /// is dropped (DialogueFinishDelay), so the player presses again every 5 s, as a player would.
         /// </summary>
-        private static string Talk(JoinedClient client, long villager) {
-            Assert.Equal("commands.tpvillagerhere.success", client.Command("/tpVillagerHere FarmFan")[0]);
+        internal static string Talk(JoinedClient client, string name = "FarmFan") {
+            Assert.Equal("commands.tpvillagerhere.success", client.Command("/tpVillagerHere " + name)[0]);
+            var villager = VillageGrowthTests.Villager(client, name);
             var after = Say(client, villager).GetLong("sayTimestep", 0);
             client.LookingAtEntity = true;
+            client.LookingAtTile = false;
             client.EntityCursor = villager;
+            VillageGrowthTests.EmptyHand(client);
             var press = new Stopwatch();
             Wait(client, () => {
                 if (Say(client, villager).GetLong("sayTimestep", 0) != after) return true;
@@ -100,7 +103,7 @@ namespace Dornenor.Tests {
                     press.Restart();
                 }
                 return false;
-            }, "answer from the villager");
+            }, "answer from " + name, 90);
             return Say(client, villager).GetString("sayText", "");
         }
 
@@ -139,7 +142,7 @@ namespace Dornenor.Tests {
                 var villager = ArrivedVillager(client);
                 Wake(client);
 
-                Assert.Equal("dornenor.dialogue.FarmFan.Introduction.line:hello", Talk(client, villager));
+                Assert.Equal("dornenor.dialogue.FarmFan.Introduction.line:hello", Talk(client));
                 var options = client.Player.FetchBlob("logic").FetchBlob("dialogueOptions");
                 client.Until(() => options.GetLong("count", 0) == 2, "dialogue options");
                 Assert.Equal("line:askVillage", options.GetString("0"));
@@ -178,7 +181,7 @@ namespace Dornenor.Tests {
                     Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
                     Pause(client, 1);
                     Wake(client);
-                    var line = Talk(client, villager);
+                    var line = Talk(client);
                     if (line == quest + "line:ask") break;
                     Assert.Equal("dornenor.dialogue.FarmFan.Introduction.line:hello", line);
                     Assert.Equal("dornenor.dialogue.FarmFan.Introduction.line:bye", Choose(client, villager, 1));
@@ -199,7 +202,7 @@ namespace Dornenor.Tests {
                 for (var talks = 1; !emoted; talks++) {
                     Assert.True(talks <= 40, "no quest emote after 40 talks");
                     Pause(client, 1.5); // DialogueFinishDelay: a talk right after the end is ignored
-                    Assert.Equal(quest + "line:waiting", Talk(client, villager));
+                    Assert.Equal(quest + "line:waiting", Talk(client));
                     client.Click(ControlAxis.Alt); // past the last line: the talk is over, FarmFan goes idle
                     var idle = Stopwatch.StartNew();
                     Wait(client, () => (emoted = Say(client, villager).ToString().Contains("dornenor.emote.HasQuest")) || idle.Elapsed.TotalSeconds > 4, "idle villager");
@@ -210,7 +213,7 @@ namespace Dornenor.Tests {
                 Func<long> petals = () => client.Player.FetchBlob("inventory").GetLong("currency", 0);
                 var before = petals();
                 Pause(client, 1.5);
-                Assert.Equal(quest + "line:done", Talk(client, villager));
+                Assert.Equal(quest + "line:done", Talk(client));
                 client.Until(() => client.SlotOf("dornenor.item.crop.Turnip") < 0, "turnip handed over");
                 client.Until(() => journal().Dailies[0].Complete, "daily quest complete");
                 client.Until(() => petals() == before + 10, "the 10 petals reward");
@@ -245,7 +248,7 @@ namespace Dornenor.Tests {
                     Pause(client, 1);
                 }
                 const string quest = "dornenor.dialogue.FarmFan.Quest.";
-                Assert.Equal(quest + "line:ask", Talk(client, villager));
+                Assert.Equal(quest + "line:ask", Talk(client));
                 Assert.Equal(quest + "line:accepted", Choose(client, villager, 0));
                 Assert.Equal(-1, client.SlotOf(turnip));
 
@@ -254,7 +257,7 @@ namespace Dornenor.Tests {
                 client.Until(() => client.SlotOf(turnip) >= 0, "the lost turnip picked up");
 
                 Pause(client, 1.5); // DialogueFinishDelay: a talk right after the end is ignored
-                Assert.Equal(quest + "line:done", Talk(client, villager));
+                Assert.Equal(quest + "line:done", Talk(client));
                 client.Until(() => client.SlotOf(turnip) < 0, "turnip handed over");
                 var journal = new PlayerJournalClient();
                 client.Until(() => {
@@ -265,7 +268,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>/teleport to the tile; waits for the server to have the player there.</summary>
-        internal static void Teleport(JoinedClient client, Vector3I at) {
+        private static void Teleport(JoinedClient client, Vector3I at) {
             Assert.Equal("commands.teleport.success", client.Command(string.Format("/teleport {0},{1},{2}", at.X, at.Y, at.Z))[0]);
             client.Until(() => client.Feet() == at, "the player at " + at);
         }
@@ -299,7 +302,7 @@ namespace Dornenor.Tests {
 
                 // Its greeting or its quest question (the nights may have given it a quest) both end on
                 // their second option: bye, or not now.
-                var line = Talk(client, villager);
+                var line = Talk(client);
                 var greeting = line == "dornenor.dialogue.FarmFan.Introduction.line:hello";
                 if (!greeting) Assert.Equal("dornenor.dialogue.FarmFan.Quest.line:ask", line);
                 Assert.Equal(greeting ? "dornenor.dialogue.FarmFan.Introduction.line:bye" : "dornenor.dialogue.FarmFan.Quest.line:later", Choose(client, villager, 1));

@@ -26,7 +26,7 @@ namespace Dornenor.Tests {
     }
 
     /// <summary>
-    /// Sponge, hammer, wand, tile replacer, sprinkler and fossil, live: the player gets the thing with
+    /// Sponge, hammer, wand, tile replacer and sprinkler, live: the player gets the thing with
     /// /spawnitem or /spawntile, aims and presses Main as the AvatarUpdate carries it; the result is read
     /// from the tiles, inventory and notifications the server sends. Each job uses its own ground spot.
     /// </summary>
@@ -38,36 +38,21 @@ namespace Dornenor.Tests {
             _client = server.Client;
         }
 
-        /// <summary>Gives the item and takes it in hand.</summary>
-        private void Hold(string command, string code) {
-            Assert.EndsWith(".success", _client.Command(command)[0]);
-            _client.Until(() => _client.SlotOf(code) >= 0, code + " in the inventory");
-            _client.Slot = _client.SlotOf(code);
-        }
-
         private void Use(Vector3I at) {
             _client.Aim(at);
             _client.Idle();
             _client.Click(ControlAxis.Main);
         }
 
-        /// <summary>Holds Main down (the held item's slot active first), sending a step every 50 ms as the client does, until the condition holds; then lets go.</summary>
+        /// <summary>Holds Main down once the player is idle, until the condition holds; then lets go.</summary>
         private void HoldMain(Func<bool> until, string what) {
             _client.Idle();
-            var step = System.Diagnostics.Stopwatch.StartNew();
-            Func<bool> sent = () => { if (step.ElapsedMilliseconds > 50) { _client.Avatar(); step.Restart(); } return true; };
-            _client.Until(() => sent() && _client.Player.FetchBlob("inventory").GetLong("index", -1) == _client.Slot, "slot " + _client.Slot);
-            _client.Forces[(int)ControlAxis.Main] = 1;
-            _client.Avatar();
-            _client.Until(() => sent() && until(), what);
-            _client.Forces[(int)ControlAxis.Main] = 0;
-            _client.Avatar();
-            _client.Until(() => sent() && !_client.Player.FetchBlob("controller").FetchBlob(ControlAxisHelper.AsString(ControlAxis.Main)).GetBool("down", false), "Main released");
+            _client.Hold(ControlAxis.Main, until, what);
         }
 
         /// <summary>Places a tile from a /spawntile placer on the ground tile, pressing again while an animal (the hammered house's dog) stands in the way; returns where it went.</summary>
         private Vector3I Place(string tile, Vector3I ground) {
-            Hold("/spawntile " + tile, tile);
+            AnimalTests.Hold(_client, "/spawntile " + tile, tile);
             var press = new System.Diagnostics.Stopwatch();
             _client.Until(() => {
                 if (_client.SlotOf(tile) < 0) return true;
@@ -85,26 +70,12 @@ namespace Dornenor.Tests {
             return new[] { a, b };
         }
 
-        /// <summary>An item dropped on the ground (its blob matching): taken up by Alt on it unless it already came into the inventory.</summary>
-        private void PickUp(string code) {
-            long lying = 0;
-            _client.Until(() => _client.SlotOf(code) >= 0 || (lying = _client.Entities.Where(e => new[] { "code", "tile", "kind" }.Any(k => e.Value.FetchBlob("logic").FetchBlob("item").GetString(k, "") == code)
-                && e.Value.FetchBlob("physics").GetBool("standing", false)).Select(e => e.Key).FirstOrDefault()) != 0, code + " dropped");
-            if (_client.SlotOf(code) >= 0) return;
-            _client.Idle();
-            _client.LookingAtTile = false;
-            _client.LookingAtEntity = true;
-            _client.EntityCursor = lying;
-            _client.Click(ControlAxis.Alt);
-            _client.Until(() => _client.SlotOf(code) >= 0, code + " picked up");
-        }
-
         /// <summary>The dry sponge soaks up water (the tile turns to sky) and becomes the soaked one, which puts the water back and is dry again.</summary>
         [LiveFact]
         public void SpongeSoaksUpWaterAndPutsItBack() {
             var ground = _client.Ground(2, 0);
             var water = _client.Place("dornenor.tile.ocean.OceanTile", ground);
-            Hold("/spawnitem dornenor.item.DrySponge", "dornenor.item.DrySponge");
+            AnimalTests.Hold(_client, "/spawnitem dornenor.item.DrySponge", "dornenor.item.DrySponge");
             Use(water);
             _client.Until(() => _client.SlotOf("dornenor.item.SoakedSponge") >= 0, "soaked sponge");
             _client.Until(() => _client.TileAt(water) == "dornenor.tile.Sky", "water soaked up");
@@ -121,24 +92,24 @@ namespace Dornenor.Tests {
         public void ChargedHammerKnocksDownFeederAndDogHouse() {
             var tops = Level(_client.Ground(-3, -1), _client.Ground(-2, -1));
             var feeder = _client.Place("dornenor.tile.farmAnimals.Feeder", tops[0]);
-            Hold("/spawnitem {\\\"kind\\\":\\\"dornenor.item.PetTotem\\\",\\\"tile\\\":\\\"dornenor.tile.pets.DogHouse\\\",\\\"petType\\\":\\\"dornenor.pet.Dog\\\"}", "dornenor.item.PetTotem");
+            AnimalTests.Hold(_client, "/spawnitem {\\\"kind\\\":\\\"dornenor.item.PetTotem\\\",\\\"tile\\\":\\\"dornenor.tile.pets.DogHouse\\\",\\\"petType\\\":\\\"dornenor.pet.Dog\\\"}", "dornenor.item.PetTotem");
             Use(tops[1]);
             _client.Until(() => _client.SlotOf("dornenor.item.PetTotem") < 0 && _client.Entities.Values.Any(e => e.FetchBlob("logic").FetchBlob("specification").GetString("code", "") == "dornenor.pet.Dog"), "the dog from its house");
             var house = tops[1] + Up;
             Assert.Equal("dornenor.tile.pets.DogHouse", _client.TileAt(house));
 
-            Hold("/spawnitem dornenor.item.tool.Hammer", "dornenor.item.tool.Hammer");
+            AnimalTests.Hold(_client, "/spawnitem dornenor.item.tool.Hammer", "dornenor.item.tool.Hammer");
             _client.Aim(feeder);
             HoldMain(() => _client.Player.FetchBlob("logic").FetchBlob("actionCookie").GetLong("charge", 0) >= 1, "hammer charged");
             _client.Until(() => _client.TileAt(feeder) == "dornenor.tile.Sky" && _client.TileAt(house) == "dornenor.tile.Sky", "feeder and dog house knocked down");
-            PickUp("dornenor.tile.farmAnimals.Feeder");
-            PickUp("dornenor.item.PetTotem");
+            GatheringTests.Gathered(_client, "dornenor.tile.farmAnimals.Feeder");
+            GatheringTests.Gathered(_client, "dornenor.item.PetTotem");
         }
 
         /// <summary>Holding Main with the wand runs its action and slows the player; released, the player walks at full speed again.</summary>
         [LiveFact]
         public void WandSlowsThePlayerWhileHeld() {
-            Hold("/spawnitem dornenor.item.tool.Wand", "dornenor.item.tool.Wand");
+            AnimalTests.Hold(_client, "/spawnitem dornenor.item.tool.Wand", "dornenor.item.tool.Wand");
             Func<double> speed = () => _client.Player.FetchBlob("logic").GetDouble("velocityMult", 1);
             HoldMain(() => speed() < 1 && _client.Player.FetchBlob("logic").FetchBlob("actions").GetString("0", "") == "dornenor.entityAction.Wand", "player slowed");
             _client.Until(() => speed() == 1, "full speed again");
@@ -148,7 +119,7 @@ namespace Dornenor.Tests {
         [LiveFact]
         public void TileReplacerTurnsDirtToGrass() {
             var dirt = _client.Place("dornenor.tile.dirt.Dirt", _client.Ground(0, -2));
-            for (var i = 0; i < 2; i++) Hold("/spawnitem dornenor.item.tool.TileReplacer", "dornenor.item.tool.TileReplacer");
+            for (var i = 0; i < 2; i++) AnimalTests.Hold(_client, "/spawnitem dornenor.item.tool.TileReplacer", "dornenor.item.tool.TileReplacer");
             Use(dirt);
             _client.Until(() => _client.TileAt(dirt) == "dornenor.tile.grass.Grass", "dirt replaced");
             Use(dirt);
@@ -163,7 +134,7 @@ namespace Dornenor.Tests {
             var stand = Place("dornenor.tile.dirt.Dirt", tops[1]);
             var far = Place("dornenor.tile.dirt.TilledDirt", _client.Ground(1, 2));
             Place("dornenor.tile.farming.Sprinkler", stand);
-            Hold("/spawnitem {\\\"kind\\\":\\\"dornenor.item.Seed\\\",\\\"plant\\\":\\\"dornenor.plant.crop.Turnip\\\",\\\"quantity\\\":2}", "dornenor.plant.crop.Turnip");
+            AnimalTests.Hold(_client, "/spawnitem {\\\"kind\\\":\\\"dornenor.item.Seed\\\",\\\"plant\\\":\\\"dornenor.plant.crop.Turnip\\\",\\\"quantity\\\":2}", "dornenor.plant.crop.Turnip");
             foreach (var plot in new[] { near, far }) {
                 Use(plot);
                 _client.Until(() => _client.TileAt(plot + Up) == "dornenor.tile.crop.Turnip", "seed planted " + plot);
@@ -176,17 +147,6 @@ namespace Dornenor.Tests {
             var step = System.Diagnostics.Stopwatch.StartNew();
             _client.Until(() => { if (step.ElapsedMilliseconds > 500) { _client.Wake(); step.Restart(); } return !fainted(); }, "awake");
             Assert.Equal("0", _client.TileReply(far + Up)[4]);
-        }
-
-        /// <summary>The fossil, a catchable gatherable like the butterfly: its placed tile brings its catchable, which the net catches.</summary>
-        [LiveFact]
-        public void NetCatchesTheFossil() {
-            var fossil = _client.Place("dornenor.tile.museum.Fossil", _client.Ground(-1, -3));
-            Blob bug;
-            _client.Until(() => _client.Entities.Values.Any(e => e.FetchBlob("logic").TryGetBlob("tileLocation", out bug) && bug.GetVector3I() == fossil), "the fossil's catchable");
-            Hold("/spawnitem dornenor.item.tool.Net", "dornenor.item.tool.Net");
-            Use(fossil);
-            _client.Until(() => _client.SlotOf("dornenor.item.museum.Fossil") >= 0, "fossil caught");
         }
     }
 }
