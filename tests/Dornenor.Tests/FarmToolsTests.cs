@@ -40,30 +40,11 @@ namespace Dornenor.Tests {
             _client.Avatar(drop);
         }
 
-        private string Stage(Vector3I at) {
-            var reply = _client.TileReply(at);
-            return reply[1] + "#" + reply[4];
-        }
-
         /// <summary>The slot holding the item (a code, or a JSON stack for /spawnitem), spawned first when the player has none.</summary>
         private int Give(string code, string item = null) {
             if (_client.SlotOf(code) < 0) Assert.Equal("commands.spawnItem.success", _client.Command("/spawnitem " + (item ?? code))[0]);
             _client.Until(() => _client.SlotOf(code) >= 0, code);
             return _client.SlotOf(code);
-        }
-
-        /// <summary>Presses Main on the tile until the result shows, each press after the previous action ends.</summary>
-        private void Use(int slot, Vector3I at, Func<bool> result, string what) {
-            _client.Slot = slot;
-            _client.Aim(at);
-            for (var press = 0; press < 8; press++) {
-                _client.Idle();
-                _client.Click(ControlAxis.Main);
-                var watch = System.Diagnostics.Stopwatch.StartNew();
-                while (watch.Elapsed.TotalSeconds < 3)
-                    if (result()) return; else _client.Next().Recycle();
-            }
-            Assert.Fail("no " + what + " after eight presses");
         }
 
         /// <summary>Holds Main with the slot's item until the result shows, then lets go.</summary>
@@ -77,9 +58,9 @@ namespace Dornenor.Tests {
         private Vector3I Plot(int dx, int dz) {
             var soil = Place("dornenor.tile.dirt.Dirt", _client.Ground(dx, dz));
             var hoe = Give("dornenor.item.tool.Hoe");
-            Use(hoe, soil, () => _client.TileAt(soil) == "dornenor.tile.dirt.TilledDirt", "tilled");
+            FarmingLiveTests.Use(_client, hoe, soil, () => _client.TileAt(soil) == "dornenor.tile.dirt.TilledDirt", "tilled");
             var seeds = Give("dornenor.plant.crop.Turnip", "{\\\"kind\\\":\\\"dornenor.item.Seed\\\",\\\"plant\\\":\\\"dornenor.plant.crop.Turnip\\\",\\\"quantity\\\":5}");
-            Use(seeds, soil, () => Stage(soil + Up) == Turnip + "#0", "seed planted");
+            FarmingLiveTests.Use(_client, seeds, soil, () => FarmingLiveTests.Stage(_client, soil + Up) == Turnip + "#0", "seed planted");
             return soil;
         }
 
@@ -87,13 +68,13 @@ namespace Dornenor.Tests {
         private Vector3I Place(string tile, Vector3I ground) {
             if (_client.SlotOf(tile) < 0) Assert.Equal("commands.spawnTile.success", _client.Command("/spawntile " + tile)[0]);
             _client.Until(() => _client.SlotOf(tile) >= 0, tile);
-            Use(_client.SlotOf(tile), ground, () => _client.TileAt(ground + Up) == tile, tile + " placed");
+            FarmingLiveTests.Use(_client, _client.SlotOf(tile), ground, () => _client.TileAt(ground + Up) == tile, tile + " placed");
             return ground + Up;
         }
 
         /// <summary>Magic water on planted soil: the seed is at once the ripe turnip (its first pickable stage).</summary>
         private void Ripen(Vector3I soil) {
-            Use(Give("dornenor.item.farming.MagicWater"), soil, () => Stage(soil + Up) == Turnip + "#2", "ripe turnip");
+            FarmingLiveTests.Use(_client, Give("dornenor.item.farming.MagicWater"), soil, () => FarmingLiveTests.Stage(_client, soil + Up) == Turnip + "#2", "ripe turnip");
         }
 
         /// <summary>/quickStart hands out the five starter items; the scythe cuts the ripe turnip into the inventory and breaks the seedling.</summary>
@@ -106,9 +87,9 @@ namespace Dornenor.Tests {
             Vector3I ripe = Plot(2, 0), young = Plot(2, 1);
             Ripen(ripe);
             var scythe = _client.SlotOf("dornenor.item.tool.Scythe");
-            Use(scythe, ripe + Up, () => _client.SlotOf("dornenor.item.crop.Turnip") >= 0, "harvested turnip");
+            FarmingLiveTests.Use(_client, scythe, ripe + Up, () => _client.SlotOf("dornenor.item.crop.Turnip") >= 0, "harvested turnip");
             Assert.Equal("dornenor.tile.Sky", _client.TileAt(ripe + Up));
-            Use(scythe, young + Up, () => _client.TileAt(young + Up) == "dornenor.tile.Sky", "seedling cut");
+            FarmingLiveTests.Use(_client, scythe, young + Up, () => _client.TileAt(young + Up) == "dornenor.tile.Sky", "seedling cut");
         }
 
         /// <summary>Mixed seeds are refused on untilled dirt (needTilledTile) and plant an in-season crop on tilled dirt.</summary>
@@ -116,9 +97,9 @@ namespace Dornenor.Tests {
         public void MixedSeedsPlantARandomCropOnTilledDirt() {
             var soil = Place("dornenor.tile.dirt.Dirt", _client.Ground(-2, 0));
             var seeds = Give("dornenor.item.tool.MixedSeeds");
-            Use(seeds, soil, () => _client.Notified("dornenor.notifications.needTilledTile"), "needTilledTile");
-            Use(Give("dornenor.item.tool.Hoe"), soil, () => _client.TileAt(soil) == "dornenor.tile.dirt.TilledDirt", "tilled");
-            Use(seeds, soil, () => _client.TileAt(soil + Up).StartsWith("dornenor.tile.crop."), "crop planted");
+            FarmingLiveTests.Use(_client, seeds, soil, () => _client.Notified("dornenor.notifications.needTilledTile"), "needTilledTile");
+            FarmingLiveTests.Use(_client, Give("dornenor.item.tool.Hoe"), soil, () => _client.TileAt(soil) == "dornenor.tile.dirt.TilledDirt", "tilled");
+            FarmingLiveTests.Use(_client, seeds, soil, () => _client.TileAt(soil + Up).StartsWith("dornenor.tile.crop."), "crop planted");
         }
 
         /// <summary>Manure is refused on a healthy turnip (WrongManureUse); left dry overnight the ripe turnip wilts, and manure makes it ripe again.</summary>
@@ -127,12 +108,12 @@ namespace Dornenor.Tests {
             var soil = Plot(0, 2);
             Ripen(soil);
             var manure = Give("dornenor.item.farming.Manure", "{\\\"code\\\":\\\"dornenor.item.farming.Manure\\\",\\\"quantity\\\":3}");
-            Use(manure, soil, () => _client.Notified("dornenor.notifications.WrongManureUse"), "WrongManureUse");
-            Assert.Equal(Turnip + "#2", Stage(soil + Up));
+            FarmingLiveTests.Use(_client, manure, soil, () => _client.Notified("dornenor.notifications.WrongManureUse"), "WrongManureUse");
+            Assert.Equal(Turnip + "#2", FarmingLiveTests.Stage(_client, soil + Up));
             Assert.Equal("commands.advanceTime.success", _client.Command("/advanceTime 24")[0]);
-            _client.Until(() => Stage(soil + Up) == Turnip + "#4", "wilted turnip");
+            _client.Until(() => FarmingLiveTests.Stage(_client, soil + Up) == Turnip + "#4", "wilted turnip");
             _client.Wake();
-            Use(manure, soil, () => Stage(soil + Up) == Turnip + "#2", "turnip restored");
+            FarmingLiveTests.Use(_client, manure, soil, () => FarmingLiveTests.Stage(_client, soil + Up) == Turnip + "#2", "turnip restored");
         }
 
         /// <summary>Magic water on planted dirt grows the seed at once to its first pickable stage, and is used up.</summary>
@@ -155,7 +136,7 @@ namespace Dornenor.Tests {
             _client.Aim(crop);
             var sprayed = System.Diagnostics.Stopwatch.StartNew();
             Hold(killer, () => sprayed.Elapsed.TotalSeconds > 2, "two seconds of spray");
-            Assert.Equal(Turnip + "#0", Stage(crop));
+            Assert.Equal(Turnip + "#0", FarmingLiveTests.Stage(_client, crop));
         }
 
         /// <summary>

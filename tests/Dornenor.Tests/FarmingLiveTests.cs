@@ -13,7 +13,7 @@ namespace Dornenor.Tests {
         private static readonly Vector3I Up = new Vector3I(0, 1, 0);
 
         /// <summary>The plant (or soil) code at a tile and its alt (the plant's growth stage).</summary>
-        private static string Stage(JoinedClient client, Vector3I at) {
+        internal static string Stage(JoinedClient client, Vector3I at) {
             var reply = client.TileReply(at);
             return reply[1] + "#" + reply[4];
         }
@@ -32,7 +32,7 @@ namespace Dornenor.Tests {
         /// Aims at a tile and presses, as a player does, until the result shows: each press waits for
         /// the previous action (a tool's end animation takes a press as its own).
         /// </summary>
-        private static void Use(JoinedClient client, int slot, Vector3I at, Func<bool> result, string what, ControlAxis axis = ControlAxis.Main) {
+        internal static void Use(JoinedClient client, int slot, Vector3I at, Func<bool> result, string what, ControlAxis axis = ControlAxis.Main) {
             client.Slot = slot;
             client.Aim(at);
             for (var press = 0; press < 8; press++) {
