@@ -131,8 +131,9 @@ namespace Dornenor.Tests {
                         player.Send("Hello there!");
                         var block = player.Place(clay, player.Ground(2));
                         AnimalTests.Hold(player, "/spawnitem " + shovel, shovel);
+                        player.Subscribe(block);
                         VillageGrowthTests.Dig(player, block);
-                        player.Until(() => player.SlotOf(clay) >= 0, "clay placer back");
+                        GatheringTests.Gathered(player, clay);
                         Assert.Equal("commands.advanceTime.success", player.Command("/advanceTime 24")[0]);
                         // The client gets the night transition as this player does, then shows its overlay.
                         for (var night = false; !night; ) {

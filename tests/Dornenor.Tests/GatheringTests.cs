@@ -136,6 +136,7 @@ namespace Dornenor.Tests {
                 Use(client, tree, ControlAxis.Alt);
                 Holds(client, "dornenor.item.gatherable.Apple");
 
+                client.Idle();
                 Use(client, flower, ControlAxis.Alt);
                 Holds(client, "dornenor.plant.flower.Bluebell");
 
