@@ -79,7 +79,7 @@ namespace Dornenor.Tests {
                 } catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) {
                     continue;
                 }
-                if (!line.Contains("Dornenor.Server.exe") || !line.Contains("\0--storage=" + storage + "\0")) continue;
+                if (!line.Contains("Dornenor.Server") || !line.Contains("\0--storage=" + storage + "\0")) continue;
                 try {
                     using (var server = Process.GetProcessById(id)) server.Kill();
                 } catch (Exception e) when (e is ArgumentException || e is InvalidOperationException) {
