@@ -12,7 +12,7 @@ namespace Dornenor.Tests {
     /// </summary>
     public class AnimalTests {
         /// <summary>Subscribes the chunks (8 tiles) around the player, as the client's view does, so the animals there are shown.</summary>
-        private static void View(JoinedClient client) {
+        internal static void View(JoinedClient client) {
             var feet = client.Feet();
             client.Subscribe((from x in Enumerable.Range(-2, 5) from y in Enumerable.Range(-1, 3) from z in Enumerable.Range(-2, 5) select feet + new Vector3I(x * 8, y * 8, z * 8)).ToArray());
         }
