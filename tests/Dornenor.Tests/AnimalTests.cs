@@ -185,7 +185,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>/teleport onto the ground at that column (its x and z).</summary>
-        private static void Teleport(JoinedClient client, Vector3I column) {
+        internal static void Teleport(JoinedClient client, Vector3I column) {
             var to = new Vector3I(column.X, client.Feet().Y + 3, column.Z);
             while (client.TileAt(to) != "dornenor.tile.Sky") to += new Vector3I(0, 1, 0);
             while (client.TileAt(to - new Vector3I(0, 1, 0)) == "dornenor.tile.Sky") to -= new Vector3I(0, 1, 0);

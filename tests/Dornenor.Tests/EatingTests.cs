@@ -10,6 +10,9 @@ namespace Dornenor.Tests {
     /// <summary>One dry-land world with cheats for eating, drinking, the statuses and transformation food gives, and the dog's bone.</summary>
     public sealed class EatingWorld : IDisposable {
         internal readonly JoinedClient Client = JoinedClient.WithCheats(JoinedClient.DryLand);
+        /// <summary>Where the player starts (a test run again finds the player where the first run left it).</summary>
+        internal readonly Vector3I Spawn;
+        public EatingWorld() { Spawn = Client.Feet(); }
         public void Dispose() { Client.Dispose(); }
     }
 
@@ -21,9 +24,11 @@ namespace Dornenor.Tests {
     public class EatingTests : IClassFixture<EatingWorld> {
         private const string Eat = "dornenor.entityAction.Eat", Drink = "dornenor.entityAction.Drink";
         private readonly JoinedClient _client;
+        private readonly Vector3I _spawn;
 
         public EatingTests(EatingWorld world) {
             _client = world.Client;
+            _spawn = world.Spawn;
             _client.LookingAtTile = false;
             _client.LookingAtEntity = false;
             _client.Idle();
@@ -145,24 +150,37 @@ namespace Dornenor.Tests {
             }
         }
 
-        /// <summary>Main with the bone throws it onto the ground; the dog beside the player fetches it and brings it back.</summary>
+        /// <summary>
+        /// Main with the bone throws it onto the ground; the dog beside the player fetches it and brings it back.
+        /// On the level ground 1 tile east and 8 north of the spawn (world seed 1: top at 12 over 4 by 2 tiles, and
+        /// along x to 8 tiles east), the dog's house 5 tiles east, the player faces east to throw.
+        /// </summary>
         [LiveFact]
         public void DogFetchesTheThrownBone() {
+            AnimalTests.Teleport(_client, _spawn + new Vector3I(1, 0, -8));
             AnimalTests.View(_client);
-            _client.Aim(_client.Ground(3));
+            _client.Aim(_client.Ground(5));
             AnimalTests.Hold(_client, "/spawnitem {\\\"kind\\\":\\\"dornenor.item.PetTotem\\\",\\\"tile\\\":\\\"dornenor.tile.pets.DogHouse\\\",\\\"petType\\\":\\\"dornenor.pet.Dog\\\"}", "dornenor.item.PetTotem");
             _client.Click(ControlAxis.Main);
-            var dog = AnimalTests.Animals(_client, "dornenor.pet.Dog")[0];
+            var dogs = AnimalTests.Animals(_client, "dornenor.pet.Dog");
             _client.LookingAtTile = false;
             Func<long[]> bones = () => _client.Entities.Where(e => e.Value.FetchBlob("logic").Contains("birthTimestep") && e.Value.FetchBlob("logic").FetchBlob("item").GetString("code", "") == "dornenor.item.pets.Bone").Select(e => e.Key).ToArray();
+            var lying = bones();
             var bone = Give("dornenor.item.pets.Bone");
-            _client.Idle();
-            _client.Click(ControlAxis.Main);
-            _client.Until(() => Count(bone) == 0 && bones().Length == 1, "the bone on the ground");
-            var thrown = bones()[0];
-            _client.Until(() => AnimalTests.Behaviour(_client, dog) == "dornenor.petBehaviour.Fetch", "the dog fetching");
+            // Heading.X = -pi * LookHorizontalOffset (PlayerEntityLogic.Heading): -0.5 faces +x.
+            _client.Forces[(int)ControlAxis.LookHorizontalOffset] = -0.5f;
+            try {
+                _client.Idle();
+                _client.Click(ControlAxis.Main);
+            } finally {
+                _client.Forces[(int)ControlAxis.LookHorizontalOffset] = 0;
+            }
+            _client.Until(() => Count(bone) == 0 && bones().Except(lying).Any(), "the bone on the ground");
+            var thrown = bones().Except(lying).First();
+            _client.Until(() => dogs.Any(dog => AnimalTests.Behaviour(_client, dog) == "dornenor.petBehaviour.Fetch"), "the dog fetching");
             _client.Until(() => !bones().Contains(thrown), "the dog picking the bone up");
-            _client.Until(() => bones().Length == 1 || _client.SlotOf("dornenor.item.pets.Bone") >= 0, "the bone brought back");
+            Func<long, double> away = id => (_client.Entities[id].FetchBlob("physics").FetchBlob("position").GetVector3D() - _client.Player.FetchBlob("physics").FetchBlob("position").GetVector3D()).Length();
+            _client.Until(() => bones().Except(lying).Any(id => away(id) < 5) || _client.SlotOf("dornenor.item.pets.Bone") >= 0, "the bone brought back");
         }
     }
 }
