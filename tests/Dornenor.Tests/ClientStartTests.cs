@@ -22,7 +22,7 @@ namespace Dornenor.Tests {
     [Collection(nameof(ClientStartTests))]
     public class ClientStartTests {
         /// <param name="step">Run while waiting, e.g. another player's avatar step.</param>
-        private static void WaitForPlayer(Programs.Running client, Action step = null) {
+        internal static void WaitForPlayer(Programs.Running client, Action step = null) {
             var watch = System.Diagnostics.Stopwatch.StartNew();
             while (!Regex.IsMatch(client.Output, "Now controlling entity: [1-9]")) {
                 Assert.True(watch.Elapsed.TotalSeconds < 120 && !client.HasExited, "the client never controlled its player:\n" + client.Output);
