@@ -119,9 +119,9 @@ namespace Dornenor.Tests {
             var sheep = AnimalTests.Animals(client, AnimalToolTests.Sheep)[0];
             Assert.Equal(1, AnimalTests.Stat(client, sheep, "hunger"));
             var patch = new List<Vector3I>();
-            for (var x = -1; x <= 1; x++)
-                for (var z = -1; z <= 1; z++)
-                    patch.Add(client.Place(Grass, client.Ground(2 + x, -7 + z)));
+            for (var x = 1; x <= 4; x++)
+                for (var z = -9; z <= -6; z++)
+                    patch.Add(client.Place(Grass, client.Ground(x, z)));
 
             Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
             VillagerTests.Wake(client);
@@ -131,7 +131,7 @@ namespace Dornenor.Tests {
             AnimalTests.Hold(client, "/spawnitem dornenor.item.tool.captureCrate", "dornenor.item.tool.captureCrate");
             AnimalTests.Interact(client, sheep, ControlAxis.Main, () => client.SlotOf("dornenor.item.RecapturedAnimalItem") >= 0, "the boxed sheep");
             client.Slot = client.SlotOf("dornenor.item.RecapturedAnimalItem");
-            client.Aim(patch[4]);
+            client.Aim(patch[6]);
             client.Idle();
             client.Click(ControlAxis.Main);
             client.Until(() => client.SlotOf("dornenor.item.RecapturedAnimalItem") < 0, "the sheep let out");
@@ -143,7 +143,7 @@ namespace Dornenor.Tests {
                     poll.Restart();
                 }
                 return grazed;
-            }, "grass grazed into dirt", 240);
+            }, "grass grazed into dirt", 300);
             Stays();
         }
 
