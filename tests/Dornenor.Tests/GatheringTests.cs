@@ -26,7 +26,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Aims at the tile, then presses and releases the axis.</summary>
-        private static void Use(JoinedClient client, Vector3I at, ControlAxis axis = ControlAxis.Main) {
+        internal static void Use(JoinedClient client, Vector3I at, ControlAxis axis = ControlAxis.Main) {
             client.Aim(at);
             client.Click(axis);
         }
