@@ -66,7 +66,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>After a night the player wakes from its faint as the interruption overlay ends it.</summary>
-        private static void Wake(JoinedClient client) {
+        internal static void Wake(JoinedClient client) {
             client.Wake();
             Wait(client, () => client.Player.FetchBlob("logic").FetchBlob("actions").GetLong("count", 0) == 0, "awake player");
         }
