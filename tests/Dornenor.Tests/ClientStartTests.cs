@@ -132,8 +132,8 @@ namespace Dornenor.Tests {
                         var block = player.Place(clay, player.Ground(2));
                         AnimalTests.Hold(player, "/spawnitem " + shovel, shovel);
                         player.Subscribe(block);
+                        // The block is dug out; its placer coming back is WorldChangeTests' job (here another player stands beside it).
                         VillageGrowthTests.Dig(player, block);
-                        GatheringTests.Gathered(player, clay);
                         Assert.Equal("commands.advanceTime.success", player.Command("/advanceTime 24")[0]);
                         // The client gets the night transition as this player does, then shows its overlay.
                         for (var night = false; !night; ) {
