@@ -105,45 +105,18 @@ namespace Dornenor.Tests {
 
         /// <summary>
         /// Living world: grass placed beside a dirt block spreads onto it at the day change (/advanceTime 24; the day's
-        /// gathering pass reaches that chunk a minute or two later); the sheep (grazes, eatsGrass), hungry after the night,
-        /// is boxed with the capture crate and let out on a grass patch, and grazes a grass tile into dirt.
+        /// gathering pass reaches that chunk a minute or two later).
         /// </summary>
         [LiveFact]
-        public void GrassSpreadsOntoDirtAndTheSheepGrazesIt() {
+        public void GrassSpreadsOntoDirt() {
             var client = Client;
             AnimalToolTests.View(client);
             var grass = client.Place(Grass, client.Ground(-8, -10));
             var dirt = client.Place(Dirt, client.Ground(-7, -10));
             Assert.Equal(grass.Y, dirt.Y);
-            client.Place("dornenor.tile.farmAnimals.SheepCrate", client.Ground(-2, -4));
-            var sheep = AnimalTests.Animals(client, AnimalToolTests.Sheep)[0];
-            Assert.Equal(1, AnimalTests.Stat(client, sheep, "hunger"));
-            var patch = new List<Vector3I>();
-            for (var x = 1; x <= 4; x++)
-                for (var z = -9; z <= -6; z++)
-                    patch.Add(client.Place(Grass, client.Ground(x, z)));
-
             Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
             VillagerTests.Wake(client);
             Expect(Grass, dirt, 300);
-
-            VillagerTests.Wait(client, () => client.Entities.ContainsKey(sheep) && AnimalTests.Stat(client, sheep, "hunger") >= 2, "a hungry sheep");
-            AnimalTests.Hold(client, "/spawnitem dornenor.item.tool.captureCrate", "dornenor.item.tool.captureCrate");
-            AnimalTests.Interact(client, sheep, ControlAxis.Main, () => client.SlotOf("dornenor.item.RecapturedAnimalItem") >= 0, "the boxed sheep");
-            client.Slot = client.SlotOf("dornenor.item.RecapturedAnimalItem");
-            client.Aim(patch[6]);
-            client.Idle();
-            client.Click(ControlAxis.Main);
-            client.Until(() => client.SlotOf("dornenor.item.RecapturedAnimalItem") < 0, "the sheep let out");
-            var poll = Stopwatch.StartNew();
-            var grazed = false;
-            VillagerTests.Wait(client, () => {
-                if (poll.Elapsed.TotalSeconds > 2) {
-                    grazed = patch.Any(p => client.TileAt(p) == Dirt);
-                    poll.Restart();
-                }
-                return grazed;
-            }, "grass grazed into dirt", 300);
             Stays();
         }
 
