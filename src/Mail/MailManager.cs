@@ -122,7 +122,7 @@ namespace Dornenor.Mail
         {
             // A player already registered keeps the inbox they have.
             if (_inboxes.ContainsKey(uid)) return;
-            var player = new PlayerMailInbox(uid, _mailStorage.Get().FetchBlob(uid), facade);
+            var player = new PlayerMailInbox(uid, _mailStorage.Get().FetchBlob("mail").FetchBlob("inboxes").FetchBlob(uid), facade);
             if (!username.IsNullOrEmpty()) player.SetUsername(username);
             _inboxes.Add(uid, player);
 

@@ -34,14 +34,14 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>requestMail as MailboxController asks for the first page; waits for the new mailbox.</summary>
-        private static Blob RequestMail(JoinedClient client) {
+        internal static Blob RequestMail(JoinedClient client) {
             var revision = Logic(client).GetLong("mailRevision", -1);
             client.Avatar(Action(RequestMailCommand.KindCode, b => b.SetLong("offset", 0)));
             client.Until(() => Logic(client).GetLong("mailRevision", -1) != revision, "mailbox");
             return Logic(client).FetchBlob("mailbox");
         }
 
-        private static void Claim(JoinedClient client) {
+        internal static void Claim(JoinedClient client) {
             client.Avatar(Action(ClaimMailItemsCommand.KindCode, b => { b.SetLong("offset", 0); b.SetLong("mail", 0); }));
         }
 

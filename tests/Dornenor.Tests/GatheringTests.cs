@@ -18,7 +18,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Gives the item (/spawnitem, or a placer from /spawntile) unless the player has one, and takes it in hand: the avatar state names the slot until the server shows it active.</summary>
-        private static void Take(JoinedClient client, string command, string code) {
+        internal static void Take(JoinedClient client, string command, string code) {
             if (client.SlotOf(code) < 0) Assert.EndsWith(".success", client.Command(command + " " + code)[0]);
             Holds(client, code);
             client.Slot = client.SlotOf(code);
@@ -31,7 +31,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Aims at the tile, then presses and releases the axis.</summary>
-        private static void Use(JoinedClient client, Vector3I at, ControlAxis axis = ControlAxis.Main) {
+        internal static void Use(JoinedClient client, Vector3I at, ControlAxis axis = ControlAxis.Main) {
             client.Aim(at);
             client.Click(axis);
         }
