@@ -46,16 +46,31 @@ namespace Dornenor.Tests {
             return count;
         }
 
+        /// <summary>JoinedClient.Place, pressing Main again every 3 s until the placer is used (after a night a single press was seen lost).</summary>
+        internal static Vector3I Put(JoinedClient client, string tile, Vector3I ground) {
+            Assert.Equal("commands.spawnTile.success", client.Command("/spawntile " + tile)[0]);
+            client.Until(() => client.SlotOf(tile) >= 0, tile);
+            client.Slot = client.SlotOf(tile);
+            client.Aim(ground);
+            // A press while the last placement still lingers is lost: press until it places.
+            var press = new System.Diagnostics.Stopwatch();
+            VillagerTests.Wait(client, () => {
+                if (client.SlotOf(tile) < 0) return true;
+                if (!press.IsRunning || press.Elapsed.TotalSeconds > 3) { client.Click(ControlAxis.Main); press.Restart(); }
+                return false;
+            }, tile + " placed", 90);
+            return ground + new Vector3I(0, 1, 0);
+        }
+
         /// <summary>Places the catchable tile, waits for its bug and catches it with the net; what came: the item, or the placer that replaced it.</summary>
         private static string Catch(JoinedClient client, string tile, string item, string placer, Vector3I ground) {
-            var at = client.Place(tile, ground);
+            var at = Put(client, tile, ground);
             Blob bug;
             client.Until(() => client.Entities.Values.Any(e => e.FetchBlob("logic").TryGetBlob("tileLocation", out bug) && bug.GetVector3I() == at), "the bug at " + tile);
             GatheringTests.Take(client, "/spawnitem", "dornenor.item.tool.Net");
             long items = Count(client, item), placers = Count(client, placer);
             GatheringTests.Use(client, at);
-            client.Until(() => Count(client, item) > items || Count(client, placer) > placers, "the catch");
-            client.Idle();
+            VillagerTests.Wait(client, () => Count(client, item) > items || Count(client, placer) > placers, "the catch");
             return Count(client, placer) > placers ? placer : item;
         }
 
@@ -71,18 +86,18 @@ namespace Dornenor.Tests {
             if (_vorlen) return;
             var client = world.Client;
             // Clay blocks to place on (the grass layers on the ground are not open).
-            Func<int, Vector3I> clay = dx => client.Place("dornenor.tile.block.Clay", client.Ground(dx));
+            Func<int, Vector3I> clay = dx => Put(client, "dornenor.tile.block.Clay", client.Ground(dx));
             var ground = clay(-2);
             Assert.Equal(0, VillageGrowthTests.Villager(client, "Vorlen"));
             CatchUntil(client, "dornenor.tile.gatherable.Butterfly", "dornenor.item.gatherable.Butterfly", Spawner, ground);
-            client.Place(Spawner, clay(-4));
+            Put(client, Spawner, clay(-4));
             VillagerTests.Wait(client, () => VillageGrowthTests.Villager(client, "Vorlen") != 0, "Vorlen out of the spawner", 90);
             for (var i = 0; i < 5; i++)
                 Assert.Equal("dornenor.item.gatherable.Butterfly", Catch(client, "dornenor.tile.gatherable.Butterfly", "dornenor.item.gatherable.Butterfly", Spawner, ground));
 
             Assert.Equal("commands.success", client.Command("/setGlobal LQuest_FarmFan_TractorFossil true")[0]);
             CatchUntil(client, "dornenor.tile.museum.Fossil", "dornenor.item.museum.Fossil", Tractor, ground);
-            var fossil = client.Place(Tractor, clay(-3));
+            var fossil = Put(client, Tractor, clay(-3));
             Assert.Equal(Tractor, client.TileAt(fossil));
             _vorlen = true;
         }
