@@ -108,7 +108,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Job 1: the landing totem stands by its site; its screen shows the clay missing, then, with the clay block placed, there.</summary>
-        private static void BuildLanding(World world) {
+        internal static void BuildLanding(World world) {
             if (world.LandingClay != Vector3I.Zero) return;
             var client = world.Client;
             // The chunks around the player, as the client subscribes to those it shows: they stay loaded for the totems' scans.
@@ -178,7 +178,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Horizontal length.</summary>
-        private static double Flat(Vector3D v) {
+        internal static double Flat(Vector3D v) {
             return Math.Sqrt(v.X * v.X + v.Z * v.Z);
         }
 
