@@ -36,12 +36,12 @@ namespace Dornenor.Tests {
             }
         }
 
-        /// <summary>A night passes (/advanceTime 24): the player wakes as the overlay ends, once the server ends the night transition.</summary>
+        /// <summary>A night passes (/advanceTime 24, or the hours given): the player wakes as the overlay ends, once the server ends the night transition.</summary>
         /// <returns>Whether the condition held at some moment of the night (time stands still while the overlay shows).</returns>
-        internal static bool Night(World world, Func<bool> seen = null) {
+        internal static bool Night(World world, Func<bool> seen = null, int hours = 24) {
             var client = world.Client;
             var held = false;
-            Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
+            Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime " + hours)[0]);
             world.Nights++;
             var watch = Stopwatch.StartNew();
             var step = Stopwatch.StartNew();
@@ -108,7 +108,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Job 1: the landing totem stands by its site; its screen shows the clay missing, then, with the clay block placed, there.</summary>
-        private static void BuildLanding(World world) {
+        internal static void BuildLanding(World world) {
             if (world.LandingClay != Vector3I.Zero) return;
             var client = world.Client;
             // The chunks around the player, as the client subscribes to those it shows: they stay loaded for the totems' scans.
@@ -178,7 +178,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Horizontal length.</summary>
-        private static double Flat(Vector3D v) {
+        internal static double Flat(Vector3D v) {
             return Math.Sqrt(v.X * v.X + v.Z * v.Z);
         }
 
