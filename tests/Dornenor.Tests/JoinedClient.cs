@@ -74,14 +74,15 @@ namespace Dornenor.Tests {
         }
 
         /// <param name="storage">A world (and player) to start again later: Dispose then keeps both; DeleteWorld removes them.</param>
-        public JoinedClient(string serverArguments = "", string storage = null, string server = "Dornenor.Server.exe") {
+        /// <param name="environment">More environment variables for the server process.</param>
+        public JoinedClient(string serverArguments = "", string storage = null, string server = "Dornenor.Server.exe", IDictionary<string, string> environment = null) {
             ClientSideContext();
             var port = Programs.FreePort();
             _keep = storage != null;
             _storage = storage ?? "Test" + port;
             _credentials = Path.Combine(Path.GetTempPath(), "dornenor-test-" + _storage);
             Directory.CreateDirectory(_credentials);
-            Server = new Programs.Running(server, "--local --port=" + port + " --storage=" + _storage + " --name=" + _storage + " " + serverArguments);
+            Server = new Programs.Running(server, "--local --port=" + port + " --storage=" + _storage + " --name=" + _storage + " " + serverArguments, environment);
             Programs.WaitFor(() => Listening(port) ? Server : null);
             _port = port;
             Connection = Join(null);

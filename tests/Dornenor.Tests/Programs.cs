@@ -53,7 +53,8 @@ namespace Dornenor.Tests {
             private readonly Process _process;
             private readonly StringBuilder _output = new StringBuilder();
 
-            public Running(string exe, string arguments) {
+            /// <param name="environment">More environment variables for the program (e.g. libfaketime's LD_PRELOAD and FAKETIME).</param>
+            public Running(string exe, string arguments, System.Collections.Generic.IDictionary<string, string> environment = null) {
                 var info = new ProcessStartInfo("mono", "--debug " + exe + " " + arguments) {
                     WorkingDirectory = Out,
                     UseShellExecute = false,
@@ -61,6 +62,7 @@ namespace Dornenor.Tests {
                     RedirectStandardError = true,
                 };
                 info.EnvironmentVariables["MONO_IOMAP"] = "all";
+                if (environment != null) foreach (var pair in environment) info.EnvironmentVariables[pair.Key] = pair.Value;
                 _process = new Process { StartInfo = info };
                 _process.OutputDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };
                 _process.ErrorDataReceived += (s, e) => { lock (_output) _output.AppendLine(e.Data); };

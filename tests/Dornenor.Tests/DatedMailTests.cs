@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Plukit.Base;
+using Xunit;
+
+namespace Dornenor.Tests {
+    /// <summary>
+    /// Mail that MailManager sends by itself when a player's inbox is made or the server starts: update
+    /// notes (devMail) to the players of a world saved by an older game version, and the winter letter
+    /// (postDatedMail, 25 December) within its dates, which a test meets by starting the server under
+    /// libfaketime (Debian's faketime package, which .ci/run installs).
+    /// </summary>
+    public class DatedMailTests {
+        /// <summary>The newest mail in the mailbox (/checkMail, then the page's request) is the one named; claimed, its item comes.</summary>
+        private static void ReadAndClaim(JoinedClient client, string code, string item) {
+            Assert.Equal("commands.success", client.Command("/checkMail")[0]);
+            Assert.Equal(code, CalendarMailTests.RequestMail(client).FetchBlob("0").GetString("code"));
+            Assert.True(client.SlotOf(item) < 0, item + " held before the claim");
+            CalendarMailTests.Claim(client);
+            client.Until(() => client.SlotOf(item) >= 0, item + " claimed");
+        }
+
+        /// <summary>
+        /// A new world's player gets no update notes; the world saved as by an older game (its inbox's saved
+        /// version 0.0.1), the next start brings the update notes (devMail, 0.1), read and claimed. On the
+        /// real clock the post-dated winter letter (25 December) comes only within its dates.
+        /// </summary>
+        [LiveFact]
+        public void UpdateNotesComeToAWorldOfAnOlderVersion() {
+            var storage = "Notes" + Programs.FreePort();
+            var winter = DateTime.UtcNow >= new DateTime(DateTime.UtcNow.Year, 12, 25) && DateTime.UtcNow <= new DateTime(DateTime.UtcNow.Year, 12, 26) ? 1 : 0;
+            try {
+                using (var client = new JoinedClient("", storage)) {
+                    var watch = System.Diagnostics.Stopwatch.StartNew();
+                    VillagerTests.Wait(client, () => watch.Elapsed.TotalSeconds > 3, "a moment");
+                    Assert.Equal(winter, client.Player.FetchBlob("logic").GetLong("mailCount", 0));
+                    client.Connection.Dispose();
+                    client.Server.WaitFor("Server stopped.", 60);
+                }
+                var mail = new BlobBinding(Path.Combine(Programs.Root, "LocalContent", storage, "mailStorage.bsdb"));
+                foreach (var inbox in mail.Get().FetchBlob("mail").FetchBlob("inboxes").KeyValueIteratable) inbox.Value.Blob().SetString("lastWorldGenSaved", "0.0.1");
+                mail.Flush();
+                using (var client = new JoinedClient("", storage)) {
+                    Assert.Equal("commands.enablecheats.success", client.Command("/enablecheats")[0]);
+                    client.Until(() => client.Player.FetchBlob("logic").GetLong("mailCount", 0) == winter + 1, "the update notes");
+                    ReadAndClaim(client, "dornenor.mail.UpdateNotes", "dornenor.item.generic.Book");
+                }
+            } finally {
+                JoinedClient.DeleteWorld(storage);
+            }
+        }
+
+        /// <summary>
+        /// The server's clock set to 25 December of this year, 10:00 UTC, and running on from there (libfaketime's
+        /// "@" start). Debian's build leaves the monotonic clock real unless told otherwise, and then turns Mono's
+        /// absolute monotonic sleeps into negative times (Mono aborts: "clock_nanosleep () returned 22"), so
+        /// that clock is faked too.
+        /// </summary>
+        private static Dictionary<string, string> ChristmasMorning() {
+            var library = Directory.GetDirectories("/usr/lib").Select(dir => Path.Combine(dir, "faketime", "libfaketime.so.1")).FirstOrDefault(File.Exists);
+            Assert.True(library != null, "libfaketime.so.1 not found under /usr/lib/*/faketime: apt-get install faketime");
+            return new Dictionary<string, string> {
+                { "LD_PRELOAD", library },
+                { "FAKETIME", "@" + DateTime.UtcNow.Year + "-12-25 10:00:00" },
+                { "FAKETIME_DONT_FAKE_MONOTONIC", "0" },
+            };
+        }
+
+        /// <summary>On a server whose clock is within the winter letter's dates, a new world's new player finds it in the mailbox, reads it and claims its lantern.</summary>
+        [LiveFact]
+        public void WinterLetterComesWithinItsDates() {
+            using (var client = new JoinedClient(environment: ChristmasMorning())) {
+                Assert.Equal("commands.enablecheats.success", client.Command("/enablecheats")[0]);
+                client.Until(() => client.Player.FetchBlob("logic").GetLong("mailCount", 0) == 1, "the winter letter");
+                ReadAndClaim(client, "dornenor.mail.WinterLetter", "dornenor.item.generic.Lantern");
+            }
+        }
+    }
+}
