@@ -8,8 +8,8 @@ using Xunit;
 namespace Dornenor.Tests {
     /// <summary>
     /// Mail that MailManager sends by itself when a player's inbox is made or the server starts: update
-    /// notes (devMail) to the players of a world saved by an older game version, and the winter letter
-    /// (postDatedMail, 25 December) within its dates, which a test meets by starting the server under
+    /// notes (devMail) to the players of a world saved by an older game version, and the midsummer letter
+    /// (postDatedMail, 21 June) within its dates, which a test meets by starting the server under
     /// libfaketime (Debian's faketime package, which .ci/run installs).
     /// </summary>
     public class DatedMailTests {
@@ -25,17 +25,17 @@ namespace Dornenor.Tests {
         /// <summary>
         /// A new world's player gets no update notes; the world saved as by an older game (its inbox's saved
         /// version 0.0.1), the next start brings the update notes (devMail, 0.1), read and claimed. On the
-        /// real clock the post-dated winter letter (25 December) comes only within its dates.
+        /// real clock the post-dated midsummer letter (21 June) comes only within its dates.
         /// </summary>
         [LiveFact]
         public void UpdateNotesComeToAWorldOfAnOlderVersion() {
             var storage = "Notes" + Programs.FreePort();
-            var winter = DateTime.UtcNow >= new DateTime(DateTime.UtcNow.Year, 12, 25) && DateTime.UtcNow <= new DateTime(DateTime.UtcNow.Year, 12, 26) ? 1 : 0;
+            var summer = DateTime.UtcNow >= new DateTime(DateTime.UtcNow.Year, 6, 21) && DateTime.UtcNow <= new DateTime(DateTime.UtcNow.Year, 6, 22) ? 1 : 0;
             try {
                 using (var client = new JoinedClient("", storage)) {
                     var watch = System.Diagnostics.Stopwatch.StartNew();
                     VillagerTests.Wait(client, () => watch.Elapsed.TotalSeconds > 3, "a moment");
-                    Assert.Equal(winter, client.Player.FetchBlob("logic").GetLong("mailCount", 0));
+                    Assert.Equal(summer, client.Player.FetchBlob("logic").GetLong("mailCount", 0));
                     client.Connection.Dispose();
                     client.Server.WaitFor("Server stopped.", 60);
                 }
@@ -44,7 +44,7 @@ namespace Dornenor.Tests {
                 mail.Flush();
                 using (var client = new JoinedClient("", storage)) {
                     Assert.Equal("commands.enablecheats.success", client.Command("/enablecheats")[0]);
-                    client.Until(() => client.Player.FetchBlob("logic").GetLong("mailCount", 0) == winter + 1, "the update notes");
+                    client.Until(() => client.Player.FetchBlob("logic").GetLong("mailCount", 0) == summer + 1, "the update notes");
                     ReadAndClaim(client, "dornenor.mail.UpdateNotes", "dornenor.item.generic.Book");
                 }
             } finally {
@@ -53,28 +53,28 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>
-        /// The server's clock set to 25 December of this year, 10:00 UTC, and running on from there (libfaketime's
+        /// The server's clock set to 21 June of this year, 10:00 UTC, and running on from there (libfaketime's
         /// "@" start). Debian's build leaves the monotonic clock real unless told otherwise, and then turns Mono's
         /// absolute monotonic sleeps into negative times (Mono aborts: "clock_nanosleep () returned 22"), so
         /// that clock is faked too.
         /// </summary>
-        private static Dictionary<string, string> ChristmasMorning() {
+        private static Dictionary<string, string> MidsummerMorning() {
             var library = Directory.GetDirectories("/usr/lib").Select(dir => Path.Combine(dir, "faketime", "libfaketime.so.1")).FirstOrDefault(File.Exists);
             Assert.True(library != null, "libfaketime.so.1 not found under /usr/lib/*/faketime: apt-get install faketime");
             return new Dictionary<string, string> {
                 { "LD_PRELOAD", library },
-                { "FAKETIME", "@" + DateTime.UtcNow.Year + "-12-25 10:00:00" },
+                { "FAKETIME", "@" + DateTime.UtcNow.Year + "-06-21 10:00:00" },
                 { "FAKETIME_DONT_FAKE_MONOTONIC", "0" },
             };
         }
 
-        /// <summary>On a server whose clock is within the winter letter's dates, a new world's new player finds it in the mailbox, reads it and claims its lantern.</summary>
+        /// <summary>On a server whose clock is within the midsummer letter's dates, a new world's new player finds it in the mailbox, reads it and claims its lantern.</summary>
         [LiveFact]
-        public void WinterLetterComesWithinItsDates() {
-            using (var client = new JoinedClient(environment: ChristmasMorning())) {
+        public void SummerLetterComesWithinItsDates() {
+            using (var client = new JoinedClient(environment: MidsummerMorning())) {
                 Assert.Equal("commands.enablecheats.success", client.Command("/enablecheats")[0]);
-                client.Until(() => client.Player.FetchBlob("logic").GetLong("mailCount", 0) == 1, "the winter letter");
-                ReadAndClaim(client, "dornenor.mail.WinterLetter", "dornenor.item.generic.Lantern");
+                client.Until(() => client.Player.FetchBlob("logic").GetLong("mailCount", 0) == 1, "the midsummer letter");
+                ReadAndClaim(client, "dornenor.mail.SummerLetter", "dornenor.item.generic.Lantern");
             }
         }
     }
