@@ -121,6 +121,47 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>
+        /// Grazing: a sheep (grazes, eatsGrass) let out of its crate onto a grass tile (grazable, turnsInto) in a clay pen
+        /// three blocks high and roofed (a farm animal steps up one block, and its crate lifts it out of a lower pen),
+        /// hungry after the night (/advanceTime 24), grazes the grass into dirt and is fed by it.
+        /// </summary>
+        [LiveFact]
+        public void HungrySheepGrazesTheGrassIntoDirt() {
+            var client = Client;
+            const string clay = "dornenor.tile.block.Clay";
+            AnimalToolTests.View(client);
+            var earlier = client.Entities.Keys.ToList();
+            // A run again on this server builds its pen four tiles further on.
+            var dz = -5 + 4 * earlier.Count(id => client.Entities[id].FetchBlob("logic").FetchBlob("specification").GetString("code", "") == AnimalToolTests.Sheep);
+            var floor = client.Place(Grass, client.Ground(5, dz));
+            foreach (var dx in new[] { 4, 6 })
+                for (var wall = client.Ground(dx, dz); wall.Y < floor.Y + (dx == 6 ? 4 : 3); wall = client.Place(clay, wall)) { }
+            foreach (var side in new[] { dz - 1, dz + 1 })
+                for (var wall = client.Ground(5, side); wall.Y < floor.Y + 3; wall = client.Place(clay, wall)) { }
+            // The roof, placed against the side of the higher east wall.
+            Assert.Equal("commands.spawnTile.success", client.Command("/spawntile " + clay)[0]);
+            client.Until(() => client.SlotOf(clay) >= 0, clay);
+            client.Slot = client.SlotOf(clay);
+            client.Aim(floor + new Vector3I(1, 4, 0));
+            client.Adjacent = floor + new Vector3I(0, 4, 0);
+            client.Idle();
+            client.Click(ControlAxis.Main);
+            client.Until(() => client.SlotOf(clay) < 0, "the roof placed");
+
+            client.Place("dornenor.tile.farmAnimals.SheepCrate", floor);
+            var sheep = AnimalTests.Animals(client, AnimalToolTests.Sheep).Single(id => !earlier.Contains(id));
+            // The sheep's first day is recorded before the night, so the night counts (FarmAnimalEntityLogic.Update).
+            client.Until(() => client.Entities[sheep].FetchBlob("logic").GetLong("prevDay", -1) >= 0, "the sheep's day");
+            Assert.Equal(1, AnimalTests.Stat(client, sheep, "hunger"));
+            Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
+            VillagerTests.Wake(client);
+            VillagerTests.Wait(client, () => AnimalTests.Stat(client, sheep, "hunger") == 2, "a hungry sheep");
+            Expect(Dirt, floor, 180);
+            client.Until(() => AnimalTests.Stat(client, sheep, "hunger") == 1, "the sheep fed by the grass");
+            Stays();
+        }
+
+        /// <summary>
         /// Festivals: the sprinkler (preventFestivalPlacement) is refused inside the festival totem's area, with
         /// totem.FestivalTotem; outside it, it is placed.
         /// </summary>
