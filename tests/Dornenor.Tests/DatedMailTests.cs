@@ -14,7 +14,7 @@ namespace Dornenor.Tests {
     /// </summary>
     public class DatedMailTests {
         /// <summary>The newest mail in the mailbox (/checkMail, then the page's request) is the one named; claimed, its item comes.</summary>
-        private static void ReadAndClaim(JoinedClient client, string code, string item) {
+        internal static void ReadAndClaim(JoinedClient client, string code, string item) {
             Assert.Equal("commands.success", client.Command("/checkMail")[0]);
             Assert.Equal(code, CalendarMailTests.RequestMail(client).FetchBlob("0").GetString("code"));
             Assert.True(client.SlotOf(item) < 0, item + " held before the claim");

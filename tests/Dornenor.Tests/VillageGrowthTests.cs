@@ -36,12 +36,12 @@ namespace Dornenor.Tests {
             }
         }
 
-        /// <summary>A night passes (/advanceTime 24, or the hours given): the player wakes as the overlay ends, once the server ends the night transition.</summary>
+        /// <summary>A night passes (/advanceTime 24): the player wakes as the overlay ends, once the server ends the night transition.</summary>
         /// <returns>Whether the condition held at some moment of the night (time stands still while the overlay shows).</returns>
-        internal static bool Night(World world, Func<bool> seen = null, int hours = 24) {
+        internal static bool Night(World world, Func<bool> seen = null) {
             var client = world.Client;
             var held = false;
-            Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime " + hours)[0]);
+            Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
             world.Nights++;
             var watch = Stopwatch.StartNew();
             var step = Stopwatch.StartNew();

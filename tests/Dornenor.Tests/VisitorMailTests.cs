@@ -111,13 +111,8 @@ namespace Dornenor.Tests {
         public void ReputationMailComesAtTheLevel() {
             SecondNight(_world);
             var client = _world.Client;
-            const string turnip = "dornenor.item.crop.Turnip";
             client.Until(() => client.Player.FetchBlob("logic").GetLong("mailCount", 0) == _mailBefore + 1, "Vorlen's mail");
-            Assert.Equal("commands.success", client.Command("/checkMail")[0]);
-            Assert.Equal("dornenor.mail.VorlenFriend", CalendarMailTests.RequestMail(client).FetchBlob("0").GetString("code"));
-            Assert.True(client.SlotOf(turnip) < 0);
-            CalendarMailTests.Claim(client);
-            client.Until(() => client.SlotOf(turnip) >= 0, "the turnip claimed");
+            DatedMailTests.ReadAndClaim(client, "dornenor.mail.VorlenFriend", "dornenor.item.crop.Turnip");
         }
     }
 }

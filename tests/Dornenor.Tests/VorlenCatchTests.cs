@@ -18,7 +18,7 @@ namespace Dornenor.Tests {
         private const string Butterfly = "dornenor.tile.gatherable.Butterfly", ButterflyItem = "dornenor.item.gatherable.Butterfly";
 
         /// <summary>How many of the item (code or placer's tile) the inventory holds.</summary>
-        internal static long Count(JoinedClient client, string code) {
+        private static long Count(JoinedClient client, string code) {
             long count = 0;
             for (var slot = 0; slot < 40; slot++)
                 if (JoinedClient.Holds(client.Item(slot), code)) count += client.Item(slot).GetLong("quantity", 0);
@@ -26,7 +26,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Places the catchable tile, waits for its bug and catches it with the net; what came: the item, or the placer that replaced it.</summary>
-        internal static string Catch(JoinedClient client, string tile, string item, string placer, Vector3I ground) {
+        private static string Catch(JoinedClient client, string tile, string item, string placer, Vector3I ground) {
             var at = client.Place(tile, ground);
             Blob bug;
             client.Until(() => client.Entities.Values.Any(e => e.FetchBlob("logic").TryGetBlob("tileLocation", out bug) && bug.GetVector3I() == at), "the bug at " + tile);
@@ -39,7 +39,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Places the caught placer of the tile (Main with it held) on top of the ground tile; returns where it went.</summary>
-        internal static Vector3I PlaceCaught(JoinedClient client, string tile, Vector3I ground) {
+        private static Vector3I PlaceCaught(JoinedClient client, string tile, Vector3I ground) {
             client.Slot = client.SlotOf(tile);
             client.Aim(ground);
             client.Click(ControlAxis.Main);
@@ -49,7 +49,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>Catches until the placer comes (at most 80 catches: one in ten gives it); every other catch gives the item.</summary>
-        internal static void CatchUntil(JoinedClient client, string tile, string item, string placer, Vector3I ground) {
+        private static void CatchUntil(JoinedClient client, string tile, string item, string placer, Vector3I ground) {
             for (var catches = 0; Catch(client, tile, item, placer, ground) != placer; catches++)
                 Assert.True(catches < 80, "no " + placer + " in 80 catches");
         }
