@@ -231,9 +231,19 @@ namespace Dornenor.Client {
                 }
 
                 DataConnection dataConnection;
+                var waited = System.Diagnostics.Stopwatch.StartNew();
 
                 try {
-                    dataConnection = NetworkDataClient.Connect(serverAddress);
+                    // A server still loading after the 3 s refuses the connect: as the start menu
+                    // does, it is tried again while the server runs, for up to 120 s.
+                    for (;;) {
+                        try {
+                            dataConnection = NetworkDataClient.Connect(serverAddress);
+                            break;
+                        } catch (JoinException) when (waited.Elapsed.TotalSeconds < 120 && ClientContext.LocalServerManager.CheckPrivateServer()) {
+                            Thread.Sleep(500);
+                        }
+                    }
                 } catch (Exception e) {
                     if (this._currentGameMode != null) {
                         this._currentGameMode.Dispose();
