@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using Dornenor.Logic;
 using Plukit.Base;
@@ -165,32 +164,6 @@ namespace Dornenor.Tests {
                 }, "the dog's trick");
             }
             Assert.Contains(trick, new[] { "dornenor.farmAnimalBehaviour.Sleep", "dornenor.petBehaviour.Rollover", "dornenor.petBehaviour.Idle" });
-        }
-
-        /// <summary>
-        /// Teleporter: Main with the teleporter takes the player to the offmap island; the return teleporter brings them
-        /// back where they stood, and is refused at home (teleport.NoTeleportAvailable).
-        /// </summary>
-        [LiveFact]
-        public void TeleporterTakesThePlayerToTheIslandAndBack() {
-            var client = Client;
-            const string go = "dornenor.item.tool.Teleporter", back = "dornenor.item.tool.TeleporterReturn";
-            AnimalTests.Hold(client, "/spawnitem " + back, back);
-            client.Aim(client.Ground(1));
-            client.Idle();
-            client.Click(ControlAxis.Main);
-            client.Until(() => client.Notified("dornenor.notifications.teleport.NoTeleportAvailable"), "no teleport to return from");
-            var home = AnimalTests.Position(client.Player);
-            AnimalTests.Hold(client, "/spawnitem " + go, go);
-            client.Idle();
-            client.Click(ControlAxis.Main);
-            client.Until(() => (AnimalTests.Position(client.Player) - home).Length() > 50, "the player on the island");
-            Assert.True(client.SlotOf(go) < 0);
-            client.Slot = client.SlotOf(back);
-            client.Idle();
-            client.Click(ControlAxis.Main);
-            client.Until(() => (AnimalTests.Position(client.Player) - home).Length() < 1, "the player back home");
-            Assert.True(client.SlotOf(back) < 0);
         }
 
         /// <summary>

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text.RegularExpressions;
 using Dornenor.Logic;
 using Plukit.Base;
 using Xunit;
@@ -15,32 +14,24 @@ namespace Dornenor.Tests {
         [LiveFact]
         public void ClientKnowsThePlayersEffects() {
             const string seeds = "dornenor.plant.crop.Turnip", turnip = "dornenor.tile.crop.Turnip";
-            using (var owner = JoinedClient.WithCheats(JoinedClient.DryLand)) {
-                var port = Regex.Match(owner.Server.Output, @"Listening on : [0-9.]+:(\d+)").Groups[1].Value;
-                using (var client = new Programs.Running("Dornenor.Client.exe", "-disableSteam -connect 127.0.0.1:" + port)) {
-                    // The client signs in under the owner's name (as in ClientStartTests.ClientStaysInTheWorldBesideAnotherPlayer).
-                    ClientStartTests.WaitForPlayer(client, () => owner.Avatar());
-                    using (var player = new JoinedClient(owner, "Guest")) {
-                        Assert.Equal("commands.op.success", owner.Command("/op Guest")[0]);
-                        owner.Connection.Dispose();
-                        AnimalTests.Hold(player, "/spawnitem dornenor.item.farmAnimals.Hay", "dornenor.item.farmAnimals.Hay");
-                        player.Avatar(VillagerTests.Act("dropItem", b => { b.SetLong("index", player.Slot); b.SetLong("commandId", 1); }));
-                        player.Until(() => player.SlotOf("dornenor.item.farmAnimals.Hay") < 0, "the hay dropped");
-                        AnimalTests.Hold(player, "/spawnitem dornenor.item.farmAnimals.Shears", "dornenor.item.farmAnimals.Shears");
-                        FarmingLiveTests.Use(player, player.Slot, player.Ground(-2), () => player.Notified("dornenor.notifications.shears.NotLookingAtShearableAnimal"), "the shears refused");
-                        var plots = new[] { player.Place("dornenor.tile.dirt.TilledDirt", player.Ground(2)), player.Place("dornenor.tile.dirt.TilledDirt", player.Ground(2, 2)) };
-                        AnimalTests.Hold(player, "/spawnitem {\\\"kind\\\":\\\"dornenor.item.Seed\\\",\\\"plant\\\":\\\"" + seeds + "\\\",\\\"quantity\\\":2}", seeds);
-                        foreach (var plot in plots) FarmingLiveTests.Use(player, player.Slot, plot, () => FarmingLiveTests.Stage(player, plot + new Vector3I(0, 1, 0)) == turnip + "#0", "seed planted");
-                        AnimalTests.Hold(player, "/spawnitem dornenor.item.farming.MagicWater", "dornenor.item.farming.MagicWater");
-                        FarmingLiveTests.Use(player, player.Slot, plots[0], () => FarmingLiveTests.Stage(player, plots[0] + new Vector3I(0, 1, 0)) == turnip + "#2", "ripe turnip");
-                        AnimalTests.Hold(player, "/spawnitem dornenor.item.tool.WateringCan", "dornenor.item.tool.WateringCan");
-                        FarmingLiveTests.Use(player, player.Slot, plots[1], () => player.TileAt(plots[1]) == "dornenor.tile.dirt.WateredDirt", "watered");
-                        var watch = Stopwatch.StartNew();
-                        player.Step(() => watch.Elapsed.TotalSeconds > 5, "the client's frames");
-                        Assert.False(client.HasExited, client.Output);
-                        Assert.DoesNotContain("Unknown effect", client.Output);
-                    }
-                }
+            using (var world = new LivingWorld()) {
+                var player = world.Client;
+                AnimalTests.Hold(player, "/spawnitem dornenor.item.farmAnimals.Hay", "dornenor.item.farmAnimals.Hay");
+                player.Avatar(VillagerTests.Act("dropItem", b => { b.SetLong("index", player.Slot); b.SetLong("commandId", 1); }));
+                player.Until(() => player.SlotOf("dornenor.item.farmAnimals.Hay") < 0, "the hay dropped");
+                AnimalTests.Hold(player, "/spawnitem dornenor.item.farmAnimals.Shears", "dornenor.item.farmAnimals.Shears");
+                FarmingLiveTests.Use(player, player.Slot, player.Ground(-2), () => player.Notified("dornenor.notifications.shears.NotLookingAtShearableAnimal"), "the shears refused");
+                var plots = new[] { player.Place("dornenor.tile.dirt.TilledDirt", player.Ground(2)), player.Place("dornenor.tile.dirt.TilledDirt", player.Ground(2, 2)) };
+                AnimalTests.Hold(player, "/spawnitem {\\\"kind\\\":\\\"dornenor.item.Seed\\\",\\\"plant\\\":\\\"" + seeds + "\\\",\\\"quantity\\\":2}", seeds);
+                foreach (var plot in plots) FarmingLiveTests.Use(player, player.Slot, plot, () => FarmingLiveTests.Stage(player, plot + new Vector3I(0, 1, 0)) == turnip + "#0", "seed planted");
+                AnimalTests.Hold(player, "/spawnitem dornenor.item.farming.MagicWater", "dornenor.item.farming.MagicWater");
+                FarmingLiveTests.Use(player, player.Slot, plots[0], () => FarmingLiveTests.Stage(player, plots[0] + new Vector3I(0, 1, 0)) == turnip + "#2", "ripe turnip");
+                AnimalTests.Hold(player, "/spawnitem dornenor.item.tool.WateringCan", "dornenor.item.tool.WateringCan");
+                FarmingLiveTests.Use(player, player.Slot, plots[1], () => player.TileAt(plots[1]) == "dornenor.tile.dirt.WateredDirt", "watered");
+                var watch = Stopwatch.StartNew();
+                player.Step(() => watch.Elapsed.TotalSeconds > 5, "the client's frames");
+                Assert.False(world.Beside.HasExited, world.Beside.Output);
+                Assert.DoesNotContain("Unknown effect", world.Beside.Output);
             }
         }
     }

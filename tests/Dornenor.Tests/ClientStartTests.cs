@@ -121,38 +121,31 @@ namespace Dornenor.Tests {
         [LiveFact]
         public void ClientStaysInTheWorldBesideAnotherPlayer() {
             const string clay = "dornenor.tile.block.Clay", shovel = "dornenor.item.tool.Shovel";
-            using (var owner = JoinedClient.WithCheats(JoinedClient.DryLand)) {
-                var port = Regex.Match(owner.Server.Output, @"Listening on : [0-9.]+:(\d+)").Groups[1].Value;
-                using (var client = new Programs.Running("Dornenor.Client.exe", "-disableSteam -connect 127.0.0.1:" + port)) {
-                    WaitForPlayer(client, () => owner.Avatar());
-                    using (var player = new JoinedClient(owner, "Guest")) {
-                        Assert.Equal("commands.op.success", owner.Command("/op Guest")[0]);
-                        owner.Connection.Dispose();
-                        player.Send("Hello there!");
-                        var block = player.Place(clay, player.Ground(2));
-                        AnimalTests.Hold(player, "/spawnitem " + shovel, shovel);
-                        player.Subscribe(block);
-                        // The block is dug out; its placer coming back is WorldChangeTests' job (here another player stands beside it).
-                        VillageGrowthTests.Dig(player, block);
-                        Assert.Equal("commands.advanceTime.success", player.Command("/advanceTime 24")[0]);
-                        // The client gets the night transition as this player does, then shows its overlay.
-                        for (var night = false; !night; ) {
-                            var packet = player.Next();
-                            night = packet.Kind == DataPacketKind.InterruptionUpdate && packet.Blob.GetBool("transition");
-                            packet.Recycle();
-                        }
-                        var watch = Stopwatch.StartNew();
-                        player.Until(() => watch.Elapsed.TotalSeconds > 5, "the client through the night");
-                        player.Wake();
-                        Assert.False(client.HasExited || client.Output.Contains("Critical exception"), client.Output);
-                        Assert.Contains("<Guest>Hello there!", client.Output);
-                        string name;
-                        using (var auth = new ClientAuth(Programs.Root)) name = auth.Username;
-                        // The owner has left: the client's player and this one are the server's players.
-                        var players = player.Command("/players")[1].Split(new[] { ", " }, StringSplitOptions.None);
-                        Assert.Equal(new[] { "Guest", name }.OrderBy(n => n), players.OrderBy(n => n));
-                    }
+            using (var world = new LivingWorld()) {
+                var player = world.Client;
+                player.Send("Hello there!");
+                var block = player.Place(clay, player.Ground(2));
+                AnimalTests.Hold(player, "/spawnitem " + shovel, shovel);
+                player.Subscribe(block);
+                // The block is dug out; its placer coming back is WorldChangeTests' job (here another player stands beside it).
+                VillageGrowthTests.Dig(player, block);
+                Assert.Equal("commands.advanceTime.success", player.Command("/advanceTime 24")[0]);
+                // The client gets the night transition as this player does, then shows its overlay.
+                for (var night = false; !night; ) {
+                    var packet = player.Next();
+                    night = packet.Kind == DataPacketKind.InterruptionUpdate && packet.Blob.GetBool("transition");
+                    packet.Recycle();
                 }
+                var watch = Stopwatch.StartNew();
+                player.Until(() => watch.Elapsed.TotalSeconds > 5, "the client through the night");
+                player.Wake();
+                Assert.False(world.Beside.HasExited || world.Beside.Output.Contains("Critical exception"), world.Beside.Output);
+                Assert.Contains("<Guest>Hello there!", world.Beside.Output);
+                string name;
+                using (var auth = new ClientAuth(Programs.Root)) name = auth.Username;
+                // The owner has left: the client's player and this one are the server's players.
+                var players = player.Command("/players")[1].Split(new[] { ", " }, StringSplitOptions.None);
+                Assert.Equal(new[] { "Guest", name }.OrderBy(n => n), players.OrderBy(n => n));
             }
         }
     }

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
 using Dornenor.Logic;
 using Dornenor.Player;
@@ -51,36 +50,10 @@ namespace Dornenor.Tests {
             return manager.HasEffect(status);
         }
 
-        /// <summary>
-        /// Holds Main with the slot's item (an avatar step every 50 ms, as the client sends one per step while
-        /// the button is down) until done, then releases it and waits until the player is idle.
-        /// </summary>
-        private void HoldMain(int slot, Func<bool> done, string what) {
-            _client.Slot = slot;
-            _client.Idle();
-            var step = Stopwatch.StartNew();
-            _client.Until(() => {
-                if (step.ElapsedMilliseconds > 50) { _client.Avatar(); step.Restart(); }
-                return _client.Player.FetchBlob("inventory").GetLong("index", -1) == slot;
-            }, "slot " + slot);
-            _client.Forces[(int)ControlAxis.Main] = 1;
-            try {
-                _client.Avatar();
-                _client.Until(() => {
-                    if (step.ElapsedMilliseconds > 50) { _client.Avatar(); step.Restart(); }
-                    return done();
-                }, what);
-            } finally {
-                _client.Forces[(int)ControlAxis.Main] = 0;
-                _client.Avatar();
-            }
-            _client.Idle();
-        }
-
         /// <summary>Holds Main until the action has started and ended by itself (a refused bite).</summary>
-        private void HoldUntilRefused(int slot, string action, string what) {
+        private void HoldUntilRefused(string action, string what) {
             var started = false;
-            HoldMain(slot, () => (started |= Acting(action)) && !Acting(action), what);
+            _client.Hold(ControlAxis.Main, () => (started |= Acting(action)) && !Acting(action), what);
         }
 
         private int Give(string code, int quantity = 1) {
@@ -92,9 +65,10 @@ namespace Dornenor.Tests {
         [LiveFact]
         public void HeldMainEatsAFriedEgg() {
             var egg = Give("dornenor.item.crafting.FriedEgg", 2);
-            HoldMain(egg, () => Acting(Eat), "the eat action");
+            _client.Hold(ControlAxis.Main, () => Acting(Eat), "the eat action");
             Assert.Equal(2, Count(egg));
-            HoldMain(egg, () => Count(egg) == 1, "one fried egg eaten");
+            _client.Idle();
+            _client.Hold(ControlAxis.Main, () => Count(egg) == 1, "one fried egg eaten");
         }
 
         /// <summary>Honey is drunk through the Drink action and leaves its empty honey jar in the hand.</summary>
@@ -102,7 +76,7 @@ namespace Dornenor.Tests {
         public void HoneyIsDrunkAndLeavesItsJar() {
             var honey = Give("dornenor.item.gatherable.Honey");
             var drunk = false;
-            HoldMain(honey, () => (drunk |= Acting(Drink)) && _client.Item(honey) != null && _client.Item(honey).GetString("code", "") == "dornenor.item.gatherable.HoneyJar", "the honey jar left");
+            _client.Hold(ControlAxis.Main, () => (drunk |= Acting(Drink)) && _client.Item(honey) != null && _client.Item(honey).GetString("code", "") == "dornenor.item.gatherable.HoneyJar", "the honey jar left");
             Assert.Equal(1, Count(honey));
             Assert.Equal(honey, _client.Player.FetchBlob("inventory").GetLong("index", -1));
         }
@@ -111,13 +85,14 @@ namespace Dornenor.Tests {
         [LiveFact]
         public void FoodGivesSwiftAndMilkTakesSleepyAway() {
             var apple = Give("dornenor.item.gatherable.Apple");
-            HoldMain(apple, () => Count(apple) == 0, "the apple eaten");
+            _client.Hold(ControlAxis.Main, () => Count(apple) == 0, "the apple eaten");
             Assert.True(Has(PlayerStatusEffects.Swift));
             Assert.Equal("commands.advanceTime.success", _client.Command("/advanceTime 24")[0]);
             _client.Until(() => Has(PlayerStatusEffects.Sleepy) && !Has(PlayerStatusEffects.Swift), "sleepy and no longer swift after the night");
             _client.Wake();
             var milk = Give("dornenor.item.farmAnimals.Milk");
-            HoldMain(milk, () => Count(milk) == 0, "the milk drunk");
+            _client.Idle();
+            _client.Hold(ControlAxis.Main, () => Count(milk) == 0, "the milk drunk");
             Assert.False(Has(PlayerStatusEffects.Sleepy));
         }
 
@@ -134,17 +109,21 @@ namespace Dornenor.Tests {
                 other.Until(() => look() != "", "the player at the other player");
                 var own = look();
                 var restore = Give("dornenor.item.transformation.RestoreCandy");
-                HoldUntilRefused(restore, Eat, "the restoring candy refused");
+                HoldUntilRefused(Eat, "the restoring candy refused");
                 Assert.Equal(1, Count(restore));
 
                 var candy = Give("dornenor.item.transformation.VillagerCandy", 2);
-                HoldMain(candy, () => Count(candy) == 1, "the villager candy eaten");
+                _client.Idle();
+                _client.Hold(ControlAxis.Main, () => Count(candy) == 1, "the villager candy eaten");
                 Assert.True(Has(PlayerStatusEffects.Transformed));
                 other.Until(() => look() == "dornenor/characters/Villager.qb", "the villager look at the other player");
-                HoldMain(candy, () => _client.Notified("dornenor.notifications.transformation.AlreadyTransformed"), "AlreadyTransformed");
+                _client.Idle();
+                _client.Hold(ControlAxis.Main, () => _client.Notified("dornenor.notifications.transformation.AlreadyTransformed"), "AlreadyTransformed");
                 Assert.Equal(1, Count(candy));
 
-                HoldMain(restore, () => Count(restore) == 0, "the restoring candy eaten");
+                _client.Slot = restore;
+                _client.Idle();
+                _client.Hold(ControlAxis.Main, () => Count(restore) == 0, "the restoring candy eaten");
                 Assert.False(Has(PlayerStatusEffects.Transformed));
                 other.Until(() => look() == own, "the own look back at the other player");
             }

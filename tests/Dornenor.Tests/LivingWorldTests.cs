@@ -11,7 +11,8 @@ using Xunit;
 namespace Dornenor.Tests {
     /// <summary>
     /// A --seed=1 world with cheats on, a real Dornenor.Client.exe joined (-connect) as the world's owner, and beside
-    /// it the player the tests play (Guest, made an operator by the owner), shared by the living-world tests.
+    /// it the player the tests play (Guest, made an operator by the owner), shared by the living-world tests; VorlenCatchTests
+    /// and the client tests start one of their own.
     /// </summary>
     public sealed class LivingWorld : IDisposable {
         private readonly JoinedClient _owner;
@@ -203,8 +204,9 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>
-        /// The offmap island: the teleporter lands the player on the island built where its template lies (0,80,0); a
-        /// block placed there is gone after /resetOffmap dornenor.offmap.Island rebuilds it; the return teleporter brings the player back.
+        /// The offmap island: the return teleporter is refused at home (teleport.NoTeleportAvailable); the teleporter, used
+        /// up, lands the player on the island built where its template lies (0,80,0); a block placed there is gone after
+        /// /resetOffmap dornenor.offmap.Island rebuilds it; the return teleporter, used up, brings the player back.
         /// </summary>
         [LiveFact]
         public void TeleporterLandsOnTheIslandWhichResets() {
@@ -212,12 +214,16 @@ namespace Dornenor.Tests {
             const string go = "dornenor.item.tool.Teleporter", back = "dornenor.item.tool.TeleporterReturn";
             var home = client.Feet();
             AnimalTests.Hold(client, "/spawnitem " + back, back);
-            AnimalTests.Hold(client, "/spawnitem " + go, go);
             client.Aim(client.Ground(1));
+            client.Idle();
+            client.Click(ControlAxis.Main);
+            client.Until(() => client.Notified("dornenor.notifications.teleport.NoTeleportAvailable"), "no teleport to return from");
+            AnimalTests.Hold(client, "/spawnitem " + go, go);
             client.Idle();
             client.Click(ControlAxis.Main);
             var island = new Vector3I(0, 81, 0);
             client.Until(() => client.Feet() == island, "the player on the island");
+            Assert.True(client.SlotOf(go) < 0);
             Assert.Equal(Grass, client.TileAt(island - Up));
 
             var block = client.Place("dornenor.tile.block.Clay", island + new Vector3I(2, -1, 0));
@@ -229,6 +235,7 @@ namespace Dornenor.Tests {
             client.Idle();
             client.Click(ControlAxis.Main);
             client.Until(() => client.Feet() == home, "the player back home");
+            Assert.True(client.SlotOf(back) < 0);
             Stays();
         }
     }

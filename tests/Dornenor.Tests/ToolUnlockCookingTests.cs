@@ -23,7 +23,6 @@ namespace Dornenor.Tests {
 
         public ToolUnlockCookingTests(ToolUnlockCookingWorld world) { _client = world.Client; }
 
-
         /// <summary>
         /// Hoe, axe, pickaxe and shovel, each held on Main on its target until the server shows the third
         /// charge stage (chargeLoop3, after the charge1-3 emotes), then released: the player plays the full

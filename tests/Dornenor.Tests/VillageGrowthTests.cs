@@ -36,6 +36,23 @@ namespace Dornenor.Tests {
             }
         }
 
+        /// <summary>Steps as the client does until the server has started and ended the night transition (InterruptionUpdate), calling each at every packet.</summary>
+        internal static void Transition(JoinedClient client, Action each) {
+            var watch = Stopwatch.StartNew();
+            var step = Stopwatch.StartNew();
+            for (bool started = false, over = false; !over; ) {
+                Assert.True(watch.Elapsed.TotalSeconds < 120, "the night transition not over within 120 s");
+                if (step.ElapsedMilliseconds > 500) { client.Avatar(); step.Restart(); }
+                var packet = client.Next();
+                each();
+                if (packet.Kind == DataPacketKind.InterruptionUpdate) {
+                    started |= packet.Blob.GetBool("transition");
+                    over = started && !packet.Blob.GetBool("transition");
+                }
+                packet.Recycle();
+            }
+        }
+
         /// <summary>A night passes (/advanceTime 24): the player wakes as the overlay ends, once the server ends the night transition.</summary>
         /// <returns>Whether the condition held at some moment of the night (time stands still while the overlay shows).</returns>
         internal static bool Night(World world, Func<bool> seen = null) {
@@ -43,21 +60,11 @@ namespace Dornenor.Tests {
             var held = false;
             Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
             world.Nights++;
-            var watch = Stopwatch.StartNew();
-            var step = Stopwatch.StartNew();
-            for (bool started = false, over = false; !over; ) {
-                Assert.True(watch.Elapsed.TotalSeconds < 90, "the night transition not over within 90 s");
-                if (step.ElapsedMilliseconds > 500) { client.Avatar(); step.Restart(); }
-                var packet = client.Next();
+            Transition(client, () => {
                 held |= seen != null && seen();
                 // The departure's notice comes at the night's start and is shown for a while only.
                 if (world.LeftAt == 0 && client.Notified("dornenor.notifications.villagerLeftTown")) world.LeftAt = world.Nights;
-                if (packet.Kind == DataPacketKind.InterruptionUpdate) {
-                    started |= packet.Blob.GetBool("transition");
-                    over = started && !packet.Blob.GetBool("transition");
-                }
-                packet.Recycle();
-            }
+            });
             client.Wake();
             VillagerTests.Wait(client, () => client.Player.FetchBlob("logic").FetchBlob("actions").GetLong("count", 0) == 0, "awake player", 90);
             if (world.LeftAt == 0 && client.Notified("dornenor.notifications.villagerLeftTown")) world.LeftAt = world.Nights;

@@ -1,7 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
-using Dornenor.Data;
 using Dornenor.Logic;
 using Plukit.Base;
 using Xunit;
@@ -67,18 +65,7 @@ namespace Dornenor.Tests {
                 var feet = client.Feet();
                 client.Subscribe((from x in Enumerable.Range(-1, 3) from y in Enumerable.Range(-1, 3) from z in Enumerable.Range(-1, 3) select feet + new Vector3I(x * 8, y * 8, z * 8)).ToArray());
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 384")[0]);
-                var watch = Stopwatch.StartNew();
-                var step = Stopwatch.StartNew();
-                for (bool started = false, over = false; !over; ) {
-                    Assert.True(watch.Elapsed.TotalSeconds < 120, "the night transition not over within 120 s");
-                    if (step.ElapsedMilliseconds > 500) { client.Avatar(); step.Restart(); }
-                    var packet = client.Next();
-                    if (packet.Kind == DataPacketKind.InterruptionUpdate) {
-                        started |= packet.Blob.GetBool("transition");
-                        over = started && !packet.Blob.GetBool("transition");
-                    }
-                    packet.Recycle();
-                }
+                VillageGrowthTests.Transition(client, () => { });
                 VillagerTests.Wake(client);
 
                 // Clay blocks to place on (the grass layers on the ground are not open).
