@@ -90,8 +90,9 @@ namespace Dornenor.Tests {
         /// <summary>
         /// A building site on a pair of ground tiles dx along and one beside it (no higher): a
         /// cobblestone floor on both, the second raised to the first one's height, the totem before them; returns where the required clay block goes, on the
-        /// first floor tile. A spawner crate needs an open tile with a floor, beside a required object:
-        /// the tile above the second floor tile (the grass layers on the ground are not open).
+        /// first floor tile. A spawner crate goes by the tile on the required object's +Z side (above the second floor
+        /// tile), at the -X,-Z corner of the emptiest 2x2 area around it, here one tile -X of it, over the first floor
+        /// under that area; its tile must be open (the grass layers on the ground are not open).
         /// </summary>
         private static Vector3I Site(JoinedClient client, int direction, string totem, out Vector3I totemAt) {
             const string floor = "dornenor.tile.newVillage.CobbleStonePath";
