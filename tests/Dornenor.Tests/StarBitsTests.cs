@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
-using Dornenor.Data;
 using Dornenor.Logic;
 using Plukit.Base;
 using Xunit;
@@ -22,17 +20,7 @@ namespace Dornenor.Tests {
         /// </summary>
         private static void Night(JoinedClient client, Action watch) {
             Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
-            var started = false;
-            var stopwatch = Stopwatch.StartNew();
-            while (true) {
-                Assert.True(stopwatch.Elapsed.TotalSeconds < 120, "no end of the night:\n" + client.Server.Output);
-                var packet = client.Next();
-                var transition = packet.Kind == DataPacketKind.InterruptionUpdate ? packet.Blob.GetBool("transition") : started;
-                packet.Recycle();
-                watch();
-                if (started && !transition) break;
-                started = transition;
-            }
+            VillageGrowthTests.Transition(client, watch);
             client.Wake();
         }
 
