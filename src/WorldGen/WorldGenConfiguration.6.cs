@@ -768,30 +768,6 @@ namespace Dornenor.WorldGen {
 		}
 
 		void AdjustLocationHeights(List<StructureGen> structures, List<SpawnOverride> spawnOverrides) {
-			if (spawnOverrides.Count > 0) {
-				// Spawn uses a random override when any exist, taking its height from the
-				// override's structure index. Otherwise it uses the existing spawn index and its
-				// heightmap top, rounded up.
-				var spawnOverride = spawnOverrides.Count == 1 ? spawnOverrides[0] : spawnOverrides[_random.Next(spawnOverrides.Count)];
-				var height = _heightMap[To1DSafe(spawnOverride.StructureIndex)];
-				var lookAt = spawnOverride.MapTransform.ApplyW1(spawnOverride.LookAtMarker);
-				var spawn = spawnOverride.MapTransform.ApplyW1(spawnOverride.SpawnMarker);
-				var offset = new Vector3I(Offset.X, HeightToTiles(height), Offset.Y);
-
-				lookAt += offset;
-				spawn += offset;
-
-				_defaultSpawn = new Vector3D(spawn.X, spawn.Y + Constants.DefaultSpawnOffset, spawn.Z);
-				_defaultHeading = Heading.FromVector((lookAt - spawn).ToVector3D());
-				_defaultSpawnIndex = new Vector2I(spawn.X, spawn.Z).Clamp(Vector2I.Zero, Size - Vector2I.One);
-			} else {
-				var x = _defaultSpawnIndex.X + Offset.X;
-				var y = Math.Ceiling(_heightMap[To1D(_defaultSpawnIndex.X, _defaultSpawnIndex.Y, Size.X)] * MaxHeight) + Constants.DefaultSpawnOffset;
-				var z = _defaultSpawnIndex.Y + Offset.Y;
-
-				_defaultSpawn = new Vector3D(x, y, z);
-			}
-
 			for (var i = 0; i < _villageLocations.Length; ++i) {
 				var region = _villageLocations[i];
 
@@ -825,6 +801,30 @@ namespace Dornenor.WorldGen {
 				region.Max.Y = region.Min.Y + buildingBounds.Y;
 
 				_structureLocations[i] = region;
+			}
+
+			if (spawnOverrides.Count > 0) {
+				// Spawn uses a random override when any exist, taking its height from the
+				// override's structure index. Otherwise it uses the existing spawn index and its
+				// heightmap top, rounded up.
+				var spawnOverride = spawnOverrides.Count == 1 ? spawnOverrides[0] : spawnOverrides[_random.Next(spawnOverrides.Count)];
+				var height = _heightMap[To1DSafe(spawnOverride.StructureIndex)];
+				var lookAt = spawnOverride.MapTransform.ApplyW1(spawnOverride.LookAtMarker);
+				var spawn = spawnOverride.MapTransform.ApplyW1(spawnOverride.SpawnMarker);
+				var offset = new Vector3I(Offset.X, HeightToTiles(height), Offset.Y);
+
+				lookAt += offset;
+				spawn += offset;
+
+				_defaultSpawn = new Vector3D(spawn.X, spawn.Y + Constants.DefaultSpawnOffset, spawn.Z);
+				_defaultHeading = Heading.FromVector((lookAt - spawn).ToVector3D());
+				_defaultSpawnIndex = new Vector2I(spawn.X, spawn.Z).Clamp(Vector2I.Zero, Size - Vector2I.One);
+			} else {
+				var x = _defaultSpawnIndex.X + Offset.X;
+				var y = Math.Ceiling(_heightMap[To1D(_defaultSpawnIndex.X, _defaultSpawnIndex.Y, Size.X)] * MaxHeight) + Constants.DefaultSpawnOffset;
+				var z = _defaultSpawnIndex.Y + Offset.Y;
+
+				_defaultSpawn = new Vector3D(x, y, z);
 			}
 
 			// One placement map per slot, rebuilt from scratch before placements are recreated,

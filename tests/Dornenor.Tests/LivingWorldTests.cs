@@ -111,8 +111,10 @@ namespace Dornenor.Tests {
         public void GrassSpreadsOntoDirt() {
             var client = Client;
             AnimalToolTests.View(client);
-            var grass = client.Place(Grass, client.Ground(-8, -10));
-            var dirt = client.Place(Dirt, client.Ground(-7, -10));
+            // Two neighbouring columns of one height in the row 10 tiles -Z of the player, in one chunk.
+            var dx = Enumerable.Range(-8, 6).First(x => client.Ground(x, -10).Y == client.Ground(x + 1, -10).Y);
+            var grass = client.Place(Grass, client.Ground(dx, -10));
+            var dirt = client.Place(Dirt, client.Ground(dx + 1, -10));
             Assert.Equal(grass.Y, dirt.Y);
             Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
             VillagerTests.Wake(client);

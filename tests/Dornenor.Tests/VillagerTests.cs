@@ -14,16 +14,21 @@ namespace Dornenor.Tests {
     /// and the client's avatar updates, read from what the server sends back.
     /// </summary>
     public class VillagerTests {
+        /// <summary>The TownHall totem of seed 1's spawn village, built on land beside the spawn farm.</summary>
+        private static readonly Vector3I Totem = new Vector3I(-6, 18, -29);
+
         /// <summary>
-        /// Seed 1 builds the spawn village's centre (the TownHall totem at -37,-4,9 and ChillSpot
-        /// waypoints at -34,-4,9 and -22,-4,9, on the sea floor); the player goes there, so its chunks
-        /// load, and passes nights until the static villager has arrived at a waypoint; /tpVillagerHere
+        /// Seed 1 builds the spawn village's centre (the TownHall totem and ChillSpot waypoints 3 and
+        /// 15 tiles along it, on land, open to the sky); the player goes there, so its chunks load,
+        /// and passes nights until the static villager has arrived at a waypoint; /tpVillagerHere
         /// then brings it over.
         /// </summary>
         private static long ArrivedVillager(JoinedClient client) {
             Assert.Equal("commands.enablecheats.success", client.Command("/enablecheats")[0]);
             Assert.Equal("commands.novillagerbyname", client.Command("/tpVillagerHere FarmFan")[0]);
-            Assert.Equal("commands.teleport.success", client.Command("/teleport -28,2,16")[0]);
+            Assert.Equal("commands.teleport.success", client.Command(string.Format("/teleport {0},{1},{2}", Totem.X + 3, Totem.Y + 2, Totem.Z))[0]);
+            Assert.Equal("dornenor.tile.village.TownHallTotem", client.TileAt(Totem));
+            Assert.Equal("dornenor.tile.Sky", client.TileAt(Totem + new Vector3I(0, 1, 0)));
             Programs.WaitFor(() => {
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
                 Pause(client, 1);
@@ -234,9 +239,9 @@ namespace Dornenor.Tests {
         public void LostItemIsFoundAtAWaypointAndBroughtBack() {
             using (var client = new JoinedClient(JoinedClient.DryLand)) {
                 var villager = ArrivedVillager(client);
-                // The village square's chunks (x -40 to -9, z 0 to 23, the sea floor), as the client
-                // subscribes to those it shows: their entities reach it.
-                client.Subscribe((from x in Enumerable.Range(-5, 4) from z in Enumerable.Range(0, 3) select new Vector3I(x * 8, -4, z * 8)).ToArray());
+                // The village square's chunks (x -16 to 15, z -40 to -25, around the totem), as the
+                // client subscribes to those it shows: their entities reach it.
+                client.Subscribe((from x in Enumerable.Range(-2, 4) from z in Enumerable.Range(-5, 2) select new Vector3I(x * 8, Totem.Y, z * 8)).ToArray());
                 const string turnip = "dornenor.item.crop.Turnip";
                 Func<long> lost = () => client.Entities.Where(e => e.Value.FetchBlob("logic").FetchBlob("item").GetString("code", "") == turnip).Select(e => e.Key).FirstOrDefault();
                 var nights = 0;
@@ -287,15 +292,20 @@ namespace Dornenor.Tests {
                 var spawn = client.Feet();
                 var villager = ArrivedVillager(client);
                 Wake(client);
-                // The village square is under the sea: the player goes back to the dry spawn and stands
-                // on the ground there (its position is the body's, 1.5 above its feet), so
-                // /tpVillagerHere puts the villager on the ground beside it.
+                // FishScript looks for water from the tile the villager's feet stand in downwards, as at
+                // a shore (brought over, the villager's feet may sink into the ground's tile for a
+                // moment): the player goes back to the spawn and west off the spawn farm's level plot,
+                // a tile at a time, to ground with ground two tiles lower two tiles away, and stands on
+                // it (its position is the body's, 1.5 above its feet), so /tpVillagerHere puts the
+                // villager on the ground beside it. The water goes on the lowest ground two tiles away,
+                // the totem on the highest.
                 Teleport(client, spawn);
-                Teleport(client, client.Ground(0) + new Vector3I(0, 3, 0));
-                // FishScript looks for water from the tile the villager stands on downwards, as at a
-                // shore: the water goes on the lowest ground two tiles away, the totem on the highest.
-                var around = new[] { client.Ground(2), client.Ground(-2), client.Ground(0, 2), client.Ground(0, -2) }.OrderBy(at => at.Y).ToArray();
-                Assert.True(around[0].Y < client.Ground(0).Y, "no lower ground beside the spawn");
+                Func<Vector3I[]> lows = () => new[] { client.Ground(2), client.Ground(-2), client.Ground(0, 2), client.Ground(0, -2) }.OrderBy(at => at.Y).ToArray();
+                var around = lows();
+                for (var steps = 0; around[0].Y > client.Ground(0).Y - 2; around = lows()) {
+                    Assert.True(++steps <= 30, "no lower ground west of the spawn");
+                    Teleport(client, client.Ground(-1) + new Vector3I(0, 3, 0));
+                }
                 client.Place("dornenor.tile.village.FishingSpotTotem", around[3]);
                 Assert.Equal("dornenor.tile.ocean.OceanTile", client.TileAt(client.Place("dornenor.tile.ocean.OceanTile", around[0])));
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 4")[0]);
