@@ -158,15 +158,20 @@ namespace Dornenor.Tests {
         /// <summary>Face extruder: the clicked clay's face is pushed out one layer, not across a gap to the clay two tiles off; saved with gaps allowed, it is.</summary>
         [LiveFact]
         public void FaceExtruderCrossesGapsAfterSave() {
-            var one = Clay(-7, 1);
-            var two = Clay(-5, 1);
+            // Two clays at one height two tiles apart, in the row 1 tile +Z of the player: the face's plane
+            // holds both.
+            var dx = Enumerable.Range(-9, 10).First(x => _c.Ground(x + 2, 1).Y == _c.Ground(x, 1).Y);
+            var one = Clay(dx, 1);
+            var two = Clay(dx + 2, 1);
             Take("dornenor.item.tool.FaceExtruder", "dornenor.item.tool.FaceExtruder");
             Use(one);
             Expect(ClayTile, one + Up);
             Assert.Equal(Sky, _c.TileAt(two + Up));
             Settings("dornenor.effect.ShowFaceExtruderSettings", "destructive", false, "allowgaps", true);
-            one = Clay(1, -12);
-            two = Clay(3, -12);
+            // Again at one height, in the row 12 tiles -Z of the player.
+            dx = Enumerable.Range(-10, 14).First(x => _c.Ground(x + 2, -12).Y == _c.Ground(x, -12).Y);
+            one = Clay(dx, -12);
+            two = Clay(dx + 2, -12);
             Take("dornenor.item.tool.FaceExtruder", "dornenor.item.tool.FaceExtruder");
             Use(one);
             Expect(ClayTile, two + Up);
