@@ -81,7 +81,8 @@ namespace Dornenor.Achievements {
 			var allComplete = true;
 
 			// A locked requirement blocks progress unless the config allows progress without it.
-			if (Config.Requirement != null && !achieveList.IsUnlocked(Config.Requirement) && !Config.ProgressesWithoutRequirement)
+			var requirementLocked = Config.Requirement != null && !achieveList.IsUnlocked(Config.Requirement);
+			if (requirementLocked && !Config.ProgressesWithoutRequirement)
 				return false;
 
 			foreach (var component in _components) {
@@ -96,7 +97,7 @@ namespace Dornenor.Achievements {
 			}
 
 			// With no components allComplete stays true, so the first call unlocks immediately.
-			if (allComplete) {
+			if (allComplete && !requirementLocked) {
 				Unlocked = true;
 				// Once set, the creative flag is never cleared.
 				CreativeUnlock |= avatar.PlayerEntityLogic.CreativeModeEnabled();
