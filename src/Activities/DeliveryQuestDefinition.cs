@@ -45,8 +45,9 @@ namespace Dornenor.Activities
         public override void CompleteQuest(Player.PlayerEntityLogic pel)
         {
             pel.PlayerEntity.Inventory.RemoveItem(new ItemStack(_questItem, 1));
-            var target = ServerContext.VillageDirector.Village.GetVillager(Target);
-            target.SetUnavailableForQuests(false);
+            Villager target;
+            if (ServerContext.VillageDirector.Village.TryGetVillagerById(Target, out target))
+                target.SetUnavailableForQuests(false);
             base.CompleteQuest(pel);
         }
 
