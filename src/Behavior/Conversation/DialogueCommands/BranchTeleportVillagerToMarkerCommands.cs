@@ -386,9 +386,9 @@ namespace Dornenor.Behavior.Conversation.DialogueCommands
             Villager villager;
             if (api.Speaker.GetVillage().TryGetVillagerByCode(bits[1], out villager))
             {
-                // Enum.Parse here is case-sensitive, while Verify's TryParse ignores case. Text in
-                // a different case passes Verify and then throws here.
-                var marker = (StructureTemplate.Marker)Enum.Parse(typeof(StructureTemplate.Marker), bits[3]);
+                // Enum.Parse here ignores case, as Verify's TryParse does, so text that passes
+                // Verify also parses here.
+                var marker = (StructureTemplate.Marker)Enum.Parse(typeof(StructureTemplate.Marker), bits[3], true);
                 if (api.Speaker.GetVillage().TeleportVillagerToMarker(villager, bits[2], marker))
                 {
                     api.RestartDialog(bits[4]);
