@@ -32,7 +32,7 @@ namespace Dornenor.Behavior.Conversation.DialogueCommands {
 			var key = bits[1];
 			// The translation-key check runs only where the client language database exists.
 			if (ClientContext.LanguageDatabase != null) {
-				if (ClientContext.LanguageDatabase.ContainsTranslationKey(key)) {
+				if (!ClientContext.LanguageDatabase.ContainsTranslationKey(key)) {
 					throw new Exception("Unknown translation key: " + key);
 				}
 			}
