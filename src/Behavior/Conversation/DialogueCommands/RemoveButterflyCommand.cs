@@ -19,9 +19,9 @@ namespace Dornenor.Behavior.Conversation.DialogueCommands {
         public IEnumerable<Timestep> Execute(String[] bits, IDialogueCommandsApi api) {
             var count = 1;
 
-            // The count is read from bits[1] only when there are at least three bits; with two,
-            // bits[1] is ignored and one item is removed.
-            if (bits.Length >= 3) {
+            // The count is read from bits[1] when there are at least two bits; otherwise one item
+            // is removed.
+            if (bits.Length >= 2) {
                 count = int.Parse(bits[1]);
             }
 
@@ -32,7 +32,7 @@ namespace Dornenor.Behavior.Conversation.DialogueCommands {
 
         public void Verify(String[] bits, Yarn.Dialogue dialogue) {
             int amount;
-            if (bits.Length > 2 && !int.TryParse(bits[1], out amount)) throw new Exception("Unable to parse the second argument as an int. Was: " + bits[2]);
+            if (bits.Length > 1 && !int.TryParse(bits[1], out amount)) throw new Exception("Unable to parse the second argument as an int. Was: " + bits[1]);
         }
     }
 }
