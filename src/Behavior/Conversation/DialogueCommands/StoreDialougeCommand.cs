@@ -63,8 +63,8 @@ namespace Dornenor.Behavior.Conversation.DialogueCommands {
 				case "on":
 					if (bits.Length > 2) {
 						JournalQuestDefinition def;
-						if (GameContext.JournalQuestDatabase.TryGetQuestDefinition(bits[1], out def)) {
-							throw new Exception("Unable to get the quest: " + bits[1]);
+						if (!GameContext.JournalQuestDatabase.TryGetQuestDefinition(bits[2], out def)) {
+							throw new Exception("Unable to get the quest: " + bits[2]);
 						}
 					}
 					break;
