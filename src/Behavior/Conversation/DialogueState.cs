@@ -757,8 +757,8 @@ namespace Dornenor.Behavior.Conversation
                 else if (os != null)
                 {
                     // _options holds localisation hashes and _optionArgs holds parameters from the
-                    // option texts, both in runner order. Only _options is shuffled below, so
-                    // after a shuffle an argument can pair with a different option.
+                    // option texts, both in runner order. When shuffled below, _optionArgs is
+                    // rebuilt in the shuffled order so each argument stays with its option.
                     this._options.Clear();
                     this._options.AddRange(os.optionLocalisationHashes.options);
                     this._optionArgs.Clear();
@@ -772,6 +772,11 @@ namespace Dornenor.Behavior.Conversation
                     {
                         this.ShuffleNextOptions = false;
                         GameContext.RandomSource.Shuffle(this._options);
+                        this._optionArgs.Clear();
+                        foreach (var hash in this._options)
+                        {
+                            this._optionArgs.Add(this.CreateParamsFromLine(os.options.options[os.optionLocalisationHashes.options.IndexOf(hash)]));
+                        }
                     }
 
                     int dummyChoice;
