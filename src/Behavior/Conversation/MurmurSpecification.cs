@@ -49,8 +49,8 @@ namespace Dornenor.Behavior.Conversation {
         }
 
         /// <summary>
-        /// An existing murmur is only restarted when forced and already complete; the new dialogue
-        /// reuses the same sub-blob, so the fresh entry rewrites the stored count and entries on
+        /// An existing murmur is only restarted when forced and already complete; the old entry and
+        /// its sub-blob are replaced by fresh ones, which hold the new count and entries on
         /// Store.
         /// </summary>
         public void AddMurmurDialogue(string code, bool forceStart) {
@@ -69,8 +69,12 @@ namespace Dornenor.Behavior.Conversation {
                 throw new System.Exception("Trying to add a murmur to player that doesn't exist: " + code);
             }
 
-            // After a forced restart the old entry remains in the list, so lookups by code still
-            // find the first, completed one.
+            // A forced restart drops the old entry and its stored data, so lookups by code find
+            // the fresh one.
+            _murmurs.RemoveAll(x => x.GetCode() == code);
+            if (_blob.Contains(code)) {
+                _blob.Delete(code);
+            }
             _murmurs.Add(new MurmurDialogue(murmurSpecification, _blob.FetchBlob(code)));
 
             Store();
