@@ -418,6 +418,8 @@ namespace Dornenor.Behavior.Conversation
                 else
                     text = text.Substring(0, start) + value;
 
+                if (start == 0)
+                    return text;
                 i = start - 1;
             }
         }
