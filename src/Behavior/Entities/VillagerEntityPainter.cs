@@ -41,7 +41,7 @@ namespace Dornenor.Behavior.Entities {
 				_headingOverride = null;
 			}
 			
-			if (entity.VillagerEntityLogic.RequiresNameTagUpdate())
+			if (_nameTag != null && entity.VillagerEntityLogic.RequiresNameTagUpdate())
 			{
 				_nameTag.UpdateDisplayName(DisplayName(entity));
 			}
