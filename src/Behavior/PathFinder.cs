@@ -777,8 +777,10 @@ namespace Dornenor.Behavior {
 		}
 
 		public void RemoveWaypoint(Vector3I position) {
-			// Removal leaves the waypoint's saved blob entry in place.
+			// Removal also deletes the waypoint's saved blob entry.
 			if (this._waypoints.Remove(position)) {
+				this._persistenceBlob.Get().FetchBlob("waypoints").Delete(position.ToString());
+				this._persistenceBlob.Flush();
 				return;
 			}
 
