@@ -30,10 +30,12 @@ namespace Dornenor.Behavior.Regards
         }
 
         /// <summary>
-        /// Compares only against ItemConcept, so two FoodConcepts for the same food are never Same.
+        /// Compares against FoodConcept and ItemConcept by the food item.
         /// </summary>
         public bool Same(Concept concept)
         {
+            var asFood = concept as FoodConcept;
+            if (asFood != null) return asFood.Food.Same(Food);
             var asItem = concept as ItemConcept;
             if (asItem == null) return false;
             return asItem.Item.Same(Food);
