@@ -27,11 +27,11 @@ namespace Dornenor.Behavior.Regards
     class MostFavoriteFirstSorter : IComparer<Regard>
     {
         /// <summary>
-        /// Ascending by value, so the least favoured regard sorts first despite the name.
+        /// Descending by value, so the most favoured regard sorts first.
         /// </summary>
         public int Compare(Regard x, Regard y)
         {
-            return x.Attitude.Value.CompareTo(y.Attitude.Value);
+            return y.Attitude.Value.CompareTo(x.Attitude.Value);
         }
     }
 
