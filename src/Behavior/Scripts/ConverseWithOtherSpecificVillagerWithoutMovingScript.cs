@@ -72,11 +72,12 @@ namespace Dornenor.Behavior.Scripts
             villager.SetSuppressLook(villagerSuppress);
             villager.ClearInteractions();
             conversationPartner.ClearInteractions();
-            // A player who is gone or has no logic gets no follow-up talk, and neither villager is
-            // released here.
+            // A player who is gone or has no logic gets no follow-up talk, and both villagers are
+            // released fully.
             if (player.IsDisposed || player.PlayerEntityLogic == null)
             {
-
+                villager.ReleaseFromNPCConversation();
+                conversationPartner.ReleaseFromNPCConversation();
             }
             else if (state.MasterWantsToTalkAfterwards)
             {
@@ -97,6 +98,11 @@ namespace Dornenor.Behavior.Scripts
                 conversationPartner.ClearInteractions();
                 conversationPartner.Interact(player, conversationPartner.EntityLogic);
                 conversationPartner.StartScript(PlayerDialogueScript.Instance);
+            }
+            else
+            {
+                villager.ReleaseFromNPCConversation();
+                conversationPartner.ReleaseFromNPCConversation();
             }
         }
     }
