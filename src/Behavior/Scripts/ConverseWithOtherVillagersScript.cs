@@ -47,6 +47,7 @@ namespace Dornenor.Behavior.Scripts {
                     EntityId id;
                     if (villager.PeekWasInteracted(out id)) {
                         villager.StopFollowingPath();
+                        partner.ReleaseFromNPCConversation();
                         villager.StartScript(PlayerDialogueScript.Instance);
                         yield break;
                     }
