@@ -503,9 +503,8 @@ namespace Dornenor.Behavior {
 		}
 
 		/// <summary>
-		/// Regards are written only when they changed since the last Store, after SetupRegards. A
-		/// save made while the flag is false holds no "regards" blob, and Construct then keeps the
-		/// freshly randomized regards.
+		/// Regards are written on every Store while any are held. A save made with no regards
+		/// holds no "regards" blob, and Construct then keeps the freshly randomized regards.
 		/// </summary>
 		public void Store(Blob blob) {
 			blob.SetString("id", Id.ToString());
@@ -549,7 +548,7 @@ namespace Dornenor.Behavior {
 			if (_temporaryLinkToOffmap != null) blob.SetString("temporaryOffmap", _temporaryLinkToOffmap.Code);
 
 			// This return must stay last, because every field above it is always written.
-			if(!_regardsNeedStore) {
+			if(!_regardsNeedStore && _randomRegards.Count == 0) {
 				return;
 			}
 			if (_randomRegards.Count > 0) {
