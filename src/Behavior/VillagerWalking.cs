@@ -244,9 +244,10 @@ namespace Dornenor.Behavior
                     Math.Abs(targetDelta.Y) <= YArrivalDistance)
                 {
                     // Arrival needs both XZ distance within ArrivalDistance and height within
-                    // YArrivalDistance. Arrived stops following, but the rest of this tick still
-                    // runs, because the _walking checks below read the state again.
+                    // YArrivalDistance. Arrived stops following, and the rest of this tick is
+                    // skipped.
                     Arrived();
+                    return;
                 }
 
                 if (_pathReady)
@@ -605,6 +606,7 @@ namespace Dornenor.Behavior
         {
             if (_targetWaypoint != null)
             {
+                _currentAtWaypoint?.CheckOut(_villager);
                 _currentAtWaypoint = _targetWaypoint;
                 _currentAtWaypoint.CheckIn(_villager);
             }
