@@ -168,13 +168,16 @@ namespace Dornenor.Browser
 
             // Calls go direct only when nothing is queued, so direct calls never overtake earlier
             // queued ones.
-            if (_pageReady && _browserMainFrame != null && _pendingCalls.Count == 0)
+            lock (_pendingCalls)
             {
-                _browserMainFrame.EvaluateScriptAsyncReceiver(script, _dummyReceiver);
-            }
-            else
-            {
-                _pendingCalls.Enqueue(script);
+                if (_pageReady && _browserMainFrame != null && _pendingCalls.Count == 0)
+                {
+                    _browserMainFrame.EvaluateScriptAsyncReceiver(script, _dummyReceiver);
+                }
+                else
+                {
+                    _pendingCalls.Enqueue(script);
+                }
             }
         }
 
@@ -216,13 +219,16 @@ namespace Dornenor.Browser
             if (BrowserCore.Disabled) return;
 
             // Follows the same ordering rule as CallFunction: direct only when the queue is empty.
-            if (_pageReady && _browserMainFrame != null && _pendingCalls.Count == 0)
+            lock (_pendingCalls)
             {
-                _browserMainFrame.EvaluateScriptAsyncReceiver(preparedCall, _dummyReceiver);
-            }
-            else
-            {
-                _pendingCalls.Enqueue(preparedCall);
+                if (_pageReady && _browserMainFrame != null && _pendingCalls.Count == 0)
+                {
+                    _browserMainFrame.EvaluateScriptAsyncReceiver(preparedCall, _dummyReceiver);
+                }
+                else
+                {
+                    _pendingCalls.Enqueue(preparedCall);
+                }
             }
         }
 
@@ -306,7 +312,7 @@ namespace Dornenor.Browser
 
             _pageReady = true;
             _pageBecameReady = true;
-            _pendingCalls.Enqueue(@"{ if (stxl && stxl.ready) stxl.ready(); }");
+            lock (_pendingCalls) _pendingCalls.Enqueue(@"{ if (stxl && stxl.ready) stxl.ready(); }");
         }
         
         public void ProcessMessages(int msg, IntPtr wParam, IntPtr lParam, MouseState mouse)
@@ -512,7 +518,7 @@ namespace Dornenor.Browser
             _browserMainFrame = null;
             // Calls queued for the previous page are dropped so they never run against the new
             // one.
-            if (_pendingCalls.Count > 0) _pendingCalls.Clear();
+            lock (_pendingCalls) if (_pendingCalls.Count > 0) _pendingCalls.Clear();
             _forceDirty = true;
 
             ClearBackBuffer();
@@ -586,8 +592,9 @@ namespace Dornenor.Browser
 
                     // Queued calls are drained in order before polling, so script calls made while
                     // the page was loading run once it is ready.
-                    while (_pendingCalls.Count > 0)
-                        _browser.ExecuteScriptAsync(_pendingCalls.Dequeue());
+                    lock (_pendingCalls)
+                        while (_pendingCalls.Count > 0)
+                            _browser.ExecuteScriptAsync(_pendingCalls.Dequeue());
 
                     // The receiver holds the result of the previous poll. It is handled and reset
                     // before a new poll can start, so each batch of page requests is dispatched
@@ -670,7 +677,7 @@ namespace Dornenor.Browser
                 _browserHost = null;
                 _browserMainFrame = null;
                 _browser.Reload(true);
-                if (_pendingCalls.Count > 0) _pendingCalls.Clear();
+                lock (_pendingCalls) if (_pendingCalls.Count > 0) _pendingCalls.Clear();
                 ClientContext.OverlayController.Reset();
             }
         }
