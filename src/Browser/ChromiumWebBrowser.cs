@@ -103,15 +103,15 @@ namespace Dornenor.Browser {
         }
 
         /// <summary>
-        /// Resizing is only forwarded to Chromium when the dimensions actually change. GetBrowser
-        /// throws if called before the browser is created.
+        /// Resizing is only forwarded to Chromium when the dimensions actually change. Before the
+        /// browser is created the size is only kept, and GetViewRect hands it over at creation.
         /// </summary>
         public ViewRect Size {
             get { return _size; }
             set {
                 if (_size.Width != value.Width || _size.Height != value.Height) {
                     _size = value;
-                    var browser = GetBrowser();
+                    var browser = IsBrowserInitialized ? GetBrowser() : null;
                     if (browser != null) {
                         var host = browser.GetHost();
                         if (host != null) host.WasResized();
@@ -166,8 +166,7 @@ namespace Dornenor.Browser {
         }
         
         /// <summary>
-        /// A popup gets its own bitmap info, but BackBuffer is returned, so popups share the main
-        /// buffer (and it is null if the first request is a popup).
+        /// A popup gets its own bitmap info; only a non-popup bitmap info becomes BackBuffer.
         /// </summary>
         BitmapInfo IRenderWebBrowser.CreateBitmapInfo(bool isPopup) {
             var bitmapInfo = new BackbufferBitmapInfo {
@@ -178,7 +177,7 @@ namespace Dornenor.Browser {
             if(!bitmapInfo.IsPopup) BackBuffer = bitmapInfo;
             bitmapInfo.Dirty = true;
             
-            return BackBuffer;
+            return bitmapInfo;
         }
         
         /// <summary>
