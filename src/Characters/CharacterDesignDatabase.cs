@@ -348,7 +348,7 @@ namespace Dornenor.Characters {
 
 		public CharacterPersonality GetPersonalityByCode(string personality) {
 			CharacterPersonality result;
-			if (this._personalities.TryGetValue(personality, out result)) {
+			if (personality != null && this._personalities.TryGetValue(personality, out result)) {
 				return result;
 			}
 			// An empty or null code quietly gives the default personality. An unknown code throws
@@ -762,8 +762,11 @@ namespace Dornenor.Characters {
 						return null;
 					}
 					Dictionary<string, VoxelObject> layers;
+					// Cached layers are merged while the cache lock is held, so Update cannot
+					// dispose them as stale while they are being read.
 					lock (this._voxelLayersCache) {
 						if (!this._voxelLayersCache.TryGetValue(bit.Model, out layers)) layers = null;
+						else MergeCachedLayers(layers, bit, hiddenLayers, collated);
 					}
 
 					if (layers == null) {
@@ -786,22 +789,8 @@ namespace Dornenor.Characters {
 								}
 								layers = aLayers;
 							}
+							MergeCachedLayers(layers, bit, hiddenLayers, collated);
 						}
-					}
-					foreach (var pair in layers) {
-						if (!string.IsNullOrEmpty(bit.Source)) {
-							HashSet<string> set;
-							// A layer is skipped only when an earlier accessory listed it as
-							// hidden for this bit's source. Bits with an empty source, such as the
-							// base model added with "basemodel", go through this lookup too.
-							if (hiddenLayers.TryGetValue(bit.Source, out set)) if (set.Contains(pair.Key)) continue;
-						}
-						Layer layer;
-						if (!collated.TryGetValue(pair.Key, out layer)) {
-							layer = Layer.Allocate();
-							collated.Add(pair.Key, layer);
-						}
-						layer.Merge(pair.Value, bit.Palette);
 					}
 				}
 
@@ -820,6 +809,24 @@ namespace Dornenor.Characters {
 				return resultDictionary;
 			});
 
+		}
+
+		private static void MergeCachedLayers(Dictionary<string, VoxelObject> layers, ModelBit bit, Dictionary<string, HashSet<string>> hiddenLayers, Dictionary<string, Layer> collated) {
+			foreach (var pair in layers) {
+				if (!string.IsNullOrEmpty(bit.Source)) {
+					HashSet<string> set;
+					// A layer is skipped only when an earlier accessory listed it as
+					// hidden for this bit's source. Bits with an empty source, such as the
+					// base model added with "basemodel", go through this lookup too.
+					if (hiddenLayers.TryGetValue(bit.Source, out set)) if (set.Contains(pair.Key)) continue;
+				}
+				Layer layer;
+				if (!collated.TryGetValue(pair.Key, out layer)) {
+					layer = Layer.Allocate();
+					collated.Add(pair.Key, layer);
+				}
+				layer.Merge(pair.Value, bit.Palette);
+			}
 		}
 
 		private static void AddCharacterClothing(Item clothing, string bodyType, List<ModelBit> result, Dictionary<string, HashSet<string>> hideLayers) {
