@@ -1461,7 +1461,7 @@ namespace Dornenor.Client {
         }
 
         private void OnCancel(String arg) {
-            AcceptCharacterCreator();
+            CancelCharacterCreator();
         }
 
         /// <summary>
