@@ -639,6 +639,7 @@ namespace Dornenor.Client
 				{
 					// Same held-fraction rule as for hotbar moves. The sell quantity below is
 					// ceil(held * multiplier), so half-selling 7 held with multiplier 0.5 sends 4.
+					var sellQuantity = (long) Math.Ceiling(ClientContext.PlayerFacade.CurrentDraggedItemCount * this._dragMultiplier);
 					this._dragMultiplier = rightMouse
 						? (Math.Ceiling(ClientContext.PlayerFacade.CurrentDraggedItemCount *
 						                this._dragMultiplier) - 1) /
@@ -652,7 +653,7 @@ namespace Dornenor.Client
 					blob.SetString("action", "sellItem");
 					blob.SetLong("index", fromId);
 					blob.SetString("amountType", rightMouse ? "half" : "all");
-					blob.SetLong("heldQuantity", (long) Math.Ceiling(ClientContext.PlayerFacade.CurrentDraggedItemCount * this._dragMultiplier));
+					blob.SetLong("heldQuantity", sellQuantity);
 					ClientContext.OverlayController.AddCommand(blob);
 				}
 				// Add logic for moving Items within the Catalogue
