@@ -27,6 +27,7 @@ namespace Dornenor.Client
         private Vector2F[] _layout = new Vector2F[Constants.MaxItemsPerMail];
         private Vector2F[] _layoutOrigins = new Vector2F[Constants.MaxItemsPerMail];
         private Vector2F[] _layoutSizes = new Vector2F[Constants.MaxItemsPerMail];
+        private int _layoutCount;
         private int _hovering = -1;
         private int _offset;
         private int _selectedMail;
@@ -247,6 +248,13 @@ namespace Dornenor.Client
             blob.ReadJson(arg);
             var layout = blob.FetchList("layout");
 
+            if (_layout == null || _layoutOrigins == null || _layoutSizes == null)
+            {
+                _layout = new Vector2F[Constants.MaxItemsPerMail];
+                _layoutOrigins = new Vector2F[Constants.MaxItemsPerMail];
+                _layoutSizes = new Vector2F[Constants.MaxItemsPerMail];
+            }
+
             // Entries are stored by list position; more entries than the arrays hold would throw
             // IndexOutOfRangeException.
             for (var i = 0; i < layout.Count; i++)
@@ -271,6 +279,8 @@ namespace Dornenor.Client
                 _layoutSizes[i] = new Vector2F(lay.GetLong("width"), lay.GetLong("height"));
             }
 
+            _layoutCount = System.Math.Min(layout.Count, System.Math.Min(layoutOrigins.Count, layoutSizes.Count));
+
 
             Blob.Deallocate(ref blob);
         }
@@ -289,7 +299,7 @@ namespace Dornenor.Client
             if (IsVisible() && _layoutSizes != null)
             {
                 var mouse = ClientContext.InputSource.GetMouseState();
-                var layoutCount = _layoutSizes.Length;
+                var layoutCount = System.Math.Min(_layoutCount, _layoutSizes.Length);
                 for (var i = 0; i < layoutCount; i++)
                 {
                     // The slot box is asymmetric in Y: it reaches 1/1.5 of the height above the
