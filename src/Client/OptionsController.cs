@@ -212,6 +212,8 @@ namespace Dornenor.Client
 
             _open = false;
             _active = false;
+            if (_awaitingBindingInput)
+                ClientContext.WebOverlayRenderer.AcquireInputControl();
             _awaitingBindingInput = false;
             ClientContext.OptionsStorage.Save();
             ClientContext.InputSource.ControlBindings.Save();
