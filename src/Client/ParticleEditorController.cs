@@ -199,7 +199,7 @@ namespace Dornenor.Client {
                 var path = PathFacade.Combine(GameContext.ContentLoader.LocalContentDirectory, ExampleFile);
                 if (PathFacade.FileExists(path)) {
                     try {
-                        var body = GameContext.ContentLoader.ReadLocalStream(path, true).ReadAllText();
+                        var body = GameContext.ContentLoader.ReadLocalStream(ExampleFile, true).ReadAllText();
                         ClientContext.WebOverlayRenderer.Call("loadSettings", body);
                     } catch (Exception) {
                         ClientContext.WebOverlayRenderer.Call("loadSettings", "patherror");
