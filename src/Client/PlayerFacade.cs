@@ -477,6 +477,9 @@ namespace Dornenor.Client {
 			this._dornenorNetAddress = "";
 			this._mailCount = -1;
 			this._unlockedAchievements = false;
+			this._serverCharacterDesignRevision = -1;
+			this._dialogueRevision = -1;
+			this._loadingScreenRequestRevision = -1;
 		}
 
 		/// <summary>
