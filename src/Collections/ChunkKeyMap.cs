@@ -586,10 +586,10 @@ namespace Dornenor.Collections
             }
 
             var newBuckets = new int[newSize];
-            // Rebuilds every chain for the new modulus, including removed slots up to _lastIndex;
-            // their old next links are overwritten, while the free list head still refers to them
-            // by index.
+            // Rebuilds every live chain for the new modulus; removed slots up to _lastIndex keep
+            // their copied next links, so the free list stays intact.
             for (var i = 0; i < _lastIndex; i++) {
+                if (newValues[i].UniqueHash == ChunkKey.Invalid.UniqueHash) continue;
                 var hashCode = (int)((newValues[i].UniqueHash ^ newValues[i].UniqueHash >> 32) & 0x7FFFFFFL);
                 var bucket = hashCode % newSize;
                 // Links to the current head: stored as index + 1, turned back into a plain index
@@ -912,6 +912,7 @@ namespace Dornenor.Collections
 
             var newBuckets = new int[newSize];
             for (var i = 0; i < _lastIndex; i++) {
+                if (newValues[i] == long.MaxValue) continue;
                 // Same fold and mask as in Add, so a rebuilt chain lands where a lookup will look
                 // for it.
                 var hashCode = (int)((newValues[i] ^ newValues[i] >> 32) & 0x7FFFFFFL);
@@ -1103,8 +1104,7 @@ namespace Dornenor.Collections
     public sealed class ChunkKeyUniqueQueue : IEnumerable<ChunkKey>
     {
         /// <summary>
-        /// The queue can hold keys that are no longer members; the set alone decides membership and
-        /// Count.
+        /// The set alone decides membership and Count.
         /// </summary>
         private readonly Queue<ChunkKey> _queue;
         private readonly ChunkHashSet _set;
@@ -1152,8 +1152,8 @@ namespace Dornenor.Collections
         }
 
         /// <summary>
-        /// Keys removed through Remove are still in the queue and are discarded here; if nothing
-        /// live is left, Queue.Dequeue throws on the empty queue.
+        /// Entries that are no longer members are discarded here; if nothing live is left,
+        /// Queue.Dequeue throws on the empty queue.
         /// </summary>
         public ChunkKey Dequeue()
         {
@@ -1171,12 +1171,16 @@ namespace Dornenor.Collections
         }
 
         /// <summary>
-        /// Only the membership is dropped; the stale queue entry is skipped by the next Dequeue or
-        /// Peek.
+        /// Drops the membership and the key's queue entry, keeping the order of the others.
         /// </summary>
         public void Remove(ChunkKey value)
         {
-            this._set.Remove(value.UniqueHash);
+            if (!this._set.Remove(value.UniqueHash)) return;
+            for (var n = this._queue.Count; n > 0; n--)
+            {
+                var key = this._queue.Dequeue();
+                if (key.UniqueHash != value.UniqueHash) this._queue.Enqueue(key);
+            }
         }
 
         /// <summary>
