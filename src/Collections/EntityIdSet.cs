@@ -132,8 +132,8 @@ namespace Dornenor.Collections {
         }
 
         /// <summary>
-        /// Rebuilds every chain for the new size. Removed slots below _lastIndex are also relinked
-        /// into buckets, but their -1 hash never matches a masked lookup hash.
+        /// Rebuilds every chain for the new size. Removed slots below _lastIndex keep their
+        /// free-list link and are not relinked into buckets.
         /// </summary>
         private void SetCapacity(int newSize) {
             var destinationArray = new Slot[newSize];
@@ -141,8 +141,10 @@ namespace Dornenor.Collections {
                 Array.Copy(_slots, 0, destinationArray, 0, _lastIndex);
             var buckets = new int[newSize];
             for (var index1 = 0; index1 < _lastIndex; ++index1) {
-                // For a removed slot the -1 hash gives a non-positive remainder. For example, -1 %
-                // 7 is -1, which would index outside the bucket array.
+                // A removed slot has a -1 hash, which would give a negative bucket index, and its
+                // Next belongs to the free list, so it is skipped.
+                if (destinationArray[index1].HashCode < 0)
+                    continue;
                 var index2 = destinationArray[index1].HashCode % newSize;
                 destinationArray[index1].Next = buckets[index2] - 1;
                 buckets[index2] = index1 + 1;
