@@ -48,9 +48,9 @@ namespace Dornenor.Commands {
             Entity senderEntity;
             PlayerEntityLogic senderPlayerEntity;
 
-            // This lookup uses the entity id found for the named player, so the item goes to that
-            // player's inventory and an offline name stops here.
-            if (!api.TryGetEntity(playerEntityId, out senderEntity))
+            // This lookup uses the entity id of the caller, so the item goes to the caller's
+            // inventory whether the named player is online or not.
+            if (!api.TryGetEntity(api.FindPlayerEntityId(connection.Credentials.Username), out senderEntity))
             {
                 responseParams = new object[0];
                 return "commands.playerEntityNotFound";
