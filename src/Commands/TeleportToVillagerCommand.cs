@@ -53,6 +53,8 @@ namespace Dornenor.Commands
             if (!api.TryGetEntity(connectionEntityId, out entity))
                 return "commands.playerEntityNotFound";
             Dornenor.Behavior.Villager villager;
+            if (bits.Length < 2)
+                return "commands.invalidArgs";
             if (ServerContext.VillageDirector.Village.TryGetVillagerByName(bits[1], out villager))
             {
                 var feetLocation = villager.Entity().FeetLocation();
