@@ -39,8 +39,8 @@ namespace Dornenor.Commands
 			Dornenor.Logic.EntityId entityForPlayer = connection.ConnectionEntityId;
 			if (entityForPlayer.IsNull())
 			{
-				// This branch reads bits[1], which throws when no argument was given.
-				responseParams = new object[]{ bits[1] };
+				// This branch reads bits[1] when an argument was given.
+				responseParams = new object[]{ bits.Length > 1 ? bits[1] : string.Empty };
 				return "commands.noSuchPlayer";
 			}
 			Entity entityEntity;
