@@ -150,7 +150,7 @@ namespace Dornenor.Core
             var assetfile = GameContext.AssetBundleManager.DiskFilePath(resource);
             string cacheFile;
 
-            if (GameContext.Revalidate)
+            if (GameContext.StoreBundle)
                 cacheFile = assetfile + ".cache";
             else
                 cacheFile = GameContext.AssetBundleManager.DiskFilePath(resource + ".cache");
