@@ -110,7 +110,7 @@ namespace Dornenor.Core {
             var filename = GetFullLocalPath(resource);
             // The combined path is normalised first, so a resource like "../x" resolves outside
             // and is rejected by this prefix check.
-            if (!filename.StartsWith(LocalContentDirectory)) {
+            if (!IsWithinLocalContent(filename)) {
                 throw new Exception("resource must be within local content root.");
             }
             if (!required && !PathFacade.FileExists(filename)) {
@@ -124,10 +124,19 @@ namespace Dornenor.Core {
         /// </summary>
         public void WriteLocalStream(string resource, MemoryStream stream) {
             var filename = GetFullLocalPath(resource);
-            if (!filename.StartsWith(LocalContentDirectory)) {
+            if (!IsWithinLocalContent(filename)) {
                 throw new Exception("resource must be within local content root.");
             }
             AtomicFile.WriteStream(filename, stream);
+        }
+
+        private bool IsWithinLocalContent(string filename) {
+            var root = LocalContentDirectory;
+            var separator = PathFacade.DirectorySeparatorChar.ToString();
+            if (!root.EndsWith(separator)) {
+                root += separator;
+            }
+            return filename.StartsWith(root);
         }
 
         
