@@ -28,9 +28,9 @@ namespace Dornenor.Core {
                 var end = e;
                 i = e;
 
-                // The '=' search is not limited to this segment, so an '=' in a later segment can
-                // be matched. Repeated keys throw from Dictionary.Add.
-                var q = path.IndexOf("=", stt, StringComparison.Ordinal);
+                // The '=' search is limited to this segment, so an '=' in a later segment is not
+                // matched. Repeated keys throw from Dictionary.Add.
+                var q = path.IndexOf("=", stt, end - stt, StringComparison.Ordinal);
                 if (q == -1) Parts.Add(path.Substring(stt, end - stt), "true");
                 else Parts.Add(path.Substring(stt, q - stt), path.Substring(q + 1, end - (q + 1)));
             }
