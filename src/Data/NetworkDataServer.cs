@@ -109,7 +109,14 @@ namespace Dornenor.Data {
 			Socket newSocket = null;
 			try {
 				if (_closing || _disposed) return;
-				newSocket = _listener.EndAcceptSocket(ar);
+				try {
+					newSocket = _listener.EndAcceptSocket(ar);
+				} catch (SocketException se) {
+					// A failed accept, such as a reset by the client, must not end listening.
+					Logger.LogException(se);
+					if (!_closing && !_disposed) _listener.BeginAcceptSocket(AcceptSocket, null);
+					return;
+				}
 				if (_closing || _disposed) return;
 				_listener.BeginAcceptSocket(AcceptSocket, null);
 				var connection = new NetworkDataConnection(newSocket, newSocket, _localHostOnly);
