@@ -211,7 +211,7 @@ namespace Dornenor.Docks
             // An empty site list means the dockable applies to every site on the dock.
             Sites = (from s in blob.FetchList("sites") select s.GetString()).ToArray();
 
-            if (blob.Contains("undockItem")) UndockItem = blob.GetBlob("undockItem"); else UndockItem = null;
+            if (blob.Contains("undockItem")) UndockItem = blob.GetBlob("undockItem").Clone(); else UndockItem = null;
 
             var requires = blob.FetchBlob("requiresActionCookie");
             RequiredActionCookie = requires.GetString("name", "");
