@@ -70,7 +70,7 @@ namespace Dornenor.Draw {
                     var drawables = (Drawables)result;
                     queue.EnqueueRange(drawables.Values);
                     drawables.Values.Clear();
-                    value.Dispose();
+                    drawables.Dispose();
                 } else {
                     queue.Enqueue(result);
                 }
