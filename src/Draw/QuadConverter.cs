@@ -605,14 +605,14 @@ namespace Dornenor.Draw {
 				return new Quad(
 					quad.A,  quad.B,
 					this.C, this.D,
-					this.Size + quad.Size, this.USize + quad.USize, this.VSize
+					this.Size + quad.Size, this.USize, this.VSize + quad.VSize
 				);
 			} else if (this.A.Position == quad.B.Position && this.D.Position == quad.C.Position) {
 				// V+ quad
 				return new Quad(
 					quad.A,  this.B,
 					this.C,  quad.D,
-					this.Size + quad.Size, this.USize + quad.USize, this.VSize + quad.VSize
+					this.Size + quad.Size, this.USize + quad.USize, this.VSize
 				);
 			} else {
 				throw new Exception("Tried to merge with non-neighbor.\nOur Du/Dv = " + this.Du.ToString() + " / " + this.Dv.ToString() + ", theirs = " + quad.Du.ToString() + " / " + quad.Dv.ToString());
