@@ -257,7 +257,13 @@ namespace Dornenor.Draw
             if (VerticesCount == 0) return;
             byte[] encoded;
             int encodedLength;
-            VertexDrawableCodec.Encode(Vertices, VerticesCount, out encoded, out encodedLength);
+            var slice = Vertices;
+            if (VerticesOffset != 0) {
+                slice = Allocator.VoxelVertexAllocator.AllocateDirty(VerticesCount);
+                Array.Copy(Vertices, VerticesOffset, slice, 0, VerticesCount);
+            }
+            VertexDrawableCodec.Encode(slice, VerticesCount, out encoded, out encodedLength);
+            if (VerticesOffset != 0) Allocator.VoxelVertexAllocator.Release(ref slice);
             // The stream is grown to the LZ4 worst case first so the encoder can write straight
             // into its buffer.
             var maxLength = LZ4Codec.MaximumOutputLength(encodedLength);
