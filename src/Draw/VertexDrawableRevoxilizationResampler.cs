@@ -499,13 +499,13 @@ namespace Dornenor.Draw {
                 var faceIndex = (int)(quad.Face);
                 
                 if(!clampToTileBox || quad.FitsInBox()) {
-                    // Size multiplies only the A colour term, by operator precedence, while the
-                    // count adds Size * 4.
+                    // Size multiplies all four colour terms, matching the count, which adds
+                    // Size * 4.
                     resultSum[faceIndex] +=
-                        quad.Size * quad.A.Vpct.Color.FromSrgbColorToLinearVec4() +
+                        quad.Size * (quad.A.Vpct.Color.FromSrgbColorToLinearVec4() +
                         quad.B.Vpct.Color.FromSrgbColorToLinearVec4() +
                         quad.C.Vpct.Color.FromSrgbColorToLinearVec4() +
-                        quad.D.Vpct.Color.FromSrgbColorToLinearVec4();
+                        quad.D.Vpct.Color.FromSrgbColorToLinearVec4());
                     resultCount[faceIndex] += quad.Size * 4;
                 }
             }
