@@ -72,9 +72,9 @@ namespace Dornenor.Entities
             if (!havePositionValue)
             {
                 position = entity.Physics.Position;
-                // Logic.Heading() throws for fireworks, so this fallback fails if history is
-                // empty; Render discards the heading in any case.
-                heading = entity.Logic.Heading();
+                // Logic.Heading() throws for fireworks, so the heading comes from the velocity as
+                // in ClientUpdate; Render discards the heading in any case.
+                heading = Heading.FromVector(entity.Physics.Velocity);
                 velocity = entity.Physics.Velocity;
                 standing = entity.Physics.StandingPosition;
             }
