@@ -87,7 +87,7 @@ namespace Dornenor.Entities
             if (!_history.ReadHistoricalData(ClientContext.ServerLagEstimator.Sample(step), out position, out velocity, out heading, out standing))
             {
                 position = entity.Physics.Position;
-                heading = entity.Logic.Heading();
+                heading = Heading.FromVector(entity.Physics.Velocity);
                 velocity = entity.Physics.Velocity;
                 standing = entity.Physics.StandingPosition;
             }
