@@ -59,8 +59,9 @@ namespace Dornenor.Entities
             if (!this._history.ReadHistoricalData(ClientContext.ServerLagEstimator.Sample(step), out position, out velocity, out heading, out standing))
             {
                 position = entity.Physics.Position;
-                // Heading on this logic always throws, so reaching the fallback throws here too.
-                heading = entity.Logic.Heading();
+                // Heading on this logic always throws, so the heading comes from the velocity as
+                // in ClientUpdate.
+                heading = Core.Heading.FromVector(entity.Physics.Velocity);
                 velocity = entity.Physics.Velocity;
                 standing = entity.Physics.StandingPosition;
             }
