@@ -61,7 +61,7 @@ namespace Dornenor.EntityActions
             {
                 handler(entity, facade);
             }
-            else if (!String.IsNullOrEmpty(_cachedState))
+            else if (!String.IsNullOrEmpty(state) && !String.IsNullOrEmpty(_cachedState))
             {
                 // Unknown cookie state: restore the state last set through this driver and run it;
                 // a failure is logged instead of thrown.
