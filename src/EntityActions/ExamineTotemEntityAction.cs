@@ -80,10 +80,10 @@ namespace Dornenor.EntityActions
 				return;
 			}
 			long lastTotemCheck = playerEntityLogic.GetActionCookie("lastTotemCheck", 0L);
-			// The code returns unless lastTotemCheck is nonzero and the current step is not past
-			// lastTotemCheck plus one second. For a check at step 1000, steps up to
+			// The code returns unless lastTotemCheck is nonzero and the current step is past
+			// lastTotemCheck plus one second. For a check at step 1000, only steps after
 			// 1000+TimestepsPerSecond pass this test.
-			if (lastTotemCheck == 0L || entity.Step > new Timestep(lastTotemCheck + Constants.TimestepsPerSecond)) return;
+			if (lastTotemCheck == 0L || !(entity.Step > new Timestep(lastTotemCheck + Constants.TimestepsPerSecond))) return;
 			playerEntityLogic.SetActionCookie("lastTotemCheck", entity.Step.Step);
 			Vector3I totemLocation = new Vector3I((int)playerEntityLogic.GetActionCookie("totemX", 0L), (int)playerEntityLogic.GetActionCookie("totemY", 0L), (int)playerEntityLogic.GetActionCookie("totemZ", 0L));
 			TileStateEntityLogic tileStateEntityLogic;
