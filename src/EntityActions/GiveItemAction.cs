@@ -58,7 +58,7 @@ namespace Dornenor.EntityActions
                 return;
             }
             EntityId ent;
-            // If the player is not looking at an entity, no end animation is queued from here.
+            // If the player is not looking at an entity, the end animation plays with no gift.
             if (entity.PlayerEntityLogic.LookingAtEntity(out ent))
             {
                 Entity target;
@@ -75,6 +75,10 @@ namespace Dornenor.EntityActions
                 }
                 // The villager logic carries out the transfer itself. This action only starts it.
                 villagerLogic.InitiateGiveItem(entity, facade);
+                RunAnimation(entity, _animationGroup + ".end", "End");
+            }
+            else
+            {
                 RunAnimation(entity, _animationGroup + ".end", "End");
             }
         }
