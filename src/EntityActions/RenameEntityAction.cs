@@ -25,8 +25,8 @@ namespace Dornenor.EntityActions {
 		public override void Start(Entity entity, EntityUniverseFacade facade) {
 			EntityId targetId;
 			Entity targetEntity;
-			// Ends at once only when nothing valid is looked at; a looked-at entity that is not a
-			// renameable animal falls through without ending.
+			// Ends at once when nothing valid is looked at or the looked-at entity is not a
+			// renameable animal.
 			if(entity.Logic.ItemFacade.LookingAtEntity(out targetId) && facade.TryGetEntity(targetId, out targetEntity)) {
 				if(targetEntity.FarmAnimalEntityLogic != null && !targetEntity.FarmAnimalEntityLogic.Specification.NpcPet) {
 					RunAnimation(entity, "dornenor.emote.UseObject.begin", "Do");
@@ -38,6 +38,7 @@ namespace Dornenor.EntityActions {
 					entity.Effects.Trigger(Dornenor.Effects.ShowRenamerEffectBuilder.BuildTrigger(blob));
 					return;
 				}
+				End(entity);
 			} else {
 				End(entity);
 			}
