@@ -81,10 +81,6 @@ namespace Dornenor.EntityActions
                         if (alreadyDockedToOtherPosition) { return; }
 
                         site.DockPlayer(entity);
-                        // Tiredness is cleared as soon as the player docks, whatever the time of
-                        // day.
-                        player.StatusManager.RemoveStatus(PlayerStatusEffects.Exhausted);
-                        player.StatusManager.RemoveStatus(PlayerStatusEffects.Sleepy);
 
                         if (!alreadyDocked)
                         {
