@@ -117,7 +117,8 @@ namespace Dornenor.EntityActions {
 			var player = entity.PlayerEntityLogic;
 
 			if (!GetSite(entity, facade, out site)) {
-				OnCancel(entity);
+				Cancel(entity);
+				entity.Logic.ActionFacade.NoNextAction();
 			}
 			else {
 				if (site != null) {
