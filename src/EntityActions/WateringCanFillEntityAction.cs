@@ -126,7 +126,7 @@ namespace Dornenor.EntityActions
             DispenserComponent comp = null;
             var dispenser = entity.PlayerEntityLogic.ActionFacade.GetActionCookie("dispenser", 0L);
 
-            // A cookie of -1 means Start found no tile state, so the Attending check is skipped.
+            // A cookie of -1 means Start found no dispenser, so the Attending check is skipped.
             // Filling then proceeds with logic and comp still null.
             if (dispenser != -1 && !Attending(entity, facade, out logic, out comp))
             {
@@ -242,7 +242,7 @@ namespace Dornenor.EntityActions
 
             // -1 marks "no dispenser" for Loop and StopEffect. The filljar and dispenserPos
             // cookies are then left unset.
-            if (entityLogic == null)
+            if (entityLogic == null || comp == null)
             {
                 entity.Logic.ActionFacade.SetActionCookie("dispenser", -1L);
             }
