@@ -56,9 +56,9 @@ namespace Dornenor.FarmAnimals {
 
 				// check if the player still holds a suitable item and go straight into the follow behaviour if possible.
 				Entity player;
-				if (facade.TryGetEntity(_player, out player)) {
-					// This runs after the state steps every update, so while the player still
-					// holds a suitable food, the animal switches to following.
+				if (_moodIncreased && facade.TryGetEntity(_player, out player)) {
+					// This runs after the state steps every update, so once the animal has eaten and
+					// the player still holds a suitable food, the animal switches to following.
 					if (FollowFarmAnimalEntityBehaviourBuilder.CanItemActivateBehaviour(logic.Specification, player.Inventory.ActiveItem().Item)) {
 						logic.SwitchBehaviour(FollowFarmAnimalEntityBehaviourBuilder.Instance());
 					}
