@@ -313,11 +313,13 @@ namespace Dornenor.FarmAnimals {
         /// Names, Designs and Models must not be empty.
         /// </summary>
         public virtual FarmAnimalSpecification Instance(DeterministicRandom random) {
+            var name = random.Pick(Names);
+            var design = random.Pick(Designs);
             var instance = new FarmAnimalSpecification {
                 Code = Code,
-                Name = random.Pick(Names),
-                CharacterDesign = random.Pick(Designs).Clone(),
-                NudeCharacterDesign = random.Pick(Designs).Clone()
+                Name = name,
+                CharacterDesign = design.Clone(),
+                NudeCharacterDesign = design.Clone()
             };
 
             // With as many nude models as models, the same index keeps each clothed model with its
