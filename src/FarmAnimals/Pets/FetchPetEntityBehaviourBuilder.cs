@@ -533,16 +533,17 @@ namespace Dornenor.FarmAnimals.Pets
                     case FetchState.Facing:
                     case FetchState.Waiting:
                     case FetchState.None:
-                        break;
                     case FetchState.Chasing:
-                    case FetchState.Returning:
-                    case FetchState.Drop:
-                        var stackBlob = blob.FetchBlob("stack");
-                        stackBlob.SetLong("count", _stack.Count);
-                        _stack.Item.Store(stackBlob.FetchBlob("item"));
-                        blob.SetBool("pickingUp", _pickingUp);
                         break;
                     case FetchState.PickUp:
+                    case FetchState.Returning:
+                    case FetchState.Drop:
+                        if (_stack.Item != null)
+                        {
+                            var stackBlob = blob.FetchBlob("stack");
+                            stackBlob.SetLong("count", _stack.Count);
+                            _stack.Item.Store(stackBlob.FetchBlob("item"));
+                        }
                         blob.SetBool("pickingUp", _pickingUp);
                         break;
                     default:
@@ -559,19 +560,20 @@ namespace Dornenor.FarmAnimals.Pets
                     case FetchState.Facing:
                     case FetchState.Waiting:
                     case FetchState.None:
-                        break;
                     case FetchState.Chasing:
-                    case FetchState.Returning:
-                    case FetchState.Drop:
-                        var stackBlob = blob.GetBlob("stack");
-                        var count = (int)stackBlob.GetLong("count", 0);
-                        var item = GameContext.ItemDatabase.SpawnItem(stackBlob.GetBlob("item"), null);
-                        _stack = new ItemStack(item, count);
-                        // A missing flag defaults to true, so a restored PickUp or Drop goes on to
-                        // its timeout branch rather than trying to take the toy again.
-                        _pickingUp = blob.GetBool("pickingUp", true);
                         break;
                     case FetchState.PickUp:
+                    case FetchState.Returning:
+                    case FetchState.Drop:
+                        if (blob.Contains("stack"))
+                        {
+                            var stackBlob = blob.GetBlob("stack");
+                            var count = (int)stackBlob.GetLong("count", 0);
+                            var item = GameContext.ItemDatabase.SpawnItem(stackBlob.GetBlob("item"), null);
+                            _stack = new ItemStack(item, count);
+                        }
+                        // A missing flag defaults to true, so a restored PickUp or Drop goes on to
+                        // its timeout branch rather than trying to take the toy again.
                         _pickingUp = blob.GetBool("pickingUp", true);
                         break;
                     default:
