@@ -42,6 +42,7 @@ namespace Dornenor.FarmAnimals.Pets
 
             private Vector3D _lastFolloweePosition;
             private Timestep _lastFolloweeStep;
+            private bool _hasFolloweeSample;
             private long _boredTimer;
             private double _playerSpeed;
 
@@ -92,7 +93,7 @@ namespace Dornenor.FarmAnimals.Pets
 
                 // Work out the player's speed
                 Vector3D feelingDelta = followee.Physics.Position - _lastFolloweePosition;
-                var stepDelta = timestep - _lastFolloweeStep;
+                var stepDelta = _hasFolloweeSample ? timestep - _lastFolloweeStep : 0;
                 double playerSpeed;
                 // On the first tick, or any tick with no time elapsed, the speed counts as zero
                 // and no division is done.
@@ -109,6 +110,7 @@ namespace Dornenor.FarmAnimals.Pets
 
                 _lastFolloweePosition = followee.Physics.Position;
                 _lastFolloweeStep = timestep;
+                _hasFolloweeSample = true;
 
                 // While idling near the followee, boredom builds faster the slower the followee
                 // moves. The pet only sets off again once the followee is fast enough and far
