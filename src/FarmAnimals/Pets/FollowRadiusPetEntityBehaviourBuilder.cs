@@ -67,8 +67,8 @@ namespace Dornenor.FarmAnimals.Pets {
                             logic.GoIdleBehaviour();
                         }
                         else if (!_following && followLength < Constants.PetFollowMinFollowDistance) {
-                            // A null timestamp marks the start of the wait; it is never reset
-                            // while this instance lives.
+                            // A null timestamp marks the start of the wait; it is reset
+                            // whenever the pet walks toward its owner again.
                             if (_waitNextToPlayerTimeOut.IsNull()) {
                                 _waitNextToPlayerTimeOut = timestep;
                             }
@@ -93,6 +93,8 @@ namespace Dornenor.FarmAnimals.Pets {
                             }
                         }
                         else {
+                            _following = true;
+                            _waitNextToPlayerTimeOut = Timestep.Null;
                             // Heading toward the owner is recomputed at most every 500 ms and
                             // smoothed each tick in between.
                             if (timestep - _actionTimeStep >= 500 * Timestep.MicrosecondsPerMillisecond) {
