@@ -164,11 +164,18 @@ namespace Dornenor.FarmAnimals.Pets
                 }
                 if (colorFilter.Count > 0)
                 {
+                    var colorMissing = false;
                     foreach (var col in colorFilter)
                     {
                         if (!template.Categories.Contains(col, StringComparer.OrdinalIgnoreCase))
                         {
+                            colorMissing = true;
+                            break;
                         }
+                    }
+                    if (colorMissing)
+                    {
+                        continue;
                     }
                 }
 
