@@ -75,12 +75,14 @@ namespace Dornenor.FarmAnimals.Pets
 
         public override FarmAnimalSpecification Instance(DeterministicRandom random)
         {
+            var name = random.Pick(this.Names);
+            var design = random.Pick(this.Designs);
             var specification = new PetSpecification
             {
                 Code = Code,
-                Name = random.Pick(this.Names),
-                CharacterDesign = random.Pick(this.Designs).Clone(),
-                NudeCharacterDesign = random.Pick(this.Designs).Clone(),
+                Name = name,
+                CharacterDesign = design.Clone(),
+                NudeCharacterDesign = design.Clone(),
             };
 
             // We should always have at least one model available.
