@@ -56,7 +56,7 @@ namespace Dornenor.FarmAnimals.Pets
 
                 var wanderRadius = pet.WanderRadius();
                 var wanderCentre = pet.WanderCentre;
-                if (timestep > this._timeout)
+                if (this._pickedDirection && timestep > this._timeout)
                 {
                     logic.GoIdleBehaviour();
                     return;
