@@ -66,8 +66,8 @@ namespace Dornenor.Festivals
 
         /// <summary>
         /// The calendar is checked with the day of season plus one, so the lookup uses a 1-based
-        /// day. If CanBeHeld fails, the previous festival has already ended and _currentFestival
-        /// still points to it. The method also returns before processing quest festivals.
+        /// day. If CanBeHeld fails, the previous festival has already ended and no festival is
+        /// current. Quest festivals are still processed.
         /// </summary>
         public void UpdateFestival(Universe universe, bool questFestivalsOnly)
         {
@@ -82,14 +82,17 @@ namespace Dornenor.Festivals
                     if (_currentFestival == null || _currentFestival.Code != definition.Code)
                     {
                         if (_currentFestival != null)
+                        {
                             _currentFestival.EndFestival(universe);
+                            _currentFestival = null;
+                        }
 
-                        if (!definition.CanBeHeld(universe))
-                            return;
-
-                        definition.StartFestival(universe);
-                        Console.WriteLine(definition.Code + " starts today!");
-                        _currentFestival = definition;
+                        if (definition.CanBeHeld(universe))
+                        {
+                            definition.StartFestival(universe);
+                            Console.WriteLine(definition.Code + " starts today!");
+                            _currentFestival = definition;
+                        }
                     }
                 }
                 else if (_currentFestival != null)
