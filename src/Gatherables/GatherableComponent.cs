@@ -158,10 +158,10 @@ namespace Dornenor.Gatherables {
 						int emonth = (int)catchable.GetLong("spawnEndMonth");
 						int eyear = DateTime.Now.Year;
 						// With spawnDateYearly false, the years come from startYear and endYear on
-						// the outer config, not from the catchable block.
+						// the catchable block.
 						if (!catchable.GetBool("spawnDateYearly", true)) {
-							syear = (int)config.GetLong("startYear");
-							eyear = (int)config.GetLong("endYear");
+							syear = (int)catchable.GetLong("startYear");
+							eyear = (int)catchable.GetLong("endYear");
 						}
 						// An impossible date such as day 31 of month 2 makes the DateTime
 						// constructor throw here.
