@@ -671,7 +671,7 @@ namespace Dornenor.Gatherables
                 {
                     results.Clear();
                     Allocator.TileVector3IMap.Release(ref results);
-                    GameContext.GatheringDatabase.InitialiseCatchableState(location, facade.DayNightCycle().Day, false, spawnChance);
+                    GameContext.GatheringDatabase.InitialiseCatchableState(location, facade.DayNightCycle().Day, false, inVillage, inBuilding, biome, spawnChance, customBiome);
                     return;
                 }
 
