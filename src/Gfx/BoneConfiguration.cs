@@ -221,10 +221,9 @@ namespace Dornenor.Gfx
                 throw new ArgumentException();
             }
 
-            // Indexed by the rotation slot, while ResolveMatrix reads _boneIndex; the transform
-            // takes effect only where the two match.
-            data.MatrixTransform[_rotationIndex] = transform;
-            data.IdentityMatrixTransform[_rotationIndex] = false;
+            // Indexed by _boneIndex, the same slot that ResolveMatrix reads.
+            data.MatrixTransform[_boneIndex] = transform;
+            data.IdentityMatrixTransform[_boneIndex] = false;
         }
 
         public void ReadZBias(Blob config)
