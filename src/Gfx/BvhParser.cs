@@ -30,7 +30,7 @@ namespace Dornenor.Gfx {
 			// Reads straight from the stream's backing buffer from the current position; GetBuffer
 			// throws if the MemoryStream does not expose its buffer.
 			long start = input.Seek(0, SeekOrigin.Current);
-			long length = input.Length;
+			long length = input.Length - start;
 			fixed (byte* t = &input.GetBuffer()[start]) {
 				// Lines are trimmed, tabs become spaces and space runs collapse to one; blank
 				// lines and lines starting with ';' are dropped.
@@ -246,7 +246,7 @@ namespace Dornenor.Gfx {
 			}
 
 			// End sites carry no channels, so both slot indexes are -1.
-			return new BoneConfiguration(null, offset, -1, -1, boneIndex, RotationMode.XYZ, axisMode, zbias);
+			return new BoneConfiguration(null, offset, -1, -1, boneIndex++, RotationMode.XYZ, axisMode, zbias);
 		}
 	}
 }
