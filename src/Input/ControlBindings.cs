@@ -342,7 +342,7 @@ namespace Dornenor.Input {
 
             Blob interfaceBlob = data.FetchBlob("interface");
             foreach (KeyValuePair<InterfaceLogicalButton, string> pair in InterfaceLogicalButtonHelper.Mapping) {
-                List<InputMapping> mappings = this._customInterfaceLogicalMappings[pair.Key];
+                List<InputMapping> mappings = this._currentInterfaceLogicalMappings[pair.Key];
                 Blob buttonBlob = interfaceBlob.FetchBlob(pair.Value);
                 buttonBlob.SetString("translation", ClientContext.LanguageDatabase.GetTranslationString(InterfaceLogicalButtonHelper.GetTranslationKey(pair.Key)));
                 
