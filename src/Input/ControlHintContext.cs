@@ -35,6 +35,7 @@ namespace Dornenor.Input {
 				context = "";
 			}
 
+			blob.SetString("code", Code);
 			blob.SetBool("useTranslation", useTranslation);
 			blob.SetString("class", context);
 			blob.SetString("translation", Translation);
