@@ -127,7 +127,7 @@ namespace Dornenor.Input {
 			public static extern IntPtr CallWindowProcW(IntPtr lpPrevWndFunc, IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
 
 			[DllImport("user32.dll", SetLastError = true)]
-			public static extern int SetWindowLongPtr(IntPtr hWnd, int nIndex, IntPtr dwNewLong);
+			public static extern IntPtr SetWindowLongPtr(IntPtr hWnd, int nIndex, IntPtr dwNewLong);
 		}
 
 		public static bool IsInitialized() {
