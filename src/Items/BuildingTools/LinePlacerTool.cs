@@ -124,23 +124,23 @@ namespace Dornenor.Items.BuildingTools
 
         /// <summary>
         /// Samples the line at about one step per unit of length and rounds each sample to a tile.
-        /// For example, going from (0,0,0) to (3,0,0) gives a length of 4 and steps of 0.75, which
-        /// round to 0, 1, 2 and 2. The result can hold repeated positions.
+        /// For example, going from (0,0,0) to (3,0,0) gives a length of 3 and steps of 1, which
+        /// round to 0, 1, 2 and 3. The result can hold repeated positions.
         /// </summary>
         private Lyst<Vector3I> TraverseLineByInteger(Vector3I start, Vector3I end)
         {
             Lyst<Vector3I> list = new Lyst<Vector3I>();
 
             Vector3I delta = end - start;
-            // Adding 1 makes the sample count cover both end points.
-            double largest = Vector3F.Distance(end.ToVector3F(), start.ToVector3F()) + 1;
+            // Sampling from zero to the rounded-up length inclusive covers both end points.
+            double largest = Math.Max(Math.Ceiling(Vector3F.Distance(end.ToVector3F(), start.ToVector3F())), 1);
             Vector3D addition = new Vector3D((float)delta.X / largest, (float)delta.Y / largest, (float)delta.Z / largest);
 
             Vector3D position = start.ToVector3D();
 
             Vector3I pos = start;
 
-            for(int i = 0; i < largest; i++)
+            for(int i = 0; i <= largest; i++)
             {
                 position = start.ToVector3D() + (addition * i);
 
