@@ -56,10 +56,9 @@ namespace Dornenor.Items.Currency
 
 		public override ItemRenderer FetchRenderer() => _builder.Renderer;
 		/// <summary>
-		/// All coins count as the same item whatever their code, unlike the tools, which also
-		/// compare codes.
+		/// Coins count as the same item only when their codes match, like the tools.
 		/// </summary>
-		public override bool Same(Item item) => item is Coin;
+		public override bool Same(Item item) => item is Coin coin && coin.Configuration.Code == Configuration.Code;
 
 		public override bool OnInteract(
 			Entity entity,
