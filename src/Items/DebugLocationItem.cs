@@ -30,7 +30,7 @@ namespace Dornenor.Items
             // already has.
             if (_config == null)
             {
-                _config = new DebugLocationItemConfig(BlobResourceLoader.FetchBlob(GameContext.Resources, "dornenor/item/Export.config"));
+                _config = new DebugLocationItemConfig(BlobResourceLoader.FetchBlob(GameContext.Resources, "dornenor/item/DebugLocation.config"));
             }
 
             // A null configuration falls back to one built from the fixed config.
