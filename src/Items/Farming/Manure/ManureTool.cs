@@ -59,12 +59,15 @@ namespace Dornenor.Items.Farming.Manure {
 				PlantConfiguration.PlantGrowthStage wiltedStage = plantInfo.GetGrowthStage(tile);
 				string stetForRetro = wiltedStage.Code;
 				// Finds the healthy stage whose wilted form is the current stage; if none matches,
-				// the wilted stage's own code is the target.
+				// the plant is left as it is.
 				foreach (KeyValuePair<string, PlantConfiguration.PlantGrowthStage> aPair in plantInfo._stages) {
 					if (aPair.Value.Wilted == wiltedStage.Code) {
 						stetForRetro = aPair.Value.Code;
 						break;
 					}
+				}
+				if (stetForRetro == wiltedStage.Code) {
+					return false;
 				}
 
 				var isRetroToQuestStage = plantInfo.IsQuestPlantStage(tile);
@@ -76,7 +79,11 @@ namespace Dornenor.Items.Farming.Manure {
 					tile = plantInfo.MakeGrowTile(tile, GameContext.RandomSource);
 				}
 
-				// One manure is spent before the tile change is attempted, except in creative
+				if (!ChangeTile(location + Vector3I.Up, tile, facade, plantInfo.GatherableIsHarvestable, entity, TileAccessFlags.IgnoreEntities | TileAccessFlags.CheckTotemProtection | TileAccessFlags.NotifyPlayerOnTotemProtection)) {
+					return false;
+				}
+
+				// One manure is spent once the tile change has succeeded, except in creative
 				// mode.
 				if (!entity.PlayerEntityLogic.CreativeModeEnabled()) {
 					entity.Inventory.ConsumeItem(new ItemStack(this, 1), "");
@@ -84,7 +91,7 @@ namespace Dornenor.Items.Farming.Manure {
 							
 				GameContext.FarmingDatabase.RegisterOrDeregisterPlant(isRetroToQuestStage, tile, plantInfo, facade, location + Vector3I.Up);
 
-				return ChangeTile(location + Vector3I.Up, tile, facade, plantInfo.GatherableIsHarvestable, entity, TileAccessFlags.IgnoreEntities | TileAccessFlags.CheckTotemProtection | TileAccessFlags.NotifyPlayerOnTotemProtection);
+				return true;
 			}
 
 			return false;
