@@ -142,6 +142,7 @@ namespace Dornenor.Items.Farming.WateringCan {
                 {
                     var notification = GameContext.NotificationDatabase.CreateNotificationFromCode(notificationCode, entity.Step, NotificationParams.EmptyParams, false);
                     entity.PlayerEntityLogic.ShowNotification(notification);
+                    return;
                 }
 
                 // Tiles in the effect region around the looked-at anchor are each offered water.
