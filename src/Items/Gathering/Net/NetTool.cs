@@ -21,7 +21,7 @@ namespace Dornenor.Items.Gathering.Net
     {
         private readonly NetToolBuilder _builder;
         /// <summary>
-        /// Set by Hit and reused by Swing, Catch and PlacementTilePreview, so those only aim
+        /// Set by Hit and reused by Swing and Catch, so those only aim
         /// correctly after Hit has run for the current swing.
         /// </summary>
         private Vector3I _lookingAt;
@@ -159,9 +159,9 @@ namespace Dornenor.Items.Gathering.Net
         {
             if (!avatar.Controller.ControlState(ControlAxis.Main).Down) return false;
             if (!avatar.LookingAtTile(out var current, out var unused)) return false;
-            // The compound lookup starts from the cached _lookingAt, and current is overwritten
-            // with the resolved core.
-            if (!universe.FindReadCompoundTileCore(_lookingAt, TileAccessFlags.None, ChunkFetchKind.PlayerAction,
+            // The compound lookup starts from the tile currently looked at, and current is
+            // overwritten with the resolved core.
+            if (!universe.FindReadCompoundTileCore(current, TileAccessFlags.None, ChunkFetchKind.PlayerAction,
                 EntityId.NullEntityId, out current, out var tile)) return false;
             if (GameContext.GatheringDatabase.IsTileCatchable(tile))
             {
