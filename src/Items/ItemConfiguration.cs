@@ -427,8 +427,8 @@ namespace Dornenor.Items {
 
         public ItemConfiguration(MassReplacerItemConfig config) {
             Code = null;
-            // The kind given here is ExportItem's.
-            Kind = ExportItem.KindCode();
+            // The kind given here is MassReplacerItem's.
+            Kind = MassReplacerItem.KindCode();
             Categories = new HashSet<string> { "all", "item" };
             Searchable = false;
             Components = config.Components;
