@@ -46,13 +46,14 @@ namespace Dornenor.Items
         }
 
 		/// <summary>
-		/// Copies configuration and mail reference only; Reciever is not copied.
+		/// Copies configuration, mail reference and Reciever.
 		/// </summary>
 		protected override void AssignFrom(Item item)
 		{
 			var mailItem = (PhysicalMailItem)item;
 			Configuration = mailItem.Configuration;
 			Mail = mailItem.Mail;
+			Reciever = mailItem.Reciever;
 		}
 
 		public override bool PlacementTilePreview(AvatarController avatar, Entity entity, Universe universe, Vector3IMap<Tile> previews)
