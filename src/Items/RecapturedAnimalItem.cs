@@ -25,7 +25,7 @@ namespace Dornenor.Items {
 		}
 
 		/// <summary>
-		/// Used by Clone: it restores only the specification, so _status keeps its new default.
+		/// Used by Clone: it restores the specification and status from the stored blob.
 		/// </summary>
 		private RecapturedAnimalItem(RecapturedAnimalItem self, Blob blob) :
 			base(self._recapturedAnimalbuilder, blob) {
@@ -33,6 +33,7 @@ namespace Dornenor.Items {
 			Kind = KindCode();
 
 			_animal.Restore(blob.GetBlob("specification"));
+			_status.Restore(blob.GetBlob("stats"));
 		}
 
 		public FarmAnimalSpecification GetAnimalSpecification() {
@@ -81,9 +82,15 @@ namespace Dornenor.Items {
 
 		protected override void AssignFrom(Item item) {
 			var other = (RecapturedAnimalItem)item;
-			// Shares, not copies, the specification and status objects with the source item.
-			_animal = other._animal;
-			_status = other._status;
+			// Copies, not shares, the specification and status objects of the source item.
+			var copy = BlobAllocator.Blob(true);
+			other._animal.Store(copy.FetchBlob("specification"));
+			other._status.Store(copy.FetchBlob("stats"));
+			_animal = new FarmAnimalSpecification();
+			_status = new AnimalStatus();
+			_animal.Restore(copy.GetBlob("specification"));
+			_status.Restore(copy.GetBlob("stats"));
+			Blob.Deallocate(ref copy);
 			base.AssignFrom(item);
 		}
 
