@@ -254,7 +254,7 @@ namespace Dornenor.Items
                                 Tile = t.Value
                             });
                     }
-                    // The pooled map is released only on the success path.
+                    // The pooled map is released on both paths.
                     tilesToPlace.Clear();
                     Allocator.TileVector3IMap.Release(ref tilesToPlace);
                 }
@@ -271,6 +271,8 @@ namespace Dornenor.Items
                         Replace = false,
                         Tile = tile
                     });
+                    tilesToPlace.Clear();
+                    Allocator.TileVector3IMap.Release(ref tilesToPlace);
                 }
 
                 // The linger timer restarts every time the preview is refreshed.
