@@ -142,7 +142,7 @@ namespace Dornenor.Journal
                     this._persistenceBlob.FetchBlob("quests").SetLong("count", this._orderedQuests.Count);
                     this._storeRevision++;
                 }
-                entry.AddLine(lines.Count - 1, speaker);
+                entry.AddLine(lines.Count - 1, inDialogueWith);
                 entry.Store(this._persistenceBlob.FetchBlob("quests").FetchBlob(IntegerStrings.ToString(entry.OrderIndex)));
             }
         }
@@ -170,6 +170,7 @@ namespace Dornenor.Journal
         {
             this._dailies.Remove(code);
             this._persistenceBlob.FetchBlob("dailies").Delete(code);
+            this._dailyRevision++;
         }
 
         /// <summary>
@@ -296,6 +297,7 @@ namespace Dornenor.Journal
                 this._dailies.Remove(code);
                 this._persistenceBlob.FetchBlob("dailies").Delete(code);
             }
+            if (this._expiredQuestsForRemoval.Count > 0) this._dailyRevision++;
         }
 
         /// <summary>
@@ -320,8 +322,16 @@ namespace Dornenor.Journal
             {
                 blob.SetLong("dailyRevision", this._dailyRevision);
                 var dailyQuestsBlob = blob.FetchBlob("dailies");
-                // Entries are written by key only, and removed dailies are never deleted here, so
-                // they stay in this blob.
+                // Entries are written by key, and removed dailies are deleted from this blob.
+                var staleDailies = new List<string>();
+                foreach (var pair in dailyQuestsBlob.KeyValueIteratable)
+                {
+                    if (!this._dailies.ContainsKey(pair.Key)) staleDailies.Add(pair.Key);
+                }
+                foreach (var code in staleDailies)
+                {
+                    dailyQuestsBlob.Delete(code);
+                }
                 foreach (var pair in this._dailies)
                 {
                     pair.Value.Store(dailyQuestsBlob.FetchBlob(pair.Key));
