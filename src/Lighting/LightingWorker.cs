@@ -69,7 +69,7 @@ namespace Dornenor.Lighting
         {
             // At most one batch waits for the workers; while one is queued the pending batch keeps
             // its chunks and is retried later.
-            if (_pendingBatches.Count > 0)
+            if (_pendingBatches.Count > 0 || _pendingBatch == null)
             {
                 return;
             }
