@@ -154,9 +154,8 @@ namespace Dornenor.LivingWorld {
             entry = new MerchantEntry(tse.Entity.Id, merchantEntityId, sellBoxLocation, definition);
             _merchants[stallLocation] = entry;
 
-            // Writes into the child blob for this location. Because Store only sets keys that have
-            // values, a "merchantId" or "sellBoxLocation" left from an earlier registration
-            // survives when the new entry lacks them.
+            // Writes into the child blob for this location. Store clears a "merchantId" or
+            // "sellBoxLocation" left from an earlier registration when the new entry lacks them.
             var blob = _persistenceBlob.Get().FetchBlob(stallLocation.ToString());
             entry.Store(blob);
             _persistenceBlob.Flush();
@@ -231,7 +230,9 @@ namespace Dornenor.LivingWorld {
             public void Store(Blob blob) {
                 blob.SetLong("stallId", MerchantStallId.Id);
                 if(MerchantId.HasValue) blob.SetLong("merchantId", MerchantId.Value.Id);
+                else if(blob.Contains("merchantId")) blob.Delete("merchantId");
                 if(SellBoxLocation.HasValue) blob.FetchBlob("sellBoxLocation").SetVector3I(SellBoxLocation.Value);
+                else if(blob.Contains("sellBoxLocation")) blob.Delete("sellBoxLocation");
                 blob.SetString("merchantCode", Definition.Code);
             }
 
