@@ -471,7 +471,8 @@ namespace Dornenor.LivingWorld
 
             foreach (var order in shippingBox.OrderQueue)
             {
-                // Empty slots still hold a default ItemStack, so this reads Item on them as well.
+                // Empty slots (a PerItemValue of 0) may still hold a stack, so they are skipped.
+                if (order.IsNull()) continue;
                 if (order.ItemStack.Item.GetItemCode() == itemCode) return true;
             }
 
