@@ -87,7 +87,11 @@ namespace Dornenor.Lod {
 		public void Uncompress(byte[] compressedData, int offset, int length) {
 			lock (this) {
 				if (this.Drawable != null) {
-					VertexDrawable.Release(ref this.Drawable);
+					if (this.OldDrawable != null) {
+						VertexDrawable.Release(ref this.OldDrawable);
+					}
+					this.OldDrawable = this.Drawable;
+					this.Drawable = null;
 				}
 
 				if (length == 0) {
