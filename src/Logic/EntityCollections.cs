@@ -99,7 +99,7 @@ namespace Dornenor.Logic {
                 Blob itemBlob = itemsBlob.FetchBlob(IntegerStrings.ToString(i));
                 _collected[i].Store(itemBlob);
             }
-            _blob.SetLong("count", _collectedCount);
+            _blob.SetLong("count", _collected.Count);
             _blob.SetLong("version", Version);
         }
 
