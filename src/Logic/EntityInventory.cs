@@ -1206,9 +1206,22 @@ namespace Dornenor.Logic
             }
 
             // The previously worn piece goes into the source slot, replacing the stack there. A
-            // source stack with a count above 1 is overwritten by a single item.
+            // source stack with a count above 1 loses one item and the worn piece is given back.
+            if (stack.Count > 1 && !CanFitSomeOfStack(new ItemStack(old, 1)))
+            {
+                return false;
+            }
             old = _outfit.EquipClothingInSlot(slot, stack.SingularItem());
-            ReplaceItem(sourceInventorySlot, new ItemStack(old, 1));
+            if (stack.Count > 1)
+            {
+                _items.Slots[sourceInventorySlot.Wrap(0, _items.Slots.Length)].Count -= 1;
+                _items.NeedsStorage();
+                GiveItem(new ItemStack(old, 1));
+            }
+            else
+            {
+                ReplaceItem(sourceInventorySlot, new ItemStack(old, 1));
+            }
             return true;
         }
 
