@@ -272,8 +272,9 @@ namespace Dornenor.Logic {
 
 			ItemStack stack = GetItemStack(index);
 
-			// The quantity is not clamped to the stack count here; zero or negative drops nothing
+			// The quantity is clamped to the stack count; zero or negative drops nothing
 			// but still returns a stack of that size.
+			requestedQuantity = Math.Min(requestedQuantity, stack.Count);
 			if(requestedQuantity > 0) {
 				Slots[index.Wrap(0, Slots.Length)].Count -= requestedQuantity;
 				wasDropped = true;
