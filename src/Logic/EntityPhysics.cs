@@ -135,7 +135,7 @@ namespace Dornenor.Logic
                 var pc = Vector3I.QhFloor(Position);
                 if (_localChunks == null || !_localChunks[0].Contains(pc))
                 {
-                    if (_localChunks == null)
+                    if (_localChunks == null || _localChunks.Length != _localChunksTemplate.Length)
                     {
                         _localChunks = new ChunkKey[_localChunksTemplate.Length];
                     }
@@ -553,7 +553,7 @@ namespace Dornenor.Logic
 
         public void AddGroundFriction()
         {
-            if (_stuck || StandingPosition != null)
+            if (_stuck || StandingPosition == null)
             {
                 return;
             }
