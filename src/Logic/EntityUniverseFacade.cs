@@ -711,7 +711,10 @@ namespace Dornenor.Logic {
 						if(tile.Configuration.AttachToSide) {
 							Vector3I sideLocation = tile.Configuration.RotatePosition(tile, new Vector3I(0, 0, -1)) + tilePosition;
 							Tile side;
-							if(!ReadTile(sideLocation, TileAccessFlags.None, kind, entityId, out side)) return false;
+							if(!ReadTile(sideLocation, TileAccessFlags.None, kind, entityId, out side)) {
+								limbo = true;
+								return true;
+							}
 							offset += side.Configuration.SideOffset(tile);
 						}
 
@@ -741,7 +744,10 @@ namespace Dornenor.Logic {
 							if(!ReadTile(leftLocation, TileAccessFlags.None, kind, entityId, out left)
 							   || !ReadTile(rightLocation, TileAccessFlags.None, kind, entityId, out right)
 							   || !ReadTile(frontLocation, TileAccessFlags.None, kind, entityId, out front)
-							   || !ReadTile(backLocation, TileAccessFlags.None, kind, entityId, out back)) return false;
+							   || !ReadTile(backLocation, TileAccessFlags.None, kind, entityId, out back)) {
+								limbo = true;
+								return true;
+							}
 							offset += left.Configuration.SideOffset(Axis.NegativeX);
 							offset += right.Configuration.SideOffset(Axis.PositiveX);
 							offset += front.Configuration.SideOffset(Axis.NegativeZ);
@@ -1266,9 +1272,10 @@ namespace Dornenor.Logic {
 									// queued.
 									if(scaledBounds.BoxRayIntersection(localRay, true, out hitNormal)) { 
 										Shape scaledCrude;
-										if(dockSite.Config.Compact) scaledCrude = item.Item.Configuration.CrudeCollisionShape.Scale(Constants.CompactDrawableScalingFactor).Translate(localSpot);
-										else scaledCrude = item.Item.Configuration.CrudeCollisionShape.Translate(localSpot);
+										if(dockSite.Config.Compact) scaledCrude = item.Item.Configuration.CrudeCollisionShape.Scale(Constants.CompactDrawableScalingFactor);
+										else scaledCrude = item.Item.Configuration.CrudeCollisionShape;
 										scaledCrude = TileProcessLogic.RotateBoundingBox(scaledCrude, (float)dockSite.DockedItem.DockRotation.X);
+										scaledCrude = scaledCrude.Translate(localSpot);
 	
 										_collisionBoxesScratch.Add(new CBSEntry {DockSite = dockSite, Shape = scaledCrude});
 										pushDockCollision = true;
