@@ -167,7 +167,7 @@ namespace Dornenor.Logic {
                 var playerLogic = entityEntry.Value.PlayerEntityLogic;
                 playerLogic?.RequestFainted(true);
             }
-            if(!universe.DayNightCycle().IsBetween(Constants.FaintPhase, Constants.WakeUpTimePhaseFaint)) _advanceTimeFaint = true;
+            _advanceTimeFaint = !universe.DayNightCycle().IsBetween(Constants.FaintPhase, Constants.WakeUpTimePhaseFaint);
         }
 
         public void StartSleepTransition() {
