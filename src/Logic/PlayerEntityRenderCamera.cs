@@ -274,7 +274,7 @@ namespace Dornenor.Logic {
 			_entityPosition = entityPosition;
 
 			var viewHeadingInverse = Matrix4F.CreateRotationY(-heading.X);
-			var viewHeadingXInverse = Matrix4F.CreateRotationX((heading.Y));
+			var viewHeadingXInverse = Matrix4F.CreateRotationX(-(heading.Y));
 			Matrix4F headTransInverse;
 			Matrix4F.Multiply(ref viewHeadingXInverse, ref viewHeadingInverse, out headTransInverse);
 
