@@ -12,7 +12,7 @@ namespace Dornenor.Logic
 	public class PlayerReputation {
 		private Dictionary<string, int> _reputation;
 		private int _revision = -1;
-		private Dictionary<string, ReputationLevel> _levels = null;
+		private Dictionary<string, ReputationLevel> _levels = new Dictionary<string, ReputationLevel>();
 		private readonly List<string> _availableRoomies = null;
 
 		public PlayerReputation() {
@@ -106,9 +106,10 @@ namespace Dornenor.Logic
 
 		public void InnerRestore(Blob blob) {
 			foreach(KeyValuePair<string, BlobEntry> pair in blob.KeyValueIteratable) {
-				// Nested blobs such as availableRoomies are skipped; every other entry is read as
-				// a villager's reputation.
+				// Nested blobs such as availableRoomies and the revision entry are skipped; every
+				// other entry is read as a villager's reputation.
 				if(pair.Value.Kind == BlobEntryKind.Blob || pair.Value.Kind == BlobEntryKind.BlobArray) continue;
+				if(pair.Key == "revision") continue;
 				_reputation[pair.Key] = (int)pair.Value.GetLong();
 			}
 
@@ -128,8 +129,7 @@ namespace Dornenor.Logic
 
 		public string GetReputationIcon(string npc) {
 			ReputationLevel level;
-			// Unknown villagers get the level for reputation 0, cached for later calls; _levels is
-			// only created by Restore.
+			// Unknown villagers get the level for reputation 0, cached for later calls.
 			if(!_levels.TryGetValue(npc, out level))
 			{
 				level = GameContext.ReputationDatabase.GetCurrentReputationLevel(0);
