@@ -1515,8 +1515,10 @@ namespace Dornenor.Logic {
 			// first so its fillers do not remain.
 			if (!tile.Configuration.CompoundComponent) {
 				Tile original;
-				if (!ReadTile(location, accessFlags, kind, entityId, out original))
+				if (!ReadTile(location, accessFlags, kind, entityId, out original)) {
 					Logger.WriteLine("Failed to fetch original tile: " + location);
+					return;
+				}
 
 				if (original.Configuration.Unbreakable && !accessFlags.HasFlag(TileAccessFlags.OverrideUnbreakable)) {
 					Logger.WriteLine("Failed to remove unbreakable tile at: " + location + " of type: " + original.Configuration.Code);
