@@ -52,12 +52,14 @@ namespace Dornenor.Logic {
 					}
 					// Built per viewport, so the last viewport's packet is the one other viewports
 					// get unless rebuilt.
+					if(update != null) update.Recycle();
 					update = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.WeatherUpdate, null, packetBlob, false);
 				}
 				WeatherViewState state = viewport.GetComponents().Fetch<WeatherViewState>();
 				// A new viewport always receives a full packet, whether or not anything changed.
 				if(!state.Initialized) {
-					if(initial == null) initial = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.WeatherUpdate, null, packetBlob, true);
+					if(initial != null) initial.Recycle();
+					initial = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.WeatherUpdate, null, packetBlob, true);
 					viewport.SendPacket(initial.Clone());
 					state.Initialized = true;
 				}
