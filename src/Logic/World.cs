@@ -352,6 +352,8 @@ namespace Dornenor.Logic {
 
 				}
 
+			} else {
+				Chunk.Release(ref chunk);
 			}
 			return true;
 		}
