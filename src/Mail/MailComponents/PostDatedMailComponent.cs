@@ -3,7 +3,8 @@ using Plukit.Base;
 
 namespace Dornenor.Mail.MailComponents {
     /// <summary>
-    /// Date window for post-dated mail. Yearly repeats use the current year for both ends.
+    /// Date window for post-dated mail. Yearly repeats use the current year, moving one end by a
+    /// year when the window spans the turn of the year.
     /// </summary>
     public sealed class PostDatedMailComponent {
         public bool RepeatYearly { get; private set; }
@@ -25,8 +26,8 @@ namespace Dornenor.Mail.MailComponents {
 
             var startDay = (int)config.GetLong("startDay");
             var startMonth = (int)config.GetLong("startMonth");
-            // When computed in late December, a yearly window like 20 Dec to 5 Jan gets an end
-            // date earlier than its start, because both ends use the same year.
+            // A yearly window like 20 Dec to 5 Jan spans the turn of the year, so one end is
+            // moved by a year below.
             var startYear = DateTime.Now.Year;
             var endDay = (int)config.GetLong("endDay");
             var endMonth = (int)config.GetLong("endMonth");
@@ -35,6 +36,13 @@ namespace Dornenor.Mail.MailComponents {
             if (!RepeatYearly) {
                 startYear = (int)config.GetLong("startYear");
                 endYear = (int)config.GetLong("endYear");
+            } else if (endMonth < startMonth || (endMonth == startMonth && endDay < startDay)) {
+                var now = DateTime.Now;
+                if (now.Month < endMonth || (now.Month == endMonth && now.Day <= endDay)) {
+                    startYear--;
+                } else {
+                    endYear++;
+                }
             }
 
             // The DateTime constructor throws for an invalid day, such as 29 February in a
