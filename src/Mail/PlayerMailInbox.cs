@@ -287,12 +287,12 @@ namespace Dornenor.Mail {
             NeedsStore = true;
         }
         /// <summary>
-        /// Returns the read state of the first matching mail, not just whether it exists.
+        /// Returns whether a matching mail exists, read or not.
         /// </summary>
         public bool HasMail(MailItem mail) {
             foreach (var m in _mailItems) {
                 if (m.Same(mail)) {
-                    return m.Read;
+                    return true;
                 }
             }
             return false;
