@@ -187,7 +187,7 @@ namespace Dornenor.Modding {
 		public int CompareTo(PatchDefinition other) {
 			if(other == null) return 1;
 			var c = other.Priority.CompareTo(Priority);
-			return c == 0 ? string.Compare(FilePath, other.FilePath, StringComparison.InvariantCulture) : -c;
+			return c == 0 ? string.Compare(FilePath, other.FilePath, StringComparison.InvariantCulture) : c;
 		}
 
 		public void Dispose() {
