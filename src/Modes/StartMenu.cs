@@ -1207,7 +1207,7 @@ namespace Dornenor.Modes {
             Blob.Deallocate(ref blob);
 
             string error;
-            if (!CheckStorageName(name, out error)) {
+            if (!CheckStorageName(name.Replace(' ', '_'), out error)) {
                 _surface.CallFunction("showSinglePlayerError", error);
                 return;
             }
