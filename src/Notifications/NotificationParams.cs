@@ -297,8 +297,11 @@ namespace Dornenor.Notifications {
 							_args[i] = StrOrTra[i];
 							break;
 						case ParamType.Item:
-							// Items are shown by their item code, not by a translated name.
-							_args[i] = Items[i].GetItemCode();
+							// Items are shown by their translated name, or by their item code when no
+							// language database is present.
+							_args[i] = ClientContext.LanguageDatabase != null
+								? Items[i].GetItemTranslation(ClientContext.LanguageDatabase)
+								: Items[i].GetItemCode();
 							break;
 						default:
 							throw new ArgumentOutOfRangeException();
