@@ -1,6 +1,6 @@
 // Stand-in for Steamworks.NET's enums (Steamworks namespace) that the game reads: result codes,
-// peer-to-peer send modes and errors, lobby types and the Workshop item enums. Values follow the
-// Steam API, so names printed from raw values match what Steam reports.
+// lobby entry responses, peer-to-peer send modes and errors, lobby types and the Workshop item
+// enums. Values follow the Steam API, so names printed from raw values match what Steam reports.
 using System;
 
 namespace Steamworks {
@@ -13,6 +13,10 @@ namespace Steamworks {
 		k_EResultDuplicateRequest = 29,
 		k_EResultIOFailure = 37,
 		k_EResultServiceReadOnly = 44,
+	}
+
+	public enum EChatRoomEnterResponse {
+		k_EChatRoomEnterResponseSuccess = 1,
 	}
 
 	public enum EP2PSend {

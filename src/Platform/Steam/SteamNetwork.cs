@@ -201,11 +201,15 @@ namespace Dornenor.Platform.Steam {
                 // session exists.
                 while (SteamNetworking.IsP2PPacketAvailable(out packetSizeUInt, 0)) {
                     int packetSize = (int)packetSizeUInt;
-                    // Packets larger than the fixed 4096-byte buffer are rejected outright rather
-                    // than truncated. A negative value can only come from a uint above
-                    // int.MaxValue wrapping in the cast.
+                    // Packets larger than the fixed 4096-byte buffer are read off the queue and
+                    // dropped rather than used truncated. A negative value can only come from a
+                    // uint above int.MaxValue wrapping in the cast.
                     if (packetSize < 0 || packetSize > _receiveBuffer.Length) {
-                        throw new Exception("Packed size unsupported:" + packetSizeUInt);
+                        uint droppedSize;
+                        CSteamID droppedId;
+                        SteamNetworking.ReadP2PPacket(_receiveBuffer, (uint)_receiveBuffer.Length, out droppedSize, out droppedId, 0);
+                        Logger.WriteLine("Packed size unsupported:" + packetSizeUInt);
+                        continue;
                     }
 
                     uint receivedSize;
@@ -373,6 +377,10 @@ namespace Dornenor.Platform.Steam {
 
         private void OnLobbyEnter(LobbyEnter_t param, bool biofailure) {
             Console.WriteLine("OnLobbyEnter: (" + biofailure + ")" + param.m_EChatRoomEnterResponse + ":" + param.m_bLocked + ":" + param.m_rgfChatPermissions + ":" + param.m_ulSteamIDLobby);
+
+            if (biofailure || param.m_EChatRoomEnterResponse != (uint)EChatRoomEnterResponse.k_EChatRoomEnterResponseSuccess) {
+                return;
+            }
 
             _lobbyId = (CSteamID)param.m_ulSteamIDLobby;
 
