@@ -21,8 +21,8 @@ namespace Dornenor.Player
         public void ApplyShoulderFactorFactor(float zoomFactor)
         {
             // Each step moves the factor by a tenth of zoomFactor. For example, a factor of 0.5
-            // with zoomFactor 2 gives (5 + 2) / 10 = 0.7. The result is kept within 0 to 100.
-            ShoulderFactor = ((ShoulderFactor * 10f + zoomFactor) / 10f).Clamp(0f, 100f);
+            // with zoomFactor 2 gives (5 + 2) / 10 = 0.7. The result is kept within 0 to 1.
+            ShoulderFactor = ((ShoulderFactor * 10f + zoomFactor) / 10f).Clamp(0f, 1f);
         }
 
         public void ApplyShoulderHeight(float value)
