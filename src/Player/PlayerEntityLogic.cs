@@ -1016,6 +1016,7 @@ namespace Dornenor.Player
 					}
 					else
 					{
+						_swimming = false;
 						avatarController.Physics.StandingResistance = Constants.PlayerStandingResistance;
 						_lastIntentVelocityMultiplier = Constants.PlayerVelocity;
 						if (!_lastSwimmingStep.IsNull()) _lastSwimmingStep = Timestep.Null;
@@ -2580,7 +2581,6 @@ namespace Dornenor.Player
 				_entity.Inventory.ResetMoney(num);
 			else
 				_entity.Inventory.ResetMoney();
-			_entity.Inventory.ResetMoney();
 			_entity.Inventory.SetInitialOutfit(GameContext.CharacterDesignDatabase.RandomOutfit(true));
 			if (_entity.Logic.CanChangeActiveItem()) _entity.Inventory.SetActiveIndex(0);
 		}
