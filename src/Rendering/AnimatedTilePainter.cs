@@ -103,9 +103,9 @@ namespace Dornenor.Rendering
 
 				if(_emoteCycle > 1.0f)
 				{
-					// A sticky emote holds its last frame through a second full cycle. After that
-					// it restarts or moves to the next emote.
-					if(_activeEmote.Sticky && _emoteCycle < 2.0f)
+					// A sticky emote holds its last frame. Any other emote restarts or moves to
+					// the next emote.
+					if(_activeEmote.Sticky)
 					{
 						_emoteCycle = 1.0f;
 					}
