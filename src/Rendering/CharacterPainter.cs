@@ -646,7 +646,6 @@ namespace Dornenor.Rendering {
                     layer.Value.Render(graphics, ref invertedBoneTransform);
                     graphics.SetShaderValue("xZBias", 0.0f);
                     graphics.SetShaderValue("xAmbientColor", amb);
-                    layer.Value.Render(graphics, ref matrix);
                     continue;
                 }
 
