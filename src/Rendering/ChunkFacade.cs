@@ -105,10 +105,12 @@ namespace Dornenor.Rendering {
                 if(!key.Contains(core))
                     key = new ChunkKey(core);
                 if(_chunkCache.Key != key) {
-                    if(!_chunks.TryGetValue(key, out _chunkCache)) {
+                    Chunk found;
+                    if(!_chunks.TryGetValue(key, out found)) {
                         tile = default(Tile);
                         return false;
                     }
+                    _chunkCache = found;
                 }
 
                 ChunkTile t = _chunkCache.ReadTile(core);
