@@ -49,11 +49,6 @@ namespace Dornenor.Rendering {
 			// slotCounter, not the item index i.
 			var slotCounter = 0;
 			for (var i = 0; i < items.Length; i++) {
-				// Visibility is still checked against the raw item index i.
-				if (!mailboxController.IsVisibleSlot(i)) {
-					continue;
-				}
-
 				var stack = items[i];
 				if (stack.IsNull()) {
 					continue;
@@ -65,6 +60,12 @@ namespace Dornenor.Rendering {
 
 				var count = stack.Count;
 				if (count == 0) {
+					continue;
+				}
+
+				// Visibility is checked against the packed slot number.
+				if (!mailboxController.IsVisibleSlot(slotCounter)) {
+					slotCounter++;
 					continue;
 				}
 
