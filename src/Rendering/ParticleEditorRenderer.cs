@@ -61,8 +61,9 @@ namespace Dornenor.Rendering
                     _snapped = false;
                 }
             }
-            else if (!_snapped)
+            else
             {
+                _snapped = false;
                 _position = avatar.Physics.Position + UnsnappedOffset;
             }
 
