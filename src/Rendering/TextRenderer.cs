@@ -47,16 +47,16 @@ namespace Dornenor.Rendering {
 				IntegerDrawCall call = _drawCalls.Dequeue();
 				int num = call.Num;
 				int index = 0;
-				// Takes digits least significant first; 305 fills 5,0,3. Zero yields no digits and
-				// draws nothing, and a negative number gives negative remainders, which are not
+				// Takes digits least significant first; 305 fills 5,0,3. Zero yields the single digit
+				// 0, and a negative number gives negative remainders, which are not
 				// valid region indexes.
-				while (num != 0) {
+				do {
 					_intCache[index++] = num % RegionCount;
 					num /= RegionCount;
 					if (_intCache.Length == index) {
 						break;
 					}
-				}
+				} while (num != 0);
 				int offset = 0;
 
 				// Walks the digits backwards so they are laid out left to right.
