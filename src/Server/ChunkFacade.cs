@@ -135,11 +135,11 @@ namespace Dornenor.Server {
         }
 
         /// <summary>
-        /// Needs a chunk already in the cache. After Cleanup or construction the cache is null, so
-        /// calling Read first throws.
+        /// Uses the cached chunk when it holds the position. After Cleanup or construction the
+        /// cache is null, so the readable chunk is fetched first.
         /// </summary>
         public ChunkTile Read(int x, int y, int z) {
-            if (!_chunkCache.Key.Contains(x, y, z)) {
+            if (_chunkCache == null || !_chunkCache.Key.Contains(x, y, z)) {
                 this.GetReadableChunk(new ChunkKey(x, y, z));
             }
             return _chunkCache.Read(x, y, z);
