@@ -25,8 +25,10 @@ namespace Dornenor.Sound {
             if (paused == false && time >= _nextPlayTrigger) {
                 var random = GameContext.RandomSource;
                 var count = _ambience.AmbienceTracks.Count;
-                // Next(0) returns 0, so a pack with no registered tracks throws on the indexer
-                // below.
+                // Next(0) returns 0, so a pack with no registered tracks has nothing to play.
+                if (count == 0) {
+                    return;
+                }
                 var index = random.Next(count);
 
                 var track = _ambience.AmbienceTracks[index];
