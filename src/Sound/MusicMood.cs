@@ -29,8 +29,8 @@ namespace Dornenor.Sound {
 		}
 
 		/// <summary>
-		/// The modifier rises with distance: 50 units gives 0.5, 100 gives 1.0, and beyond 100 it
-		/// drops to 0.
+		/// The modifier falls with distance: 0 units gives 1.0, 50 gives 0.5, and at 100 or beyond it
+		/// is 0.
 		/// </summary>
 		public void SetModifier(Vector3F target) {
 			var distance = Vector3F.Distance(Position, target);
@@ -38,7 +38,7 @@ namespace Dornenor.Sound {
 			if (distance > MaxRange) {
 				_intensityModifier = 0.0f;
 			} else {
-				_intensityModifier = distance / MaxRange;
+				_intensityModifier = 1.0f - distance / MaxRange;
 			}
 		}
 
