@@ -127,12 +127,14 @@ namespace Dornenor.Sound {
             if(_disposed) {
                 throw new ObjectDisposedException("SoundEmitter");
             }
-            // GetSoundDefinition picks a random variant, so when the code has several, only
-            // instances of the chosen variant are stopped.
-            var soundDefinition = GameContext.SoundDatabase.GetSoundDefinition(code);
+            // Instances of every variant of the code are stopped.
+            var soundDefinitions = GameContext.SoundDatabase.GetList(code);
             foreach(var instance in _soundInstances) {
-                if(ReferenceEquals(instance.SoundDefinition, soundDefinition)) {
-                    instance.Stop();
+                for(var i = 0; i < soundDefinitions.Count; i++) {
+                    if(ReferenceEquals(instance.SoundDefinition, soundDefinitions[i])) {
+                        instance.Stop();
+                        break;
+                    }
                 }
             }
         }
@@ -392,9 +394,11 @@ namespace Dornenor.Sound {
                         }
                         _emitCounter++;
                         _soundInstances.Enqueue(item);
+                    } else if(instState == SoundState.Paused) {
+                        // Paused instances are kept so ResumeAll can resume them.
+                        _soundInstances.Enqueue(item);
                     } else {
-                        // Instances that are stopped or paused are released. Paused ones are
-                        // dropped on the next update too.
+                        // Instances that are stopped are released.
                         item.Release();
                     }
                 }
