@@ -188,7 +188,7 @@ namespace Dornenor.Sound {
 							// pause.
 							if (_fadeInitiated) {
 								StartPlaylist(_fadeTo);
-							} else {
+							} else if (CurrentPlaylistSounds().Count > 0) {
 								if (!_musicPauseStarted) {
 									_musicPauseStarted = true;
 									_musicPauseTime = time.TotalGameTime;
