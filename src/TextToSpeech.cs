@@ -60,8 +60,7 @@ namespace Dornenor {
 		/// space sample. A run of the same letter adds at most two samples.
 		/// </summary>
 		public void Prepare(string text, Queue<SampleEntry> bits) {
-			// One object is reused for every entry, so all queued entries are the same instance
-			// and hold the last sample's values.
+			// SampleEntry is a struct, so each Enqueue stores a copy holding that sample's values.
 			SampleEntry ret = new SampleEntry();
 			Letter previousLetter = null;
 			int letterRepeat = 0;
@@ -98,7 +97,7 @@ namespace Dornenor {
 				letterRepeat++;
 
 				previousLetter = letter;
-				if(string.IsNullOrEmpty(last.File)) {
+				if(last == null || string.IsNullOrEmpty(last.File)) {
 					continue;
 				}
 				ret.Resource = last.File;
