@@ -48,10 +48,11 @@ namespace Dornenor.TileBlobStorage {
         }
 
         /// <summary>
-        /// Shifts each coordinate by 2^23 so negative values become non-negative. The bits above
-        /// the low 21 of each axis pick the file through highbits. The low 21 bits are interleaved
-        /// into the returned key within that file. For the origin, x = 2^23, so x &gt;&gt; 21 = 4
-        /// and highbits = 4, while all three low parts are 0.
+        /// Shifts each coordinate by 2^23 so negative values become non-negative. The bits of x
+        /// above its low 21 pick the file through highbits; y and z are shifted by 24, which
+        /// leaves 0 for every coordinate in range, and saved worlds name their files by this value.
+        /// The low 21 bits are interleaved into the returned key within that file. For the origin,
+        /// x = 2^23, so x &gt;&gt; 21 = 4 and highbits = 4, while all three low parts are 0.
         /// </summary>
         private static ulong Hash(Vector3I location, out ulong highbits) {
             ulong x = (ulong)(location.X + 8388608);
@@ -187,6 +188,8 @@ namespace Dornenor.TileBlobStorage {
                     lockTaken = false;
                     _lock.Enter(ref lockTaken);
                     if (_disposed) {
+                        _lock.Exit();
+                        db.Dispose();
                         throw new ObjectDisposedException("TileBlobDatabase");
                     }
 
