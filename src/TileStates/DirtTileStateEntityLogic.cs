@@ -86,7 +86,7 @@ namespace Dornenor.TileStates {
                 entity.Achievements.RegisterItemPlantProgress(tool);
                 ServerContext.Statistics.UpdateStatistic(tool, Statistic.SeedsPlanted, 1);
                 var playerEntityLogic = entity.PlayerEntityLogic;
-                if (!playerEntityLogic.CreativeModeEnabled()) {
+                if (playerEntityLogic == null || !playerEntityLogic.CreativeModeEnabled()) {
                     entity.Inventory.ConsumeItem(new ItemStack(tool, 1), "");
                 }
                 return true;
