@@ -233,9 +233,11 @@ namespace Dornenor.TileStates.Docks {
         public virtual bool TryDock(Entity entity, EntityUniverseFacade facade, ItemStack stack,uint rotation) {
             if (_disposed)
                 throw new ObjectDisposedException("DockSite");
-            if (CanDock(stack) <= 0) {
+            var amount = CanDock(stack);
+            if (amount <= 0) {
                 return false;
             }
+            stack = new ItemStack(stack.Item, amount);
 
             var entry = FindEntry(stack.Item);
 

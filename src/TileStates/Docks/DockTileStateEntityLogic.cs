@@ -471,11 +471,13 @@ namespace Dornenor.TileStates.Docks {
 											int reagentIndex = 0;
 											foreach (ItemStack foundReagent in foundReagents) {
 												// Reagents go to craft docks in recipe order, one
-												// per dock. An item leaves the inventory only when
-												// its dock took it; with more reagents than craft
-												// docks the index runs past the list.
-												if (_craftDocks[reagentIndex++].TryDock(user, facade, foundReagent, logic.TilePlacementRotation())) {
-													logic.Inventory().RemoveItem(foundReagent);
+												// per dock. Only the count its dock took leaves the
+												// inventory; with more reagents than craft docks
+												// the index runs past the list.
+												DockSite craftDock = _craftDocks[reagentIndex++];
+												int dockCount = craftDock.CanDock(foundReagent);
+												if (craftDock.TryDock(user, facade, foundReagent, logic.TilePlacementRotation())) {
+													logic.Inventory().RemoveItem(new ItemStack(foundReagent.Item, dockCount));
 												}
 											}
 										}
