@@ -1444,7 +1444,9 @@ namespace Dornenor.TileStates.Docks {
 			while (true) {
 				craftNum++;
 				int gap = 0;
+				bool anyReagent = false;
 				foreach (ReactionItemEntry reagentSpec in reaction.Reagents) {
+					anyReagent = true;
 					ContainsItemMatchingSpecification(reagentSpec.ItemBlob, out dockedItemEntry);
 					// Relies on the reaction having already passed CheckValidReaction, since
 					// _allDockedItems must hold every reagent for this lookup.
@@ -1457,6 +1459,9 @@ namespace Dornenor.TileStates.Docks {
 					} else {
 						gap += dif;
 					}
+				}
+				if (!anyReagent) {
+					return gap;
 				}
 				biggest_gap = gap;
 			}
