@@ -193,7 +193,9 @@ namespace Dornenor.TileStates.Docks
 			// found here is never -1.
 			int index = this._soldItems.FindIndex(x => x.Item.Same(stack.Item));
 			// Selling more than the ledger holds removes the entry entirely. The payment below
-			// still uses the full count of the stack.
+			// uses only the count that the ledger holds.
+			int soldCount = Math.Min(stack.Count, this._soldItems[index].Count);
+			ItemStack soldStack = new ItemStack(stack.Item, soldCount);
 			int remaining = this._soldItems[index].Count - stack.Count;
 			if (remaining <= 0)
 			{
@@ -206,11 +208,11 @@ namespace Dornenor.TileStates.Docks
 			_soldItemsNeedsStore = true;
 			// The refund is the current buy price for this player, not the price that was
 			// originally paid.
-			int money = facade.GetItemStackBuyPrice(entity.PlayerEntityLogic, stack);
+			int money = facade.GetItemStackBuyPrice(entity.PlayerEntityLogic, soldStack);
 			entity.Inventory.AdjustMoney(money, false);
 			Notification notification = GameContext.NotificationDatabase.CreateNotificationFromCode("dornenor.notifications.merchant.received", entity.Step, NotificationParams.CreateFromInt(money));
 			entity.PlayerEntityLogic.ShowNotification(notification);
-			facade.RegisterItemSale(stack);
+			facade.RegisterItemSale(soldStack);
 			return true;
 		}
 
@@ -245,7 +247,7 @@ namespace Dornenor.TileStates.Docks
 				return 0;
 			}
 			// Selling back is only possible while the same item is on display at this site.
-			if (!this.DockedItem.Stack.Item.Same(stack.Item))
+			if (this.DockedItem.Stack.IsNull() || !this.DockedItem.Stack.Item.Same(stack.Item))
 			{
 				return 0;
 			}
@@ -336,7 +338,7 @@ namespace Dornenor.TileStates.Docks
 			}
 			if (quantity == -1)
 			{
-				long fullQuantity = (long)this.DockedItem.Stack.Count * mult;
+				long fullQuantity = this.DockedItem.Stack.Count;
 				if (fullQuantity > int.MaxValue)
 				{
 					return false;
@@ -369,9 +371,8 @@ namespace Dornenor.TileStates.Docks
 				}
 				else
 				{
-					// With no starbit price, one starbit is charged per multiple, regardless of
-					// the quantity.
-					buyPrice = mult;
+					// With no starbit price, one starbit is charged per item.
+					buyPrice = (int)totalCount;
 				}
 
 				if (!playerEntity.Inventory.CanAffordStarbits(buyPrice))
