@@ -349,6 +349,7 @@ namespace Dornenor.TileStates
         // This is the number of items needed to reach capacity, rounded up. For example, a
         // capacity of 10 with 4 per item gives ceil(2.5) = 3 items.
         int val1 = (int) Math.Ceiling((double) ((float) this._feedAmount / (float) helperComponent.FeedAmount));
+        val1 = Extensions.Clamp(val1, 1, itemStack.Count);
         // The count is clamped between 1 and the stack size. In creative mode no items are taken
         // and only the discard progress is recorded.
         if (entity.PlayerEntityLogic == null || !entity.PlayerEntityLogic.CreativeModeEnabled())
