@@ -137,7 +137,7 @@ namespace Dornenor.TileStates {
 
                 if (!string.IsNullOrEmpty(launch.Config.LaunchEffect)) {
                     var effectblob = BlobAllocator.Blob(true);
-                    effectblob.FetchBlob("position").SetVector3D(launch.Config.LaunchEffectOffset);
+                    effectblob.FetchBlob("position").SetVector3D(_bottomOffset + launch.Config.LaunchEffectOffset);
 
                     Entity.Effects.Trigger(new Dornenor.Effects.EffectTrigger(launch.Config.LaunchEffect, effectblob));
                 }
@@ -301,13 +301,13 @@ namespace Dornenor.TileStates {
         }
 
         /// <summary>
-        /// Returns the named child blob; an existing entry that is itself of Blob kind is deleted
-        /// and fetched fresh, so stale launch entries do not survive.
+        /// Returns the named child blob; an existing entry that is not of Blob kind is deleted
+        /// and fetched fresh, so stale non-blob entries do not survive.
         /// </summary>
         private static Blob BackwardsCompatFetchBlob(Blob blob, string name) {
             BlobEntry entry;
             if (blob.KeyValueIteratable.TryGetValue(name, out entry)) {
-                if (entry.Kind != BlobEntryKind.Blob) {
+                if (entry.Kind == BlobEntryKind.Blob) {
                     return entry.Blob();
                 } else {
 
@@ -365,6 +365,7 @@ namespace Dornenor.TileStates {
                 // The key spelling must match the one in Restore, or saved timesteps will not be
                 // found.
                 blob.SetTimestep("launcTimestep", LaunchTimestep);
+                blob.SetBool("launched", Launched);
                 var cblob = blob.FetchBlob("config");
                 cblob.FetchBlob("itemBlob").MergeFrom(Config.ItemBlob);
                 cblob.SetDouble("countdownSeconds", Config.CountdownSeconds);
@@ -374,6 +375,7 @@ namespace Dornenor.TileStates {
 
             public LaunchData Restore(Blob blob) {
                 LaunchTimestep = blob.GetTimestep("launcTimestep", Timestep.Null);
+                Launched = blob.GetBool("launched", false);
                 var cblob = blob.GetBlob("config");
                 Config = new FireworksLauncherComponentBuilder.FireworkConfig {
                     ItemBlob = cblob.GetBlob("itemBlob").Clone(),
