@@ -121,6 +121,9 @@ namespace Dornenor.TileStates {
         public static bool TryMagicTeleport(WorldGenInfo info, Entity playerEntity, String offmapTemplate, bool setReturnLocation, string requiredGlobal, string[] setGlobal, bool[] setGlobalValue, bool allowOffmapUsage, StructureTemplate.Marker marker = StructureTemplate.Marker.DefaultSpawnOverride, String teleportEffect = DefaultTeleportEffect) {
             if (!PassesPreRequirements(requiredGlobal)) {
                 var playerLogic = playerEntity.PlayerEntityLogic;
+                if (playerLogic == null) {
+                    return false;
+                }
                 var notification = GameContext.NotificationDatabase.CreateNotificationFromCode("dornenor.notifications.CantUseTeleporter", playerEntity.Step, NotificationParams.CreateFromString(playerLogic.DisplayName()), false);
                 playerLogic.ShowNotification(notification);
                 return false;
