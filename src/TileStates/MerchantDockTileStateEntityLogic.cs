@@ -144,7 +144,7 @@ namespace Dornenor.TileStates {
 			foreach (var site in _dockSites) {
                 // Only empty sites take an item, and i counts them; this equals total only if
                 // every named-pool site was filled by AddToDock.
-                if (site.IsEmpty()) site.AddToDock(null, used[i++]);
+                if (site.IsEmpty() && i < used.Count) site.AddToDock(null, used[i++]);
             }
         }
 
