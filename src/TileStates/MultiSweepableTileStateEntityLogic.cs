@@ -240,7 +240,7 @@ namespace Dornenor.TileStates {
             this.Entity.Physics.Construct(arguments.FetchBlob("position").GetVector3D(),
                 arguments.FetchBlob("velocity").GetVector3D());
             this.Entity.Physics.MakePhysicsless();
-            this.Health = 0; 
+            this.Health = (int)arguments.GetLong("health", 0);
         }
 
         public Vector3D GetBottomCenter() {
@@ -269,7 +269,7 @@ namespace Dornenor.TileStates {
             constructData.SetLong("variant", this.Variant);
             constructData.FetchBlob("position").SetVector3D(this.Entity.Physics.Position);
             constructData.FetchBlob("velocity").SetVector3D(this.Entity.Physics.Velocity);
-            // Health is written into the construct data, but Construct resets Health to 0.
+            // Health is written into the construct data so Construct can read it back.
             constructData.SetLong("health", this.Health);
             data.SetBool("done",this._done);
         }
