@@ -117,7 +117,6 @@ namespace Dornenor.TileStates
 					icon.Render(graphics, ref iconmatrix);
 					graphics.SetShaderValue("xZBias", 0f);
 					graphics.SetShaderValue("xAmbientColor", shaderValueVector3F);
-					icon.Render(graphics, ref matrix);
 				}
 			}
 		}
