@@ -151,7 +151,7 @@ namespace Dornenor.TileStates
       if (data.Contains("ownerIsPlayer"))
         this._ownerIsPlayer = data.GetBool("ownerIsPlayer");
       else
-        this._ownerIsPlayer = !this._owner.IsNullOrEmpty() && ServerContext.VillagerDefinitionDatabase.TryGet(this._owner, out villagerDefinition);
+        this._ownerIsPlayer = !this._owner.IsNullOrEmpty() && !ServerContext.VillagerDefinitionDatabase.TryGet(this._owner, out villagerDefinition);
       if (data.Contains("specification"))
       {
         this._specification = new PetSpecification();
