@@ -176,8 +176,6 @@ namespace Dornenor.TileStates {
                 icon.Render(graphics, ref mm3);
                 graphics.SetShaderValue("xZBias", 0f);
                 graphics.SetShaderValue("xAmbientColor", ambientColor);
-
-                icon.Render(graphics, ref matrix);
             }
         }
 
