@@ -102,7 +102,6 @@ namespace Dornenor.TileStates
                 graphics.SetShaderValue("xZBias", 0f);
                 graphics.SetShaderValue("xAmbientColor", oldAmbient);
                 
-                drawable.Render(graphics, ref matrix);
             }
         }
         public override void StartEmote(Entity entity, Timestep renderTimestep, EmoteConfiguration emote) {
