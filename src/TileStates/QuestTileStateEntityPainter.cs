@@ -59,7 +59,6 @@ namespace Dornenor.TileStates {
                     icon.Render(graphics, ref newMatrix);
                     graphics.SetShaderValue("xZBias", 0f);
                     graphics.SetShaderValue("xAmbientColor", ambientColor);
-                    icon.Render(graphics, ref matrix);
                 }
             }
         }
