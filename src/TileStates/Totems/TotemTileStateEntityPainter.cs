@@ -120,7 +120,6 @@ namespace Dornenor.TileStates.Totems
 				icon.Render(graphics, ref matrix2);
 				graphics.SetShaderValue("xZBias", 0f);
 				graphics.SetShaderValue("xAmbientColor", ambientColor);
-				icon.Render(graphics, ref matrix);
 			}
 		}
 
