@@ -116,6 +116,7 @@ namespace Dornenor.Tiles
         [Conditional("TRACE")]
         public static void Stop(bool releaseBuffers = true)
         {
+            Flush(true);
             bool taken = false;
             _lock.Enter(ref taken);
             try
