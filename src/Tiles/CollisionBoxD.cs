@@ -146,8 +146,9 @@ namespace Dornenor.Tiles
             merge.Min = Vector3D.Min(Min, other.Min);
             merge.Max = Vector3D.Max(Max, other.Max);
 
-            // Counts the merged volume as zero if any extent is zero or negative.
-            var mergedVolume = ((merge.Max.X > merge.Min.X) && (merge.Max.Y > merge.Min.Y) && (merge.Max.Z > merge.Min.Z)) ? merge.Volume() : 0d;
+            // Counts the overlap volume as zero if any extent of the overlap is zero or negative.
+            CollisionBoxD overlap;
+            var mergedVolume = TryIntersect(other, out overlap) ? overlap.Volume() : 0d;
 
             return Abs(Volume() + other.Volume() - mergedVolume - merge.Volume()) < 0.001;
         }
