@@ -145,8 +145,9 @@ namespace Dornenor.Tiles
             merge.Min = Vector3F.Min(Min, other.Min);
             merge.Max = Vector3F.Max(Max, other.Max);
 
-            // Counts the merged volume as zero if any extent is zero or negative.
-            var mergedVolume = ((merge.Max.X > merge.Min.X) && (merge.Max.Y > merge.Min.Y) && (merge.Max.Z > merge.Min.Z)) ? merge.Volume() : 0d;
+            // Counts the overlap volume as zero if any extent is zero or negative.
+            var overlap = new CollisionBoxF { Min = Vector3F.Max(Min, other.Min), Max = Vector3F.Min(Max, other.Max) };
+            var mergedVolume = ((overlap.Max.X > overlap.Min.X) && (overlap.Max.Y > overlap.Min.Y) && (overlap.Max.Z > overlap.Min.Z)) ? overlap.Volume() : 0d;
 
             return Abs(Volume() + other.Volume() - mergedVolume - merge.Volume()) < 0.001;
         }
