@@ -353,19 +353,20 @@ namespace Dornenor.Tiles
 	            result.SetLong("iconVariant", IconVariant);
 
 	            result.SetBool("attachToBelow", AttachToBelow);
-	            result.SetBool("AttachToAbove", AttachToAbove);
+	            result.SetBool("attachToAbove", AttachToAbove);
 	            result.SetBool("attachToSide", AttachToSide);
 	            result.SetBool("wallPushOut", WallPushOut);
 	            result.SetBool("floats", Floats);
 	            result.SetBool("floatingAnchor", FloatingAnchor);
 	            result.SetBool("destructionLogicNoSupport", DestructionLogicNoSupport);
+	            result.SetBool("totemCeiling", TotemCeiling);
 
 	            result.SetDouble("light", Light);
 	            result.SetString("emissiveColor", EmissiveColor);
 	            result.SetString("kind", Kind);
 	            result.SetString("palette", Palette);
 	            result.SetLong("altsCount", AltsCount);
-	            result.SetBool("questTSEAppearsOnMap", QuestTSEAppearsOnMap);
+	            result.SetBool("questTseAppearsOnMap", QuestTSEAppearsOnMap);
 	            result.SetBool("orientationVariants", OrientationVariants);
 	            result.SetBool("randomizePosition", RandomizePosition);
 	            result.SetBool("randomizeVerticalPosition", RandomizeVerticalPosition);
@@ -377,7 +378,7 @@ namespace Dornenor.Tiles
 
 	            // The list is cleared before it is filled, so entries already in the blob are not
 	            // kept alongside these.
-	            var list = result.GetList("variantsRandomizeVerticalPosition");
+	            var list = result.FetchList("variantsRandomizeVerticalPosition");
 	            list.Clear();
 	            foreach(var entry in VariantsRandomizeVerticalPosition) {
 	                var listEntry = BlobAllocator.ListEntry();
@@ -400,7 +401,7 @@ namespace Dornenor.Tiles
 	            result.SetBool("canBreakDuringFestival", CanBreakDuringFestival);
 	            result.SetBool("canBeGifted", CanBeGifted);
 
-	            var categories = result.GetList("categories");
+	            var categories = result.FetchList("categories");
 	            foreach (var category in Categories) {
 	                var entry = BlobAllocator.ListEntry();
 	                entry.SetString(category);
@@ -700,17 +701,24 @@ namespace Dornenor.Tiles
 
 		        /// <summary>
 		        /// Sets the compound to a single cell and creates an empty category set, then
-		        /// copies each property's DefaultValue through Convert.ChangeType. A string default
+		        /// copies each property's DefaultValue through Convert.ChangeType, skipping empty
+		        /// defaults on non-string properties. A string default
 		        /// such as "1" is converted to the property's type that way.
 		        /// </summary>
 		        public void SetDefault()
 		        {
 		            CompoundSize = Vector3I.One;
 		            CompoundSpecification = new TileConfiguration.CompoundTileSpecification[1];
+		            CompoundStandinCodes = new[] {
+		                new Wrapper<string>("")
+		            };
+		            VariantsRandomizeVerticalPosition = new bool[0];
 		            Categories = new HashSet<string>();
 		            foreach(var property in TypeDescriptor.GetProperties(this).Cast<PropertyDescriptor>()) {
 		                foreach(var attrib in property.Attributes.Cast<Attribute>().Where(x=>x is DefaultValueAttribute).Cast<DefaultValueAttribute>())
 		                {
+		                    if ("".Equals(attrib.Value) && property.PropertyType != typeof(string))
+		                        continue;
 		                    property.SetValue(this, Convert.ChangeType(attrib.Value, property.PropertyType));
 		                }
 		            }
