@@ -747,12 +747,18 @@ namespace Dornenor.Tiles
 
                 if (colorFilter.Count > 0)
                 {
+                    var colorMissing = false;
                     foreach (var color in colorFilter)
                     {
                         if (!config.Categories.Contains(color, StringComparer.OrdinalIgnoreCase))
                         {
-                            continue;
+                            colorMissing = true;
+                            break;
                         }
+                    }
+                    if (colorMissing)
+                    {
+                        continue;
                     }
                 }
 
