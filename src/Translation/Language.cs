@@ -14,7 +14,7 @@ namespace Dornenor.Translation {
 		/// Matches placeholders like "{0abc-xyz}". The text after the dash is removed, leaving
 		/// "{0abc}".
 		/// </summary>
-		private readonly System.Text.RegularExpressions.Regex expandFields = new System.Text.RegularExpressions.Regex("{([0-9])(.*?)-(.*?)}");
+		private readonly System.Text.RegularExpressions.Regex expandFields = new System.Text.RegularExpressions.Regex("{([0-9])([^{}]*?)-([^{}]*?)}");
 		private readonly Lyst<System.Text.RegularExpressions.Regex> replaceChecker = new Lyst<System.Text.RegularExpressions.Regex>();
  
 		public LangFileParser() {
