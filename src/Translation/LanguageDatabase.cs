@@ -294,9 +294,9 @@ namespace Dornenor.Translation {
 				} else if (GetUserPreferredUILanguages(MUI_LANGUAGE_NAME, out languageCount, null, ref bufferSize)) {
 					buffer.EnsureCapacity((int)bufferSize);
 					if (GetUserPreferredUILanguages(MUI_LANGUAGE_NAME, out languageCount, buffer, ref bufferSize)) {
-						// The buffer holds null-separated names, which can leave empty entries. An
-						// empty entry matches any code, because IndexOf("") returns 0.
-						var userLanguagesFromWindows = buffer.ToString().Split('\0');
+						// The buffer holds null-separated names, which can leave empty entries. They
+						// are dropped, since an empty entry would match any code (IndexOf("") returns 0).
+						var userLanguagesFromWindows = buffer.ToString().Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
 						foreach (var lang in userLanguagesFromWindows) {
 							userPreferredLanguages.Add(lang);
 						}
