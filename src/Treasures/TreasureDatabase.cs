@@ -351,9 +351,9 @@ namespace Dornenor.Treasures {
                 double total = 0;
 
                 foreach (TreasureEntry entry in _entries) {
-                    // Entries that were not eligible this time still hold old biases and may be
-                    // picked when those are non-negative.
-                    if (entry.Bias < 0) {
+                    // Entries that were not eligible this time still hold old biases, so they are
+                    // skipped here as well.
+                    if (entry.Bias < 0 || !IsFishSpawnable(entry, season, phase, facade, catcher)) {
                         continue;
                     }
                     total += entry.Bias;
@@ -413,9 +413,13 @@ namespace Dornenor.Treasures {
                 for (var i = 0; i < count * 3; i++) {
                     double need = random.NextDouble(0, weight);
                     ItemStack stack = default(ItemStack);
+                    bool picked = false;
                     double total = 0;
 
                     foreach (var entry in _entries) {
+                        if (results.Contains(entry.ItemStacks.First())) {
+                            continue;
+                        }
                         total += entry.Weight;
 
                         // Gated entries that fail are skipped before the total is compared, but
@@ -440,10 +444,12 @@ namespace Dornenor.Treasures {
                         }
 
                         if (total >= need) {
-                            stack = entry.ItemStacks.First();
-                            if (!stack.Item.AvailableInSeason(seasonRestriction)) {
+                            var candidate = entry.ItemStacks.First();
+                            if (!candidate.Item.AvailableInSeason(seasonRestriction)) {
                                 continue;
                             }
+                            stack = candidate;
+                            picked = true;
 
                             // Shrinks the draw range once an entry is taken, leaving its share out
                             // of later draws.
@@ -452,7 +458,7 @@ namespace Dornenor.Treasures {
                         }
                     }
 
-                    if (!results.Contains(stack)) {
+                    if (picked && !results.Contains(stack)) {
                         results.Add(stack);
 
                         if (results.Count == count) {
@@ -510,6 +516,7 @@ namespace Dornenor.Treasures {
 
                     double need = random.NextDouble(0, totalBias);
                     ItemStack stack = default(ItemStack);
+                    bool picked = false;
                     double total = 0;
 
                     foreach (TreasureEntry entry in _entries) {
@@ -518,10 +525,12 @@ namespace Dornenor.Treasures {
                         }
                         total += entry.Bias;
                         if (total >= need) {
-                            stack = entry.ItemStacks.First();
-                            if (!stack.Item.AvailableInSeason(seasonRestriction)) {
+                            var candidate = entry.ItemStacks.First();
+                            if (!candidate.Item.AvailableInSeason(seasonRestriction)) {
                                 continue;
                             }
+                            stack = candidate;
+                            picked = true;
 
                             // Only the pick that is kept pays the bias penalty. Out-of-season hits
                             // leave their bias unchanged.
@@ -530,7 +539,7 @@ namespace Dornenor.Treasures {
                         }
                     }
 
-                    if (!results.Contains(stack)) {
+                    if (picked && !results.Contains(stack)) {
                         results.Add(stack);
 
                         if (results.Count == count) {
