@@ -102,7 +102,7 @@ namespace Dornenor.UserInterface {
 			if (actualMaximum == Vector2I.MaxValue) {
 				Upper = Vector2I.MaxValue;
 			} else {
-				Upper = actualPosition + actualMaximum;
+				Upper = new Vector2I(actualMaximum.X == int.MaxValue ? int.MaxValue : actualPosition.X + actualMaximum.X, actualMaximum.Y == int.MaxValue ? int.MaxValue : actualPosition.Y + actualMaximum.Y);
 			}
 
 			foreach (var part in Parts) {
