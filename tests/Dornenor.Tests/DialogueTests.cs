@@ -127,5 +127,18 @@ See you soon. #line:bye
             var unknown = Assert.ThrowsAny<Exception>(() => Build("title: Start\n---\n<<if $never>>\n<<danceWildly now>>\n<<endif>>\nBye. #line:bye\n===\n"));
             Assert.Contains("Custom Dialogue command does not exist: danceWildly", unknown.ToString());
         }
+
+        /// <summary>Validation lets writeDialogue journal to a quest the game knows, and rejects a quest code it does not know.</summary>
+        [Fact]
+        public void ValidationRejectsWritingDialogueToAnUnknownQuest() {
+            Directory.CreateDirectory(Path.Combine(_content, "dornenor/dialogue/test"));
+            File.WriteAllText(Path.Combine(_content, "dornenor/dialogue/test/harvest.quest"), "{ \"code\": \"test.quest.Harvest\" }");
+            GameContext.AssetBundleManager.Initialize(true);
+            GameContext.JournalQuestDatabase.Initialize();
+
+            Build("title: Start\n---\n<<writeDialogue on test.quest.Harvest>>\nBye. #line:bye\n===\n");
+            var unknown = Assert.ThrowsAny<Exception>(() => Build("title: Start\n---\n<<writeDialogue on test.quest.Nothing>>\nBye. #line:bye\n===\n"));
+            Assert.Contains("Unable to get the quest: test.quest.Nothing", unknown.ToString());
+        }
     }
 }
