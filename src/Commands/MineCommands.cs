@@ -34,14 +34,15 @@ namespace Dornenor.Commands
         }
 
         /// <summary>
-        /// bits[1] is read without a length check. The world is marked cheated even if the spawn
-        /// attempt fails.
+        /// The world is marked cheated even if the spawn attempt fails.
         /// </summary>
         public string Execute(string[] bits, Blob blob, ClientServerConnection connection, ICommandsApi api, out object[] responseParams)
         {
+            responseParams = new object[0];
+            if (bits.Length < 2)
+                return "commands.invalidArgs";
             ServerContext.VillageDirector.Village.TrySpawnTileInMine(bits[1]);
             api.Facade().SetCheated();
-            responseParams = new object[0];
             return "commands.success";
         }
     }
