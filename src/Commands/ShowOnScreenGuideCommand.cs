@@ -35,11 +35,13 @@ namespace Dornenor.Commands
         }
 
         /// <summary>
-        /// bits[1] is read before any length check, so the guide name must be supplied.
+        /// The guide name must be supplied.
         /// </summary>
         public string Execute(string[] bits, Blob blob, ClientServerConnection connection, ICommandsApi api, out object[] responseParams)
         {
             responseParams = new object[0];
+            if (bits.Length < 2)
+                return "commands.invalidArgs";
 
             // The guide name is checked before the player is looked up.
             if (GameContext.OnScreenGuidesDatabase.GetGuide(bits[1]) == null)
