@@ -76,6 +76,16 @@ namespace Dornenor.Tests {
             }
         }
 
+        /// <summary>/createMail for another player who is online puts the mail item in the caller's inventory.</summary>
+        [LiveFact]
+        public void MailItemForAnotherPlayerGoesToTheCaller() {
+            using (var client = JoinedClient.WithCheats())
+            using (var other = new JoinedClient(client, "Neighbour")) {
+                Assert.Equal("commands.mail.success", client.Command("/createMail Neighbour Hello Welcome")[0]);
+                client.Until(() => Holds(client, "dornenor.item.tool.Mail") == 1, "mail item");
+            }
+        }
+
         /// <summary>
         /// Dropping an item (the inventory screen's dropItem) is the first achievement event, which
         /// unlocks the starter achievement and tells the client; /forceAchievement knows the codes.
