@@ -354,10 +354,10 @@ namespace Dornenor.Farming
             {
                 plantTile = plant.MakeGrowTile(plantTile, GameContext.RandomSource);
             }
-            // Quest registration is updated before the tile change is applied, and the change
-            // itself can still fail.
+            // Quest registration is updated only once the tile change has succeeded.
+            if (!ChangeTile(above, plantTile, facade, plant.GatherableIsHarvestable, null, TileAccessFlags.IgnoreEntities, kind, entity.Id)) return false;
             RegisterOrDeregisterPlant(wasQuest, plantTile, plant, facade, above);
-            return ChangeTile(above, plantTile, facade, plant.GatherableIsHarvestable, null, TileAccessFlags.IgnoreEntities, kind, entity.Id);
+            return true;
         }
 
         public bool DailyVisit(Blob plantBlob, Vector3I plantLocation, Tile plantTile, Vector3I soilLocation, Tile soilTile, EntityUniverseFacade universe, bool weatherWatered, bool sprinklerWatered)
