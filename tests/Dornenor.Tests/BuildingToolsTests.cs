@@ -155,6 +155,23 @@ namespace Dornenor.Tests {
             Expect(ClayTile, dirt);
         }
 
+        /// <summary>Line placer, destructive: a straight line three tiles long reaches the second clicked block, a dirt block, and makes it clay too.</summary>
+        [LiveFact]
+        public void LinePlacerReachesTheEndBlock() {
+            var dx = Enumerable.Range(-9, 10).First(x => _c.Ground(x + 3, 7).Y == _c.Ground(x, 7).Y);
+            var start = Clay(dx, 7);
+            var end = Clay(dx + 3, 7, 1, Dirt);
+            Take("dornenor.item.tool.LinePlacer", "dornenor.item.tool.LinePlacer");
+            Settings("dornenor.effect.ShowLinePlacerSettings", "destructive", true, "supported", false);
+            try {
+                Use(start);
+                Use(end);
+                Expect(ClayTile, end);
+            } finally {
+                Settings("dornenor.effect.ShowLinePlacerSettings", "destructive", false, "supported", false);
+            }
+        }
+
         /// <summary>Face extruder: the clicked clay's face is pushed out one layer, not across a gap to the clay two tiles off; saved with gaps allowed, it is.</summary>
         [LiveFact]
         public void FaceExtruderCrossesGapsAfterSave() {
