@@ -184,6 +184,26 @@ namespace Dornenor.Tests {
             }
         }
 
+        /// <summary>A dog from the house its totem places wanders about: seen in WanderInRadius, it walks more than a tile before that behaviour ends.</summary>
+        [LiveFact]
+        public void PetWandersAroundItsHouse() {
+            using (var client = JoinedClient.WithCheats(JoinedClient.DryLand)) {
+                View(client);
+                Hold(client, "/spawnitem {\\\"kind\\\":\\\"dornenor.item.PetTotem\\\",\\\"tile\\\":\\\"dornenor.tile.pets.DogHouse\\\",\\\"petType\\\":\\\"dornenor.pet.Dog\\\"}", "dornenor.item.PetTotem");
+                client.Aim(client.Ground(3));
+                client.Idle();
+                client.Click(ControlAxis.Main);
+                var dog = Animals(client, "dornenor.pet.Dog")[0];
+                Vector3D? from = null;
+                client.Until(() => {
+                    if (Behaviour(client, dog) != "dornenor.petBehaviour.WanderInRadius") { from = null; return false; }
+                    var at = Position(client.Entities[dog]);
+                    if (from == null) from = at;
+                    return (at - from.Value).Length() > 1;
+                }, "the dog wandering");
+            }
+        }
+
         /// <summary>/teleport onto the ground at that column (its x and z).</summary>
         internal static void Teleport(JoinedClient client, Vector3I column) {
             var to = new Vector3I(column.X, client.Feet().Y + 3, column.Z);
