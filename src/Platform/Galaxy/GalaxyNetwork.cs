@@ -180,7 +180,10 @@ namespace Dornenor.Platform.Galaxy {
 
 					var size = (int)readSize;
 					if(size < 0 || size > _receiveBuffer.Length) {
-						throw new Exception("Packed size unsupported:" + readSize);
+						uint droppedSize = 0;
+						GalaxyInstance.Networking().ReadP2PPacket(_receiveBuffer, (uint)_receiveBuffer.Length, ref droppedSize, ref _recieveId);
+						Logger.WriteLine("Packed size unsupported:" + readSize);
+						continue;
 					}
 
 					uint receivedSize = 0;
