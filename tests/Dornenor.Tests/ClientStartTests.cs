@@ -31,6 +31,14 @@ namespace Dornenor.Tests {
             }
         }
 
+        /// <summary>A language line with a dash between two placeholders keeps both of them.</summary>
+        [Fact]
+        public void LanguageLineKeepsEveryPlaceholder() {
+            Dornenor.Collections.Pair<string, string> entry;
+            Assert.True(new Dornenor.Translation.LangFileParser().ParseLine("calendar.range=Day {0} - {1}", out entry));
+            Assert.Equal("Day {0} - {1}", entry.B);
+        }
+
         /// <summary>Started with no argument, the game loads the start menu and keeps running its loop.</summary>
         [Fact]
         public void ClientWithoutArgumentsReachesStartMenu() {

@@ -116,6 +116,16 @@ namespace Dornenor.Tests {
             }
         }
 
+        /// <summary>A model's collision boxes merge when the merge adds no volume: two unit boxes side by side make one 2x1x1 box.</summary>
+        [Fact]
+        public void SideBySideCollisionBoxesMerge() {
+            var left = new CollisionBoxF { Min = Vector3F.Zero, Max = Vector3F.One };
+            var right = new CollisionBoxF { Min = Vector3F.UnitX, Max = new Vector3F(2, 1, 1) };
+            CollisionBoxF merged;
+            Assert.True(left.TryMerge(right, out merged));
+            Assert.Equal(new Vector3F(2, 1, 1), merged.Max);
+        }
+
         /// <summary>The world folder rule: storage names that fail IsValidServername are refused and make no folder.</summary>
         [Fact]
         public void InvalidStorageNamesAreRefused() {
