@@ -169,5 +169,35 @@ namespace Dornenor.Tests {
             // The pushed stone may be taken up again as it passes the player: its largest move counts.
             Hold(broom, () => (moved = _client.Entities.ContainsKey(dropped) ? Math.Max(moved, (at() - before).Length()) : moved) > 0.5, "stone pushed");
         }
+
+        /// <summary>A dust pile swept once keeps its wear (health 1) when the world is started again.</summary>
+        [LiveFact]
+        public void SweptDustPileKeepsItsWearAcrossARestart() {
+            var storage = "Swept" + Programs.FreePort();
+            try {
+                Vector3I pile;
+                Func<JoinedClient, Blob> state = client => client.Entities.Values.FirstOrDefault(e => e.FetchBlob("logic").GetString("tile", "") == "dornenor.tile.weed.DustPile");
+                using (var client = new JoinedClient(JoinedClient.DryLand, storage)) {
+                    Assert.Equal("commands.enablecheats.success", client.Command("/enablecheats")[0]);
+                    pile = client.Place("dornenor.tile.weed.DustPile", client.Ground(-2, -1));
+                    Assert.Equal("commands.spawnItem.success", client.Command("/spawnitem dornenor.item.tool.Broom")[0]);
+                    client.Until(() => client.SlotOf("dornenor.item.tool.Broom") >= 0, "broom");
+                    client.Slot = client.SlotOf("dornenor.item.tool.Broom");
+                    client.Subscribe(pile, client.Feet());
+                    client.Aim(pile);
+                    client.Idle();
+                    client.Hold(ControlAxis.Main, () => state(client) != null && state(client).FetchBlob("logic").GetLong("health", 0) == 1, "first pass");
+                    client.Connection.Dispose();
+                    client.Server.WaitFor("Server stopped.", 60);
+                }
+                using (var client = new JoinedClient(JoinedClient.DryLand, storage)) {
+                    client.Subscribe(pile, client.Feet());
+                    client.Until(() => state(client) != null && state(client).FetchBlob("logic").Contains("health"), "the pile's entity");
+                    Assert.Equal(1, state(client).FetchBlob("logic").GetLong("health", 0));
+                }
+            } finally {
+                JoinedClient.DeleteWorld(storage);
+            }
+        }
     }
 }
