@@ -229,6 +229,45 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>
+        /// A daily quest completed by bringing the turnip leaves the client's journal with the next
+        /// night, when the player's dailies drop their completed quests.
+        /// </summary>
+        [LiveFact]
+        public void CompletedDailyQuestLeavesTheJournalTheNextDay() {
+            using (var client = new JoinedClient(JoinedClient.DryLand)) {
+                var villager = ArrivedVillager(client);
+                const string quest = "dornenor.dialogue.FarmFan.Quest.";
+                var nights = 0;
+                while (true) {
+                    Assert.True(++nights <= 6, "no quest after 6 nights");
+                    Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
+                    Pause(client, 1);
+                    Wake(client);
+                    var line = Talk(client);
+                    if (line == quest + "line:ask") break;
+                    Assert.Equal("dornenor.dialogue.FarmFan.Introduction.line:hello", line);
+                    Assert.Equal("dornenor.dialogue.FarmFan.Introduction.line:bye", Choose(client, villager, 1));
+                }
+                Func<PlayerJournalClient> journal = () => {
+                    var read = new PlayerJournalClient();
+                    read.Restore(client.Player.FetchBlob("logic").FetchBlob("journal"));
+                    return read;
+                };
+                Assert.Equal(quest + "line:accepted", Choose(client, villager, 0));
+                Assert.Equal("commands.spawnItem.success", client.Command("/spawnitem dornenor.item.crop.Turnip")[0]);
+                client.Until(() => client.SlotOf("dornenor.item.crop.Turnip") >= 0, "turnip");
+                Pause(client, 1.5);
+                Assert.Equal(quest + "line:done", Talk(client));
+                client.Until(() => journal().Dailies.Count == 1 && journal().Dailies[0].Complete, "daily quest complete");
+
+                Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
+                Pause(client, 1);
+                Wake(client);
+                client.Until(() => !journal().Dailies.Any(d => d.Complete), "the completed daily gone from the journal");
+            }
+        }
+
+        /// <summary>
         /// The lost-item quest: on a night that gives FarmFan this quest (its kind is drawn each night,
         /// and a given quest keeps FarmFan out of the next night's draw) the lost turnip is dropped at a
         /// village waypoint away from FarmFan. The player accepts the quest, goes to the turnip
