@@ -170,7 +170,7 @@ namespace Dornenor.Tests {
         /// turnip (/spawnitem) and talks again: completeQuest takes
         /// the turnip, marks the daily complete and drops the petals reward, which the player picks
         /// up (coins go to the player's petals). /completeQuest then completes a journal quest
-        /// credited to FarmFan.
+        /// credited to FarmFan. With the next night the completed daily leaves the journal.
         /// </summary>
         [LiveFact]
         public void QuestIsAcceptedAndCompletedByBringingTheTurnip() {
@@ -225,41 +225,8 @@ namespace Dornenor.Tests {
 
                 Assert.Equal("commands.completeQuest.success", client.Command("/completeQuest dornenor.quest.FarmFanTurnips FarmFan")[0]);
                 client.Until(() => journal().OrderedQuests.Any(q => q.QuestCode == "dornenor.quest.FarmFanTurnips.quest" && q.Complete), "journal quest complete");
-            }
-        }
 
-        /// <summary>
-        /// A daily quest completed by bringing the turnip leaves the client's journal with the next
-        /// night, when the player's dailies drop their completed quests.
-        /// </summary>
-        [LiveFact]
-        public void CompletedDailyQuestLeavesTheJournalTheNextDay() {
-            using (var client = new JoinedClient(JoinedClient.DryLand)) {
-                var villager = ArrivedVillager(client);
-                const string quest = "dornenor.dialogue.FarmFan.Quest.";
-                var nights = 0;
-                while (true) {
-                    Assert.True(++nights <= 6, "no quest after 6 nights");
-                    Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
-                    Pause(client, 1);
-                    Wake(client);
-                    var line = Talk(client);
-                    if (line == quest + "line:ask") break;
-                    Assert.Equal("dornenor.dialogue.FarmFan.Introduction.line:hello", line);
-                    Assert.Equal("dornenor.dialogue.FarmFan.Introduction.line:bye", Choose(client, villager, 1));
-                }
-                Func<PlayerJournalClient> journal = () => {
-                    var read = new PlayerJournalClient();
-                    read.Restore(client.Player.FetchBlob("logic").FetchBlob("journal"));
-                    return read;
-                };
-                Assert.Equal(quest + "line:accepted", Choose(client, villager, 0));
-                Assert.Equal("commands.spawnItem.success", client.Command("/spawnitem dornenor.item.crop.Turnip")[0]);
-                client.Until(() => client.SlotOf("dornenor.item.crop.Turnip") >= 0, "turnip");
-                Pause(client, 1.5);
-                Assert.Equal(quest + "line:done", Talk(client));
-                client.Until(() => journal().Dailies.Count == 1 && journal().Dailies[0].Complete, "daily quest complete");
-
+                // With the next night the player's dailies drop their completed quest.
                 Assert.Equal("commands.advanceTime.success", client.Command("/advanceTime 24")[0]);
                 Pause(client, 1);
                 Wake(client);
