@@ -499,7 +499,8 @@ namespace Dornenor.Voxel {
 					}
 				}
 				stream.Position = initialPos;
-
+			}
+			foreach (var stream in streams) {
 				Vector3I addedOffset = min * -1;
 				Vector3I boundingBox = max + addedOffset;
 
