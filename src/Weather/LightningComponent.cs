@@ -167,7 +167,7 @@ public sealed class LightningComponent : IWeatherComponent, IDisposable
         {
             var normalized = NextDirection(random);
             // Place it slightly in the distance.
-            _strikeDirection = new Vector3D(normalized.X, 0, normalized.Y) * (2.0f + ((distance - _strikeDistance) / _strikeDistanceSpread) * FarDistanceSounds);
+            _strikeDirection = new Vector3D(normalized.X, 0, normalized.Y) * (MinDistanceSounds + (_strikeDistanceSpread > 0f ? (distance - _minStrikeDistance) / _strikeDistanceSpread : 0f) * FarDistanceSounds);
         }
         var clip = GameContext.RandomSource.Pick(clips);
         if (_lightningEmitter.IsEmitting)
