@@ -82,8 +82,8 @@ namespace Dornenor.WorldGen.Biomes
 		private readonly WeightedPool<TileConfigAlt> _meadowFlowers;
 
 		/// <summary>
-		/// One slot per tile in an 8x8x8 chunk, so 512 indices. PlaceGatherables shuffles this
-		/// array in place, so it is shared mutable state across calls.
+		/// One slot per tile in an 8x8x8 chunk, so 512 indices. PlaceGatherables shuffles a copy
+		/// of this array, so its order stays the same across calls.
 		/// </summary>
 		private readonly int[] _chunkLocationIndices = new int[(8 * 8) * 8];
 
@@ -741,11 +741,12 @@ namespace Dornenor.WorldGen.Biomes
 
 			// Visits the 512 positions in random order, so the first spot that fits is not biased
 			// toward one corner.
-			_chunkLocationIndices.Shuffle(random);
+			var locationIndices = (int[])_chunkLocationIndices.Clone();
+			locationIndices.Shuffle(random);
 
-			for (var i = 0; i < _chunkLocationIndices.Length; i++)
+			for (var i = 0; i < locationIndices.Length; i++)
 			{
-				var loc = key.ToWorldCoordinate(_chunkLocationIndices[i]);
+				var loc = key.ToWorldCoordinate(locationIndices[i]);
 				if (facade.Read(loc.X, loc.Y, loc.Z).TileId != _airConfig.Mapping)
 				{
 					continue;
