@@ -114,9 +114,9 @@ namespace Dornenor.WorldGen {
 				GenerationLevelMapping[(int)cc] = idxIdx++;
 				Vector3I min = new Vector3I();
 				Vector3I max = new Vector3I();
-				// Each level's region comes from the summed box of the next level. The comparison
-				// is with the table length, not the last level, so the last level also reads the
-				// entry for whatever Next gives it.
+				// Each level's region comes from the summed box of the next level. The last level,
+				// Lighted, stands at the table's last index; it has no next level, so it keeps an
+				// empty region.
 				if ((int)cc != SummedDependencyBoxes.Length - 1) {
 					var sum = SummedDependencyBoxes[(int)Next(cc)];
 					min = sum.Min;
