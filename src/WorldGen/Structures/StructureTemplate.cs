@@ -192,9 +192,10 @@ namespace Dornenor.WorldGen.Structures {
                 mapping.Add(color, entries.Count);
                 entries.Add(e);
             }
-            // The mapping may hold at most 4095 entries.
-            if(mapping.Count > 4095) {
-                throw new Exception("Structure maps more than 4095 materials.");
+            // The mapping may hold at most 4095 entries, or 256 when voxels are packed with an
+            // 8-bit entry index.
+            if(mapping.Count > (_perChunkStamp ? 4095 : 256)) {
+                throw new Exception("Structure maps more than " + (_perChunkStamp ? 4095 : 256) + " materials.");
             }
             var colors = voxelObject.ColorData;
             var volume = voxelObject.Dimensions.Volume();
