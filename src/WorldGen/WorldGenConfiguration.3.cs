@@ -463,9 +463,9 @@ namespace Dornenor.WorldGen {
 		public void AdjustBiomeMap() {
 			Vector3I margin = new Vector3I(4);
 			for (int i = 0; i < _biomeMap.Length; i++) {
-				// Default-biome tiles that are already stippled are skipped, since they have
+				// Default-biome tiles that are not stippled are skipped, since they have
 				// nothing to clear.
-				if (_biomeStippleMap[i] && _biomeMap[i] == 0) {
+				if (!_biomeStippleMap[i] && _biomeMap[i] == 0) {
 					continue;
 				}
 				Vector2I position = To2D(i, Size.X) + Offset;
