@@ -126,12 +126,13 @@ namespace Dornenor.WorldGen {
 					new Vector2I(1, 1),
 					new Vector2I(-1, 1),
 				};
-				// Neighbour directions whose cell falls outside the grid are dropped. The index
+				// Neighbour directions whose cell falls outside the grid or past the last building
+				// are dropped. The index
 				// steps back after a removal so the element that shifted into this slot is still
 				// checked.
 				for(var i = 0; i < order.Count; i++) {
 					var loc = order[i] + centreMin;
-					if(loc.X >= 0 && loc.Y >= 0 && loc.X < villageSize.X && loc.Y < villageSize.Y) continue;
+					if(loc.X >= 0 && loc.Y >= 0 && loc.X < villageSize.X && loc.Y < villageSize.Y && To1D(loc.X, loc.Y, villageSize.X) < buildings.Length) continue;
 					order.RemoveAt(i);
 					i--;
 				}
@@ -165,7 +166,7 @@ namespace Dornenor.WorldGen {
 				// Rotate buildings to better fit villages
 				for(var i = 0; i < buildings.Length; i++) {
 					var index = To2D(i, villageSize.X);
-					if(index == centreMin) continue;
+					if(hasCentre && index == centreMin) continue;
 					var str = buildings[i].Gen;
 					uint internalRotation;
 					// Templates without a front marker are treated as already facing north.
@@ -372,7 +373,7 @@ namespace Dornenor.WorldGen {
 							building.Gen.TryPlace);
 						// The centre building is kept apart from the others and is not part of the
 						// distance-sorted list.
-						if(row.X == centreMin.X && row.Y == centreMin.Y) centre = sgen;
+						if(hasCentre && row.X == centreMin.X && row.Y == centreMin.Y) centre = sgen;
 						else buildingGen.Add(new Pair<StructureGen, double>(sgen, 0.0));
 						AddFeatureGen(sgen, structures, impassable);
 						FlattenArea(sgen);
