@@ -607,10 +607,10 @@ namespace Dornenor.WorldGen {
 					var heightTilesDiff = Math.Abs(HeightToTiles(endHeight) - HeightToTiles(prevHeight));
 
 					// Stretches the ramp to at least one cell per tile of rise. For example, 3
-					// cells against a 5 tile rise becomes 5 steps. This can index past endI and
-					// past path.Count.
+					// cells against a 5 tile rise becomes 5 steps. This can index past endI, up
+					// to the last path cell.
 					if (steps < heightTilesDiff) {
-						steps = heightTilesDiff;
+						steps = Math.Min(heightTilesDiff, path.Count - 1 - firstI);
 					}
 
 					for (var i = 0; i <= steps; ++i) {
