@@ -113,15 +113,14 @@ namespace Dornenor.WorldGen {
                     // The main offset is added to the set only for the duration of the scan and
                     // removed again afterwards. This matters because the set comes from the config
                     // and is changed in place.
-                    biomeOffset.Add(offset);
+                    bool addedOffset = biomeOffset.Add(offset);
                     float min = float.MaxValue;
                     foreach (var b in biomeOffset) {
                         float val = config._heightMap[config.To1DSafe(ToVector2I(MapTransform.ApplyW1(b)))];
                         if (val < min) min = val;
                     }
-                    // When the set had only one element, the offset is not removed. Either it was
-                    // already in the set, or it is now the only entry.
-                    if (biomeOffset.Count > 1) biomeOffset.Remove(offset);
+                    // The offset is removed only when it was not already in the set.
+                    if (addedOffset) biomeOffset.Remove(offset);
                     // A negative minimum height is raised to 0.
                     return min == float.MaxValue ? config._heightMap[config.To1DSafe(SpawnLocation)] : Math.Max(0, min);
                 }
