@@ -68,8 +68,8 @@ namespace Dornenor.WorldGen {
 				default:
 					throw new Exception("Invalid world generation version");
 			}
-			// The file is written after initialising. It always stores the current version, not
-			// the one just read.
+			// The file is written after initialising. It keeps the version already recorded, or
+			// the current version for a new world.
 			SaveWorldGenVersion();
 			Logger.WriteLine("World generator version: " + WorldGenInfo.WorldGenVersion);
 			Logger.WriteLine(string.Format("World created on {0} for dornenor version {1}", WorldGenInfo.CreationDate, WorldGenInfo.DornenorVersion));
@@ -113,7 +113,7 @@ namespace Dornenor.WorldGen {
 					blob.LoadJsonStream(stream);
 				}
 			}
-			blob.SetString("worldGenVersion", WorldGenVersionCurrent);
+			blob.SetString("worldGenVersion", blob.GetString("worldGenVersion", WorldGenVersionCurrent));
 			using (var stream = new MemoryStream()) {
 				blob.SaveJsonStream(stream);
 				stream.Seek(0L, SeekOrigin.Begin);
