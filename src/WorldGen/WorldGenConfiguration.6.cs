@@ -776,7 +776,7 @@ namespace Dornenor.WorldGen {
 				// Village areas are flattened to the height at their centre, while single
 				// structures below use their min corner.
 				var centreIndex = buildingIndex + new Vector2I(buildingBounds.X / 2, buildingBounds.Z / 2);
-				var centreHeight = _heightMap[To1D(centreIndex.X, centreIndex.Y, Size.X)];
+				var centreHeight = _heightMap[To1DSafe(centreIndex.X, centreIndex.Y)];
 
 				FlattenArea(centreHeight, buildingIndex.X, buildingIndex.Y, buildingBounds.X, buildingBounds.Z);
 
@@ -793,7 +793,7 @@ namespace Dornenor.WorldGen {
 
 				var buildingBounds = region.Max - region.Min;
 				var buildingIndex = new Vector2I(region.Min.X, region.Min.Z) - Offset;
-				var buildingHeight = _heightMap[To1D(buildingIndex.X, buildingIndex.Y, Size.X)];
+				var buildingHeight = _heightMap[To1DSafe(buildingIndex.X, buildingIndex.Y)];
 
 				FlattenArea(buildingHeight, buildingIndex.X, buildingIndex.Y, buildingBounds.X, buildingBounds.Z);
 

@@ -122,7 +122,7 @@ public partial class WorldGenConfiguration
             {
                 for (var x = 0; x <= width; x++)
                 {
-                    _heightMap[To1D(xIndex + x, yIndex + y, Size.X)] = flattenHeight;
+                    _heightMap[To1DSafe(xIndex + x, yIndex + y)] = flattenHeight;
                 }
             }
         }
