@@ -83,6 +83,14 @@ namespace Dornenor.Tests {
             }
         }
 
+        /// <summary>World generation: a seed whose spawn village reaches past the map's edge still grows a world the player joins.</summary>
+        [LiveFact]
+        public void VillagePastTheMapEdgeStillGrowsAWorld() {
+            using (var client = new JoinedClient("--seed=16")) {
+                Assert.NotEmpty(Terrain(client, Tile(Position(client))));
+            }
+        }
+
         /// <summary>Keeping the world: after the --local stop (last player left) a restart under another seed serves the kept terrain and player position.</summary>
         [LiveFact]
         public void WorldAndPlayerSurviveStopAndRestart() {
