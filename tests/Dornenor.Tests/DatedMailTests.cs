@@ -17,9 +17,11 @@ namespace Dornenor.Tests {
         internal static void ReadAndClaim(JoinedClient client, string code, string item) {
             Assert.Equal("commands.success", client.Command("/checkMail")[0]);
             Assert.Equal(code, CalendarMailTests.RequestMail(client).FetchBlob("0").GetString("code"));
-            Assert.True(client.SlotOf(item) < 0, item + " held before the claim");
+            // Counted, not just looked for: a villager's lost item (a turnip) may lie where the player picks it up.
+            Func<long> held = () => Enumerable.Range(0, 40).Select(client.Item).Where(i => JoinedClient.Holds(i, item)).Sum(i => i.GetLong("quantity", 0));
+            var before = held();
             CalendarMailTests.Claim(client);
-            client.Until(() => client.SlotOf(item) >= 0, item + " claimed");
+            client.Until(() => held() > before, item + " claimed");
         }
 
         /// <summary>
