@@ -98,7 +98,7 @@ namespace Dornenor.WorldGen {
 		}
 
 		private static float Noise(Simplex.NoiseSource source, int x, int y) {
-			float value = source.Generate((float)x, (float)y);
+			float value = source.Generate(x, y);
 			float magnitude = Math.Abs(value);
 			// Returns the absolute value of the noise and doubles any magnitude above 0.1. This
 			// leaves a jump at the threshold: 0.1 maps to 0.1, while 0.11 maps to 0.22.
@@ -109,7 +109,7 @@ namespace Dornenor.WorldGen {
 		}
 
 		private static float MountainNoise(Simplex.NoiseSource source, int x, int y) {
-			float value = source.Generate((float)x, (float)y);
+			float value = source.Generate(x, y);
 			// Remaps simplex output from [-1, 1] to [0, 1].
 			return (value + 1f) * 0.5f;
 		}
@@ -192,9 +192,9 @@ namespace Dornenor.WorldGen {
 						if (pointX < 0L || pointX >= Size.X || pointY < 0L || pointY >= Size.Y) {
 							continue;
 						}
-						EllipseCircumferenceFromPoint((double)pointX, (double)pointY, ellipse, out double cX, out double cY);
-						double edgeDistance = Distance((double)ellipse.Origin.X, (double)ellipse.Origin.Y, cX, cY);
-						double pointDistance = Distance((double)ellipse.Origin.X, (double)ellipse.Origin.Y, (double)pointX, (double)pointY);
+						EllipseCircumferenceFromPoint(pointX, pointY, ellipse, out double cX, out double cY);
+						double edgeDistance = Distance(ellipse.Origin.X, ellipse.Origin.Y, cX, cY);
+						double pointDistance = Distance(ellipse.Origin.X, ellipse.Origin.Y, pointX, pointY);
 						// Tiles within beachRadius of the ellipse edge keep a smooth, unrounded
 						// land value. Interior tiles are rounded to one decimal and floored at
 						// 0.1, which keeps them above zero and so still counted as land in the
@@ -208,7 +208,7 @@ namespace Dornenor.WorldGen {
 						// When ellipses overlap, each tile takes the larger of the existing value
 						// and its average with the new one. Because of this, a later ellipse can
 						// raise a tile but never lower it.
-						landValue = Math.Max((landMask[index] + landValue) * 0.5, (double)landMask[index]);
+						landValue = Math.Max((landMask[index] + landValue) * 0.5, landMask[index]);
 						if (nearEdge) {
 							landMask[index] = (float)landValue;
 							continue;
@@ -219,7 +219,7 @@ namespace Dornenor.WorldGen {
 			}
 			float maxValue = 0f;
 			Vector2F noiseOffset = new Vector2F(_random.NextFloat(-Size.X, Size.X), _random.NextFloat(-Size.Y, Size.Y));
-			Simplex.NoiseSource source = new Simplex.NoiseSource((double)noiseOffset.X, (double)noiseOffset.Y, (double)noiseOffset.X, amplitude, frequency, octaves);
+			Simplex.NoiseSource source = new Simplex.NoiseSource(noiseOffset.X, noiseOffset.Y, noiseOffset.X, amplitude, frequency, octaves);
 			for (int j = 0; j < _maxMapLength; j++) {
 				Vector2I position = To2D(j);
 				// A tile outside every ellipse becomes sea, with a negative height of up to -0.5
@@ -238,15 +238,15 @@ namespace Dornenor.WorldGen {
 						}
 					}
 					WorldGenConfiguration.EllipseData ellipse = ellipses[nearest];
-					EllipseCircumferenceFromPoint((double)position.X, (double)position.Y, ellipse, out double cX, out double cY);
-					double edgeDistance = Distance((double)ellipse.Origin.X, (double)ellipse.Origin.Y, cX, cY);
-					double pointDistance = Distance((double)ellipse.Origin.X, (double)ellipse.Origin.Y, (double)position.X, (double)position.Y);
+					EllipseCircumferenceFromPoint(position.X, position.Y, ellipse, out double cX, out double cY);
+					double edgeDistance = Distance(ellipse.Origin.X, ellipse.Origin.Y, cX, cY);
+					double pointDistance = Distance(ellipse.Origin.X, ellipse.Origin.Y, position.X, position.Y);
 					// The ratio is edge distance divided by point distance, so depth increases
 					// with distance from the edge. For example, a tile at twice the edge distance
 					// gives cos(π/4) * 0.5 ≈ -0.35.
 					heights[j] = -Math.Min(1f, (float)Math.Max(0.0, Math.Cos(edgeDistance / pointDistance * Math.PI * 0.5))) * 0.5f;
 				} else {
-					float noise = (float)Math.Round((double)((Noise(source, position.X, position.Y) + 1f) * 0.5f), 1);
+					float noise = (float)Math.Round((Noise(source, position.X, position.Y) + 1f) * 0.5f, 1);
 					heights[j] = landMask[j] * noise;
 				}
 				if (maxValue < heights[j]) {
@@ -273,7 +273,7 @@ namespace Dornenor.WorldGen {
 			int x = _defaultSpawnIndex.X + Offset.X;
 			// Spawn height is the normalised height scaled to MaxHeight and rounded up, plus a
 			// fixed clearance above the surface.
-			double y = Math.Ceiling((double)(heights[spawnIndex] * MaxHeight)) + Constants.DefaultSpawnOffset;
+			double y = Math.Ceiling(heights[spawnIndex] * MaxHeight) + Constants.DefaultSpawnOffset;
 			int z = _defaultSpawnIndex.Y + Offset.Y;
 			_defaultSpawn = new Vector3D(x, y, z);
 			_heightMap = heights;
@@ -310,18 +310,18 @@ namespace Dornenor.WorldGen {
 			Vector2I centre = To2D(spawnChoices[0].HeightmapIndex);
 			foreach (WorldGenConfiguration.EllipseData spawnChoice in spawnChoices) {
 				Vector2I candidate = To2D(spawnChoice.HeightmapIndex);
-				double candidateDistance = Distance((double)_defaultSpawnIndex.X, (double)_defaultSpawnIndex.Y, (double)candidate.X, (double)candidate.Y);
+				double candidateDistance = Distance(_defaultSpawnIndex.X, _defaultSpawnIndex.Y, candidate.X, candidate.Y);
 				if (!(candidateDistance <= furthestDistance)) {
 					furthestDistance = candidateDistance;
 					centre = candidate;
 				}
 			}
 			long radius = _random.Next(radiusRange.X, radiusRange.Y);
-			double distance = Distance((double)centre.X, (double)centre.Y, (double)_defaultSpawnIndex.X, (double)_defaultSpawnIndex.Y);
+			double distance = Distance(centre.X, centre.Y, _defaultSpawnIndex.X, _defaultSpawnIndex.Y);
 			// If spawn would fall inside the mountain circle, the centre is moved directly away
 			// from spawn by the overlap, so spawn ends up on the rim.
-			if (distance < (double)radius) {
-				distance = (double)radius - distance;
+			if (distance < radius) {
+				distance = radius - distance;
 				double angle = Math.Atan2(centre.Y - _defaultSpawnIndex.Y, centre.X - _defaultSpawnIndex.X);
 				centre += new Vector2I((int)(distance * Math.Cos(angle)), (int)(distance * Math.Sin(angle)));
 			}
@@ -341,7 +341,7 @@ namespace Dornenor.WorldGen {
 					GetRectBounds(villageMax, centreMax, out _, out villageMax);
 				}
 				Vector2I villageCentre = (villageMax - villageMin) / 2 + villageMin;
-				distance = Distance((double)centre.X, (double)centre.Y, (double)villageCentre.X, (double)villageCentre.Y);
+				distance = Distance(centre.X, centre.Y, villageCentre.X, villageCentre.Y);
 				if (!CircleInterects(centre, radius, villageMin, villageMax)) {
 					continue;
 				}
@@ -356,7 +356,7 @@ namespace Dornenor.WorldGen {
 				}
 				centre += new Vector2I((int)push.X, (int)push.Y);
 			}
-			Simplex.NoiseSource source = new Simplex.NoiseSource((double)noiseOffset.X, (double)noiseOffset.Y, (double)noiseOffset.X, amplitude, frequency, octaves);
+			Simplex.NoiseSource source = new Simplex.NoiseSource(noiseOffset.X, noiseOffset.Y, noiseOffset.X, amplitude, frequency, octaves);
 			for (long offsetY = -radius; offsetY <= radius; offsetY++) {
 				for (long offsetX = -radius; offsetX <= radius; offsetX++) {
 					if (offsetX * offsetX + offsetY * offsetY > radius * radius) {
@@ -369,12 +369,12 @@ namespace Dornenor.WorldGen {
 					if (point.X < 0 || point.X >= Size.X || point.Y < 0 || point.Y >= Size.Y || impassable.Contains(point)) {
 						continue;
 					}
-					distance = Distance((double)centre.X, (double)centre.Y, (double)point.X, (double)point.Y);
+					distance = Distance(centre.X, centre.Y, point.X, point.Y);
 					// Falloff is linear, from 1 at the centre down to 0 at the radius. Rounding to
 					// one decimal keeps the added heights in steps of 0.1.
 					double falloff = 1.0 - distance / radius;
 					float noise = MountainNoise(source, point.X, point.Y);
-					long index = To1D((long)point.X, (long)point.Y);
+					long index = To1D(point.X, point.Y);
 					_heightMap[index] += (float)Math.Round((noise + noise) * falloff, 1);
 				}
 			}
@@ -413,7 +413,7 @@ namespace Dornenor.WorldGen {
 							if (impassable.Contains(new Vector2I(sampleX, sampleY))) {
 								continue;
 							}
-							sum += _heightMap[To1D((long)sampleX, (long)sampleY)];
+							sum += _heightMap[To1D(sampleX, sampleY)];
 							count += 1f;
 						}
 					}
@@ -421,7 +421,7 @@ namespace Dornenor.WorldGen {
 					for (int k = y - 1; k <= y + 1 && k < Size.Y; k++) {
 						for (int l = x - 1; l <= x + 1 && l < Size.X; l++) {
 							if (!impassable.Contains(new Vector2I(l, k))) {
-								_heightMap[To1D((long)l, (long)k)] = sum;
+								_heightMap[To1D(l, k)] = sum;
 							}
 						}
 					}
@@ -436,10 +436,10 @@ namespace Dornenor.WorldGen {
 			float frequency = (float)config.GetDouble("frequency", 1.0);
 			int octaves = (int)config.GetLong("octaves", 1L);
 			Vector2F noiseOffset = new Vector2F {
-				X = _random.NextFloat((float)Math.Min(-Offset.X, Offset.X), (float)Math.Max(-Offset.X, Offset.X)),
-				Y = _random.NextFloat((float)Math.Min(-Offset.Y, Offset.Y), (float)Math.Max(-Offset.Y, Offset.Y))
+				X = _random.NextFloat(Math.Min(-Offset.X, Offset.X), Math.Max(-Offset.X, Offset.X)),
+				Y = _random.NextFloat(Math.Min(-Offset.Y, Offset.Y), Math.Max(-Offset.Y, Offset.Y))
 			};
-			Simplex.NoiseSource noiseSource = new Simplex.NoiseSource((double)noiseOffset.X, (double)noiseOffset.Y, (double)noiseOffset.X, amplitude, frequency, octaves);
+			Simplex.NoiseSource noiseSource = new Simplex.NoiseSource(noiseOffset.X, noiseOffset.Y, noiseOffset.X, amplitude, frequency, octaves);
 			for (int i = 0; i < _biomeMap.Length; i++) {
 				Vector2I position = To2D(i, Size.X) + Offset;
 				// Noise picks forest, meadow, or the default biome. The height checks then
@@ -512,12 +512,12 @@ namespace Dornenor.WorldGen {
 			float frequency = (float)config.GetDouble("frequency", 1.0);
 			int octaves = (int)config.GetLong("octaves", 1L);
 			Vector2F noiseOffset = new Vector2F(_random.NextFloat(-Size.X, Size.X), _random.NextFloat(-Size.Y, Size.Y));
-			Simplex.NoiseSource source = new Simplex.NoiseSource((double)noiseOffset.X, (double)noiseOffset.Y, (double)noiseOffset.X, amplitude, frequency, octaves);
+			Simplex.NoiseSource source = new Simplex.NoiseSource(noiseOffset.X, noiseOffset.Y, noiseOffset.X, amplitude, frequency, octaves);
 			float maxValue = 0f;
 			float[] values = new float[_maxMapLength];
 			for (int i = 0; i < values.Length; i++) {
 				Vector2I position = To2D(i);
-				float value = (source.Generate((float)position.X, (float)position.Y) + 1f) * 0.5f;
+				float value = (source.Generate(position.X, position.Y) + 1f) * 0.5f;
 				values[i] = value;
 				if (maxValue < value) {
 					maxValue = value;
