@@ -418,10 +418,10 @@ namespace Dornenor.WorldGen {
 						}
 					}
 					sum /= count;
-					for (int k = y - 1; k <= y + 1 && k < Size.Y; k++) {
-						for (int l = x - 1; l <= x + 1 && l < Size.X; l++) {
-							if (!impassable.Contains(new Vector2I(l, k))) {
-								_heightMap[To1D(l, k)] = sum;
+					for (int cellY = y - 1; cellY <= y + 1 && cellY < Size.Y; cellY++) {
+						for (int cellX = x - 1; cellX <= x + 1 && cellX < Size.X; cellX++) {
+							if (!impassable.Contains(new Vector2I(cellX, cellY))) {
+								_heightMap[To1D(cellX, cellY)] = sum;
 							}
 						}
 					}
@@ -534,7 +534,7 @@ namespace Dornenor.WorldGen {
 			// the config says.
 			_pathWidth = (int)Math.Max(1L, config.GetLong("pathWidth", 2L));
 			_tilesPerLightpost = (int)Math.Max(2L, config.GetLong("tilesPerLightpost", 15L));
-			IEnumerable<WorldGenConfiguration.FeatureSpecification> enumerable = config.FetchList("features").SelectMany<BlobEntry, WorldGenConfiguration.FeatureSpecification>(entry => {
+			IEnumerable<WorldGenConfiguration.FeatureSpecification> featureSpecifications = config.FetchList("features").SelectMany<BlobEntry, WorldGenConfiguration.FeatureSpecification>(entry => {
 				Blob feature = entry.Blob();
 				StructureTemplate template = feature.Contains("template") ? ServerContext.StructureDatabase.GetTemplate(feature.GetString("template")) : null;
 				StructurePool pool = feature.Contains("pool") ? ServerContext.StructureDatabase.GetStructurePool(feature.GetString("pool")) : null;
@@ -579,11 +579,11 @@ namespace Dornenor.WorldGen {
 			});
 			// SelectMany is lazy, and ToList forces the random draws and database lookups to
 			// happen now, exactly once.
-			return enumerable as IList<WorldGenConfiguration.FeatureSpecification> ?? enumerable.ToList();
+			return featureSpecifications as IList<WorldGenConfiguration.FeatureSpecification> ?? featureSpecifications.ToList();
 		}
 
 		private IList<WorldGenConfiguration.VillageSpecification> GetVillagePools(Blob config) {
-			IEnumerable<WorldGenConfiguration.VillageSpecification> enumerable = config.FetchList("villages").Select<BlobEntry, WorldGenConfiguration.VillageSpecification>(entry => {
+			IEnumerable<WorldGenConfiguration.VillageSpecification> villageSpecifications = config.FetchList("villages").Select<BlobEntry, WorldGenConfiguration.VillageSpecification>(entry => {
 				Blob village = entry.Blob();
 				List<WorldGenConfiguration.PoolConfig> buildingPools = new List<WorldGenConfiguration.PoolConfig>();
 				foreach (BlobEntry buildingEntry in village.FetchList("buildings")) {
@@ -629,7 +629,7 @@ namespace Dornenor.WorldGen {
 					AllowGatherableGeneration = village.GetBool("allowGatherableGeneration", true)
 				};
 			});
-			return enumerable as IList<WorldGenConfiguration.VillageSpecification> ?? enumerable.ToList();
+			return villageSpecifications as IList<WorldGenConfiguration.VillageSpecification> ?? villageSpecifications.ToList();
 		}
 
 		/// <summary>
