@@ -144,7 +144,7 @@ namespace Dornenor.FarmAnimals.Pets
 
                 // The aim is refreshed only every 500 ms, so the pet does not twitch on each tick;
                 // in between it drifts by the physics deviation.
-                if (timestep - _actionTimeStep >= 500 * M.MillisecondsInTimestep)
+                if (timestep - _actionTimeStep >= 500 * TimeUnits.MillisecondsInTimestep)
                 {
                     _actionTimeStep = timestep;
                     _heading = Heading.FromVector(toEntityDelta);
@@ -167,7 +167,7 @@ namespace Dornenor.FarmAnimals.Pets
                         _deflectionTimeStep = timestep;
                     }
 
-                    if (timestep - _deflectionTimeStep > 1000 * M.MillisecondsInTimestep)
+                    if (timestep - _deflectionTimeStep > 1000 * TimeUnits.MillisecondsInTimestep)
                     {
                         logic.GoIdleBehaviour();
                         return false;

@@ -187,7 +187,7 @@ namespace Dornenor.FarmAnimals.Pets
                 {
                     //WalkAction
 
-                    if (timestep - _chaseStartTimeStep >= 500 * M.MillisecondsInTimestep)
+                    if (timestep - _chaseStartTimeStep >= 500 * TimeUnits.MillisecondsInTimestep)
                     {
                         _chaseStartTimeStep = timestep;
                         _chaseHeading = Heading.FromVector(delta);
@@ -207,7 +207,7 @@ namespace Dornenor.FarmAnimals.Pets
                             _deflectionTimeStep = timestep;
                         }
 
-                        if (timestep - _deflectionTimeStep > 1000 * M.MillisecondsInTimestep)
+                        if (timestep - _deflectionTimeStep > 1000 * TimeUnits.MillisecondsInTimestep)
                         {
 
                             logic.GoIdleBehaviour();
