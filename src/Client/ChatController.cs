@@ -80,55 +80,55 @@ namespace Dornenor.Client
         {
             WebOverlayRenderer overlay = ClientContext.WebOverlayRenderer;
             Blob responseParams = blob.GetBlob("responseParams");
-            object[] objArray = new object[responseParams.GetLong("count", 0L)];
-            for (int index = 0; index < objArray.Length; ++index)
+            object[] responseArgs = new object[responseParams.GetLong("count", 0L)];
+            for (int index = 0; index < responseArgs.Length; ++index)
             {
                 Blob b = responseParams.GetBlob(IntegerStrings.ToString(index));
                 switch (b.GetString("type"))
                 {
                     case "string":
-                        objArray[index] = b.GetString("param");
+                        responseArgs[index] = b.GetString("param");
                         break;
                     case "int":
-                        objArray[index] = int.Parse(b.GetString("param"));
+                        responseArgs[index] = int.Parse(b.GetString("param"));
                         break;
                     case "float":
-                        objArray[index] = float.Parse(b.GetString("param"));
+                        responseArgs[index] = float.Parse(b.GetString("param"));
                         break;
                     case "double":
-                        objArray[index] = double.Parse(b.GetString("param"));
+                        responseArgs[index] = double.Parse(b.GetString("param"));
                         break;
                     default:
                         throw new Exception("Unexpected type: " + b.GetString("type"));
                 }
             }
-            string str1 = blob.GetString("response");
-            if (str1.IsNullOrEmpty())
+            string responseKey = blob.GetString("response");
+            if (responseKey.IsNullOrEmpty())
                 return;
             string arg;
-            if (str1.Equals("commands.help.success"))
+            if (responseKey.Equals("commands.help.success"))
             {
                 LanguageDatabase languageDatabase = ClientContext.LanguageDatabase;
                 StringBuilder stringBuilder = new StringBuilder();
-                stringBuilder.Append((languageDatabase.GetTranslationString(str1) ))
+                stringBuilder.Append((languageDatabase.GetTranslationString(responseKey) ))
                     .Append("\\r\\n");
-                foreach (string key in objArray)
+                foreach (string key in responseArgs)
                     stringBuilder.Append((languageDatabase.GetTranslationString(key) ))
                         .Append("\\r\\n");
                 arg = stringBuilder.ToString();
             }
-            else if (str1.Equals("commands.playExpression.list"))
+            else if (responseKey.Equals("commands.playExpression.list"))
             {
                 LanguageDatabase languageDatabase = ClientContext.LanguageDatabase;
                 StringBuilder stringBuilder = new StringBuilder();
-                stringBuilder.Append((languageDatabase.GetTranslationString(str1) ))
+                stringBuilder.Append((languageDatabase.GetTranslationString(responseKey) ))
                     .Append("\\r\\n");
-                foreach (string str2 in objArray)
-                    stringBuilder.Append(str2).Append("\\r\\n");
+                foreach (string expressionName in responseArgs)
+                    stringBuilder.Append(expressionName).Append("\\r\\n");
                 arg = stringBuilder.ToString();
             }
             else
-                arg = objArray.Length == 0 ? ClientContext.LanguageDatabase.GetTranslationString(str1) : string.Format((ClientContext.LanguageDatabase.GetTranslationString(str1) ), objArray);
+                arg = responseArgs.Length == 0 ? ClientContext.LanguageDatabase.GetTranslationString(responseKey) : string.Format((ClientContext.LanguageDatabase.GetTranslationString(responseKey) ), responseArgs);
             overlay.Call("addServerMessage", arg, (string) null, (string) null, (string) null, (string) null, (string) null);
         }
 
@@ -152,9 +152,9 @@ namespace Dornenor.Client
 
         public void Refresh()
         {
-            bool flag = this._open;
+            bool wasOpen = this._open;
             this.Reset();
-            if (!flag)
+            if (!wasOpen)
                 return;
             this.Show(this._commandsMode);
         }
