@@ -559,17 +559,17 @@ namespace Dornenor.Client
                     wishFetch.ReleaseChunks();
                 }
 
-            var key2 = ChunkKey.Invalid;
+            var updatedKey = ChunkKey.Invalid;
             // Applies lighting results from the worker in order. It stops at the first key whose
             // client chunk is not Ready, leaving that update and every later one queued, so a
             // missing chunk blocks the rest until it arrives.
-            while (worker.PeekUpdate(out key2))
+            while (worker.PeekUpdate(out updatedKey))
             {
                 // update
-                var clientChunkEntry = FetchChunkEntry(key2);
+                var clientChunkEntry = FetchChunkEntry(updatedKey);
                 if (clientChunkEntry.Status == EntryStatus.None)
                 {
-                    _pendingRequestsQueue.RequestChunk(key2, ChunkFetchKind.ClientLightingWorker, EntityId.NullEntityId);
+                    _pendingRequestsQueue.RequestChunk(updatedKey, ChunkFetchKind.ClientLightingWorker, EntityId.NullEntityId);
                     clientChunkEntry.Status = EntryStatus.Pending;
                 }
 
@@ -602,7 +602,7 @@ namespace Dornenor.Client
                 clientChunkEntry.Chunk = clientChunk;
                 // A lighting change can affect the edges of all 26 surrounding chunks, so each
                 // loaded neighbour is bumped.
-                BumpChunkNeighbours(key2);
+                BumpChunkNeighbours(updatedKey);
             }
         }
 
