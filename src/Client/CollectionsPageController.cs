@@ -315,9 +315,9 @@ namespace Dornenor.Client
 					}
 					else
 					{
-						Item item2 = _searchResults[_slotIndex + _pageOffset];
-						name = item2.GetItemTranslation(ClientContext.LanguageDatabase);
-						description = item2.GetItemDescription(ClientContext.LanguageDatabase);
+						Item selectedItem = _searchResults[_slotIndex + _pageOffset];
+						name = selectedItem.GetItemTranslation(ClientContext.LanguageDatabase);
+						description = selectedItem.GetItemDescription(ClientContext.LanguageDatabase);
 					}
 						}
 						else
@@ -367,17 +367,17 @@ namespace Dornenor.Client
 		{
 			WebOverlayRenderer webOverlayRenderer = ClientContext.WebOverlayRenderer;
 			Blob blob = BlobAllocator.Blob(true);
-			Blob blob1 = blob.FetchBlob("collections");
-			Blob blob2 = blob.FetchBlob("collectionImages");
+			Blob codesBlob = blob.FetchBlob("collections");
+			Blob imagesBlob = blob.FetchBlob("collectionImages");
 			List<CollectionDefinition> collections = new List<CollectionDefinition>();
 			GameContext.CollectionDatabase.GetCollections(collections);
 			foreach (CollectionDefinition collection in collections)
 			{
 				string id = IntegerStrings.ToString(collections.IndexOf(collection));
-				blob1.SetString(id, collection.Code);
-				blob2.SetString(id, collection.UiImage);
+				codesBlob.SetString(id, collection.Code);
+				imagesBlob.SetString(id, collection.UiImage);
 			}
-			blob1.SetLong("count", collections.Count);
+			codesBlob.SetLong("count", collections.Count);
 			webOverlayRenderer.Call("buildCollections", blob.ToString());
 			if (collections.Count > 0)
 			{
@@ -413,26 +413,26 @@ namespace Dornenor.Client
 		{
 			Blob blob = BlobAllocator.Blob(true);
 			blob.ReadJson(arg);
-			List<BlobEntry> blobEntries1 = blob.FetchList("collectionsLayout");
-			_layout = new Vector2F[blobEntries1.Count];
-			for (int index = 0; index < blobEntries1.Count; index++)
+			List<BlobEntry> layoutEntries = blob.FetchList("collectionsLayout");
+			_layout = new Vector2F[layoutEntries.Count];
+			for (int index = 0; index < layoutEntries.Count; index++)
 			{
-				Blob blob1 = blobEntries1[index].Blob();
-				_layout[index] = new Vector2F(blob1.GetLong("left"), blob1.GetLong("top"));
+				Blob entryBlob = layoutEntries[index].Blob();
+				_layout[index] = new Vector2F(entryBlob.GetLong("left"), entryBlob.GetLong("top"));
 			}
-			List<BlobEntry> blobEntries2 = blob.FetchList("collectionsLayoutOrigins");
-			_layoutOrigins = new Vector2F[blobEntries2.Count];
-			for (int index = 0; index < blobEntries2.Count; index++)
+			List<BlobEntry> originEntries = blob.FetchList("collectionsLayoutOrigins");
+			_layoutOrigins = new Vector2F[originEntries.Count];
+			for (int index = 0; index < originEntries.Count; index++)
 			{
-				Blob blob1 = blobEntries2[index].Blob();
-				_layoutOrigins[index] = new Vector2F(blob1.GetLong("left"), blob1.GetLong("top"));
+				Blob entryBlob = originEntries[index].Blob();
+				_layoutOrigins[index] = new Vector2F(entryBlob.GetLong("left"), entryBlob.GetLong("top"));
 			}
-			List<BlobEntry> blobEntries3 = blob.FetchList("collectionsLayoutSizes");
-			_layoutSizes = new Vector2F[blobEntries3.Count];
-			for (int index = 0; index < blobEntries3.Count; index++)
+			List<BlobEntry> sizeEntries = blob.FetchList("collectionsLayoutSizes");
+			_layoutSizes = new Vector2F[sizeEntries.Count];
+			for (int index = 0; index < sizeEntries.Count; index++)
 			{
-				Blob blob1 = blobEntries3[index].Blob();
-				_layoutSizes[index] = new Vector2F(blob1.GetLong("width"), blob1.GetLong("height"));
+				Blob entryBlob = sizeEntries[index].Blob();
+				_layoutSizes[index] = new Vector2F(entryBlob.GetLong("width"), entryBlob.GetLong("height"));
 			}
 			Blob.Deallocate(ref blob);
 		}
