@@ -54,17 +54,17 @@ namespace Dornenor.Client
 
 			// True only for a creative-mode swap between Inventory and Catalogue. Those pages then
 			// pass 0 to Hide/Show instead of -1.
-			bool flag = false;
+			bool creativeTabSwap = false;
 
 			// In creative mode Inventory and Catalogue act as two tabs of one page, and
 			// inventoryActive records which tab was picked last.
 			if (ClientContext.PlayerFacade.ServerCreativeMode()) {
 				if (blob.GetString("from") == "Catalogue" && blob.GetString("to") == "Inventory") {
 					inventoryActive = true;
-					flag = true;
+					creativeTabSwap = true;
 				} else if (blob.GetString("from") == "Inventory" && blob.GetString("to") == "Catalogue") {
 					inventoryActive = false;
-					flag = true;
+					creativeTabSwap = true;
 				}
 			}
 
@@ -72,14 +72,14 @@ namespace Dornenor.Client
 			// with the raw arguments in the message.
 			switch (blob.GetString("from")) {
 				case "Inventory":
-					if(flag) {
+					if(creativeTabSwap) {
 						Inventory.Hide(0);
 					} else {
 						Inventory.Hide(-1);
 					}
 					break;
 				case "Catalogue":
-					if(flag) {
+					if(creativeTabSwap) {
 						Catalogue.Hide(0);
 					} else {
 						Catalogue.Hide(-1);
@@ -107,14 +107,14 @@ namespace Dornenor.Client
 					// Outside creative mode the catalogue is never shown; the inventory always is.
 					if (!ClientContext.PlayerFacade.ServerCreativeMode() || inventoryActive) {
 						_activePage = InGameMenuController.ActiveMenuPage.Inventory;
-						if(flag) {
+						if(creativeTabSwap) {
 							Inventory.Show(0);
 						} else {
 							Inventory.Show(-1);
 						}
 					} else {
 						_activePage = InGameMenuController.ActiveMenuPage.Catalogue;
-						if(flag) {
+						if(creativeTabSwap) {
 							Catalogue.Show(0);
 						} else {
 							Catalogue.Show(-1);
@@ -125,14 +125,14 @@ namespace Dornenor.Client
 				case "Catalogue": {
 					if (!ClientContext.PlayerFacade.ServerCreativeMode() || inventoryActive) {
 						_activePage = InGameMenuController.ActiveMenuPage.Inventory;
-						if(flag) {
+						if(creativeTabSwap) {
 							Inventory.Show(0);
 						} else {
 							Inventory.Show(-1);
 						}
 					} else {
 						_activePage = InGameMenuController.ActiveMenuPage.Catalogue;
-						if(flag) {
+						if(creativeTabSwap) {
 							Catalogue.Show(0);
 						} else {
 							Catalogue.Show(-1);
