@@ -134,18 +134,18 @@ namespace Dornenor.Client {
         }
 
         private static void SaveSettings(string arg){
-            var blob1 = BlobAllocator.Blob(true);
-            blob1.ReadJson(arg);
+            var requestBlob = BlobAllocator.Blob(true);
+            requestBlob.ReadJson(arg);
 
-            var blob2 = BlobAllocator.Blob(true);
+            var settingsBlob = BlobAllocator.Blob(true);
             // Integers in the settings are rewritten as decimals before saving, so the file holds
             // the same number form that UpdateParticles reads.
-            blob2.ReadJson(ConvertJsonIntToDec(blob1.GetBlob("settings").ToString()));
+            settingsBlob.ReadJson(ConvertJsonIntToDec(requestBlob.GetBlob("settings").ToString()));
 
-            var fileName = blob1.GetString("name") + ParticleExtension;
+            var fileName = requestBlob.GetString("name") + ParticleExtension;
             if (IsInsideLocalContent(fileName)){
                 using (var stream = new MemoryStream()){
-                    blob2.SaveJsonStream(stream);
+                    settingsBlob.SaveJsonStream(stream);
                     // Rewinds the stream so the writer starts from the beginning of the serialized
                     // JSON.
                     stream.Seek(0, SeekOrigin.Begin);
@@ -153,8 +153,8 @@ namespace Dornenor.Client {
                 }
             }
 
-            Blob.Deallocate(ref blob1);
-            Blob.Deallocate(ref blob2);
+            Blob.Deallocate(ref requestBlob);
+            Blob.Deallocate(ref settingsBlob);
         }
 
         private void ToggleParticles(string arg){
