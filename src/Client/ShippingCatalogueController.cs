@@ -493,8 +493,8 @@ namespace Dornenor.Client
 
 				if (Mode == ShippingCatalogueMode.Buy)
 				{
-					int num = _layoutSizes.Length;
-					for (int i = 0; i < num; i++)
+					int slotCount = _layoutSizes.Length;
+					for (int i = 0; i < slotCount; i++)
 					{
 						if (mouseState.X >= _layout[i].X * Constants.UIZoomFactor - (_layoutSizes[i].X * Constants.UIZoomFactor / 2f)
 							&& mouseState.X <= _layoutOrigins[i].X * Constants.UIZoomFactor + (_layoutSizes[i].X * Constants.UIZoomFactor / 2f)
@@ -511,8 +511,8 @@ namespace Dornenor.Client
 				{
 					// Order layout arrays are assumed bound together with the buy layout arrays,
 					// since only _layoutSizes is null-checked.
-					int num = _orderLayoutSizes.Length;
-					for (int i = 0; i < num; i++)
+					int slotCount = _orderLayoutSizes.Length;
+					for (int i = 0; i < slotCount; i++)
 					{
 						if (mouseState.X >= _orderLayout[i].X * Constants.UIZoomFactor - (_orderLayoutSizes[i].X * Constants.UIZoomFactor / 2f)
 							&& mouseState.X <= _orderLayoutOrigins[i].X * Constants.UIZoomFactor + (_orderLayoutSizes[i].X * Constants.UIZoomFactor / 2f)
