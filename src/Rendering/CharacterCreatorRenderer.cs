@@ -148,16 +148,16 @@ namespace Dornenor.Rendering
 						// The hovered slot is drawn at 1.5x size (0.03 vs 0.02).
 						float sc = overlayController.CharacterCreator.IsHovering() && overlayController.CharacterCreator.HoverSource() == i ? 0.03f : 0.02f;
 
-						bool flag = false;
+						bool showsLoadingModel = false;
 
 						if(overlayController.CharacterCreator.CurrentTab == CharacterCreatorController.CharCreatorTab.Hair)
 						{
 							// Icons that are still null show the shared loading model. That model
-							// also uses a lower Y offset (see flag).
+							// also uses a lower Y offset (see showsLoadingModel).
 							if(overlayController.CharacterCreator.HairIcons[i + baseOffset] == null)
 							{
 								drawable = GameContext.CharacterDesignDatabase.LoadingModel;
-								flag = true;
+								showsLoadingModel = true;
 							}
 							else
 							{
@@ -169,7 +169,7 @@ namespace Dornenor.Rendering
 							if(overlayController.CharacterCreator.EyeIcons[i + baseOffset] == null)
 							{
 								drawable = GameContext.CharacterDesignDatabase.LoadingModel;
-								flag = true;
+								showsLoadingModel = true;
 							}
 							else
 							{
@@ -183,7 +183,7 @@ namespace Dornenor.Rendering
 
 						scaleMatrix = scaleMatrix.Rotate((float)xrotation, Vector3F.Up);
 						scaleMatrix = scaleMatrix.Rotate(-0.35f, Vector3F.Left);
-						scaleMatrix = scaleMatrix.Translate(new Vector3F(0f, flag ? -0.002f * Constants.UIZoomFactor : 0.003f * Constants.UIZoomFactor, -0.2f));
+						scaleMatrix = scaleMatrix.Translate(new Vector3F(0f, showsLoadingModel ? -0.002f * Constants.UIZoomFactor : 0.003f * Constants.UIZoomFactor, -0.2f));
 						var yawMatrix = scaleMatrix.Multiply(ref matrix);
 						drawable.Render(graphics, ref yawMatrix);
 					}
@@ -193,7 +193,7 @@ namespace Dornenor.Rendering
 					for(int i = 0; i < overlayController.CharacterCreator.SlotCount(); i++)
 					{
 						Drawable drawable;
-						bool flag = false;
+						bool showsLoadingModel = false;
 						// Clothing slots 0-3 are shirts, 4-7 are trousers and 8 onward are shoes,
 						// each with its own page offset.
 						if(i < 4)
@@ -208,7 +208,7 @@ namespace Dornenor.Rendering
 							if(overlayController.CharacterCreator.ShirtIcons[i + overlayController.CharacterCreator.ShirtPageOffset] == null)
 							{
 								drawable = GameContext.CharacterDesignDatabase.LoadingModel;
-								flag = true;
+								showsLoadingModel = true;
 							}
 							else
 							{
@@ -225,7 +225,7 @@ namespace Dornenor.Rendering
 							if(overlayController.CharacterCreator.TrouserIcons[i - 4 + overlayController.CharacterCreator.TrousersPageOffset] == null)
 							{
 								drawable = GameContext.CharacterDesignDatabase.LoadingModel;
-								flag = true;
+								showsLoadingModel = true;
 							}
 							else
 							{
@@ -244,7 +244,7 @@ namespace Dornenor.Rendering
 							if(overlayController.CharacterCreator.ShoeIcons[i - 8 + overlayController.CharacterCreator.ShoesPageOffset] == null)
 							{
 								drawable = GameContext.CharacterDesignDatabase.LoadingModel;
-								flag = true;
+								showsLoadingModel = true;
 							}
 							else
 							{
@@ -269,7 +269,7 @@ namespace Dornenor.Rendering
 
 						scaleMatrix = scaleMatrix.Rotate((float)xrotation, Vector3F.Up);
 						scaleMatrix = scaleMatrix.Rotate(-0.35f, Vector3F.Left);
-						scaleMatrix = scaleMatrix.Translate(new Vector3F(0f, flag ? -0.002f * Constants.UIZoomFactor: 0.003f * Constants.UIZoomFactor, -0.2f));
+						scaleMatrix = scaleMatrix.Translate(new Vector3F(0f, showsLoadingModel ? -0.002f * Constants.UIZoomFactor: 0.003f * Constants.UIZoomFactor, -0.2f));
 						var yawMatrix = scaleMatrix.Multiply(ref matrix);
 						drawable.Render(graphics, ref yawMatrix);
 					}
