@@ -226,13 +226,13 @@ namespace Dornenor.Client {
             case CharCreatorTab.Eyes:
                 this._eyesPageOffset = ItemsPerPage * (this._eyesIdx / ItemsPerPage);
                 CurrentPageOffset = this._eyesPageOffset;
-                var blob2 = BlobAllocator.Blob(true);
-                blob2.SetLong("offset", this._eyesPageOffset);
-                blob2.SetBool("preview", false);
-                blob2.SetLong("number", this._eyesPageOffset / ItemsPerPage + 1);
-                blob2.SetLong("max", (EyeIcons.Length + ItemsPerPage - 1) / ItemsPerPage);
-                ClientContext.WebOverlayRenderer.Call("updateEyesOffset", blob2.ToString());
-                Blob.Deallocate(ref blob2);
+                var eyesBlob = BlobAllocator.Blob(true);
+                eyesBlob.SetLong("offset", this._eyesPageOffset);
+                eyesBlob.SetBool("preview", false);
+                eyesBlob.SetLong("number", this._eyesPageOffset / ItemsPerPage + 1);
+                eyesBlob.SetLong("max", (EyeIcons.Length + ItemsPerPage - 1) / ItemsPerPage);
+                ClientContext.WebOverlayRenderer.Call("updateEyesOffset", eyesBlob.ToString());
+                Blob.Deallocate(ref eyesBlob);
                 break;
             case CharCreatorTab.Clothing:
                 // Each clothing list has its own offset, with 4 items per page. For example shirt
@@ -240,19 +240,19 @@ namespace Dornenor.Client {
                 this.ShirtPageOffset = ItemsPerClothingPage * (this._shirtIdx / ItemsPerClothingPage);
                 this.TrousersPageOffset = ItemsPerClothingPage * (this._trousersIdx / ItemsPerClothingPage);
                 this.ShoesPageOffset = ItemsPerClothingPage * (this._shoesIdx / ItemsPerClothingPage);
-                var blob3 = BlobAllocator.Blob(true);
-                blob3.SetLong("shirtOffset", ShirtPageOffset);
-                blob3.SetLong("trousersOffset", TrousersPageOffset);
-                blob3.SetLong("shoesOffset", ShoesPageOffset);
-                blob3.SetLong("shirtNumber", ShirtPageOffset / ItemsPerClothingPage + 1);
-                blob3.SetLong("shirtMax", (ShirtIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
-                blob3.SetLong("trousersNumber", TrousersPageOffset / ItemsPerClothingPage + 1);
-                blob3.SetLong("trousersMax", (TrouserIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
-                blob3.SetLong("shoesNumber", ShoesPageOffset / ItemsPerClothingPage + 1);
-                blob3.SetLong("shoesMax", (ShoeIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
-                blob3.SetBool("preview", false);
-                ClientContext.WebOverlayRenderer.Call("updateClothingOffsets", blob3.ToString());
-                Blob.Deallocate(ref blob3);
+                var clothingBlob = BlobAllocator.Blob(true);
+                clothingBlob.SetLong("shirtOffset", ShirtPageOffset);
+                clothingBlob.SetLong("trousersOffset", TrousersPageOffset);
+                clothingBlob.SetLong("shoesOffset", ShoesPageOffset);
+                clothingBlob.SetLong("shirtNumber", ShirtPageOffset / ItemsPerClothingPage + 1);
+                clothingBlob.SetLong("shirtMax", (ShirtIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
+                clothingBlob.SetLong("trousersNumber", TrousersPageOffset / ItemsPerClothingPage + 1);
+                clothingBlob.SetLong("trousersMax", (TrouserIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
+                clothingBlob.SetLong("shoesNumber", ShoesPageOffset / ItemsPerClothingPage + 1);
+                clothingBlob.SetLong("shoesMax", (ShoeIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
+                clothingBlob.SetBool("preview", false);
+                ClientContext.WebOverlayRenderer.Call("updateClothingOffsets", clothingBlob.ToString());
+                Blob.Deallocate(ref clothingBlob);
                 break;
             default:
                 throw new Exception("Can't change item offset from pages without items!");
@@ -295,13 +295,13 @@ namespace Dornenor.Client {
                 while (this._eyesPageOffset >= db.Eyes.Count) this._eyesPageOffset -= ItemsPerPage;
                 if (this._eyesPageOffset < 0) this._eyesPageOffset = 0;
                 CurrentPageOffset = this._eyesPageOffset;
-                var blob2 = BlobAllocator.Blob(true);
-                blob2.SetLong("offset", this._eyesPageOffset);
-                blob2.SetBool("preview", true);
-                blob2.SetLong("number", this._eyesPageOffset / ItemsPerPage + 1);
-                blob2.SetLong("max", (EyeIcons.Length + ItemsPerPage - 1) / ItemsPerPage);
-                ClientContext.WebOverlayRenderer.Call("updateEyesOffset", blob2.ToString());
-                Blob.Deallocate(ref blob2);
+                var eyesBlob = BlobAllocator.Blob(true);
+                eyesBlob.SetLong("offset", this._eyesPageOffset);
+                eyesBlob.SetBool("preview", true);
+                eyesBlob.SetLong("number", this._eyesPageOffset / ItemsPerPage + 1);
+                eyesBlob.SetLong("max", (EyeIcons.Length + ItemsPerPage - 1) / ItemsPerPage);
+                ClientContext.WebOverlayRenderer.Call("updateEyesOffset", eyesBlob.ToString());
+                Blob.Deallocate(ref eyesBlob);
                 break;
             case CharCreatorTab.Clothing:
                 var dataBlob = BlobAllocator.Blob(true);
@@ -339,19 +339,19 @@ namespace Dornenor.Client {
                 default:
                     throw new Exception("Unknown item " + slot);
                 }
-                var blob3 = BlobAllocator.Blob(true);
-                blob3.SetLong("shirtOffset", ShirtPageOffset);
-                blob3.SetLong("trousersOffset", TrousersPageOffset);
-                blob3.SetLong("shoesOffset", ShoesPageOffset);
-                blob3.SetLong("shirtNumber", ShirtPageOffset / ItemsPerClothingPage + 1);
-                blob3.SetLong("shirtMax", (ShirtIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
-                blob3.SetLong("trousersNumber", TrousersPageOffset / ItemsPerClothingPage + 1);
-                blob3.SetLong("trousersMax", (TrouserIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
-                blob3.SetLong("shoesNumber", ShoesPageOffset / ItemsPerClothingPage + 1);
-                blob3.SetLong("shoesMax", (ShoeIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
-                blob3.SetBool("preview", true);
-                ClientContext.WebOverlayRenderer.Call("updateClothingOffsets", blob3.ToString());
-                Blob.Deallocate(ref blob3);
+                var clothingBlob = BlobAllocator.Blob(true);
+                clothingBlob.SetLong("shirtOffset", ShirtPageOffset);
+                clothingBlob.SetLong("trousersOffset", TrousersPageOffset);
+                clothingBlob.SetLong("shoesOffset", ShoesPageOffset);
+                clothingBlob.SetLong("shirtNumber", ShirtPageOffset / ItemsPerClothingPage + 1);
+                clothingBlob.SetLong("shirtMax", (ShirtIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
+                clothingBlob.SetLong("trousersNumber", TrousersPageOffset / ItemsPerClothingPage + 1);
+                clothingBlob.SetLong("trousersMax", (TrouserIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
+                clothingBlob.SetLong("shoesNumber", ShoesPageOffset / ItemsPerClothingPage + 1);
+                clothingBlob.SetLong("shoesMax", (ShoeIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
+                clothingBlob.SetBool("preview", true);
+                ClientContext.WebOverlayRenderer.Call("updateClothingOffsets", clothingBlob.ToString());
+                Blob.Deallocate(ref clothingBlob);
                 break;
             default:
                 throw new Exception("Can't change item offset from pages without items!");
@@ -382,29 +382,29 @@ namespace Dornenor.Client {
             case "Eyes":
                 this.CurrentTab = CharCreatorTab.Eyes;
                 CurrentPageOffset = this._eyesPageOffset;
-                var blob2 = BlobAllocator.Blob(true);
-                blob2.SetLong("offset", this._eyesPageOffset);
-                blob2.SetBool("preview", false);
-                blob2.SetLong("number", this._eyesPageOffset / ItemsPerPage + 1);
-                blob2.SetLong("max", (EyeIcons.Length + ItemsPerPage - 1) / ItemsPerPage);
-                ClientContext.WebOverlayRenderer.Call("updateEyesOffset", blob2.ToString());
-                Blob.Deallocate(ref blob2);
+                var eyesBlob = BlobAllocator.Blob(true);
+                eyesBlob.SetLong("offset", this._eyesPageOffset);
+                eyesBlob.SetBool("preview", false);
+                eyesBlob.SetLong("number", this._eyesPageOffset / ItemsPerPage + 1);
+                eyesBlob.SetLong("max", (EyeIcons.Length + ItemsPerPage - 1) / ItemsPerPage);
+                ClientContext.WebOverlayRenderer.Call("updateEyesOffset", eyesBlob.ToString());
+                Blob.Deallocate(ref eyesBlob);
                 break;
             case "Clothing":
                 this.CurrentTab = CharCreatorTab.Clothing;
-                var blob3 = BlobAllocator.Blob(true);
-                blob3.SetLong("shirtOffset", ShirtPageOffset);
-                blob3.SetLong("trousersOffset", TrousersPageOffset);
-                blob3.SetLong("shoesOffset", ShoesPageOffset);
-                blob3.SetLong("shirtNumber", ShirtPageOffset / ItemsPerClothingPage + 1);
-                blob3.SetLong("shirtMax", (ShirtIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
-                blob3.SetLong("trousersNumber", TrousersPageOffset / ItemsPerClothingPage + 1);
-                blob3.SetLong("trousersMax", (TrouserIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
-                blob3.SetLong("shoesNumber", ShoesPageOffset / ItemsPerClothingPage + 1);
-                blob3.SetLong("shoesMax", (ShoeIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
-                blob3.SetBool("preview", false);
-                ClientContext.WebOverlayRenderer.Call("updateClothingOffsets", blob3.ToString());
-                Blob.Deallocate(ref blob3);
+                var clothingBlob = BlobAllocator.Blob(true);
+                clothingBlob.SetLong("shirtOffset", ShirtPageOffset);
+                clothingBlob.SetLong("trousersOffset", TrousersPageOffset);
+                clothingBlob.SetLong("shoesOffset", ShoesPageOffset);
+                clothingBlob.SetLong("shirtNumber", ShirtPageOffset / ItemsPerClothingPage + 1);
+                clothingBlob.SetLong("shirtMax", (ShirtIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
+                clothingBlob.SetLong("trousersNumber", TrousersPageOffset / ItemsPerClothingPage + 1);
+                clothingBlob.SetLong("trousersMax", (TrouserIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
+                clothingBlob.SetLong("shoesNumber", ShoesPageOffset / ItemsPerClothingPage + 1);
+                clothingBlob.SetLong("shoesMax", (ShoeIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
+                clothingBlob.SetBool("preview", false);
+                ClientContext.WebOverlayRenderer.Call("updateClothingOffsets", clothingBlob.ToString());
+                Blob.Deallocate(ref clothingBlob);
                 break;
             default:
                 throw new Exception("Unknown tab " + args);
@@ -453,28 +453,28 @@ namespace Dornenor.Client {
                 Blob.Deallocate(ref blob);
                 CurrentPageOffset = this._hairPageOffset;
             } else if (this.CurrentTab == CharCreatorTab.Eyes) {
-                var blob2 = BlobAllocator.Blob(true);
-                blob2.SetLong("offset", this._eyesPageOffset);
-                blob2.SetBool("preview", false);
-                blob2.SetLong("number", this._eyesPageOffset / ItemsPerPage + 1);
-                blob2.SetLong("max", (EyeIcons.Length + ItemsPerPage - 1) / ItemsPerPage);
-                ClientContext.WebOverlayRenderer.Call("updateEyesOffset", blob2.ToString());
-                Blob.Deallocate(ref blob2);
+                var eyesBlob = BlobAllocator.Blob(true);
+                eyesBlob.SetLong("offset", this._eyesPageOffset);
+                eyesBlob.SetBool("preview", false);
+                eyesBlob.SetLong("number", this._eyesPageOffset / ItemsPerPage + 1);
+                eyesBlob.SetLong("max", (EyeIcons.Length + ItemsPerPage - 1) / ItemsPerPage);
+                ClientContext.WebOverlayRenderer.Call("updateEyesOffset", eyesBlob.ToString());
+                Blob.Deallocate(ref eyesBlob);
                 CurrentPageOffset = this._eyesPageOffset;
             } else if (this.CurrentTab == CharCreatorTab.Clothing) {
-                var blob3 = BlobAllocator.Blob(true);
-                blob3.SetLong("shirtOffset", ShirtPageOffset);
-                blob3.SetLong("trousersOffset", TrousersPageOffset);
-                blob3.SetLong("shoesOffset", ShoesPageOffset);
-                blob3.SetLong("shirtNumber", ShirtPageOffset / ItemsPerClothingPage + 1);
-                blob3.SetLong("shirtMax", (ShirtIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
-                blob3.SetLong("trousersNumber", TrousersPageOffset / ItemsPerClothingPage + 1);
-                blob3.SetLong("trousersMax", (TrouserIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
-                blob3.SetLong("shoesNumber", ShoesPageOffset / ItemsPerClothingPage + 1);
-                blob3.SetLong("shoesMax", (ShoeIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
-                blob3.SetBool("preview", false);
-                ClientContext.WebOverlayRenderer.Call("updateClothingOffsets", blob3.ToString());
-                Blob.Deallocate(ref blob3);
+                var clothingBlob = BlobAllocator.Blob(true);
+                clothingBlob.SetLong("shirtOffset", ShirtPageOffset);
+                clothingBlob.SetLong("trousersOffset", TrousersPageOffset);
+                clothingBlob.SetLong("shoesOffset", ShoesPageOffset);
+                clothingBlob.SetLong("shirtNumber", ShirtPageOffset / ItemsPerClothingPage + 1);
+                clothingBlob.SetLong("shirtMax", (ShirtIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
+                clothingBlob.SetLong("trousersNumber", TrousersPageOffset / ItemsPerClothingPage + 1);
+                clothingBlob.SetLong("trousersMax", (TrouserIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
+                clothingBlob.SetLong("shoesNumber", ShoesPageOffset / ItemsPerClothingPage + 1);
+                clothingBlob.SetLong("shoesMax", (ShoeIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
+                clothingBlob.SetBool("preview", false);
+                ClientContext.WebOverlayRenderer.Call("updateClothingOffsets", clothingBlob.ToString());
+                Blob.Deallocate(ref clothingBlob);
             }
         }
 
@@ -1117,13 +1117,13 @@ namespace Dornenor.Client {
                 this._eyeColour = db.Eyes[this._eyesIdx].Palettes[this._eyeColourIdx];
             }
             this._eyesPageOffset = ItemsPerPage * (this._eyesIdx / ItemsPerPage);
-            var blob2 = BlobAllocator.Blob(true);
-            blob2.SetLong("offset", this._eyesPageOffset);
-            blob2.SetBool("preview", false);
-            blob2.SetLong("number", this._eyesPageOffset / ItemsPerPage + 1);
-            blob2.SetLong("max", (EyeIcons.Length + ItemsPerPage - 1) / ItemsPerPage);
-            ClientContext.WebOverlayRenderer.Call("updateEyesOffset", blob2.ToString());
-            Blob.Deallocate(ref blob2);
+            var eyesBlob = BlobAllocator.Blob(true);
+            eyesBlob.SetLong("offset", this._eyesPageOffset);
+            eyesBlob.SetBool("preview", false);
+            eyesBlob.SetLong("number", this._eyesPageOffset / ItemsPerPage + 1);
+            eyesBlob.SetLong("max", (EyeIcons.Length + ItemsPerPage - 1) / ItemsPerPage);
+            ClientContext.WebOverlayRenderer.Call("updateEyesOffset", eyesBlob.ToString());
+            Blob.Deallocate(ref eyesBlob);
             
             var shirtItem = outfit.GetClothingInSlot(CharacterOutfit.ClothingSlot.Shirt) as ClothingItem;
             // For clothing, -1 is kept to mean "not a starter item", and the slot object becomes
@@ -1194,20 +1194,20 @@ namespace Dornenor.Client {
             this.ShirtPageOffset = ItemsPerClothingPage * (this._shirtIdx / ItemsPerClothingPage);
             this.TrousersPageOffset = ItemsPerClothingPage * (this._trousersIdx / ItemsPerClothingPage);
             this.ShoesPageOffset = ItemsPerClothingPage * (this._shoesIdx / ItemsPerClothingPage);
-            var blob3 = BlobAllocator.Blob(true);
-            blob3.SetLong("shirtOffset", ShirtPageOffset);
-            blob3.SetLong("trousersOffset", TrousersPageOffset);
-            blob3.SetLong("shoesOffset", ShoesPageOffset);
-            blob3.SetLong("shirtNumber", ShirtPageOffset / ItemsPerClothingPage + 1);
-            blob3.SetLong("shirtMax", (ShirtIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
-            blob3.SetLong("trousersNumber", TrousersPageOffset / ItemsPerClothingPage + 1);
-            blob3.SetLong("trousersMax", (TrouserIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
-            blob3.SetLong("shoesNumber", ShoesPageOffset / ItemsPerClothingPage + 1);
-            blob3.SetLong("shoesMax", (ShoeIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
-            blob3.SetBool("preview", false);
-            ClientContext.WebOverlayRenderer.Call("updateClothingOffsets", blob3.ToString());
+            var clothingBlob = BlobAllocator.Blob(true);
+            clothingBlob.SetLong("shirtOffset", ShirtPageOffset);
+            clothingBlob.SetLong("trousersOffset", TrousersPageOffset);
+            clothingBlob.SetLong("shoesOffset", ShoesPageOffset);
+            clothingBlob.SetLong("shirtNumber", ShirtPageOffset / ItemsPerClothingPage + 1);
+            clothingBlob.SetLong("shirtMax", (ShirtIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
+            clothingBlob.SetLong("trousersNumber", TrousersPageOffset / ItemsPerClothingPage + 1);
+            clothingBlob.SetLong("trousersMax", (TrouserIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
+            clothingBlob.SetLong("shoesNumber", ShoesPageOffset / ItemsPerClothingPage + 1);
+            clothingBlob.SetLong("shoesMax", (ShoeIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
+            clothingBlob.SetBool("preview", false);
+            ClientContext.WebOverlayRenderer.Call("updateClothingOffsets", clothingBlob.ToString());
             ClientContext.WebOverlayRenderer.Call("disableCharacterCreatorClothingTab", isOutfitOutOfDate.ToString());
-            Blob.Deallocate(ref blob3);
+            Blob.Deallocate(ref clothingBlob);
             
             // The cached copies are taken from the arguments, so later changes to the caller's
             // objects do not reach them.
@@ -1276,13 +1276,13 @@ namespace Dornenor.Client {
                 this._hairColor = db.Hairs[this._hairIdx].Palettes[this._hairColorIdx];
             }
             this._hairPageOffset = ItemsPerPage * (this._hairIdx / ItemsPerPage);
-            var blob2 = BlobAllocator.Blob(true);
-            blob2.SetLong("offset", this._hairPageOffset);
-            blob2.SetBool("preview", false);
-            blob2.SetLong("number", this._hairPageOffset / ItemsPerPage + 1);
-            blob2.SetLong("max", (HairIcons.Length + ItemsPerPage - 1) / ItemsPerPage);
-            ClientContext.WebOverlayRenderer.Call("updateHairOffset", blob2.ToString());
-            Blob.Deallocate(ref blob2);
+            var hairBlob = BlobAllocator.Blob(true);
+            hairBlob.SetLong("offset", this._hairPageOffset);
+            hairBlob.SetBool("preview", false);
+            hairBlob.SetLong("number", this._hairPageOffset / ItemsPerPage + 1);
+            hairBlob.SetLong("max", (HairIcons.Length + ItemsPerPage - 1) / ItemsPerPage);
+            ClientContext.WebOverlayRenderer.Call("updateHairOffset", hairBlob.ToString());
+            Blob.Deallocate(ref hairBlob);
 
             this._eyesIdx = (int)blob.FetchBlob("Eyes_1").GetLong("value", 0);
             if (db.Eyes.Count == 0) {
@@ -1301,13 +1301,13 @@ namespace Dornenor.Client {
                 this._eyeColour = db.Eyes[this._eyesIdx].Palettes[this._eyeColourIdx];
             }
             this._eyesPageOffset = ItemsPerPage * (this._eyesIdx / ItemsPerPage);
-            var blob3 = BlobAllocator.Blob(true);
-            blob3.SetLong("offset", this._eyesPageOffset);
-            blob3.SetBool("preview", false);
-            blob3.SetLong("number", this._eyesPageOffset / ItemsPerPage + 1);
-            blob3.SetLong("max", (EyeIcons.Length + ItemsPerPage - 1) / ItemsPerPage);
-            ClientContext.WebOverlayRenderer.Call("updateEyesOffset", blob3.ToString());
-            Blob.Deallocate(ref blob3);
+            var eyesBlob = BlobAllocator.Blob(true);
+            eyesBlob.SetLong("offset", this._eyesPageOffset);
+            eyesBlob.SetBool("preview", false);
+            eyesBlob.SetLong("number", this._eyesPageOffset / ItemsPerPage + 1);
+            eyesBlob.SetLong("max", (EyeIcons.Length + ItemsPerPage - 1) / ItemsPerPage);
+            ClientContext.WebOverlayRenderer.Call("updateEyesOffset", eyesBlob.ToString());
+            Blob.Deallocate(ref eyesBlob);
 
             // Each clothing slot is read only if a starter item was resolved for it before.
             // Otherwise the overlay's value is ignored and the slot stays null.
@@ -1369,19 +1369,19 @@ namespace Dornenor.Client {
             this.ShirtPageOffset = ItemsPerClothingPage * (this._shirtIdx / ItemsPerClothingPage);
             this.TrousersPageOffset = ItemsPerClothingPage * (this._trousersIdx / ItemsPerClothingPage);
             this.ShoesPageOffset = ItemsPerClothingPage * (this._shoesIdx / ItemsPerClothingPage);
-            var blob4 = BlobAllocator.Blob(true);
-            blob4.SetLong("shirtOffset", ShirtPageOffset);
-            blob4.SetLong("trousersOffset", TrousersPageOffset);
-            blob4.SetLong("shoesOffset", ShoesPageOffset);
-            blob4.SetLong("shirtNumber", ShirtPageOffset / ItemsPerClothingPage + 1);
-            blob4.SetLong("shirtMax", (ShirtIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
-            blob4.SetLong("trousersNumber", TrousersPageOffset / ItemsPerClothingPage + 1);
-            blob4.SetLong("trousersMax", (TrouserIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
-            blob4.SetLong("shoesNumber", ShoesPageOffset / ItemsPerClothingPage + 1);
-            blob4.SetLong("shoesMax", (ShoeIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
-            blob4.SetBool("preview", false);
-            ClientContext.WebOverlayRenderer.Call("updateClothingOffsets", blob4.ToString());
-            Blob.Deallocate(ref blob4);
+            var clothingBlob = BlobAllocator.Blob(true);
+            clothingBlob.SetLong("shirtOffset", ShirtPageOffset);
+            clothingBlob.SetLong("trousersOffset", TrousersPageOffset);
+            clothingBlob.SetLong("shoesOffset", ShoesPageOffset);
+            clothingBlob.SetLong("shirtNumber", ShirtPageOffset / ItemsPerClothingPage + 1);
+            clothingBlob.SetLong("shirtMax", (ShirtIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
+            clothingBlob.SetLong("trousersNumber", TrousersPageOffset / ItemsPerClothingPage + 1);
+            clothingBlob.SetLong("trousersMax", (TrouserIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
+            clothingBlob.SetLong("shoesNumber", ShoesPageOffset / ItemsPerClothingPage + 1);
+            clothingBlob.SetLong("shoesMax", (ShoeIcons.Length + ItemsPerClothingPage - 1) / ItemsPerClothingPage);
+            clothingBlob.SetBool("preview", false);
+            ClientContext.WebOverlayRenderer.Call("updateClothingOffsets", clothingBlob.ToString());
+            Blob.Deallocate(ref clothingBlob);
 
             // This must come before SendData, because the Setup_Data rebuild reads the skin
             // palettes of _body.
