@@ -232,36 +232,36 @@ namespace Dornenor.Rendering
                 }
                 // Y is flipped so the billboard's heading tilts against the camera pitch.
                 view.Y = -view.Y;
-                Heading heading2 = Heading.FromVector(view);
-                var magicMatrix = heading2.ToMatrix();
+                Heading viewHeading = Heading.FromVector(view);
+                var magicMatrix = viewHeading.ToMatrix();
 
 
                 if (mapMode)
                 {
-                    var matrix1 = Matrix4F.CreateScale(scale);
-                    matrix1 = matrix1.Translate(Constants.NameTagMapModeOffset);
-                    matrix1 = matrix1.Multiply(ref magicMatrix);
-                    var matrix2 = matrix1.Translate(adjustedPosition);
-                    _drawable.Render(graphics, ref matrix2);
+                    var tagMatrix = Matrix4F.CreateScale(scale);
+                    tagMatrix = tagMatrix.Translate(Constants.NameTagMapModeOffset);
+                    tagMatrix = tagMatrix.Multiply(ref magicMatrix);
+                    var worldMatrix = tagMatrix.Translate(adjustedPosition);
+                    _drawable.Render(graphics, ref worldMatrix);
                 }
                 else {
                     if (!_overrideFacing)
                     {
                         // Without facing override the tag uses the fixed override angle turned by
                         // π, plus the pitch.
-                        var matrix1 = Matrix4F.CreateScale(scale);
-                        matrix1 = matrix1.Translate(ScreenSpaceOffset);
-                        matrix1 = matrix1.RotateUnitX(pitch);
-                        matrix1 = matrix1.Rotate(rotate + (float)Math.PI, Vector3F.UnitY);
-                        var matrix3 = matrix1.Translate(adjustedPosition);
-                        _drawable.Render(graphics, ref matrix3);
+                        var tagMatrix = Matrix4F.CreateScale(scale);
+                        tagMatrix = tagMatrix.Translate(ScreenSpaceOffset);
+                        tagMatrix = tagMatrix.RotateUnitX(pitch);
+                        tagMatrix = tagMatrix.Rotate(rotate + (float)Math.PI, Vector3F.UnitY);
+                        var worldMatrix = tagMatrix.Translate(adjustedPosition);
+                        _drawable.Render(graphics, ref worldMatrix);
                     }
                     else {
-                        var matrix1 = Matrix4F.CreateScale(scale);
-                        matrix1 = matrix1.Multiply(ref magicMatrix);
-                        matrix1 = matrix1.Translate(new Vector3F(0, ScreenSpaceOffset.ToVector3F().Y, 0));
-                        var matrix4 = matrix1.Translate(adjustedPosition);
-                        _drawable.Render(graphics, ref matrix4);
+                        var tagMatrix = Matrix4F.CreateScale(scale);
+                        tagMatrix = tagMatrix.Multiply(ref magicMatrix);
+                        tagMatrix = tagMatrix.Translate(new Vector3F(0, ScreenSpaceOffset.ToVector3F().Y, 0));
+                        var worldMatrix = tagMatrix.Translate(adjustedPosition);
+                        _drawable.Render(graphics, ref worldMatrix);
                     }
                 }
 
