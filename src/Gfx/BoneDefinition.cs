@@ -61,14 +61,14 @@ namespace Dornenor.Gfx
                 _timelines.Add(timeline.Code, timeline);
             }
 
-            foreach (var config2 in _configuration.Visit(x => x.Children))
+            foreach (var boneNode in _configuration.Visit(x => x.Children))
             {
-                if (config2.Name == null)
+                if (boneNode.Name == null)
                 {
                     continue;
                 }
 
-                _boneZBias.Add(config2.Name, config2.Zbias);
+                _boneZBias.Add(boneNode.Name, boneNode.Zbias);
             }
         }
 
