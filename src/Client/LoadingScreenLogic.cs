@@ -64,7 +64,7 @@ namespace Dornenor.Client {
                     var nextPercentage = (int)(100 * ClientContext.ChunkRenderer.ReadyPercentage());
                     // Rises go through at once; drops decay slowly, 1% per update. For example max
                     // 80 and next 20 gives (7920+20)/100 = 79.
-                    if (_maxShowPercentage > nextPercentage) _maxShowPercentage = (int)((_maxShowPercentage * 99 + nextPercentage) / 100); else _maxShowPercentage = nextPercentage;
+                    if (_maxShowPercentage > nextPercentage) _maxShowPercentage = (_maxShowPercentage * 99 + nextPercentage) / 100; else _maxShowPercentage = nextPercentage;
                     if (_maxShowPercentage >= 100) {
                         // Shows 99 before hiding so the bar never displays a full 100 before
                         // closing.

@@ -34,11 +34,11 @@ namespace Dornenor.Client
         private void Bind()
         {
             WebOverlayRenderer renderer = ClientContext.WebOverlayRenderer;
-            renderer.Bind("onNotificationHidden", (Action<string>)this.OnNotificationHidden);
-            renderer.Bind("bindNotificationSlots", (Action<string>)this.BindSlots);
+            renderer.Bind("onNotificationHidden", this.OnNotificationHidden);
+            renderer.Bind("bindNotificationSlots", this.BindSlots);
             // The overlay reports a slot as visible only after it has rendered it; until then
             // IsDisplaying stays false for that slot.
-            renderer.Bind("setNotificationDisplayed", (Action<string>)((args) => { this._displaying[int.Parse(args)] = true; }));
+            renderer.Bind("setNotificationDisplayed", (args) => { this._displaying[int.Parse(args)] = true; });
         }
 
         private void OnNotificationHidden(string args)

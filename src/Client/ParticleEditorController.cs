@@ -168,13 +168,13 @@ namespace Dornenor.Client {
         private void Bind() {
             var overlay = ClientContext.WebOverlayRenderer;
 
-            overlay.Bind("onShow", (Action<string>)OnShow);
-            overlay.Bind("onHide", (Action<string>)OnHide);
-            overlay.Bind("updateParticles", (Action<string>)UpdateParticles);
-            overlay.Bind("load", (Action<string>)LoadSettings);
-            overlay.Bind("save", (Action<string>)SaveSettings);
-            overlay.Bind("toggle", (Action<string>)ToggleParticles);
-            overlay.Bind("snap", (Action<string>)SnapToTile);
+            overlay.Bind("onShow", OnShow);
+            overlay.Bind("onHide", OnHide);
+            overlay.Bind("updateParticles", UpdateParticles);
+            overlay.Bind("load", LoadSettings);
+            overlay.Bind("save", SaveSettings);
+            overlay.Bind("toggle", ToggleParticles);
+            overlay.Bind("snap", SnapToTile);
         }
 
         public void Show() {

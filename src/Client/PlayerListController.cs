@@ -26,9 +26,9 @@ namespace Dornenor.Client
         private void Bind()
         {
             WebOverlayRenderer renderer = ClientContext.WebOverlayRenderer;
-            renderer.Bind("onHidePlayerList", (Action<string>)this.OnHide);
-            renderer.Bind("onShowPlayerList", (Action<string>)this.OnShow);
-            renderer.Bind("hideAll_PlayerList", (Action<string>)this.HideAll);
+            renderer.Bind("onHidePlayerList", this.OnHide);
+            renderer.Bind("onShowPlayerList", this.OnShow);
+            renderer.Bind("hideAll_PlayerList", this.HideAll);
         }
 
         private void HideAll(string obj)

@@ -48,7 +48,7 @@ namespace Dornenor.Client {
             destructive = blob.GetBool("destructive");
             hollow = blob.GetBool("hollow");
             // The radius is sent on as read from the overlay; no range is enforced here.
-            radius = (long)blob.GetLong("radius");
+            radius = blob.GetLong("radius");
             Blob.Deallocate(ref blob);
 
             var overlaydata = BlobAllocator.Blob(true);
