@@ -139,7 +139,7 @@ namespace Dornenor.Characters {
 					if (definition.Palettes.Count <= 0) {
 						definition.DefaultPalette = "";
 					} else if (!definition.Palettes.Contains(definition.DefaultPalette)) {
-						definition.DefaultPalette = definition.Palettes.First() as string;
+						definition.DefaultPalette = definition.Palettes.First();
 					}
 					switch (definition.Kind) {
 						case CharacterAccessoryKind.Eyes:
