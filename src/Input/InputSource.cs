@@ -142,7 +142,7 @@ namespace Dornenor.Input {
 				var center = size / 2;
 				// The cursor is recentered every captured frame; mouse movement is then read as an
 				// offset from the center.
-				Mouse.SetPosition((int)center.X, (int)center.Y);
+				Mouse.SetPosition(center.X, center.Y);
 			}
 
 			_sampler.Update(_active, gameTime.TotalGameTime.TotalMilliseconds);

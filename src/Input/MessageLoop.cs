@@ -35,7 +35,7 @@ namespace Dornenor.Input {
 
 			// Replaces the window procedure; the previous one is kept so every message can still
 			// be forwarded to it.
-			_prevWndProc = (IntPtr)NativeMethods.SetWindowLongPtr(handle, GwlWndproc, _hookProcDelegatePointer);
+			_prevWndProc = NativeMethods.SetWindowLongPtr(handle, GwlWndproc, _hookProcDelegatePointer);
 			if (_prevWndProc == IntPtr.Zero) {
 				throw new Win32Exception(Marshal.GetLastWin32Error());
 			}
