@@ -388,7 +388,7 @@ namespace Dornenor.Sky {
 		}
 
 		public double MicroSecondsToDayFraction(long microSeconds) {
-			return (double)microSeconds / ((double)1000000.0 * Constants.SecondsPerIngameDay);
+			return (double)microSeconds / (1000000.0 * Constants.SecondsPerIngameDay);
 		}
 
 		public void PauseTime() {
