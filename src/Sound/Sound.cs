@@ -81,8 +81,8 @@ namespace Dornenor.Sound {
 						_rawAudioLength=(int)diskFileSream.Remainder();
 						_rawAudio = Allocator.ByteAllocator.AllocateDirty(_rawAudioLength);
 						diskFileSream.ReadFull(_rawAudio, 0, _rawAudioLength);
-						_sampleRate = ((AudioInfo)diskFileSream.Info).Rate;
-						_channels = ((AudioInfo)diskFileSream.Info).Channels;
+						_sampleRate = diskFileSream.Info.Rate;
+						_channels = diskFileSream.Info.Channels;
 					}
 				} catch (Exception e) {
 					// Wraps any decoder failure with the music path so the loader log shows which
