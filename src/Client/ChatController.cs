@@ -52,7 +52,7 @@ namespace Dornenor.Client
             Blob blob = BlobAllocator.Blob(true);
             blob.SetBool("commandsMode", this._commandsMode);
             blob.SetString("commandsToken", Constants.ConsoleCommandToken);
-            overlay.Call("showChatInput", blob.ToString(), (string) null, (string) null, (string) null, (string) null, (string) null);
+            overlay.Call("showChatInput", blob.ToString(), null, null, null, null, null);
             Blob.Deallocate(ref blob);
         }
 
@@ -129,7 +129,7 @@ namespace Dornenor.Client
             }
             else
                 arg = responseArgs.Length == 0 ? ClientContext.LanguageDatabase.GetTranslationString(responseKey) : string.Format((ClientContext.LanguageDatabase.GetTranslationString(responseKey) ), responseArgs);
-            overlay.Call("addServerMessage", arg, (string) null, (string) null, (string) null, (string) null, (string) null);
+            overlay.Call("addServerMessage", arg, null, null, null, null, null);
         }
 
         public void SendCommandPackets(Timestep timestep, DataConnection connection)
@@ -146,7 +146,7 @@ namespace Dornenor.Client
         public void ReceiveEntitySay(Blob blob, bool suppressOpen)
         {
             WebOverlayRenderer overlay = ClientContext.WebOverlayRenderer;
-            overlay.Call("addServerHistory", blob.GetString("nick"), blob.GetString("message"), suppressOpen.ToString(), (string) null, (string) null, (string) null);
+            overlay.Call("addServerHistory", blob.GetString("nick"), blob.GetString("message"), suppressOpen.ToString(), null, null, null);
             Console.WriteLine("<" + blob.GetString("nick") + ">" + blob.GetString("message"));
         }
 
@@ -162,7 +162,7 @@ namespace Dornenor.Client
         public void ClearHistory()
         {
             WebOverlayRenderer overlay = ClientContext.WebOverlayRenderer;
-            overlay.Call("clearServerHistory", (string) null, (string) null, (string) null, (string) null, (string) null, (string) null);
+            overlay.Call("clearServerHistory", null, null, null, null, null, null);
         }
 
         public void Reset()
@@ -178,7 +178,7 @@ namespace Dornenor.Client
                 return;
             this._open = false;
             WebOverlayRenderer overlay = ClientContext.WebOverlayRenderer;
-            overlay.Call("hideChatInput", (string) null, (string) null, (string) null, (string) null, (string) null, (string) null);
+            overlay.Call("hideChatInput", null, null, null, null, null, null);
         }
 
         public void HideHistory()
@@ -187,8 +187,8 @@ namespace Dornenor.Client
                 return;
             this._historyOpen = false;
             WebOverlayRenderer overlay = ClientContext.WebOverlayRenderer;
-            overlay.Call("hideHistory", (string) null, (string) null, (string) null, (string) null, (string) null, (string) null);
-            overlay.Call("hideBG", (string) null, (string) null, (string) null, (string) null, (string) null, (string) null);
+            overlay.Call("hideHistory", null, null, null, null, null, null);
+            overlay.Call("hideBG", null, null, null, null, null, null);
         }
 
         private void OnShowHistory(string arg)
@@ -199,7 +199,7 @@ namespace Dornenor.Client
         public void ConsoleSay(string message)
         {
             WebOverlayRenderer overlay = ClientContext.WebOverlayRenderer;
-            overlay.Call("addServerHistory", "", message, "false", (string) null, (string) null, (string) null);
+            overlay.Call("addServerHistory", "", message, "false", null, null, null);
             Console.WriteLine("<> " + message);
         }
 
