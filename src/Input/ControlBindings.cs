@@ -588,7 +588,7 @@ namespace Dornenor.Input {
                     this._controlHintMappings.Add(pair.Key, results);
                     Blob sourcedControlHintContextsBlob = controlHintContextsBlob.GetBlob(pair.Value);
                     foreach (KeyValuePair<string, BlobEntry> controlHintKeyValuePair in sourcedControlHintContextsBlob.KeyValueIteratable) {
-                        var dictionary = new Dictionary<string, ControlHintContext>();
+                        var contextsByCode = new Dictionary<string, ControlHintContext>();
                         InputAxisCode code;
                         switch (pair.Key) {
                             case InputMappingSource.Keyboard:
@@ -603,11 +603,11 @@ namespace Dornenor.Input {
                             default:
                                 throw new ArgumentOutOfRangeException();
                         }
-                        results.Add(code, dictionary);
+                        results.Add(code, contextsByCode);
                         List<BlobEntry> candidates = controlHintKeyValuePair.Value.List();
                         foreach (BlobEntry candidateEntry in candidates) {
                             ControlHintContext context = ControlHintContext.Parse(candidateEntry.Blob());
-                            dictionary.Add(context.Code, context);
+                            contextsByCode.Add(context.Code, context);
                         }
                     }
                 }
