@@ -52,7 +52,7 @@ namespace Dornenor.Client
             Blob blob = BlobAllocator.Blob(true);
             blob.SetBool("commandsMode", this._commandsMode);
             blob.SetString("commandsToken", Constants.ConsoleCommandToken);
-            overlay.Call("showChatInput", blob.ToString(), (string) null, (string) null, (string) null, (string) null, (string) null);
+            overlay.Call("showChatInput", blob.ToString(), null, null, null, null, null);
             Blob.Deallocate(ref blob);
         }
 
@@ -80,56 +80,56 @@ namespace Dornenor.Client
         {
             WebOverlayRenderer overlay = ClientContext.WebOverlayRenderer;
             Blob responseParams = blob.GetBlob("responseParams");
-            object[] objArray = new object[responseParams.GetLong("count", 0L)];
-            for (int index = 0; index < objArray.Length; ++index)
+            object[] responseArgs = new object[responseParams.GetLong("count", 0L)];
+            for (int index = 0; index < responseArgs.Length; ++index)
             {
                 Blob b = responseParams.GetBlob(IntegerStrings.ToString(index));
                 switch (b.GetString("type"))
                 {
                     case "string":
-                        objArray[index] = b.GetString("param");
+                        responseArgs[index] = b.GetString("param");
                         break;
                     case "int":
-                        objArray[index] = int.Parse(b.GetString("param"));
+                        responseArgs[index] = int.Parse(b.GetString("param"));
                         break;
                     case "float":
-                        objArray[index] = float.Parse(b.GetString("param"));
+                        responseArgs[index] = float.Parse(b.GetString("param"));
                         break;
                     case "double":
-                        objArray[index] = double.Parse(b.GetString("param"));
+                        responseArgs[index] = double.Parse(b.GetString("param"));
                         break;
                     default:
                         throw new Exception("Unexpected type: " + b.GetString("type"));
                 }
             }
-            string str1 = blob.GetString("response");
-            if (str1.IsNullOrEmpty())
+            string responseKey = blob.GetString("response");
+            if (responseKey.IsNullOrEmpty())
                 return;
             string arg;
-            if (str1.Equals("commands.help.success"))
+            if (responseKey.Equals("commands.help.success"))
             {
                 LanguageDatabase languageDatabase = ClientContext.LanguageDatabase;
                 StringBuilder stringBuilder = new StringBuilder();
-                stringBuilder.Append((languageDatabase.GetTranslationString(str1) ))
+                stringBuilder.Append((languageDatabase.GetTranslationString(responseKey) ))
                     .Append("\\r\\n");
-                foreach (string key in objArray)
+                foreach (string key in responseArgs)
                     stringBuilder.Append((languageDatabase.GetTranslationString(key) ))
                         .Append("\\r\\n");
                 arg = stringBuilder.ToString();
             }
-            else if (str1.Equals("commands.playExpression.list"))
+            else if (responseKey.Equals("commands.playExpression.list"))
             {
                 LanguageDatabase languageDatabase = ClientContext.LanguageDatabase;
                 StringBuilder stringBuilder = new StringBuilder();
-                stringBuilder.Append((languageDatabase.GetTranslationString(str1) ))
+                stringBuilder.Append((languageDatabase.GetTranslationString(responseKey) ))
                     .Append("\\r\\n");
-                foreach (string str2 in objArray)
-                    stringBuilder.Append(str2).Append("\\r\\n");
+                foreach (string expressionName in responseArgs)
+                    stringBuilder.Append(expressionName).Append("\\r\\n");
                 arg = stringBuilder.ToString();
             }
             else
-                arg = objArray.Length == 0 ? ClientContext.LanguageDatabase.GetTranslationString(str1) : string.Format((ClientContext.LanguageDatabase.GetTranslationString(str1) ), objArray);
-            overlay.Call("addServerMessage", arg, (string) null, (string) null, (string) null, (string) null, (string) null);
+                arg = responseArgs.Length == 0 ? ClientContext.LanguageDatabase.GetTranslationString(responseKey) : string.Format((ClientContext.LanguageDatabase.GetTranslationString(responseKey) ), responseArgs);
+            overlay.Call("addServerMessage", arg, null, null, null, null, null);
         }
 
         public void SendCommandPackets(Timestep timestep, DataConnection connection)
@@ -146,15 +146,15 @@ namespace Dornenor.Client
         public void ReceiveEntitySay(Blob blob, bool suppressOpen)
         {
             WebOverlayRenderer overlay = ClientContext.WebOverlayRenderer;
-            overlay.Call("addServerHistory", blob.GetString("nick"), blob.GetString("message"), suppressOpen.ToString(), (string) null, (string) null, (string) null);
+            overlay.Call("addServerHistory", blob.GetString("nick"), blob.GetString("message"), suppressOpen.ToString(), null, null, null);
             Console.WriteLine("<" + blob.GetString("nick") + ">" + blob.GetString("message"));
         }
 
         public void Refresh()
         {
-            bool flag = this._open;
+            bool wasOpen = this._open;
             this.Reset();
-            if (!flag)
+            if (!wasOpen)
                 return;
             this.Show(this._commandsMode);
         }
@@ -162,7 +162,7 @@ namespace Dornenor.Client
         public void ClearHistory()
         {
             WebOverlayRenderer overlay = ClientContext.WebOverlayRenderer;
-            overlay.Call("clearServerHistory", (string) null, (string) null, (string) null, (string) null, (string) null, (string) null);
+            overlay.Call("clearServerHistory", null, null, null, null, null, null);
         }
 
         public void Reset()
@@ -178,7 +178,7 @@ namespace Dornenor.Client
                 return;
             this._open = false;
             WebOverlayRenderer overlay = ClientContext.WebOverlayRenderer;
-            overlay.Call("hideChatInput", (string) null, (string) null, (string) null, (string) null, (string) null, (string) null);
+            overlay.Call("hideChatInput", null, null, null, null, null, null);
         }
 
         public void HideHistory()
@@ -187,8 +187,8 @@ namespace Dornenor.Client
                 return;
             this._historyOpen = false;
             WebOverlayRenderer overlay = ClientContext.WebOverlayRenderer;
-            overlay.Call("hideHistory", (string) null, (string) null, (string) null, (string) null, (string) null, (string) null);
-            overlay.Call("hideBG", (string) null, (string) null, (string) null, (string) null, (string) null, (string) null);
+            overlay.Call("hideHistory", null, null, null, null, null, null);
+            overlay.Call("hideBG", null, null, null, null, null, null);
         }
 
         private void OnShowHistory(string arg)
@@ -199,7 +199,7 @@ namespace Dornenor.Client
         public void ConsoleSay(string message)
         {
             WebOverlayRenderer overlay = ClientContext.WebOverlayRenderer;
-            overlay.Call("addServerHistory", "", message, "false", (string) null, (string) null, (string) null);
+            overlay.Call("addServerHistory", "", message, "false", null, null, null);
             Console.WriteLine("<> " + message);
         }
 
