@@ -199,12 +199,12 @@ namespace Dornenor.Behavior
 
 		public CollisionBoxD MakeBounds()
 		{
-			Vector3I vector3I = this._scanCentre - this._region;
-			Vector3I vector3I2 = this._scanCentre + this._region;
+			Vector3I min = this._scanCentre - this._region;
+			Vector3I max = this._scanCentre + this._region;
 			return new CollisionBoxD
 			{
-				Min = vector3I.ToVector3D(),
-				Max = vector3I2.ToVector3D()
+				Min = min.ToVector3D(),
+				Max = max.ToVector3D()
 			};
 		}
 
@@ -286,8 +286,7 @@ namespace Dornenor.Behavior
 			foreach (KeyValuePair<string, TotemConfiguration.Requirement> keyValuePair in this.Configuration.BuildingRequirements[0])
 			{
 				Totem totem;
-				bool flag = ServerContext.VillageDirector.Village.TryGetValidTotemThatMeetsTier(keyValuePair.Key, keyValuePair.Value.Count, out totem);
-				if (!flag)
+				if (!ServerContext.VillageDirector.Village.TryGetValidTotemThatMeetsTier(keyValuePair.Key, keyValuePair.Value.Count, out totem))
 				{
 					return false;
 				}
@@ -352,15 +351,15 @@ namespace Dornenor.Behavior
 				{
 					return false;
 				}
-				TotemObject totemObject2 = this._relevantFrontPositions[GameContext.RandomSource.Next(this._relevantFrontPositions.Count)];
-				spot = totemObject2.FrontPosition;
-				tilePos = totemObject2.TilePos;
+				TotemObject picked = this._relevantFrontPositions[GameContext.RandomSource.Next(this._relevantFrontPositions.Count)];
+				spot = picked.FrontPosition;
+				tilePos = picked.TilePos;
 				wp = this.Waypoint;
 				return true;
 			}
-			TotemObject totemObject3 = this._objectFrontPositions[GameContext.RandomSource.Next(this._objectFrontPositions.Count)];
-			spot = totemObject3.FrontPosition;
-			tilePos = totemObject3.TilePos;
+			TotemObject pickedAny = this._objectFrontPositions[GameContext.RandomSource.Next(this._objectFrontPositions.Count)];
+			spot = pickedAny.FrontPosition;
+			tilePos = pickedAny.TilePos;
 			wp = this.Waypoint;
 			return true;
 		}
@@ -386,9 +385,9 @@ namespace Dornenor.Behavior
 			{
 				return false;
 			}
-			TotemObject totemObject2 = this._relevantFrontPositions[GameContext.RandomSource.Next(this._relevantFrontPositions.Count)];
-			spot = totemObject2.FrontPosition;
-			tilePos = totemObject2.TilePos;
+			TotemObject picked = this._relevantFrontPositions[GameContext.RandomSource.Next(this._relevantFrontPositions.Count)];
+			spot = picked.FrontPosition;
+			tilePos = picked.TilePos;
 			wp = this.Waypoint;
 			return true;
 		}
@@ -513,14 +512,14 @@ namespace Dornenor.Behavior
 			IDirectorUniverseFacade universeFacade = ServerContext.VillageDirector.UniverseFacade;
 			// Sums what was missing before the rescan; NotifyChange compares it with the new total
 			// to tell whether this placement finished or broke the building.
-			int num = 0;
-			foreach (int num2 in this._missingCats.Values)
+			int missingBefore = 0;
+			foreach (int catCount in this._missingCats.Values)
 			{
-				num += num2;
+				missingBefore += catCount;
 			}
-			foreach (int num3 in this._missingObjs.Values)
+			foreach (int objCount in this._missingObjs.Values)
 			{
-				num += num3;
+				missingBefore += objCount;
 			}
 			this._missingCats.Clear();
 			this._catRequiredPlaced.Clear();
@@ -533,12 +532,8 @@ namespace Dornenor.Behavior
 					// all tiers and RequirePlaced becomes true if any tier demands it.
 					if (this._missingCats.ContainsKey(keyValuePair.Key))
 					{
-						Dictionary<string, int> missingCats = this._missingCats;
-						string key = keyValuePair.Key;
-						missingCats[key] += keyValuePair.Value.Count;
-						Dictionary<string, bool> catRequiredPlaced = this._catRequiredPlaced;
-						string key2 = keyValuePair.Key;
-						catRequiredPlaced[key2] = (catRequiredPlaced[key2] || keyValuePair.Value.RequirePlaced);
+						this._missingCats[keyValuePair.Key] += keyValuePair.Value.Count;
+						this._catRequiredPlaced[keyValuePair.Key] = (this._catRequiredPlaced[keyValuePair.Key] || keyValuePair.Value.RequirePlaced);
 					}
 					else
 					{
@@ -549,23 +544,19 @@ namespace Dornenor.Behavior
 			}
 			this._missingObjs.Clear();
 			this._objRequiredPlaced.Clear();
-			foreach (Dictionary<string, TotemConfiguration.Requirement> dictionary2 in this.Configuration.ObjectRequirements)
+			foreach (Dictionary<string, TotemConfiguration.Requirement> dictionary in this.Configuration.ObjectRequirements)
 			{
-				foreach (KeyValuePair<string, TotemConfiguration.Requirement> keyValuePair2 in dictionary2)
+				foreach (KeyValuePair<string, TotemConfiguration.Requirement> keyValuePair in dictionary)
 				{
-					if (this._missingObjs.ContainsKey(keyValuePair2.Key))
+					if (this._missingObjs.ContainsKey(keyValuePair.Key))
 					{
-						Dictionary<string, int> missingObjs = this._missingObjs;
-						string key3 = keyValuePair2.Key;
-						missingObjs[key3] += keyValuePair2.Value.Count;
-						Dictionary<string, bool> objRequiredPlaced = this._objRequiredPlaced;
-						string key4 = keyValuePair2.Key;
-						objRequiredPlaced[key4] = (objRequiredPlaced[key4] || keyValuePair2.Value.RequirePlaced);
+						this._missingObjs[keyValuePair.Key] += keyValuePair.Value.Count;
+						this._objRequiredPlaced[keyValuePair.Key] = (this._objRequiredPlaced[keyValuePair.Key] || keyValuePair.Value.RequirePlaced);
 					}
 					else
 					{
-						this._missingObjs.Add(keyValuePair2.Key, keyValuePair2.Value.Count);
-						this._objRequiredPlaced.Add(keyValuePair2.Key, keyValuePair2.Value.RequirePlaced);
+						this._missingObjs.Add(keyValuePair.Key, keyValuePair.Value.Count);
+						this._objRequiredPlaced.Add(keyValuePair.Key, keyValuePair.Value.RequirePlaced);
 					}
 				}
 			}
@@ -574,27 +565,27 @@ namespace Dornenor.Behavior
 			this._tempObjectFrontPositions.Clear();
 			this._waitingForScan = false;
 			this.ContainsUnbreakables = false;
-			Vector3I vector3I = this._scanCentre - this._region;
-			Vector3I vector3I2 = this._scanCentre + this._region;
-			Vector3I volume = vector3I2 - vector3I + Vector3I.One;
+			Vector3I regionMin = this._scanCentre - this._region;
+			Vector3I regionMax = this._scanCentre + this._region;
+			Vector3I volume = regionMax - regionMin + Vector3I.One;
 			TileAccessFlags tileAccessFlags = (this._nightUpdate ? (TileAccessFlags.SynchronousWait | TileAccessFlags.TileBehaviorCall) : TileAccessFlags.IgnoreUnloaded);
 			Tile[] array;
 			// The tile array is laid out Y-outer, then Z, then X, matching the loop order below;
-			// num4 indexes it linearly, so the loops must keep this nesting or every tile is
+			// tileIndex indexes it linearly, so the loops must keep this nesting or every tile is
 			// misread.
-			if (this._tileRegionBatch.Read(vector3I, volume, tileAccessFlags, universeFacade, out array))
+			if (this._tileRegionBatch.Read(regionMin, volume, tileAccessFlags, universeFacade, out array))
 			{
-				int num4 = 0;
+				int tileIndex = 0;
 				bool complete = false;
-				for (int k = this._scanCentre.Y - this._region.Y; k <= this._scanCentre.Y + this._region.Y; k++)
+				for (int y = this._scanCentre.Y - this._region.Y; y <= this._scanCentre.Y + this._region.Y; y++)
 				{
-					for (int l = this._scanCentre.Z - this._region.Z; l <= this._scanCentre.Z + this._region.Z; l++)
+					for (int z = this._scanCentre.Z - this._region.Z; z <= this._scanCentre.Z + this._region.Z; z++)
 					{
-						for (int m = this._scanCentre.X - this._region.X; m <= this._scanCentre.X + this._region.X; m++)
+						for (int x = this._scanCentre.X - this._region.X; x <= this._scanCentre.X + this._region.X; x++)
 						{
-							Vector3I vector3I3 = new Vector3I(m, k, l);
-							Tile tile = array[num4];
-							num4++;
+							Vector3I tilePos = new Vector3I(x, y, z);
+							Tile tile = array[tileIndex];
+							tileIndex++;
 							if (!tile.Configuration.Open && !tile.Configuration.CompoundFiller)
 							{
 								if (this.Configuration.TilesToIgnore.Contains(tile.Configuration.Code))
@@ -605,67 +596,67 @@ namespace Dornenor.Behavior
 								{
 									this.ContainsUnbreakables = true;
 								}
-								bool flag = false;
+								bool registered = false;
 								// A tile can satisfy several categories at once, but its front
 								// position and stall claim are registered only once, guarded by
-								// flag.
-								foreach (string text in this._catKeys)
+								// registered.
+								foreach (string category in this._catKeys)
 								{
-									if (tile.Configuration.Categories.Contains(text))
+									if (tile.Configuration.Categories.Contains(category))
 									{
-										if (!flag)
+										if (!registered)
 										{
-											flag = true;
-											this.RegisterObjectFrontPosition(vector3I3, tile, universeFacade);
-											this.RegisterTse(vector3I3, tile, universeFacade);
+											registered = true;
+											this.RegisterObjectFrontPosition(tilePos, tile, universeFacade);
+											this.RegisterTse(tilePos, tile, universeFacade);
 										}
-										int num5;
-										if (this._missingCats.TryGetValue(text, out num5))
+										int catMissing;
+										if (this._missingCats.TryGetValue(category, out catMissing))
 										{
-											num5--;
-											if (num5 <= 0)
+											catMissing--;
+											if (catMissing <= 0)
 											{
 												// Exhausted categories are collected and removed
 												// from _catKeys after the inner loop, because
 												// removing them while iterating _catKeys would break
 												// the enumeration.
-												this._deadCatKeys.Add(text);
-												this._missingCats.Remove(text);
+												this._deadCatKeys.Add(category);
+												this._missingCats.Remove(category);
 											}
 											else
 											{
-												this._missingCats[text] = num5;
+												this._missingCats[category] = catMissing;
 											}
 										}
 										else
 										{
-											this._deadCatKeys.Add(text);
+											this._deadCatKeys.Add(category);
 										}
 									}
 								}
-								int num6;
-								if (this._missingObjs.TryGetValue(tile.Configuration.Code, out num6))
+								int objMissing;
+								if (this._missingObjs.TryGetValue(tile.Configuration.Code, out objMissing))
 								{
 									// If a category match already registered this tile, it is not
 									// registered again for the object match.
-									if (!flag)
+									if (!registered)
 									{
-										this.RegisterObjectFrontPosition(vector3I3, tile, universeFacade);
-										this.RegisterTse(vector3I3, tile, universeFacade);
+										this.RegisterObjectFrontPosition(tilePos, tile, universeFacade);
+										this.RegisterTse(tilePos, tile, universeFacade);
 									}
-									num6--;
-									if (num6 <= 0)
+									objMissing--;
+									if (objMissing <= 0)
 									{
 										this._missingObjs.Remove(tile.Configuration.Code);
 									}
 									else
 									{
-										this._missingObjs[tile.Configuration.Code] = num6;
+										this._missingObjs[tile.Configuration.Code] = objMissing;
 									}
 								}
 								if (this.Configuration.CountTilesInDocks && tile.Configuration.DockDefinition != null)
 								{
-									this.CheckDockTSE(vector3I3, tile, universeFacade, tileAccessFlags);
+									this.CheckDockTSE(tilePos, tile, universeFacade, tileAccessFlags);
 								}
 								foreach (string item in this._deadCatKeys)
 								{
@@ -678,7 +669,7 @@ namespace Dornenor.Behavior
 								// array.
 								if (this._missingObjs.Count == 0 && this._missingCats.Count == 0 && !this.Configuration.ScanForUnbreakables)
 								{
-									this.ScanForRoof(vector3I, volume, array);
+									this.ScanForRoof(regionMin, volume, array);
 									complete = true;
 									break;
 								}
@@ -698,7 +689,7 @@ namespace Dornenor.Behavior
 				// after a full pass.
 				if (!complete)
 				{
-					this.ScanForRoof(vector3I, volume, array);
+					this.ScanForRoof(regionMin, volume, array);
 					Allocator.TileAllocator.Release(ref array);
 				}
 			}
@@ -712,7 +703,7 @@ namespace Dornenor.Behavior
 			{
 				this.IsAwayFromTown = ServerContext.VillageDirector.Village.CheckIfTotemAwayFromAllTotems(this);
 			}
-			this.NotifyChange(user, num);
+			this.NotifyChange(user, missingBefore);
 			this.UpdateDisplayValues(universeFacade);
 			this.HandleShopDockActivations(universeFacade);
 		}
@@ -742,69 +733,69 @@ namespace Dornenor.Behavior
 					continue;
 				}
 				string itemCode = stack.Item.GetItemCode();
-				bool flag = false;
-				foreach (string text in this._catKeys)
+				bool registered = false;
+				foreach (string category in this._catKeys)
 				{
-					bool flag2;
+					bool mustBePlaced;
 					// Categories that must be physically placed cannot be satisfied by an item
 					// sitting in a dock, so they are skipped here.
-					if (this._catRequiredPlaced.TryGetValue(text, out flag2) && flag2)
+					if (this._catRequiredPlaced.TryGetValue(category, out mustBePlaced) && mustBePlaced)
 					{
 						continue;
 					}
-					if (stack.Item.GetCategories().Contains(text))
+					if (stack.Item.GetCategories().Contains(category))
 					{
-						if (!flag)
+						if (!registered)
 						{
-							flag = true;
+							registered = true;
 							this.RegisterObjectFrontPosition(pos, t, facade, itemCode);
 							this.RegisterTse(pos, t, facade);
 						}
-						int num;
-						if (this._missingCats.TryGetValue(text, out num))
+						int catMissing;
+						if (this._missingCats.TryGetValue(category, out catMissing))
 						{
-							num--;
-							if (num <= 0)
+							catMissing--;
+							if (catMissing <= 0)
 							{
-								this._deadCatKeys.Add(text);
-								this._missingCats.Remove(text);
+								this._deadCatKeys.Add(category);
+								this._missingCats.Remove(category);
 							}
 							else
 							{
-								this._missingCats[text] = num;
+								this._missingCats[category] = catMissing;
 							}
 						}
 						else
 						{
-							this._deadCatKeys.Add(text);
+							this._deadCatKeys.Add(category);
 						}
 					}
 				}
-				int num2;
-				if (this._missingObjs.TryGetValue(itemCode, out num2))
+				int objMissing;
+				if (this._missingObjs.TryGetValue(itemCode, out objMissing))
 				{
-					bool flag2;
+					bool mustBePlaced;
 					// Likewise, object requirements marked RequirePlaced are not met by docked
 					// items; the continue skips the rest of this dock site, including the dead-key
 					// cleanup, which runs for the next site.
-					if (this._objRequiredPlaced.TryGetValue(itemCode, out flag2) && flag2)
+					if (this._objRequiredPlaced.TryGetValue(itemCode, out mustBePlaced) && mustBePlaced)
 					{
 						continue;
 					}
-					if (!flag)
+					if (!registered)
 					{
-						flag = true;
+						registered = true;
 						this.RegisterObjectFrontPosition(pos, t, facade, itemCode);
 						this.RegisterTse(pos, t, facade);
 					}
-					num2--;
-					if (num2 <= 0)
+					objMissing--;
+					if (objMissing <= 0)
 					{
 						this._missingObjs.Remove(itemCode);
 					}
 					else
 					{
-						this._missingObjs[itemCode] = num2;
+						this._missingObjs[itemCode] = objMissing;
 					}
 				}
 				foreach (string item in this._deadCatKeys)
@@ -819,27 +810,27 @@ namespace Dornenor.Behavior
 		{
 			if (user != null && user.PlayerEntityLogic != null && !this._waitingForScan && this._initialScanDone)
 			{
-				int num = 0;
-				foreach (int num2 in this._missingCats.Values)
+				int missingNow = 0;
+				foreach (int catCount in this._missingCats.Values)
 				{
-					num += num2;
+					missingNow += catCount;
 				}
-				foreach (int num3 in this._missingObjs.Values)
+				foreach (int objCount in this._missingObjs.Values)
 				{
-					num += num3;
+					missingNow += objCount;
 				}
 				// Only the single-item transitions notify: going from one missing to none reports
 				// completion, and from none to one missing reports the building broke.
-				if (num == 0 && totalScratch == 1)
+				if (missingNow == 0 && totalScratch == 1)
 				{
 					Notification notification = GameContext.NotificationDatabase.CreateNotificationFromCode("dornenor.notifications.totem.FurnitureComplete", user.Step, NotificationParams.EmptyParams, false);
 					user.PlayerEntityLogic.ShowNotification(notification);
 					return;
 				}
-				if (totalScratch == 0 && num == 1)
+				if (totalScratch == 0 && missingNow == 1)
 				{
-					Notification notification2 = GameContext.NotificationDatabase.CreateNotificationFromCode("dornenor.notifications.totem.BuildingInvalidated", user.Step, NotificationParams.EmptyParams, false);
-					user.PlayerEntityLogic.ShowNotification(notification2);
+					Notification notification = GameContext.NotificationDatabase.CreateNotificationFromCode("dornenor.notifications.totem.BuildingInvalidated", user.Step, NotificationParams.EmptyParams, false);
+					user.PlayerEntityLogic.ShowNotification(notification);
 				}
 			}
 		}
@@ -898,22 +889,22 @@ namespace Dornenor.Behavior
 					}
 				}
 			}
-			foreach (KeyValuePair<EntityId, string> keyValuePair2 in this._claimedTses)
+			foreach (KeyValuePair<EntityId, string> claimedTse in this._claimedTses)
 			{
-				Entity entity2;
-				if (facade.TryGetEntity(keyValuePair2.Key, out entity2))
+				Entity tseEntity;
+				if (facade.TryGetEntity(claimedTse.Key, out tseEntity))
 				{
-					ITotemRegistration totemRegistration = entity2.Logic as ITotemRegistration;
+					ITotemRegistration totemRegistration = tseEntity.Logic as ITotemRegistration;
 					if (totemRegistration != null)
 					{
 						if (this._valid)
 						{
 							if (totemRegistration.UsesLoot())
 							{
-								Queue<string> queue2;
+								Queue<string> queue;
 								// Each claimed stall takes one queued item; once a code's queue is
 								// empty, further stalls of that code are deactivated.
-								if (!this._loots.TryGetValue(totemRegistration.GetTileConfig().Code, out queue2) || queue2.Empty())
+								if (!this._loots.TryGetValue(totemRegistration.GetTileConfig().Code, out queue) || queue.Empty())
 								{
 									if (totemRegistration.IsActivated())
 									{
@@ -922,7 +913,7 @@ namespace Dornenor.Behavior
 								}
 								else
 								{
-									totemRegistration.Activate(queue2.Dequeue());
+									totemRegistration.Activate(queue.Dequeue());
 								}
 							}
 							else
@@ -946,11 +937,11 @@ namespace Dornenor.Behavior
 				}
 			}
 			// Leftover goods are dropped so they do not carry over into the next handout.
-			foreach (KeyValuePair<string, Queue<string>> keyValuePair3 in this._loots)
+			foreach (KeyValuePair<string, Queue<string>> loot in this._loots)
 			{
-				if (keyValuePair3.Value.Count > 0)
+				if (loot.Value.Count > 0)
 				{
-					keyValuePair3.Value.Clear();
+					loot.Value.Clear();
 				}
 			}
 			this._nightUpdate = false;
@@ -986,10 +977,10 @@ namespace Dornenor.Behavior
 			// Objects with no front are tried on each side in turn: +Z, -Z, +X, -X.
 			if (front == Vector3I.Zero)
 			{
-				Vector3I vector3I2;
-				if (this.TryFindEmptyTile(core, new Vector3I(0, 0, 1), t, facade, out vector3I2) || this.TryFindEmptyTile(core, new Vector3I(0, 0, -1), t, facade, out vector3I2) || this.TryFindEmptyTile(core, new Vector3I(1, 0, 0), t, facade, out vector3I2) || this.TryFindEmptyTile(core, new Vector3I(-1, 0, 0), t, facade, out vector3I2))
+				Vector3I emptyPos;
+				if (this.TryFindEmptyTile(core, new Vector3I(0, 0, 1), t, facade, out emptyPos) || this.TryFindEmptyTile(core, new Vector3I(0, 0, -1), t, facade, out emptyPos) || this.TryFindEmptyTile(core, new Vector3I(1, 0, 0), t, facade, out emptyPos) || this.TryFindEmptyTile(core, new Vector3I(-1, 0, 0), t, facade, out emptyPos))
 				{
-					PathWalkTarget pathWalkTarget = PathWalkTarget.FindGoodTargetFromTilePosition(vector3I2, facade);
+					PathWalkTarget pathWalkTarget = PathWalkTarget.FindGoodTargetFromTilePosition(emptyPos, facade);
 					this._tempObjectFrontPositions.Add(new TotemObject
 					{
 						FrontPosition = pathWalkTarget,
@@ -1000,13 +991,13 @@ namespace Dornenor.Behavior
 			}
 			else
 			{
-				Vector3I vector3I3;
-				if (this.TryFindEmptyTile(core, front, t, facade, out vector3I3))
+				Vector3I emptyPos;
+				if (this.TryFindEmptyTile(core, front, t, facade, out emptyPos))
 				{
-					PathWalkTarget pathWalkTarget2 = PathWalkTarget.FindGoodTargetFromTilePosition(vector3I3, facade);
+					PathWalkTarget pathWalkTarget = PathWalkTarget.FindGoodTargetFromTilePosition(emptyPos, facade);
 					this._tempObjectFrontPositions.Add(new TotemObject
 					{
-						FrontPosition = pathWalkTarget2,
+						FrontPosition = pathWalkTarget,
 						Code = filterCode,
 						TilePos = core
 					});
@@ -1022,10 +1013,10 @@ namespace Dornenor.Behavior
 			{
 				return false;
 			}
-			Vector3I vector3I;
-			if (this.TryFindEmptyTile(this._totemLocation, new Vector3I(0, 0, 1), emptyTile, facade, out vector3I) || this.TryFindEmptyTile(this._totemLocation, new Vector3I(0, 0, -1), emptyTile, facade, out vector3I) || this.TryFindEmptyTile(this._totemLocation, new Vector3I(1, 0, 0), emptyTile, facade, out vector3I) || this.TryFindEmptyTile(this._totemLocation, new Vector3I(-1, 0, 0), emptyTile, facade, out vector3I))
+			Vector3I emptyPos;
+			if (this.TryFindEmptyTile(this._totemLocation, new Vector3I(0, 0, 1), emptyTile, facade, out emptyPos) || this.TryFindEmptyTile(this._totemLocation, new Vector3I(0, 0, -1), emptyTile, facade, out emptyPos) || this.TryFindEmptyTile(this._totemLocation, new Vector3I(1, 0, 0), emptyTile, facade, out emptyPos) || this.TryFindEmptyTile(this._totemLocation, new Vector3I(-1, 0, 0), emptyTile, facade, out emptyPos))
 			{
-				target = PathWalkTarget.FindGoodTargetFromTilePosition(vector3I, facade);
+				target = PathWalkTarget.FindGoodTargetFromTilePosition(emptyPos, facade);
 				return true;
 			}
 			return false;
@@ -1034,27 +1025,27 @@ namespace Dornenor.Behavior
 		public bool TryFindEmptyTile(Vector3I start, Vector3I mod, Tile t, IDirectorUniverseFacade facade, out Vector3I emptyPosition)
 		{
 			emptyPosition = Vector3I.Zero;
-			Vector3I vector3I = start;
+			Vector3I pos = start;
 			Tile tile;
 			// Walks at most five steps outward, and only while it keeps hitting the same tile
 			// type, so multi-tile objects are stepped over but anything else stops the search.
-			int num = 4;
+			int stepsLeft = 4;
 			do
 			{
-				vector3I += mod;
-				Vector3I vector3I2;
-				if (!facade.FindReadCompoundTileCore(vector3I, TileAccessFlags.None, ChunkFetchKind.LivingWorld, EntityId.NullEntityId, out vector3I2, out tile))
+				pos += mod;
+				Vector3I core;
+				if (!facade.FindReadCompoundTileCore(pos, TileAccessFlags.None, ChunkFetchKind.LivingWorld, EntityId.NullEntityId, out core, out tile))
 				{
 					return false;
 				}
 				if (!tile.Configuration.Collision)
 				{
-					emptyPosition = vector3I;
+					emptyPosition = pos;
 					return true;
 				}
-				num--;
+				stepsLeft--;
 			}
-			while (tile.Configuration.Code == t.Configuration.Code && num >= 0);
+			while (tile.Configuration.Code == t.Configuration.Code && stepsLeft >= 0);
 			return false;
 		}
 
@@ -1065,31 +1056,31 @@ namespace Dornenor.Behavior
 				return;
 			}
 			this.HasRoof = false;
-			int num = 0;
-			int num2 = size.X * size.Z;
-			num += num2;
-			// Starts one layer above the bottom and reads the tile directly below at index num -
-			// num2, since one Y layer is size.X * size.Z tiles. Example: a 5x5 footprint gives
-			// num2 = 25, so the first tile checked is index 25 and its floor neighbour is index 0.
+			int tileIndex = 0;
+			int layerSize = size.X * size.Z;
+			tileIndex += layerSize;
+			// Starts one layer above the bottom and reads the tile directly below at tileIndex -
+			// layerSize, since one Y layer is size.X * size.Z tiles. Example: a 5x5 footprint gives
+			// layerSize = 25, so the first tile checked is index 25 and its floor neighbour is index 0.
 			for (int i = from.Y + 1; i < from.Y + size.Y; i++)
 			{
 				for (int j = from.Z; j < from.Z + size.Z; j++)
 				{
 					for (int k = from.X; k < from.X + size.X; k++)
 					{
-						Tile tile = tiles[num];
+						Tile tile = tiles[tileIndex];
 						if (tile.Configuration.TotemCeiling)
 						{
 							// A roof counts only when a ceiling tile has open space beneath it, so
 							// a ceiling laid flat on a solid floor is not enough.
-							Tile tile2 = tiles[num - num2];
-							if (!tile2.Configuration.Solid)
+							Tile floor = tiles[tileIndex - layerSize];
+							if (!floor.Configuration.Solid)
 							{
 								this.HasRoof = true;
 								return;
 							}
 						}
-						num++;
+						tileIndex++;
 					}
 				}
 			}
@@ -1106,15 +1097,15 @@ namespace Dornenor.Behavior
 			int i = this.Configuration.Tiers - 1;
 			for (int j = this.Configuration.Tiers - 1; j >= 0; j--)
 			{
-				Dictionary<string, TotemConfiguration.Requirement> dictionary = this.Configuration.CategoryRequirements[j];
-				foreach (KeyValuePair<string, TotemConfiguration.Requirement> keyValuePair in dictionary)
+				Dictionary<string, TotemConfiguration.Requirement> tierCats = this.Configuration.CategoryRequirements[j];
+				foreach (KeyValuePair<string, TotemConfiguration.Requirement> keyValuePair in tierCats)
 				{
 					int count = keyValuePair.Value.Count;
-					int num = count;
-					int num2;
-					if (this._missingCats.TryGetValue(keyValuePair.Key, out num2))
+					int present = count;
+					int missing;
+					if (this._missingCats.TryGetValue(keyValuePair.Key, out missing))
 					{
-						num = count - num2;
+						present = count - missing;
 						// Missing counts were pooled across all tiers in ScanSurroundings, so the
 						// shortfall is assigned to higher tiers first: each higher tier needing
 						// the same key adds back its count, capped at this tier's count. Example:
@@ -1125,10 +1116,10 @@ namespace Dornenor.Behavior
 							TotemConfiguration.Requirement requirement;
 							if (this.Configuration.CategoryRequirements[k].TryGetValue(keyValuePair.Key, out requirement))
 							{
-								num += requirement.Count;
-								if (num >= count)
+								present += requirement.Count;
+								if (present >= count)
 								{
-									num = count;
+									present = count;
 									break;
 								}
 							}
@@ -1136,48 +1127,48 @@ namespace Dornenor.Behavior
 					}
 					// A shortfall larger than this tier plus the higher ones would go negative, so
 					// it is clamped to zero.
-					if (num < 0)
+					if (present < 0)
 					{
-						num = 0;
+						present = 0;
 					}
-					if (num != count)
+					if (present != count)
 					{
 						i = j - 1;
 					}
-					this.RequiredCats[j][keyValuePair.Key] = new Pair<int, TotemConfiguration.Requirement>(num, keyValuePair.Value);
+					this.RequiredCats[j][keyValuePair.Key] = new Pair<int, TotemConfiguration.Requirement>(present, keyValuePair.Value);
 				}
-				Dictionary<string, TotemConfiguration.Requirement> dictionary2 = this.Configuration.ObjectRequirements[j];
-				foreach (KeyValuePair<string, TotemConfiguration.Requirement> keyValuePair2 in dictionary2)
+				Dictionary<string, TotemConfiguration.Requirement> tierObjs = this.Configuration.ObjectRequirements[j];
+				foreach (KeyValuePair<string, TotemConfiguration.Requirement> keyValuePair in tierObjs)
 				{
-					int count2 = keyValuePair2.Value.Count;
-					int num3 = count2;
-					int num4;
-					if (this._missingObjs.TryGetValue(keyValuePair2.Key, out num4))
+					int count = keyValuePair.Value.Count;
+					int present = count;
+					int missing;
+					if (this._missingObjs.TryGetValue(keyValuePair.Key, out missing))
 					{
-						num3 = count2 - num4;
+						present = count - missing;
 						for (int l = j + 1; l < this.Configuration.Tiers; l++)
 						{
-							TotemConfiguration.Requirement requirement2;
-							if (this.Configuration.ObjectRequirements[l].TryGetValue(keyValuePair2.Key, out requirement2))
+							TotemConfiguration.Requirement requirement;
+							if (this.Configuration.ObjectRequirements[l].TryGetValue(keyValuePair.Key, out requirement))
 							{
-								num3 += requirement2.Count;
-								if (num3 >= count2)
+								present += requirement.Count;
+								if (present >= count)
 								{
-									num3 = count2;
+									present = count;
 									break;
 								}
 							}
 						}
 					}
-					if (num3 < 0)
+					if (present < 0)
 					{
-						num3 = 0;
+						present = 0;
 					}
-					if (num3 != count2)
+					if (present != count)
 					{
 						i = j - 1;
 					}
-					this.RequiredTiles[j][keyValuePair2.Key] = new Pair<int, TotemConfiguration.Requirement>(num3, keyValuePair2.Value);
+					this.RequiredTiles[j][keyValuePair.Key] = new Pair<int, TotemConfiguration.Requirement>(present, keyValuePair.Value);
 				}
 			}
 			// Missing roof or being too close to town drops the building below every tier,
@@ -1215,21 +1206,20 @@ namespace Dornenor.Behavior
 
 		public int GetTier(bool updateRequirements = false)
 		{
-			int num = -1;
-			bool flag = true;
+			int reachedTier = -1;
+			bool allMet = true;
 			// Tiers are capped by the furniture tier; each tier also needs other buildings at
 			// given tiers, and the first failure stops the climb at the tier below.
 			for (int i = 0; i <= this._tier; i++)
 			{
-				num = i;
+				reachedTier = i;
 				foreach (KeyValuePair<string, TotemConfiguration.Requirement> keyValuePair in this.Configuration.BuildingRequirements[i])
 				{
 					Totem totem;
-					bool flag2 = ServerContext.VillageDirector.Village.TryGetValidTotemThatMeetsTier(keyValuePair.Key, keyValuePair.Value.Count, out totem);
-					if (!flag2)
+					if (!ServerContext.VillageDirector.Village.TryGetValidTotemThatMeetsTier(keyValuePair.Key, keyValuePair.Value.Count, out totem))
 					{
-						num = i - 1;
-						flag = false;
+						reachedTier = i - 1;
+						allMet = false;
 						// When updateRequirements is set the loop keeps going so every building
 						// requirement gets a display entry, even after a failure.
 						if (!updateRequirements)
@@ -1243,12 +1233,12 @@ namespace Dornenor.Behavior
 						this._buildingRequirements[i][keyValuePair.Key] = new Pair<int, TotemConfiguration.Requirement>((totem != null) ? totem.GetTier(false) : -1, keyValuePair.Value);
 					}
 				}
-				if (!flag)
+				if (!allMet)
 				{
 					break;
 				}
 			}
-			return num;
+			return reachedTier;
 		}
 
 		public bool MeetsTierRequirements(int tier)
@@ -1262,8 +1252,7 @@ namespace Dornenor.Behavior
 				foreach (KeyValuePair<string, TotemConfiguration.Requirement> keyValuePair in this.Configuration.BuildingRequirements[i])
 				{
 					Totem totem;
-					bool flag = ServerContext.VillageDirector.Village.TryGetValidTotemThatMeetsTier(keyValuePair.Key, keyValuePair.Value.Count, out totem);
-					if (!flag)
+					if (!ServerContext.VillageDirector.Village.TryGetValidTotemThatMeetsTier(keyValuePair.Key, keyValuePair.Value.Count, out totem))
 					{
 						return false;
 					}
@@ -1281,43 +1270,43 @@ namespace Dornenor.Behavior
 		public void SaveAndClearRegion(EntityUniverseFacade facade)
 		{
 			Vector3I min = this._scanCentre - this._region;
-			Vector3I vector3I = this._scanCentre + this._region;
+			Vector3I max = this._scanCentre + this._region;
 			// The export name is the part of the code after its last dot;
 			// ClearAndRestoreSavedRegion reads back the same name plus the import/export
 			// extension.
 			string shortName = this.Configuration.Code.Substring(this.Configuration.Code.LastIndexOf('.') + 1);
-			ImportExportHelper.Export(GameContext.ContentLoader.LocalContentDirectory, shortName, facade, min, vector3I);
+			ImportExportHelper.Export(GameContext.ContentLoader.LocalContentDirectory, shortName, facade, min, max);
 			for (int i = this._scanCentre.Y - this._region.Y; i <= this._scanCentre.Y + this._region.Y; i++)
 			{
 				for (int j = this._scanCentre.Z - this._region.Z; j <= this._scanCentre.Z + this._region.Z; j++)
 				{
 					for (int k = this._scanCentre.X - this._region.X; k <= this._scanCentre.X + this._region.X; k++)
 					{
-						Vector3I vector3I2 = new Vector3I(k, i, j);
+						Vector3I pos = new Vector3I(k, i, j);
 						string text;
 						// Any tile that cannot be removed aborts the whole clear with an
 						// exception, leaving earlier tiles already removed.
-						if (!facade.CanRemoveTile(null, vector3I2, TileAccessFlags.OverrideUnbreakable | TileAccessFlags.SynchronousWait, ChunkFetchKind.Synchronous, EntityId.NullEntityId, out text))
+						if (!facade.CanRemoveTile(null, pos, TileAccessFlags.OverrideUnbreakable | TileAccessFlags.SynchronousWait, ChunkFetchKind.Synchronous, EntityId.NullEntityId, out text))
 						{
-							Vector3I vector3I3;
+							Vector3I core;
 							Tile tile;
-							if (!facade.FindReadCompoundTileCore(vector3I2, TileAccessFlags.OverrideUnbreakable, ChunkFetchKind.Synchronous, EntityId.NullEntityId, out vector3I3, out tile))
+							if (!facade.FindReadCompoundTileCore(pos, TileAccessFlags.OverrideUnbreakable, ChunkFetchKind.Synchronous, EntityId.NullEntityId, out core, out tile))
 							{
-								throw new Exception("Unable to read tile core at: " + vector3I2 + " notification: " + text);
+								throw new Exception("Unable to read tile core at: " + pos + " notification: " + text);
 							}
 							throw new Exception(string.Concat(new object[]
 							{
 								"Unable to remove tile ",
 								tile.Configuration.Code,
 								" at: ",
-								vector3I2,
+								pos,
 								" notification: ",
 								text
 							}));
 						}
 						else
 						{
-							facade.RemoveTile(null, vector3I2, TileAccessFlags.OverrideUnbreakable | TileAccessFlags.SynchronousWait, ChunkFetchKind.Synchronous, EntityId.NullEntityId);
+							facade.RemoveTile(null, pos, TileAccessFlags.OverrideUnbreakable | TileAccessFlags.SynchronousWait, ChunkFetchKind.Synchronous, EntityId.NullEntityId);
 						}
 					}
 				}
@@ -1328,30 +1317,30 @@ namespace Dornenor.Behavior
 		{
 			Console.WriteLine("Restoring previous structure at: " + this.Configuration.Code);
 			Vector3I min = this._scanCentre - this._region;
-			Vector3I vector3I = this._scanCentre + this._region;
-			Vector3I min2 = Vector3I.Min(min, vector3I);
+			Vector3I max = this._scanCentre + this._region;
+			Vector3I origin = Vector3I.Min(min, max);
 			for (int i = this._scanCentre.Y - this._region.Y; i <= this._scanCentre.Y + this._region.Y; i++)
 			{
 				for (int j = this._scanCentre.Z - this._region.Z; j <= this._scanCentre.Z + this._region.Z; j++)
 				{
 					for (int k = this._scanCentre.X - this._region.X; k <= this._scanCentre.X + this._region.X; k++)
 					{
-						Vector3I vector3I2 = new Vector3I(k, i, j);
-						if (!facade.CanRemoveTile(null, vector3I2, TileAccessFlags.OverrideUnbreakable | TileAccessFlags.SynchronousWait, ChunkFetchKind.Synchronous, EntityId.NullEntityId))
+						Vector3I pos = new Vector3I(k, i, j);
+						if (!facade.CanRemoveTile(null, pos, TileAccessFlags.OverrideUnbreakable | TileAccessFlags.SynchronousWait, ChunkFetchKind.Synchronous, EntityId.NullEntityId))
 						{
-							Logger.WriteLine("Cannot remove tile at: " + vector3I2 + ". Checking to see if stray compound first.");
+							Logger.WriteLine("Cannot remove tile at: " + pos + ". Checking to see if stray compound first.");
 							Tile tile;
-							if (!facade.ReadTile(vector3I2, TileAccessFlags.SynchronousWait, ChunkFetchKind.Synchronous, EntityId.NullEntityId, out tile))
+							if (!facade.ReadTile(pos, TileAccessFlags.SynchronousWait, ChunkFetchKind.Synchronous, EntityId.NullEntityId, out tile))
 							{
-								throw new Exception("Unable to read and remove tile at :" + vector3I2);
+								throw new Exception("Unable to read and remove tile at :" + pos);
 							}
 							// Only stray compound filler pieces are repaired; any other
 							// unremovable tile aborts the restore.
 							if (!tile.Configuration.CompoundFiller)
 							{
-								throw new Exception("Unable to remove non compound tile at :" + vector3I2);
+								throw new Exception("Unable to remove non compound tile at :" + pos);
 							}
-							facade.FixUpBrokenCompoundTile(vector3I2, ChunkFetchKind.Synchronous, EntityId.NullEntityId);
+							facade.FixUpBrokenCompoundTile(pos, ChunkFetchKind.Synchronous, EntityId.NullEntityId);
 						}
 						else
 						{
@@ -1361,7 +1350,7 @@ namespace Dornenor.Behavior
 				}
 			}
 			string text = this.Configuration.Code.Substring(this.Configuration.Code.LastIndexOf('.') + 1) + Core.Constants.ImportExportFileExtension;
-			ImportExportHelper.Import(GameContext.ContentLoader.LocalContentDirectory + text, facade, min2, true);
+			ImportExportHelper.Import(GameContext.ContentLoader.LocalContentDirectory + text, facade, origin, true);
 		}
 
 		public uint GetOrientation(StructureTemplate structure)
@@ -1369,23 +1358,23 @@ namespace Dornenor.Behavior
 			// Compares the direction from totem to scan centre with the structure's front marker
 			// in the XZ plane; the signed angle between them picks one of four quarter turns, each
 			// covering 90 degrees centred on 0, 90, 180 and 270.
-			Vector3I vector3I = (this._scanCentre - this._totemLocation).Normalized();
-			Vector3I vector3I2 = structure.Markers[StructureTemplate.Marker.Front].First<Vector3I>().Normalized();
-			Vector2I vector2I = new Vector2I(vector3I.X, vector3I.Z);
-			Vector2I vector2I2 = new Vector2I(vector3I2.X, vector3I2.Z);
-			int num = vector2I.X * vector2I2.X + vector2I.Y * vector2I2.Y;
-			int num2 = vector2I.X * vector2I2.Y - vector2I.Y * vector2I2.X;
-			double num3 = Math.Atan2((double)num2, (double)num);
-			num3 = num3.Wrap(0.0, 6.283185307179586);
-			if (num3 < 0.7853981633974483 || num3 > 5.497787143782138)
+			Vector3I toCentre = (this._scanCentre - this._totemLocation).Normalized();
+			Vector3I front = structure.Markers[StructureTemplate.Marker.Front].First<Vector3I>().Normalized();
+			Vector2I toCentreXZ = new Vector2I(toCentre.X, toCentre.Z);
+			Vector2I frontXZ = new Vector2I(front.X, front.Z);
+			int dot = toCentreXZ.X * frontXZ.X + toCentreXZ.Y * frontXZ.Y;
+			int cross = toCentreXZ.X * frontXZ.Y - toCentreXZ.Y * frontXZ.X;
+			double angle = Math.Atan2(cross, dot);
+			angle = angle.Wrap(0.0, 6.283185307179586);
+			if (angle < 0.7853981633974483 || angle > 5.497787143782138)
 			{
 				return 1U;
 			}
-			if (num3 < 2.356194490192345)
+			if (angle < 2.356194490192345)
 			{
 				return 0U;
 			}
-			if (num3 < 3.9269908169872414)
+			if (angle < 3.9269908169872414)
 			{
 				return 3U;
 			}
