@@ -230,7 +230,7 @@ namespace Dornenor.Behavior
 
 		public bool FestivalWithin(Vector3D placedItemPos)
 		{
-			return this.Configuration.IsFestivalTotem && placedItemPos.X >= (double)(this._scanCentre.X - this._region.X) && placedItemPos.X <= (double)(this._scanCentre.X + this._region.X) && placedItemPos.Y >= (double)(this._scanCentre.Y - this._region.Y) && placedItemPos.Y <= (double)(this._scanCentre.Y + this._region.Y) && placedItemPos.Z >= (double)(this._scanCentre.Z - this._region.Z) && placedItemPos.Z <= (double)(this._scanCentre.Z + this._region.Z);
+			return this.Configuration.IsFestivalTotem && placedItemPos.X >= this._scanCentre.X - this._region.X && placedItemPos.X <= this._scanCentre.X + this._region.X && placedItemPos.Y >= this._scanCentre.Y - this._region.Y && placedItemPos.Y <= this._scanCentre.Y + this._region.Y && placedItemPos.Z >= this._scanCentre.Z - this._region.Z && placedItemPos.Z <= this._scanCentre.Z + this._region.Z;
 		}
 
 		public bool HandleScanIfRequired(IDirectorUniverseFacade facade)
@@ -257,7 +257,7 @@ namespace Dornenor.Behavior
 
 		public void TriggerTotemScansIfPlacementInRangeOf(Vector3D placedItemPos, Entity user)
 		{
-			if (placedItemPos.X < (double)(this._scanCentre.X - this._region.X) || placedItemPos.X > (double)(this._scanCentre.X + this._region.X) || placedItemPos.Y < (double)(this._scanCentre.Y - this._region.Y) || placedItemPos.Y > (double)(this._scanCentre.Y + this._region.Y) || placedItemPos.Z < (double)(this._scanCentre.Z - this._region.Z) || placedItemPos.Z > (double)(this._scanCentre.Z + this._region.Z))
+			if (placedItemPos.X < this._scanCentre.X - this._region.X || placedItemPos.X > this._scanCentre.X + this._region.X || placedItemPos.Y < this._scanCentre.Y - this._region.Y || placedItemPos.Y > this._scanCentre.Y + this._region.Y || placedItemPos.Z < this._scanCentre.Z - this._region.Z || placedItemPos.Z > this._scanCentre.Z + this._region.Z)
 			{
 				return;
 			}
@@ -271,7 +271,7 @@ namespace Dornenor.Behavior
 			{
 				return;
 			}
-			if (placedItemPos.X < (double)(this._scanCentre.X - this._region.X) || placedItemPos.X > (double)(this._scanCentre.X + this._region.X) || placedItemPos.Y < (double)(this._scanCentre.Y - this._region.Y) || placedItemPos.Y > (double)(this._scanCentre.Y + this._region.Y) || placedItemPos.Z < (double)(this._scanCentre.Z - this._region.Z) || placedItemPos.Z > (double)(this._scanCentre.Z + this._region.Z))
+			if (placedItemPos.X < this._scanCentre.X - this._region.X || placedItemPos.X > this._scanCentre.X + this._region.X || placedItemPos.Y < this._scanCentre.Y - this._region.Y || placedItemPos.Y > this._scanCentre.Y + this._region.Y || placedItemPos.Z < this._scanCentre.Z - this._region.Z || placedItemPos.Z > this._scanCentre.Z + this._region.Z)
 			{
 				return;
 			}
