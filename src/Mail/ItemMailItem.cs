@@ -96,7 +96,7 @@ namespace Dornenor.Mail
                     success = true;
                     ClaimedItems.Add(i);
                 }
-                else if ((object)item.Item is Items.Currency.Coin)
+                else if (item.Item is Items.Currency.Coin)
                 {
                     player.GiveItem(item, facade, false);
                     success = true;
