@@ -2069,11 +2069,11 @@ namespace Dornenor.Behavior {
         }
 
         public bool CheckIfTotemAwayFromAllTotems(Totem totem) {
-            foreach (var totem2 in this._totems) {
-                if (totem2.Equals(totem) || totem2.Configuration.AwayFromTown || totem2.Configuration.NotTown) {
+            foreach (var other in this._totems) {
+                if (other.Equals(totem) || other.Configuration.AwayFromTown || other.Configuration.NotTown) {
                     continue;
                 }
-                var dist = (totem.Location() - totem2.Location()).Length();
+                var dist = (totem.Location() - other.Location()).Length();
                 // Totems flagged AwayFromTown or NotTown are ignored, so only town buildings count
                 // toward the minimum distance.
                 if (dist < Constants.TotemAwayFromTownDistance) return false;
