@@ -245,13 +245,13 @@ namespace Dornenor.Behavior {
 			// GoIdle throws.
 			try {
 				_currentlyDoingScripts = true;
-				LinkedListNode<IEnumerator<Timestep>> node2 = _coroutines.First;
-				while (node2 != null) {
+				LinkedListNode<IEnumerator<Timestep>> coroutineNode = _coroutines.First;
+				while (coroutineNode != null) {
 					// The next node is saved before the current one is stepped, because a finished
 					// or failed coroutine removes its own node.
-					LinkedListNode<IEnumerator<Timestep>> originalNode = node2;
+					LinkedListNode<IEnumerator<Timestep>> originalNode = coroutineNode;
 
-					node2 = node2.Next;
+					coroutineNode = coroutineNode.Next;
 
 					// A coroutine is stepped over and over until it yields a step later than now.
 					// Yielding the current step or an earlier one resumes it again at once, so one
