@@ -73,8 +73,8 @@ namespace Dornenor.Items.Pricing
 				lastModified = today;
 			if (today < lastModified)
 				lastModified = today;
-			int num = today - lastModified;
-			return (float)((double)salesValue * Math.Pow(0.925000011920929, (double)num));
+			int daysElapsed = today - lastModified;
+			return (float)((double)salesValue * Math.Pow(0.925000011920929, (double)daysElapsed));
 		}
 
 		public int GetItemSellPrice(PlayerEntityLogic player, Item item, int today)
@@ -89,27 +89,27 @@ namespace Dornenor.Items.Pricing
 				this._salesList[itemCode] = new SalesEntry(0.0f, -1);
 				salesEntry = this._salesList[itemCode];
 			}
-			float num1 = SalesValue(salesEntry.SalesCount, salesEntry.LastUpdated, today);
+			float decayedSales = SalesValue(salesEntry.SalesCount, salesEntry.LastUpdated, today);
 			// A purchase subtracts from the count, so it can go negative; it is floored at zero to
 			// keep the price from rising above full value.
-			if ((double)num1 < 0.0)
-				num1 = 0.0f;
-			float num2;
+			if ((double)decayedSales < 0.0)
+				decayedSales = 0.0f;
+			float price;
 			// log10(1000 - 8.5n) / 3 is 1 at n = 0 and near 0 at n = 108, where the log argument
 			// is 82; past 108 only the minimum percentage applies, which also keeps the log
 			// argument positive.
-			if ((double)num1 <= 108.0)
+			if ((double)decayedSales <= 108.0)
 			{
-				num2 = (float)((double)pricing.SellPrice * Math.Max(Math.Log10(-8.5 * (double)num1 + 1000.0) / 3.0, (double)Constants.MinimumItemSalePercentage));
+				price = (float)((double)pricing.SellPrice * Math.Max(Math.Log10(-8.5 * (double)decayedSales + 1000.0) / 3.0, (double)Constants.MinimumItemSalePercentage));
 			}
 			else
 			{
-				num2 = (float)((double)pricing.SellPrice * (double)Constants.MinimumItemSalePercentage);
+				price = (float)((double)pricing.SellPrice * (double)Constants.MinimumItemSalePercentage);
 			}
 
 			if (player != null && player.IsThief())
-				num2 *= (float)player.TheftSellPenalty();
-			return ConvertToFourSigLeadingDigits(num2);
+				price *= (float)player.TheftSellPenalty();
+			return ConvertToFourSigLeadingDigits(price);
 		}
 
 		public int GetItemBuyPrice(PlayerEntityLogic player, Item item, int today)
@@ -117,7 +117,7 @@ namespace Dornenor.Items.Pricing
 			PricingComponent pricing = item.GetComponents().GetOrDefault<PricingComponent>();
 			if (pricing == null)
 				throw new Exception("Item " + item.GetItemCode() + " should not be buyable - something went wrong!");
-			float num1 = CalculateBasePrice(pricing);
+			float basePrice = CalculateBasePrice(pricing);
 			string itemCode = item.GetItemCode();
 			SalesEntry salesEntry;
 			if (!this._salesList.TryGetValue(itemCode, out salesEntry))
@@ -125,36 +125,36 @@ namespace Dornenor.Items.Pricing
 				this._salesList[itemCode] = new SalesEntry(0.0f, -1);
 				salesEntry = this._salesList[itemCode];
 			}
-			float num2 = SalesValue(salesEntry.SalesCount, salesEntry.LastUpdated, today);
-			if ((double)num2 < 0.0)
-				num2 = 0.0f;
+			float decayedSales = SalesValue(salesEntry.SalesCount, salesEntry.LastUpdated, today);
+			if ((double)decayedSales < 0.0)
+				decayedSales = 0.0f;
 			// The buy floor sits halfway between the sale value percentage and 1, e.g. 0.5 gives
 			// 0.75, so buying never drops as low as selling.
-			float num3 = Constants.ItemSaleValuePercentage + (1f - Constants.ItemSaleValuePercentage) / 2f;
-			float num4;
-			if ((double)num2 <= 108.0)
+			float minimumPercentage = Constants.ItemSaleValuePercentage + (1f - Constants.ItemSaleValuePercentage) / 2f;
+			float price;
+			if ((double)decayedSales <= 108.0)
 			{
-				num4 = (float)((double)num1 * Math.Max(Math.Log10(-8.5 * (double)num2 + 1000.0) / 3.0, (double)num3));
+				price = (float)((double)basePrice * Math.Max(Math.Log10(-8.5 * (double)decayedSales + 1000.0) / 3.0, (double)minimumPercentage));
 			}
 			else
 			{
-				num4 = num1 * num3;
+				price = basePrice * minimumPercentage;
 			}
 
 			if (player != null)
 			{
 				if (player.IsThief())
 				{
-					float num5 = (float)((double)num4 * player.TheftBuyPenalty());
+					float penalisedPrice = (float)((double)price * player.TheftBuyPenalty());
 					// A product smaller than the price before the penalty is read as overflow or a
 					// bad penalty and becomes int.MaxValue so the item cannot be bought cheaply.
-					num4 = (double)num5 < (double)num4 ? int.MaxValue : num5;
+					price = (double)penalisedPrice < (double)price ? int.MaxValue : penalisedPrice;
 				}
 				// Creative mode makes everything free, after and over any thief penalty.
 				if (player.CreativeModeEnabled())
-					num4 = 0.0f;
+					price = 0.0f;
 			}
-			return ConvertToFourSigLeadingDigits(num4);
+			return ConvertToFourSigLeadingDigits(price);
 		}
 
 		private static float CalculateBasePrice(PricingComponent p)
@@ -174,9 +174,9 @@ namespace Dornenor.Items.Pricing
 					throw new Exception();
 				return 0;
 			}
-			double num1 = Math.Pow(10.0, Math.Floor(Math.Log10((double)price)) + 1.0);
-			double num2 = num1 * Math.Round(Math.Ceiling((double)price / num1 * 10000.0) / 10000.0, 4);
-			return (int)Math.Round(num2);
+			double magnitude = Math.Pow(10.0, Math.Floor(Math.Log10((double)price)) + 1.0);
+			double rounded = magnitude * Math.Round(Math.Ceiling((double)price / magnitude * 10000.0) / 10000.0, 4);
+			return (int)Math.Round(rounded);
 		}
 
 		public void RegisterSales(ItemStack stack, int today)
@@ -210,8 +210,7 @@ namespace Dornenor.Items.Pricing
 			}
 			// Purchases subtract from the decayed count, which raises later prices; the result may
 			// go negative.
-			float num = SalesValue(salesEntry.SalesCount, salesEntry.LastUpdated, today) - (float)stack.Count;
-			float count = num;
+			float count = SalesValue(salesEntry.SalesCount, salesEntry.LastUpdated, today) - (float)stack.Count;
 			salesEntry.UpdateCount(count, today);
 			Blob blob = this._persistenceBlob.Get().FetchBlob(itemCode);
 			blob.SetDouble("sales", (double)count);
