@@ -74,7 +74,7 @@ namespace Dornenor.Items.Pricing
 			if (today < lastModified)
 				lastModified = today;
 			int daysElapsed = today - lastModified;
-			return (float)((double)salesValue * Math.Pow(0.925000011920929, (double)daysElapsed));
+			return (float)(salesValue * Math.Pow(0.925000011920929, daysElapsed));
 		}
 
 		public int GetItemSellPrice(PlayerEntityLogic player, Item item, int today)
@@ -92,15 +92,15 @@ namespace Dornenor.Items.Pricing
 			float decayedSales = SalesValue(salesEntry.SalesCount, salesEntry.LastUpdated, today);
 			// A purchase subtracts from the count, so it can go negative; it is floored at zero to
 			// keep the price from rising above full value.
-			if ((double)decayedSales < 0.0)
+			if (decayedSales < 0.0)
 				decayedSales = 0.0f;
 			float price;
 			// log10(1000 - 8.5n) / 3 is 1 at n = 0 and near 0 at n = 108, where the log argument
 			// is 82; past 108 only the minimum percentage applies, which also keeps the log
 			// argument positive.
-			if ((double)decayedSales <= 108.0)
+			if (decayedSales <= 108.0)
 			{
-				price = (float)((double)pricing.SellPrice * Math.Max(Math.Log10(-8.5 * (double)decayedSales + 1000.0) / 3.0, (double)Constants.MinimumItemSalePercentage));
+				price = (float)(pricing.SellPrice * Math.Max(Math.Log10(-8.5 * decayedSales + 1000.0) / 3.0, Constants.MinimumItemSalePercentage));
 			}
 			else
 			{
@@ -126,15 +126,15 @@ namespace Dornenor.Items.Pricing
 				salesEntry = this._salesList[itemCode];
 			}
 			float decayedSales = SalesValue(salesEntry.SalesCount, salesEntry.LastUpdated, today);
-			if ((double)decayedSales < 0.0)
+			if (decayedSales < 0.0)
 				decayedSales = 0.0f;
 			// The buy floor sits halfway between the sale value percentage and 1, e.g. 0.5 gives
 			// 0.75, so buying never drops as low as selling.
 			float minimumPercentage = Constants.ItemSaleValuePercentage + (1f - Constants.ItemSaleValuePercentage) / 2f;
 			float price;
-			if ((double)decayedSales <= 108.0)
+			if (decayedSales <= 108.0)
 			{
-				price = (float)((double)basePrice * Math.Max(Math.Log10(-8.5 * (double)decayedSales + 1000.0) / 3.0, (double)minimumPercentage));
+				price = (float)(basePrice * Math.Max(Math.Log10(-8.5 * decayedSales + 1000.0) / 3.0, minimumPercentage));
 			}
 			else
 			{
@@ -168,14 +168,14 @@ namespace Dornenor.Items.Pricing
 		/// </summary>
 		public static int ConvertToFourSigLeadingDigits(float price)
 		{
-			if ((double)price <= 0.0)
+			if (price <= 0.0)
 			{
-				if ((double)price < 0.0 && System.Diagnostics.Debugger.IsAttached)
+				if (price < 0.0 && System.Diagnostics.Debugger.IsAttached)
 					throw new Exception();
 				return 0;
 			}
-			double magnitude = Math.Pow(10.0, Math.Floor(Math.Log10((double)price)) + 1.0);
-			double rounded = magnitude * Math.Round(Math.Ceiling((double)price / magnitude * 10000.0) / 10000.0, 4);
+			double magnitude = Math.Pow(10.0, Math.Floor(Math.Log10(price)) + 1.0);
+			double rounded = magnitude * Math.Round(Math.Ceiling(price / magnitude * 10000.0) / 10000.0, 4);
 			return (int)Math.Round(rounded);
 		}
 
