@@ -61,9 +61,9 @@ namespace Dornenor.Commands
 
             // The item is stored into a fresh blob so its full state can be rendered as text by
             // ToString.
-            var blob2 = BlobAllocator.Blob(true);
-            entity.Inventory.ActiveItem().Store(blob2);
-            var output = blob2.ToString();
+            var itemBlob = BlobAllocator.Blob(true);
+            entity.Inventory.ActiveItem().Store(itemBlob);
+            var output = itemBlob.ToString();
             Console.WriteLine("DescribeItem: " + output);
             responseParams = new object[] {output};
             return "commands.describeItem.success";

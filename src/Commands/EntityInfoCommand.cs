@@ -34,15 +34,15 @@ namespace Dornenor.Commands {
                 return "commands.entityInfo.entityNumber";
             }
 
-            long num;
+            long entityIdValue;
             // NumberStyles.Any with InvariantCulture accepts signs, spaces, separators and
             // exponents, and parses the same way whatever the server's locale.
-            if (!Int64.TryParse(bits[1], NumberStyles.Any, CultureInfo.InvariantCulture, out num)) {
+            if (!Int64.TryParse(bits[1], NumberStyles.Any, CultureInfo.InvariantCulture, out entityIdValue)) {
                 responseParams = new object[0];
                 return "commands.entityInfo.mustBeNumber";
             }
 
-            var entityId = new EntityId(num);
+            var entityId = new EntityId(entityIdValue);
             Entity entity;
             if (!api.Facade().TryGetEntity(entityId, out entity)) {
                 responseParams = new object[0];

@@ -44,9 +44,9 @@ namespace Dornenor.Commands
             if (bits.Length < 2)
                 return "commands.invalidArgs";
             // TryGetValue overwrites the initial true, so it never shows in the output.
-            var flag = true;
-            if (ServerContext.VillageDirector.Village.Globals.TryGetValue(bits[1], out flag))
-                Console.WriteLine(bits[1] + " is " + flag);
+            var globalValue = true;
+            if (ServerContext.VillageDirector.Village.Globals.TryGetValue(bits[1], out globalValue))
+                Console.WriteLine(bits[1] + " is " + globalValue);
             else
                 Console.WriteLine("Did not find value: " + bits[1]);
             return "commands.success";

@@ -141,24 +141,24 @@ namespace Dornenor.Commands
             if (setValue.StartsWith("{"))
             {
                 responseParams = new object[0];
-                var blob4 = BlobAllocator.Blob(true);
-                blob4.ReadJson(setString);
+                var itemBlob = BlobAllocator.Blob(true);
+                itemBlob.ReadJson(setString);
                 ItemStack itemStack;
                 try
                 {
-                    itemStack = GameContext.ItemDatabase.SpawnItemStackOrThrow(blob4, null);
+                    itemStack = GameContext.ItemDatabase.SpawnItemStackOrThrow(itemBlob, null);
                 }
                 catch (Exception ex)
                 {
                     // The blob is released on both paths, so it is not used again after spawning.
-                    Blob.Deallocate(ref blob4);
-                    Logger.LogUnimportantException("Failed to spawn an item from command. Blob: " + blob4, ex);
+                    Blob.Deallocate(ref itemBlob);
+                    Logger.LogUnimportantException("Failed to spawn an item from command. Blob: " + itemBlob, ex);
                     return "commands.spawnItem.notFound";
                 }
-                Blob.Deallocate(ref blob4);
+                Blob.Deallocate(ref itemBlob);
                 if (itemStack.IsNull() || itemStack.Equals(ItemStack.Null))
                 {
-                    Logger.WriteLine("Failed to spawn an item from command. Blob: " + blob4);
+                    Logger.WriteLine("Failed to spawn an item from command. Blob: " + itemBlob);
                     return "commands.spawnItem.notFound";
                 }
 

@@ -108,23 +108,23 @@ namespace Dornenor.Commands
             if (setValue.StartsWith("{"))
             {
                 responseParams = new object[0];
-                var blob3 = BlobAllocator.Blob(true);
-                blob3.ReadJson(value);
+                var itemBlob = BlobAllocator.Blob(true);
+                itemBlob.ReadJson(value);
                 ItemStack itemStack;
                 try
                 {
-                    itemStack = GameContext.ItemDatabase.SpawnItemStackOrThrow(blob3, null);
+                    itemStack = GameContext.ItemDatabase.SpawnItemStackOrThrow(itemBlob, null);
                 }
                 catch (Exception ex)
                 {
-                    Blob.Deallocate(ref blob3);
-                    Logger.LogUnimportantException("Failed to spawn an item from command. Blob: " + blob3, ex);
+                    Blob.Deallocate(ref itemBlob);
+                    Logger.LogUnimportantException("Failed to spawn an item from command. Blob: " + itemBlob, ex);
                     return "commands.spawnItem.notFound";
                 }
-                Blob.Deallocate(ref blob3);
+                Blob.Deallocate(ref itemBlob);
                 if (itemStack.IsNull() || itemStack.Equals(ItemStack.Null))
                 {
-                    Logger.WriteLine("Failed to spawn an item from command. Blob: " + blob3);
+                    Logger.WriteLine("Failed to spawn an item from command. Blob: " + itemBlob);
                     return "commands.spawnItem.notFound";
                 }
 

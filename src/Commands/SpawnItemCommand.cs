@@ -66,7 +66,7 @@ namespace Dornenor.Commands
             }
 
             string itemArgument = bits[codeIndex];
-            var blob0 = BlobAllocator.Blob(true);
+            var itemBlob = BlobAllocator.Blob(true);
             ItemStack stack;
 
             if (itemArgument.StartsWith("{"))
@@ -81,7 +81,7 @@ namespace Dornenor.Commands
                         jsonString.Append(bits[i]);
                         jsonString.Append(" ");
                     }
-                    blob0.ReadJson(jsonString.ToString().Trim());
+                    itemBlob.ReadJson(jsonString.ToString().Trim());
                 }
                 catch (Exception e)
                 {
@@ -91,27 +91,27 @@ namespace Dornenor.Commands
             }
             else
             {
-                blob0.SetString("code", itemArgument);
+                itemBlob.SetString("code", itemArgument);
             }
 
             try
             {
                 // A code that cannot be spawned throws here and is reported as not found rather
                 // than as an unknown error.
-                stack = GameContext.ItemDatabase.SpawnItemStackOrThrow(blob0, null);
+                stack = GameContext.ItemDatabase.SpawnItemStackOrThrow(itemBlob, null);
             }
             catch (Exception e)
             {
-                Blob.Deallocate(ref blob0);
-                Logger.LogUnimportantException("Failed to spawn an item from command. Blob: " + blob0, e);
+                Blob.Deallocate(ref itemBlob);
+                Logger.LogUnimportantException("Failed to spawn an item from command. Blob: " + itemBlob, e);
                 return "commands.spawnItem.notFound";
             }
-            Blob.Deallocate(ref blob0);
+            Blob.Deallocate(ref itemBlob);
 
             // Both a null stack and one equal to ItemStack.Null count as a failed spawn.
             if (stack.IsNull() || stack.Equals(ItemStack.Null))
             {
-                Logger.WriteLine("Failed to spawn an item from command. Blob: " + blob0);
+                Logger.WriteLine("Failed to spawn an item from command. Blob: " + itemBlob);
                 return "commands.spawnItem.notFound";
             }
 

@@ -72,7 +72,7 @@ namespace Dornenor.Commands
 			Item item = GameContext.ItemDatabase.SpawnItem(parameters, null);
 			Blob.Deallocate(ref parameters);
 			// The check is by reference against the shared null item.
-			if ((object)item == (object)Item.NullItem)
+			if (item == Item.NullItem)
 			{
 				return "commands.spawnMaterial.notFound";
 			}

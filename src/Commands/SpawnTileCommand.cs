@@ -67,11 +67,11 @@ namespace Dornenor.Commands
 
             // The placer item is built from a blob holding its kind and tile code; the blob is
             // freed once the item exists.
-            var blob0 = BlobAllocator.Blob(true);
-            blob0.SetString("kind", "dornenor.item.Placer");
-            blob0.SetString("tile", tileCode);
-            var item = GameContext.ItemDatabase.SpawnItem(blob0, null);
-            Blob.Deallocate(ref blob0);
+            var placerBlob = BlobAllocator.Blob(true);
+            placerBlob.SetString("kind", "dornenor.item.Placer");
+            placerBlob.SetString("tile", tileCode);
+            var item = GameContext.ItemDatabase.SpawnItem(placerBlob, null);
+            Blob.Deallocate(ref placerBlob);
 
             // An unknown tile code yields the null item, which is reported as not found and not
             // given.

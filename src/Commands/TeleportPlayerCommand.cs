@@ -66,23 +66,23 @@ namespace Dornenor.Commands
             }
 
 
-            Entity entity1;
-            if (!api.TryGetEntity(userEntityToTeleport, out entity1))
+            Entity teleportedEntity;
+            if (!api.TryGetEntity(userEntityToTeleport, out teleportedEntity))
             {
                 return "commands.playerEntityNotFound";
             }
 
-            Entity entity2;
-            if (!api.TryGetEntity(userEntityToTargetTo, out entity2))
+            Entity targetEntity;
+            if (!api.TryGetEntity(userEntityToTargetTo, out targetEntity))
             {
                 return "commands.playerEntityNotFound";
             }
 
             // UndockAndTeleport returning false is reported as a distance failure, and then no
             // loading screen is requested.
-            if (entity1.PlayerEntityLogic.UndockAndTeleport(entity2.Physics.Position))
+            if (teleportedEntity.PlayerEntityLogic.UndockAndTeleport(targetEntity.Physics.Position))
             {
-                entity1.PlayerEntityLogic.RequestLoadingScreen();
+                teleportedEntity.PlayerEntityLogic.RequestLoadingScreen();
                 return "commands.teleport.success";
             }
 
