@@ -77,10 +77,10 @@ namespace Dornenor.Commands {
                 }
             }
 
-            var name2 = bits[1];
+            var expressionName = bits[1];
             ExpressionDefinition definition;
-            if (!tryGetExpression.Invoke(name2, out definition)) {
-                responseParams = new object[] { name2 };
+            if (!tryGetExpression.Invoke(expressionName, out definition)) {
+                responseParams = new object[] { expressionName };
                 return "commands.playExpression.noExpression";
             }
 
