@@ -57,11 +57,11 @@ namespace Dornenor.EntityActions
 			{
 				Vector3I tileKey;
 				Vector3I tile;
-				Tile tile2;
+				Tile coreTile;
 				PlayerEntityLogic player = entity.PlayerEntityLogic;
-				if (player.LookingAtTile(out tile, out var item) && facade.FindCompoundTileCore(tile, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out tileKey) && facade.ReadTile(tileKey, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out tile2))
+				if (player.LookingAtTile(out tile, out var item) && facade.FindCompoundTileCore(tile, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out tileKey) && facade.ReadTile(tileKey, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out coreTile))
 				{
-					if (tile2.Configuration.InteractActionTrigger == CheckMailEntityAction.KindCode())
+					if (coreTile.Configuration.InteractActionTrigger == CheckMailEntityAction.KindCode())
 					{
 						this.Start(entity, facade);
 						player.SetActionCookie("checkMailDone", false);

@@ -46,14 +46,14 @@ namespace Dornenor.EntityActions
 				return;
 			}
 
-			Entity entity2;
-			if(!facade.TryGetEntity(entityId, out entity2)) {
+			Entity animalEntity;
+			if(!facade.TryGetEntity(entityId, out animalEntity)) {
 				BaseEffects.ItemUseFail(entity, "dornenor.notifications.shears.NotLookingAtShearableAnimal", NotificationParams.EmptyParams);
 				entity.Logic.ActionFacade.NoNextAction();
 				return;
 			}
 
-			FarmAnimalEntityLogic farmAnimalEntityLogic = entity2.FarmAnimalEntityLogic;
+			FarmAnimalEntityLogic farmAnimalEntityLogic = animalEntity.FarmAnimalEntityLogic;
 			if(farmAnimalEntityLogic == null) {
 				BaseEffects.ItemUseFail(entity, "dornenor.notifications.shears.NotLookingAtShearableAnimal", NotificationParams.EmptyParams);
 				entity.Logic.ActionFacade.NoNextAction();
@@ -85,14 +85,14 @@ namespace Dornenor.EntityActions
 				return;
 			}
 
-			Entity entity2;
-			if(!facade.TryGetEntity((EntityId)actionCookie, out entity2)) {
+			Entity animalEntity;
+			if(!facade.TryGetEntity((EntityId)actionCookie, out animalEntity)) {
 				BaseEffects.ItemUseFail(entity, "dornenor.notifications.shears.NotLookingAtShearableAnimal", NotificationParams.EmptyParams);
 				entity.Logic.ActionFacade.NoNextAction();
 				return;
 			}
 
-			FarmAnimalEntityLogic farmAnimalEntityLogic = entity2.FarmAnimalEntityLogic;
+			FarmAnimalEntityLogic farmAnimalEntityLogic = animalEntity.FarmAnimalEntityLogic;
 			if(farmAnimalEntityLogic == null) {
 				BaseEffects.ItemUseFail(entity, "dornenor.notifications.shears.NotLookingAtShearableAnimal", NotificationParams.EmptyParams);
 				entity.Logic.ActionFacade.NoNextAction();

@@ -122,13 +122,13 @@ namespace Dornenor.EntityActions
 						// place of the too-early warning.
 						if (facade.IsTimeStopped())
 						{
-							Notification notification2 = GameContext.NotificationDatabase.CreateNotificationFromCode("dornenor.notifications.cantSleepTutorial", entity.Step, NotificationParams.EmptyParams, false);
-							player.ShowNotification(notification2);
+							Notification tutorialNotification = GameContext.NotificationDatabase.CreateNotificationFromCode("dornenor.notifications.cantSleepTutorial", entity.Step, NotificationParams.EmptyParams, false);
+							player.ShowNotification(tutorialNotification);
 						}
 						else if (!facade.DayNightCycle().PastSleepTime() && !warpToNearestBedPressed)
 						{
-							Notification notification3 = GameContext.NotificationDatabase.CreateNotificationFromCode("dornenor.notifications.tooEarlyForSleep", entity.Step, NotificationParams.EmptyParams, false);
-							player.ShowNotification(notification3);
+							Notification tooEarlyNotification = GameContext.NotificationDatabase.CreateNotificationFromCode("dornenor.notifications.tooEarlyForSleep", entity.Step, NotificationParams.EmptyParams, false);
+							player.ShowNotification(tooEarlyNotification);
 						}
 
 						player.SetSleeping(true);

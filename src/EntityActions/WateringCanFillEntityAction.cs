@@ -171,9 +171,9 @@ namespace Dornenor.EntityActions
         {
             if (dtse == null || comp == null)
             {
-                Vector3I vec3;
+                Vector3I dispenserPosition;
 
-                if (!entity.PlayerEntityLogic.ActionFacade.GetActionCookieVec3I("dispenserPos", out vec3))
+                if (!entity.PlayerEntityLogic.ActionFacade.GetActionCookieVec3I("dispenserPos", out dispenserPosition))
                 {
                     return;
                 }
@@ -185,7 +185,7 @@ namespace Dornenor.EntityActions
                     return;
                 }
 
-                if (!facade.TryFetchTileStateEntityLogic(vec3, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out dtse))
+                if (!facade.TryFetchTileStateEntityLogic(dispenserPosition, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out dtse))
                 {
                     return;
                 }
