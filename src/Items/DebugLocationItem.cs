@@ -52,18 +52,18 @@ namespace Dornenor.Items
             if (main.DownClick)
             {
                 Vector3I position;
-                Vector3I vector3I;
-                if (entity.Logic.ItemFacade.LookingAtTile(out position, out vector3I))
+                Vector3I adjacent;
+                if (entity.Logic.ItemFacade.LookingAtTile(out position, out adjacent))
                 {
                     Tile tile;
                     TileLight tileLight;
-                    TileLight tileLight2;
+                    TileLight tileEmissive;
                     // Lighting is read at the adjacent cell, not at the tile itself, because the
                     // tile cell is solid.
                     if (facade.ReadTile(position, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out tile) &&
-                        facade.ReadLighting(vector3I, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out tileLight, out tileLight2))
+                        facade.ReadLighting(adjacent, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out tileLight, out tileEmissive))
                     {
-                        var test = "Looking at:" + position + ":" + vector3I + " " + tile.Configuration.Code + " " + tileLight + " " + tileLight2;
+                        var test = "Looking at:" + position + ":" + adjacent + " " + tile.Configuration.Code + " " + tileLight + " " + tileEmissive;
                         entity.Say(test);
                         Logger.WriteLine(test);
                     }

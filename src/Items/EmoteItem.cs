@@ -101,10 +101,10 @@ namespace Dornenor.Items
 
         public override bool Same(Item item)
         {
-            var item2 = item as EmoteItem;
+            var emoteItem = item as EmoteItem;
             // Equality is by emote config reference, which relies on the database returning one
             // shared instance per code.
-            return !(item2 == null) && ReferenceEquals(this._emoteConfig, item2._emoteConfig);
+            return !(emoteItem == null) && ReferenceEquals(this._emoteConfig, emoteItem._emoteConfig);
         }
 
         public override bool HasAssociatedToolComponent(Components components)

@@ -85,19 +85,19 @@ namespace Dornenor.Items
                             return;
                         }
                     }
-                    DockSite dockSite2;
+                    DockSite nearbySite;
                     // This path assumes a player entity.
-                    if (!entity.PlayerEntityLogic.TryGetNearestFreeSite(facade, out dockSite2))
+                    if (!entity.PlayerEntityLogic.TryGetNearestFreeSite(facade, out nearbySite))
                     {
-                        dockSite2 = null;
+                        nearbySite = null;
                     }
-                    if (dockSite2 == null && !entity.PlayerEntityLogic.TryGetDockedItemSite(facade, out dockSite2))
+                    if (nearbySite == null && !entity.PlayerEntityLogic.TryGetDockedItemSite(facade, out nearbySite))
                     {
-                        dockSite2 = null;
+                        nearbySite = null;
                     }
                     // Interaction happens only when there is neither a free dock site nor a docked
                     // item nearby, so docks keep priority over generic interaction.
-                    if (dockSite2 == null)
+                    if (nearbySite == null)
                     {
                         bool didDispenser = false;
                         // The dispenser fires on alt hold. A successful dispense suppresses the
@@ -122,12 +122,12 @@ namespace Dornenor.Items
             }
             if (entity.Logic.ItemFacade.LookingAtEntity(out var entityId))
             {
-                Entity entity2;
-                if (facade.TryGetEntity(entityId, out entity2))
+                Entity targetEntity;
+                if (facade.TryGetEntity(entityId, out targetEntity))
                 {
-                    if (facade.CanInteractWithEntity(entity, entity2))
+                    if (facade.CanInteractWithEntity(entity, targetEntity))
                     {
-                        entity2.Logic.Interact(entity, facade, main, alt);
+                        targetEntity.Logic.Interact(entity, facade, main, alt);
                     }
                 }
             }

@@ -94,8 +94,8 @@ namespace Dornenor.Items
 				// Parts of compound tiles can be neither picked nor replaced. A refused pick keeps
 				// the previous selection and shows the select-block notification.
 				if (tile.Configuration.CompoundComponent) {
-					var playerEntityLogic2 = entity.PlayerEntityLogic;
-					playerEntityLogic2.ShowNotification(GameContext.NotificationDatabase.CreateNotificationFromCode("dornenor.notifications.DebugTools.SelectBlock", entity.Step, NotificationParams.EmptyParams));
+					var playerEntityLogic = entity.PlayerEntityLogic;
+					playerEntityLogic.ShowNotification(GameContext.NotificationDatabase.CreateNotificationFromCode("dornenor.notifications.DebugTools.SelectBlock", entity.Step, NotificationParams.EmptyParams));
 					Logger.WriteLine("MRI.Selected denied, compound not allowed, " + tile.Configuration.Code + " from " + _location);
 				} else {
 					TileConfig = tile.Configuration;
@@ -132,8 +132,8 @@ namespace Dornenor.Items
 				}
 
 				if (tile.Configuration.CompoundComponent) {
-					var playerEntityLogic2 = entity.PlayerEntityLogic;
-					playerEntityLogic2.ShowNotification(GameContext.NotificationDatabase.CreateNotificationFromCode("dornenor.notifications.DebugTools.SelectBlock", entity.Step, NotificationParams.EmptyParams));
+					var playerEntityLogic = entity.PlayerEntityLogic;
+					playerEntityLogic.ShowNotification(GameContext.NotificationDatabase.CreateNotificationFromCode("dornenor.notifications.DebugTools.SelectBlock", entity.Step, NotificationParams.EmptyParams));
 					Logger.WriteLine("MRI.Apply denied, compound not allowed, " + TileConfig.Code + " from " + _location);
 				} else {
 					Logger.WriteLine("MRI.Apply " + TileConfig.Code + " to " + _location + " " + endTileLocation + " " + _firstCommited);

@@ -100,8 +100,8 @@ namespace Dornenor.Items
                 }
                 else
                 {
-                    var num2 = (int)entity.Logic.ActionFacade.GetActionCookie("creativeCharge", 0L);
-                    this.HitCreative(entity, facade, num2);
+                    var charge = (int)entity.Logic.ActionFacade.GetActionCookie("creativeCharge", 0L);
+                    this.HitCreative(entity, facade, charge);
                 }
             }
         }
@@ -242,8 +242,8 @@ namespace Dornenor.Items
             }
 
             // A negative cookie, either unset or reset on release, means no preview is drawn.
-            var num = (int)entity.Logic.ActionFacade.GetActionCookie(cookieKey, -1L);
-            return num >= 0 && this.PlacementTilePreview(avatar, entity, universe, num, previews);
+            var charge = (int)entity.Logic.ActionFacade.GetActionCookie(cookieKey, -1L);
+            return charge >= 0 && this.PlacementTilePreview(avatar, entity, universe, charge, previews);
         }
 
         /// <summary>
@@ -300,13 +300,13 @@ namespace Dornenor.Items
                         continue;
                     }
 
-                    Tile t2;
+                    Tile tileAbove;
                     // Apart from the first cell, a tile under a plant is left alone so the plant
                     // is not uprooted. A plant that is a compound component does not protect the
                     // tile. If the tile above cannot be read, the tile is included.
-                    if (i != 0 && universe.ReadTile(cursorSpin + Vector3I.Up, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out t2))
+                    if (i != 0 && universe.ReadTile(cursorSpin + Vector3I.Up, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out tileAbove))
                     {
-                        if (!GameContext.PlantDatabase.IsPlant(t2) || t2.Configuration.CompoundComponent)
+                        if (!GameContext.PlantDatabase.IsPlant(tileAbove) || tileAbove.Configuration.CompoundComponent)
                         {
                             result[cursorSpin] = t;
                         }

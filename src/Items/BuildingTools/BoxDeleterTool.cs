@@ -38,20 +38,20 @@ namespace Dornenor.Items.BuildingTools
             {
                 return;
             }
-            Vector3I vector3I;
-            Vector3I vector3I2;
+            Vector3I tilePosition;
+            Vector3I adjacent;
             // A click while looking at no tile does nothing and leaves the stage as it is.
-            if (entity.Logic.ItemFacade.LookingAtTile(out vector3I, out vector3I2))
+            if (entity.Logic.ItemFacade.LookingAtTile(out tilePosition, out adjacent))
             {
                 // Set Stage Variables.
                 switch (stage)
                 {
                     case -1:
-                        pointOne = vector3I;
+                        pointOne = tilePosition;
                         stage = 0;
                         break;
                     case 0:
-                        pointTwo = vector3I;
+                        pointTwo = tilePosition;
                         stage = 1;
                         break;
                 }
@@ -60,7 +60,7 @@ namespace Dornenor.Items.BuildingTools
                 if (stage == 1)
                 {
                     Tile lookedAtTile;
-                    if (facade.ReadTile(vector3I, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out lookedAtTile))
+                    if (facade.ReadTile(tilePosition, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out lookedAtTile))
                     {
                         DeleteBox(pointOne, pointTwo, facade, entity);
                     }

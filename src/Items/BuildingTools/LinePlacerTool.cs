@@ -48,29 +48,29 @@ namespace Dornenor.Items.BuildingTools
         {
             if (main.DownClick)
             {
-                Vector3I vector;
-                Vector3I vector2;
-                if (entity.Logic.ItemFacade.LookingAtTile(out vector, out vector2))
+                Vector3I tilePosition;
+                Vector3I adjacent;
+                if (entity.Logic.ItemFacade.LookingAtTile(out tilePosition, out adjacent))
                 {
                     // Set Stage Variables.
                     switch (stage)
                     {
                         case -1:
-                            pointOne = vector;
+                            pointOne = tilePosition;
                             stage = 0;
                             // The tile type is captured at the first click. The line uses that
                             // type even if the tile changes before the second click.
-                            facade.ReadTile(vector, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out originalTile);
+                            facade.ReadTile(tilePosition, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out originalTile);
                             break;
                         case 0:
-                            pointTwo = vector;
+                            pointTwo = tilePosition;
                             stage = 1;
                             break;
                     }
                     if (stage == 1)
                     {
                         Tile tile;
-                        if (facade.ReadTile(vector, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out tile))
+                        if (facade.ReadTile(tilePosition, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out tile))
                         {
                             PlaceLine(pointOne, pointTwo, originalTile, facade, entity);
                         }

@@ -66,15 +66,15 @@ namespace Dornenor.Items.Farming.Hoe {
 			}
 			var result = new Vector3IMap<Tile>();
 			this.GenerateEffectRegion(entity, target, adjacent, target.ToTileCenterVector3D(), entity.Physics.Position, facade, charge, result);
-			var num = 0;
+			var tilledCount = 0;
 			foreach (var pair in result) {
 				var location = pair.Key;
 				if (!(facade.FetchTileStateEntityLogic(location, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId) is Dornenor.TileStates.IDirtLogic dirtLogic)) {
 					continue;
 				}
-				// num counts the tiles tilled so far and is passed as an index, starting at 0 and
+				// tilledCount is passed as an index, starting at 0 and
 				// only rising for dirt tiles.
-				dirtLogic.HoeDirt(entity, facade, num++);
+				dirtLogic.HoeDirt(entity, facade, tilledCount++);
 			}
 		}
 

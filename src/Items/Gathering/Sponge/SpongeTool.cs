@@ -156,7 +156,7 @@ namespace Dornenor.Items.Gathering.Sponge
                 var config = GameContext.TileDatabase.GetTileConfiguration(_waterBlockCode);
                 // The colour variant comes from the target column and the looked-at tile's
                 // rotation. For example, rotation 3 gives 3 / 3f = 1.
-                var tile1 = config.MakeTile(ColourationGenerator.GenerateColourVariant(config, next.X, next.Z, tile.Configuration.Rotation(tile.Variant()) / 3f));
+                var waterTile = config.MakeTile(ColourationGenerator.GenerateColourVariant(config, next.X, next.Z, tile.Configuration.Rotation(tile.Variant()) / 3f));
                 if (!entity.Inventory.CanFitAllOfStack(GetItemStack(entity, spongeConfig, Configuration.Code)))
                 {
                     if (entity.PlayerEntityLogic != null)
@@ -167,9 +167,9 @@ namespace Dornenor.Items.Gathering.Sponge
                     }
                     return false;
                 }
-                if (facade.CanPlaceTile(entity, next, tile1, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId))
+                if (facade.CanPlaceTile(entity, next, waterTile, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId))
                 {
-                    facade.PlaceTile(entity, next, tile1, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId);
+                    facade.PlaceTile(entity, next, waterTile, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId);
                     UpdateData(entity, spongeConfig, Configuration.Code);
                     return true;
                 }
