@@ -118,10 +118,10 @@ namespace Dornenor.FarmAnimals {
 				}
 				Entity player;
 				if (facade.TryGetEntity(_player, out player)) {
-					var logic2 = player.PlayerEntityLogic;
-					if (logic2 != null) {
+					var playerLogic = player.PlayerEntityLogic;
+					if (playerLogic != null) {
 						Notification notification = GameContext.NotificationDatabase.CreateNotificationFromCode(logic.GetInteractionNotification(), entity.Step, NotificationParams.CreateFromString(logic.DisplayName()), false);
-						logic2.ShowNotification(notification);
+						playerLogic.ShowNotification(notification);
 					}
 				}
 				logic.GoIdleBehaviour();

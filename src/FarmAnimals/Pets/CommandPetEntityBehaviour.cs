@@ -160,10 +160,10 @@ namespace Dornenor.FarmAnimals.Pets
                         // The sit chain is advanced once per tick here, whatever its return value.
                         _state(petLogic, entity, timestep, facade);
 
-                        Vector3D delta2 = interactEntity.EyesPosition() - entity.EyesPosition();
+                        Vector3D lookDelta = interactEntity.EyesPosition() - entity.EyesPosition();
                         // Farther than 16 units, the pet does not turn to look at the player.
-                        if (delta2.Length() > 16.0) return;
-                        Heading desiredHeading = Heading.Lerp(logic.Heading(), Heading.FromVector(delta2), logic.Specification.Template.TurnSmoothingFactor);
+                        if (lookDelta.Length() > 16.0) return;
+                        Heading desiredHeading = Heading.Lerp(logic.Heading(), Heading.FromVector(lookDelta), logic.Specification.Template.TurnSmoothingFactor);
                         // The pet looks at the player only once its heading is within pi/8 of the
                         // smoothed target heading.
                         if (Math.Abs((logic.Heading() - desiredHeading).X) < Math.PI / 8.0) logic.SetLookAt(_interactor);
