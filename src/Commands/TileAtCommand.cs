@@ -55,8 +55,8 @@ namespace Dornenor.Commands
 				{
 					return "commands.playerEntityNotFound";
 				}
-				Vector3I vector3I;
-				if (!entityEntity.Logic.ItemFacade.LookingAtTile(out position, out vector3I))
+				Vector3I adjacent;
+				if (!entityEntity.Logic.ItemFacade.LookingAtTile(out position, out adjacent))
 				{
 					return "commands.tileAt.notFound";
 				}
@@ -99,8 +99,8 @@ namespace Dornenor.Commands
 			bool compoundFiller = tile.Configuration.CompoundFiller;
 			if (compoundFiller)
 			{
-				Vector3I vector3I;
-				entityUniverseFacade.FindReadCompoundTileCore(position, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out vector3I, out tile);
+				Vector3I coreLocation;
+				entityUniverseFacade.FindReadCompoundTileCore(position, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out coreLocation, out tile);
 			}
 			ChunkKey chunkKey = new ChunkKey(position);
 			responseParams = new object[]{ tile.Configuration.Code, position.ToString(), (int)tile.Configuration.Rotation(tile.Variant()), (int)tile.Alt(), chunkKey.ToString() };
