@@ -58,15 +58,15 @@ namespace Dornenor.EntityActions
 				DeterministicRandom random = GameContext.RandomSource;
 				Vector3D position = treePosition.ToTileCenterVector3D() + offset.ToVector3D();
 
-				Vector3D vector3D = Vector3D.Zero;
+				Vector3D jitter = Vector3D.Zero;
 				Vector3D dropOffset = plantConfiguration.PickDropOffset(lookingAtTile);
 				Vector3D jitterOffset = plantConfiguration.PickDropJitterOffset(lookingAtTile);
 
 				foreach (ItemStack itemStack in itemStacks) {
-					vector3D.X = (random.NextBool() ? -jitterOffset.X : jitterOffset.X);
-					vector3D.Y = (random.NextBool() ? -jitterOffset.Y : jitterOffset.Y);
-					vector3D.Z = (random.NextBool() ? -jitterOffset.Z : jitterOffset.Z);
-					ItemEntityBuilder.SpawnDroppedItem(entity, facade, itemStack, position + dropOffset + vector3D, -Vector3D.UnitY, Vector3D.UnitY, SpawnDroppedFlags.AchievementValid | SpawnDroppedFlags.SpawnJitter | SpawnDroppedFlags.AttemptPickup);
+					jitter.X = (random.NextBool() ? -jitterOffset.X : jitterOffset.X);
+					jitter.Y = (random.NextBool() ? -jitterOffset.Y : jitterOffset.Y);
+					jitter.Z = (random.NextBool() ? -jitterOffset.Z : jitterOffset.Z);
+					ItemEntityBuilder.SpawnDroppedItem(entity, facade, itemStack, position + dropOffset + jitter, -Vector3D.UnitY, Vector3D.UnitY, SpawnDroppedFlags.AchievementValid | SpawnDroppedFlags.SpawnJitter | SpawnDroppedFlags.AttemptPickup);
 				}
 
 				position.Y -= 0.5;
