@@ -156,10 +156,10 @@ namespace Dornenor.Items
             // Keys without a matching builder are ignored.
             foreach (var componentBuilder in GameContext.GeneralComponentBuilders)
             {
-                Blob val;
-                if (config.TryGetBlob(componentBuilder.Key, out val))
+                Blob componentBlob;
+                if (config.TryGetBlob(componentBuilder.Key, out componentBlob))
                 {
-                    this.Components.SetTypeless(componentBuilder.Value.Instance(val));
+                    this.Components.SetTypeless(componentBuilder.Value.Instance(componentBlob));
                 }
             }
 

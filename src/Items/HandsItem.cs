@@ -152,13 +152,13 @@ namespace Dornenor.Items
             Item item = entity.Inventory.ActiveItem().Item;
             if (item.GetComponents().Contains<DispenserHelperComponent>())
             {
-                DispenserComponent val;
-                if (tse.HasDispenserComponent(facade, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out val))
+                DispenserComponent dispenser;
+                if (tse.HasDispenserComponent(facade, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out dispenser))
                 {
                     DispenserHelperComponent dispenserHelper = item.GetComponents().GetOrDefault<DispenserHelperComponent>();
-                    if (dispenserHelper.DispenserType == val.DispenserType)
+                    if (dispenserHelper.DispenserType == dispenser.DispenserType)
                     {
-                        string nextAction = val.InteractAction;
+                        string nextAction = dispenser.InteractAction;
                         // The dispenser's own interact action is queued on the player.
                         entity.PlayerEntityLogic.ActionFacade.NextAction(nextAction);
                         return true;

@@ -39,10 +39,10 @@ namespace Dornenor.Items
 
                 var reverse = false;
 
-                EntityId val;
+                EntityId lookedAtEntity;
                 // Alt-click cycles the creative radius, but only when no entity is being looked at
                 // and the looked-at tile would not take the alt action itself.
-                if (alt.DownClick && playerLogic != null && !playerLogic.LookingAtEntity(out val))
+                if (alt.DownClick && playerLogic != null && !playerLogic.LookingAtEntity(out lookedAtEntity))
                 {
                     reverse = true;
 

@@ -32,8 +32,8 @@ namespace Dornenor.Items.Farming.MagicWater {
 		public bool Water(Entity entity, EntityUniverseFacade facade) {
 			// Works on the tile anchor so any voxel of a multi-voxel tile resolves to its dirt
 			// state.
-			if (!entity.Logic.ItemFacade.LookingAtTileAnchor(facade, out var vector3I)) return false;
-			if (facade.FetchTileStateEntityLogic(vector3I, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId) is Dornenor.TileStates.IDirtLogic tileStateEntityLogic)
+			if (!entity.Logic.ItemFacade.LookingAtTileAnchor(facade, out var anchor)) return false;
+			if (facade.FetchTileStateEntityLogic(anchor, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId) is Dornenor.TileStates.IDirtLogic tileStateEntityLogic)
 				return tileStateEntityLogic.InstantlyGrowPlant(entity, facade, 0, this, ChunkFetchKind.PlayerAction);
 			return false;
 		}

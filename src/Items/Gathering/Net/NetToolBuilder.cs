@@ -32,9 +32,9 @@ namespace Dornenor.Items.Gathering.Net
                 ((NetTool)spare).Restore(configuration, blob);
                 return spare;
             }
-            var obj = new NetTool(this);
-            obj.Restore(configuration, blob);
-            return obj;
+            var result = new NetTool(this);
+            result.Restore(configuration, blob);
+            return result;
         }
 
         public string Kind() => "dornenor.item.Net";

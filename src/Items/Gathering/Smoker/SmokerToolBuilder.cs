@@ -37,9 +37,9 @@ namespace Dornenor.Items.Gathering.Smoker
                 ((SmokerTool)spare).Restore(configuration, blob);
                 return spare;
             } 
-            var obj = new SmokerTool(this);
-            obj.Restore(configuration, blob);
-            return obj;
+            var result = new SmokerTool(this);
+            result.Restore(configuration, blob);
+            return result;
         }
 
         public string Kind() => "dornenor.item.Smoker";
