@@ -15,13 +15,13 @@ namespace Dornenor.Items.ItemComponents
         public MixedSeedsComponent(Blob config)
         {
             // plantOptions is required, and each option becomes one weighted pool entry.
-            this.PlantPools = new WeightedPool<KeyValuePair<HashSet<string>, HashSet<string>>>(((IEnumerable<BlobEntry>)config.FetchList("plantOptions")).Select<BlobEntry, KeyValuePair<KeyValuePair<HashSet<string>, HashSet<string>>, float>>((System.Func<BlobEntry, KeyValuePair<KeyValuePair<HashSet<string>, HashSet<string>>, float>>)(entry =>
+            this.PlantPools = new WeightedPool<KeyValuePair<HashSet<string>, HashSet<string>>>(config.FetchList("plantOptions").Select<BlobEntry, KeyValuePair<KeyValuePair<HashSet<string>, HashSet<string>>, float>>(entry =>
             {
                 Blob blob = entry.Blob();
                 // Duplicate category names collapse in the sets; plantCategories,
                 // excludeCategories and chance are all needed in every option.
-                return new KeyValuePair<KeyValuePair<HashSet<string>, HashSet<string>>, float>(new KeyValuePair<HashSet<string>, HashSet<string>>(new HashSet<string>(((IEnumerable<BlobEntry>)blob.FetchList("plantCategories")).Select<BlobEntry, string>((System.Func<BlobEntry, string>)(x => x.GetString()))), new HashSet<string>(((IEnumerable<BlobEntry>)blob.FetchList("excludeCategories")).Select<BlobEntry, string>((System.Func<BlobEntry, string>)(x => x.GetString())))), (float)blob.GetDouble("chance"));
-            })));
+                return new KeyValuePair<KeyValuePair<HashSet<string>, HashSet<string>>, float>(new KeyValuePair<HashSet<string>, HashSet<string>>(new HashSet<string>(blob.FetchList("plantCategories").Select<BlobEntry, string>(x => x.GetString())), new HashSet<string>(blob.FetchList("excludeCategories").Select<BlobEntry, string>(x => x.GetString()))), (float)blob.GetDouble("chance"));
+            }));
         }
     }
 }
