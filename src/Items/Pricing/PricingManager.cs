@@ -190,11 +190,11 @@ namespace Dornenor.Items.Pricing
 			}
 			// Decay is applied up to today before the stack is added, and the day is then reset,
 			// so later decay counts from this sale.
-			float count = SalesValue(salesEntry.SalesCount, salesEntry.LastUpdated, today) + (float)stack.Count;
+			float count = SalesValue(salesEntry.SalesCount, salesEntry.LastUpdated, today) + stack.Count;
 			salesEntry.UpdateCount(count, today);
 			Blob blob = this._persistenceBlob.Get().FetchBlob(itemCode);
 			blob.SetDouble("sales", (double)count);
-			blob.SetLong("modified", (long)today);
+			blob.SetLong("modified", today);
 			// Every sale is flushed at once, so a crash loses at most the one in progress.
 			this._persistenceBlob.Flush();
 		}
@@ -210,11 +210,11 @@ namespace Dornenor.Items.Pricing
 			}
 			// Purchases subtract from the decayed count, which raises later prices; the result may
 			// go negative.
-			float count = SalesValue(salesEntry.SalesCount, salesEntry.LastUpdated, today) - (float)stack.Count;
+			float count = SalesValue(salesEntry.SalesCount, salesEntry.LastUpdated, today) - stack.Count;
 			salesEntry.UpdateCount(count, today);
 			Blob blob = this._persistenceBlob.Get().FetchBlob(itemCode);
 			blob.SetDouble("sales", (double)count);
-			blob.SetLong("modified", (long)today);
+			blob.SetLong("modified", today);
 			this._persistenceBlob.Flush();
 		}
 
