@@ -78,7 +78,7 @@ namespace Dornenor.Items
 		public override void Restore(ItemConfiguration configuration, Blob blob) {
             if (blob.Contains("mail")) {
                 Blob mailBlob = blob.GetBlob("mail");
-                Mail = GameContext.MailDatabase.CreateMail(mailBlob, (MailItem)null);
+                Mail = GameContext.MailDatabase.CreateMail(mailBlob, null);
             } else {
                 Mail = new MailItem();
             }
