@@ -36,9 +36,9 @@ namespace Dornenor.EntityActions {
 
 		public virtual void SetTilePos(
 			Entity entity, Plukit.Base.Vector3I position) {
-			entity.Logic.ActionFacade.SetActionCookie("tilePosX", (long)position.X);
-			entity.Logic.ActionFacade.SetActionCookie("tilePosY", (long)position.Y);
-			entity.Logic.ActionFacade.SetActionCookie("tilePosZ", (long)position.Z);
+			entity.Logic.ActionFacade.SetActionCookie("tilePosX", position.X);
+			entity.Logic.ActionFacade.SetActionCookie("tilePosY", position.Y);
+			entity.Logic.ActionFacade.SetActionCookie("tilePosZ", position.Z);
 		}
 
 		public virtual void SetDockSite(Entity entity, string site) {

@@ -49,9 +49,9 @@ namespace Dornenor.EntityActions
 					{
 						// The totem core location is saved in three long cookies, because IdleLoop
 						// needs it on later steps.
-						entity.PlayerEntityLogic.SetActionCookie("totemX", (long)tileCoreLocation.X);
-						entity.PlayerEntityLogic.SetActionCookie("totemY", (long)tileCoreLocation.Y);
-						entity.PlayerEntityLogic.SetActionCookie("totemZ", (long)tileCoreLocation.Z);
+						entity.PlayerEntityLogic.SetActionCookie("totemX", tileCoreLocation.X);
+						entity.PlayerEntityLogic.SetActionCookie("totemY", tileCoreLocation.Y);
+						entity.PlayerEntityLogic.SetActionCookie("totemZ", tileCoreLocation.Z);
 						// A lastTotemCheck of 0 disables refreshing, so it is only set when a tile
 						// state was found.
 						entity.PlayerEntityLogic.SetActionCookie("lastTotemCheck", entity.Step.Step);

@@ -105,7 +105,7 @@ namespace Dornenor.EntityActions
                 return false;
             }
 
-            if (logic.Entity.Id != (EntityId)entity.PlayerEntityLogic.ActionFacade.GetActionCookie("dispenser", (long)0)
+            if (logic.Entity.Id != (EntityId)entity.PlayerEntityLogic.ActionFacade.GetActionCookie("dispenser", 0L)
             )
             {
                 logic = null;
@@ -174,7 +174,7 @@ namespace Dornenor.EntityActions
                     return;
                 }
                 
-                var id = entity.PlayerEntityLogic.ActionFacade.GetActionCookie("dispenser", (long)0);
+                var id = entity.PlayerEntityLogic.ActionFacade.GetActionCookie("dispenser", 0L);
                
                 if (!facade.TryFetchTileStateEntityLogic(position, TileAccessFlags.None,
                     ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out dtse))
