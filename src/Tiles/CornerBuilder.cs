@@ -15,7 +15,7 @@ namespace Dornenor.Tiles
 		private const int CornersNo = 8;
 
 		private readonly int[] _inversePrioritySortedIndices = new int[CornersNo];
-		private readonly Tile[] _tiles = new Tile[8];
+		private readonly Tile[] _tiles = new Tile[CornersNo];
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining), TargetedPatchingOptOut("")]
 		private int Compare(TileConfiguration x, TileConfiguration y)
@@ -31,47 +31,47 @@ namespace Dornenor.Tiles
 		{
 			var a = aa;
 			var b = bb;
-			var num = a;
-			var num2 = b;
-			var tileConfiguration = this._tiles[this._inversePrioritySortedIndices[(a + b) / 2]].Configuration;
+			var left = a;
+			var right = b;
+			var pivotConfiguration = this._tiles[this._inversePrioritySortedIndices[(a + b) / 2]].Configuration;
 			do
 			{
 
 				while (true)
 				{
-					var tileConfiguration2 = this._tiles[this._inversePrioritySortedIndices[num]].Configuration;
-					if (this.Compare(tileConfiguration2, tileConfiguration) >= 0)
+					var leftConfiguration = this._tiles[this._inversePrioritySortedIndices[left]].Configuration;
+					if (this.Compare(leftConfiguration, pivotConfiguration) >= 0)
 					{
 						break;
 					}
-					num++;
+					left++;
 				}
 				while (true)
 				{
-					var tileConfiguration3 = this._tiles[this._inversePrioritySortedIndices[num2]].Configuration;
-					if (this.Compare(tileConfiguration3, tileConfiguration) <= 0)
+					var rightConfiguration = this._tiles[this._inversePrioritySortedIndices[right]].Configuration;
+					if (this.Compare(rightConfiguration, pivotConfiguration) <= 0)
 					{
 						break;
 					}
-					num2--;
+					right--;
 				}
-				if (num <= num2)
+				if (left <= right)
 				{
-					var num3 = this._inversePrioritySortedIndices[num];
-					this._inversePrioritySortedIndices[num] = this._inversePrioritySortedIndices[num2];
-					this._inversePrioritySortedIndices[num2] = num3;
-					num++;
-					num2--;
+					var swapped = this._inversePrioritySortedIndices[left];
+					this._inversePrioritySortedIndices[left] = this._inversePrioritySortedIndices[right];
+					this._inversePrioritySortedIndices[right] = swapped;
+					left++;
+					right--;
 				}
 			}
-			while (num <= num2);
-			if (a < num2)
+			while (left <= right);
+			if (a < right)
 			{
-				InversePrioritySortedIndices(a, num2);
+				InversePrioritySortedIndices(a, right);
 			}
-			if (num < b)
+			if (left < b)
 			{
-				InversePrioritySortedIndices(num, b);
+				InversePrioritySortedIndices(left, b);
 			}
 		}
 
@@ -107,16 +107,16 @@ namespace Dornenor.Tiles
 			var drawIndex = 0;
 
 			// Each bit marks a corner tile that is solid.
-			var num = 0u;
-			for (var i = 0; i < 8; i++)
+			var solidMask = 0u;
+			for (var i = 0; i < CornersNo; i++)
 			{
-				if (cornerTiles[i].Configuration.Solid) num |= 1u << i;
+				if (cornerTiles[i].Configuration.Solid) solidMask |= 1u << i;
 			}
 
 			var cutOff = 0;
 			// When the four low-bit tiles are all solid, the smallest bottom cut-off among them
 			// for this scale is used.
-			if ((num & 0xF) == 0xF)
+			if ((solidMask & 0xF) == 0xF)
 			{
 				cutOff = cornerTiles[0].Configuration.MaterialTileBottomCutOff[scale];
 				for (var i = 1; i < 4; i++)
@@ -146,12 +146,12 @@ namespace Dornenor.Tiles
 				}
 				var tilesWithMatchingConfigurations = 0u;
 				previousConfiguration = currentConfiguration;
-				var tile2 = cornerTiles[index];
+				var cornerTile = cornerTiles[index];
 				// Bit j marks the corner tiles sharing this configuration, so FetchCorner can
 				// shape the blend.
-				for (var j = 0; j < 8; j++)
+				for (var j = 0; j < CornersNo; j++)
 				{
-					if (tile2.Configuration == cornerTiles[j].Configuration)
+					if (cornerTile.Configuration == cornerTiles[j].Configuration)
 					{
 						tilesWithMatchingConfigurations |= 1u << j;
 					}
