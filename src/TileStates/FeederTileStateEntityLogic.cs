@@ -63,9 +63,9 @@ namespace Dornenor.TileStates
     /// </summary>
     private bool IsEmptyFeeder()
     {
-      FeederComponentBuilder.FeederComponent orDefault = this._configuration.Components.GetOrDefault<FeederComponentBuilder.FeederComponent>();
-      if (orDefault != null)
-        return orDefault.FeedCapacity <= 0;
+      FeederComponentBuilder.FeederComponent feederComponent = this._configuration.Components.GetOrDefault<FeederComponentBuilder.FeederComponent>();
+      if (feederComponent != null)
+        return feederComponent.FeedCapacity <= 0;
       return true;
     }
 
@@ -80,10 +80,10 @@ namespace Dornenor.TileStates
         }
         else
         {
-          FeederComponentBuilder.FeederComponent orDefault = this._configuration.Components.GetOrDefault<FeederComponentBuilder.FeederComponent>();
+          FeederComponentBuilder.FeederComponent feederComponent = this._configuration.Components.GetOrDefault<FeederComponentBuilder.FeederComponent>();
           NotificationParams notificationParams = new NotificationParams(2);
           notificationParams.SetInt(0, this._feedAmount);
-          notificationParams.SetInt(1, orDefault.FeedCapacity);
+          notificationParams.SetInt(1, feederComponent.FeedCapacity);
           notification = GameContext.NotificationDatabase.CreateNotificationFromCode("dornenor.notifications.feeder.FeedAmount", entity.Step, notificationParams, false);
         }
         entity.PlayerEntityLogic.ShowNotification(notification);
@@ -96,7 +96,7 @@ namespace Dornenor.TileStates
       if (itemStack.Item.HasAssociatedToolComponent(this._configuration.Components))
         return;
       FeederHelperComponentBuilder.FeederHelperComponent helperComponent = itemStack.Item.GetComponents().GetOrDefault<FeederHelperComponentBuilder.FeederHelperComponent>();
-      string str = (string) null;
+      string failNotificationCode = null;
       if (helperComponent != null)
       {
         // The key is the feeder configuration that this item can fill. A match queues the use-item
@@ -107,25 +107,25 @@ namespace Dornenor.TileStates
             BaseEffects.PlaySound(entity, helperComponent.ReplaceSound, -1.0);
           entity.Logic.ActionFacade.NextAction(UseItemEntityAction.KindCode());
         }
-        else if (this.IsEmptyFeeder() || !Enumerable.Contains<string>((IEnumerable<string>) helperComponent.CanReplaceFeederTileConfigurations.Values, this._configuration.Code))
+        else if (this.IsEmptyFeeder() || !Enumerable.Contains<string>(helperComponent.CanReplaceFeederTileConfigurations.Values, this._configuration.Code))
         {
-          str = "dornenor.notifications.feeder.CantFill";
+          failNotificationCode = "dornenor.notifications.feeder.CantFill";
         }
-        else if (Enumerable.Contains<string>((IEnumerable<string>) helperComponent.CanReplaceFeederTileConfigurations.Values, this._configuration.Code))
+        else if (Enumerable.Contains<string>(helperComponent.CanReplaceFeederTileConfigurations.Values, this._configuration.Code))
         {
-          FeederComponentBuilder.FeederComponent orDefault = this._configuration.Components.GetOrDefault<FeederComponentBuilder.FeederComponent>();
+          FeederComponentBuilder.FeederComponent feederComponent = this._configuration.Components.GetOrDefault<FeederComponentBuilder.FeederComponent>();
           NotificationParams notificationParams = new NotificationParams(2);
           notificationParams.SetInt(0, this._feedAmount);
-          notificationParams.SetInt(1, orDefault.FeedCapacity);
+          notificationParams.SetInt(1, feederComponent.FeedCapacity);
           Notification notification = GameContext.NotificationDatabase.CreateNotificationFromCode("dornenor.notifications.feeder.FeederAlreadyFilled", entity.Step, notificationParams, false);
           entity.PlayerEntityLogic.ShowNotification(notification);
         }
       }
       else
-        str = "dornenor.notifications.feeder.CantFill";
-      if (str == null)
+        failNotificationCode = "dornenor.notifications.feeder.CantFill";
+      if (failNotificationCode == null)
         return;
-      BaseEffects.ItemUseFail(entity, str, NotificationParams.EmptyParams);
+      BaseEffects.ItemUseFail(entity, failNotificationCode, NotificationParams.EmptyParams);
     }
 
     public override bool CanChangeActiveItem()
@@ -158,8 +158,8 @@ namespace Dornenor.TileStates
         // The vertical tile offset is added so the broadcast centre follows the tile's actual
         // height.
         this._tileCenter += new Vector3D(0.0, (double) vector.Y, 0.0);
-        FeederComponentBuilder.FeederComponent orDefault1 = this._configuration.Components.GetOrDefault<FeederComponentBuilder.FeederComponent>();
-        if (orDefault1 == null)
+        FeederComponentBuilder.FeederComponent feederComponent = this._configuration.Components.GetOrDefault<FeederComponentBuilder.FeederComponent>();
+        if (feederComponent == null)
         {
           this._done = true;
         }
@@ -168,11 +168,11 @@ namespace Dornenor.TileStates
           // Once a filled feeder runs out, it switches to its empty tile configuration. Requiring
           // a non-zero capacity keeps an already-empty feeder, whose amount stays zero, from being
           // replaced on every update.
-          if (this._feedAmount == 0 && orDefault1.FeedCapacity != 0)
+          if (this._feedAmount == 0 && feederComponent.FeedCapacity != 0)
           {
-            Tile tile1 = GameContext.TileDatabase.GetTileConfiguration(orDefault1.EmptyFeederTileConfiguration).MakeTile(this._variant);
-            universe.ReplaceTile(this.Entity, this.Location, tile1, (Blob) null, TileAccessFlags.IgnoreEntities, ChunkFetchKind.NonPlayerEntityAction, EntityId.NullEntityId);
-            this.ApplyTileConfiguration(tile1.Configuration);
+            Tile emptyTile = GameContext.TileDatabase.GetTileConfiguration(feederComponent.EmptyFeederTileConfiguration).MakeTile(this._variant);
+            universe.ReplaceTile(this.Entity, this.Location, emptyTile, (Blob) null, TileAccessFlags.IgnoreEntities, ChunkFetchKind.NonPlayerEntityAction, EntityId.NullEntityId);
+            this.ApplyTileConfiguration(emptyTile.Configuration);
           }
           // Only hungry animals within FeederSearchDistance that eat this feed kind are notified.
           // The broadcast happens at most once every FoodBroadcastFrequency.
@@ -207,8 +207,8 @@ namespace Dornenor.TileStates
       if (configuration == null)
         throw new ArgumentNullException("configuration");
       this._configuration = configuration;
-      FeederComponentBuilder.FeederComponent orDefault = configuration.Components.GetOrDefault<FeederComponentBuilder.FeederComponent>();
-      if (orDefault == null)
+      FeederComponentBuilder.FeederComponent feederComponent = configuration.Components.GetOrDefault<FeederComponentBuilder.FeederComponent>();
+      if (feederComponent == null)
       {
         // A configuration without a feeder component ends the entity and leaves it holding
         // nothing.
@@ -218,8 +218,8 @@ namespace Dornenor.TileStates
       }
       else
       {
-        this._feedAmount = orDefault.FeedCapacity;
-        this._feedKind = orDefault.FeedKind;
+        this._feedAmount = feederComponent.FeedCapacity;
+        this._feedKind = feederComponent.FeedKind;
       }
     }
 
@@ -251,7 +251,7 @@ namespace Dornenor.TileStates
       if (!(code == ""))
         this._configuration = GameContext.TileDatabase.GetTileConfiguration(code);
       else
-        this._configuration = (TileConfiguration) null;
+        this._configuration = null;
       this._feedKind = this._blob.GetString("feedKind");
       this._feedAmount = (int) this._blob.GetLong("feedAmount");
     }
@@ -311,16 +311,16 @@ namespace Dornenor.TileStates
     public override void RestoreFromPersistedData(Blob data, EntityUniverseFacade facade)
     {
       base.RestoreFromPersistedData(data, facade);
-      long num = data.GetLong("version", 0L);
+      long version = data.GetLong("version", 0L);
       this.Entity.Construct(data.GetBlob("constructData"), facade);
       this._done = data.GetBool("done");
       this._tileCenter = data.GetBlob("tileCenter").GetVector3D();
       // Saves from version 0 have no stored amount, so the feeder is refilled to the capacity of
       // its configuration.
-      if (num == 0L)
+      if (version == 0L)
         this.ApplyTileConfiguration(this._configuration);
       // Any version other than 0 or 1 keeps the values that Construct set.
-      if (num != 1L)
+      if (version != 1L)
         return;
       this._feedKind = data.GetString("feedKind");
       this._feedAmount = (int) data.GetLong("feedAmount");
@@ -332,7 +332,7 @@ namespace Dornenor.TileStates
       FeederHelperComponentBuilder.FeederHelperComponent helperComponent = itemStack.Item.GetComponents().GetOrDefault<FeederHelperComponentBuilder.FeederHelperComponent>();
       if (helperComponent == null)
         return;
-      int num = helperComponent.FeedAmount;
+      int amount = helperComponent.FeedAmount;
       string notificationCode;
       string tileConfigCode;
       // Fails unless this feeder's code is a key in the item's replacement map.
@@ -348,26 +348,26 @@ namespace Dornenor.TileStates
         this.ApplyTileConfiguration(replacementTile.Configuration);
         // This is the number of items needed to reach capacity, rounded up. For example, a
         // capacity of 10 with 4 per item gives ceil(2.5) = 3 items.
-        int val1 = (int) Math.Ceiling((double) ((float) this._feedAmount / (float) helperComponent.FeedAmount));
-        val1 = Extensions.Clamp(val1, 1, itemStack.Count);
+        int itemCount = (int) Math.Ceiling((double) ((float) this._feedAmount / (float) helperComponent.FeedAmount));
+        itemCount = Extensions.Clamp(itemCount, 1, itemStack.Count);
         // The count is clamped between 1 and the stack size. In creative mode no items are taken
         // and only the discard progress is recorded.
         if (entity.PlayerEntityLogic == null || !entity.PlayerEntityLogic.CreativeModeEnabled())
-          entity.Inventory.ConsumeItem(new ItemStack(itemStack.Item, Extensions.Clamp(val1, 1, itemStack.Count)), "feeder");
+          entity.Inventory.ConsumeItem(new ItemStack(itemStack.Item, Extensions.Clamp(itemCount, 1, itemStack.Count)), "feeder");
         else
-          entity.Achievements.RegisterItemDiscardProgress(new ItemStack(itemStack.Item, Extensions.Clamp(val1, 1, itemStack.Count)), "feeder");
+          entity.Achievements.RegisterItemDiscardProgress(new ItemStack(itemStack.Item, Extensions.Clamp(itemCount, 1, itemStack.Count)), "feeder");
         // The amount added is the items used times the feed per item, capped at capacity. With 3
         // items of 4 and a capacity of 10, the feeder holds 10. With only 2 items in the stack, it
         // holds 8.
-        num = Extensions.Clamp(helperComponent.FeedAmount * val1, 0, this._feedAmount);
-        this._feedAmount = num;
+        amount = Extensions.Clamp(helperComponent.FeedAmount * itemCount, 0, this._feedAmount);
+        this._feedAmount = amount;
       }
       else
         notificationCode = "dornenor.notifications.feeder.CantFill";
       PlayerEntityLogic playerEntityLogic = entity.PlayerEntityLogic;
       if (playerEntityLogic == null)
         return;
-      Notification notification = GameContext.NotificationDatabase.CreateNotificationFromCode(notificationCode, playerEntityLogic.PlayerEntity.Step, NotificationParams.CreateFromInt(num), false);
+      Notification notification = GameContext.NotificationDatabase.CreateNotificationFromCode(notificationCode, playerEntityLogic.PlayerEntity.Step, NotificationParams.CreateFromInt(amount), false);
       playerEntityLogic.ShowNotification(notification);
     }
 
@@ -384,7 +384,7 @@ namespace Dornenor.TileStates
     {
       // Callers must check HoldsFood first. Consuming from an empty feeder throws an exception.
       if (this._feedAmount <= 0)
-        throw new Exception("Cannot consume from feeder, it is empty " + (object) this._feedAmount);
+        throw new Exception("Cannot consume from feeder, it is empty " + this._feedAmount);
       --this._feedAmount;
     }
 
@@ -400,7 +400,7 @@ namespace Dornenor.TileStates
 
     public override bool TryResolveMainInteractVerb(Entity entity, EntityUniverseFacade facade, ItemStack activeItem, out string verb)
     {
-      verb = (string) null;
+      verb = null;
       // The fill verb is shown only when the active item can replace this exact feeder
       // configuration.
       if (activeItem.Item.GetComponents().GetOrDefault<FeederHelperComponentBuilder.FeederHelperComponent>() == null || this._configuration == null || !Enumerable.Contains<string>(activeItem.Item.GetComponents().GetOrDefault<FeederHelperComponentBuilder.FeederHelperComponent>().CanReplaceFeederTileConfigurations.Keys, this._configuration.Code))
