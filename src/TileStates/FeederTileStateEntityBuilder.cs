@@ -24,7 +24,7 @@ namespace Dornenor.TileStates
 
     EntityLogic IEntityLogicBuilder.Instance(Entity entity, bool server)
     {
-      return (EntityLogic) new FeederTileStateEntityLogic(entity);
+      return new FeederTileStateEntityLogic(entity);
     }
 
     public void Load()
@@ -33,7 +33,7 @@ namespace Dornenor.TileStates
 
     EntityPainter IEntityPainterBuilder.Instance()
     {
-      return (EntityPainter) new BasicTileStateEntityPainter();
+      return new BasicTileStateEntityPainter();
     }
 
     /// <summary>
@@ -44,15 +44,15 @@ namespace Dornenor.TileStates
     {
       EntityId entityId = facade.AllocateNewEntityId();
       Entity entity = new Entity(entityId, false, FeederTileStateEntityBuilder.KindCode, true);
-      Blob blob1 = BlobAllocator.Blob(true);
-      blob1.SetString("tile", tile.Configuration.Code);
-      blob1.FetchBlob("location").SetVector3I(location);
-      blob1.SetLong("variant", (long) tile.Variant());
-      blob1.FetchBlob("position").SetVector3D(location.ToTileCenterVector3D());
-      entity.Construct(blob1, facade);
+      Blob blob = BlobAllocator.Blob(true);
+      blob.SetString("tile", tile.Configuration.Code);
+      blob.FetchBlob("location").SetVector3I(location);
+      blob.SetLong("variant", (long) tile.Variant());
+      blob.FetchBlob("position").SetVector3D(location.ToTileCenterVector3D());
+      entity.Construct(blob, facade);
       // The blob is only needed while Construct runs, so it is released before the entity is added
       // to the universe.
-      Blob.Deallocate(ref blob1);
+      Blob.Deallocate(ref blob);
       facade.AddEntity(entity);
       return entity;
     }
