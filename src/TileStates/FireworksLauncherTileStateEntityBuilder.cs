@@ -24,7 +24,7 @@ namespace Dornenor.TileStates
 
         EntityLogic IEntityLogicBuilder.Instance(Entity entity, bool server)
         {
-          return (EntityLogic) new FireworksLauncherTileStateEntityLogic(entity);
+          return new FireworksLauncherTileStateEntityLogic(entity);
         }
 
         public void Load()
@@ -33,7 +33,7 @@ namespace Dornenor.TileStates
 
         EntityPainter IEntityPainterBuilder.Instance()
         {
-          return (EntityPainter) new FireworksLauncherTileStateEntityPainter();
+          return new FireworksLauncherTileStateEntityPainter();
         }
 
         /// <summary>

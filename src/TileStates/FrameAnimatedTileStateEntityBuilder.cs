@@ -11,7 +11,7 @@ namespace Dornenor.TileStates
   {
     EntityLogic IEntityLogicBuilder.Instance(Entity entity, bool server)
     {
-      return (EntityLogic) new FrameAnimatedTileStateEntityLogic(entity);
+      return new FrameAnimatedTileStateEntityLogic(entity);
     }
 
     public void Load()
@@ -36,7 +36,7 @@ namespace Dornenor.TileStates
 
     EntityPainter IEntityPainterBuilder.Instance()
     {
-      return (EntityPainter) new FrameAnimatedTileStateEntityPainter();
+      return new FrameAnimatedTileStateEntityPainter();
     }
 
     /// <summary>

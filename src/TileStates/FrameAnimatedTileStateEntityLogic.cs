@@ -127,9 +127,9 @@ namespace Dornenor.TileStates
       // A different configuration object with the same canonical configuration is treated as the
       // same tile with new settings and adopted. Any other configuration means the tile was
       // replaced, so the entity removes itself.
-      if ((object) tile.Configuration != (object) this.Configuration)
+      if (tile.Configuration != this.Configuration)
       {
-        if ((object) tile.Configuration.CanonicalConfiguration == (object) this.Configuration.CanonicalConfiguration)
+        if (tile.Configuration.CanonicalConfiguration == this.Configuration.CanonicalConfiguration)
         {
           this.Configuration = tile.Configuration;
           if (this.Configuration.Disposed)

@@ -62,12 +62,12 @@ namespace Dornenor.TileStates
       if (this._soundEmitter.IsEmitting)
         this._soundEmitter.StopAll();
       this._soundEmitter.Dispose();
-      this._soundEmitter = (SoundEmitter) null;
+      this._soundEmitter = null;
     }
 
     public override void RenderUpdate(Timestep timestep, Entity entity, AvatarController avatarController, EntityUniverseFacade facade, int updateSteps)
     {
-      this.EffectRenderer.RenderUpdate(timestep, entity.Effects, entity, (EntityPainter) this, facade, entity.Physics.Position);
+      this.EffectRenderer.RenderUpdate(timestep, entity.Effects, entity, this, facade, entity.Physics.Position);
       this.Setup(entity);
     }
 
@@ -85,7 +85,7 @@ namespace Dornenor.TileStates
 
     public override void Render(DeviceContext graphics, ref Matrix4F matrix, Vector3D renderOrigin, Entity entity, AvatarController avatarController, Timestep renderTimestep, RenderMode renderMode)
     {
-      this.EffectRenderer.Render(entity, (EntityPainter) this, renderTimestep, graphics, ref matrix, renderOrigin, renderMode);
+      this.EffectRenderer.Render(entity, this, renderTimestep, graphics, ref matrix, renderOrigin, renderMode);
       if (!this.Configured)
         return;
       FrameAnimatedTileStateEntityLogic animatedTileStateEntityLogic = entity.FrameAnimatedTileStateEntityLogic;
@@ -162,8 +162,8 @@ namespace Dornenor.TileStates
         this._lastStep += steps * stepTime;
       }
       Pair<Drawable, Matrix4F> pair = this.Frames[this._frameNumber];
-      Matrix4F matrix1 = pair.B.Translate(vector3F).Multiply(ref matrix);
-      pair.A.Render(graphics, ref matrix1);
+      Matrix4F frameMatrix = pair.B.Translate(vector3F).Multiply(ref matrix);
+      pair.A.Render(graphics, ref frameMatrix);
     }
 
     private static bool IsFrameAnimatedTseLogic(Entity entity)
@@ -183,7 +183,7 @@ namespace Dornenor.TileStates
       if (logic == null)
         return false;
       TileConfiguration tileConfig = logic.GetTileConfig();
-      if ((object) tileConfig != (object) this._configuration)
+      if (tileConfig != this._configuration)
         this.Configured = false;
       uint variant = logic.GetVariant();
       if (variant != this._variant)
@@ -244,12 +244,12 @@ namespace Dornenor.TileStates
           identity.M41 /= 16f;
           identity.M42 /= 16f;
           identity.M43 /= 16f;
-          this.Frames.Add(new Pair<Drawable, Matrix4F>((Drawable) drawable, identity));
+          this.Frames.Add(new Pair<Drawable, Matrix4F>(drawable, identity));
         }
         catch (Exception ex)
         {
           this._badSetup = true;
-          throw new Exception("Failed to update animated tile alt " + (object) alt + ": " + tileConfig.Code, ex);
+          throw new Exception("Failed to update animated tile alt " + alt + ": " + tileConfig.Code, ex);
         }
       }
       // Timing starts from the entity's current step, so the first frame does not jump forward.

@@ -12,12 +12,12 @@ namespace Dornenor.TileStates
   {
     EntityLogic IEntityLogicBuilder.Instance(Entity entity, bool server)
     {
-      return (EntityLogic) new PetHouseTileStateEntityLogic(entity);
+      return new PetHouseTileStateEntityLogic(entity);
     }
 
     EntityPainter IEntityPainterBuilder.Instance()
     {
-      return (EntityPainter) new DockTileStateEntityPainter((DockTileStateEntityBuilder) this);
+      return new DockTileStateEntityPainter(this);
     }
 
     public string Kind

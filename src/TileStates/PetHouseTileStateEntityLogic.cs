@@ -27,8 +27,8 @@ namespace Dornenor.TileStates
     public PetHouseTileStateEntityLogic(Entity entity)
       : base(entity)
     {
-      this._specification = (PetSpecification) null;
-      this._stats = (AnimalStatus) null;
+      this._specification = null;
+      this._stats = null;
     }
 
     public override void Interact(Entity user, EntityUniverseFacade facade, ControlState main, ControlState alt)
@@ -65,7 +65,7 @@ namespace Dornenor.TileStates
         this.BottomCentre = new Vector3D?(this._configuration.TileCenterBottom(this.Location, this.Variant) + offset.ToVector3D());
         // A changed tile marks the house done and starts the linger timer. After
         // TileStateCleanupLinger, the house and its pet are removed together.
-        if ((object) tile.Configuration != (object) this._configuration)
+        if (tile.Configuration != this._configuration)
         {
           this.Done = true;
           this._linger = new Timestep();
@@ -158,7 +158,7 @@ namespace Dornenor.TileStates
         this._specification.RestorePersistenceData(data.GetBlob("specification"));
       }
       else
-        this._specification = (PetSpecification) null;
+        this._specification = null;
       this._stats = new PetStatus();
       if (data.Contains("stats"))
         this._stats.Restore(data.GetBlob("stats"));
@@ -193,7 +193,7 @@ namespace Dornenor.TileStates
     {
       Entity entity;
       if (!facade.TryGetEntity(this._pet, out entity))
-        return (PetEntityLogic) null;
+        return null;
       return entity.Logic as PetEntityLogic;
     }
   }
