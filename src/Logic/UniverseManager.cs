@@ -79,7 +79,7 @@ namespace Dornenor.Logic
 				bool universeMissing;
 				using (new TraceScope(TraceKeys.UniverseManager_Update_Universe))
 				{
-					bool flag;
+					bool stepApplied;
 					// The universe is created lazily, only once at least one step has been
 					// finished, so nothing runs before the first StepFinish.
 					universeMissing = this._universe == null && this._steps.Empty<Timestep>();
@@ -96,10 +96,10 @@ namespace Dornenor.Logic
 							// timestep.
 							this._renderStep = this._steps.Peek();
 						}
-						flag = false;
+						stepApplied = false;
 						while (!this._steps.Empty<Timestep>())
 						{
-							Timestep timestep2 = this._steps.Peek();
+							Timestep step = this._steps.Peek();
 							this._steps.Dequeue();
 							// A null marks where the packets received so far end. Only those are
 							// fed to this step; packets added later wait for the next step.
@@ -115,16 +115,16 @@ namespace Dornenor.Logic
 								}
 								this._universe.EnquePacket(dataPacket);
 							}
-							this._universe.Update(timestep2);
+							this._universe.Update(step);
 							if (!this.Server)
 							{
-								this._universe.ClientUpdate(timestep2, avatarController);
+								this._universe.ClientUpdate(step, avatarController);
 								// ClientPostUpdate runs once per Update, and only if at least one
 								// step was applied on the client.
-								flag = true;
+								stepApplied = true;
 							}
 						}
-						if (!this.Server && flag)
+						if (!this.Server && stepApplied)
 						{
 							this._universe.ClientPostUpdate(timestep, avatarController);
 						}
@@ -147,7 +147,7 @@ namespace Dornenor.Logic
 				        }
 				        if (this._renderStep <= timestep)
 				        {
-				            int num = 0;
+				            int ticks = 0;
 				            // Advances in whole TimestepInterval units past timestep. For example,
 				            // with an interval of 10, _renderStep 100 and timestep 125 give three
 				            // ticks (110, 120, 130), and RenderUpdate receives 120 with a count of
@@ -155,9 +155,9 @@ namespace Dornenor.Logic
 				            while (this._renderStep <= timestep)
 				            {
 				                this._renderStep += Constants.TimestepInterval;
-				                num++;
+				                ticks++;
 				            }
-				            this._universe.RenderUpdate(this._renderStep - Constants.TimestepInterval, avatarController, num);
+				            this._universe.RenderUpdate(this._renderStep - Constants.TimestepInterval, avatarController, ticks);
 				        }
 				    }
 				    // Runs on every client Update, even while _universe is still null.
