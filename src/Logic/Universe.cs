@@ -1431,8 +1431,8 @@ namespace Dornenor.Logic {
 					vec3D += off1.ToVector3D();
 				foreach (var collisionBox in boxes) {
 					var shape = collisionBox.ToShape().Translate(vec3D);
-					Entity entity2;
-					if (_entities.FindCollidingEntity(shape, out entity2))
+					Entity collidingEntity;
+					if (_entities.FindCollidingEntity(shape, out collidingEntity))
 						return false;
 				}
 			}
