@@ -1419,12 +1419,12 @@ namespace Dornenor.TileStates.Docks {
 			int best_distance = int.MaxValue;
 			int best_distance_num = 0;
 			foreach (var reaction in results) {
-				int num;
-				int distance = GetReactionCompatibilityScore(reaction, out num);
-				if (distance < best_distance || (distance == best_distance && num < best_distance_num)) {
+				int craftNum;
+				int distance = GetReactionCompatibilityScore(reaction, out craftNum);
+				if (distance < best_distance || (distance == best_distance && craftNum < best_distance_num)) {
 					selected = reaction;
 					best_distance = distance;
-					best_distance_num = num;
+					best_distance_num = craftNum;
 				}
 			}
 
