@@ -209,16 +209,16 @@ namespace Dornenor.Effects
                 // With no particles and no sounds, it completes on the first pass.
                 if (_mode == EffectMode.Trigger)
                 {
-                    bool flag = true;
+                    bool allDone = true;
                     for (int index = 0; index < _particles.Length; ++index)
                     {
-                        flag &= _particles[index].Completed();
+                        allDone &= _particles[index].Completed();
                     }
                     for (int index = 0; index < _soundEmitters.Length; ++index)
                     {
-                        flag &= !_soundEmitters[index].IsEmitting;
+                        allDone &= !_soundEmitters[index].IsEmitting;
                     }
-                    this._completed = flag;
+                    this._completed = allDone;
                 }
             }
         }
