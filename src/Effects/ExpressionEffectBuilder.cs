@@ -198,8 +198,8 @@ namespace Dornenor.Effects
                     {
                         // The scale-in grows by 0.09 per TimestepInterval elapsed, so it takes
                         // about 11 intervals to reach 1.
-                        float num = (float)(renderTimestep - _prevScaleInTimestep) / Constants.TimestepInterval * ScaleInRate;
-                        _scaleIn += num;
+                        float growth = (float)(renderTimestep - _prevScaleInTimestep) / Constants.TimestepInterval * ScaleInRate;
+                        _scaleIn += growth;
                         _prevScaleInTimestep = renderTimestep;
                     }
                 }
