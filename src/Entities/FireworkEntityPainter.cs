@@ -112,16 +112,16 @@ namespace Dornenor.Entities
             Vector3D velocity;
             Heading heading;
             Vector3I? standing;
-            Vector3D position0;
+            Vector3D historicalPosition;
             ReadHistoricalData(
                 entity, renderTimestep,
-                out position0, out velocity, out heading, out standing
+                out historicalPosition, out velocity, out heading, out standing
             );
 
-            var matrix1 = Matrix4F.CreateTranslationAndMultiply
-                ((position0 - renderOrigin).ToVector3F(), ref matrix);
+            var itemMatrix = Matrix4F.CreateTranslationAndMultiply
+                ((historicalPosition - renderOrigin).ToVector3F(), ref matrix);
 
-            ClientContext.ItemRendererManager.RenderInWorldFullSized(logic.Item, graphics, ref matrix1, false, false);
+            ClientContext.ItemRendererManager.RenderInWorldFullSized(logic.Item, graphics, ref itemMatrix, false, false);
         }
 
         public override void StartEmote(Entity entity, Timestep renderTimestep, EmoteConfiguration emote)
