@@ -160,11 +160,11 @@ namespace Dornenor.TileStates
 			}
 			this._frameCount = tileConfig.AltsCount;
 			this.Frames = new Lyst<Drawable>(this._frameCount);
-			for (uint num = 0u; num < this._frameCount; num += 1u)
+			for (uint frameIndex = 0u; frameIndex < this._frameCount; frameIndex += 1u)
 			{
-                // Each frame keeps the tile's variant bits but swaps in alt num, so all frames
+                // Each frame keeps the tile's variant bits but swaps in alt frameIndex, so all frames
                 // share rotation and other variant data.
-                uint alt = tileConfig.UpdateVariantWithNewAlt(variant, (uint)num);
+                uint alt = tileConfig.UpdateVariantWithNewAlt(variant, frameIndex);
 				Vector3I location = multiSweepableTileStateEntityLogic.GetLocation();
 				Matrix4F m = Matrix4F.Identity;
 				try
@@ -183,7 +183,7 @@ namespace Dornenor.TileStates
 				{
 					// Wraps the error with the alt index and tile code so a bad frame can be
 					// traced to its model.
-					throw new Exception("Failed to update multi sweepable tile alt " + num + ": " + tileConfig.Code, ex);
+					throw new Exception("Failed to update multi sweepable tile alt " + frameIndex + ": " + tileConfig.Code, ex);
 				}
 			}
 			this.Configured = true;
