@@ -53,12 +53,12 @@ namespace Dornenor.Tiles
 			// that contains a comma would be split apart.
 			if (list.Count > 1)
 			{
-				List<BlobEntry> list2 = result.FetchList("variants");
+				List<BlobEntry> variantList = result.FetchList("variants");
 				foreach (string value in list)
 				{
 					BlobEntry item = BlobAllocator.ListEntry();
 					item.SetString(value);
-					list2.Add(item);
+					variantList.Add(item);
 				}
 				return;
 			}
