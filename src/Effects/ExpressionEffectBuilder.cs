@@ -177,13 +177,13 @@ namespace Dornenor.Effects
                     Drawable drawable = _expression.Frames[_frameNumber];
                     // The transform order is scale, then flip to face the camera side, then lean,
                     // then lift to the head, then turn with the heading.
-                    Matrix4F matrix1 = Matrix4F.CreateScale(Math.Min(Microsoft.Xna.Framework.MathHelper.SmoothStep(0.0f, 1.0f, _scaleIn), MaxScaleLimit));
-                    matrix1 = Matrix4F.Multiply(matrix1, Matrix4F.CreateRotationY(Microsoft.Xna.Framework.MathHelper.Pi));
-                    matrix1 = Matrix4F.Multiply(matrix1, Matrix4F.CreateRotationZ(lean));
-                    matrix1 = Matrix4F.Multiply(matrix1, Matrix4F.CreateTranslation(_headOffset));
-                    matrix1 = Matrix4F.Multiply(matrix1, Matrix4F.CreateRotationY(heading.X));
-                    Matrix4F matrix2 = matrix1.Translate((position - renderOrigin).ToVector3F()).Multiply(ref matrix);
-                    drawable.Render(graphics, ref matrix2);
+                    Matrix4F expressionMatrix = Matrix4F.CreateScale(Math.Min(Microsoft.Xna.Framework.MathHelper.SmoothStep(0.0f, 1.0f, _scaleIn), MaxScaleLimit));
+                    expressionMatrix = Matrix4F.Multiply(expressionMatrix, Matrix4F.CreateRotationY(Microsoft.Xna.Framework.MathHelper.Pi));
+                    expressionMatrix = Matrix4F.Multiply(expressionMatrix, Matrix4F.CreateRotationZ(lean));
+                    expressionMatrix = Matrix4F.Multiply(expressionMatrix, Matrix4F.CreateTranslation(_headOffset));
+                    expressionMatrix = Matrix4F.Multiply(expressionMatrix, Matrix4F.CreateRotationY(heading.X));
+                    Matrix4F worldMatrix = expressionMatrix.Translate((position - renderOrigin).ToVector3F()).Multiply(ref matrix);
+                    drawable.Render(graphics, ref worldMatrix);
 
                     if (_scaleIn >= MaxScaleLimit)
                     {
