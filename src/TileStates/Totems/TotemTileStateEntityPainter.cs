@@ -116,8 +116,8 @@ namespace Dornenor.TileStates.Totems
 				modelMatrix = modelMatrix.Multiply(ref rotationMatrix);
 				modelMatrix = modelMatrix.Scale(scale);
 				modelMatrix = modelMatrix.Translate(position);
-				Matrix4F matrix2 = modelMatrix.Multiply(ref matrix);
-				icon.Render(graphics, ref matrix2);
+				Matrix4F iconMatrix = modelMatrix.Multiply(ref matrix);
+				icon.Render(graphics, ref iconMatrix);
 				graphics.SetShaderValue("xZBias", 0f);
 				graphics.SetShaderValue("xAmbientColor", ambientColor);
 			}
