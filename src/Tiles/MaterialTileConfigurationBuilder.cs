@@ -121,9 +121,9 @@ namespace Dornenor.Tiles
                     foreach (var alt in config.GetList("alts"))
                     {
                         CacheFile.AddDependencyHelper(cache, alt.GetString());
-                        var voxel2 = VoxelResourceLoader.FetchVoxelObjectCopy(GameContext.Resources, alt.GetString());
-                        voxel2.OptimizeInsides();
-                        cornerSets.Add(BuildCornerDrawables(voxel2, layout));
+                        var altVoxel = VoxelResourceLoader.FetchVoxelObjectCopy(GameContext.Resources, alt.GetString());
+                        altVoxel.OptimizeInsides();
+                        cornerSets.Add(BuildCornerDrawables(altVoxel, layout));
                     }
                 }
 
