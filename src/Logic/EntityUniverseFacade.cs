@@ -1547,9 +1547,9 @@ namespace Dornenor.Logic {
 				tileOffset = new Vector3F(0f, ta.Configuration.BottomOffset, 0f);
 			}
 			if(t.Configuration.AttachToSide) {
-				Vector3I location2 = t.Configuration.RotatePosition(t, new Vector3I(0, 0, -1)) + location;
+				Vector3I sideLocation = t.Configuration.RotatePosition(t, new Vector3I(0, 0, -1)) + location;
 				Tile ts;
-				if(!ReadTile(location2, accessFlags, kind, entityId, out ts)) return false;
+				if(!ReadTile(sideLocation, accessFlags, kind, entityId, out ts)) return false;
 				tileOffset += ts.Configuration.SideOffset(t);
 			}
 			if(t.Configuration.WallPushOut) {
@@ -1630,10 +1630,10 @@ namespace Dornenor.Logic {
 				backPosition.Z += location.Z;
 				Tile back;
 				if(!ReadTile(backPosition, accessFlags, kind, entityId, out back)) return false;
-				Vector3F tileOffset2 = back.Configuration.SideOffset(tile);
-				tileOffset.X += tileOffset2.X;
-				tileOffset.Y += tileOffset2.Y;
-				tileOffset.Z += tileOffset2.Z;
+				Vector3F sideOffset = back.Configuration.SideOffset(tile);
+				tileOffset.X += sideOffset.X;
+				tileOffset.Y += sideOffset.Y;
+				tileOffset.Z += sideOffset.Z;
 			}
 
 			if(tile.Configuration.WallPushOut) {
