@@ -806,7 +806,7 @@ namespace Dornenor.Logic
                 foreach (Wrapper<Entity> wrapper in entitiesInRegion)
                 {
                     Entity value = wrapper.Value;
-                    if (_invalidatedEntityIds.Contains(value.Id) || (object)value == (object)self || !value.Logic.Interactable())
+                    if (_invalidatedEntityIds.Contains(value.Id) || value == self || !value.Logic.Interactable())
                         continue;
 
                     if (!value.Physics.BoundingShape.Translate(value.Physics.Position).BoxCollision(box)) continue;
