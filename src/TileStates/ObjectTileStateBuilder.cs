@@ -26,7 +26,7 @@ namespace Dornenor.TileStates
 
     public Entity Instance(Vector3I location, Tile tile, Universe universe)
     {
-      return ObjectTileStateEntityBuilder.Spawn((EntityUniverseFacade) universe, tile.Configuration, location);
+      return ObjectTileStateEntityBuilder.Spawn(universe, tile.Configuration, location);
     }
   }
 }

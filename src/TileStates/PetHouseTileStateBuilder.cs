@@ -25,7 +25,7 @@ namespace Dornenor.TileStates
 
     public Entity Instance(Vector3I location, Tile tile, Universe universe)
     {
-      return PetHouseTileStateEntityBuilder.Spawn((EntityUniverseFacade) universe, tile, location);
+      return PetHouseTileStateEntityBuilder.Spawn(universe, tile, location);
     }
 
     public static string KindCode()

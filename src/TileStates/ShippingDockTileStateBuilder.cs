@@ -26,7 +26,7 @@ namespace Dornenor.TileStates
 
     public Entity Instance(Vector3I location, Tile tile, Universe universe)
     {
-      return ShippingDockTileStateEntityBuilder.Spawn((EntityUniverseFacade) universe, tile, location);
+      return ShippingDockTileStateEntityBuilder.Spawn(universe, tile, location);
     }
 
     public static string KindCode()
