@@ -264,7 +264,7 @@ namespace Dornenor.Tiles
             {
                 if (tileDrawables[i].Value != null)
                 {
-                    var boop = (CompactVertexDrawable) tileDrawables[i].Value;
+                    var boop = tileDrawables[i].Value;
                     var newDrawable = VertexDrawableMinifier.MinimizeFaces(boop, minifierHorizon, colorDistance);
                     // A drawable that minifies to zero vertices is stored as null, so later passes
                     // skip it.
