@@ -171,7 +171,7 @@ namespace Dornenor.TileStates
           if (this._feedAmount == 0 && feederComponent.FeedCapacity != 0)
           {
             Tile emptyTile = GameContext.TileDatabase.GetTileConfiguration(feederComponent.EmptyFeederTileConfiguration).MakeTile(this._variant);
-            universe.ReplaceTile(this.Entity, this.Location, emptyTile, (Blob) null, TileAccessFlags.IgnoreEntities, ChunkFetchKind.NonPlayerEntityAction, EntityId.NullEntityId);
+            universe.ReplaceTile(this.Entity, this.Location, emptyTile, null, TileAccessFlags.IgnoreEntities, ChunkFetchKind.NonPlayerEntityAction, EntityId.NullEntityId);
             this.ApplyTileConfiguration(emptyTile.Configuration);
           }
           // Only hungry animals within FeederSearchDistance that eat this feed kind are notified.
@@ -343,7 +343,7 @@ namespace Dornenor.TileStates
         // is shown.
         if (!facade.CanReplaceTile(entity, this.Location, replacementTile, TileAccessFlags.IgnoreEntities, ChunkFetchKind.PlayerAction, EntityId.NullEntityId))
           return;
-        facade.ReplaceTile(entity, this.Location, replacementTile, (Blob) null, TileAccessFlags.IgnoreEntities, ChunkFetchKind.PlayerAction, EntityId.NullEntityId);
+        facade.ReplaceTile(entity, this.Location, replacementTile, null, TileAccessFlags.IgnoreEntities, ChunkFetchKind.PlayerAction, EntityId.NullEntityId);
         notificationCode = "dornenor.notifications.feeder.Filled";
         this.ApplyTileConfiguration(replacementTile.Configuration);
         // This is the number of items needed to reach capacity, rounded up. For example, a
