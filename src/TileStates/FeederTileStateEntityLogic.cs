@@ -142,8 +142,8 @@ namespace Dornenor.TileStates
       Tile tile;
       if (!universe.ReadTile(this.Location, TileAccessFlags.None, ChunkFetchKind.NonPlayerEntityAction, EntityId.NullEntityId, out tile))
         return;
-      Vector3F vector;
-      if (!universe.TileOffset(this.Location, TileAccessFlags.None, ChunkFetchKind.NonPlayerEntityAction, EntityId.NullEntityId, out vector))
+      Vector3F tileOffset;
+      if (!universe.TileOffset(this.Location, TileAccessFlags.None, ChunkFetchKind.NonPlayerEntityAction, EntityId.NullEntityId, out tileOffset))
         return;
       // The tile was changed or removed outside this logic, so the entity ends itself in
       // PostUpdate.
@@ -157,7 +157,7 @@ namespace Dornenor.TileStates
         this._tileCenter = tile.Configuration.TileCenter(this.Location, tile.Variant());
         // The vertical tile offset is added so the broadcast centre follows the tile's actual
         // height.
-        this._tileCenter += new Vector3D(0.0, (double) vector.Y, 0.0);
+        this._tileCenter += new Vector3D(0.0, (double) tileOffset.Y, 0.0);
         FeederComponentBuilder.FeederComponent feederComponent = this._configuration.Components.GetOrDefault<FeederComponentBuilder.FeederComponent>();
         if (feederComponent == null)
         {
