@@ -153,11 +153,11 @@ namespace Dornenor.TileStates
       // The bottom centre and offset are recomputed every update, but a store is flagged only when
       // a value actually changes.
       universe.TileOffset(tile, this.Location, TileAccessFlags.None, ChunkFetchKind.LivingWorld, EntityId.NullEntityId, out offset, 0);
-      Vector3D vector3D = this.Configuration.TileCenterBottom(this.Location, this.Variant) + offset.ToVector3D();
+      Vector3D newBottomCenter = this.Configuration.TileCenterBottom(this.Location, this.Variant) + offset.ToVector3D();
       Vector3D? bottomCenter = this._bottomCenter;
-      if (!bottomCenter.HasValue || bottomCenter.Value != vector3D)
+      if (!bottomCenter.HasValue || bottomCenter.Value != newBottomCenter)
       {
-        this._bottomCenter = new Vector3D?(vector3D);
+        this._bottomCenter = new Vector3D?(newBottomCenter);
         this._needsStore = true;
       }
       if (this._tileSubvoxelOffset != offset)
@@ -288,12 +288,12 @@ namespace Dornenor.TileStates
       // is set.
       if (this._magicTeleportComponent == null || entity.PlayerEntityLogic == null)
         return;
-      Vector3D zero = Vector3D.Zero;
+      Vector3D returnTarget = Vector3D.Zero;
       if (entity.PlayerEntityLogic != null)
-        zero = entity.PlayerEntityLogic.GetHomeOrDefault();
+        returnTarget = entity.PlayerEntityLogic.GetHomeOrDefault();
       if (this._magicTeleportComponent.ForceReturn)
       {
-        if (MagicTeleportComponent.TryReturn(entity, zero, this._magicTeleportComponent))
+        if (MagicTeleportComponent.TryReturn(entity, returnTarget, this._magicTeleportComponent))
           return;
         Logger.WriteLine("Magic teleport failed to return from " + this._magicTeleportComponent.OffmapTemplate);
       }
