@@ -130,7 +130,7 @@ namespace Dornenor.TileStates
       if (renderMode == RenderMode.Normal && !this.PlayerCanSee(animatedTileStateEntityLogic.GetBottomCenter(), avatarController, renderTimestep, Constants.BaseRendererRadius))
         return;
       // The (0.5, -0.5, 0.5) shift moves the model from the voxel corner toward the tile's centre.
-      Vector3F vector3F = (location.ToVector3D() - renderOrigin).ToVector3F() + new Vector3F(0.5f, -0.5f, 0.5f);
+      Vector3F modelOffset = (location.ToVector3D() - renderOrigin).ToVector3F() + new Vector3F(0.5f, -0.5f, 0.5f);
       long elapsed = renderTimestep - this._lastStep;
       int steps = 0;
       long stepTime = 0;
@@ -162,7 +162,7 @@ namespace Dornenor.TileStates
         this._lastStep += steps * stepTime;
       }
       Pair<Drawable, Matrix4F> pair = this.Frames[this._frameNumber];
-      Matrix4F frameMatrix = pair.B.Translate(vector3F).Multiply(ref matrix);
+      Matrix4F frameMatrix = pair.B.Translate(modelOffset).Multiply(ref matrix);
       pair.A.Render(graphics, ref frameMatrix);
     }
 
