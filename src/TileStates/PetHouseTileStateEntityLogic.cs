@@ -52,8 +52,8 @@ namespace Dornenor.TileStates
       // afterwards, so a house never spawns a second pet.
       if (this._pet == EntityId.NullEntityId && this._specification != null)
       {
-        Vector3F vector3F = this._dockSites[0].Location;
-        this._pet = PetEntityBuilder.Spawn(this.Entity, this._owner, this.Entity.Physics.Position + vector3F.ToVector3D(), this._specification, this._stats, universe, this._ownerIsPlayer, false);
+        Vector3F siteOffset = this._dockSites[0].Location;
+        this._pet = PetEntityBuilder.Spawn(this.Entity, this._owner, this.Entity.Physics.Position + siteOffset.ToVector3D(), this._specification, this._stats, universe, this._ownerIsPlayer, false);
         universe.RegisterPet(this._pet);
         spawned = true;
       }
