@@ -81,21 +81,21 @@ namespace Dornenor.TileStates {
             // rotation; a StallOffset of (1,0,0) targets (1,0,-2) relative to the totem.
             Vector3I location = new Vector3I(0, 0, -2);
             if (!_stallLoc.HasValue) {
-                Vector3I vector3I;
+                Vector3I stallLocation;
                 // The stall always replaces whatever tile is in the way.
-                if (TryPlaceTile(universe, Merchant.Stall, location + Merchant.StallOffset, true, out vector3I)) {
-                    _stallLoc = new Vector3I?(vector3I);
+                if (TryPlaceTile(universe, Merchant.Stall, location + Merchant.StallOffset, true, out stallLocation)) {
+                    _stallLoc = new Vector3I?(stallLocation);
                 }
             }
             if (!Merchant.SellBox.IsNullOrEmpty()) {
                 // When a player placed the totem, the sell box is attempted only once; a failure
                 // notifies that player and is not retried.
                 if (!_sellBoxLoc.HasValue && (_placedBy == null || !_tryPlacedSellBox)) {
-                    Vector3I vector3I;
+                    Vector3I sellBoxLocation;
                     // Replacement is allowed only when no player placed the totem; a player-placed
                     // totem needs a free spot for the sell box.
-                    if (TryPlaceTile(universe, Merchant.SellBox, location + Merchant.SellBoxOffset, _placedBy == null, out vector3I)) {
-                        _sellBoxLoc = new Vector3I?(vector3I);
+                    if (TryPlaceTile(universe, Merchant.SellBox, location + Merchant.SellBoxOffset, _placedBy == null, out sellBoxLocation)) {
+                        _sellBoxLoc = new Vector3I?(sellBoxLocation);
                     }
                     else if (_placedBy != null) {
                         _placedBy.PlayerEntityLogic.ShowNotification(GameContext.NotificationDatabase.CreateNotificationFromCode("dornenor.notifications.merchant.CantPlaceMerchantSellBox", timestep, NotificationParams.EmptyParams, false));
@@ -109,13 +109,13 @@ namespace Dornenor.TileStates {
                 uint variant = _configuration.Rotation(_variant);
                 // The merchant faces the totem's rotated -Z direction.
                 Heading heading = Core.Heading.FromVector(_configuration.RotatePosition(variant, new Vector3D(0.0, 0.0, -1.0)));
-                Vector3D vector3D = _configuration.RotatePosition(variant, Merchant.MerchantOffset);
+                Vector3D merchantOffset = _configuration.RotatePosition(variant, Merchant.MerchantOffset);
                 MerchantDockTileStateEntityLogic entityLogic = universe.FetchTileStateEntityLogic(_stallLoc.Value, TileAccessFlags.None, ChunkFetchKind.MerchantTotem, EntityId.NullEntityId) as MerchantDockTileStateEntityLogic;
                 // If the stall's tile-state entity does not exist yet, the spawn waits for a later
                 // tick.
                 if (entityLogic != null) {
-                    Logger.WriteLine("Attempting to spawn a merchant at: " + (vector3D + Location.ToTileCenterVector3D()));
-                    Entity merchantEntity = SpawnMerchantEntity(universe, vector3D + Location.ToTileCenterVector3D(), heading, Merchant);
+                    Logger.WriteLine("Attempting to spawn a merchant at: " + (merchantOffset + Location.ToTileCenterVector3D()));
+                    Entity merchantEntity = SpawnMerchantEntity(universe, merchantOffset + Location.ToTileCenterVector3D(), heading, Merchant);
                     universe.RegisterMerchant(Merchant, merchantEntity, entityLogic, _stallLoc.Value, _sellBoxLoc, false);
                     universe.RemoveEntity(Entity.Id);
                     // Cleared after the spawn so later ticks do nothing and the entity stops being
