@@ -86,12 +86,12 @@ namespace Dornenor.TileStates
 			}
 			// Offsets the tile's corner by half a block in X and Z and down half a block in Y. For
 			// example, location (3,4,5) with origin (0,0,0) gives (3.5,3.5,5.5).
-			Vector3F vector3F = (location.ToVector3D() - renderOrigin).ToVector3F() + new Vector3F(0.5f, -0.5f, 0.5f);
-			Matrix4F matrix4F = Matrix4F.CreateTranslation(vector3F);
-			Matrix4F matrix4F2 = matrix4F.Multiply(ref matrix);
+			Vector3F modelOffset = (location.ToVector3D() - renderOrigin).ToVector3F() + new Vector3F(0.5f, -0.5f, 0.5f);
+			Matrix4F translation = Matrix4F.CreateTranslation(modelOffset);
+			Matrix4F frameMatrix = translation.Multiply(ref matrix);
 			// Health is used directly as the frame index, so it must stay within 0 to AltsCount-1
 			// or the lookup goes out of range.
-			this.Frames[(int)multiSweepableTileStateEntityLogic.Health].Render(graphics, ref matrix4F2);
+			this.Frames[(int)multiSweepableTileStateEntityLogic.Health].Render(graphics, ref frameMatrix);
 			if (multiSweepableTileStateEntityLogic.GetTileConfig().QuestTSEAppearsOnMap)
 			{
 				bool renderHeadsInMapMode = ClientContext.PlayerFacade.RenderHeadsInMapMode;
