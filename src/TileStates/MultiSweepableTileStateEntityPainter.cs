@@ -91,7 +91,7 @@ namespace Dornenor.TileStates
 			Matrix4F frameMatrix = translation.Multiply(ref matrix);
 			// Health is used directly as the frame index, so it must stay within 0 to AltsCount-1
 			// or the lookup goes out of range.
-			this.Frames[(int)multiSweepableTileStateEntityLogic.Health].Render(graphics, ref frameMatrix);
+			this.Frames[multiSweepableTileStateEntityLogic.Health].Render(graphics, ref frameMatrix);
 			if (multiSweepableTileStateEntityLogic.GetTileConfig().QuestTSEAppearsOnMap)
 			{
 				bool renderHeadsInMapMode = ClientContext.PlayerFacade.RenderHeadsInMapMode;
