@@ -178,13 +178,13 @@ namespace Dornenor.TileStates
           // The broadcast happens at most once every FoodBroadcastFrequency.
           if (this._feedAmount > 0 && timestep > this._broadcastFoodTimer + Constants.FoodBroadcastFrequency)
           {
-            universe.ForAllEntitiesInRange(this._tileCenter, Constants.FeederSearchDistance, (Action<Entity>)(p =>
+            universe.ForAllEntitiesInRange(this._tileCenter, Constants.FeederSearchDistance, p =>
             {
               FarmAnimalEntityLogic entityLogic = p.Logic as FarmAnimalEntityLogic;
               if (entityLogic == null || entityLogic.Status.IsWellFed() || !this.HoldsFood(entityLogic.FeedKind()))
                 return;
               entityLogic.NotifyFoodAvailable();
-            }));
+            });
             this._broadcastFoodTimer = timestep;
           }
         }
