@@ -27,8 +27,8 @@ namespace Dornenor.TileStates
     public PetHouseTileStateEntityLogic(Entity entity)
       : base(entity)
     {
-      this._specification = (PetSpecification) null;
-      this._stats = (AnimalStatus) null;
+      this._specification = null;
+      this._stats = null;
     }
 
     public override void Interact(Entity user, EntityUniverseFacade facade, ControlState main, ControlState alt)
@@ -52,8 +52,8 @@ namespace Dornenor.TileStates
       // afterwards, so a house never spawns a second pet.
       if (this._pet == EntityId.NullEntityId && this._specification != null)
       {
-        Vector3F vector3F = this._dockSites[0].Location;
-        this._pet = PetEntityBuilder.Spawn(this.Entity, this._owner, this.Entity.Physics.Position + vector3F.ToVector3D(), this._specification, this._stats, universe, this._ownerIsPlayer, false);
+        Vector3F siteOffset = this._dockSites[0].Location;
+        this._pet = PetEntityBuilder.Spawn(this.Entity, this._owner, this.Entity.Physics.Position + siteOffset.ToVector3D(), this._specification, this._stats, universe, this._ownerIsPlayer, false);
         universe.RegisterPet(this._pet);
         spawned = true;
       }
@@ -65,7 +65,7 @@ namespace Dornenor.TileStates
         this.BottomCentre = new Vector3D?(this._configuration.TileCenterBottom(this.Location, this.Variant) + offset.ToVector3D());
         // A changed tile marks the house done and starts the linger timer. After
         // TileStateCleanupLinger, the house and its pet are removed together.
-        if ((object) tile.Configuration != (object) this._configuration)
+        if (tile.Configuration != this._configuration)
         {
           this.Done = true;
           this._linger = new Timestep();
@@ -158,7 +158,7 @@ namespace Dornenor.TileStates
         this._specification.RestorePersistenceData(data.GetBlob("specification"));
       }
       else
-        this._specification = (PetSpecification) null;
+        this._specification = null;
       this._stats = new PetStatus();
       if (data.Contains("stats"))
         this._stats.Restore(data.GetBlob("stats"));
@@ -193,7 +193,7 @@ namespace Dornenor.TileStates
     {
       Entity entity;
       if (!facade.TryGetEntity(this._pet, out entity))
-        return (PetEntityLogic) null;
+        return null;
       return entity.Logic as PetEntityLogic;
     }
   }

@@ -121,9 +121,9 @@ namespace Dornenor.Tiles
                     foreach (var alt in config.GetList("alts"))
                     {
                         CacheFile.AddDependencyHelper(cache, alt.GetString());
-                        var voxel2 = VoxelResourceLoader.FetchVoxelObjectCopy(GameContext.Resources, alt.GetString());
-                        voxel2.OptimizeInsides();
-                        cornerSets.Add(BuildCornerDrawables(voxel2, layout));
+                        var altVoxel = VoxelResourceLoader.FetchVoxelObjectCopy(GameContext.Resources, alt.GetString());
+                        altVoxel.OptimizeInsides();
+                        cornerSets.Add(BuildCornerDrawables(altVoxel, layout));
                     }
                 }
 
@@ -264,7 +264,7 @@ namespace Dornenor.Tiles
             {
                 if (tileDrawables[i].Value != null)
                 {
-                    var boop = (CompactVertexDrawable) tileDrawables[i].Value;
+                    var boop = tileDrawables[i].Value;
                     var newDrawable = VertexDrawableMinifier.MinimizeFaces(boop, minifierHorizon, colorDistance);
                     // A drawable that minifies to zero vertices is stored as null, so later passes
                     // skip it.
