@@ -340,17 +340,17 @@ namespace Dornenor.Farming {
             if (tile.Configuration.CompoundComponent) {
                 Lyst<Vector3I> occupied = Allocator.Vector3ILystAllocator.Allocate();
                 tile.Configuration.BottomOccupiedSpaces(tile, cursor, occupied);
-                bool flag = true;
+                bool canPlant = true;
                 foreach (Vector3I spot in occupied) {
                     if (!facade.ReadTile(spot, TileAccessFlags.None, ChunkFetchKind.LivingWorld, EntityId.NullEntityId, out Tile cTile)) {
                         reason = "dornenor.notifications.planting.cantPlantHere";
-                        flag = false;
+                        canPlant = false;
                         break;
                     }
 
                     if (!GameContext.FarmingDatabase.IsTilledMaterial(cTile.Configuration)) {
                         reason = "dornenor.notifications.planting.notEnoughSpaceToPlant";
-                        flag = false;
+                        canPlant = false;
                         break;
                     }
                 }
@@ -358,7 +358,7 @@ namespace Dornenor.Farming {
                 occupied.Clear();
                 Allocator.Vector3ILystAllocator.Release(ref occupied);
 
-                if (!flag) {
+                if (!canPlant) {
                     return false;
                 }
             } else {
@@ -694,11 +694,11 @@ namespace Dornenor.Farming {
             if (this._stagesByAlt.TryGetValue(alt, out PlantGrowthStage stage)) {
                 TileConfiguration tile = GameContext.TileDatabase.GetTileConfiguration(this.TileCode);
                 if (stage.Grow != null) {
-                    int num = random.Next(0, stage.Grow.Count);
+                    int growIndex = random.Next(0, stage.Grow.Count);
                     uint variant = original.Variant();
                     if (stage.RandomRotation)
                         variant = tile.UpdateVariantWithNewRotation(original.Variant(), (uint)GameContext.RandomSource.Next(4));
-                    return tile.MakeTile(tile.UpdateVariantWithNewAlt(variant, this.GetStage(stage.Grow[num]).Alt));
+                    return tile.MakeTile(tile.UpdateVariantWithNewAlt(variant, this.GetStage(stage.Grow[growIndex]).Alt));
                 }
             }
 
@@ -710,8 +710,8 @@ namespace Dornenor.Farming {
             if (this._stagesByAlt.TryGetValue(alt, out PlantGrowthStage stage)) {
                 // Picking entirely replaces the plant with sky, keeping the variant.
                 if (stage.PickEntirely) {
-                    TileConfiguration tile3 = GameContext.TileDatabase.GetTileConfiguration(Constants.SkyCode);
-                    return tile3.MakeTile(original.Variant());
+                    TileConfiguration skyTile = GameContext.TileDatabase.GetTileConfiguration(Constants.SkyCode);
+                    return skyTile.MakeTile(original.Variant());
                 } else {
                     TileConfiguration tile = GameContext.TileDatabase.GetTileConfiguration(this.TileCode);
                     uint variant = original.Variant();
