@@ -151,26 +151,26 @@ namespace Dornenor.Gatherables
         {
             offset = null;
             result = null;
-            var jobJournalRenderCache = Allocator.TileVector3IMap.Allocate();
-            if (!CanCreateCatchableTile(universe, configuration, location, jobJournalRenderCache, false, kind, entityId))
+            var placements = Allocator.TileVector3IMap.Allocate();
+            if (!CanCreateCatchableTile(universe, configuration, location, placements, false, kind, entityId))
             {
-                Allocator.TileVector3IMap.Release(ref jobJournalRenderCache);
+                Allocator.TileVector3IMap.Release(ref placements);
                 return false;
             }
             // Picks one of the auto-tile results at uniform random. The map always returns to the
             // pool on both the success and failure paths.
-            var num1 = GameContext.RandomSource.Next(jobJournalRenderCache.Count);
-            foreach (var keyValuePair in jobJournalRenderCache)
+            var skipCount = GameContext.RandomSource.Next(placements.Count);
+            foreach (var placement in placements)
             {
-                if (num1 == 0)
+                if (skipCount == 0)
                 {
-                    offset = keyValuePair.Key;
-                    result = keyValuePair.Value;
-                    jobJournalRenderCache.Clear();
-                    Allocator.TileVector3IMap.Release(ref jobJournalRenderCache);
+                    offset = placement.Key;
+                    result = placement.Value;
+                    placements.Clear();
+                    Allocator.TileVector3IMap.Release(ref placements);
                     return true;
                 }
-                --num1;
+                --skipCount;
             }
 
             // Reached only if the foreach yields fewer entries than Count. Next(Count) is always
