@@ -163,11 +163,11 @@ namespace Dornenor.Lighting {
 					var values = lightingManager.DetermineRayValues(state, relitRayChunk, this);
 					RegisterRays(relitRayChunk, ref values);
 				}
-				foreach (var key3 in ChangedChunks) {
+				foreach (var changedKey in ChangedChunks) {
 					for (var i = -1; i <= 1; i++) {
 						for (var j = -1; j <= 1; j++) {
 							for (var k = -1; k <= 1; k++) {
-								RelitBounceChunks.Enqueue(new ChunkKey(key3.X + 8 * k, key3.Y + 8 * i, key3.Z + 8 * j));
+								RelitBounceChunks.Enqueue(new ChunkKey(changedKey.X + 8 * k, changedKey.Y + 8 * i, changedKey.Z + 8 * j));
 							}
 						}
 					}
@@ -190,11 +190,11 @@ namespace Dornenor.Lighting {
 			// emits. On a mismatch the arrays go to SetLighting and are not released here; on a
 			// match they return to the pool.
 			if (!chunk.MatchLighting(lighting, emissive)) {
-				var chunk2 = chunk.MakeNewRevision(CT.LightingBatch);
-				chunk2.SetLighting(ref lighting, ref emissive, default(Timestep));
+				var newRevision = chunk.MakeNewRevision(CT.LightingBatch);
+				newRevision.SetLighting(ref lighting, ref emissive, default(Timestep));
 				// The new revision replaces the map entry before the old chunk is released, so the
 				// key never maps to a released chunk.
-				Chunks[chunk2.Key] = chunk2;
+				Chunks[newRevision.Key] = newRevision;
 				ChangedChunks.Enqueue(chunk.Key);
 				Chunk.Release(ref chunk, CT.LightingBatch);
 			} else {
@@ -212,9 +212,9 @@ namespace Dornenor.Lighting {
 				throw new Exception();
 			}
 			if (!chunk.MatchRayLights(rayValues)) {
-				var chunk2 = chunk.MakeNewRevision(CT.LightingBatch);
-				chunk2.WriteRayLights(rayValues);
-				Chunks[chunk2.Key] = chunk2;
+				var newRevision = chunk.MakeNewRevision(CT.LightingBatch);
+				newRevision.WriteRayLights(rayValues);
+				Chunks[newRevision.Key] = newRevision;
 				ChangedChunks.Enqueue(chunk.Key);
 				Chunk.Release(ref chunk, CT.LightingBatch);
 			}
