@@ -190,9 +190,9 @@ namespace Dornenor.Lod
 					item.Value.Dispose();
 				}
 				_lodDbs.Clear();
-				foreach (KeyValuePair<LodChunkKey, LodChunk> item2 in _storage)
+				foreach (KeyValuePair<LodChunkKey, LodChunk> entry in _storage)
 				{
-					LodChunk lodChunk = item2.Value;
+					LodChunk lodChunk = entry.Value;
 					LodChunk.Release(ref lodChunk);
 				}
 				_storage.Clear();
