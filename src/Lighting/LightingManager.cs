@@ -170,12 +170,12 @@ namespace Dornenor.Lighting {
 			foreach (var sunVector in sunVectors) {
 				// Adding 0.7 to Y before normalizing tilts every direction upward. Directions
 				// still pointing below the horizon are dropped.
-				var direction2 = new Vector3D(sunVector.X, sunVector.Y + 0.7, sunVector.Z).Normalized();
-				if (direction2.Y < 0.0) {
+				var sunDirection = new Vector3D(sunVector.X, sunVector.Y + 0.7, sunVector.Z).Normalized();
+				if (sunDirection.Y < 0.0) {
 					continue;
 				}
 
-				var end = direction2 * SunRayLengthMax;
+				var end = sunDirection * SunRayLengthMax;
 				rayPos.ClearDontZero();
 				RayPath.SingleStepLine(new Vector3D(0.5), end + new Vector3D(0.5), false, rayPos);
 
@@ -191,20 +191,20 @@ namespace Dornenor.Lighting {
 
 				// The sun grid is 56 tiles (7 chunks) across in X and Z. 56*56*32 = 100352 matches
 				// RaySolids, with 32 tiles being 4 chunks in Y.
-				Func<int, int, int, int> toIndex2 = (x, y, z) => x + z * 56 + y * 56 * 56;
+				Func<int, int, int, int> toSunIndex = (x, y, z) => x + z * 56 + y * 56 * 56;
 
-				var rayData2 = new int[count];
-				var rayLenghts2 = new float[count];
+				var sunRayData = new int[count];
+				var sunRayLengths = new float[count];
 				for (var i = 0; i < count; i++) {
-					rayData2[i] = toIndex2(rayPos[i].X, rayPos[i].Y, rayPos[i].Z);
+					sunRayData[i] = toSunIndex(rayPos[i].X, rayPos[i].Y, rayPos[i].Z);
 					// Each step keeps its distance from the ray's start.
-					rayLenghts2[i] = rayPos[i].ToVector3F().Length();
+					sunRayLengths[i] = rayPos[i].ToVector3F().Length();
 				}
 
 				var offset = _sunRaysData.Count;
-				_sunRaysData.AddAll(rayData2);
-				values.Add(new KeyValuePair<int, int>(offset, rayData2.Length));
-				lengths.Add(new Wrapper<float[]>(rayLenghts2));
+				_sunRaysData.AddAll(sunRayData);
+				values.Add(new KeyValuePair<int, int>(offset, sunRayData.Length));
+				lengths.Add(new Wrapper<float[]>(sunRayLengths));
 			}
 
 			_sunRayFactor = 1f / values.Count;
@@ -262,8 +262,8 @@ namespace Dornenor.Lighting {
 								pos.X += z * 8;
 								pos.Y += y * 8;
 								pos.Z += x * 8;
-								var chunkKey3 = new ChunkKey(pos);
-								facade.PrefetchChunk(chunkKey3);
+								var prefetchKey = new ChunkKey(pos);
+								facade.PrefetchChunk(prefetchKey);
 							}
 						}
 					}
@@ -278,9 +278,9 @@ namespace Dornenor.Lighting {
 							pos.X += z * 8;
 							pos.Y += y * 8;
 							pos.Z += x * 8;
-							var chunkKey2 = new ChunkKey(pos);
-							var value = chunkKey2.ToWorldCoordinate(0);
-							facade.ReadTiles(chunkKey2, dt);
+							var chunkKey = new ChunkKey(pos);
+							var value = chunkKey.ToWorldCoordinate(0);
+							facade.ReadTiles(chunkKey, dt);
 
 							for (var i = 0; i < 8; i++) {
 								for (var j = 0; j < 8; j++) {
@@ -313,7 +313,7 @@ namespace Dornenor.Lighting {
 									}
 								}
 							}
-							facade.ReadRayLighting(chunkKey2, dl);
+							facade.ReadRayLighting(chunkKey, dl);
 
 							// Each row holds 8 TileSun values, copied one at a time.
 							fixed (TileSun* tslp = tsl) {
@@ -371,23 +371,23 @@ namespace Dornenor.Lighting {
 														var baseIdx = Bounce1ChunkSourceIdx(i, j);
 														for (var k = -1; k <= 8; k++) {
 															var idz = k + baseIdx;
-															var flag2 = false;
+															var active = false;
 															for (var m = 0 - 1; m <= 0 + 1; m++) {
 																var ahead = k + Bounce1ChunkSourceIdx(i + m, j);
-																flag2 |= !tsrop[ahead - rcl * 3 - 1] || !tsrop[ahead - rcl * 3] || !tsrop[ahead - rcl * 3 + 1] || !tsrop[ahead - 1] || !tsrop[ahead] || !tsrop[ahead + 1] ||
+																active |= !tsrop[ahead - rcl * 3 - 1] || !tsrop[ahead - rcl * 3] || !tsrop[ahead - rcl * 3 + 1] || !tsrop[ahead - 1] || !tsrop[ahead] || !tsrop[ahead + 1] ||
 																		 !tsrop[ahead + rcl * 3 - 1] || !tsrop[ahead + rcl * 3] || !tsrop[ahead + rcl * 3 + 1];
 															}
-															tsap[idz] = flag2;
+															tsap[idz] = active;
 														}
 													}
 												}
 
 												for (var j = 0; j < 8; j++) {
 													for (var k = 0; k < 8; k++) {
-														var ahead2 = Bounce1ChunkSourceIdx(j, k);
+														var baseIdx = Bounce1ChunkSourceIdx(j, k);
 														var idz = k * 8 + j * 8 * 8;
 														for (var l = 0; l < 8; l++) {
-															var lid = l + ahead2;
+															var lid = l + baseIdx;
 															// Solid tiles keep the cleared value.
 															if (tscp[lid]) {
 																continue;
