@@ -386,32 +386,32 @@ namespace Dornenor.Gatherables
             // This picks a uniform index into results. The foreach counts it down because the map
             // has no indexer.
             var count = randomSource.Next(results.Count);
-            var keyValuePair = default(KeyValuePair<Vector3I, Tile>);
+            var chosen = default(KeyValuePair<Vector3I, Tile>);
 
             foreach (var source in results)
             {
                 if (count == 0)
                 {
-                    keyValuePair = source;
+                    chosen = source;
                     break;
                 }
 
                 --count;
             }
 
-            // The map is returned to the pool before keyValuePair is used. keyValuePair is a copy,
+            // The map is returned to the pool before chosen is used. chosen is a copy,
             // so it is still valid.
             results.Clear();
             Allocator.TileVector3IMap.Release(ref results);
             // Placement can still be refused after auto-tiling. The blob is only written once the
             // tile has been placed.
-            if (!universe.CanServerPlaceTile(location, keyValuePair.Value, TileAccessFlags.None, ChunkFetchKind.LivingWorld, EntityId.NullEntityId))
+            if (!universe.CanServerPlaceTile(location, chosen.Value, TileAccessFlags.None, ChunkFetchKind.LivingWorld, EntityId.NullEntityId))
             {
                 return false;
             }
 
-            universe.ServerPlaceTile(location, keyValuePair.Value, TileAccessFlags.None, ChunkFetchKind.LivingWorld, EntityId.NullEntityId);
-            plantBlob.FetchBlob("attachOffset").SetVector3I(keyValuePair.Key);
+            universe.ServerPlaceTile(location, chosen.Value, TileAccessFlags.None, ChunkFetchKind.LivingWorld, EntityId.NullEntityId);
+            plantBlob.FetchBlob("attachOffset").SetVector3I(chosen.Key);
             // The day is backdated so growth counts from the first of the elapsed days. Example:
             // on day 20 with daysPassedTotal 3 it is stored as day 18.
             plantBlob.SetLong("day", universe.DayNightCycle().Day - daysPassedTotal + 1);
