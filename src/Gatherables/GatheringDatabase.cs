@@ -151,26 +151,26 @@ namespace Dornenor.Gatherables
         {
             offset = null;
             result = null;
-            var jobJournalRenderCache = Allocator.TileVector3IMap.Allocate();
-            if (!CanCreateCatchableTile(universe, configuration, location, jobJournalRenderCache, false, kind, entityId))
+            var placements = Allocator.TileVector3IMap.Allocate();
+            if (!CanCreateCatchableTile(universe, configuration, location, placements, false, kind, entityId))
             {
-                Allocator.TileVector3IMap.Release(ref jobJournalRenderCache);
+                Allocator.TileVector3IMap.Release(ref placements);
                 return false;
             }
             // Picks one of the auto-tile results at uniform random. The map always returns to the
             // pool on both the success and failure paths.
-            var num1 = GameContext.RandomSource.Next(jobJournalRenderCache.Count);
-            foreach (var keyValuePair in jobJournalRenderCache)
+            var skipCount = GameContext.RandomSource.Next(placements.Count);
+            foreach (var placement in placements)
             {
-                if (num1 == 0)
+                if (skipCount == 0)
                 {
-                    offset = keyValuePair.Key;
-                    result = keyValuePair.Value;
-                    jobJournalRenderCache.Clear();
-                    Allocator.TileVector3IMap.Release(ref jobJournalRenderCache);
+                    offset = placement.Key;
+                    result = placement.Value;
+                    placements.Clear();
+                    Allocator.TileVector3IMap.Release(ref placements);
                     return true;
                 }
-                --num1;
+                --skipCount;
             }
 
             // Reached only if the foreach yields fewer entries than Count. Next(Count) is always
@@ -386,32 +386,32 @@ namespace Dornenor.Gatherables
             // This picks a uniform index into results. The foreach counts it down because the map
             // has no indexer.
             var count = randomSource.Next(results.Count);
-            var keyValuePair = default(KeyValuePair<Vector3I, Tile>);
+            var chosen = default(KeyValuePair<Vector3I, Tile>);
 
             foreach (var source in results)
             {
                 if (count == 0)
                 {
-                    keyValuePair = source;
+                    chosen = source;
                     break;
                 }
 
                 --count;
             }
 
-            // The map is returned to the pool before keyValuePair is used. keyValuePair is a copy,
+            // The map is returned to the pool before chosen is used. chosen is a copy,
             // so it is still valid.
             results.Clear();
             Allocator.TileVector3IMap.Release(ref results);
             // Placement can still be refused after auto-tiling. The blob is only written once the
             // tile has been placed.
-            if (!universe.CanServerPlaceTile(location, keyValuePair.Value, TileAccessFlags.None, ChunkFetchKind.LivingWorld, EntityId.NullEntityId))
+            if (!universe.CanServerPlaceTile(location, chosen.Value, TileAccessFlags.None, ChunkFetchKind.LivingWorld, EntityId.NullEntityId))
             {
                 return false;
             }
 
-            universe.ServerPlaceTile(location, keyValuePair.Value, TileAccessFlags.None, ChunkFetchKind.LivingWorld, EntityId.NullEntityId);
-            plantBlob.FetchBlob("attachOffset").SetVector3I(keyValuePair.Key);
+            universe.ServerPlaceTile(location, chosen.Value, TileAccessFlags.None, ChunkFetchKind.LivingWorld, EntityId.NullEntityId);
+            plantBlob.FetchBlob("attachOffset").SetVector3I(chosen.Key);
             // The day is backdated so growth counts from the first of the elapsed days. Example:
             // on day 20 with daysPassedTotal 3 it is stored as day 18.
             plantBlob.SetLong("day", universe.DayNightCycle().Day - daysPassedTotal + 1);
