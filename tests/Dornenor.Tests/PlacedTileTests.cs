@@ -14,7 +14,7 @@ namespace Dornenor.Tests {
     }
 
     /// <summary>
-    /// Placed tiles that do something (issue 40, 8-13), played as the client plays them: /spawntile,
+    /// Placed tiles that do something, played as the client plays them: /spawntile,
     /// Main to place, Alt (or Main) on the tile; the result read from the entities, tiles,
     /// inventory and notifications the server sends.
     /// </summary>

@@ -115,7 +115,7 @@ namespace Dornenor.Tests {
             }
         }
 
-        /// <summary>Job 1: the landing totem stands by its site; its screen shows the clay missing, then, with the clay block placed, there.</summary>
+        /// <summary>The landing totem stands by its site; its screen shows the clay missing, then, with the clay block placed, there.</summary>
         internal static void BuildLanding(World world) {
             if (world.LandingClay != Vector3I.Zero) return;
             var client = world.Client;
@@ -151,13 +151,13 @@ namespace Dornenor.Tests {
                 VillagerTests.Wait(client, () => watch.Elapsed.TotalSeconds > 10 || (Villager(client, "Resident") != 0 && Villager(client, "Visitor") != 0), "the villagers stepping out", 90);
             }
             world.ArrivedAt = world.Nights;
-            // Job 5's moment: the night leaves the clock in the early afternoon (each night keeps the time of
+            // The night leaves the clock in the early afternoon (each night keeps the time of
             // day, which then runs on), inside the visitor's reading hours; later tests find it later.
             var arrived = Stopwatch.StartNew();
             VillagerTests.Wait(client, () => (world.Read = Reading(client)) || arrived.Elapsed.TotalSeconds > 30, "the visitor reading", 90);
         }
 
-        /// <summary>Job 1: the landing built to its requirement (a clay block within its area) is valid.</summary>
+        /// <summary>The landing built to its requirement (a clay block within its area) is valid.</summary>
         [LiveFact]
         public void AirshipLandingIsBuiltToItsRequirements() {
             BuildLanding(_world);
@@ -203,7 +203,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>
-        /// Job 2: with the valid landing, the valid cottage's spawner crate is placed at the landing at the
+        /// With the valid landing, the valid cottage's spawner crate is placed at the landing at the
         /// night transition; the resident steps out, answers Alt with its introduction, and has claimed
         /// the cottage: the next night brings it home there.
         /// </summary>
@@ -212,7 +212,7 @@ namespace Dornenor.Tests {
             Home(_world);
         }
 
-        /// <summary>Job 3: the cottage broken, the resident prepares to leave at the next night and is gone at the one after, and the player is told.</summary>
+        /// <summary>The cottage broken, the resident prepares to leave at the next night and is gone at the one after, and the player is told.</summary>
         [LiveFact]
         public void VillagerLeavesABrokenHouse() {
             BreakCottage(_world);
@@ -224,7 +224,7 @@ namespace Dornenor.Tests {
             VillagerTests.Wait(_world.Client, () => Villager(_world.Client, "Resident") == 0, "the resident gone", 90);
         }
 
-        /// <summary>Job 4: the visitor (restrictedSpawn: after day 1, with a valid landing, at the cottage from its crate) has arrived, and its mail reached the player.</summary>
+        /// <summary>The visitor (restrictedSpawn: after day 1, with a valid landing, at the cottage from its crate) has arrived, and its mail reached the player.</summary>
         [LiveFact]
         public void SpecialVisitorArrivesWithItsMail() {
             Arrive(_world);
@@ -242,7 +242,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>
-        /// Job 5: the visitor's job (dornenor.job.Reader, 06:00 to 20:00) names ReadBookStandingJobScript: idle in
+        /// The visitor's job (dornenor.job.Reader, 06:00 to 20:00) names ReadBookStandingJobScript: idle in
         /// its hours, as just after its arrival, the visitor spawns a book (an item of the book and open
         /// categories), holds it and reads.
         /// </summary>

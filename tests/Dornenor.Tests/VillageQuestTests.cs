@@ -93,7 +93,7 @@ namespace Dornenor.Tests {
             return Enumerable.Range(0, 40).Select(client.Item).Where(item => item != null && item.GetString("code", "") == Turnip).Sum(item => item.GetLong("quantity", 0));
         }
 
-        /// <summary>Job 5: accept (first option); the parcel comes into the inventory; the other villager it is for takes it and drops 10 petals.</summary>
+        /// <summary>Accept (first option); the parcel comes into the inventory; the other villager it is for takes it and drops 10 petals.</summary>
         private static void Deliver(JoinedClient client, string giver) {
             var held = Turnips(client);
             Assert.Equal(Lines + "DeliveryQuest.line:accepted", Pick(client, giver, 0));
@@ -113,7 +113,7 @@ namespace Dornenor.Tests {
             Assert.Fail("no villager took the parcel");
         }
 
-        /// <summary>Job 6: accept; the fried egg cooked at the cooking station (an egg docked with Main, the dish taken with Alt) and brought back brings 10 petals.</summary>
+        /// <summary>Accept; the fried egg cooked at the cooking station (an egg docked with Main, the dish taken with Alt) and brought back brings 10 petals.</summary>
         private static void Cook(JoinedClient client, string giver) {
             Assert.Equal(Lines + "RecipeQuest.line:accepted", Pick(client, giver, 0));
             Leave(client, giver);
@@ -184,13 +184,13 @@ namespace Dornenor.Tests {
             }
         }
 
-        /// <summary>Job 5: a delivery's parcel taken to the other villager brings 10 petals; a second one, kept past its day, its giver calls too late.</summary>
+        /// <summary>A delivery's parcel taken to the other villager brings 10 petals; a second one, kept past its day, its giver calls too late.</summary>
         [LiveFact]
         public void DeliveryQuest() {
             Quests(() => _village.Delivered && _village.Expired);
         }
 
-        /// <summary>Job 6: the resident or the visitor asks for the fried egg it likes; cooked and brought, it brings 10 petals.</summary>
+        /// <summary>The resident or the visitor asks for the fried egg it likes; cooked and brought, it brings 10 petals.</summary>
         [LiveFact]
         public void RecipeQuest() {
             Quests(() => _village.Cooked);

@@ -72,7 +72,7 @@ namespace Dornenor.Tests {
             _second = true;
         }
 
-        /// <summary>Job 2: the wanderer (randomVisit: chance 1, a stay of 1 day, its crate at its home totem, the landing) came at the first night, to the landing, and is gone at the second.</summary>
+        /// <summary>The wanderer (randomVisit: chance 1, a stay of 1 day, its crate at its home totem, the landing) came at the first night, to the landing, and is gone at the second.</summary>
         [LiveFact]
         public void RandomVisitorComesAndLeavesAfterItsStay() {
             SecondNight(_world);
@@ -82,7 +82,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>
-        /// Job 2: Vorlen (managedDespawn: after 1 day, once VorlenStays is false or unset) is still there after the
+        /// Vorlen (managedDespawn: after 1 day, once VorlenStays is false or unset) is still there after the
         /// night and an hour more, past its day (a new world's clock stands still, and 24 hours on a float clock
         /// leave its age a hair under a day), while VorlenStays holds it; VorlenStays false, it leaves.
         /// </summary>
@@ -99,14 +99,14 @@ namespace Dornenor.Tests {
             VillagerTests.Wait(client, () => VillageGrowthTests.Villager(client, "Vorlen") == 0, "Vorlen gone", 90);
         }
 
-        /// <summary>Job 3: with PostmanSpawning, the night sends one of the two postmen (randomVisit postMan) out of its crate at the landing.</summary>
+        /// <summary>With PostmanSpawning, the night sends one of the two postmen (randomVisit postMan) out of its crate at the landing.</summary>
         [LiveFact]
         public void PostmanComesToTheLanding() {
             SecondNight(_world);
             Assert.True(VillageGrowthTests.Flat(_postmanAt - _world.LandingClay.ToTileCenterVector3D()) < 6, "the postman is not at the landing: " + _postmanAt);
         }
 
-        /// <summary>Job 4: Vorlen's reputation mail (repQuest: Vorlen at Friend, 10) came at the night after the player reached the level; /checkMail shows it, claimed its turnip comes.</summary>
+        /// <summary>Vorlen's reputation mail (repQuest: Vorlen at Friend, 10) came at the night after the player reached the level; /checkMail shows it, claimed its turnip comes.</summary>
         [LiveFact]
         public void ReputationMailComesAtTheLevel() {
             SecondNight(_world);

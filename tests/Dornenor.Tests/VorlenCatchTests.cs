@@ -53,7 +53,7 @@ namespace Dornenor.Tests {
         }
 
         /// <summary>
-        /// Issue 48, part 1: day 16 reached (/advanceTime 384, the night transition over and the player awake), butterflies
+        /// Day 16 reached (/advanceTime 384, the night transition over and the player awake), butterflies
         /// are caught until Vorlen's spawner comes; placed, Vorlen steps out, and later catches are butterflies again. With
         /// /setGlobal LQuest_FarmFan_TractorFossil true, fossils are caught until the tractor fossil's placer comes, which
         /// places the tractor fossil. The real client beside stays in the world and knows what it is shown.
