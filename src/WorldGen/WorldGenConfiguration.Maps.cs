@@ -39,7 +39,7 @@ namespace Dornenor.WorldGen {
 				WorldGenConfiguration.SurfaceAltType surfaceAltType = WorldGenConfiguration.SurfaceAltType.Normal;
 				// Two separate thresholds are applied, so one tile can carry both the Grass and
 				// the Dirt flags. If neither threshold is met, the tile stays Normal.
-				if (_surfaceAltMap[i] < 0.5f) {
+				if (_surfaceAltMap[i] < SurfaceAltGrass) {
 					surfaceAltType |= WorldGenConfiguration.SurfaceAltType.Grass;
 				}
 				if (_surfaceAltMap[i] < SurfaceAltDirt) {

@@ -139,7 +139,7 @@ public partial class WorldGenConfiguration
                     if (village)
                         _occupiedIndicesMap[index] &= (uint)(occupiedRegionIndex << OccupiedVillageShift) ^ OccupiedStructureMask;
                     else
-                        _occupiedIndicesMap[index] &= (uint) (occupiedRegionIndex) ^ 0xFF000000;
+                        _occupiedIndicesMap[index] &= (uint) (occupiedRegionIndex) ^ OccupiedVillageMask;
                 }
             }
         }

@@ -53,10 +53,10 @@ namespace Dornenor.WorldGen {
                 MaxHeight = (int)configBlob.GetLong("maxHeight");
                 _defaultSpawn = configBlob.GetBlob("defaultSpawn").GetVector3D();
                 _horizontalChunkCount = (int)configBlob.GetLong("horizontalChunkCount", 0L);
-                FlowerAmount = configBlob.GetDouble("flowerAmount", 1.0);
+                FlowerAmount = configBlob.GetDouble("flowerAmount", DefaultFlowerAmount);
                 // Five chunk maps are created here because GetChunkMap spreads chunk keys across
                 // this array; the length has to agree with that spread.
-                _structureMaps = new ChunkKeyMap<List<StructurePlacement>>[5];
+                _structureMaps = new ChunkKeyMap<List<StructurePlacement>>[StructureMapBuckets];
                 for (var i = 0; i < _structureMaps.Length; ++i) {
                     _structureMaps[i] = new ChunkKeyMap<List<StructurePlacement>>();
                 }
@@ -434,7 +434,7 @@ namespace Dornenor.WorldGen {
             // example, a size of 300 with WorldSize 1.5 gives 450 cells.
             Size = new IntVector2((int)(islandSize.X * WorldSize), (int)(islandSize.Y * WorldSize));
             Offset = new IntVector2((int)(islandOffset.X * WorldSize), (int)(islandOffset.Y * WorldSize));
-            FlowerAmount = config.GetDouble("flowerAmount", 1.0);
+            FlowerAmount = config.GetDouble("flowerAmount", DefaultFlowerAmount);
             _maxMapLength = Size.X * Size.Y;
             var heightResult = GenerateHeightMap(config.GetBlob("height"));
             GenerateColourationMap(config.GetBlob("colouration"));
