@@ -669,16 +669,16 @@ namespace Dornenor.Player
 			}
 			else
 			{
-				bool flag = false;
-				foreach (Notification notification2 in _notifications)
+				bool found = false;
+				foreach (Notification existing in _notifications)
 				{
-					if (notification.Equals(notification2))
+					if (notification.Equals(existing))
 					{
-						notification2.CombineFrom(notification);
-						flag = true;
+						existing.CombineFrom(notification);
+						found = true;
 					}
 				}
-				if (!flag)
+				if (!found)
 				{
 					_notifications.Add(notification);
 				}
@@ -688,12 +688,12 @@ namespace Dornenor.Player
 		public void HideStickyNotification(string code)
 		{
 			// Only the first sticky notification with the code is removed.
-			int num = _stickyNotifications.FindIndex((Notification x) => x.Code().Equals(code));
-			if (num < 0 || num >= _stickyNotifications.Count)
+			int index = _stickyNotifications.FindIndex((Notification x) => x.Code().Equals(code));
+			if (index < 0 || index >= _stickyNotifications.Count)
 			{
 				return;
 			}
-			_stickyNotifications.RemoveAt(num);
+			_stickyNotifications.RemoveAt(index);
 			_notificationsNeedStore = true;
 		}
 
@@ -706,20 +706,20 @@ namespace Dornenor.Player
 		{
 			foreach (Notification notification in _notifications)
 			{
-				int num = -1;
+				int matchIndex = -1;
 				for (int i = 0; i < notifications.Count; i++)
 				{
 					if (notifications[i].Equals(notification))
 					{
-						num = i;
+						matchIndex = i;
 						break;
 					}
 				}
-				if (num >= 0)
+				if (matchIndex >= 0)
 				{
-					if (notifications[num].ShouldReplaceWith(notification))
+					if (notifications[matchIndex].ShouldReplaceWith(notification))
 					{
-						notifications[num].AssignFrom(notification);
+						notifications[matchIndex].AssignFrom(notification);
 					}
 				}
 				else
@@ -766,28 +766,28 @@ namespace Dornenor.Player
 
 		public void GiveItem(ItemStack stack, EntityUniverseFacade facade, bool achievementValid = false)
 		{
-			bool flag = false;
+			bool pickedUp = false;
 			Coin coin = stack.Item as Coin;
 			if (coin != null)
 			{
 				// Coins never enter the inventory. Their worth times the count is added straight
 				// to money, so 3 coins worth 5 add 15. A total of zero or less adds nothing but
 				// still plays the pickup effect.
-				int num = coin.Configuration.Components.Get<CurrencyComponent>().Worth * stack.Count;
-				if (num > 0)
+				int amount = coin.Configuration.Components.Get<CurrencyComponent>().Worth * stack.Count;
+				if (amount > 0)
 				{
-					_entity.Inventory.AdjustMoney(num, false);
+					_entity.Inventory.AdjustMoney(amount, false);
 					_currencyTimestep = _entity.Step;
-					_currencyTotal += num;
+					_currencyTotal += amount;
 				}
-				flag = true;
+				pickedUp = true;
 			}
 			else
 			{
 				// If an item was dropped within the notification display time, the drop timestamp
 				// is reset. The notification is then created with this flag set.
-				bool flag2 = _entity.Step - _entity.Inventory.ItemDroppedTimestamp < Constants.DefaultNotificationDisplayTime * 1000;
-				if (flag2) _entity.Inventory.ResetItemDroppedTimestamp();
+				bool droppedRecently = _entity.Step - _entity.Inventory.ItemDroppedTimestamp < Constants.DefaultNotificationDisplayTime * 1000;
+				if (droppedRecently) _entity.Inventory.ResetItemDroppedTimestamp();
 				ItemStack itemStack = _entity.Inventory.GiveItem(stack, achievementValid);
 				// Whatever does not fit is thrown on the ground. The notification covers only the
 				// part received: giving 10 with 3 left over reports 7.
@@ -795,17 +795,17 @@ namespace Dornenor.Player
 				// A notification appears only when at least one item went into the inventory.
 				if (itemStack.Count < stack.Count)
 				{
-					flag = true;
+					pickedUp = true;
 					Blob blob = BlobAllocator.Blob(true);
 					blob.SetString("code", "dornenor.notifications.itemReceived");
-					ItemStack itemStack2 = new ItemStack(stack.Item, stack.Count - itemStack.Count);
-					itemStack2.Store(blob.FetchBlob("item"));
-					Notification notification = GameContext.NotificationDatabase.CreateNotification(blob, _entity.Step, NotificationParams.EmptyParams, flag2);
+					ItemStack receivedStack = new ItemStack(stack.Item, stack.Count - itemStack.Count);
+					receivedStack.Store(blob.FetchBlob("item"));
+					Notification notification = GameContext.NotificationDatabase.CreateNotification(blob, _entity.Step, NotificationParams.EmptyParams, droppedRecently);
 					Blob.Deallocate(ref blob);
 					ShowNotification(notification);
 				}
 			}
-			if (flag) BaseEffects.PickupItemEffect(_entity);
+			if (pickedUp) BaseEffects.PickupItemEffect(_entity);
 		}
 
 		public void SetActionCookie(string key, bool value)
@@ -964,17 +964,17 @@ namespace Dornenor.Player
 			bool forcedPosition = false;
 			if (_cinematicCamera != null)
 			{
-				Vector3D vector3D;
+				Vector3D cameraPosition;
 				Heading heading;
-				float num;
-				float num2;
-				if (_cinematicCamera.ReadCamera(timestep, out vector3D, out heading, out num, out num2))
+				float fieldOfView;
+				float shoulderFactor;
+				if (_cinematicCamera.ReadCamera(timestep, out cameraPosition, out heading, out fieldOfView, out shoulderFactor))
 				{
 					forcedPosition = true;
-					avatarController.Physics.ForcedPosition(vector3D);
+					avatarController.Physics.ForcedPosition(cameraPosition);
 				}
 			}
-			Heading heading2 = avatarController.Heading();
+			Heading viewHeading = avatarController.Heading();
 			if (_cinematicCamera == null || !forcedPosition)
 			{
 				Vector3F additionalOffset = Vector3F.Zero;
@@ -983,7 +983,7 @@ namespace Dornenor.Player
 				if (IsSleeping())
 					additionalOffset = Constants.SleepingCameraOffset;
 				else if (IsFainted())
-					additionalOffset = (Constants.SleepingCameraOffset + new Vector3F((float)(-(float)heading2.ToVector().X), 0f, (float)(-(float)heading2.ToVector().Z))) * 2f;
+					additionalOffset = (Constants.SleepingCameraOffset + new Vector3F((float)(-(float)viewHeading.ToVector().X), 0f, (float)(-(float)viewHeading.ToVector().Z))) * 2f;
 				avatarController.Camera.AdditionalOffset = additionalOffset;
 			}
 			// While a cinematic camera holds the position, movement, look locks and the cursor are
@@ -1042,63 +1042,63 @@ namespace Dornenor.Player
 				{
 					avatarController.Physics.StandingResistance = Constants.PlayerStandingResistance;
 					avatarController.Physics.AirResistance = Constants.PlayerStandingResistance;
-					float force = avatarController.Controller.ControlState(ControlAxis.MoveForward).Force;
-					force -= avatarController.Controller.ControlState(ControlAxis.MoveBackward).Force;
-					float force2 = avatarController.Controller.ControlState(ControlAxis.MoveRight).Force;
-					force2 -= avatarController.Controller.ControlState(ControlAxis.MoveLeft).Force;
-					Vector3F vector3F = new Vector3F(force2, 0f, -force);
-					vector3F *= Constants.PlayerFlyModeVelocity;
-					Matrix4F matrix4F = Matrix4F.CreateRotationX(heading2.Y);
-					Matrix4F matrix4F2 = Matrix4F.CreateRotationY(heading2.X);
-					Matrix4F matrix4F3 = Matrix4F.Multiply(matrix4F, matrix4F2);
-					vector3F = Vector3F.Transform(vector3F, ref matrix4F3);
+					float forwardForce = avatarController.Controller.ControlState(ControlAxis.MoveForward).Force;
+					forwardForce -= avatarController.Controller.ControlState(ControlAxis.MoveBackward).Force;
+					float rightForce = avatarController.Controller.ControlState(ControlAxis.MoveRight).Force;
+					rightForce -= avatarController.Controller.ControlState(ControlAxis.MoveLeft).Force;
+					Vector3F intentVelocity = new Vector3F(rightForce, 0f, -forwardForce);
+					intentVelocity *= Constants.PlayerFlyModeVelocity;
+					Matrix4F pitch = Matrix4F.CreateRotationX(viewHeading.Y);
+					Matrix4F yaw = Matrix4F.CreateRotationY(viewHeading.X);
+					Matrix4F rotation = Matrix4F.Multiply(pitch, yaw);
+					intentVelocity = Vector3F.Transform(intentVelocity, ref rotation);
 					if (avatarController.Controller.ControlState(ControlAxis.Jump).Down)
 					{
-						vector3F += new Vector3F(0f, Constants.PlayerFlyModeVelocity, 0f);
+						intentVelocity += new Vector3F(0f, Constants.PlayerFlyModeVelocity, 0f);
 					}
 					if (avatarController.Controller.ControlState(ControlAxis.Sneak).Down)
 					{
-						vector3F -= new Vector3F(0f, Constants.PlayerFlyModeVelocity, 0f);
+						intentVelocity -= new Vector3F(0f, Constants.PlayerFlyModeVelocity, 0f);
 					}
-					avatarController.Physics.ApplyIntentVelocity3D(vector3F.ToVector3D());
+					avatarController.Physics.ApplyIntentVelocity3D(intentVelocity.ToVector3D());
 				}
 				else
 				{
 					avatarController.Physics.AirResistance = Constants.PlayerAirResistance;
-					float num4 = avatarController.Controller.ControlState(ControlAxis.MoveForward).Force;
-					num4 -= avatarController.Controller.ControlState(ControlAxis.MoveBackward).Force;
-					float num5 = avatarController.Controller.ControlState(ControlAxis.MoveRight).Force;
-					num5 -= avatarController.Controller.ControlState(ControlAxis.MoveLeft).Force;
+					float forwardForce = avatarController.Controller.ControlState(ControlAxis.MoveForward).Force;
+					forwardForce -= avatarController.Controller.ControlState(ControlAxis.MoveBackward).Force;
+					float rightForce = avatarController.Controller.ControlState(ControlAxis.MoveRight).Force;
+					rightForce -= avatarController.Controller.ControlState(ControlAxis.MoveLeft).Force;
 					// These checks throw before any value reaches physics, so a bad control or
 					// multiplier surfaces as an exception instead of a corrupt position.
 					if (float.IsNaN(_lastIntentVelocityMultiplier) || float.IsInfinity(_lastIntentVelocityMultiplier)) throw new Exception("_lastIntentVelocityMultiplier is NaN");
-					if (float.IsNaN(num5) || float.IsInfinity(num5)) throw new Exception("x control is NaN");
-					if (float.IsNaN(num4) || float.IsInfinity(num4)) throw new Exception("y control is NaN");
+					if (float.IsNaN(rightForce) || float.IsInfinity(rightForce)) throw new Exception("x control is NaN");
+					if (float.IsNaN(forwardForce) || float.IsInfinity(forwardForce)) throw new Exception("y control is NaN");
 					if (float.IsNaN(VelocityMultiplier) || float.IsInfinity(VelocityMultiplier)) throw new Exception("VelocityMultiplier is NaN");
-					float num6 = 1f;
+					float statusFactor = 1f;
 					if (StatusManager.HasEffect(PlayerStatusEffects.Swift))
 					{
-						num6 = 1.25f;
+						statusFactor = 1.25f;
 					}
 					if (StatusManager.HasEffect(PlayerStatusEffects.Sleepy))
 					{
-						num6 -= 0.1f;
+						statusFactor -= 0.1f;
 					}
 					if (StatusManager.HasEffect(PlayerStatusEffects.Exhausted))
 					{
-						num6 -= 0.2f;
+						statusFactor -= 0.2f;
 					}
-					Vector3F vector3F2 = new Vector3F(num5, 0f, -num4);
+					Vector3F intentVelocity = new Vector3F(rightForce, 0f, -forwardForce);
 					// The status factor starts at 1, or 1.25 when Swift, then loses 0.1 for Sleepy
 					// and 0.2 for Exhausted. Swift plus Exhausted gives 1.05, and Sleepy plus
 					// Exhausted gives 0.7.
-					vector3F2 *= _lastIntentVelocityMultiplier * VelocityMultiplier * num6 * Constants.WalkingSpeedMultiplier;
-					if (vector3F2.IsAnyFactorNanOrInfinity()) throw new Exception("intentVelocity is NaN");
-					if (float.IsNaN(heading2.X) || float.IsInfinity(heading2.X)) throw new Exception("heading is NaN");
-					Matrix4F matrix4F4 = Matrix4F.CreateRotationY(heading2.X);
-					vector3F2 = Vector3F.Transform(vector3F2, ref matrix4F4);
-					if (vector3F2.IsAnyFactorNanOrInfinity()) throw new Exception("rotated intentVelocity is NaN");
-					avatarController.Physics.ApplyIntentVelocity2D(new Vector2D(vector3F2.X, vector3F2.Z));
+					intentVelocity *= _lastIntentVelocityMultiplier * VelocityMultiplier * statusFactor * Constants.WalkingSpeedMultiplier;
+					if (intentVelocity.IsAnyFactorNanOrInfinity()) throw new Exception("intentVelocity is NaN");
+					if (float.IsNaN(viewHeading.X) || float.IsInfinity(viewHeading.X)) throw new Exception("heading is NaN");
+					Matrix4F yaw = Matrix4F.CreateRotationY(viewHeading.X);
+					intentVelocity = Vector3F.Transform(intentVelocity, ref yaw);
+					if (intentVelocity.IsAnyFactorNanOrInfinity()) throw new Exception("rotated intentVelocity is NaN");
+					avatarController.Physics.ApplyIntentVelocity2D(new Vector2D(intentVelocity.X, intentVelocity.Z));
 					avatarController.Physics.AddGravity();
 					if (avatarController.Physics.StandingPosition != null)
 					{
@@ -1108,17 +1108,17 @@ namespace Dornenor.Player
 					}
 					// The same variable is reused here as the jump force factor, so Jumpy doubles
 					// the jump regardless of the movement effects above.
-					num6 = 1f;
+					statusFactor = 1f;
 					if (StatusManager.HasEffect(PlayerStatusEffects.Jumpy))
 					{
-						num6 = 2f;
+						statusFactor = 2f;
 					}
 					// A jump needs three things: a fresh click, a standing contact within the
 					// grace period, and more than one grace period since the last jump. The last
 					// condition stops holding jump on the ground from firing on consecutive ticks.
 					if (avatarController.Controller.ControlState(ControlAxis.Jump).DownClick && timestep < _jumpGracePeriod && timestep.Step - _lastJumpTime.Step > Constants.PlayerJumpGracePeriod)
 					{
-						avatarController.Physics.AddForce(new Vector3D(0.0, (double)(Constants.PlayerJumpForce * num6), 0.0));
+						avatarController.Physics.AddForce(new Vector3D(0.0, (double)(Constants.PlayerJumpForce * statusFactor), 0.0));
 						_lastJumpTime = timestep;
 					}
 				}
@@ -1127,12 +1127,12 @@ namespace Dornenor.Player
 			{
 				// A locked position overrides all movement. With _lockToAss set, the avatar's ass
 				// offset is subtracted so that point lands on the locked spot.
-				Vector3D vector3D2 = _lockedPosition.Value;
+				Vector3D lockedPosition = _lockedPosition.Value;
 				if (_lockToAss)
 				{
-					vector3D2 -= avatarController.GetAssPosition();
+					lockedPosition -= avatarController.GetAssPosition();
 				}
-				avatarController.Physics.ForcedPosition(vector3D2);
+				avatarController.Physics.ForcedPosition(lockedPosition);
 			}
 			ItemStack itemStack = _entity.Inventory.ActiveItem();
 			Vector3D position = avatarController.Physics.Position + avatarController.Camera.CameraOffset().ToVector3D();
@@ -1143,19 +1143,19 @@ namespace Dornenor.Player
 			
 			Vector3D vector = avatarController.Heading().ToVector();
 			if (position.IsNan()) throw new Exception("Direction is not a number.");
-			RayD rayD = new RayD(position, vector);
+			RayD ray = new RayD(position, vector);
 			// The ray starts at the camera, which can sit up to the shoulder offset away from the
 			// body, so the ray length adds that offset. Hits are then cut back to the plain usable
 			// range measured from the body position.
-			float num7 = itemStack.Item.UseableRange() + Constants.CameraShoulderOffsetMax.Length();
+			float rayLength = itemStack.Item.UseableRange() + Constants.CameraShoulderOffsetMax.Length();
 			DockSite dockedItemSite = null;
 			DockSite nearestFreeSite = null;
 			DockSite nearestSitSite = null;
 			DockSite site = null;
-			bool flag;
-			Vector3I tileCursor2;
-			Vector3I tileCursorAdjacent2;
-			Vector3D zero;
+			bool lookingAtTile;
+			Vector3I tileCursor;
+			Vector3I tileCursorAdjacent;
+			Vector3D hitPoint;
 			DockSiteId siteHit;
 			using (new TraceScope(TraceKeys.PlayerEntityLogic_Update_TerrainRayIntersect))
 			{
@@ -1163,23 +1163,23 @@ namespace Dornenor.Player
 				// tick are reused.
 				if (!catchUpTick)
 				{
-					facade.TerrainRayIntersect(rayD, avatarController.Physics.RegionChunkTag, _dockRevision, num7, _pathCache, _tilesCache, _thickPathCache, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, ref _terrainRayCacheQuery, ref _terrainRayCacheResult);
+					facade.TerrainRayIntersect(ray, avatarController.Physics.RegionChunkTag, _dockRevision, rayLength, _pathCache, _tilesCache, _thickPathCache, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, ref _terrainRayCacheQuery, ref _terrainRayCacheResult);
 				}
-				flag = _terrainRayCacheResult.Result;
-				tileCursor2 = _terrainRayCacheResult.Collision;
-				tileCursorAdjacent2 = _terrainRayCacheResult.Adjacent;
-				zero = _terrainRayCacheResult.HitPoint;
+				lookingAtTile = _terrainRayCacheResult.Result;
+				tileCursor = _terrainRayCacheResult.Collision;
+				tileCursorAdjacent = _terrainRayCacheResult.Adjacent;
+				hitPoint = _terrainRayCacheResult.HitPoint;
 				siteHit = _terrainRayCacheResult.SiteHit;
-				if (flag)
+				if (lookingAtTile)
 				{
-					double dist = (avatarController.Physics.Position - zero).Length();
+					double dist = (avatarController.Physics.Position - hitPoint).Length();
 					if (dist >= itemStack.Item.UseableRange())
 					{
-						flag = false;
+						lookingAtTile = false;
 					}
 				}
 			}
-			DockSite site2 = null;
+			DockSite hitSite = null;
 			ItemStack dockedItem  = ItemStack.Null;
 			if (!siteHit.IsNull())
 			{
@@ -1187,20 +1187,20 @@ namespace Dornenor.Player
 				if (facade.TryGetEntity(siteHit.EntityId, out entity))
 				{
 					if (entity.DockTileStateEntityLogic != null)
-						site2 = entity.DockTileStateEntityLogic.GetDockSite(siteHit);
+						hitSite = entity.DockTileStateEntityLogic.GetDockSite(siteHit);
 				}
 			}
-			if (site2 != null)
-				dockedItem = site2.DockedItem.Stack;
-			bool flag2;
-			EntityId entityCursor2;
+			if (hitSite != null)
+				dockedItem = hitSite.DockedItem.Stack;
+			bool lookingAtEntity;
+			EntityId entityCursor;
 			// During a conversation the cursor is forced onto the partner and tile targeting is
 			// turned off, so the player cannot act on the world.
 			if (LockedInConversation)
 			{
-				flag2 = true;
-				flag = false;
-				entityCursor2 = this.ConversationPartner;
+				lookingAtEntity = true;
+				lookingAtTile = false;
+				entityCursor = this.ConversationPartner;
 			}
 			else
 			{
@@ -1209,40 +1209,40 @@ namespace Dornenor.Player
 				{
 					if (!catchUpTick)
 					{
-						facade.EntityRayIntersect(rayD, avatarController.Physics.RegionChunkTag, num7, _entity, ref _entityRayCacheResult);
+						facade.EntityRayIntersect(ray, avatarController.Physics.RegionChunkTag, rayLength, _entity, ref _entityRayCacheResult);
 					}
-					flag2 = _entityRayCacheResult.LookingAtEntity;
-					entityCursor2 = _entityRayCacheResult.EntityCursor;
+					lookingAtEntity = _entityRayCacheResult.LookingAtEntity;
+					entityCursor = _entityRayCacheResult.EntityCursor;
 					entityHitPoint = _entityRayCacheResult.EntityHitPoint;
-					Entity entity2;
+					Entity cursorEntity;
 					// With IgnoreDroppedItemEntities set, a dropped item entity under the cursor
 					// is treated as no hit.
-					if (IgnoreDroppedItemEntities && flag2 && facade.TryGetEntity(entityCursor2, out entity2) && entity2.Kind == ItemEntityBuilder.KindCode)
+					if (IgnoreDroppedItemEntities && lookingAtEntity && facade.TryGetEntity(entityCursor, out cursorEntity) && cursorEntity.Kind == ItemEntityBuilder.KindCode)
 					{
-						flag2 = false;
-						entityCursor2 = EntityId.NullEntityId;
+						lookingAtEntity = false;
+						entityCursor = EntityId.NullEntityId;
 					}
-					if (flag2)
+					if (lookingAtEntity)
 					{
 						double dist2 = (avatarController.Physics.Position - entityHitPoint).Length();
-						if (dist2 >= itemStack.Item.UseableRange()) flag2 = false;
+						if (dist2 >= itemStack.Item.UseableRange()) lookingAtEntity = false;
 					}
 				}
 				// When both a tile and an entity are hit, the nearer one wins. On equal distance
 				// the entity is kept and the tile dropped.
-				if (flag2 && flag)
+				if (lookingAtEntity && lookingAtTile)
 				{
-					if ((zero - avatarController.Physics.Position).LengthSquared() < (entityHitPoint - avatarController.Physics.Position).LengthSquared())
-						flag2 = false; else flag = false;
+					if ((hitPoint - avatarController.Physics.Position).LengthSquared() < (entityHitPoint - avatarController.Physics.Position).LengthSquared())
+						lookingAtEntity = false; else lookingAtTile = false;
 				}
 			}
-			string text = "";
-			if (flag)
+			string reactionCode = "";
+			if (lookingAtTile)
 			{
 				TileStateEntityLogic tileStateEntityLogic;
-				Vector3I vector3I;
-				facade.FindCompoundTileCore(tileCursor2, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out vector3I);
-				if (facade.TryFetchTileStateEntityLogic(vector3I, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out tileStateEntityLogic))
+				Vector3I coreLocation;
+				facade.FindCompoundTileCore(tileCursor, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out coreLocation);
+				if (facade.TryFetchTileStateEntityLogic(coreLocation, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId, out tileStateEntityLogic))
 				{
 					DockTileStateEntityLogic dockTileStateEntityLogic = tileStateEntityLogic as DockTileStateEntityLogic;
 					if (dockTileStateEntityLogic != null)
@@ -1250,21 +1250,21 @@ namespace Dornenor.Player
 						// The nearest site is looked up from last tick's applied hit point, not
 						// this tick's hit.
 						site = dockTileStateEntityLogic.GetNearestSite(_tileCursorHitPoint);
-						if (site2 != null)
+						if (hitSite != null)
 						{
 							try
 							{
-								DetermineRelevantSites(site2, dockedItem, out dockedItemSite, out nearestFreeSite, out nearestSitSite);
+								DetermineRelevantSites(hitSite, dockedItem, out dockedItemSite, out nearestFreeSite, out nearestSitSite);
 								// The site revision is fed to the next terrain ray query.
-								_dockRevision = site2.Revision;
+								_dockRevision = hitSite.Revision;
 							}
 							catch (ArgumentNullException e)
 							{
-								throw new Exception("Item is null but the stack has a count: " + dockTileStateEntityLogic.GetTileConfig().Code + " for site " + site2.Config.SiteName, e);
+								throw new Exception("Item is null but the stack has a count: " + dockTileStateEntityLogic.GetTileConfig().Code + " for site " + hitSite.Config.SiteName, e);
 							}
 							catch (ObjectDisposedException e2)
 							{
-								throw new Exception("DockSite is disposed: " + dockTileStateEntityLogic.GetTileConfig().Code + " for site " + site2.Config.SiteName, e2);
+								throw new Exception("DockSite is disposed: " + dockTileStateEntityLogic.GetTileConfig().Code + " for site " + hitSite.Config.SiteName, e2);
 							}
 						}
 						// Docks with approximate sites replace the free site with the nearest
@@ -1275,7 +1275,7 @@ namespace Dornenor.Player
 						ReactionDefinition reactionDefinition;
 						if (dockTileStateEntityLogic.CheckValidCraftAndReturnBest(itemStack.Item, dockedItem.Item, _reactionsTempScratch, _reactionsScratch, out reactionDefinition))
 						{
-							text = reactionDefinition.Code;
+							reactionCode = reactionDefinition.Code;
 						}
 						// The scratch lists are shared between ticks and must be empty before the
 						// next check.
@@ -1285,30 +1285,30 @@ namespace Dornenor.Player
 				}
 			}
 			// This reads _tileCursorAdjacent, the cursor applied last tick, not
-			// tileCursorAdjacent2 computed above. The rotation therefore follows the previous
+			// tileCursorAdjacent computed above. The rotation therefore follows the previous
 			// cursor.
-			Vector3I vector3I2 = Vector3I.Round((_tileCursorAdjacent.ToVector3D() - avatarController.Physics.Position) * 10.0);
+			Vector3I aimOffset = Vector3I.Round((_tileCursorAdjacent.ToVector3D() - avatarController.Physics.Position) * 10.0);
 			// The placement rotation is a deterministic hash of where the player aims, not a
 			// random value. The adjacent-tile offset from the body is scaled by 10 and rounded, so
 			// an offset of (0.34, -1.06, 2.5) becomes (3, -11, 25). That offset is hashed into
 			// 0..65535, so the same relative aim always yields the same rotation.
-			uint placementRotation = (uint)DeterministicRandom.BadRandom(DeterministicRandom.BuildBadHash((long)vector3I2.X, (long)vector3I2.Y, (long)vector3I2.Z), 0, 65535);
-			bool down = avatarController.Controller.ControlState(ControlAxis.Main).Down;
-			bool showPreview = down && _showPreview;
-			bool down2 = avatarController.Controller.ControlState(ControlAxis.Alt).Down;
+			uint placementRotation = (uint)DeterministicRandom.BadRandom(DeterministicRandom.BuildBadHash((long)aimOffset.X, (long)aimOffset.Y, (long)aimOffset.Z), 0, 65535);
+			bool mainDown = avatarController.Controller.ControlState(ControlAxis.Main).Down;
+			bool showPreview = mainDown && _showPreview;
+			bool altDown = avatarController.Controller.ControlState(ControlAxis.Alt).Down;
 			int placementCycling = 0;
 			// While main is held, Next and Previous cycle placement (-1 and +1) instead of
 			// changing the inventory slot below.
-			if (down)
+			if (mainDown)
 			{
 				if (avatarController.Controller.ControlState(ControlAxis.Next).DownClick)
 					placementCycling = -1;
 				else if (avatarController.Controller.ControlState(ControlAxis.Previous).DownClick)
 					placementCycling = 1;
 			}
-			if (showPreview && !down2)
+			if (showPreview && !altDown)
 			{
-				if (down)
+				if (mainDown)
 				{
 					ChargeableToolEntityActionBase chargeableToolEntityActionBase = FetchEntityAction() as ChargeableToolEntityActionBase;
 					if (chargeableToolEntityActionBase != null && !chargeableToolEntityActionBase.IsCancelled(_entity))
@@ -1326,29 +1326,29 @@ namespace Dornenor.Player
 			}
 			if (_controlHints.Placing)
 			{
-				if (down)
+				if (mainDown)
 				{
 					_controlHints.Rotate = true;
 					_controlHints.VerbMain = Constants.ControlHintVerbRotate;
 					_controlHints.VerbAlt = Constants.ControlHintVerbCancel;
 				}
 			}
-			if (!_controlHints.HasAltVerb && !string.IsNullOrEmpty(text))
+			if (!_controlHints.HasAltVerb && !string.IsNullOrEmpty(reactionCode))
 			{
-				ReactionDefinition reactionDefinition2 = GameContext.ReactionDatabase.GetReactionDefinition(text);
-				_controlHints.VerbAlt = reactionDefinition2.InteractVerb;
+				ReactionDefinition reaction = GameContext.ReactionDatabase.GetReactionDefinition(reactionCode);
+				_controlHints.VerbAlt = reaction.InteractVerb;
 			}
-			int num13 = avatarController.ActiveItemIndex();
+			int activeItemIndex = avatarController.ActiveItemIndex();
 			// If the server changed the slot since the avatar last saw it, the server's index
 			// replaces the avatar's local choice.
 			if (avatarController.ActiveItemIndexRevision() != _activeInventorySlotRevision)
 			{
-				num13 = _entity.Inventory.ActiveItemIndex();
+				activeItemIndex = _entity.Inventory.ActiveItemIndex();
 			}
-			num13 = _entity.Inventory.ValidItemIndex(num13);
+			activeItemIndex = _entity.Inventory.ValidItemIndex(activeItemIndex);
 			// The slot wheel works only with main and sneak both released, and only when the
 			// current action is cancellable and does not claim Next or Previous itself.
-			if (!down && !avatarController.Controller.ControlState(ControlAxis.Sneak).Down)
+			if (!mainDown && !avatarController.Controller.ControlState(ControlAxis.Sneak).Down)
 			{
 				if (FetchEntityAction().Cancellable(_entity))
 				{
@@ -1356,24 +1356,24 @@ namespace Dornenor.Player
 					{
 						if (avatarController.Controller.ControlState(ControlAxis.Next).DownClick)
 						{
-							num13 = _entity.Inventory.NextItemIndex(num13);
+							activeItemIndex = _entity.Inventory.NextItemIndex(activeItemIndex);
 							ClientContext.SoundManager.PlaySound("dornenor.sounds.ui.ItemWheel");
 						}
 						if (avatarController.Controller.ControlState(ControlAxis.Previous).DownClick)
 						{
-							num13 = _entity.Inventory.PreviousItemIndex(num13);
+							activeItemIndex = _entity.Inventory.PreviousItemIndex(activeItemIndex);
 							ClientContext.SoundManager.PlaySound("dornenor.sounds.ui.ItemWheel");
 						}
 					}
 				}
 			}
 			string dockedItemDockSite = (dockedItemSite != null) ? dockedItemSite.Config.SiteName : "";
-			string nearestFreeSite2 = (nearestFreeSite != null) ? nearestFreeSite.Config.SiteName : "";
-			string nearestSitSite2 = (nearestSitSite != null) ? nearestSitSite.Config.SiteName : "";
+			string nearestFreeSiteName = (nearestFreeSite != null) ? nearestFreeSite.Config.SiteName : "";
+			string nearestSitSiteName = (nearestSitSite != null) ? nearestSitSite.Config.SiteName : "";
 			string nearestSite = (site != null) ? site.Config.SiteName : "";
 			// When the player is not a thief, both price factors are 1, meaning no change to
 			// prices.
-			avatarController.SetCursor(tileCursor2, tileCursorAdjacent2, zero, flag, flag2, entityCursor2, dockedItem, placementRotation, placementCycling, text, showPreview, down2, num13, _activeInventorySlotRevision, dockedItemDockSite, nearestFreeSite2, nearestSitSite2, nearestSite, IsThief() ? TheftBuyPenalty() : 1f, IsThief() ? TheftSellPenalty() : 1f, _swimming, _controlHints, CreativeModeEnabled(), _mapMode);
+			avatarController.SetCursor(tileCursor, tileCursorAdjacent, hitPoint, lookingAtTile, lookingAtEntity, entityCursor, dockedItem, placementRotation, placementCycling, reactionCode, showPreview, altDown, activeItemIndex, _activeInventorySlotRevision, dockedItemDockSite, nearestFreeSiteName, nearestSitSiteName, nearestSite, IsThief() ? TheftBuyPenalty() : 1f, IsThief() ? TheftSellPenalty() : 1f, _swimming, _controlHints, CreativeModeEnabled(), _mapMode);
 		}
 
 		public override void Update(Timestep timestep, EntityUniverseFacade facade)
@@ -1430,13 +1430,13 @@ namespace Dornenor.Player
 				}
 				if (_cinematicCamera != null)
 				{
-					Vector3D vector3D;
+					Vector3D cameraPosition;
 					Heading heading;
-					float num;
-					float num2;
-					if (_cinematicCamera.ReadCamera(timestep, out vector3D, out heading, out num, out num2))
+					float fieldOfView;
+					float shoulderFactor;
+					if (_cinematicCamera.ReadCamera(timestep, out cameraPosition, out heading, out fieldOfView, out shoulderFactor))
 					{
-						_entity.Physics.ForcedPosition(vector3D);
+						_entity.Physics.ForcedPosition(cameraPosition);
 					}
 				}
 				// Coin pickups are summed into one "received money" notification, and the total is
@@ -1522,9 +1522,9 @@ namespace Dornenor.Player
 					// This runs for every looked-at tile.
 					facade.FixUpBrokenCompoundTile(_tileCursor, ChunkFetchKind.PlayerAction, EntityId.NullEntityId);
 				}
-				Entity entity2 = null;
+				Entity cursorEntity = null;
 				if (_lookingAtEntity)
-					if (facade.TryGetEntity(_entityCursor, out entity2) && !entity2.Logic.SuppressInteractVerb(_entity)) _controlHints.VerbAlt = entity2.Logic.AltInteractVerb();
+					if (facade.TryGetEntity(_entityCursor, out cursorEntity) && !cursorEntity.Logic.SuppressInteractVerb(_entity)) _controlHints.VerbAlt = cursorEntity.Logic.AltInteractVerb();
 				ItemStack itemStack = _entity.Inventory.ActiveItem();
 				if (!itemStack.IsNull())
 				{
@@ -1561,15 +1561,15 @@ namespace Dornenor.Player
 							else if (dockTileStateEntityLogic.TryResolveMainInteractVerb(_entity, facade, itemStack, out verb)) _controlHints.VerbMain = verb;
 						}
 					}
-					else if (entity2 != null)
+					else if (cursorEntity != null)
 					{
-						string verb2;
-						if (entity2.Logic.TryResolveMainInteractVerb(_entity, facade, itemStack, out verb2)) _controlHints.VerbMain = verb2; else if (itemStack.Item.TryResolveMainInteractVerb(_entity, facade, entity2, out verb2)) _controlHints.VerbMain = verb2;
+						string verb;
+						if (cursorEntity.Logic.TryResolveMainInteractVerb(_entity, facade, itemStack, out verb)) _controlHints.VerbMain = verb; else if (itemStack.Item.TryResolveMainInteractVerb(_entity, facade, cursorEntity, out verb)) _controlHints.VerbMain = verb;
 					}
 					if (!_controlHints.HasMainVerb)
 					{
-						ThrowableComponent orDefault = itemStack.Item.Configuration.Components.GetOrDefault<ThrowableComponent>();
-						if (orDefault != null) _controlHints.VerbMain = Constants.ControlHintVerbThrow;
+						ThrowableComponent throwable = itemStack.Item.Configuration.Components.GetOrDefault<ThrowableComponent>();
+						if (throwable != null) _controlHints.VerbMain = Constants.ControlHintVerbThrow;
 						if (!_controlHints.HasMainVerb)
 						{
 							if (itemStack.Item.AlwaysUseMainInteractVerb())
@@ -1658,9 +1658,9 @@ namespace Dornenor.Player
 				// including unknown kinds and commands that throw.
 				while (_entity.Controller.PopExtendedAction(out blob))
 				{
-					string @string = blob.GetString("action");
+					string actionCode = blob.GetString("action");
 					IPlayerExtendedCommand playerExtendedCommand;
-					if (ExtendedCommands.TryGetValue(@string, out playerExtendedCommand))
+					if (ExtendedCommands.TryGetValue(actionCode, out playerExtendedCommand))
 					{
 						try
 						{
@@ -1673,7 +1673,7 @@ namespace Dornenor.Player
 					}
 					else
 					{
-						Logger.WriteLine("Unknown ExtendedCommand:" + @string);
+						Logger.WriteLine("Unknown ExtendedCommand:" + actionCode);
 					}
 					Blob.Deallocate(ref blob);
 				}
@@ -1687,11 +1687,11 @@ namespace Dornenor.Player
 				if (_characterOutfitBackup != null && !StatusManager.HasEffect(PlayerStatusEffects.Transformed)) RemoveTransformation();
 				if (_teleportPlayerIfOutOfBounds)
 				{
-					Vector3D vector3D2 = _entity.FeetLocation();
+					Vector3D feetLocation = _entity.FeetLocation();
 					// The bounds are inclusive. Leaving them on any axis either returns the player
 					// home or teleports them to the template's location, depending on the
 					// template.
-					if (vector3D2.X < (double)_offmapTeleportBoundsMin.X || vector3D2.X > (double)_offmapTeleportBoundsMax.X || vector3D2.Y < (double)_offmapTeleportBoundsMin.Y || vector3D2.Y > (double)_offmapTeleportBoundsMax.Y || vector3D2.Z < (double)_offmapTeleportBoundsMin.Z || vector3D2.Z > (double)_offmapTeleportBoundsMax.Z)
+					if (feetLocation.X < (double)_offmapTeleportBoundsMin.X || feetLocation.X > (double)_offmapTeleportBoundsMax.X || feetLocation.Y < (double)_offmapTeleportBoundsMin.Y || feetLocation.Y > (double)_offmapTeleportBoundsMax.Y || feetLocation.Z < (double)_offmapTeleportBoundsMin.Z || feetLocation.Z > (double)_offmapTeleportBoundsMax.Z)
 					{
 						OffmapTemplate offmapTemplate = ServerContext.StructureDatabase.GetOffmapTemplate(_offmapTeleportCode);
 						if (offmapTemplate.Bounds.Value.Return)
@@ -1822,9 +1822,9 @@ namespace Dornenor.Player
 			Blob.Deallocate(ref _accountAttributes);
 			_accountAttributes = arguments.GetBlob("accountAttributes").Clone();
 			_accountAttributesNeedsStore = true;
-			string text = "player-" + _uid;
-			string fullPath = PathFacade.GetFullPath(PathFacade.Combine(GameContext.ContentLoader.LocalContentDirectory, text + ".bsdb"));
-			Storage = ServerContext.BlobStorage.Fetch(text, fullPath);
+			string storageName = "player-" + _uid;
+			string fullPath = PathFacade.GetFullPath(PathFacade.Combine(GameContext.ContentLoader.LocalContentDirectory, storageName + ".bsdb"));
+			Storage = ServerContext.BlobStorage.Fetch(storageName, fullPath);
 			Journal = new PlayerJournal(Storage.Get().FetchBlob("journal"));
 			Journal.RemoveOldDailyQuests(entityUniverseFacade.DayNightCycle().Day);
 			Journal.ExpireDailyQuests(entityUniverseFacade.DayNightCycle().Day);
@@ -1833,11 +1833,11 @@ namespace Dornenor.Player
 			Storage.Flush();
 			// No stored data means a first join: default spawn, fresh items and the starter
 			// guides.
-			bool flag = arguments.Contains("storedData");
+			bool hasStoredData = arguments.Contains("storedData");
 			Logger.WriteLine("Initializing player entity logic");
 			MailCount = (int)arguments.GetLong("mailCount", 0L);
 			UnreadMailCount = (int)arguments.GetLong("unreadCount", 0L);
-			if (flag)
+			if (hasStoredData)
 			{
 				Blob blob = arguments.GetBlob("storedData");
 				if (blob.Contains("inventory"))
@@ -1888,10 +1888,10 @@ namespace Dornenor.Player
 				if (blob.Contains("teleportBounds"))
 				{
 					_teleportPlayerIfOutOfBounds = true;
-					Blob blob2 = blob.FetchBlob("teleportBounds");
-					_offmapTeleportBoundsMin = blob2.FetchBlob("min").GetVector3I();
-					_offmapTeleportBoundsMax = blob2.FetchBlob("max").GetVector3I();
-					_offmapTeleportCode = blob2.GetString("offmapTemplateCode");
+					Blob bounds = blob.FetchBlob("teleportBounds");
+					_offmapTeleportBoundsMin = bounds.FetchBlob("min").GetVector3I();
+					_offmapTeleportBoundsMax = bounds.FetchBlob("max").GetVector3I();
+					_offmapTeleportCode = bounds.GetString("offmapTemplateCode");
 				}
 				else
 				{
@@ -1904,11 +1904,11 @@ namespace Dornenor.Player
 				if (blob.Contains("seenGuides"))
 				{
 					SeenGuides.Clear();
-					Blob blob3 = blob.GetBlob("seenGuides");
-					long num = blob3.GetLong("count", 0L);
-					for (int i = 0; i < num; i++)
+					Blob seenGuides = blob.GetBlob("seenGuides");
+					long guideCount = seenGuides.GetLong("count", 0L);
+					for (int i = 0; i < guideCount; i++)
 					{
-						SeenGuides.Add(blob3.GetString(IntegerStrings.ToString(i)));
+						SeenGuides.Add(seenGuides.GetString(IntegerStrings.ToString(i)));
 					}
 				}
 				else
@@ -1951,13 +1951,13 @@ namespace Dornenor.Player
 			_entity.Physics.HasPhysics = true;
 			_entity.Physics.AvatarControl = true;
 			_animationJitterFactor = GameContext.RandomSource.NextFloat(0.95f, 1.05f);
-			if (flag)
+			if (hasStoredData)
 			{
-				Blob blob4 = arguments.GetBlob("storedData");
+				Blob blob = arguments.GetBlob("storedData");
 				// A missing saved position falls back to the default spawn. A missing home falls
 				// back to that position.
-				if (blob4.Contains("position")) _entity.Physics.Teleport(blob4.GetBlob("position").GetVector3D()); else _entity.Physics.Teleport(Constants.DefaultSpawn);
-				_homePosition = (blob4.Contains("homePosition") ? blob4.GetBlob("homePosition").GetVector3D() : _entity.Physics.Position);
+				if (blob.Contains("position")) _entity.Physics.Teleport(blob.GetBlob("position").GetVector3D()); else _entity.Physics.Teleport(Constants.DefaultSpawn);
+				_homePosition = (blob.Contains("homePosition") ? blob.GetBlob("homePosition").GetVector3D() : _entity.Physics.Position);
 			}
 			else
 			{
@@ -2072,29 +2072,29 @@ namespace Dornenor.Player
 			_characterDesign.Store(_blob.FetchBlob("characterDesign"));
 			if (_cinematicCamera == null) _blob.Delete("cinematicCamera"); else _cinematicCamera.Store(_blob.FetchBlob("cinematicCamera"));
 			StatusManager.Store(_blob.FetchBlob("statusManager"));
-			Blob blob3 = _blob.FetchBlob("requestedItemPrices");
+			Blob prices = _blob.FetchBlob("requestedItemPrices");
 			for (int j = 0; j < _requestedItemPrices.Count; j++)
 			{
-				Blob blob4 = blob3.FetchBlob(IntegerStrings.ToString(j));
-				blob4.SetString("code", _requestedItemPrices[j].ItemCode);
-				blob4.SetLong("sellPrice", _requestedItemPrices[j].SellPrice);
-				blob4.SetLong("buyPrice", _requestedItemPrices[j].BuyPrice);
+				Blob price = prices.FetchBlob(IntegerStrings.ToString(j));
+				price.SetString("code", _requestedItemPrices[j].ItemCode);
+				price.SetLong("sellPrice", _requestedItemPrices[j].SellPrice);
+				price.SetLong("buyPrice", _requestedItemPrices[j].BuyPrice);
 			}
-			blob3.SetLong("count", _requestedItemPrices.Count);
+			prices.SetLong("count", _requestedItemPrices.Count);
 			if (_notificationsNeedStore)
 			{
-				Blob blob5 = _blob.FetchBlob("notifications");
+				Blob notifications = _blob.FetchBlob("notifications");
 				for (int k = 0; k < _notifications.Count; k++)
 				{
-					_notifications[k].Store(blob5.FetchBlob(IntegerStrings.ToString(k)));
+					_notifications[k].Store(notifications.FetchBlob(IntegerStrings.ToString(k)));
 				}
-				blob5.SetLong("count", _notifications.Count);
-				Blob blob6 = _blob.FetchBlob("stickyNotifications");
+				notifications.SetLong("count", _notifications.Count);
+				Blob stickyNotifications = _blob.FetchBlob("stickyNotifications");
 				for (int l = 0; l < _stickyNotifications.Count; l++)
 				{
-					_stickyNotifications[l].Store(blob6.FetchBlob(IntegerStrings.ToString(l)));
+					_stickyNotifications[l].Store(stickyNotifications.FetchBlob(IntegerStrings.ToString(l)));
 				}
-				blob6.SetLong("count", _stickyNotifications.Count);
+				stickyNotifications.SetLong("count", _stickyNotifications.Count);
 				_notificationsNeedStore = true;
 			}
 			_blob.SetLong("dialogueRevision", DialogueRevision);
@@ -2106,37 +2106,35 @@ namespace Dornenor.Player
                 ResetLockedInConversationHeading = false;
 			}
 			_blob.SetBool("lockedCameraHeading", LockedCameraHeading);
-			Blob blob7 = _blob.FetchBlob("dialogueOptions");
+			Blob options = _blob.FetchBlob("dialogueOptions");
 			for (int m = 0; m < _dialogueOptions.Count; m++)
 			{
-				blob7.SetString(IntegerStrings.ToString(m), _dialogueOptions[m]);
+				options.SetString(IntegerStrings.ToString(m), _dialogueOptions[m]);
 			}
-			blob7.SetLong("count", _dialogueOptions.Count);
+			options.SetLong("count", _dialogueOptions.Count);
 			_blob.SetString("dialogueQuestion", _dialogueQuestion ?? "");
 			_blob.SetString("dialogueCode", _dialogueCode ?? "");
 			_blob.SetLong("dialogueChoice", _dialogueChoice);
 			_blob.SetBool("dialogueCancel", _dialogueCancelPending);
-			Blob blob8 = _blob.FetchBlob("pendingOrders");
+			Blob orders = _blob.FetchBlob("pendingOrders");
 			for (int n = 0; n < _orderedItems.Length; n++)
 			{
-				Blob blob9;
+				Blob order;
 				if (!_orderedItems[n].IsNull())
 				{
-					blob9 = blob8.FetchBlob(IntegerStrings.ToString(n));
-					_orderedItems[n].Store(blob9);
+					order = orders.FetchBlob(IntegerStrings.ToString(n));
+					_orderedItems[n].Store(order);
 				}
-                else if (blob8.TryGetBlob(IntegerStrings.ToString(n), out blob9)) _orderedItems[n].Store(blob9);
+                else if (orders.TryGetBlob(IntegerStrings.ToString(n), out order)) _orderedItems[n].Store(order);
 			}
-			Blob blob10 = _blob.FetchBlob("questionParams");
-			_dialogueQuestionArgs.Store(blob10);
-			Blob blob11 = _blob.FetchBlob("dialogueOptionParams");
-			blob11.SetLong("count", _dialogueOptionArgs.Count);
+			_dialogueQuestionArgs.Store(_blob.FetchBlob("questionParams"));
+			Blob optionParams = _blob.FetchBlob("dialogueOptionParams");
+			optionParams.SetLong("count", _dialogueOptionArgs.Count);
 			if (_dialogueOptionArgs.Count > 0)
 			{
 				for (int n = 0; n < _dialogueOptionArgs.Count; n++)
 				{
-					Blob blob12 = blob11.FetchBlob(IntegerStrings.ToString(n));
-					_dialogueOptionArgs[n].Store(blob12);
+					_dialogueOptionArgs[n].Store(optionParams.FetchBlob(IntegerStrings.ToString(n)));
 				}
 			}
 			if (_blob.Contains("fishingCommands")) _blob.Delete("fishingCommands");
@@ -2157,10 +2155,10 @@ namespace Dornenor.Player
 			if (_blob.GetLong("mailRevision", -1L) != MailRevision)
 			{
 				_blob.SetLong("mailRevision", MailRevision);
-				for (int num = 0; num < Mail.Length; num++)
+				for (int mailIndex = 0; mailIndex < Mail.Length; mailIndex++)
 				{
-					MailItem mailItem = Mail[num];
-					mailItem.Store(_blob.FetchBlob("mailbox").FetchBlob(IntegerStrings.ToString(num)));
+					MailItem mailItem = Mail[mailIndex];
+					mailItem.Store(_blob.FetchBlob("mailbox").FetchBlob(IntegerStrings.ToString(mailIndex)));
 				}
 			}
 			_blob.SetLong("version", _version);
@@ -2169,76 +2167,76 @@ namespace Dornenor.Player
 			if (_blob.GetLong("totemReqsRevision", -1L) != TotemReqsRevision)
 			{
                 _blob.SetLong("totemReqsRevision", TotemReqsRevision);
-				Blob blob13 = _blob.FetchBlob("totemReqs");
-				Blob blob14 = blob13.FetchBlob("totemCatReqs");
+				Blob totemReqs = _blob.FetchBlob("totemReqs");
+				Blob catReqs = totemReqs.FetchBlob("totemCatReqs");
 				
-				for (int num2 = 0; num2 < TotemCatRequirements.Count; num2++)
+				for (int tier = 0; tier < TotemCatRequirements.Count; tier++)
 				{
-					int num3 = 0;
-					foreach (KeyValuePair<string, Pair<int, TotemConfiguration.Requirement>> keyValuePair in TotemCatRequirements[num2])
+					int entryIndex = 0;
+					foreach (KeyValuePair<string, Pair<int, TotemConfiguration.Requirement>> keyValuePair in TotemCatRequirements[tier])
 					{
-						Blob blob15 = blob14.FetchBlob(IntegerStrings.ToString(num2)).FetchBlob(IntegerStrings.ToString(num3++));
-						blob15.SetString("category", keyValuePair.Key);
+						Blob entry = catReqs.FetchBlob(IntegerStrings.ToString(tier)).FetchBlob(IntegerStrings.ToString(entryIndex++));
+						entry.SetString("category", keyValuePair.Key);
 						Pair<int, TotemConfiguration.Requirement> value = keyValuePair.Value;
-						blob15.SetLong("obtained", (long)value.A);
+						entry.SetLong("obtained", (long)value.A);
 						// The flag passed to Store is true when the requirement has a quest gate
 						// the player has not yet taken.
-						keyValuePair.Value.B.Store(blob15, !string.IsNullOrEmpty(keyValuePair.Value.B.QuestGate) && !this.Journal.HasQuest(keyValuePair.Value.B.QuestGate));
+						keyValuePair.Value.B.Store(entry, !string.IsNullOrEmpty(keyValuePair.Value.B.QuestGate) && !this.Journal.HasQuest(keyValuePair.Value.B.QuestGate));
 					}
-					blob14.FetchBlob(IntegerStrings.ToString(num2)).SetLong("count", TotemCatRequirements[num2].Count);
+					catReqs.FetchBlob(IntegerStrings.ToString(tier)).SetLong("count", TotemCatRequirements[tier].Count);
 				}
-				Blob blob16 = blob13.FetchBlob("totemTileReqs");
-				for (int num4 = 0; num4 < TotemTileRequirements.Count; num4++)
+				Blob tileReqs = totemReqs.FetchBlob("totemTileReqs");
+				for (int tier = 0; tier < TotemTileRequirements.Count; tier++)
 				{
-					int num5 = 0;
-					foreach (KeyValuePair<string, Pair<int, TotemConfiguration.Requirement>> keyValuePair2 in TotemTileRequirements[num4])
+					int entryIndex = 0;
+					foreach (KeyValuePair<string, Pair<int, TotemConfiguration.Requirement>> keyValuePair in TotemTileRequirements[tier])
 					{
-					    Blob blob17 = blob16.FetchBlob(IntegerStrings.ToString(num4)).FetchBlob(IntegerStrings.ToString(num5++));
-					    blob17.SetString("tile", keyValuePair2.Key);
-						Pair<int, TotemConfiguration.Requirement> value2 = keyValuePair2.Value;
-						blob17.SetLong("obtained", (long)value2.A);
-						keyValuePair2.Value.B.Store(blob17, !string.IsNullOrEmpty(keyValuePair2.Value.B.QuestGate) && !this.Journal.HasQuest(keyValuePair2.Value.B.QuestGate));
+					    Blob entry = tileReqs.FetchBlob(IntegerStrings.ToString(tier)).FetchBlob(IntegerStrings.ToString(entryIndex++));
+					    entry.SetString("tile", keyValuePair.Key);
+						Pair<int, TotemConfiguration.Requirement> value = keyValuePair.Value;
+						entry.SetLong("obtained", (long)value.A);
+						keyValuePair.Value.B.Store(entry, !string.IsNullOrEmpty(keyValuePair.Value.B.QuestGate) && !this.Journal.HasQuest(keyValuePair.Value.B.QuestGate));
 					}
-					blob16.FetchBlob(IntegerStrings.ToString(num4)).SetLong("count", TotemTileRequirements[num4].Count);
+					tileReqs.FetchBlob(IntegerStrings.ToString(tier)).SetLong("count", TotemTileRequirements[tier].Count);
 				}
-				Blob blob18 = blob13.FetchBlob("buildingReqs");
-				for (int num6 = 0; num6 < TotemBuildingRequirements.Count; num6++)
+				Blob buildingReqs = totemReqs.FetchBlob("buildingReqs");
+				for (int tier = 0; tier < TotemBuildingRequirements.Count; tier++)
 				{
-					int num7 = 0;
-					foreach (KeyValuePair<string, Pair<int, TotemConfiguration.Requirement>> keyValuePair3 in TotemBuildingRequirements[num6])
+					int entryIndex = 0;
+					foreach (KeyValuePair<string, Pair<int, TotemConfiguration.Requirement>> keyValuePair in TotemBuildingRequirements[tier])
 					{
-						Blob blob19 = blob18.FetchBlob(IntegerStrings.ToString(num6)).FetchBlob(IntegerStrings.ToString(num7++));
-						blob19.SetString("translation", keyValuePair3.Key);
-						Pair<int, TotemConfiguration.Requirement> value3 = keyValuePair3.Value;
-						blob19.SetLong("tier", (long)value3.A);
-						keyValuePair3.Value.B.Store(blob19, !string.IsNullOrEmpty(keyValuePair3.Value.B.QuestGate) && !this.Journal.HasQuest(keyValuePair3.Value.B.QuestGate));
+						Blob entry = buildingReqs.FetchBlob(IntegerStrings.ToString(tier)).FetchBlob(IntegerStrings.ToString(entryIndex++));
+						entry.SetString("translation", keyValuePair.Key);
+						Pair<int, TotemConfiguration.Requirement> value = keyValuePair.Value;
+						entry.SetLong("tier", (long)value.A);
+						keyValuePair.Value.B.Store(entry, !string.IsNullOrEmpty(keyValuePair.Value.B.QuestGate) && !this.Journal.HasQuest(keyValuePair.Value.B.QuestGate));
 					}
-					blob18.FetchBlob(IntegerStrings.ToString(num6)).SetLong("count", TotemBuildingRequirements[num6].Count);
+					buildingReqs.FetchBlob(IntegerStrings.ToString(tier)).SetLong("count", TotemBuildingRequirements[tier].Count);
 				}
                 // The tier count comes from the tile list. Restore reads category, tile and
                 // building entries for each of these tiers.
-                blob13.SetLong("tiers", TotemTileRequirements.Count);
-				blob13.SetLong("id", TotemId.Id);
-				blob13.SetString("type", TotemType);
+                totemReqs.SetLong("tiers", TotemTileRequirements.Count);
+				totemReqs.SetLong("id", TotemId.Id);
+				totemReqs.SetString("type", TotemType);
 				// Each optional totem check is stored as a "requires" flag plus its value, which
 				// stands for the nullable state.
-				blob13.SetBool("requiresRoof", TotemRoofRequirement != null);
+				totemReqs.SetBool("requiresRoof", TotemRoofRequirement != null);
 				if (TotemRoofRequirement != null)
 				{
-                    blob13.SetBool("totemRoofRequirement", TotemRoofRequirement.Value);
+                    totemReqs.SetBool("totemRoofRequirement", TotemRoofRequirement.Value);
 				}
-				blob13.SetBool("requiresNoOverlap", TotemNoOverlapRequirement != null);
+				totemReqs.SetBool("requiresNoOverlap", TotemNoOverlapRequirement != null);
 				if (TotemNoOverlapRequirement != null)
 				{
-                    blob13.SetBool("totemNoOverlapRequirement", TotemNoOverlapRequirement.Value);
+                    totemReqs.SetBool("totemNoOverlapRequirement", TotemNoOverlapRequirement.Value);
 				}
-				blob13.SetBool("requiresAwayFromTown", TotemAwayFromTown != null);
+				totemReqs.SetBool("requiresAwayFromTown", TotemAwayFromTown != null);
 				if (TotemAwayFromTown != null)
 				{
-                    blob13.SetBool("totemAwayFromTownRequirement", TotemAwayFromTown.Value);
+                    totemReqs.SetBool("totemAwayFromTownRequirement", TotemAwayFromTown.Value);
 				}
-				blob13.SetBool("totemPending", TotemPending);
-				blob13.SetBool("totemBreakable", TotemBreakable);
+				totemReqs.SetBool("totemPending", TotemPending);
+				totemReqs.SetBool("totemBreakable", TotemBreakable);
 			}
 			_blob.SetBool("tripodMode", _tripodMode);
             if (_tripodMode) _blob.FetchBlob("tripodPosition").SetVector3D(_tripodPosition);
@@ -2252,14 +2250,14 @@ namespace Dornenor.Player
 			_blob.SetBool("showWrongToolNotifs", ShowWrongToolNotifs);
 			_blob.SetBool("dontSaveClientCharacter", _dontSaveClientCharacter);
 			_blob.SetBool("teleportPlayerIfOutOfBounds", _teleportPlayerIfOutOfBounds);
-			Blob blob20 = _blob.FetchBlob("seenGuides");
-			int num8 = 0;
-			foreach (string value4 in SeenGuides)
+			Blob seenGuides = _blob.FetchBlob("seenGuides");
+			int guideCount = 0;
+			foreach (string guide in SeenGuides)
 			{
-                blob20.SetString(IntegerStrings.ToString(num8), value4);
-                num8++;
+                seenGuides.SetString(IntegerStrings.ToString(guideCount), guide);
+                guideCount++;
 			}
-			blob20.SetLong("count", num8);
+			seenGuides.SetLong("count", guideCount);
 		}
 
 		public override void Restore()
@@ -2295,8 +2293,8 @@ namespace Dornenor.Player
 			_tileCursorHitPoint = _blob.FetchBlob("tileCursorHitPoint").GetVector3D();
 			_actions.Clear();
 			Blob blob = _blob.FetchBlob("actions");
-			int num = (int)blob.GetLong("count", 0L);
-			for (int i = 0; i < num; i++) _actions.Add(blob.GetString(IntegerStrings.ToString(i)));
+			int actionCount = (int)blob.GetLong("count", 0L);
+			for (int i = 0; i < actionCount; i++) _actions.Add(blob.GetString(IntegerStrings.ToString(i)));
 			CameraParameters.Restore(_blob.FetchBlob("camera"));
 			StatusManager.Restore(_blob.FetchBlob("statusManager"));
 			ConversationLookTowards = Dornenor.Core.Heading.FromBlob(_blob.FetchBlob("conversationLookTowards"));
@@ -2312,8 +2310,8 @@ namespace Dornenor.Player
 			_supressHeadLooking = _blob.GetBool("supressHead");
 			_controlHints.Restore(_blob.FetchBlob("controlHints"));
 			_characterDesign.Restore(_blob.FetchBlob("characterDesign"));
-			string @string = _blob.GetString("selectedReaction");
-			SelectedReaction = @string.IsNullOrEmpty() ? null : GameContext.ReactionDatabase.GetReactionDefinition(@string);
+			string reactionCode = _blob.GetString("selectedReaction");
+			SelectedReaction = reactionCode.IsNullOrEmpty() ? null : GameContext.ReactionDatabase.GetReactionDefinition(reactionCode);
 			if (_blob.Contains("forcedBodyHeading")) _lockedHeading = new Heading?(Dornenor.Core.Heading.FromBlob(_blob.FetchBlob("forcedBodyHeading"))); else _lockedHeading = default(Heading?);
 			if (_blob.Contains("lockedPosition")) _lockedPosition = new Vector3D?(_blob.FetchBlob("lockedPosition").GetVector3D()); else _lockedPosition = default(Vector3D?);
 			_lockToAss = _blob.GetBool("lockToAss");
@@ -2324,28 +2322,28 @@ namespace Dornenor.Player
 			}
 			else _cinematicCamera = null;
 			_requestedItemPrices.Clear();
-			Blob blob2 = _blob.GetBlob("requestedItemPrices");
+			Blob prices = _blob.GetBlob("requestedItemPrices");
 			// Notifications and prices are rebuilt from their stored counts, replacing what was
 			// held before.
-			for (int j = 0; j < blob2.GetLong("count", 0L); j++)
+			for (int j = 0; j < prices.GetLong("count", 0L); j++)
 			{
-				Blob blob3 = blob2.GetBlob(IntegerStrings.ToString(j));
-				string text = blob3.GetString("code");
-				int sellPrice = (int)blob3.GetLong("sellPrice");
-				int buyPrice = (int)blob3.GetLong("buyPrice");
-				_requestedItemPrices.Add(new ItemPriceInfo(text, sellPrice, buyPrice));
+				Blob price = prices.GetBlob(IntegerStrings.ToString(j));
+				string itemCode = price.GetString("code");
+				int sellPrice = (int)price.GetLong("sellPrice");
+				int buyPrice = (int)price.GetLong("buyPrice");
+				_requestedItemPrices.Add(new ItemPriceInfo(itemCode, sellPrice, buyPrice));
 			}
 			_notifications.Clear();
-			Blob blob4 = _blob.GetBlob("notifications");
-			for (int k = 0; k < blob4.GetLong("count", 0L); k++)
+			Blob notifications = _blob.GetBlob("notifications");
+			for (int k = 0; k < notifications.GetLong("count", 0L); k++)
 			{
-				_notifications.Add(GameContext.NotificationDatabase.CreateNotification(blob4.GetBlob(IntegerStrings.ToString(k)), null, _entity.Step));
+				_notifications.Add(GameContext.NotificationDatabase.CreateNotification(notifications.GetBlob(IntegerStrings.ToString(k)), null, _entity.Step));
 			}
 			_stickyNotifications.Clear();
-			Blob blob5 = _blob.GetBlob("stickyNotifications");
-			for (int l = 0; l < blob5.GetLong("count", 0L); l++)
+			Blob stickyNotifications = _blob.GetBlob("stickyNotifications");
+			for (int l = 0; l < stickyNotifications.GetLong("count", 0L); l++)
 			{
-				_stickyNotifications.Add(GameContext.NotificationDatabase.CreateNotification(blob5.GetBlob(IntegerStrings.ToString(l)), null, _entity.Step));
+				_stickyNotifications.Add(GameContext.NotificationDatabase.CreateNotification(stickyNotifications.GetBlob(IntegerStrings.ToString(l)), null, _entity.Step));
 			}
 			_notificationsNeedStore = true;
 			DialogueRevision = _blob.GetLong("dialogueRevision");
@@ -2360,10 +2358,10 @@ namespace Dornenor.Player
 			IsFarmLicenseOwner = _blob.GetBool("isFarmLicenseOwner", false);
 			IsPostBoxOwner = _blob.GetBool("isPostBoxOwner", false);
 			_dialogueOptions.Clear();
-			Blob blob6 = _blob.FetchBlob("dialogueOptions");
-			for (int m = 0; m < blob6.GetLong("count", 0L); m++)
+			Blob options = _blob.FetchBlob("dialogueOptions");
+			for (int m = 0; m < options.GetLong("count", 0L); m++)
 			{
-				_dialogueOptions.Add(blob6.GetString(IntegerStrings.ToString(m)));
+				_dialogueOptions.Add(options.GetString(IntegerStrings.ToString(m)));
 			}
 
 			_dialogueCode = _blob.GetString("dialogueCode", "");
@@ -2379,26 +2377,26 @@ namespace Dornenor.Player
 			Blob argBlob = _blob.FetchBlob("questionParams");
 			_dialogueQuestionArgs.Restore(argBlob);
 			_dialogueOptionArgs.Clear();
-			Blob blob7 = _blob.FetchBlob("dialogueOptionParams");
-			for (int i2 = 0; i2 < blob7.GetLong("count", 0L); i2++)
+			Blob optionParams = _blob.FetchBlob("dialogueOptionParams");
+			for (int i = 0; i < optionParams.GetLong("count", 0L); i++)
 			{
-				Blob blob8 = blob7.GetBlob(IntegerStrings.ToString(i2));
+				Blob entry = optionParams.GetBlob(IntegerStrings.ToString(i));
 				NotificationParams value = new NotificationParams(0);
-				value.Restore(blob8);
+				value.Restore(entry);
 				_dialogueOptionArgs.Add(value);
 			}
 			_dialogueCancelPending = _blob.GetBool("dialogueCancel", false);
-			Blob blob9 = _blob.FetchBlob("pendingOrders");
+			Blob orders = _blob.FetchBlob("pendingOrders");
 			for (int k = 0; k < _orderedItems.Length; k++)
 			{
-				Blob blob10;
-				if (blob9.TryGetBlob(IntegerStrings.ToString(k), out blob10))
+				Blob order;
+				if (orders.TryGetBlob(IntegerStrings.ToString(k), out order))
 				{
-                    var quantity = (int)blob10.GetLong("quantity");
-                    Item item = GameContext.ItemDatabase.SpawnItem(blob10, _orderedItems[k].ItemStack.Item);
+                    var quantity = (int)order.GetLong("quantity");
+                    Item item = GameContext.ItemDatabase.SpawnItem(order, _orderedItems[k].ItemStack.Item);
 					ItemStack itemStack = new ItemStack(item, quantity);
-					var num9 = (int)blob10.GetLong("perItemValue");
-					_orderedItems[k] = new OrderEntry(itemStack, num9);
+					var perItemValue = (int)order.GetLong("perItemValue");
+					_orderedItems[k] = new OrderEntry(itemStack, perItemValue);
 				}
 				else _orderedItems[k] = new OrderEntry(default(ItemStack), 0);
 			}
@@ -2425,69 +2423,69 @@ namespace Dornenor.Player
 			if (_blob.GetLong("totemReqsRevision", -1L) != TotemReqsRevision && _blob.GetLong("version", 0L) >= _version)
 			{
 				TotemReqsRevision = (int)_blob.GetLong("totemReqsRevision");
-				Blob blob11 = _blob.FetchBlob("totemReqs");
-				Blob blob12 = blob11.FetchBlob("buildingReqs");
-				Blob blob13 = blob11.FetchBlob("totemCatReqs");
-				Blob blob14 = blob11.FetchBlob("totemTileReqs");
+				Blob totemReqs = _blob.FetchBlob("totemReqs");
+				Blob buildingReqs = totemReqs.FetchBlob("buildingReqs");
+				Blob catReqs = totemReqs.FetchBlob("totemCatReqs");
+				Blob tileReqs = totemReqs.FetchBlob("totemTileReqs");
 				TotemTileRequirements.Clear();
 				TotemCatRequirements.Clear();
 				TotemBuildingRequirements.Clear();
-				for (int num2 = 0; num2 < blob11.GetLong("tiers", 0L); num2++)
+				for (int tier = 0; tier < totemReqs.GetLong("tiers", 0L); tier++)
 				{
-					Dictionary<string, Pair<int, TotemConfiguration.Requirement>> dictionary = new Dictionary<string, Pair<int, TotemConfiguration.Requirement>>();
-					Blob blob15 = blob13.GetBlob(IntegerStrings.ToString(num2));
-					for (int num3 = 0; num3 < blob15.GetLong("count", 0L); num3++)
+					Dictionary<string, Pair<int, TotemConfiguration.Requirement>> categories = new Dictionary<string, Pair<int, TotemConfiguration.Requirement>>();
+					Blob catTier = catReqs.GetBlob(IntegerStrings.ToString(tier));
+					for (int entryIndex = 0; entryIndex < catTier.GetLong("count", 0L); entryIndex++)
 					{
-						Blob blob16 = blob15.GetBlob(IntegerStrings.ToString(num3));
-						dictionary.Add(blob16.GetString("category"), new Pair<int, TotemConfiguration.Requirement>((int)blob16.GetLong("obtained"), TotemConfiguration.Requirement.FromBlob(blob16)));
+						Blob entry = catTier.GetBlob(IntegerStrings.ToString(entryIndex));
+						categories.Add(entry.GetString("category"), new Pair<int, TotemConfiguration.Requirement>((int)entry.GetLong("obtained"), TotemConfiguration.Requirement.FromBlob(entry)));
 					}
-					TotemCatRequirements.Add(dictionary);
-					Dictionary<string, Pair<int, TotemConfiguration.Requirement>> dictionary2 = new Dictionary<string, Pair<int, TotemConfiguration.Requirement>>();
-					Blob blob17 = blob14.GetBlob(IntegerStrings.ToString(num2));
-					for (int num4 = 0; num4 < blob17.GetLong("count", 0L); num4++)
+					TotemCatRequirements.Add(categories);
+					Dictionary<string, Pair<int, TotemConfiguration.Requirement>> tiles = new Dictionary<string, Pair<int, TotemConfiguration.Requirement>>();
+					Blob tileTier = tileReqs.GetBlob(IntegerStrings.ToString(tier));
+					for (int entryIndex = 0; entryIndex < tileTier.GetLong("count", 0L); entryIndex++)
 					{
-						Blob blob18 = blob17.GetBlob(IntegerStrings.ToString(num4));
-						dictionary2.Add(blob18.GetString("tile"), new Pair<int, TotemConfiguration.Requirement>((int)blob18.GetLong("obtained"), TotemConfiguration.Requirement.FromBlob(blob18)));
+						Blob entry = tileTier.GetBlob(IntegerStrings.ToString(entryIndex));
+						tiles.Add(entry.GetString("tile"), new Pair<int, TotemConfiguration.Requirement>((int)entry.GetLong("obtained"), TotemConfiguration.Requirement.FromBlob(entry)));
 					}
-					TotemTileRequirements.Add(dictionary2);
-					Dictionary<string, Pair<int, TotemConfiguration.Requirement>> dictionary3 = new Dictionary<string, Pair<int, TotemConfiguration.Requirement>>();
-					Blob blob19 = blob12.FetchBlob(IntegerStrings.ToString(num2));
-					for (int num5 = 0; num5 < blob19.GetLong("count", 0L); num5++)
+					TotemTileRequirements.Add(tiles);
+					Dictionary<string, Pair<int, TotemConfiguration.Requirement>> buildings = new Dictionary<string, Pair<int, TotemConfiguration.Requirement>>();
+					Blob buildingTier = buildingReqs.FetchBlob(IntegerStrings.ToString(tier));
+					for (int entryIndex = 0; entryIndex < buildingTier.GetLong("count", 0L); entryIndex++)
 					{
-						Blob blob20 = blob19.GetBlob(IntegerStrings.ToString(num5));
-						dictionary3.Add(blob20.GetString("translation"), new Pair<int, TotemConfiguration.Requirement>((int)blob20.GetLong("tier"), TotemConfiguration.Requirement.FromBlob(blob20)));
+						Blob entry = buildingTier.GetBlob(IntegerStrings.ToString(entryIndex));
+						buildings.Add(entry.GetString("translation"), new Pair<int, TotemConfiguration.Requirement>((int)entry.GetLong("tier"), TotemConfiguration.Requirement.FromBlob(entry)));
 					}
-					TotemBuildingRequirements.Add(dictionary3);
+					TotemBuildingRequirements.Add(buildings);
 				}
-				TotemId = (long)blob11.GetLong("id", 0L);
-				TotemType = blob11.GetString("type");
-				if (blob11.Contains("totemRoofRequirement") && blob11.GetBool("requiresRoof"))
+				TotemId = (long)totemReqs.GetLong("id", 0L);
+				TotemType = totemReqs.GetString("type");
+				if (totemReqs.Contains("totemRoofRequirement") && totemReqs.GetBool("requiresRoof"))
 				{
-					TotemRoofRequirement = new bool?(blob11.GetBool("totemRoofRequirement"));
+					TotemRoofRequirement = new bool?(totemReqs.GetBool("totemRoofRequirement"));
 				}
 				else
 				{
                     TotemRoofRequirement = default(bool?);
 				}
-				if (blob11.Contains("totemNoOverlapRequirement") && blob11.GetBool("requiresNoOverlap"))
+				if (totemReqs.Contains("totemNoOverlapRequirement") && totemReqs.GetBool("requiresNoOverlap"))
 				{
-					TotemNoOverlapRequirement = new bool?(blob11.GetBool("totemNoOverlapRequirement"));
+					TotemNoOverlapRequirement = new bool?(totemReqs.GetBool("totemNoOverlapRequirement"));
 				}
 				else
 				{
 					TotemNoOverlapRequirement = default(bool?);
 				}
-				if (blob11.Contains("totemAwayFromTownRequirement") && blob11.GetBool("requiresAwayFromTown"))
+				if (totemReqs.Contains("totemAwayFromTownRequirement") && totemReqs.GetBool("requiresAwayFromTown"))
 				{
-					TotemAwayFromTown = new bool?(blob11.GetBool("totemAwayFromTownRequirement"));
+					TotemAwayFromTown = new bool?(totemReqs.GetBool("totemAwayFromTownRequirement"));
 				}
 				else
 				{
 					TotemAwayFromTown = default(bool?);
 				}
 
-				TotemPending = blob11.GetBool("totemPending");
-				TotemBreakable = blob11.GetBool("totemBreakable", false); 
+				TotemPending = totemReqs.GetBool("totemPending");
+				TotemBreakable = totemReqs.GetBool("totemBreakable", false); 
 			}
 			_tripodMode = _blob.GetBool("tripodMode", false);
 			if (_tripodMode) _tripodPosition = _blob.FetchBlob("tripodPosition").GetVector3D();
@@ -2504,12 +2502,12 @@ namespace Dornenor.Player
 			_teleportPlayerIfOutOfBounds = _blob.GetBool("teleportPlayerIfOutOfBounds", false);
 			if (_blob.Contains("seenGuides"))
 			{
-				Blob blob21 = _blob.GetBlob("seenGuides");
-				long num6 = blob21.GetLong("count", 0L);
+				Blob seenGuides = _blob.GetBlob("seenGuides");
+				long guideCount = seenGuides.GetLong("count", 0L);
 				SeenGuides.Clear();
-				for (int num9 = 0; num9 < num6; num9++)
+				for (int i = 0; i < guideCount; i++)
 				{
-					SeenGuides.Add(blob21.GetString(IntegerStrings.ToString(num9)));
+					SeenGuides.Add(seenGuides.GetString(IntegerStrings.ToString(i)));
 				}
 			}
 			// Restore must never run with an action start pending.
@@ -2550,23 +2548,23 @@ namespace Dornenor.Player
 		{
 			_entity.Inventory.EmptyInventory();
 			Blob blob = BlobResourceLoader.FetchBlob(GameContext.Resources, "player.config");
-			Blob blob2;
+			Blob playerClass;
 			if (ServerContext.RightsManager.HasRight(_username, _uid, "debug"))
-				blob2 = blob.FetchBlob("class").FetchBlob("debug");
+				playerClass = blob.FetchBlob("class").FetchBlob("debug");
 			else if (ServerContext.RightsManager.HasRight(_username, _uid, "admin"))
-				blob2 = blob.FetchBlob("class").FetchBlob("admin");
+				playerClass = blob.FetchBlob("class").FetchBlob("admin");
 			else if (_accountAttributes.GetBool("premium", false))
-				blob2 = blob.FetchBlob("class").FetchBlob("premium");
+				playerClass = blob.FetchBlob("class").FetchBlob("premium");
 			else
-				blob2 = blob.FetchBlob("class").FetchBlob("free");
-			foreach (BlobEntry blobEntry in blob2.FetchList("items"))
+				playerClass = blob.FetchBlob("class").FetchBlob("free");
+			foreach (BlobEntry blobEntry in playerClass.FetchList("items"))
 				_entity.Inventory.GiveItem(GameContext.ItemDatabase.SpawnItemStack(blobEntry.Blob(), null), false);
-			bool flag = blob2.GetBool("giveAllMaterials", false);
-			bool flag2 = blob2.Contains("startingMoney");
-			int num = 0;
-			if (flag2)
-				num = (int)blob2.GetLong("startingMoney");
-			if (flag)
+			bool giveAllMaterials = playerClass.GetBool("giveAllMaterials", false);
+			bool hasStartingMoney = playerClass.Contains("startingMoney");
+			int startingMoney = 0;
+			if (hasStartingMoney)
+				startingMoney = (int)playerClass.GetLong("startingMoney");
+			if (giveAllMaterials)
 			{
 				foreach (TileConfiguration tileConfiguration in GameContext.TileDatabase.AllMaterials())
 				{
@@ -2577,8 +2575,8 @@ namespace Dornenor.Player
 					_entity.Inventory.GiveItem(new ItemStack(TilePlacerItemBuilder.FromMaterial(tileConfiguration), 1), false);
 				}
 			}
-			if (flag2)
-				_entity.Inventory.ResetMoney(num);
+			if (hasStartingMoney)
+				_entity.Inventory.ResetMoney(startingMoney);
 			else
 				_entity.Inventory.ResetMoney();
 			_entity.Inventory.SetInitialOutfit(GameContext.CharacterDesignDatabase.RandomOutfit(true));
@@ -2679,8 +2677,8 @@ namespace Dornenor.Player
 				fieldOfView = Constants.FieldOfView;
 				return false;
 			}
-			float num;
-			if (_cinematicCamera.ReadCamera(step, out position, out heading, out fieldOfView, out num))
+			float shoulderFactor;
+			if (_cinematicCamera.ReadCamera(step, out position, out heading, out fieldOfView, out shoulderFactor))
 			{
 				return true;
 			}
@@ -2843,11 +2841,11 @@ namespace Dornenor.Player
 		{
 			if (stack.Count > 0)
 			{
-				ThrowableComponent orDefault = stack.Item.GetComponents().GetOrDefault<ThrowableComponent>();
-				double strength = (orDefault != null) ? orDefault.ThrowStrength() : Constants.DefaultThrowStrength;
+				ThrowableComponent throwable = stack.Item.GetComponents().GetOrDefault<ThrowableComponent>();
+				double strength = (throwable != null) ? throwable.ThrowStrength() : Constants.DefaultThrowStrength;
 				ItemEntityBuilder.SpawnDroppedItem(_entity, facade, stack, _entity.Physics.Position, _entity.Physics.Velocity, Heading().ToVector(), SpawnDroppedFlags.NoAutoPickup, -1, strength);
 				BaseEffects.DropItemEffect(_entity);
-				if (orDefault != null) this.Achievements().RegisterMiscAchievement("throw");
+				if (throwable != null) this.Achievements().RegisterMiscAchievement("throw");
 			}
 		}
 
@@ -2911,11 +2909,11 @@ namespace Dornenor.Player
 
 		public DockTileStateEntityLogic GetNearestDock(EntityUniverseFacade facade)
 		{
-			Vector3I vector3I;
-			Vector3I vector3I2;
-			if (ItemFacade.LookingAtTile(out vector3I, out vector3I2))
+			Vector3I target;
+			Vector3I adjacent;
+			if (ItemFacade.LookingAtTile(out target, out adjacent))
 			{
-				DockTileStateEntityLogic dockTileStateEntityLogic = facade.FetchTileStateEntityLogic(vector3I, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId) as DockTileStateEntityLogic;
+				DockTileStateEntityLogic dockTileStateEntityLogic = facade.FetchTileStateEntityLogic(target, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId) as DockTileStateEntityLogic;
 				return dockTileStateEntityLogic;
 			}
 			return null;
@@ -2923,11 +2921,11 @@ namespace Dornenor.Player
 
 		public bool TryGetNearestSite(EntityUniverseFacade facade, out DockSite site)
 		{
-			Vector3I vector3I;
-			Vector3I vector3I2;
-			if (ItemFacade.LookingAtTile(out vector3I, out vector3I2))
+			Vector3I target;
+			Vector3I adjacent;
+			if (ItemFacade.LookingAtTile(out target, out adjacent))
 			{
-				DockTileStateEntityLogic dockTileStateEntityLogic = facade.FetchTileStateEntityLogic(vector3I, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId) as DockTileStateEntityLogic;
+				DockTileStateEntityLogic dockTileStateEntityLogic = facade.FetchTileStateEntityLogic(target, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId) as DockTileStateEntityLogic;
 				if (dockTileStateEntityLogic != null)
 				{
 					return dockTileStateEntityLogic.TryGetSite(_nearestSite, out site);
@@ -2939,11 +2937,11 @@ namespace Dornenor.Player
 
 		public bool TryGetDockedItemSite(EntityUniverseFacade facade, out DockSite site)
 		{
-			Vector3I vector3I;
-			Vector3I vector3I2;
-			if (ItemFacade.LookingAtTile(out vector3I, out vector3I2))
+			Vector3I target;
+			Vector3I adjacent;
+			if (ItemFacade.LookingAtTile(out target, out adjacent))
 			{
-				DockTileStateEntityLogic dockTileStateEntityLogic = facade.FetchTileStateEntityLogic(vector3I, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId) as DockTileStateEntityLogic;
+				DockTileStateEntityLogic dockTileStateEntityLogic = facade.FetchTileStateEntityLogic(target, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId) as DockTileStateEntityLogic;
 				if (dockTileStateEntityLogic != null)
 				{
 					return dockTileStateEntityLogic.TryGetSite(_dockedItemDockSite, out site);
@@ -2955,11 +2953,11 @@ namespace Dornenor.Player
 
 		public bool TryGetNearestFreeSite(EntityUniverseFacade facade, out DockSite site)
 		{
-			Vector3I vector3I;
-			Vector3I vector3I2;
-			if (ItemFacade.LookingAtTile(out vector3I, out vector3I2))
+			Vector3I target;
+			Vector3I adjacent;
+			if (ItemFacade.LookingAtTile(out target, out adjacent))
 			{
-				DockTileStateEntityLogic dockTileStateEntityLogic = facade.FetchTileStateEntityLogic(vector3I, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId) as DockTileStateEntityLogic;
+				DockTileStateEntityLogic dockTileStateEntityLogic = facade.FetchTileStateEntityLogic(target, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId) as DockTileStateEntityLogic;
 				if (dockTileStateEntityLogic != null)
 				{
 					return dockTileStateEntityLogic.TryGetSite(_nearestFreeSite, out site);
@@ -2975,11 +2973,11 @@ namespace Dornenor.Player
 			nearestFreeSite = null;
 			nearestSitSite = null;
 			nearestSite = null;
-			Vector3I vector3I;
-			Vector3I vector3I2;
-			if (ItemFacade.LookingAtTile(out vector3I, out vector3I2))
+			Vector3I target;
+			Vector3I adjacent;
+			if (ItemFacade.LookingAtTile(out target, out adjacent))
 			{
-				DockTileStateEntityLogic dockTileStateEntityLogic = facade.FetchTileStateEntityLogic(vector3I, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId) as DockTileStateEntityLogic;
+				DockTileStateEntityLogic dockTileStateEntityLogic = facade.FetchTileStateEntityLogic(target, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId) as DockTileStateEntityLogic;
 				if (dockTileStateEntityLogic != null)
 				{
 					GetRelevantSites(dockTileStateEntityLogic, out dockedItemSite, out nearestFreeSite, out nearestSitSite, out nearestSite);
@@ -3131,21 +3129,21 @@ namespace Dornenor.Player
 			}
 			if (_teleportPlayerIfOutOfBounds)
 			{
-				Blob blob2 = blob.FetchBlob("teleportBounds");
-				blob2.FetchBlob("min").SetVector3I(_offmapTeleportBoundsMin);
-				blob2.FetchBlob("max").SetVector3I(_offmapTeleportBoundsMax);
-				blob2.SetString("offmapTemplateCode", _offmapTeleportCode);
+				Blob bounds = blob.FetchBlob("teleportBounds");
+				bounds.FetchBlob("min").SetVector3I(_offmapTeleportBoundsMin);
+				bounds.FetchBlob("max").SetVector3I(_offmapTeleportBoundsMax);
+				bounds.SetString("offmapTemplateCode", _offmapTeleportCode);
 			}
 			if (SeenGuides.Count > 0)
 			{
-				Blob blob3 = blob.FetchBlob("seenGuides");
-                var num = 0;
+				Blob seenGuides = blob.FetchBlob("seenGuides");
+                var guideCount = 0;
                 foreach (string value in SeenGuides)
                 {
-                    blob3.SetString(IntegerStrings.ToString(num), value);
-                    num++;
+                    seenGuides.SetString(IntegerStrings.ToString(guideCount), value);
+                    guideCount++;
                 }
-                blob3.SetLong("count", num);
+                seenGuides.SetLong("count", guideCount);
 			}
 			ServerContext.EntityBlobDatabase.Set(Uid(), DisplayName(), EntityStorageKey.OtherPlayerData, blob);
 			Blob.Deallocate(ref blob);
@@ -3246,9 +3244,9 @@ namespace Dornenor.Player
 		public long Emote(string emote)
 		{
 			EmoteConfiguration emoteConfiguration = GameContext.EmoteDatabase.Get(emote);
-			long num = AnimationFacade.BoneDefinition().AnimationDuration(emoteConfiguration.Animation);
+			long duration = AnimationFacade.BoneDefinition().AnimationDuration(emoteConfiguration.Animation);
 			_entity.Effects.Trigger(EmoteEffectBuilder.BuildTrigger(emoteConfiguration));
-			return num;
+			return duration;
 		}
 
 		public void SetPreventPersistence(bool prevent)
