@@ -171,16 +171,16 @@ namespace Dornenor.Achievements
 				_navigationGraph[i] = new SlotNavigationNode(i);
 				var config = _achievementConfigsBySlot[i];
 
-				List<KeyValuePair<int, int>> list;
-				if(!horizontalLists.TryGetValue(config.SlotPosition.X, out list))
-					horizontalLists.Add(config.SlotPosition.X, list = new List<KeyValuePair<int, int>>());
-				list.Add(new KeyValuePair<int, int>(config.SlotPosition.Y, config.AchievementSlot));
+				List<KeyValuePair<int, int>> horizontalList;
+				if(!horizontalLists.TryGetValue(config.SlotPosition.X, out horizontalList))
+					horizontalLists.Add(config.SlotPosition.X, horizontalList = new List<KeyValuePair<int, int>>());
+				horizontalList.Add(new KeyValuePair<int, int>(config.SlotPosition.Y, config.AchievementSlot));
 
-				List<KeyValuePair<int, int>> list2;
-				if (!verticalLists.TryGetValue(config.SlotPosition.Y, out list2))
-					verticalLists.Add(config.SlotPosition.Y, list2 = new List<KeyValuePair<int, int>>());
+				List<KeyValuePair<int, int>> verticalList;
+				if (!verticalLists.TryGetValue(config.SlotPosition.Y, out verticalList))
+					verticalLists.Add(config.SlotPosition.Y, verticalList = new List<KeyValuePair<int, int>>());
 
-				list2.Add(new KeyValuePair<int, int>(config.SlotPosition.X, config.AchievementSlot));
+				verticalList.Add(new KeyValuePair<int, int>(config.SlotPosition.X, config.AchievementSlot));
 			}
 
 			//Create navigation graph based on lines created in loop above

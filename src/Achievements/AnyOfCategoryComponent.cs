@@ -95,15 +95,15 @@ namespace Dornenor.Achievements
                 return false;
             }
 
-            bool flag = false;
+            bool counted = false;
             // A missing "quantity" in the event counts as one item.
-            int num = (int)progress.GetLong("quantity", 1L);
+            int quantity = (int)progress.GetLong("quantity", 1L);
             // The "any" category skips the item lookup entirely, so the event needs no "item"
             // blob.
             if (this._possibleCategories.Contains("any"))
             {
-                this._completedCount += num;
-                flag = true;
+                this._completedCount += quantity;
+                counted = true;
             }
             else
             {
@@ -112,8 +112,8 @@ namespace Dornenor.Achievements
                 // the allowed set, and carry every required category.
                 if (!itemStack.Item.GetCategories().HasIntersection(this._notCategories) && itemStack.Item.GetCategories().HasIntersection(this._possibleCategories) && this._requiredCategories.IsSubsetOf(itemStack.Item.GetCategories()))
                 {
-                    this._completedCount += num;
-                    flag = true;
+                    this._completedCount += quantity;
+                    counted = true;
                 }
             }
 
@@ -124,16 +124,16 @@ namespace Dornenor.Achievements
                 this._completed = true;
             }
 
-            return flag;
+            return counted;
         }
 
         public void Store(Blob blob)
         {
-            Blob blob2 = blob.FetchBlob(this.Kind());
-            blob2.SetBool("completed", this._completed);
+            Blob state = blob.FetchBlob(this.Kind());
+            state.SetBool("completed", this._completed);
             // The key "remainingCount" holds the count done so far, not what is left; Restore and
             // display read it under the same name.
-            blob2.SetLong("remainingCount", this._completedCount);
+            state.SetLong("remainingCount", this._completedCount);
         }
 
         public void Restore(Blob blob)
@@ -149,39 +149,39 @@ namespace Dornenor.Achievements
 
         public void StoreProgressForDisplay(Entity avatar, Blob blob)
         {
-            Blob blob2 = blob.FetchBlob(this.Kind());
+            Blob kindBlob = blob.FetchBlob(this.Kind());
             // Display data always goes under child "0", with categories numbered from "0" and
             // their total in "categoryCount".
-            Blob blob3 = blob2.FetchBlob(IntegerStrings.ToString(0));
-            int num = 0;
+            Blob display = kindBlob.FetchBlob(IntegerStrings.ToString(0));
+            int categoryIndex = 0;
             // A configured display category replaces the list of allowed categories shown to the
             // player.
             if (this._displayCategory.IsNullOrEmpty())
             {
                 if (this._possibleCategories.Contains("any"))
                 {
-                    blob3.FetchBlob(IntegerStrings.ToString(0)).SetString("category", "any");
-                    blob3.SetLong("categoryCount", 1L);
+                    display.FetchBlob(IntegerStrings.ToString(0)).SetString("category", "any");
+                    display.SetLong("categoryCount", 1L);
                 }
                 else
                 {
                     foreach (string value in this._possibleCategories)
                     {
-                        blob3.FetchBlob(IntegerStrings.ToString(num++)).SetString("category", value);
+                        display.FetchBlob(IntegerStrings.ToString(categoryIndex++)).SetString("category", value);
                     }
 
-                    blob3.SetLong("categoryCount", this._possibleCategories.Count);
+                    display.SetLong("categoryCount", this._possibleCategories.Count);
                 }
             }
             else
             {
-                blob3.FetchBlob(IntegerStrings.ToString(0)).SetString("category", this._displayCategory);
-                blob3.SetLong("categoryCount", 1L);
+                display.FetchBlob(IntegerStrings.ToString(0)).SetString("category", this._displayCategory);
+                display.SetLong("categoryCount", 1L);
             }
 
-            blob3.SetString("type", this._type.ToString());
-            blob3.SetLong("remainingCount", (long)this._completedCount);
-            blob3.SetLong("totalCount", (long)this._totalReqCount);
+            display.SetString("type", this._type.ToString());
+            display.SetLong("remainingCount", (long)this._completedCount);
+            display.SetLong("totalCount", (long)this._totalReqCount);
         }
 
         /// <summary>

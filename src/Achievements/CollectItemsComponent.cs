@@ -100,86 +100,86 @@ namespace Dornenor.Achievements
 
         public void Store(Blob blob)
         {
-            Blob blob2 = blob.FetchBlob("collectItems");
-            blob2.SetBool("completed", this._completed);
-            Blob blob3 = blob2.FetchBlob("items");
+            Blob state = blob.FetchBlob("collectItems");
+            state.SetBool("completed", this._completed);
+            Blob items = state.FetchBlob("items");
             // Entries past the new count are deleted first, so a shrunken list leaves no stale
             // keys from an earlier save. A missing count skips this step.
-            int num = (int)blob3.GetLong("count", -1L);
-            while (num > this._items.Count)
+            int storedCount = (int)items.GetLong("count", -1L);
+            while (storedCount > this._items.Count)
             {
-                num--;
-                blob3.Delete(IntegerStrings.ToString(num));
+                storedCount--;
+                items.Delete(IntegerStrings.ToString(storedCount));
             }
 
             for (int i = 0; i < this._items.Count; i++)
             {
-                this._items[i].Store(blob3.FetchBlob(IntegerStrings.ToString(i)));
+                this._items[i].Store(items.FetchBlob(IntegerStrings.ToString(i)));
             }
 
-            blob3.SetLong("count", this._items.Count);
-            blob2.SetBool("forceProgress", this._forceProgress);
+            items.SetLong("count", this._items.Count);
+            state.SetBool("forceProgress", this._forceProgress);
         }
 
         public void Restore(Blob blob)
         {
             this._completed = blob.GetBool("completed");
             this._forceProgress = blob.GetBool("forceProgress", false);
-            Blob blob2 = blob.GetBlob("items");
+            Blob items = blob.GetBlob("items");
             // The live list is resized to the saved count, and new slots start as null.
-            int num = (int)blob2.GetLong("count", 0L);
-            while (num < this._items.Count)
+            int count = (int)items.GetLong("count", 0L);
+            while (count < this._items.Count)
             {
                 this._items.RemoveAt(this._items.Count - 1);
             }
 
-            while (num > this._items.Count)
+            while (count > this._items.Count)
             {
                 this._items.Add(null);
             }
 
-            for (int i = 0; i < num; i++)
+            for (int i = 0; i < count; i++)
             {
-                Item item = GameContext.ItemDatabase.SpawnItem(blob2.GetBlob(IntegerStrings.ToString(i)), this._items[i]);
-                bool flag = false;
+                Item item = GameContext.ItemDatabase.SpawnItem(items.GetBlob(IntegerStrings.ToString(i)), this._items[i]);
+                bool removed = false;
                 // Only the server drops saved entries that no longer appear in the configured
                 // requirements, and then flags progress so the change is reported.
                 if (this._server)
                 {
-                    bool flag2 = true;
-                    foreach (Item item2 in this._originalReqs)
+                    bool noLongerRequired = true;
+                    foreach (Item required in this._originalReqs)
                     {
-                        if (item.Same(item2))
+                        if (item.Same(required))
                         {
-                            flag2 = false;
+                            noLongerRequired = false;
                             break;
                         }
                     }
 
-                    if (flag2)
+                    if (noLongerRequired)
                     {
                         this._forceProgress = true;
                         this._items.RemoveAt(i);
                         // The removed entry is replaced by the last saved entry, keeping the keys
                         // contiguous; "i" is stepped back so the moved entry is checked next.
-                        if ((i == 0 && num == 1) || i == num - 1)
+                        if ((i == 0 && count == 1) || i == count - 1)
                         {
-                            blob2.Delete(IntegerStrings.ToString(i));
+                            items.Delete(IntegerStrings.ToString(i));
                         }
                         else
                         {
-                            blob2.GetBlob(IntegerStrings.ToString(i)).AssignFrom(blob2.GetBlob(IntegerStrings.ToString(num - 1)));
-                            blob2.Delete(IntegerStrings.ToString(num - 1));
+                            items.GetBlob(IntegerStrings.ToString(i)).AssignFrom(items.GetBlob(IntegerStrings.ToString(count - 1)));
+                            items.Delete(IntegerStrings.ToString(count - 1));
                         }
 
-                        num--;
-                        blob2.SetLong("count", num);
+                        count--;
+                        items.SetLong("count", count);
                         i--;
-                        flag = true;
+                        removed = true;
                     }
                 }
 
-                if (!flag)
+                if (!removed)
                 {
                     this._items[i] = item;
                 }
@@ -193,23 +193,23 @@ namespace Dornenor.Achievements
 
         public void StoreProgressForDisplay(Entity avatar, Blob blob)
         {
-            Blob blob2 = blob.FetchBlob("collectItems");
+            Blob display = blob.FetchBlob("collectItems");
             // An item counts as obtained when no outstanding entry equals it.
             for (int i = 0; i < this._originalReqs.Length; i++)
             {
-                Blob blob3 = blob2.FetchBlob(IntegerStrings.ToString(i));
-                Blob blob4 = blob3.FetchBlob("item");
-                blob4.SetString("code", this._originalReqs[i].GetItemCode());
-                bool flag = false;
+                Blob entry = display.FetchBlob(IntegerStrings.ToString(i));
+                Blob itemBlob = entry.FetchBlob("item");
+                itemBlob.SetString("code", this._originalReqs[i].GetItemCode());
+                bool outstanding = false;
                 foreach (Item item in this._items)
                 {
                     if (item.Same(this._originalReqs[i]))
                     {
-                        flag = true;
+                        outstanding = true;
                     }
                 }
 
-                blob3.SetBool("obtained", !flag);
+                entry.SetBool("obtained", !outstanding);
             }
         }
 

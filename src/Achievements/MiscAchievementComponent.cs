@@ -52,11 +52,11 @@ namespace Dornenor.Achievements
 
         public void Store(Blob blob)
         {
-            Blob blob2 = blob.FetchBlob(this.Kind());
-            blob2.SetBool("completed", this._completed);
+            Blob state = blob.FetchBlob(this.Kind());
+            state.SetBool("completed", this._completed);
             // The key is saved with the state and restored from it, so saved data overrides the
             // config key.
-            blob2.SetString("key", this._key);
+            state.SetString("key", this._key);
         }
 
         public void Restore(Blob blob)
@@ -72,9 +72,9 @@ namespace Dornenor.Achievements
 
         public void StoreProgressForDisplay(Entity avatar, Blob blob)
         {
-            Blob blob2 = blob.FetchBlob(this.Kind());
-            Blob blob3 = blob2.FetchBlob(IntegerStrings.ToString(0));
-            blob3.SetString("translationString", this._translationString);
+            Blob kindBlob = blob.FetchBlob(this.Kind());
+            Blob display = kindBlob.FetchBlob(IntegerStrings.ToString(0));
+            display.SetString("translationString", this._translationString);
         }
 
         public int GetProgress()

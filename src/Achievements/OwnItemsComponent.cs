@@ -22,13 +22,13 @@ namespace Dornenor.Achievements
                 // Only the code is copied into a temporary blob, so the item is spawned from its
                 // code alone. A missing count means zero is required.
                 Blob blob = BlobAllocator.Blob(true);
-                Blob blob2 = list[i].Blob();
-                blob.SetString("code", blob2.GetString("code"));
-                this._items[i] = new ItemEntry(GameContext.ItemDatabase.SpawnItem(blob, null), (int)blob2.GetLong("count", 0L));
+                Blob entry = list[i].Blob();
+                blob.SetString("code", entry.GetString("code"));
+                this._items[i] = new ItemEntry(GameContext.ItemDatabase.SpawnItem(blob, null), (int)entry.GetLong("count", 0L));
                 Blob.Deallocate(ref blob);
                 if (validate && this._items[i].Item == Item.NullItem)
                 {
-                    throw new Exception("Failed to parse OwnsItemsComponent item:" + blob2.GetString("code"));
+                    throw new Exception("Failed to parse OwnsItemsComponent item:" + entry.GetString("code"));
                 }
             }
         }
@@ -57,44 +57,44 @@ namespace Dornenor.Achievements
                 return false;
             }
 
-            bool flag = false;
+            bool anyPresent = false;
             // A full check runs only when at least one listed item is present, and the return
             // value reports that presence.
             for (int i = 0; i < this._items.Length; i++)
             {
                 if (avatar.Inventory.CountNumberOf(this._items[i].Item) > 0)
                 {
-                    flag = true;
+                    anyPresent = true;
                     break;
                 }
             }
 
-            if (flag)
+            if (anyPresent)
             {
-                bool flag2 = true;
+                bool allOwned = true;
                 ItemEntry[] items = this._items;
                 for (int j = 0; j < items.Length; j++)
                 {
                     ItemEntry itemEntry = items[j];
                     if (avatar.Inventory.CountNumberOf(itemEntry.Item) < itemEntry.RequiredCount)
                     {
-                        flag2 = false;
+                        allOwned = false;
                         break;
                     }
                 }
 
                 // Can reset to false, but the early return above means a completed state is never
                 // rechecked here.
-                this._completed = flag2;
+                this._completed = allOwned;
             }
 
-            return flag;
+            return anyPresent;
         }
 
         public void Store(Blob blob)
         {
-            Blob blob2 = blob.FetchBlob("ownItems");
-            blob2.SetBool("completed", this._completed);
+            Blob state = blob.FetchBlob("ownItems");
+            state.SetBool("completed", this._completed);
         }
 
         public void Restore(Blob blob)
@@ -107,31 +107,31 @@ namespace Dornenor.Achievements
         /// </summary>
         public bool RevalidateCurrentProgress(Entity avatar)
         {
-            bool flag = true;
+            bool allOwned = true;
             ItemEntry[] items = this._items;
             for (int i = 0; i < items.Length; i++)
             {
                 ItemEntry itemEntry = items[i];
                 if (avatar.Inventory.CountNumberOf(itemEntry.Item) < itemEntry.RequiredCount)
                 {
-                    flag = false;
+                    allOwned = false;
                     break;
                 }
             }
 
-            this._completed = flag;
+            this._completed = allOwned;
             return this._completed;
         }
 
         public void StoreProgressForDisplay(Entity avatar, Blob blob)
         {
-            Blob blob2 = blob.FetchBlob("ownItems");
+            Blob display = blob.FetchBlob("ownItems");
             for (int i = 0; i < this._items.Length; i++)
             {
-                Blob blob3 = blob2.FetchBlob(IntegerStrings.ToString(i));
-                this._items[i].Item.Store(blob3.FetchBlob("item"));
-                blob3.SetLong("required", (long)this._items[i].RequiredCount);
-                blob3.SetLong("owned", (long)avatar.Inventory.CountNumberOf(this._items[i].Item));
+                Blob entry = display.FetchBlob(IntegerStrings.ToString(i));
+                this._items[i].Item.Store(entry.FetchBlob("item"));
+                entry.SetLong("required", (long)this._items[i].RequiredCount);
+                entry.SetLong("owned", (long)avatar.Inventory.CountNumberOf(this._items[i].Item));
             }
         }
 

@@ -51,11 +51,11 @@ namespace Dornenor.Achievements
 
         public void Store(Blob blob)
         {
-            Blob blob2 = blob.FetchBlob(this.Kind());
-            blob2.SetBool("completed", this._completed);
+            Blob state = blob.FetchBlob(this.Kind());
+            state.SetBool("completed", this._completed);
             // The villager id is saved with the state and restored from it, so saved data
             // overrides the config.
-            blob2.SetString("npc", this._npc);
+            state.SetString("npc", this._npc);
         }
 
         public void Restore(Blob blob)
@@ -71,9 +71,9 @@ namespace Dornenor.Achievements
 
         public void StoreProgressForDisplay(Entity avatar, Blob blob)
         {
-            Blob blob2 = blob.FetchBlob(this.Kind());
-            Blob blob3 = blob2.FetchBlob(IntegerStrings.ToString(0));
-            blob3.SetString("translationString", this._translationString);
+            Blob kindBlob = blob.FetchBlob(this.Kind());
+            Blob display = kindBlob.FetchBlob(IntegerStrings.ToString(0));
+            display.SetString("translationString", this._translationString);
         }
 
         public int GetProgress()

@@ -61,11 +61,11 @@ namespace Dornenor.Achievements
 
         public void Store(Blob blob)
         {
-            Blob blob2 = blob.FetchBlob(this.Kind());
-            blob2.SetBool("completed", this._completed);
+            Blob state = blob.FetchBlob(this.Kind());
+            state.SetBool("completed", this._completed);
             // "remainingCount" holds the number watered so far, using the same key that Restore
             // reads.
-            blob2.SetLong("remainingCount", this._wateredCount);
+            state.SetLong("remainingCount", this._wateredCount);
         }
 
         public void Restore(Blob blob)
@@ -81,10 +81,10 @@ namespace Dornenor.Achievements
 
         public void StoreProgressForDisplay(Entity avatar, Blob blob)
         {
-            Blob blob2 = blob.FetchBlob(this.Kind());
-            Blob blob3 = blob2.FetchBlob(IntegerStrings.ToString(0));
-            blob3.SetLong("remainingCount", this._wateredCount);
-            blob3.SetLong("totalCount", this._totalReqCount);
+            Blob kindBlob = blob.FetchBlob(this.Kind());
+            Blob display = kindBlob.FetchBlob(IntegerStrings.ToString(0));
+            display.SetLong("remainingCount", this._wateredCount);
+            display.SetLong("totalCount", this._totalReqCount);
         }
 
         public int GetProgress()
