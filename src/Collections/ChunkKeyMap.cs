@@ -520,15 +520,15 @@ namespace Dornenor.Collections
             if (_buckets != null) {
                 var hashCode = (int)((value.UniqueHash ^ value.UniqueHash >> 32) & 0x7FFFFFFL);
                 var bucketIndex = hashCode % _buckets.Length;
-                var num = -1;
+                var previous = -1;
                 for (var i = _buckets[bucketIndex] - 1; i >= 0; i = _nexts[i]) {
                     if (_values[i].UniqueHash == value.UniqueHash) {
-                        if (num < 0) {
+                        if (previous < 0) {
                             // The next slot is stored back as index + 1; an end of chain of -1
                             // becomes 0, the empty bucket.
                             _buckets[bucketIndex] = _nexts[i] + 1;
                         } else {
-                            _nexts[num] = _nexts[i];
+                            _nexts[previous] = _nexts[i];
                         }
                         _values[i] = ChunkKey.Invalid;
                         _nexts[i] = _freeList;
@@ -544,7 +544,7 @@ namespace Dornenor.Collections
                         }
                         return true;
                     }
-                    num = i;
+                    previous = i;
                 }
             }
             return false;
@@ -849,13 +849,13 @@ namespace Dornenor.Collections
             if (_buckets != null) {
                 var hashCode = (int)((value ^ value >> 32) & 0x7FFFFFFL);
                 var bucketIndex = hashCode % _buckets.Length;
-                var num = -1;
+                var previous = -1;
                 for (var i = _buckets[bucketIndex] - 1; i >= 0; i = _nexts[i]) {
                     if (_values[i] == value) {
-                        if (num < 0) {
+                        if (previous < 0) {
                             _buckets[bucketIndex] = _nexts[i] + 1;
                         } else {
-                            _nexts[num] = _nexts[i];
+                            _nexts[previous] = _nexts[i];
                         }
                         // long.MaxValue marks a removed slot for the enumerator, so that hash
                         // value itself cannot be kept as a live member.
@@ -872,7 +872,7 @@ namespace Dornenor.Collections
                         }
                         return true;
                     }
-                    num = i;
+                    previous = i;
                 }
             }
             return false;

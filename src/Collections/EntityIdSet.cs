@@ -80,20 +80,20 @@ namespace Dornenor.Collections {
         public bool Remove(EntityId value) {
             if (_buckets != null) {
                 var hashCode = value.Id.GetHashCode() & int.MaxValue;
-                var index1 = hashCode % _buckets.Length;
-                var index2 = -1;
-                for (var index3 = _buckets[index1] - 1; index3 >= 0; index3 = _slots[index3].Next) {
-                    if (_slots[index3].HashCode == hashCode && _slots[index3].Value == value) {
+                var bucket = hashCode % _buckets.Length;
+                var previous = -1;
+                for (var i = _buckets[bucket] - 1; i >= 0; i = _slots[i].Next) {
+                    if (_slots[i].HashCode == hashCode && _slots[i].Value == value) {
                         // A match at the head of the chain relinks the bucket itself, again stored
                         // as index plus one.
-                        if (index2 < 0)
-                            _buckets[index1] = _slots[index3].Next + 1;
+                        if (previous < 0)
+                            _buckets[bucket] = _slots[i].Next + 1;
                         else
-                            _slots[index2].Next = _slots[index3].Next;
+                            _slots[previous].Next = _slots[i].Next;
                         // A HashCode of -1 marks the slot free, and the enumerator skips it.
-                        _slots[index3].HashCode = -1;
-                        _slots[index3].Value = default(EntityId);
-                        _slots[index3].Next = _freeList;
+                        _slots[i].HashCode = -1;
+                        _slots[i].Value = default(EntityId);
+                        _slots[i].Next = _freeList;
                         --_count;
                         ++_version;
                         // When the last item goes, the arrays are treated as unused from the
@@ -102,10 +102,10 @@ namespace Dornenor.Collections {
                             _lastIndex = 0;
                             _freeList = -1;
                         } else
-                            _freeList = index3;
+                            _freeList = i;
                         return true;
                     }
-                    index2 = index3;
+                    previous = i;
                 }
             }
             return false;
@@ -140,14 +140,14 @@ namespace Dornenor.Collections {
             if (_slots != null)
                 Array.Copy(_slots, 0, destinationArray, 0, _lastIndex);
             var buckets = new int[newSize];
-            for (var index1 = 0; index1 < _lastIndex; ++index1) {
+            for (var i = 0; i < _lastIndex; ++i) {
                 // A removed slot has a -1 hash, which would give a negative bucket index, and its
                 // Next belongs to the free list, so it is skipped.
-                if (destinationArray[index1].HashCode < 0)
+                if (destinationArray[i].HashCode < 0)
                     continue;
-                var index2 = destinationArray[index1].HashCode % newSize;
-                destinationArray[index1].Next = buckets[index2] - 1;
-                buckets[index2] = index1 + 1;
+                var bucket = destinationArray[i].HashCode % newSize;
+                destinationArray[i].Next = buckets[bucket] - 1;
+                buckets[bucket] = i + 1;
             }
             _slots = destinationArray;
             _buckets = buckets;
@@ -156,39 +156,39 @@ namespace Dornenor.Collections {
         public bool Add(EntityId value) {
             if (_buckets == null) Initialize(0);
             var hashCode = value.Id.GetHashCode() & int.MaxValue;
-            var index1 = hashCode % _buckets.Length;
+            var bucket = hashCode % _buckets.Length;
 
             // Counts the chain entries passed over. A chain longer than 100 triggers a rehash at
             // about 1.25 times the bucket count, for example 101 becomes 127.
-            var num1 = 0;
-            for (var index2 = _buckets[hashCode % _buckets.Length] - 1; index2 >= 0; index2 = _slots[index2].Next) {
-                if (_slots[index2].HashCode == hashCode && _slots[index2].Value == value)
+            var chainLength = 0;
+            for (var i = _buckets[hashCode % _buckets.Length] - 1; i >= 0; i = _slots[i].Next) {
+                if (_slots[i].HashCode == hashCode && _slots[i].Value == value)
                     return false;
-                ++num1;
+                ++chainLength;
             }
-            int index3;
+            int slot;
             if (_freeList >= 0) {
-                index3 = _freeList;
-                _freeList = _slots[index3].Next;
+                slot = _freeList;
+                _freeList = _slots[slot].Next;
             } else {
                 if (_lastIndex == _slots.Length) {
                     IncreaseCapacity();
                     // The bucket count has changed, so the target bucket must be recomputed before
                     // linking.
-                    index1 = hashCode % _buckets.Length;
+                    bucket = hashCode % _buckets.Length;
                 }
-                index3 = _lastIndex;
+                slot = _lastIndex;
                 ++_lastIndex;
             }
-            _slots[index3].HashCode = hashCode;
-            _slots[index3].Value = value;
+            _slots[slot].HashCode = hashCode;
+            _slots[slot].Value = value;
             // Pushes the new slot onto the front of its chain. Next is stored as a plain index, -1
             // meaning end.
-            _slots[index3].Next = _buckets[index1] - 1;
-            _buckets[index1] = index3 + 1;
+            _slots[slot].Next = _buckets[bucket] - 1;
+            _buckets[bucket] = slot + 1;
             ++_count;
             ++_version;
-            if (num1 > 100) {
+            if (chainLength > 100) {
                 SetCapacity(_buckets.Length + _buckets.Length / 4 + 1);
             }
             return true;

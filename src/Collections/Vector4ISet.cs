@@ -45,11 +45,11 @@ namespace Dornenor.Collections {
 			if (_buckets != null) {
 				// Masking off the sign bit keeps the hash non-negative, so the modulo gives a
 				// valid bucket and -1 can mark a free slot.
-				var num = (value.GetHashCode() & 2147483647);
+				var hashCode = (value.GetHashCode() & 2147483647);
 				// Buckets store slot index plus one, so zero means an empty bucket and the walk
 				// starts at -1.
-				for (var i = _buckets[num % _buckets.Length] - 1; i >= 0; i = _slots[i].Next) {
-					if (_slots[i].HashCode == num && _slots[i].Value.Equals(value)) {
+				for (var i = _buckets[hashCode % _buckets.Length] - 1; i >= 0; i = _slots[i].Next) {
+					if (_slots[i].HashCode == hashCode && _slots[i].Value.Equals(value)) {
 						return true;
 					}
 				}
@@ -61,25 +61,25 @@ namespace Dornenor.Collections {
 			if (_buckets == null)
 				return false;
 
-			var num = value.GetHashCode() & 2147483647;
+			var hashCode = value.GetHashCode() & 2147483647;
 
-			var num2 = num % _buckets.Length;
+			var bucket = hashCode % _buckets.Length;
 
-			var num3 = -1;
+			var previous = -1;
 
-			// num3 tracks the previous slot in the chain so the match can be unlinked from its
+			// previous is the prior slot in the chain so the match can be unlinked from its
 			// predecessor or from the bucket head.
-			for (var i = _buckets[num2] - 1; i >= 0; i = _slots[i].Next) {
-				if (_slots[i].HashCode != num || !_slots[i].Value.Equals(value)) {
-					num3 = i;
+			for (var i = _buckets[bucket] - 1; i >= 0; i = _slots[i].Next) {
+				if (_slots[i].HashCode != hashCode || !_slots[i].Value.Equals(value)) {
+					previous = i;
 					continue;
 				}
 
-				if (num3 < 0) {
-					_buckets[num2] = _slots[i].Next + 1;
+				if (previous < 0) {
+					_buckets[bucket] = _slots[i].Next + 1;
 				}
 				else {
-					_slots[num3].Next = _slots[i].Next;
+					_slots[previous].Next = _slots[i].Next;
 				}
 
 				// A HashCode of -1 marks the slot free; enumeration and rehashing skip such slots.
@@ -125,26 +125,26 @@ namespace Dornenor.Collections {
 		}
 
 		private void SetCapacity(int newSize) {
-			var array = new Slot[newSize];
+			var newSlots = new Slot[newSize];
 
 			if (_slots != null) {
-				Array.Copy(_slots, 0, array, 0, _lastIndex);
+				Array.Copy(_slots, 0, newSlots, 0, _lastIndex);
 			}
 
-			var array2 = new int[newSize];
+			var newBuckets = new int[newSize];
 
 			// Chains are rebuilt for the new bucket count; free slots are skipped, so the free
 			// list is not relinked into the new buckets.
 			for (var i = 0; i < _lastIndex; i++) {
-				if (array[i].HashCode < 0)
+				if (newSlots[i].HashCode < 0)
 					continue;
-				var num = array[i].HashCode % newSize;
-				array[i].Next = array2[num] - 1;
-				array2[num] = i + 1;
+				var bucket = newSlots[i].HashCode % newSize;
+				newSlots[i].Next = newBuckets[bucket] - 1;
+				newBuckets[bucket] = i + 1;
 			}
 
-			_slots = array;
-			_buckets = array2;
+			_slots = newSlots;
+			_buckets = newBuckets;
 		}
 
 		public bool Add(Vector4I value) {
@@ -152,25 +152,25 @@ namespace Dornenor.Collections {
 				Initialize(0);
 			}
 
-			var num = value.GetHashCode() & 2147483647;
+			var hashCode = value.GetHashCode() & 2147483647;
 
-			var num2 = num % _buckets.Length;
+			var bucket = hashCode % _buckets.Length;
 
-			var num3 = 0;
+			var chainLength = 0;
 
-			// num3 counts chain length, used below to detect a bucket that has grown too long.
-			for (var i = _buckets[num % _buckets.Length] - 1; i >= 0; i = _slots[i].Next) {
-				if (_slots[i].HashCode == num && _slots[i].Value.Equals(value)) {
+			// chainLength is used below to detect a bucket that has grown too long.
+			for (var i = _buckets[hashCode % _buckets.Length] - 1; i >= 0; i = _slots[i].Next) {
+				if (_slots[i].HashCode == hashCode && _slots[i].Value.Equals(value)) {
 					return false;
 				}
-				num3++;
+				chainLength++;
 			}
 
-			int num4;
+			int slot;
 
 			if (_freeList >= 0) {
-				num4 = _freeList;
-				_freeList = _slots[num4].Next;
+				slot = _freeList;
+				_freeList = _slots[slot].Next;
 			}
 			else {
 				if (_lastIndex == _slots.Length) {
@@ -178,27 +178,27 @@ namespace Dornenor.Collections {
 
 					// Growing replaces the bucket array, so the bucket index must be recomputed
 					// against the new length.
-					num2 = num % _buckets.Length;
+					bucket = hashCode % _buckets.Length;
 				}
 
-				num4 = _lastIndex;
+				slot = _lastIndex;
 				_lastIndex++;
 			}
 
-			_slots[num4].HashCode = num;
+			_slots[slot].HashCode = hashCode;
 
-			_slots[num4].Value = value;
+			_slots[slot].Value = value;
 
-			_slots[num4].Next = _buckets[num2] - 1;
+			_slots[slot].Next = _buckets[bucket] - 1;
 
-			_buckets[num2] = (num4 + 1);
+			_buckets[bucket] = (slot + 1);
 
 			_count++;
 			_version++;
 
 			// A chain longer than 100 entries triggers a rehash at about 1.25 times the size, e.g.
 			// 101 buckets become 127.
-			if (num3 <= 100) return true;
+			if (chainLength <= 100) return true;
 
 			SetCapacity(_buckets.Length + _buckets.Length / 4 + 1);
 			return true;
