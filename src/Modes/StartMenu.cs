@@ -251,17 +251,17 @@ namespace Dornenor.Modes {
         private void OnShowSinglePlayerMenu(string obj) {
             ClientContext.WorldDatabase.Initialize();
 
-            var obj2 = BlobAllocator.Blob(true);
+            var listing = BlobAllocator.Blob(true);
             List<WorldDefinition> singleplayerWorlds = ClientContext.WorldDatabase.GetSingleplayerWorlds();
-            obj2.SetBool("fullClaimStandalone", IsStandalone());
+            listing.SetBool("fullClaimStandalone", IsStandalone());
 
-            obj2.SetBool("usedPlayWithFriends", UsedPlayWithFriends());
-            obj2.SetBool("playWithFriends", _playWithFriends);
+            listing.SetBool("usedPlayWithFriends", UsedPlayWithFriends());
+            listing.SetBool("playWithFriends", _playWithFriends);
 
-            obj2.FetchBlob("newWorld").SetString("name", ClientContext.LanguageDatabase.GetTranslationString("singleplayer.newWorld"));
+            listing.FetchBlob("newWorld").SetString("name", ClientContext.LanguageDatabase.GetTranslationString("singleplayer.newWorld"));
             for (int i = 0; i < singleplayerWorlds.Count; i++) {
                 WorldDefinition worldDefinition = singleplayerWorlds[i];
-                Blob blob = obj2.FetchBlob("worlds").FetchBlob(IntegerStrings.ToString(i));
+                Blob blob = listing.FetchBlob("worlds").FetchBlob(IntegerStrings.ToString(i));
                 blob.SetString("name", worldDefinition.Name);
                 blob.SetString("storage", worldDefinition.Storage);
                 if (worldDefinition.CreativeMode.HasValue) {
@@ -286,13 +286,13 @@ namespace Dornenor.Modes {
                 }
             }
 
-            obj2.SetString("defaultWorldName", ClientContext.WorldDatabase.GetNextDefaultWorldName());
-            obj2.SetLong("count", singleplayerWorlds.Count);
-            obj2.SetString("noBaseCancel", ClientContext.LanguageDatabase.GetTranslationString("singleplayer.baseOffCancel"));
+            listing.SetString("defaultWorldName", ClientContext.WorldDatabase.GetNextDefaultWorldName());
+            listing.SetLong("count", singleplayerWorlds.Count);
+            listing.SetString("noBaseCancel", ClientContext.LanguageDatabase.GetTranslationString("singleplayer.baseOffCancel"));
 
-            obj2.SetBool("steam", ClientContext.PlatformManager.Platform.Available && PlatformManager.Client != PlatformManager.PlatformClient.None);
-            _surface.CallFunction("listSinglePlayerWorlds", obj2.ToString());
-            Blob.Deallocate(ref obj2);
+            listing.SetBool("steam", ClientContext.PlatformManager.Platform.Available && PlatformManager.Client != PlatformManager.PlatformClient.None);
+            _surface.CallFunction("listSinglePlayerWorlds", listing.ToString());
+            Blob.Deallocate(ref listing);
         }
 
         public void SendServerHostname() {
