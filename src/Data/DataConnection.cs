@@ -228,12 +228,12 @@ namespace Dornenor.Data {
 		/// length, without blob bytes or the 10 overhead, so this is an estimate.
 		/// </summary>
 		public long SendCost() {
-			long num = 0L;
+			long cost = 0L;
 			if (this._nextPacket != null) {
-				num += this._nextPacketCost;
+				cost += this._nextPacketCost;
 			}
 			if (this._nextSlowlanePacket != null) {
-				num += this._nextSlowlanePacketCost;
+				cost += this._nextSlowlanePacketCost;
 			}
 			if (this.SendPackets.Count > 0) {
 				Holder<long> packetTotalDataSize = new Holder<long>(0L);
@@ -243,7 +243,7 @@ namespace Dornenor.Data {
 						packetTotalDataSize.Value += p.DataStream.Length;
 					}
 				});
-				num += packetTotalDataSize.Value;
+				cost += packetTotalDataSize.Value;
 			}
 			if (this.SlowLaneSendPackets.Count > 0) {
 				Holder<long> packetTotalDataSize = new Holder<long>(0L);
@@ -253,9 +253,9 @@ namespace Dornenor.Data {
 						packetTotalDataSize.Value += p.DataStream.Length;
 					}
 				});
-				num += packetTotalDataSize.Value;
+				cost += packetTotalDataSize.Value;
 			}
-			return num;
+			return cost;
 		}
 
 		public bool MoreToSend() {
