@@ -35,7 +35,7 @@ namespace Dornenor {
 				_bottomBuffer = _buffer.CountInternal;
 			}
 			_lock.Exit();
-			if ((object)instance == null) {
+			if (instance == null) {
 				instance = new T();
 			}
 			return instance;
@@ -50,7 +50,7 @@ namespace Dornenor {
 			if (!_enabled) {
 				return;
 			}
-			if ((object)item == null) {
+			if (item == null) {
 				ThrowArgumentException();
 			}
 			bool lockTaken = false;
