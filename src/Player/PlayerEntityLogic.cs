@@ -983,7 +983,7 @@ namespace Dornenor.Player
 				if (IsSleeping())
 					additionalOffset = Constants.SleepingCameraOffset;
 				else if (IsFainted())
-					additionalOffset = (Constants.SleepingCameraOffset + new Vector3F((float)(-(float)viewHeading.ToVector().X), 0f, (float)(-(float)viewHeading.ToVector().Z))) * 2f;
+					additionalOffset = (Constants.SleepingCameraOffset + new Vector3F(-(float)viewHeading.ToVector().X, 0f, -(float)viewHeading.ToVector().Z)) * 2f;
 				avatarController.Camera.AdditionalOffset = additionalOffset;
 			}
 			// While a cinematic camera holds the position, movement, look locks and the cursor are
