@@ -48,14 +48,14 @@ namespace Dornenor.Achievements
                 this._possibleCategories.Add(entry.GetString());
             }
 
-            foreach (BlobEntry entry2 in config.FetchList("andCategories"))
+            foreach (BlobEntry entry in config.FetchList("andCategories"))
             {
-                this._requiredCategories.Add(entry2.GetString());
+                this._requiredCategories.Add(entry.GetString());
             }
 
-            foreach (BlobEntry entry3 in config.FetchList("notCategories"))
+            foreach (BlobEntry entry in config.FetchList("notCategories"))
             {
-                this._notCategories.Add(entry3.GetString());
+                this._notCategories.Add(entry.GetString());
             }
 
             this._displayCategory = config.GetString("displayCategory", "");
