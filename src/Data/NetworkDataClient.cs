@@ -12,9 +12,9 @@ namespace Dornenor.Data {
 			string hostname;
 			int port;
             AddressFamily family;
-			IPAddress address2;
+			IPAddress ipAddress;
 
-			SocketExtensions.ProcessAddress(address, Constants.DefaultPortNumber, out protocol, out hostname, out port, out secure, out family, out address2);
+			SocketExtensions.ProcessAddress(address, Constants.DefaultPortNumber, out protocol, out hostname, out port, out secure, out family, out ipAddress);
 
 			if(protocol != "tcp") throw new ArgumentException("Unknown protocol '" + protocol + "'");
 			
@@ -23,7 +23,7 @@ namespace Dornenor.Data {
 
 			NetworkDataConnection networkDataConnection;
 			try {
-				clientSocket.Connect(address2, port);
+				clientSocket.Connect(ipAddress, port);
 			} catch(SocketException e) {
 				Logger.WriteLine(e.ToString());
 				throw new JoinException(string.Format(ClientContext.LanguageDatabase.GetTranslationString("error.failedToConnect"), address, e.Message));
