@@ -45,7 +45,7 @@ namespace Dornenor.Collections {
 			if (_buckets != null) {
 				// Masking off the sign bit keeps the hash non-negative, so the modulo gives a
 				// valid bucket and -1 can mark a free slot.
-				var hashCode = (value.GetHashCode() & 2147483647);
+				var hashCode = (value.GetHashCode() & int.MaxValue);
 				// Buckets store slot index plus one, so zero means an empty bucket and the walk
 				// starts at -1.
 				for (var i = _buckets[hashCode % _buckets.Length] - 1; i >= 0; i = _slots[i].Next) {
@@ -61,7 +61,7 @@ namespace Dornenor.Collections {
 			if (_buckets == null)
 				return false;
 
-			var hashCode = value.GetHashCode() & 2147483647;
+			var hashCode = value.GetHashCode() & int.MaxValue;
 
 			var bucket = hashCode % _buckets.Length;
 
@@ -152,7 +152,7 @@ namespace Dornenor.Collections {
 				Initialize(0);
 			}
 
-			var hashCode = value.GetHashCode() & 2147483647;
+			var hashCode = value.GetHashCode() & int.MaxValue;
 
 			var bucket = hashCode % _buckets.Length;
 
