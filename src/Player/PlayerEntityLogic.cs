@@ -2373,7 +2373,7 @@ namespace Dornenor.Player
 				_dialogueQuestion = null;
 			
 			// A missing choice restores as int.MaxValue, the "no choice" marker.
-			_dialogueChoice = (int)_blob.GetLong("dialogueChoice", 2147483647L);
+			_dialogueChoice = (int)_blob.GetLong("dialogueChoice", int.MaxValue);
 			Blob argBlob = _blob.FetchBlob("questionParams");
 			_dialogueQuestionArgs.Restore(argBlob);
 			_dialogueOptionArgs.Clear();
