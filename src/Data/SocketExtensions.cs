@@ -44,7 +44,7 @@ namespace Dornenor.Data {
 				hostname = rest;
 			}
 			if (portText != null) {
-				if (!int.TryParse(portText, NumberStyles.None, CultureInfo.InvariantCulture, out port) || port < 1 || port > 65535) {
+				if (!int.TryParse(portText, NumberStyles.None, CultureInfo.InvariantCulture, out port) || port < 1 || port > IPEndPoint.MaxPort) {
 					throw new ArgumentException("Invalid port in address '" + address + "'.");
 				}
 			}
