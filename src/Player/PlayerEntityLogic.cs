@@ -2457,7 +2457,7 @@ namespace Dornenor.Player
 					}
 					TotemBuildingRequirements.Add(buildings);
 				}
-				TotemId = (long)totemReqs.GetLong("id", 0L);
+				TotemId = totemReqs.GetLong("id", 0L);
 				TotemType = totemReqs.GetString("type");
 				if (totemReqs.Contains("totemRoofRequirement") && totemReqs.GetBool("requiresRoof"))
 				{
