@@ -2913,8 +2913,7 @@ namespace Dornenor.Player
 			Vector3I adjacent;
 			if (ItemFacade.LookingAtTile(out target, out adjacent))
 			{
-				DockTileStateEntityLogic dockTileStateEntityLogic = facade.FetchTileStateEntityLogic(target, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId) as DockTileStateEntityLogic;
-				return dockTileStateEntityLogic;
+				return facade.FetchTileStateEntityLogic(target, TileAccessFlags.None, ChunkFetchKind.PlayerAction, EntityId.NullEntityId) as DockTileStateEntityLogic;
 			}
 			return null;
 		}
