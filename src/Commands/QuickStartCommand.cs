@@ -47,13 +47,13 @@ namespace Dornenor.Commands
 				responseParams = new object[]{ username };
 				return "commands.noSuchPlayer";
 			}
-			Entity entityEntity;
-			if (!api.TryGetEntity(entityForPlayer, out entityEntity))
+			Entity entity;
+			if (!api.TryGetEntity(entityForPlayer, out entity))
 			{
 				responseParams = new object[0];
 				return "commands.playerEntityNotFound";
 			}
-			PlayerEntityLogic playerEntity = entityEntity.PlayerEntityLogic;
+			PlayerEntityLogic playerEntity = entity.PlayerEntityLogic;
 			if (playerEntity == null)
 			{
 				responseParams = new object[0];
@@ -65,26 +65,26 @@ namespace Dornenor.Commands
 			item.SetString("kind", "dornenor.item.Shovel");
 			item.SetString("code", "dornenor.item.tool.Shovel");
 			Blob itemStackBlob = item;
-			entityEntity.Inventory.GiveItem(GameContext.ItemDatabase.SpawnItemStack(itemStackBlob, null), false);
+			entity.Inventory.GiveItem(GameContext.ItemDatabase.SpawnItemStack(itemStackBlob, null), false);
 			item.SetString("kind", "dornenor.item.Scythe");
 			item.SetString("code", "dornenor.item.tool.Scythe");
 			itemStackBlob = item;
-			entityEntity.Inventory.GiveItem(GameContext.ItemDatabase.SpawnItemStack(itemStackBlob, null), false);
+			entity.Inventory.GiveItem(GameContext.ItemDatabase.SpawnItemStack(itemStackBlob, null), false);
 			item.SetString("kind", "dornenor.item.Hoe");
 			item.SetString("code", "dornenor.item.tool.Hoe");
 			itemStackBlob = item;
-			entityEntity.Inventory.GiveItem(GameContext.ItemDatabase.SpawnItemStack(itemStackBlob, null), false);
+			entity.Inventory.GiveItem(GameContext.ItemDatabase.SpawnItemStack(itemStackBlob, null), false);
 			item.SetString("kind", "dornenor.item.WateringCan");
 			item.SetString("code", "dornenor.item.tool.WateringCan");
 			itemStackBlob = item;
-			entityEntity.Inventory.GiveItem(GameContext.ItemDatabase.SpawnItemStack(itemStackBlob, null), false);
+			entity.Inventory.GiveItem(GameContext.ItemDatabase.SpawnItemStack(itemStackBlob, null), false);
 			item.SetString("kind", "dornenor.item.Seed");
 			item.SetString("plant", "dornenor.crop.Lettuce");
 			// The seed is described by "plant" rather than "code", so the tool code left from the
 			// previous step has to be removed first.
 			item.Delete("code");
 			itemStackBlob = item;
-			entityEntity.Inventory.GiveItem(GameContext.ItemDatabase.SpawnItemStack(itemStackBlob, null), false);
+			entity.Inventory.GiveItem(GameContext.ItemDatabase.SpawnItemStack(itemStackBlob, null), false);
 			Blob.Deallocate(ref item);
 			// With no argument, or one Truthiness cannot parse, fly mode is left as it was and the
 			// reply reports the current state.

@@ -38,13 +38,13 @@ namespace Dornenor.Commands
 		public string Execute(string[] bits, Blob blob, ClientServerConnection connection, ICommandsApi api, out object[] responseParams)
 		{
 			EntityId entityForPlayer = connection.ConnectionEntityId;
-			Entity entityEntity;
-			if (!api.TryGetEntity(entityForPlayer, out entityEntity))
+			Entity entity;
+			if (!api.TryGetEntity(entityForPlayer, out entity))
 			{
 				responseParams = new object[0];
 				return "commands.playerEntityNotFound";
 			}
-			PlayerEntityLogic playerEntity = entityEntity.PlayerEntityLogic;
+			PlayerEntityLogic playerEntity = entity.PlayerEntityLogic;
 			if (playerEntity == null)
 			{
 				responseParams = new object[0];
@@ -52,7 +52,7 @@ namespace Dornenor.Commands
 			}
 			// Items are reset before the teleport, so both happen together.
 			playerEntity.ResetItems();
-			entityEntity.PlayerEntityLogic.UndockAndTeleport(Constants.DefaultSpawn);
+			entity.PlayerEntityLogic.UndockAndTeleport(Constants.DefaultSpawn);
 			responseParams = new object[0];
 			return "commands.resetPlayer.success";
 		}

@@ -37,19 +37,19 @@ namespace Dornenor.Commands
 		{
 			responseParams = new object[0];
 			EntityId entityForPlayer = connection.ConnectionEntityId;
-			Entity entityEntity;
-			if (!api.TryGetEntity(entityForPlayer, out entityEntity))
+			Entity entity;
+			if (!api.TryGetEntity(entityForPlayer, out entity))
 			{
 				responseParams = new object[0];
 				return "commands.playerEntityNotFound";
 			}
 			// This assumes the entity has player logic; there is no null check here.
-			if (entityEntity.PlayerEntityLogic.UndockAndTeleport(entityEntity.PlayerEntityLogic.GetHome()))
+			if (entity.PlayerEntityLogic.UndockAndTeleport(entity.PlayerEntityLogic.GetHome()))
 			{
 				return "commands.teleport.success";
 			}
 			// When the teleport fails, the reply includes the home point.
-			responseParams = new object[]{ entityEntity.PlayerEntityLogic.GetHome() };
+			responseParams = new object[]{ entity.PlayerEntityLogic.GetHome() };
 			return "commands.teleport.distance";
 		}
 	}

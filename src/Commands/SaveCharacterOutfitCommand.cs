@@ -56,13 +56,13 @@ namespace Dornenor.Commands
 				responseParams = new object[0];
 				return "commands.saveDesign.needFileName";
 			}
-			Entity entityEntity;
-			if (!api.TryGetEntity(connection.ConnectionEntityId, out entityEntity))
+			Entity entity;
+			if (!api.TryGetEntity(connection.ConnectionEntityId, out entity))
 			{
 				responseParams = new object[0];
 				return "commands.playerEntityNotFound";
 			}
-			PlayerEntityLogic playerEntity = entityEntity.PlayerEntityLogic;
+			PlayerEntityLogic playerEntity = entity.PlayerEntityLogic;
 			if (playerEntity == null)
 			{
 				responseParams = new object[0];

@@ -53,8 +53,8 @@ namespace Dornenor.Commands
 				responseParams = new object[]{ userForSpawn };
 				return "commands.noSuchPlayer";
 			}
-			Entity entityEntity;
-			if (!api.TryGetEntity(entityForPlayer, out entityEntity))
+			Entity entity;
+			if (!api.TryGetEntity(entityForPlayer, out entity))
 			{
 				return "commands.playerEntityNotFound";
 			}
@@ -75,7 +75,7 @@ namespace Dornenor.Commands
 			{
 				// Each stack is thrown upward at 12 with a random sideways push; Next(-2, 2) gives
 				// -2 to 1, so the spread leans to the negative side.
-				ItemEntityBuilder.SpawnDroppedItem(entityEntity, api.Facade(), itemStack, entityEntity.Physics.Position, entityEntity.Physics.Velocity + new Vector3D(GameContext.RandomSource.Next(-2, 2), 12.0, GameContext.RandomSource.Next(-2, 2)), Vector3D.Zero, SpawnDroppedFlags.None, -1, 0.0);
+				ItemEntityBuilder.SpawnDroppedItem(entity, api.Facade(), itemStack, entity.Physics.Position, entity.Physics.Velocity + new Vector3D(GameContext.RandomSource.Next(-2, 2), 12.0, GameContext.RandomSource.Next(-2, 2)), Vector3D.Zero, SpawnDroppedFlags.None, -1, 0.0);
 			}
 			responseParams = new object[]{ amount, userForSpawn };
 			api.Facade().SetCheated();

@@ -60,8 +60,8 @@ namespace Dornenor.Commands
 				responseParams = new object[]{ name };
 				return "commands.noSuchPlayer";
 			}
-			Entity entityEntity;
-			if (!api.TryGetEntity(entityForPlayer, out entityEntity))
+			Entity entity;
+			if (!api.TryGetEntity(entityForPlayer, out entity))
 			{
 				return "commands.playerEntityNotFound";
 			}
@@ -78,7 +78,7 @@ namespace Dornenor.Commands
 			}
 			// The world is marked as cheated only once the item is known to exist.
 			api.Facade().SetCheated();
-			entityEntity.Inventory.GiveItem(new ItemStack(item, 1), false);
+			entity.Inventory.GiveItem(new ItemStack(item, 1), false);
 			return "commands.spawnMaterial.success";
 		}
 	}

@@ -53,12 +53,12 @@ namespace Dornenor.Commands
 				responseParams = new object[]{ username };
 				return "commands.noSuchPlayer";
 			}
-			Entity entityEntity;
-			if (!api.TryGetEntity(entityForPlayer, out entityEntity))
+			Entity entity;
+			if (!api.TryGetEntity(entityForPlayer, out entity))
 			{
 				return "commands.playerEntityNotFound";
 			}
-			Dornenor.Player.PlayerEntityLogic player = entityEntity.PlayerEntityLogic;
+			Dornenor.Player.PlayerEntityLogic player = entity.PlayerEntityLogic;
 			if (player == null)
 			{
 				return "commands.playerEntityNotFound";
@@ -96,7 +96,7 @@ namespace Dornenor.Commands
 			notificationParams.SetInt(0, amount);
 			// The hint text depends on whether the player counts as a thief after this theft.
 			notificationParams.SetTranslation(1, player.IsThief() ? "hintText.thiefThief" : "hintText.thiefWarning");
-			Notification thiefNotification = GameContext.NotificationDatabase.CreateNotificationFromCode("dornenor.notifications.thiefSteal", entityEntity.Step, notificationParams, false);
+			Notification thiefNotification = GameContext.NotificationDatabase.CreateNotificationFromCode("dornenor.notifications.thiefSteal", entity.Step, notificationParams, false);
 			player.ShowNotification(thiefNotification);
 			api.Facade().SetCheated();
 			return player.IsThief() ? "commands.stealPetals.success.thief" : "commands.stealPetals.success";

@@ -38,13 +38,13 @@ namespace Dornenor.Commands
 		public string Execute(string[] bits, Blob blob, ClientServerConnection connection, ICommandsApi api, out object[] responseParams)
 		{
 			responseParams = new object[0];
-			Entity entityEntity;
-			if (!api.TryGetEntity(connection.ConnectionEntityId, out entityEntity))
+			Entity entity;
+			if (!api.TryGetEntity(connection.ConnectionEntityId, out entity))
 			{
 				return "commands.playerEntityNotFound";
 			}
 			// With no text the joined string is empty.
-			BaseEffects.TextToSpeech(entityEntity, "dornenor.sound.alphabet.A", bits.Skip(1).JoinStrings(" "));
+			BaseEffects.TextToSpeech(entity, "dornenor.sound.alphabet.A", bits.Skip(1).JoinStrings(" "));
 			return "commands.textToSpeech.success";
 		}
 	}

@@ -50,13 +50,13 @@ namespace Dornenor.Commands
 					responseParams = new object[]{ connection.Credentials.Username };
 					return "commands.noSuchPlayer";
 				}
-				Entity entityEntity;
-				if (!api.TryGetEntity(entityForPlayer, out entityEntity))
+				Entity entity;
+				if (!api.TryGetEntity(entityForPlayer, out entity))
 				{
 					return "commands.playerEntityNotFound";
 				}
 				Vector3I adjacent;
-				if (!entityEntity.Logic.ItemFacade.LookingAtTile(out position, out adjacent))
+				if (!entity.Logic.ItemFacade.LookingAtTile(out position, out adjacent))
 				{
 					return "commands.tileAt.notFound";
 				}

@@ -43,14 +43,14 @@ namespace Dornenor.Commands
 				responseParams = new object[]{ bits.Length > 1 ? bits[1] : string.Empty };
 				return "commands.noSuchPlayer";
 			}
-			Entity entityEntity;
-			if (!api.TryGetEntity(entityForPlayer, out entityEntity))
+			Entity entity;
+			if (!api.TryGetEntity(entityForPlayer, out entity))
 			{
 				 responseParams = new object[0];
 				 return "commands.playerEntityNotFound";
 			}
 			// The cast yields null if the entity is not a player.
-			PlayerEntityLogic playerEntity = entityEntity.Logic as PlayerEntityLogic;
+			PlayerEntityLogic playerEntity = entity.Logic as PlayerEntityLogic;
 			playerEntity.ToggleTripodMode();
 			responseParams = new object[0];
 			return "commands.tripod.success";

@@ -48,12 +48,12 @@ namespace Dornenor.Commands
 				responseParams = new object[]{ username };
 				return "commands.noSuchPlayer";
 			}
-			Entity entityEntity;
-			if (!api.TryGetEntity(entityForPlayer, out entityEntity))
+			Entity entity;
+			if (!api.TryGetEntity(entityForPlayer, out entity))
 			{
 				return "commands.playerEntityNotFound";
 			}
-			string uid = entityEntity.PlayerEntityLogic.Uid();
+			string uid = entity.PlayerEntityLogic.Uid();
 			if (!ServerContext.RightsManager.UnmuteUser(uid))
 			{
 				responseParams = new object[]{ username };
