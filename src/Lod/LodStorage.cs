@@ -106,7 +106,7 @@ namespace Dornenor.Lod
 			{
 				// When the cache reaches 1000 entries it is emptied in one step instead of
 				// evicting single items.
-				if (_storage.Count >= 1000)
+				if (_storage.Count >= StorageDropThreshold)
 				{
 					foreach (KeyValuePair<LodChunkKey, LodChunk> item in _storage)
 					{
@@ -147,7 +147,7 @@ namespace Dornenor.Lod
 			lodChunk.Acquire();
 			lock (_storage)
 			{
-				if (_storage.Count >= 1000)
+				if (_storage.Count >= StorageDropThreshold)
 				{
 					foreach (KeyValuePair<LodChunkKey, LodChunk> item in _storage)
 					{

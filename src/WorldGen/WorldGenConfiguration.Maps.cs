@@ -544,7 +544,7 @@ namespace Dornenor.WorldGen {
 					constraints = new WorldGenConfiguration.PlacementConstraints(feature.GetBlob("constraints"));
 				}
 				bool allowSurfaceAlts = feature.GetBool("allowSurfaceAlts", false);
-				bool allowGatherables = feature.GetBool("allowGatherables", true);
+				bool allowGatherables = feature.GetBool("allowGatherables", AllowGatherablesDefault);
 				bool tryPlace = feature.GetBool("tryPlace", false);
 				WorldGenConfiguration.StructureKind kind = (WorldGenConfiguration.StructureKind)Enum.Parse(typeof(WorldGenConfiguration.StructureKind), feature.GetString("kind"), true);
 				int count = (int)feature.GetLong("count", 1L);
@@ -592,7 +592,7 @@ namespace Dornenor.WorldGen {
 					StructurePool pool = building.Contains("pool") ? ServerContext.StructureDatabase.GetStructurePool(building.GetString("pool")) : null;
 					bool important = building.GetBool("important", false);
 					bool allowSurfaceAlts = building.GetBool("allowSurfaceAlts", false);
-					bool allowGatherables = building.GetBool("allowGatherables", true);
+					bool allowGatherables = building.GetBool("allowGatherables", AllowGatherablesDefault);
 					bool tryPlace = building.GetBool("tryPlace", false);
 					int count = (int)building.GetLong("count", 1L);
 					if (building.Contains("countRange")) {
@@ -618,7 +618,7 @@ namespace Dornenor.WorldGen {
 					throw new Exception("World generation village centre must contain a template or a pool");
 				}
 				bool centreAllowSurfaceAlts = centre.GetBool("allowSurfaceAlts", false);
-				bool centreAllowGatherables = centre.GetBool("allowGatherables", true);
+				bool centreAllowGatherables = centre.GetBool("allowGatherables", AllowGatherablesDefault);
 				bool centreTryPlace = centre.GetBool("tryPlace", false);
 				return new WorldGenConfiguration.VillageSpecification {
 					Kind = (WorldGenConfiguration.VillageKind)Enum.Parse(typeof(WorldGenConfiguration.VillageKind), village.GetString("kind"), true),

@@ -74,7 +74,7 @@ namespace Dornenor.Items.Pricing
 			if (today < lastModified)
 				lastModified = today;
 			int daysElapsed = today - lastModified;
-			return (float)(salesValue * Math.Pow(0.925000011920929, daysElapsed));
+			return (float)(salesValue * Math.Pow(1f - DailyDecay, daysElapsed));
 		}
 
 		public int GetItemSellPrice(PlayerEntityLogic player, Item item, int today)
