@@ -142,15 +142,15 @@ namespace Dornenor.Collections
             var destEntries = new Entry[newSize];
             Array.Copy(_entries, 0, destEntries, 0, _count);
 
-            for (int index1 = 0; index1 < _count; ++index1)
+            for (int entryIndex = 0; entryIndex < _count; ++entryIndex)
             {
                 // Freed entries keep their -1 hash and stay out of every bucket. They remain
                 // linked through the free list by their existing Next values.
-                if (destEntries[index1].HashCode >= 0)
+                if (destEntries[entryIndex].HashCode >= 0)
                 {
-                    int newBucket = destEntries[index1].HashCode % newSize;
-                    destEntries[index1].Next = destBuckets[newBucket];
-                    destBuckets[newBucket] = index1;
+                    int newBucket = destEntries[entryIndex].HashCode % newSize;
+                    destEntries[entryIndex].Next = destBuckets[newBucket];
+                    destBuckets[newBucket] = entryIndex;
                 }
             }
             _buckets = destBuckets;
