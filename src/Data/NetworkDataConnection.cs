@@ -87,6 +87,27 @@ namespace Dornenor.Data {
 			}
 		}
 
+		/// <summary>
+		/// Reads a packet body of the length the peer's header declares, a buffer's worth at a time.
+		/// The stream grows with the bytes that have arrived, not with the declared length.
+		/// </summary>
+		private MemoryStream ReadStream(byte[] buffer, int length) {
+			var stream = Allocator.MemoryStreamAllocator.Allocate(Math.Min(length, buffer.Length));
+			while(stream.Length < length) {
+				int chunk = Math.Min(length - (int)stream.Length, buffer.Length);
+				Read(buffer, chunk);
+				if(stream.Length + chunk > stream.Capacity) {
+					var larger = Allocator.MemoryStreamAllocator.Allocate((int)Math.Min(length, stream.Capacity * 2L));
+					larger.Write(stream.GetBuffer(), 0, (int)stream.Length);
+					Allocator.MemoryStreamAllocator.Release(ref stream);
+					stream = larger;
+				}
+				stream.Write(buffer, 0, chunk);
+			}
+			stream.Seek(0, SeekOrigin.Begin);
+			return stream;
+		}
+
 		[HandleProcessCorruptedStateExceptions, SecurityCritical]
 		private void Reader() {
 			Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
@@ -115,16 +136,12 @@ namespace Dornenor.Data {
 
 					MemoryStream blobStream = null;
 					if(blobLength > 0) {
-						blobStream = Allocator.MemoryStreamAllocator.Allocate(blobLength);
-						blobStream.SetLength(blobLength);
-						Read(blobStream.GetBuffer(), blobLength);
+						blobStream = ReadStream(readerBuffer, blobLength);
 					}
 
 					MemoryStream dataStream = null;
 					if(dataLength > 0) {
-						dataStream = Allocator.MemoryStreamAllocator.Allocate(dataLength);
-						dataStream.SetLength(dataLength);
-						Read(dataStream.GetBuffer(), dataLength);
+						dataStream = ReadStream(readerBuffer, dataLength);
 					}
 
 					if(Constants.NetworkDownstreamThrottlingRate != 0) {
