@@ -129,17 +129,17 @@ namespace Dornenor.Logic
                     {
                         if (view.EntityIdKnown(entityId))
                         {
+                            // A view whose own controlled player was removed has its
+                            // connection closed with an error instead of receiving a delete
+                            // for that entity.
+                            if (view.IsControlledPlayerId(entityId))
+                            {
+                                view.ErrorAndCloseConnection("Player entity " + entityId + " has been forcibly removed from the server.");
+                                continue;
+                            }
+
                             if (deletionPacket == null)
                             {
-                                // A view whose own controlled player was removed has its
-                                // connection closed with an error instead of receiving a delete
-                                // for that entity.
-                                if (view.IsControlledPlayerId(entityId))
-                                {
-                                    view.ErrorAndCloseConnection("Player entity " + entityId + " has been forcibly removed from the server.");
-                                    continue;
-                                }
-
                                 Blob deletionBlob = BlobAllocator.Blob(true);
                                 deletionBlob.SetLong("id", entityId.Id);
                                 deletionPacket = Allocator.DataPacketAllocator.Allocate().Initialize(DataPacketKind.DeleteEntity, deletionBlob, (Blob)null, true);
