@@ -37,6 +37,15 @@ namespace Dornenor.Collections {
 
         public bool Enqueue(EntityId value) {
             if (!_set.Add(value)) return false;
+            // An id enqueued again after Remove drops its stale entry, which would otherwise count
+            // as live ahead of the ids enqueued since. Stale entries exist only while the queue is
+            // not shorter than the set.
+            if (_queue.Count >= _set.Count) {
+                for (var i = _queue.Count; i > 0; i--) {
+                    var entry = _queue.Dequeue();
+                    if (entry != value) _queue.Enqueue(entry);
+                }
+            }
             _queue.Enqueue(value);
             return true;
         }
@@ -99,8 +108,7 @@ namespace Dornenor.Collections {
 
         public void AddAll(IEnumerable<EntityId> source) {
             foreach (var item in source) {
-                if (_set.Add(item))
-                    _queue.Enqueue(item);
+                Enqueue(item);
             }
         }
 

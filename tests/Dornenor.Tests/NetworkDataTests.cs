@@ -1,6 +1,8 @@
 using System;
+using Dornenor.Collections;
 using Dornenor.Core;
 using Dornenor.Data;
+using Dornenor.Logic;
 using Plukit.Base;
 using Xunit;
 
@@ -42,6 +44,21 @@ namespace Dornenor.Tests {
             } finally {
                 server.Dispose();
             }
+        }
+
+        /// <summary>
+        /// The queue of deleted entity ids that the server sends out keeps first-in, first-out order
+        /// for an id that is removed and then enqueued again.
+        /// </summary>
+        [Fact]
+        public void ReEnqueuedEntityIdWaitsBehindEarlierIds() {
+            var queue = new EntityIdUniqueQueue();
+            queue.Enqueue(new EntityId(7));
+            queue.Remove(new EntityId(7));
+            queue.Enqueue(new EntityId(8));
+            queue.Enqueue(new EntityId(7));
+            Assert.Equal(new EntityId(8), queue.Dequeue());
+            Assert.Equal(new EntityId(7), queue.Dequeue());
         }
     }
 }
