@@ -115,7 +115,17 @@ namespace Dornenor.Irc {
                     // most about every 10 s plus the back-off below.
                     Thread.Sleep(10000);
 
-                    using (var client = new TcpClient(this._server, this._port)) {
+                    TcpClient connection;
+                    try {
+                        connection = new TcpClient(this._server, this._port);
+                    } catch (SocketException e) {
+                        // An unreachable server or a failed name lookup is tried again on the
+                        // next pass.
+                        Logger.LogException(e);
+                        continue;
+                    }
+
+                    using (var client = connection) {
                         using (var socket = new LineBasedSocketPump(client.Client)) {
                             socket.Write("NICK " + this._username);
                             socket.Write("USER " + this._username + " 0 * :Dornenor game irc bridge");

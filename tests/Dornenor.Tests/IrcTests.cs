@@ -39,5 +39,24 @@ namespace Dornenor.Tests {
                 listener.Stop();
             }
         }
+
+        /// <summary>The IRC server is down at the first attempt and up later: the bridge connects on a later attempt.</summary>
+        [Fact]
+        public async Task BridgeRetriesAfterAFailedConnection() {
+            var port = Programs.FreePort();
+            var type = typeof(GameContext).Assembly.GetType("Dornenor.Irc.IrcConnector");
+            var bridge = (IDisposable)Activator.CreateInstance(type, "127.0.0.1", port, "farmbot", "#farm");
+            var listener = new TcpListener(IPAddress.Loopback, port);
+            try {
+                await Task.Delay(TimeSpan.FromSeconds(13));
+                listener.Start();
+                var accept = listener.AcceptTcpClientAsync();
+                Assert.True(await Task.WhenAny(accept, Task.Delay(TimeSpan.FromSeconds(30))) == accept, "the bridge never tried again");
+                (await accept).Close();
+            } finally {
+                bridge.Dispose();
+                listener.Stop();
+            }
+        }
     }
 }
