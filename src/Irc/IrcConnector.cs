@@ -230,7 +230,14 @@ namespace Dornenor.Irc {
                                             message = _sendQueue.Dequeue();
 
                                             if (_sendLimiter.Check()) {
-                                                socket.Write("PRIVMSG " + this._channel + " :" + message);
+                                                try {
+                                                    socket.Write("PRIVMSG " + this._channel + " :" + message);
+                                                } catch (Exception e) {
+                                                    // The channel prefix can push a message that
+                                                    // SendMessage accepted past the line limit;
+                                                    // that message alone is dropped.
+                                                    Logger.LogException(e);
+                                                }
                                                 _limiting = false;
                                             } else {
                                                 if (_sendQueue.Count > 0) _sendQueue.Clear();

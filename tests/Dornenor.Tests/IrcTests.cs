@@ -58,5 +58,32 @@ namespace Dornenor.Tests {
                 listener.Stop();
             }
         }
+
+        /// <summary>A chat line of 500 bytes, which SendMessage accepts, does not stop the lines after it.</summary>
+        [Fact]
+        public async Task BridgeSendsOnAfterALongChatLine() {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var type = typeof(GameContext).Assembly.GetType("Dornenor.Irc.IrcConnector");
+            var bridge = (IDisposable)Activator.CreateInstance(type, "127.0.0.1", port, "farmbot", "#farm");
+            try {
+                var accept = listener.AcceptTcpClientAsync();
+                Assert.True(await Task.WhenAny(accept, Task.Delay(TimeSpan.FromSeconds(30))) == accept, "the bridge never connected");
+                using (var client = await accept) {
+                    client.ReceiveTimeout = 20000;
+                    var reader = new StreamReader(client.GetStream(), Encoding.UTF8);
+                    Assert.StartsWith("NICK farmbot", reader.ReadLine());
+                    Assert.StartsWith("USER farmbot", reader.ReadLine());
+                    var send = type.GetMethod("SendMessage");
+                    send.Invoke(bridge, new object[] { "farmer> " + new string('a', 492) });
+                    send.Invoke(bridge, new object[] { "farmer> hello" });
+                    Assert.Equal("PRIVMSG #farm :farmer> hello", reader.ReadLine());
+                }
+            } finally {
+                bridge.Dispose();
+                listener.Stop();
+            }
+        }
     }
 }
