@@ -460,8 +460,8 @@ namespace Dornenor.Irc {
 
                         i = _socket.Receive(buffer, bufferEnd, i, SocketFlags.None);
 
-                        //Disconnects cause exception on regular receive()
-                        if (i < 0) throw new Exception();
+                        //A closed connection reads 0 bytes; resets cause exception on regular receive()
+                        if (i <= 0) throw new Exception();
 
                         var testBegin = bufferEnd;
                         var testEnd = bufferEnd + i;

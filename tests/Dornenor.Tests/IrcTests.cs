@@ -85,5 +85,31 @@ namespace Dornenor.Tests {
                 listener.Stop();
             }
         }
+
+        /// <summary>The IRC server closes the connection: the bridge connects again.</summary>
+        [Fact]
+        public async Task BridgeReconnectsAfterTheServerCloses() {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var type = typeof(GameContext).Assembly.GetType("Dornenor.Irc.IrcConnector");
+            var bridge = (IDisposable)Activator.CreateInstance(type, "127.0.0.1", port, "farmbot", "#farm");
+            try {
+                var accept = listener.AcceptTcpClientAsync();
+                Assert.True(await Task.WhenAny(accept, Task.Delay(TimeSpan.FromSeconds(30))) == accept, "the bridge never connected");
+                using (var client = await accept) {
+                    client.ReceiveTimeout = 20000;
+                    var reader = new StreamReader(client.GetStream(), Encoding.UTF8);
+                    Assert.StartsWith("NICK farmbot", reader.ReadLine());
+                    Assert.StartsWith("USER farmbot", reader.ReadLine());
+                }
+                accept = listener.AcceptTcpClientAsync();
+                Assert.True(await Task.WhenAny(accept, Task.Delay(TimeSpan.FromSeconds(32))) == accept, "the bridge never connected again");
+                (await accept).Close();
+            } finally {
+                bridge.Dispose();
+                listener.Stop();
+            }
+        }
     }
 }
