@@ -115,7 +115,17 @@ namespace Dornenor.Irc {
                     // most about every 10 s plus the back-off below.
                     Thread.Sleep(10000);
 
-                    using (var client = new TcpClient(this._server, this._port)) {
+                    TcpClient connection;
+                    try {
+                        connection = new TcpClient(this._server, this._port);
+                    } catch (SocketException e) {
+                        // An unreachable server or a failed name lookup is tried again on the
+                        // next pass.
+                        Logger.LogException(e);
+                        continue;
+                    }
+
+                    using (var client = connection) {
                         using (var socket = new LineBasedSocketPump(client.Client)) {
                             socket.Write("NICK " + this._username);
                             socket.Write("USER " + this._username + " 0 * :Dornenor game irc bridge");
@@ -220,7 +230,14 @@ namespace Dornenor.Irc {
                                             message = _sendQueue.Dequeue();
 
                                             if (_sendLimiter.Check()) {
-                                                socket.Write("PRIVMSG " + this._channel + " :" + message);
+                                                try {
+                                                    socket.Write("PRIVMSG " + this._channel + " :" + message);
+                                                } catch (Exception e) {
+                                                    // The channel prefix can push a message that
+                                                    // SendMessage accepted past the line limit;
+                                                    // that message alone is dropped.
+                                                    Logger.LogException(e);
+                                                }
                                                 _limiting = false;
                                             } else {
                                                 if (_sendQueue.Count > 0) _sendQueue.Clear();
@@ -443,8 +460,8 @@ namespace Dornenor.Irc {
 
                         i = _socket.Receive(buffer, bufferEnd, i, SocketFlags.None);
 
-                        //Disconnects cause exception on regular receive()
-                        if (i < 0) throw new Exception();
+                        //A closed connection reads 0 bytes; resets cause exception on regular receive()
+                        if (i <= 0) throw new Exception();
 
                         var testBegin = bufferEnd;
                         var testEnd = bufferEnd + i;

@@ -39,5 +39,77 @@ namespace Dornenor.Tests {
                 listener.Stop();
             }
         }
+
+        /// <summary>The IRC server is down at the first attempt and up later: the bridge connects on a later attempt.</summary>
+        [Fact]
+        public async Task BridgeRetriesAfterAFailedConnection() {
+            var port = Programs.FreePort();
+            var type = typeof(GameContext).Assembly.GetType("Dornenor.Irc.IrcConnector");
+            var bridge = (IDisposable)Activator.CreateInstance(type, "127.0.0.1", port, "farmbot", "#farm");
+            var listener = new TcpListener(IPAddress.Loopback, port);
+            try {
+                await Task.Delay(TimeSpan.FromSeconds(13));
+                listener.Start();
+                var accept = listener.AcceptTcpClientAsync();
+                Assert.True(await Task.WhenAny(accept, Task.Delay(TimeSpan.FromSeconds(30))) == accept, "the bridge never tried again");
+                (await accept).Close();
+            } finally {
+                bridge.Dispose();
+                listener.Stop();
+            }
+        }
+
+        /// <summary>A chat line of 500 bytes, which SendMessage accepts, does not stop the lines after it.</summary>
+        [Fact]
+        public async Task BridgeSendsOnAfterALongChatLine() {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var type = typeof(GameContext).Assembly.GetType("Dornenor.Irc.IrcConnector");
+            var bridge = (IDisposable)Activator.CreateInstance(type, "127.0.0.1", port, "farmbot", "#farm");
+            try {
+                var accept = listener.AcceptTcpClientAsync();
+                Assert.True(await Task.WhenAny(accept, Task.Delay(TimeSpan.FromSeconds(30))) == accept, "the bridge never connected");
+                using (var client = await accept) {
+                    client.ReceiveTimeout = 20000;
+                    var reader = new StreamReader(client.GetStream(), Encoding.UTF8);
+                    Assert.StartsWith("NICK farmbot", reader.ReadLine());
+                    Assert.StartsWith("USER farmbot", reader.ReadLine());
+                    var send = type.GetMethod("SendMessage");
+                    send.Invoke(bridge, new object[] { "farmer> " + new string('a', 492) });
+                    send.Invoke(bridge, new object[] { "farmer> hello" });
+                    Assert.Equal("PRIVMSG #farm :farmer> hello", reader.ReadLine());
+                }
+            } finally {
+                bridge.Dispose();
+                listener.Stop();
+            }
+        }
+
+        /// <summary>The IRC server closes the connection: the bridge connects again.</summary>
+        [Fact]
+        public async Task BridgeReconnectsAfterTheServerCloses() {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            var type = typeof(GameContext).Assembly.GetType("Dornenor.Irc.IrcConnector");
+            var bridge = (IDisposable)Activator.CreateInstance(type, "127.0.0.1", port, "farmbot", "#farm");
+            try {
+                var accept = listener.AcceptTcpClientAsync();
+                Assert.True(await Task.WhenAny(accept, Task.Delay(TimeSpan.FromSeconds(30))) == accept, "the bridge never connected");
+                using (var client = await accept) {
+                    client.ReceiveTimeout = 20000;
+                    var reader = new StreamReader(client.GetStream(), Encoding.UTF8);
+                    Assert.StartsWith("NICK farmbot", reader.ReadLine());
+                    Assert.StartsWith("USER farmbot", reader.ReadLine());
+                }
+                accept = listener.AcceptTcpClientAsync();
+                Assert.True(await Task.WhenAny(accept, Task.Delay(TimeSpan.FromSeconds(32))) == accept, "the bridge never connected again");
+                (await accept).Close();
+            } finally {
+                bridge.Dispose();
+                listener.Stop();
+            }
+        }
     }
 }
