@@ -129,22 +129,6 @@ namespace Dornenor.EntityActions
                     left = GameContext.ItemDatabase.SpawnItem(edible.Configuration.LeftOver, null) as CraftItem;
                 }
 
-                // Statuses are added before the removals run, so a status listed in both ends up
-                // removed.
-                var statusComponent = edible.GetComponents().GetOrDefault<AppliesStatusComponent>();
-                if (statusComponent != null)
-                {
-                    foreach (var status in statusComponent.GetStatuses())
-                    {
-                        logic.StatusManager.AddStatus(status);
-                    }
-
-                    foreach (var status in statusComponent.GetRemoves())
-                    {
-                        logic.StatusManager.RemoveStatus(status);
-                    }
-                }
-
                 var transformComponent = edible.GetComponents().GetOrDefault<AppliesTransformationComponent>();
                 if (transformComponent != null)
                 {
@@ -194,6 +178,22 @@ namespace Dornenor.EntityActions
                             RunAnimation(entity, "dornenor.emote.Drink.end", "End");
                             return;
                         }
+                    }
+                }
+
+                // Statuses are added before the removals run, so a status listed in both ends up
+                // removed.
+                var statusComponent = edible.GetComponents().GetOrDefault<AppliesStatusComponent>();
+                if (statusComponent != null)
+                {
+                    foreach (var status in statusComponent.GetStatuses())
+                    {
+                        logic.StatusManager.AddStatus(status);
+                    }
+
+                    foreach (var status in statusComponent.GetRemoves())
+                    {
+                        logic.StatusManager.RemoveStatus(status);
                     }
                 }
 

@@ -125,21 +125,6 @@ namespace Dornenor.EntityActions
                     left = GameContext.ItemDatabase.SpawnItem(edible.Configuration.LeftOver, null) as CraftItem;
                 }
 
-                // Removals run after additions, so a status in both lists does not remain.
-                var statusComponent = edible.GetComponents().GetOrDefault<AppliesStatusComponent>();
-                if (statusComponent != null)
-                {
-                    foreach (var status in statusComponent.GetStatuses())
-                    {
-                        logic.StatusManager.AddStatus(status);
-                    }
-
-                    foreach (var status in statusComponent.GetRemoves())
-                    {
-                        logic.StatusManager.RemoveStatus(status);
-                    }
-                }
-
                 var transformComponent = edible.GetComponents().GetOrDefault<AppliesTransformationComponent>();
                 if (transformComponent != null)
                 {
@@ -189,6 +174,21 @@ namespace Dornenor.EntityActions
                             RunAnimation(entity, "dornenor.emote.Eat.end", "End");
                             return;
                         }
+                    }
+                }
+
+                // Removals run after additions, so a status in both lists does not remain.
+                var statusComponent = edible.GetComponents().GetOrDefault<AppliesStatusComponent>();
+                if (statusComponent != null)
+                {
+                    foreach (var status in statusComponent.GetStatuses())
+                    {
+                        logic.StatusManager.AddStatus(status);
+                    }
+
+                    foreach (var status in statusComponent.GetRemoves())
+                    {
+                        logic.StatusManager.RemoveStatus(status);
                     }
                 }
 
