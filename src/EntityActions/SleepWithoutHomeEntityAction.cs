@@ -90,11 +90,6 @@ namespace Dornenor.EntityActions
 
 						bestSite.DockPlayer(entity);
 
-						// Statuses are cleared as soon as the player lies down, and again after
-						// waking time in CheckIfPlayerSleptAndRemoveStatuses.
-						player.StatusManager.RemoveStatus(PlayerStatusEffects.Exhausted);
-						player.StatusManager.RemoveStatus(PlayerStatusEffects.Sleepy);
-
 						if (!warpToNearestBedPressed)
 						{
 							NotificationParams notificationParams = new NotificationParams(1);
