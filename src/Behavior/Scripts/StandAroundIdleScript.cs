@@ -89,11 +89,7 @@ namespace Dornenor.Behavior.Scripts {
     }
 
     public class StandAroundIdleScriptJob : IScript {
-        /// <summary>
-        /// Instance is a StandAroundIdleScript, not this type. Code that reaches this class through
-        /// Instance runs the non-job routine.
-        /// </summary>
-        public static StandAroundIdleScript Instance = new StandAroundIdleScript();
+        public static StandAroundIdleScriptJob Instance = new StandAroundIdleScriptJob();
 
         public string Code() {
             return "dornenor.script.StandAroundIdleJob";
