@@ -6,12 +6,11 @@ using Dornenor.Logic;
 namespace Dornenor.Behavior.Scripts
 {
     /// <summary>
-    /// The Instance field is of type WanderForestScript, not this class. Start walks slowly to a
-    /// random forested region, refuses night teleport, and then goes idle.
+    /// Start walks slowly to a random forested region, refuses night teleport, and then goes idle.
     /// </summary>
     class CecilesMonsterIdleScript : IScript
     {
-        public static WanderForestScript Instance = new WanderForestScript();
+        public static CecilesMonsterIdleScript Instance = new CecilesMonsterIdleScript();
         public static WalkParameters WalkParameters = new WalkParameters { Slow = true, Unimportant = false, Wandering = true };
 
         public string Code()
