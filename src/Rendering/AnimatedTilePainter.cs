@@ -145,7 +145,7 @@ namespace Dornenor.Rendering
 				if(!PlayerCanSee(EntityPosition(renderTimestep, entity), avatarController, renderTimestep, Constants.BaseRendererRadius)) return;
 			}
 
-			translationMatrix = Matrix4F.CreateTranslation(_animation.Translation);
+			translationMatrix = Matrix4F.Identity;
 			var rotationMatrix = Matrix4F.CreateTranslation(_animation.Translation);
 			rotationMatrix = rotationMatrix.Rotate(rotation, Vector3F.UnitY);
 			modelMatrix = rotationMatrix.Translate(position);
