@@ -28,20 +28,22 @@ namespace Dornenor.Items.Gathering.Rod {
 			_indicator = VoxelResourceLoader.FetchVoxelDrawableSync(GameContext.Resources, _fishingComponent.Indicator);
 
 			var t = item as RodTool;
-			// The particle source and in-hand matrices are built only once per item; AssignFrom
-			// clears ParticleSourceReady so a reassigned item rebuilds them.
+			// The particle source is built only once per item; AssignFrom clears
+			// ParticleSourceReady so a reassigned item rebuilds it. The in-hand matrices belong to
+			// this shared renderer, so they are built for whichever item is readied.
 			if (t != null && !t.ParticleSourceReady) {
 				t.ParticleSource = new Particles.ParticleSource(GameContext.ParticleDatabase.GetParticle(_fishingComponent.ReelEffect).ParticleData) {
 					EmitDuration = 0,
 				};
-				var v = item.Configuration.UsageOffset;
-				var cm = item.Configuration.RotationMatrix;
-				_inHandMatrix = Matrix4F.CreateTranslationAndMultiply(v, ref cm).Scale(item.Configuration.InHandScale);
-				// The left-hand matrix mirrors the usage offset along Z, so an offset of (0.2,
-				// 0.1, 0.3) becomes (0.2, 0.1, -0.3).
-				v.Z *= -1;
-				_leftInHandMatrix = Matrix4F.CreateTranslationAndMultiply(v, ref cm).Scale(item.Configuration.InHandScale);
+				t.ParticleSourceReady = true;
 			}
+			var v = item.Configuration.UsageOffset;
+			var cm = item.Configuration.RotationMatrix;
+			_inHandMatrix = Matrix4F.CreateTranslationAndMultiply(v, ref cm).Scale(item.Configuration.InHandScale);
+			// The left-hand matrix mirrors the usage offset along Z, so an offset of (0.2,
+			// 0.1, 0.3) becomes (0.2, 0.1, -0.3).
+			v.Z *= -1;
+			_leftInHandMatrix = Matrix4F.CreateTranslationAndMultiply(v, ref cm).Scale(item.Configuration.InHandScale);
 
 			return this;
 		}
