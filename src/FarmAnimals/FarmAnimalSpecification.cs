@@ -32,9 +32,10 @@ namespace Dornenor.FarmAnimals
             CharacterDesign.Store(blob.FetchBlob("characterDesign"));
             NudeCharacterDesign.Store(blob.FetchBlob("nudeCharacterDesign"));
 
-            // npcPet is written only when the blob already holds a displayName, so it can be
-            // missing after a first Store; Restore then falls back to the template value.
-            if (blob.Contains("displayName"))
+            // npcPet is written when set, or when the blob already holds a displayName. A pet
+            // fresh from its template's Instance has it unset, so a first Store leaves it out and
+            // Restore takes the template value.
+            if (NpcPet || blob.Contains("displayName"))
             {
                 blob.SetBool("npcPet", NpcPet);
             }

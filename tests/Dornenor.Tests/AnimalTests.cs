@@ -204,6 +204,20 @@ namespace Dornenor.Tests {
             }
         }
 
+        /// <summary>A village's pet (npcPet set) stays one after its specification is stored into a new blob and restored, as its entity's first update reaches the client.</summary>
+        [Fact]
+        public void NpcPetFlagSurvivesAFreshStore() {
+            Programs.EnterOut();
+            Loader.RegisterAssembly(typeof(GameContext).Assembly);
+            GameContext.Initialize(GameContextInitFlags.None, null);
+            var blob = BlobAllocator.Blob(true);
+            GameContext.PetDatabase.GetTemplate("dornenor.pet.Dog").Instance(GameContext.RandomSource).Store(blob);
+            blob.SetBool("npcPet", true);
+            var fresh = BlobAllocator.Blob(true);
+            Dornenor.FarmAnimals.Pets.PetSpecification.Construct(blob).Store(fresh);
+            Assert.True(Dornenor.FarmAnimals.Pets.PetSpecification.Construct(fresh).NpcPet);
+        }
+
         /// <summary>/teleport onto the ground at that column (its x and z).</summary>
         internal static void Teleport(JoinedClient client, Vector3I column) {
             var to = new Vector3I(column.X, client.Feet().Y + 3, column.Z);
