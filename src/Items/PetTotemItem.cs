@@ -97,7 +97,9 @@ namespace Dornenor.Items {
 			if (blob.Contains("stats"))
 				_stats.Restore(blob.GetBlob("stats"));
 			if (blob.Contains("specification")) {
-				if (_pet == null) _pet = new Dornenor.FarmAnimals.Pets.PetSpecification();
+				// A new specification each time, as AssignFrom may share the old one with another
+				// totem.
+				_pet = new Dornenor.FarmAnimals.Pets.PetSpecification();
 				_pet.Restore(blob.GetBlob("specification"));
 				// A stored specification overrides the stored type code, keeping the two
 				// consistent.

@@ -218,6 +218,28 @@ namespace Dornenor.Tests {
             Assert.True(Dornenor.FarmAnimals.Pets.PetSpecification.Construct(fresh).NpcPet);
         }
 
+        /// <summary>A pet totem copied into a spare totem (as the client's inventory copies its slots) keeps its own pet when the spare is then restored from another totem.</summary>
+        [Fact]
+        public void TotemKeepsItsPetWhenItsCopyIsRestored() {
+            Programs.EnterOut();
+            Loader.RegisterAssembly(typeof(GameContext).Assembly);
+            GameContext.Initialize(GameContextInitFlags.None, null);
+            Func<string, Blob> totem = name => {
+                var blob = BlobAllocator.Blob(true);
+                blob.SetString("kind", "dornenor.item.PetTotem");
+                blob.SetString("tile", "dornenor.tile.pets.DogHouse");
+                GameContext.PetDatabase.GetTemplate("dornenor.pet.Dog").Instance(GameContext.RandomSource).Store(blob.FetchBlob("specification"));
+                blob.FetchBlob("specification").SetString("displayName", name);
+                return blob;
+            };
+            var rex = GameContext.ItemDatabase.SpawnItem(totem("Rex"), null);
+            var spare = rex.Clone(GameContext.ItemDatabase.SpawnItem(totem("Fido"), null));
+            GameContext.ItemDatabase.SpawnItem(totem("Fido"), spare);
+            var stored = BlobAllocator.Blob(true);
+            rex.Store(stored);
+            Assert.Equal("Rex", stored.FetchBlob("specification").GetString("displayName"));
+        }
+
         /// <summary>/teleport onto the ground at that column (its x and z).</summary>
         internal static void Teleport(JoinedClient client, Vector3I column) {
             var to = new Vector3I(column.X, client.Feet().Y + 3, column.Z);
