@@ -66,7 +66,7 @@ namespace Dornenor.Player
             }
             else
             {
-                GameContext.CharacterDesignDatabase.RandomShirt();
+                outfit.EquipClothingInSlot(ClothingSlot.Shirt, GameContext.CharacterDesignDatabase.RandomShirt());
             }
             if (blob.Contains("trousers"))
             { 
@@ -74,7 +74,7 @@ namespace Dornenor.Player
             }
             else
             {
-                GameContext.CharacterDesignDatabase.RandomTrousers();
+                outfit.EquipClothingInSlot(ClothingSlot.Trousers, GameContext.CharacterDesignDatabase.RandomTrousers());
             }
             if (blob.Contains("shoes"))
             {
@@ -82,7 +82,7 @@ namespace Dornenor.Player
             }
             else
             {
-                GameContext.CharacterDesignDatabase.RandomShoes();
+                outfit.EquipClothingInSlot(ClothingSlot.Shoes, GameContext.CharacterDesignDatabase.RandomShoes());
             }
             if (blob.Contains("hat"))
             {
