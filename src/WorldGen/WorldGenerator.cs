@@ -91,7 +91,9 @@ namespace Dornenor.WorldGen {
 					return;
 				}
 			} catch (Exception e) {
+				// The start stops here rather than generate an island over the saved layout.
 				Logger.LogCriticalException("Failed to load worldgen config file", e);
+				throw;
 			}
 			worldGenBlob = GameContext.Resources.FetchBlob("worldGen.config");
 			_configuration = new WorldGenConfiguration();

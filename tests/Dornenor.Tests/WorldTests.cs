@@ -124,6 +124,28 @@ namespace Dornenor.Tests {
             }
         }
 
+        /// <summary>Keeping the world: a saved layout that fails to load (a cut-off worldGen.bsdb) stops the start and is not written over by a new island.</summary>
+        [LiveFact]
+        public void LayoutThatFailsToLoadIsNotWrittenOver() {
+            var storage = "Layout" + Programs.FreePort();
+            try {
+                using (var client = new JoinedClient("", storage)) {
+                    client.Connection.Dispose();
+                    client.Server.WaitFor("Server stopped.", 60);
+                }
+                var layout = Path.Combine(Programs.Root, "LocalContent", storage, "worldGen.bsdb");
+                var cut = File.ReadAllBytes(layout);
+                cut = cut.Take(cut.Length / 2).ToArray();
+                File.WriteAllBytes(layout, cut);
+                using (var server = new Programs.Running("Dornenor.Server.exe", "--local --port=" + Programs.FreePort() + " --storage=" + storage + " --name=" + storage)) {
+                    Programs.WaitFor(() => server.HasExited || server.Output.Contains("World generator version") ? server : null);
+                }
+                Assert.Equal(cut, File.ReadAllBytes(layout));
+            } finally {
+                JoinedClient.DeleteWorld(storage);
+            }
+        }
+
         /// <summary>A model's collision boxes merge when the merge adds no volume: two unit boxes side by side make one 2x1x1 box.</summary>
         [Fact]
         public void SideBySideCollisionBoxesMerge() {
