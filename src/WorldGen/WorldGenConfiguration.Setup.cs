@@ -410,11 +410,35 @@ namespace Dornenor.WorldGen {
             if(long.TryParse(NamedSeed, NumberStyles.Integer, CultureInfo.InvariantCulture, out numb))
                 SeedValue = numb;
             else if(!string.IsNullOrEmpty(seed))
-                SeedValue = seed.GetHashCode();
+                SeedValue = NamedSeedHash(seed);
             else
                 SeedValue = GameContext.RandomSource.NextLong();
             if(string.IsNullOrEmpty(NamedSeed))
                 NamedSeed = SeedValue.ToString(CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// The value string.GetHashCode gives under Mono (Marvin with Mono's fixed seed), computed
+        /// here because that hash differs between runtimes and a reloaded named seed must give the
+        /// same value it was created with.
+        /// </summary>
+        private static int NamedSeedHash(string seed) {
+            uint p0 = 12874512, p1 = 0;
+            void Mix() {
+                p1 ^= p0; p0 = (p0 << 20) | (p0 >> 12);
+                p0 += p1; p1 = (p1 << 9) | (p1 >> 23);
+                p1 ^= p0; p0 = (p0 << 27) | (p0 >> 5);
+                p0 += p1; p1 = (p1 << 19) | (p1 >> 13);
+            }
+            var i = 0;
+            for(; i + 1 < seed.Length; i += 2) {
+                p0 += seed[i] | (uint)seed[i + 1] << 16;
+                Mix();
+            }
+            p0 += i < seed.Length ? 0x800000u | seed[i] : 0x80u;
+            Mix();
+            Mix();
+            return (int)(p0 ^ p1);
         }
 
         public SpawnDefaults GenerateIsland(Blob config, string seed, float? worldSize, int? farmCount) {
