@@ -13,25 +13,31 @@ namespace Dornenor.Tests {
     /// on loopback that speaks the registration part of IRC.
     /// </summary>
     public class IrcTests {
+        static readonly Type Bridge = typeof(GameContext).Assembly.GetType("Dornenor.Irc.IrcConnector");
+
+        /// <summary>Waits for the bridge to connect and reads its NICK and USER lines.</summary>
+        static async Task<(TcpClient client, StreamReader reader)> AcceptRegistration(TcpListener listener, string failure, int seconds = 30) {
+            var accept = listener.AcceptTcpClientAsync();
+            Assert.True(await Task.WhenAny(accept, Task.Delay(TimeSpan.FromSeconds(seconds))) == accept, failure);
+            var client = await accept;
+            client.ReceiveTimeout = 20000;
+            var reader = new StreamReader(client.GetStream(), Encoding.UTF8);
+            Assert.StartsWith("NICK farmbot", reader.ReadLine());
+            Assert.StartsWith("USER farmbot", reader.ReadLine());
+            return (client, reader);
+        }
+
         /// <summary>Registration answered with numeric 221: the bridge joins its channel.</summary>
         [Fact]
         public async Task BridgeJoinsItsChannelWhenRegistrationCompletes() {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            var type = typeof(GameContext).Assembly.GetType("Dornenor.Irc.IrcConnector");
-            var bridge = (IDisposable)Activator.CreateInstance(type, "127.0.0.1", port, "farmbot", "#farm");
+            var bridge = (IDisposable)Activator.CreateInstance(Bridge, "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, "farmbot", "#farm");
             try {
-                var accept = listener.AcceptTcpClientAsync();
-                Assert.True(await Task.WhenAny(accept, Task.Delay(TimeSpan.FromSeconds(30))) == accept, "the bridge never connected");
-                using (var client = await accept) {
-                    client.ReceiveTimeout = 20000;
-                    var stream = client.GetStream();
-                    var reader = new StreamReader(stream, Encoding.UTF8);
-                    Assert.StartsWith("NICK farmbot", reader.ReadLine());
-                    Assert.StartsWith("USER farmbot", reader.ReadLine());
+                var (client, reader) = await AcceptRegistration(listener, "the bridge never connected");
+                using (client) {
                     var answer = Encoding.UTF8.GetBytes(":irc.test 001 farmbot :Welcome\r\n:irc.test 221 farmbot +i\r\n");
-                    stream.Write(answer, 0, answer.Length);
+                    client.GetStream().Write(answer, 0, answer.Length);
                     Assert.Equal("JOIN #farm", reader.ReadLine());
                 }
             } finally {
@@ -44,15 +50,12 @@ namespace Dornenor.Tests {
         [Fact]
         public async Task BridgeRetriesAfterAFailedConnection() {
             var port = Programs.FreePort();
-            var type = typeof(GameContext).Assembly.GetType("Dornenor.Irc.IrcConnector");
-            var bridge = (IDisposable)Activator.CreateInstance(type, "127.0.0.1", port, "farmbot", "#farm");
+            var bridge = (IDisposable)Activator.CreateInstance(Bridge, "127.0.0.1", port, "farmbot", "#farm");
             var listener = new TcpListener(IPAddress.Loopback, port);
             try {
                 await Task.Delay(TimeSpan.FromSeconds(13));
                 listener.Start();
-                var accept = listener.AcceptTcpClientAsync();
-                Assert.True(await Task.WhenAny(accept, Task.Delay(TimeSpan.FromSeconds(30))) == accept, "the bridge never tried again");
-                (await accept).Close();
+                (await AcceptRegistration(listener, "the bridge never tried again")).client.Close();
             } finally {
                 bridge.Dispose();
                 listener.Stop();
@@ -64,18 +67,11 @@ namespace Dornenor.Tests {
         public async Task BridgeSendsOnAfterALongChatLine() {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            var type = typeof(GameContext).Assembly.GetType("Dornenor.Irc.IrcConnector");
-            var bridge = (IDisposable)Activator.CreateInstance(type, "127.0.0.1", port, "farmbot", "#farm");
+            var bridge = (IDisposable)Activator.CreateInstance(Bridge, "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, "farmbot", "#farm");
             try {
-                var accept = listener.AcceptTcpClientAsync();
-                Assert.True(await Task.WhenAny(accept, Task.Delay(TimeSpan.FromSeconds(30))) == accept, "the bridge never connected");
-                using (var client = await accept) {
-                    client.ReceiveTimeout = 20000;
-                    var reader = new StreamReader(client.GetStream(), Encoding.UTF8);
-                    Assert.StartsWith("NICK farmbot", reader.ReadLine());
-                    Assert.StartsWith("USER farmbot", reader.ReadLine());
-                    var send = type.GetMethod("SendMessage");
+                var (client, reader) = await AcceptRegistration(listener, "the bridge never connected");
+                using (client) {
+                    var send = Bridge.GetMethod("SendMessage");
                     send.Invoke(bridge, new object[] { "farmer> " + new string('a', 492) });
                     send.Invoke(bridge, new object[] { "farmer> hello" });
                     Assert.Equal("PRIVMSG #farm :farmer> hello", reader.ReadLine());
@@ -91,21 +87,10 @@ namespace Dornenor.Tests {
         public async Task BridgeReconnectsAfterTheServerCloses() {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            var type = typeof(GameContext).Assembly.GetType("Dornenor.Irc.IrcConnector");
-            var bridge = (IDisposable)Activator.CreateInstance(type, "127.0.0.1", port, "farmbot", "#farm");
+            var bridge = (IDisposable)Activator.CreateInstance(Bridge, "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, "farmbot", "#farm");
             try {
-                var accept = listener.AcceptTcpClientAsync();
-                Assert.True(await Task.WhenAny(accept, Task.Delay(TimeSpan.FromSeconds(30))) == accept, "the bridge never connected");
-                using (var client = await accept) {
-                    client.ReceiveTimeout = 20000;
-                    var reader = new StreamReader(client.GetStream(), Encoding.UTF8);
-                    Assert.StartsWith("NICK farmbot", reader.ReadLine());
-                    Assert.StartsWith("USER farmbot", reader.ReadLine());
-                }
-                accept = listener.AcceptTcpClientAsync();
-                Assert.True(await Task.WhenAny(accept, Task.Delay(TimeSpan.FromSeconds(32))) == accept, "the bridge never connected again");
-                (await accept).Close();
+                (await AcceptRegistration(listener, "the bridge never connected")).client.Close();
+                (await AcceptRegistration(listener, "the bridge never connected again", 32)).client.Close();
             } finally {
                 bridge.Dispose();
                 listener.Stop();
