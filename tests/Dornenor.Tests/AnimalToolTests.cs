@@ -152,11 +152,15 @@ namespace Dornenor.Tests {
             AnimalTests.Hold(client, "/spawnitem dornenor.item.tool.Whistle", "dornenor.item.tool.Whistle");
             const string command = "dornenor.petBehaviour.Command";
             // Main held blows the whistle over and over; once the dog has come within 2.5 tiles and sits, a blow sets it off.
-            // A dog that gave up on the way (stuck behind a house or an animal) is called again.
+            // A dog that gave up on the way (stuck behind a house or an animal) is called again, from two tiles beside it.
             var near = false;
             var trick = "";
             for (var call = 0; !near; call++) {
                 Assert.True(call < 3, "the dog never came; then " + trick);
+                if (call > 0) {
+                    var dogAt = AnimalTests.Position(client.Entities[dog]);
+                    AnimalTests.Teleport(client, new Vector3I((int)Math.Floor(dogAt.X) + 2, 0, (int)Math.Floor(dogAt.Z)));
+                }
                 AnimalTests.Interact(client, dog, ControlAxis.Alt, () => AnimalTests.Behaviour(client, dog) == command, "the dog called");
                 client.Hold(ControlAxis.Main, () => {
                     near |= (AnimalTests.Position(client.Entities[dog]) - AnimalTests.Position(client.Player)).Length() < 3;
