@@ -57,6 +57,20 @@ namespace Dornenor.Tiles {
 			return directions;
 		}
 
+		/// <summary>
+		/// Adds the name of each set direction to the list, the form Restore reads back.
+		/// </summary>
+		public void Store(List<BlobEntry> list) {
+			var names = new[] { "yn", "yp", "xn", "xp", "zn", "zp" };
+			var set = new[] { YN, YP, XN, XP, ZN, ZP };
+			for (var i = 0; i < names.Length; i++) {
+				if (!set[i]) continue;
+				var entry = BlobAllocator.ListEntry();
+				entry.SetString(names[i]);
+				list.Add(entry);
+			}
+		}
+
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]
 		[TargetedPatchingOptOut("")]
 		public static DirectionMask operator |(DirectionMask left, DirectionMask right) {

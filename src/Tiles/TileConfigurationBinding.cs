@@ -359,6 +359,8 @@ namespace Dornenor.Tiles
 	            result.SetBool("floats", Floats);
 	            result.SetBool("floatingAnchor", FloatingAnchor);
 	            result.SetBool("destructionLogicNoSupport", DestructionLogicNoSupport);
+	            PlacementDirections.Store(result.FetchList("placementDirections"));
+	            AttachmentDirections.Store(result.FetchList("attachmentDirections"));
 	            result.SetBool("totemCeiling", TotemCeiling);
 
 	            result.SetDouble("light", Light);
