@@ -58,17 +58,15 @@ namespace Dornenor.Tiles {
 		}
 
 		/// <summary>
-		/// Adds the name of each set direction to the list, the form Restore reads back.
+		/// The name of each set direction, the form Restore reads back.
 		/// </summary>
-		public void Store(List<BlobEntry> list) {
-			var names = new[] { "yn", "yp", "xn", "xp", "zn", "zp" };
-			var set = new[] { YN, YP, XN, XP, ZN, ZP };
-			for (var i = 0; i < names.Length; i++) {
-				if (!set[i]) continue;
-				var entry = BlobAllocator.ListEntry();
-				entry.SetString(names[i]);
-				list.Add(entry);
-			}
+		public IEnumerable<string> Names() {
+			if (YN) yield return "yn";
+			if (YP) yield return "yp";
+			if (XN) yield return "xn";
+			if (XP) yield return "xp";
+			if (ZN) yield return "zn";
+			if (ZP) yield return "zp";
 		}
 
 		[MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -359,8 +359,8 @@ namespace Dornenor.Tiles
 	            result.SetBool("floats", Floats);
 	            result.SetBool("floatingAnchor", FloatingAnchor);
 	            result.SetBool("destructionLogicNoSupport", DestructionLogicNoSupport);
-	            PlacementDirections.Store(result.FetchList("placementDirections"));
-	            AttachmentDirections.Store(result.FetchList("attachmentDirections"));
+	            result.AppendStringList("placementDirections", PlacementDirections.Names());
+	            result.AppendStringList("attachmentDirections", AttachmentDirections.Names());
 	            result.SetBool("totemCeiling", TotemCeiling);
 
 	            result.SetDouble("light", Light);
